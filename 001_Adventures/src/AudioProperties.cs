@@ -1,0 +1,9 @@
+/// <summary>
+/// Abstract base with a protected constructor, never instantiated directly.
+/// </summary>
+public abstract class AudioProperties
+{
+	protected AudioProperties()
+	{
+	}
+}

@@ -1,0 +1,326 @@
+using System;
+using System.Collections.Generic;
+using Xml.Schema.Linq;
+using Pathfinding.Serialization.JsonFx;
+using UnityEngine;
+using UnityEngine.Rendering;
+using Parameter = Cyrotor.Unity.Gui.Parameter;
+using StaticString = Cyrotor.StaticString;
+using Cyrotor;
+using Cyrotor.Unity;
+using Cyrotor.Unity.Audio;
+using Cyrotor.Unity.Content;
+using Cyrotor.Unity.Framework;
+using Cyrotor.Unity.Game;
+using Cyrotor.Unity.Game.Creature;
+using Cyrotor.Unity.Gui;
+using Cyrotor.Unity.Gui.Quest;
+using Cyrotor.Unity.Localization;
+using Cyrotor.Unity.Localization.Editor;
+using Cyrotor.Unity.Navigation;
+using Cyrotor.Unity.Removables;
+using Cyrotor.Unity.Scenes;
+using Cyrotor.Unity.Session;
+using Cyrotor.Unity.Simulation;
+using Cyrotor.Unity.Simulation.Advanced;
+using Cyrotor.Unity.Simulation.Editor;
+using Cyrotor.Unity.UnitTesting;
+using Cyrotor.Unity.Xml.Schema;
+using Cyrotor.Xml;
+using Cyrotor.Xml.Serialization;
+using Cyrotor.Xml.Serialization.Compatibility;
+using Cyrotor.Xml.Template;
+using Cyrotor.Xml.Unity;
+using Cyrotor.Xml.Unity.Gui;
+using Cyrotor.Xml.Unity.Gui.Quest;
+using Cyrotor.Xml.Unity.Localization;
+using Cyrotor.Xml.Unity.Removables;
+using Cyrotor.Xml.Unity.Scenes;
+using Cyrotor.Xml.Unity.Simulation;
+using Cyrotor.Xml.Unity.Simulation.Advanced;
+using Cyrotor.Xml.Unity.Simulation.Editor;
+using Cyrotor.Xml.Unity.UnitTesting;
+using Cyrotor.Xml.Unity.Xml.Schema;
+
+/// <summary>
+/// Modal panel listing every modifier acting on the local player's empire, plus a second column for
+/// in-progress events whose effects reach that empire.
+/// </summary>
+public class EmpireFactorsPanel : _ModalPanel
+{
+    public AGEcontrol ContentPanel;
+
+    public AGEcontrol EmpireFactorsContentPanel;
+
+    public AGEcontrol RandomEventsContentPanel;
+
+    public AGEcontrol EmpireFactorsTable;
+
+    public AGEcontrolScrollView EmpireFactorsTableSW;
+
+    public Transform EffectPrefab;
+
+    public AGEcontrol EventsTable;
+
+    public AGEcontrolScrollView EventsTableSW;
+
+    public Transform EventEffectsPrefab;
+
+    private EffectMapper effectMapper;
+
+    private GameSpeedFactor gameSpeed;
+
+    private GameDifficultyFactor gameDifficulty;
+
+    private IDatatable<SimulationObjectDescriptor> descriptorDatatable;
+
+    private bool needRefresh;
+
+    /// <summary>
+    /// Events whose effects apply to this empire and that target it or every empire (EmpireIndex
+    /// -1), each drawn as its own row.
+    /// </summary>
+    private Dictionary<AchievementDatatableElement_Event, List<AchievementEffect>> appliedEffectsByEvents;
+
+    /// <summary>
+    /// Effects from events aimed at another empire, merged into a single row with a null event.
+    /// </summary>
+    private List<AchievementEffect> appliedExternalEffects;
+
+    public Empire CurrentEmpire
+    {
+        get;
+        private set;
+    }
+
+    public EmpireFactorsPanel()
+    {
+    }
+
+    public override void Load()
+    {
+        base.Load();
+    }
+
+    public override void LoadGame()
+    {
+        base.LoadGame();
+        this.effectMapper = base.GetComponent<EffectMapper>();
+        this.effectMapper.Init(this.EmpireFactorsTable, this.EffectPrefab, base.name, false);
+        IGameService service = _Services.GetService<IGameService>();
+        Diagnostics.Assert(!(service == null));
+        IDatatable<GameDifficultyFactor> datatable = _Datatables.GetDatatable<IDatatable<GameDifficultyFactor>>();
+        Diagnostics.Assert(!(datatable == null));
+        IDatatable<GameSpeedFactor> datatable2 = _Datatables.GetDatatable<IDatatable<GameSpeedFactor>>();
+        Diagnostics.Assert(!(datatable2 == null));
+        this.gameSpeed = datatable2.GetValue(service.GameInfo.GameSpeed);
+        this.gameDifficulty = datatable.GetValue(service.GameInfo.GameDifficulty);
+        this.descriptorDatatable = _Datatables.GetDatatable<IDatatable<SimulationObjectDescriptor>>();
+        Diagnostics.Assert(!(this.descriptorDatatable == null));
+        this.appliedEffectsByEvents = new Dictionary<AchievementDatatableElement_Event, List<AchievementEffect>>();
+        this.appliedExternalEffects = new List<AchievementEffect>();
+    }
+
+    /// <summary>
+    /// Parameters are ignored; the panel always shows the local player's empire.
+    /// </summary>
+    public override void Show(params object[] parameters)
+    {
+        base.Show(new object[0]);
+        ISessionService service = _Services.GetService<ISessionService>();
+        this.CurrentEmpire = service.LocalPlayer.Empire;
+        Diagnostics.Assert(!(this.CurrentEmpire == null));
+        // Paired with the unsubscribe in Hide; showing twice without hiding would add the handler
+        // twice.
+        this.CurrentEmpire.PropertiesRefreshed += new SimulationObjectWrapper.PropertiesRefreshedEventHandler(this.CurrentEmpire_PropertiesRefreshed);
+        this.EventsTableSW.ResetUp();
+        this.Refresh();
+    }
+
+    public override void Hide(bool instant)
+    {
+        base.Hide(instant);
+        if (this.CurrentEmpire != null)
+        {
+            this.CurrentEmpire.PropertiesRefreshed -= new SimulationObjectWrapper.PropertiesRefreshedEventHandler(this.CurrentEmpire_PropertiesRefreshed);
+            this.CurrentEmpire = null;
+        }
+    }
+
+    /// <summary>
+    /// Order matters: effects are reset, generated from the empire's providers, then from the speed
+    /// and difficulty descriptors, and sorted only after all are added.
+    /// </summary>
+    public void Refresh()
+    {
+        this.effectMapper.ResetEffects();
+        for (int i = 0; i < this.CurrentEmpire.SimulationObject.DescendingProviders.Count; i++)
+        {
+            this.effectMapper.GenerateEffect(this.CurrentEmpire.SimulationObject, this.CurrentEmpire.SimulationObject.DescendingProviders[i]);
+        }
+        for (int j = 0; j < this.gameSpeed.Descriptors.Length; j++)
+        {
+            SimulationObjectDescriptor value = this.descriptorDatatable.GetValue(this.gameSpeed.Descriptors[j]);
+            // Speed and difficulty modifiers are not providers on the empire, so they are
+            // generated from their descriptors against the empire's simulation object.
+            this.effectMapper.GenerateEffect(value, this.CurrentEmpire.SimulationObject, true, true, false, false);
+        }
+        for (int k = 0; k < this.gameDifficulty.Descriptors.Length; k++)
+        {
+            SimulationObjectDescriptor value2 = this.descriptorDatatable.GetValue(this.gameDifficulty.Descriptors[k]);
+            this.effectMapper.GenerateEffect(value2, this.CurrentEmpire.SimulationObject, true, true, false, false);
+        }
+        this.effectMapper.SortEffects();
+        this.RefreshAppliedEvents();
+        this.needRefresh = false;
+    }
+
+    public void OnCloseCB(GameObject obj)
+    {
+        this.Hide(false);
+    }
+
+    /// <summary>
+    /// Refresh is deferred to Update so several PropertiesRefreshed events in one frame cost a
+    /// single rebuild.
+    /// </summary>
+    protected override void Update()
+    {
+        base.Update();
+        if (this.needRefresh)
+        {
+            this.Refresh();
+        }
+    }
+
+    /// <summary>
+    /// Only sets a flag; the rebuild runs on the next Update.
+    /// </summary>
+    private void CurrentEmpire_PropertiesRefreshed(object sender)
+    {
+        this.needRefresh = true;
+    }
+
+    private void RefreshAppliedEvents()
+    {
+        this.FillAppliedEffectsLists();
+        // With no event effects the events column is hidden and the frame shrinks to the factors
+        // column alone.
+        if (this.appliedEffectsByEvents.Count == 0 && this.appliedExternalEffects.Count == 0)
+        {
+            this.RandomEventsContentPanel.Visible = false;
+            this.ContentPanel.Position.width = this.EmpireFactorsContentPanel.Position.width;
+            return;
+        }
+        this.RandomEventsContentPanel.Visible = true;
+        // The frame widens to hold both columns plus a 28 pixel gap.
+        this.ContentPanel.Position.width = this.EmpireFactorsContentPanel.Position.width + this.RandomEventsContentPanel.Position.width + 28f;
+        // One row per own event, plus one shared row when any external effects exist. Example: 3
+        // events and 5 external effects give 4 rows.
+        int num = this.appliedEffectsByEvents.Keys.Count + ((this.appliedExternalEffects.Count <= 0) ? 0 : 1);
+        // Rows are only ever added, never destroyed; spare rows are hidden further down so they
+        // can be reused.
+        if (this.EventsTable.GetChildrenControls().Count < num)
+        {
+            for (int i = this.EventsTable.GetChildrenControls().Count; i < num; i++)
+            {
+                Transform transform = UnityEngine.Object.Instantiate(this.EventEffectsPrefab) as Transform;
+                if (transform != null)
+                {
+                    transform.parent = this.EventsTable.transform;
+                    transform.name = "Event" + i;
+                    transform.GetComponent<AGEcontrol>().Init();
+                    transform.GetComponent<EventEffectsItem>().Init();
+                }
+            }
+        }
+        int j = 0;
+        float num2 = 0f;
+        this.EventsTable.Position.height = 0f;
+        foreach (KeyValuePair<AchievementDatatableElement_Event, List<AchievementEffect>> current in this.appliedEffectsByEvents)
+        {
+            EventEffectsItem component = this.EventsTable.GetChildrenControls()[j].GetComponent<EventEffectsItem>();
+            component.AGEcontrol.Visible = true;
+            component.SetContent(current.Key, current.Value);
+            j++;
+            component.AGEcontrol.Position.y = num2;
+            // Rows stack downward with a 4 pixel gap, and the table height grows by the same
+            // amount.
+            num2 += component.PositionHeight + 4f;
+            this.EventsTable.Position.height = this.EventsTable.Position.height + (component.PositionHeight + 4f);
+        }
+        if (this.appliedExternalEffects.Count > 0)
+        {
+            EventEffectsItem component2 = this.EventsTable.GetChildrenControls()[j].GetComponent<EventEffectsItem>();
+            this.EventsTable.GetChildrenControls()[j].GetComponent<AGEcontrol>().Visible = true;
+            component2.SetContent(null, this.appliedExternalEffects);
+            j++;
+            component2.AGEcontrol.Position.y = num2;
+            num2 += component2.PositionHeight + 4f;
+            this.EventsTable.Position.height = this.EventsTable.Position.height + (component2.PositionHeight + 4f);
+        }
+        // Hides pooled rows left over from an earlier, longer list.
+        for (; j < this.EventsTable.GetChildrenControls().Count; j++)
+        {
+            this.EventsTable.GetChildrenControls()[j].GetComponent<AGEcontrol>().Visible = false;
+        }
+    }
+
+    private void FillAppliedEffectsLists()
+    {
+        // Without an achievement manager the lists keep their previous contents.
+        if (AchievementManager.Instance == null)
+        {
+            return;
+        }
+        this.appliedEffectsByEvents.Clear();
+        this.appliedExternalEffects.Clear();
+        var currentAchievements = AchievementManager.Instance.CurrentAchievements;
+        // Keeps the frame centred by shifting its left anchor by half of its width. This uses the
+        // width set before RefreshAppliedEvents resizes the frame, so the offset trails one
+        // refresh behind.
+        this.ContentPanel.GetComponent<AGEformAnchor>().PixelOffsetLeft = Convert.ToInt32(-0.5f * this.ContentPanel.Position.width);
+        for (int i = 0; i < currentAchievements.Count; i++)
+        {
+            AchievementDatatableElement_Event achievementDatatableElement_Event = currentAchievements[i] as AchievementDatatableElement_Event;
+            if (achievementDatatableElement_Event != null && achievementDatatableElement_Event.Status == AchievementDatatableElement_Event.EventStatus.InProgress)
+            {
+                List<AchievementEffect> effectsThatAreAppliedTo = achievementDatatableElement_Event.GetEffectsThatAreAppliedTo(this.CurrentEmpire, true);
+                if (effectsThatAreAppliedTo.Count > 0)
+                {
+                    // Dictionary.Add throws on a duplicate key, so the same event must not appear
+                    // twice across the two collections.
+                    if (achievementDatatableElement_Event.EmpireIndex == -1 || achievementDatatableElement_Event.EmpireIndex == this.CurrentEmpire.Index)
+                    {
+                        this.appliedEffectsByEvents.Add(achievementDatatableElement_Event, effectsThatAreAppliedTo);
+                    }
+                    else
+                    {
+                        this.appliedExternalEffects.AddRange(effectsThatAreAppliedTo);
+                    }
+                }
+            }
+        }
+        Dictionary<int, AchievementDatatableElement> currentExplorationAchievements = AchievementManager.Instance.CurrentExplorationAchievements;
+        // Exploration events are kept in a separate collection and are sorted by the same rules.
+        foreach (KeyValuePair<int, AchievementDatatableElement> current in currentExplorationAchievements)
+        {
+            AchievementDatatableElement_Event achievementDatatableElement_Event2 = current.Value as AchievementDatatableElement_Event;
+            if (achievementDatatableElement_Event2 != null && achievementDatatableElement_Event2.Status == AchievementDatatableElement_Event.EventStatus.InProgress)
+            {
+                List<AchievementEffect> effectsThatAreAppliedTo2 = achievementDatatableElement_Event2.GetEffectsThatAreAppliedTo(this.CurrentEmpire, true);
+                if (effectsThatAreAppliedTo2.Count > 0)
+                {
+                    if (achievementDatatableElement_Event2.EmpireIndex == -1 || achievementDatatableElement_Event2.EmpireIndex == this.CurrentEmpire.Index)
+                    {
+                        this.appliedEffectsByEvents.Add(achievementDatatableElement_Event2, effectsThatAreAppliedTo2);
+                    }
+                    else
+                    {
+                        this.appliedExternalEffects.AddRange(effectsThatAreAppliedTo2);
+                    }
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using Commons.Unity.DependencyInjection;
+
+/// <summary>
+/// Gives access to the localization table in use.
+/// </summary>
+public interface ILocalizationService : IService
+{
+	ILocalizationDatatable LocalizationDatatable
+	{
+		get;
+	}
+}

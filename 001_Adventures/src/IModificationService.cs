@@ -1,0 +1,12 @@
+using Commons.Unity.DependencyInjection;
+
+/// <summary>
+/// Exposes the shared Registry.
+/// </summary>
+public interface IModificationService : IService
+{
+	Registry Registry
+	{
+		get;
+	}
+}

@@ -1,0 +1,17 @@
+using Commons.Unity.DependencyInjection;
+
+/// <summary>
+/// Timers, indexed by the Timers enum.
+/// </summary>
+public interface ITimeService : IService
+{
+	Timer[] Timers
+	{
+		get;
+	}
+
+	Timer this[global::Timers timer]
+	{
+		get;
+	}
+}

@@ -1,0 +1,8 @@
+/// <summary>
+/// Whether this side holds authority.
+/// </summary>
+public enum NetworkRole
+{
+	Authority,
+	None
+}

@@ -1,0 +1,10 @@
+/// <summary>
+/// Runs from the strictest rules, GameRules, to none at all.
+/// </summary>
+public enum PathMethod
+{
+	GameRules,
+	NoEnemy,
+	FreeMovement,
+	NoRules
+}

@@ -1,0 +1,11 @@
+using System;
+
+/// <summary>
+/// Single is the offline mode.
+/// </summary>
+public enum SessionMode
+{
+	Single,
+	Private,
+	Public
+}

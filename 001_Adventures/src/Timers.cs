@@ -1,0 +1,8 @@
+/// <summary>
+/// Keys for the indexer in ITimeService.
+/// </summary>
+public enum Timers
+{
+	Game,
+	Battle
+}

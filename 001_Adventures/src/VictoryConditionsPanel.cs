@@ -1,0 +1,79 @@
+using System;
+using UnityEngine;
+using Cyrotor;
+using Cyrotor.Unity.Framework;
+using Cyrotor.Unity.Game;
+using Cyrotor.Unity.Gui;
+using Cyrotor.Unity.View;
+
+public class VictoryConditionsPanel : _Panel
+{
+	public AGEcontrol Title;
+
+	public AGEcontrol VictoryConditionsTable;
+
+	public Transform VictoryConditionPrefab;
+
+	/// <summary>
+	/// Creates one hidden row per possible player; AddVictoryScore fills them in order, and scores
+	/// past maxPlayers are dropped.
+	/// </summary>
+	public void Init(int maxPlayers, string title)
+	{
+		this.Title.Text = title;
+		for (int i = 0; i < maxPlayers; i++)
+		{
+			Transform transform = UnityEngine.Object.Instantiate(this.VictoryConditionPrefab) as Transform;
+			transform.name = "VictoryCondition" + i.ToString("D2");
+			transform.parent = this.VictoryConditionsTable.transform;
+			AGEcontrol component = transform.GetComponent<AGEcontrol>();
+			component.Init();
+			component.Visible = false;
+		}
+	}
+
+	public void ResetVictoryStatuses()
+	{
+		for (int i = 0; i < this.VictoryConditionsTable.GetChildrenControls().Count; i++)
+		{
+			this.VictoryConditionsTable.GetChildrenControls()[i].Visible = false;
+		}
+	}
+
+	public void AddVictoryScore(Player player, Player mainPlayer, string score)
+	{
+		for (int i = 0; i < this.VictoryConditionsTable.GetChildrenControls().Count; i++)
+		{
+			PlayerScoreInfo component = this.VictoryConditionsTable.GetChildrenControls()[i].GetComponent<PlayerScoreInfo>();
+			// The first hidden row is used, so ResetVictoryStatuses must run before scores are
+			// added again.
+			if (!component.AGEcontrol.Visible)
+			{
+				component.AGEcontrol.Visible = true;
+				component.SetVictoryContent(player, mainPlayer, score);
+				break;
+			}
+		}
+	}
+
+	public float ComputeHeight()
+	{
+		int num = 0;
+		for (int i = 0; i < this.VictoryConditionsTable.GetChildrenControls().Count; i++)
+		{
+			if (this.VictoryConditionsTable.GetChildrenControls()[i].Visible)
+			{
+				num++;
+			}
+		}
+		if (num == 0)
+		{
+			return 0f;
+		}
+		float num2 = this.Title.Position.height;
+		// Rows pair into two columns: 3 visible rows at child height 30 give 2 times 30, added to
+		// the title height.
+		num2 += (float)((num + 1) / 2 * this.VictoryConditionsTable.GetComponent<AGEformTable>().ChildHeight);
+		return num2;
+	}
+}
