@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Cyrotor;
-using Cyrotor.Extensions;
-using Cyrotor.Interpreter;
 
 public class AILayer_Production : AILayer
 {

@@ -1,6 +1,3 @@
-using Gallatia.Helpers;
-using Gallatia.Principal;
-using Gallatia.Utility;
 using System;
 using System.Collections;
 using System.Collections.Generic;

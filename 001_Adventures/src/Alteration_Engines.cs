@@ -1,7 +1,5 @@
 using UnityEngine;
 using System.Collections.Generic;
-using Space;
-using Game;
 
 /// <summary>
 /// Adds engine exhaust and a persistent engine sound to a ship, started and stopped through

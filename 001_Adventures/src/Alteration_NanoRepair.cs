@@ -1,5 +1,3 @@
-using Game;
-using Space;
 using UnityEngine;
 
 /// <summary>

@@ -1,7 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using Game;
-using Space;
 using UnityEngine;
 
 /// <summary>

@@ -1,4 +1,3 @@
-using Space;
 using UnityEngine;
 
 public class Alteration_Weapons : Alteration

@@ -19,6 +19,14 @@ public abstract class ApplicationState : State {
 
 	#region Properties
 	/// <summary>
+	/// The service registry, reached as this._Services by the states.
+	/// </summary>
+	protected _Services _Services
+	{
+		get { return _Services.Instance; }
+	}
+
+	/// <summary>
 	/// A localization key, not displayed text. Empty or null skips the rich presence update.
 	/// </summary>
 	protected abstract string RichPresenceStatus { get; }

@@ -5,7 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 
-using AGEcontrol;
+using static AGEcontrol;
 
 using Steamworks;
 

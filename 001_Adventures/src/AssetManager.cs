@@ -36,7 +36,7 @@ public class AssetManager : _Manager
     private IEnumerator LoadScene(string levelName)
     {
         Diagnostics.Assert(!string.IsNullOrEmpty(levelName));
-        AsyncOperation op = Application.LoadLevelAdditiveAsync(levelName);
+        AsyncOperation op = UnityEngine.Application.LoadLevelAdditiveAsync(levelName);
         if (null == op) yield break;
 
         while (!op.isDone)

@@ -1100,5 +1100,16 @@ public class AudioManager : _Manager, IService, IAudioOptionsService, IMusicOpti
 	}
 	#endregion
 
+	#region _Manager
+	protected override System.Collections.IEnumerator BindServices()
+	{
+		yield return StartCoroutine(BindService<IModificationService>(service => ModificationService = service));
+		yield return StartCoroutine(BindMusicServices());
+		yield return StartCoroutine(BindSoundServices());
+		_Services.AddService<IAudioOptionsService>(this);
+		base.BindServices();
+	}
+	#endregion
+
 	bool IService.Ready { get { return base.Ready; } }
 }

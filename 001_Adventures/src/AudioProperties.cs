@@ -6,4 +6,12 @@ public abstract class AudioProperties
 	protected AudioProperties()
 	{
 	}
+
+	public enum CueIds
+	{
+	}
+
+	public enum ParameterIds
+	{
+	}
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Xml.Serialization;
-using Game;
 using UnityEngine;
 
 [XmlRoot("BattleAction")]

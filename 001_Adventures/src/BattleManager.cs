@@ -9,20 +9,8 @@ using System.Reflection;
 using System.Text;
 using System.Xml.Serialization;
 
-using _ObjectModel;
-using _GUI;
 
 using Cyrotor;
-using Cyrotor.Graphics.Scenes;
-using Cyrotor.Unity.Framework;
-using Cyrotor.Unity.Serialization;
-using Cyrotor.Unity.Game;
-using Cyrotor.Unity.Gui;
-using Cyrotor.Unity.Scene;
-using Cyrotor.Unity.Session;
-using Cyrotor.Unity.Steam;
-using Cyrotor.Xml;
-using Cyrotor.Xml.Serialization;
 
 using UnityEngine;
 using Object = UnityEngine.Object;

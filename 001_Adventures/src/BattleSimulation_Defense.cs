@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using SimulationObjectDefinitions;
 
 public class BattleSimulation_Defense {
 	private ShipModule shipModule;

@@ -1,7 +1,4 @@
 using Cyrotor;
-using Cyrotor.Ncl;
-using Cyrotor.Xml;
-using Cyrotor.Xml.Templates;
 using System;
 using UnityEngine;
 

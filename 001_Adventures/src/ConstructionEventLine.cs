@@ -1,6 +1,4 @@
 using Cyrotor;
-using Cyrotor.Ncl;
-using Cyrotor.Xml.Templates;
 using UnityEngine;
 
 public class ConstructionEventLine : MonoBehaviour

@@ -1,4 +1,3 @@
-using Cyrotor.Extensions;
 
 using System;
 

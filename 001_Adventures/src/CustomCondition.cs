@@ -1,6 +1,6 @@
 using System;
 using System.Xml.Serialization;
-using Scoring;
+using static Scoring;
 
 [System.Serializable]
 [XmlRoot("CustomCondition")]

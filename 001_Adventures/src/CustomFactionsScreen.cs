@@ -1,11 +1,6 @@
 using System;
 using System.Collections.Generic;
-using AGE;
 using Cyrotor;
-using Cyrotor.Unity.Framework;
-using Cyrotor.Unity.Gui;
-using Cyrotor.Unity.Localization;
-using Cyrotor.Unity.Session;
 using UnityEngine;
 
 /// <summary>

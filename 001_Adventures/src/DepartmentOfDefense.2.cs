@@ -1,20 +1,8 @@
 using Cyrotor;
-using Cyrotor.Collections;
-using Cyrotor.Extensions;
-using Cyrotor.Unity.Framework;
-using Cyrotor.Unity.Game;
-using Cyrotor.Xml;
-using Cyrotor.Xml.Serialization;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
-using Cyrotor.Unity.AssetNetworking;
-using Cyrotor.Unity.Simulation;
-using Cyrotor.Unity.View;
-using Diagnostics = Cyrotor.Diagnostics;
-using Cyrotor.Unity.Steam;
-using Cyrotor.Unity.Event;
 using System.Linq;
 using UnityEngine;
 
@@ -396,7 +384,7 @@ public partial class DepartmentOfDefense : Agency, System.Xml.Serialization.IXml
         }
         catch (Exception exception)
         {
-            Cyrotor.Diagnostics.LogError("[DepartmentOfDefense.Encounters] ResolvedEncounter : Exception caught : " + exception.ToString());
+            Diagnostics.LogError("[DepartmentOfDefense.Encounters] ResolvedEncounter : Exception caught : " + exception.ToString());
         }
     }
 
@@ -856,13 +844,13 @@ public partial class DepartmentOfDefense : Agency, System.Xml.Serialization.IXml
                 fleetName = this.GenerateFleetName();
             }
 
-            Cyrotor.Diagnostics.Assert(false == string.IsNullOrEmpty(fleetName), "[DepartmentOfDefense] OrderCreateFleet: invalid null or empty fleet name parameter.");
-            Cyrotor.Diagnostics.Assert(null != orbit, "[DepartmentOfDefense] OrderCreateFleet: invalid null orbital star system parameter.");
+            Diagnostics.Assert(false == string.IsNullOrEmpty(fleetName), "[DepartmentOfDefense] OrderCreateFleet: invalid null or empty fleet name parameter.");
+            Diagnostics.Assert(null != orbit, "[DepartmentOfDefense] OrderCreateFleet: invalid null orbital star system parameter.");
 
             // A fleet cannot be created at an orbit where this empire is in an encounter.
             if (orbit.EncounterBits.AnyOn(this.Empire.Bit))
             {
-                Cyrotor.Diagnostics.Assert(orbit.EncounterBits.AnyOn(this.Empire.Bit), "[DepartmentOfDefense] OrderCreateFleet: orbit is under attack, create new Fleet is not allowed.");
+                Diagnostics.Assert(orbit.EncounterBits.AnyOn(this.Empire.Bit), "[DepartmentOfDefense] OrderCreateFleet: orbit is under attack, create new Fleet is not allowed.");
                 return false;
             }
 
@@ -910,7 +898,7 @@ public partial class DepartmentOfDefense : Agency, System.Xml.Serialization.IXml
 
             if (source.EncounterBits.AnyOn(this.Empire.Bit))
             {
-                Cyrotor.Diagnostics.Assert(source.EncounterBits.AnyOn(this.Empire.Bit), "[DepartmentOfDefense] OrderCreateFleetFromHangar: orbit is under attack, create new Fleet is not allowed.");
+                Diagnostics.Assert(source.EncounterBits.AnyOn(this.Empire.Bit), "[DepartmentOfDefense] OrderCreateFleetFromHangar: orbit is under attack, create new Fleet is not allowed.");
                 return false;
             }
 
@@ -977,7 +965,7 @@ public partial class DepartmentOfDefense : Agency, System.Xml.Serialization.IXml
 
             if (source.Orbit != null && source.Orbit.EncounterBits.AnyOn(this.Empire.Bit))
             {
-                Cyrotor.Diagnostics.Assert(source.Orbit != null && source.Orbit.EncounterBits.AnyOn(this.Empire.Bit), "[DepartmentOfDefense] OrderCreateFleetFromFleet: orbit is under attack, create new Fleet is not allowed.");
+                Diagnostics.Assert(source.Orbit != null && source.Orbit.EncounterBits.AnyOn(this.Empire.Bit), "[DepartmentOfDefense] OrderCreateFleetFromFleet: orbit is under attack, create new Fleet is not allowed.");
                 return false;
             }
 
@@ -999,7 +987,7 @@ public partial class DepartmentOfDefense : Agency, System.Xml.Serialization.IXml
             // rejected.
             if (shipsOfSourceInNewFleet == totalShipsOfSource)
             {
-                Cyrotor.Diagnostics.LogWarning("[DepartmentOfDefense] OrderCreateFleetFromFleet: new fleet would be the same as the source one, rejecting the fleet creation order...");
+                Diagnostics.LogWarning("[DepartmentOfDefense] OrderCreateFleetFromFleet: new fleet would be the same as the source one, rejecting the fleet creation order...");
                 return false;
             }
 
@@ -1038,7 +1026,7 @@ public partial class DepartmentOfDefense : Agency, System.Xml.Serialization.IXml
 
             if (spawnPoint.EncounterBits.AnyOn(this.Empire.Bit))
             {
-                Cyrotor.Diagnostics.Assert(spawnPoint.EncounterBits.AnyOn(this.Empire.Bit), "[DepartmentOfDefense] OrderCreateFleetFromShipDesigns: orbit is under attack, create new Fleet is not allowed.");
+                Diagnostics.Assert(spawnPoint.EncounterBits.AnyOn(this.Empire.Bit), "[DepartmentOfDefense] OrderCreateFleetFromShipDesigns: orbit is under attack, create new Fleet is not allowed.");
                 return false;
             }
 

@@ -1,21 +1,8 @@
 using Cyrotor;
-using Cyrotor.Encoding.Json;
-using Cyrotor.Graphics;
-using Cyrotor.Unity.Audio;
-using Cyrotor.Unity.Framework;
-using Cyrotor.Unity.Game;
-using Cyrotor.Unity.Gui;
-using Cyrotor.Unity.Localization;
-using Cyrotor.Unity.Presentation;
-using Cyrotor.Unity.Serialization;
-using Cyrotor.Unity.Simulation;
-using Cyrotor.Unity.Simulation.Advanced;
-using Cyrotor.Utilities.Maps;
-using Cyrotor.Xml;
-using Cyrotor.Xml.Serialization;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Xml.Serialization;
 using UnityEngine;
 
 public partial class DepartmentOfDefense : Agency, IXmlSerializable

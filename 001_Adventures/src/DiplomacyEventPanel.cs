@@ -1,6 +1,4 @@
 using Cyrotor;
-using Cyrotor.Ncl;
-using Cyrotor.Xml.Templates;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

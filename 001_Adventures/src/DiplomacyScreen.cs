@@ -1,12 +1,7 @@
 using UnityEngine;
 using System.Collections.Generic;
 using Cyrotor;
-using Cyrotor.Unity.Framework;
-using Cyrotor.Unity.Localization;
-using Cyrotor.Unity.Session;
-using Cyrotor.Unity.Gui;
 
-using AGE;
 
 /// <summary>
 /// Screen for viewing diplomacy with another empire. It keeps the empire being viewed and the

@@ -2,13 +2,6 @@ using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
 using System;
-using WarForge;
-using WarForge.Batching;
-using _Modifications;
-using _GameClient;
-using _GameClient.Events;
-using _Datatables;
-using _Datatables_Base;
 
 // Note about FOV / FrustumPlanes for distance computing :
 // http://answers.unity3d.com/questions/361275/cant-convert-world-space-to-viewplane-space.html
@@ -132,7 +125,7 @@ public class Director : _Behaviour, ICameraController
             if (battleFleet == null || battleFleet.BattleSimulationFleet == null || battleFleet.BattleSimulationFleet.Fleet == null || battleFleet.BattleSimulationFleet.Fleet.Empire == null)
                 continue;
             // Detect fleet owner
-            if (battleFleet.BattleSimulationFleet.Fleet.Empire.EmpirePlayerType == WarForge.Empire.PlayerType.Human)
+            if (battleFleet.BattleSimulationFleet.Fleet.Empire.EmpirePlayerType == Empire.PlayerType.Human)
             {
                 // Savage sides should be invariant
                 myFleetIndex = i;
@@ -420,6 +413,7 @@ public class Director : _Behaviour, ICameraController
 
     private Camera camera;
     public Camera Camera { get { return camera; } private set { camera = value; } }
+    public Transform Transform { get { return null != camera ? camera.transform : null; } }
     
     public float fieldOfView = 0f;
 
@@ -1017,7 +1011,7 @@ public class Director : _Behaviour, ICameraController
             if (battleFleet == null || battleFleet.BattleSimulationFleet == null || battleFleet.BattleSimulationFleet.Fleet == null || battleFleet.BattleSimulationFleet.Fleet.Empire == null)
                 continue;
             // Detect fleet owner
-            bool isMine = (battleFleet.BattleSimulationFleet.Fleet.Empire.EmpirePlayerType == WarForge.Empire.PlayerType.Human);
+            bool isMine = (battleFleet.BattleSimulationFleet.Fleet.Empire.EmpirePlayerType == Empire.PlayerType.Human);
 
             // Get squadron list
             List<BattleSquadron> availableSquadrons = new List<BattleSquadron>();

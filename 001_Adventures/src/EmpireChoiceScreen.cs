@@ -1,4 +1,3 @@
-using AGEcontrol;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

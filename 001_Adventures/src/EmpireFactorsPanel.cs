@@ -1,46 +1,7 @@
 using System;
 using System.Collections.Generic;
-using Xml.Schema.Linq;
-using Pathfinding.Serialization.JsonFx;
 using UnityEngine;
-using UnityEngine.Rendering;
-using Parameter = Cyrotor.Unity.Gui.Parameter;
-using StaticString = Cyrotor.StaticString;
 using Cyrotor;
-using Cyrotor.Unity;
-using Cyrotor.Unity.Audio;
-using Cyrotor.Unity.Content;
-using Cyrotor.Unity.Framework;
-using Cyrotor.Unity.Game;
-using Cyrotor.Unity.Game.Creature;
-using Cyrotor.Unity.Gui;
-using Cyrotor.Unity.Gui.Quest;
-using Cyrotor.Unity.Localization;
-using Cyrotor.Unity.Localization.Editor;
-using Cyrotor.Unity.Navigation;
-using Cyrotor.Unity.Removables;
-using Cyrotor.Unity.Scenes;
-using Cyrotor.Unity.Session;
-using Cyrotor.Unity.Simulation;
-using Cyrotor.Unity.Simulation.Advanced;
-using Cyrotor.Unity.Simulation.Editor;
-using Cyrotor.Unity.UnitTesting;
-using Cyrotor.Unity.Xml.Schema;
-using Cyrotor.Xml;
-using Cyrotor.Xml.Serialization;
-using Cyrotor.Xml.Serialization.Compatibility;
-using Cyrotor.Xml.Template;
-using Cyrotor.Xml.Unity;
-using Cyrotor.Xml.Unity.Gui;
-using Cyrotor.Xml.Unity.Gui.Quest;
-using Cyrotor.Xml.Unity.Localization;
-using Cyrotor.Xml.Unity.Removables;
-using Cyrotor.Xml.Unity.Scenes;
-using Cyrotor.Xml.Unity.Simulation;
-using Cyrotor.Xml.Unity.Simulation.Advanced;
-using Cyrotor.Xml.Unity.Simulation.Editor;
-using Cyrotor.Xml.Unity.UnitTesting;
-using Cyrotor.Xml.Unity.Xml.Schema;
 
 /// <summary>
 /// Modal panel listing every modifier acting on the local player's empire, plus a second column for

@@ -1,5 +1,4 @@
 using UnityEngine;
-using AGEcontrol;
 
 /// <summary>
 /// Empire overview screen. It owns a star system panel created at load time and passes the hero and

@@ -1,18 +1,8 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using AGEngine;
-using AGEnginePanels;
-using AGEnginePanels.Achievements;
 using UnityEngine;
 using Cyrotor;
-using Cyrotor.Graphics.Modifiers;
-using Cyrotor.Unity.Framework;
-using Cyrotor.Unity.Event;
-using Cyrotor.Unity.Gui;
-using Cyrotor.Unity.Session;
-using Cyrotor.Unity.Simulation;
-using Cyrotor.UI.Modifiers;
 
 public class EncounterEventPanel : EventPanel
 {

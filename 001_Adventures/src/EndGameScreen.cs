@@ -1,4 +1,3 @@
-using AGEcontrol;
 using UnityEngine;
 using System.Collections.Generic;
 

@@ -1,6 +1,4 @@
 using Cyrotor;
-using Cyrotor.UI;
-using Cyrotor.UI.Game;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

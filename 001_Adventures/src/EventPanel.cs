@@ -1,4 +1,3 @@
-using Cyrotor.UI;
 using System;
 using UnityEngine;
 

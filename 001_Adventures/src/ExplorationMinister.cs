@@ -4,17 +4,11 @@ using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 
-using ComponentModel;
-using Ship = ComponentModel.Ship;
 
 using UnityEngine;
 
 using Hashtable = System.Collections.Hashtable;
 
-using Data;
-using Meta;
-using MOO.Ministers.Economy;
-using Services;
 
 public class ExplorationMinister : MinisterFleets
 {

@@ -1,9 +1,7 @@
 using System;
-using AGE;
 using Cyrotor;
 using UnityEngine;
 
-using StaticString = Cyrotor.StaticString;
 
 public class FleetLine : _Panel
 {
@@ -143,7 +141,7 @@ public class FleetLine : _Panel
 		// The title position is stored before any early return, so the width just set holds even
 		// when no session is open.
 		this.TitleLabel.SetPrivatePosition(this.TitleLabel.Position);
-        var sessionManagement = _Services.GetService<Cyrotor.ISessionManagementService>(); Diagnostics.Assert(sessionManagement != null); Diagnostics.Assert(assertionsEnabled == sessionManagement.Ready);
+        var sessionManagement = _Services.GetService<ISessionManagementService>(); Diagnostics.Assert(sessionManagement != null); Diagnostics.Assert(assertionsEnabled == sessionManagement.Ready);
         // With no open session, no local player or no local empire the row keeps its previous
         // texts; only visibility and the fleet reference have been updated.
         if (sessionManagement.Session == null || (sessionManagement.Session.Opened == false)) { 
@@ -152,7 +150,7 @@ public class FleetLine : _Panel
         if (sessionManagement.Session.LocalPlayer == null) {
 			return ; 
         }
-		Empire		localEmpire = _Services.GetService<Cyrotor.ISessionService>().LocalPlayer.Empire;
+		Empire		localEmpire = _Services.GetService<ISessionService>().LocalPlayer.Empire;
 		if (localEmpire == null) {
 			return ;
         }

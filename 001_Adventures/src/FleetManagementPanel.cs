@@ -1,5 +1,4 @@
 using Cyrotor;
-using Cyrotor.Ssm;
 using System;
 using System.Collections;
 using System.Collections.Generic;

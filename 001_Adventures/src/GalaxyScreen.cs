@@ -2,16 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using Cyrotor;
-using Cyrotor.Regulus.Gaming;
-using Cyrotor.XML;
-using Cyrotor.Graphics.Datatables;
 using UnityEngine;
-using Cyrotor.Graphics;
-using Cyrotor.Graphics.Scheduler;
-using Cyrotor.Regulus.Utils;
-using Cyrotor.Regulus.ClientServices;
-using Cyrotor.Graphics.Reporting;
-using Cyrotor.Regulus.IPC.Desync;
 
 public class GalaxyScreen : _Screen
 {

@@ -91,6 +91,12 @@ public class GalaxyViewController : _Behaviour, ICameraController
 			}
 		}
 		
+		public Transform Transform {
+			get {
+				return (null != this.camera) ? this.camera.transform : null;
+			}
+		}
+		
 		/// <summary>
 		/// Guards on currentZoomIndex but indexes with wantedZoomIndex, so the two must stay within
 		/// the same step count.

@@ -1,5 +1,4 @@
 using UnityEngine;
-using AGE;
 //MODDING BEGIN
 using System.Collections.Generic;
 //MODDING END

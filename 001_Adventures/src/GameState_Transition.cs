@@ -1,6 +1,6 @@
 using System.Collections;
 
-using NetworkMessage;
+using static NetworkMessage;
 
 /// <summary>
 /// Turn transition state: the host autosaves and brings pending connections back into sync, while

@@ -1,6 +1,6 @@
 using System;
 using UnityEngine;
-using Localiser = AGEcontrol.Localiser;
+using static AGEcontrol;
 
 
 /// <summary>
@@ -63,7 +63,7 @@ public class GuiHelpers
     /// In game, AI empires are shown as a numbered competitor, e.g. index 3 fills $Index with "3";
     /// outside the game the player name is used and player must not be null.
     /// </summary>
-    public static string GetLeaderName(Player player, Faction faction, bool ingame)
+    public static string GetLeaderName(Player player, Faction faction, bool ingame = false)
     {
         if (ingame)
         {   
@@ -172,7 +172,7 @@ public class GuiHelpers
 		}
 	}
 
-    public static string GetFactionName(Faction faction, bool ingame)
+    public static string GetFactionName(Faction faction, bool ingame = false)
     {   
         if (faction == null)
             return string.Empty;
@@ -211,7 +211,7 @@ public class GuiHelpers
         }
     }
 
-    public static string GetFactionTooltip(Faction faction, bool ingame)
+    public static string GetFactionTooltip(Faction faction, bool ingame = false)
     {
         if (faction == null)
             return string.Empty;
@@ -246,7 +246,7 @@ public class GuiHelpers
         }
     }
 
-    public static Texture2D GetFactionImage(Faction faction, bool ingame, bool large)
+    public static Texture2D GetFactionImage(Faction faction, bool ingame = false, bool large = false)
     {
         if (faction == null)
             return null;

@@ -362,7 +362,7 @@ public class GuiManager : _Manager, IService, IGuiService
             // The manager is initialized by hand further down, after the adapters are installed
             // and the object is reparented.
             AGEmanager.AutoInit = false; // stops race condition. we'll handle init later
-            AsyncOperation operation = Application.LoadLevelAdditiveAsync(GuiScene);
+            AsyncOperation operation = UnityEngine.Application.LoadLevelAdditiveAsync(GuiScene);
             while(false == operation.isDone) {
                 yield return null;
             }

@@ -3,7 +3,7 @@ using System;
 using System.Xml.Serialization;
 using System.Collections.Generic;
 using System.ComponentModel;
-using Localiser = AGEcontrol.Localiser;
+using static AGEcontrol;
 
 /// <summary>
 /// Modal panel showing one hero. For a hero that belongs to an empire it works on a copy, so chosen

@@ -1,4 +1,3 @@
-using Commons.Unity.DependencyInjection;
 
 /// <summary>
 /// Every toggle here is exposed through its attribute key except AutoEndTurn, which has no

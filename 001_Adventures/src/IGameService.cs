@@ -1,6 +1,3 @@
-using Commons.Unity.DependencyInjection;
-using Commons.Unity.Runtime;
-using Commons.Xml;
 using System;
 
 /// <summary>

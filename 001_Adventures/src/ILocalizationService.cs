@@ -1,4 +1,3 @@
-using Commons.Unity.DependencyInjection;
 
 /// <summary>
 /// Gives access to the localization table in use.

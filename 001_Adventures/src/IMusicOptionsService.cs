@@ -1,4 +1,3 @@
-using Commons.Unity.DependencyInjection;
 
 /// <summary>
 /// The slider is bounded from 0 to 1, and its default of 1 is full volume.

@@ -1,4 +1,3 @@
-using Commons.Unity.DependencyInjection;
 
 /// <summary>
 /// Star system routing; PathMethod picks which movement rules apply.

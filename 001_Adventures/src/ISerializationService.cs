@@ -1,4 +1,3 @@
-using Commons.Unity.DependencyInjection;
 using System;
 using System.ComponentModel.Design;
 using System.Xml.Serialization;

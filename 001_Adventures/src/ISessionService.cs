@@ -1,4 +1,3 @@
-using Commons.Unity.DependencyInjection;
 using Steamworks;
 using System.Collections.ObjectModel;
 

@@ -1,4 +1,3 @@
-using Commons.Unity.DependencyInjection;
 
 /// <summary>
 /// Every slider is bounded from 0 to 1 and defaults to 1; every mute defaults to off.

@@ -1,4 +1,3 @@
-using Commons.Unity.DependencyInjection;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 

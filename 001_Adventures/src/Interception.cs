@@ -1,5 +1,4 @@
 using Cyrotor;
-using Cyrotor.Unity.Framework;
 using System;
 using System.Collections.Generic;
 

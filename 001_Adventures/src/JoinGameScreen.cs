@@ -1,4 +1,3 @@
-using Credits;
 
 using System;
 using System.Collections.Generic;
@@ -495,7 +494,7 @@ public class JoinGameScreen : _Screen, IComparer<AGEcontrol>
 		// refresh button stays disabled.
 		if (0 != call)
 		{
-			this.requestLobbyListCallResult = new Steamworks.CallResult(Steamworks.SteamAPI_RegisterRequestLobbyListDelegate(call, JoinGameScreen.requestLobbyListCallback));
+			this.requestLobbyListCallResult = new Steamworks.CallResult(new Steamworks.SteamAPI_RegisterRequestLobbyListDelegate(call, JoinGameScreen.requestLobbyListCallback));
 		}
 	}
 

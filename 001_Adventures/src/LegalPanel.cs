@@ -1,6 +1,4 @@
 using UnityEngine;
-using AGE;
-using AGEcontrol;
 
 /// <summary>
 /// Modal prompt for legal or pre-release terms; only one instance is expected, reachable through

@@ -1,17 +1,11 @@
 using Cyrotor;
-using Cyrotor.Graphics.Text;
-using Cyrotor.Unity.Framework;
-using Cyrotor.Unity.Gui;
 using System.Collections;
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
 using UnityEngine;
 using System;
-using Cyrotor.Unity.Network;
 using Steamworks;
-using Session = Cyrotor.Unity.Session.Session;
-using SessionLobbyParameter = Cyrotor.Unity.Network.SessionLobbyParameter;
 
 public class MainMenuScreen : global::_Screen
 {
@@ -66,13 +60,13 @@ public class MainMenuScreen : global::_Screen
         this.CyrotorLogo.Image = AGEmanager.Instance.FindDynamicTexture("GUI/DynamicBitmaps/Backdrops/CyrotorLogo", false);
       
         // Alpha -> no multiplayer
-        if (Cyrotor.Application.Version == Cyrotor.Application.Alpha && Cyrotor.Application.Version.Public)
+        if (Application.Version == Application.Alpha && Application.Version.Public)
         {
             this.JoinGameButton.Enable = false;
         }
 
 		// Credits stay hidden in alpha and beta builds, matched by label.
-		if ((Cyrotor.Application.Version.Label == Cyrotor.Application.Alpha.Label) || (Cyrotor.Application.Version.Label == Cyrotor.Application.Beta.Label))
+		if ((Application.Version.Label == Application.Alpha.Label) || (Application.Version.Label == Application.Beta.Label))
 		{
 			this.CreditsBg.Visible = false;
 		}
@@ -95,36 +89,36 @@ public class MainMenuScreen : global::_Screen
         {
             // With the expansion active, the version shown is the expansion version, not the base
             // game version.
-            this.GameVersion.Text = this.GameVersion.Text.Replace("$Version", Cyrotor.Application.Xpack.Label + " " + Cyrotor.Application.Xpack.Major + "." + Cyrotor.Application.Xpack.Minor + "." + Cyrotor.Application.Xpack.Revision);
+            this.GameVersion.Text = this.GameVersion.Text.Replace("$Version", Application.Xpack.Label + " " + Application.Xpack.Major + "." + Application.Xpack.Minor + "." + Application.Xpack.Revision);
 
         }
         else
         {
-            this.GameVersion.Text = this.GameVersion.Text.Replace("$Version", Cyrotor.Application.Version.Label + " " + Cyrotor.Application.Version.Major + "." + Cyrotor.Application.Version.Minor + "." + Cyrotor.Application.Version.Revision);
+            this.GameVersion.Text = this.GameVersion.Text.Replace("$Version", Application.Version.Label + " " + Application.Version.Major + "." + Application.Version.Minor + "." + Application.Version.Revision);
 
         }
         // Each disclaimer is shown only while its registry value is still false; the
         // acknowledgement is read as false when absent.
-        if (Cyrotor.Application.Version.Label == "ALPHA")
+        if (Application.Version.Label == "ALPHA")
         {
             IModificationService modificationService = _Services.GetService<IModificationService>();
             if (modificationService != null)
             {
                 Diagnostics.Assert(assertValue == modificationService.Ready);
-                this.AlphaVersionAcknowledged = modificationService.Registry.GetValue<bool>(Cyrotor.Application.RE_AlphaVersionAcknowledged, false);
+                this.AlphaVersionAcknowledged = modificationService.Registry.GetValue<bool>(Application.RE_AlphaVersionAcknowledged, false);
                 if (!this.AlphaVersionAcknowledged)
                 {
                     global::LegalPanel.Instance.ShowLegalRequest("%AlphaVersionLegalTitle", "%AlphaVersionLegalDescription");
                 }
             }
         }
-        if (Cyrotor.Application.Version.Label == "BETA")
+        if (Application.Version.Label == "BETA")
         {
             IModificationService modificationService = _Services.GetService<IModificationService>();
             if (modificationService != null)
             {
                 Diagnostics.Assert(assertValue == modificationService.Ready);
-                this.BetaVersionAcknowledged = modificationService.Registry.GetValue<bool>(Cyrotor.Application.RE_BetaVersionAcknowledged, false);
+                this.BetaVersionAcknowledged = modificationService.Registry.GetValue<bool>(Application.RE_BetaVersionAcknowledged, false);
                 if (!this.BetaVersionAcknowledged)
                 {
                     global::LegalPanel.Instance.ShowLegalRequest("%BetaVersionLegalTitle", "%BetaVersionLegalDescription");
@@ -133,30 +127,30 @@ public class MainMenuScreen : global::_Screen
         }
         // The check runs on every Show until the player answers or postpones; postponing lasts
         // only for this screen instance, since Load clears the flag.
-        if (Cyrotor.Application.PlayerCounterEventEnabled && !playerCounterDisclaimerPostponed)
+        if (Application.PlayerCounterEventEnabled && !playerCounterDisclaimerPostponed)
         {
             IModificationService modificationService = _Services.GetService<IModificationService>();
             if (modificationService != null)
             {
                 Diagnostics.Assert(assertValue == modificationService.Ready);
-                this.PlayerCounterDisclaimerAcknowledged = modificationService.Registry.GetValue<bool>(Cyrotor.Application.RE_PlayerCounterEventAcknowledged, false);
+                this.PlayerCounterDisclaimerAcknowledged = modificationService.Registry.GetValue<bool>(Application.RE_PlayerCounterEventAcknowledged, false);
                 if (!this.PlayerCounterDisclaimerAcknowledged)
                 {
 
                     // Asks the server whether the player counter disclaimer should be shown; the
                     // answer is handled by ReceiveInfoFromServerCoroutine.
-                    WWW www = new WWW(Cyrotor.Application.PlayerCounterEventCheckScriptURL);
-                    sendInfoToServerCoroutine = Cyrotor.Coroutine.StartCoroutine(this.ReceiveInfoFromServerCoroutine(www));
+                    WWW www = new WWW(Application.PlayerCounterEventCheckScriptURL);
+                    sendInfoToServerCoroutine = Coroutine.StartCoroutine(this.ReceiveInfoFromServerCoroutine(www));
                 }
             }
         }
 
         // Modification info
-        if (Cyrotor.Modification.Current != null)
+        if (Modification.Current != null)
         {
             string modInfo = AGEcontrol.Localiser.LocalizeStringDefaults("%GameMenuModificationFormat", "\n[MOD] $Modification $Version [/MOD]");
-            modInfo = modInfo.Replace("$Modification", Cyrotor.Modification.Current.Name);
-            modInfo = modInfo.Replace("$Version", Cyrotor.Modification.Current.Version.Major + "." + Cyrotor.Modification.Current.Version.Minor + "." + Cyrotor.Modification.Current.Version.Revision);
+            modInfo = modInfo.Replace("$Modification", Modification.Current.Name);
+            modInfo = modInfo.Replace("$Version", Modification.Current.Version.Major + "." + Modification.Current.Version.Minor + "." + Modification.Current.Version.Revision);
             this.GameVersion.Text += modInfo;
         }
 
@@ -197,9 +191,9 @@ public class MainMenuScreen : global::_Screen
     public void OnBuyExpansionPackOkCB()
     {
         // An empty store address leaves the confirmation without effect.
-        if (!string.IsNullOrEmpty(Cyrotor.Application.ExpansionPackStoreURL))
+        if (!string.IsNullOrEmpty(Application.ExpansionPackStoreURL))
         {
-            System.Diagnostics.Process.Start(Cyrotor.Application.ExpansionPackStoreURL);
+            System.Diagnostics.Process.Start(Application.ExpansionPackStoreURL);
         }
     }
 
@@ -213,7 +207,7 @@ public class MainMenuScreen : global::_Screen
         this.NewGameScreen.ResetChat();
 
         // Reset gamestate
-        Cyrotor.Application.Instance.FSM.PostStateChange(ApplicationState_Lobby.Name);
+        Application.Instance.FSM.PostStateChange(ApplicationState_Lobby.Name);
     }
 
     // Scale the menu to the left and go to Join game screen
@@ -234,7 +228,7 @@ public class MainMenuScreen : global::_Screen
         if (modificationService != null)
         {
             Diagnostics.Assert(assertValue == modificationService.Ready);
-            this.ModificationDisclaimerAcknowledged = modificationService.Registry.GetValue<bool>(Cyrotor.Application.RE_ModificationDisclaimerAcknowledged, false);
+            this.ModificationDisclaimerAcknowledged = modificationService.Registry.GetValue<bool>(Application.RE_ModificationDisclaimerAcknowledged, false);
             if (!this.ModificationDisclaimerAcknowledged)
             {
                 global::LegalPanel.Instance.ShowLegalRequest("%ModsLegalTitle", "%ModsLegalDescription", new LegalPanel.AcceptOrCancelEventHandler(this.DoModdingCB), null);
@@ -335,7 +329,7 @@ public class MainMenuScreen : global::_Screen
         {
             this.ModificationDisclaimerAcknowledged = true;
             IModificationService modificationService = _Services.GetService<IModificationService>();
-            modificationService.Registry.SetValue(Cyrotor.Application.RE_ModificationDisclaimerAcknowledged, this.ModificationDisclaimerAcknowledged.ToString());
+            modificationService.Registry.SetValue(Application.RE_ModificationDisclaimerAcknowledged, this.ModificationDisclaimerAcknowledged.ToString());
         }
         // Scale the menu to the left and go to ModdingScreen screen
         this.SetScaleUp();
@@ -360,7 +354,7 @@ public class MainMenuScreen : global::_Screen
         {
             this.PlayerCounterDisclaimerAcknowledged = true;
             IModificationService modificationService = _Services.GetService<IModificationService>();
-            modificationService.Registry.SetValue(Cyrotor.Application.RE_PlayerCounterEventAcknowledged, this.PlayerCounterDisclaimerAcknowledged.ToString());
+            modificationService.Registry.SetValue(Application.RE_PlayerCounterEventAcknowledged, this.PlayerCounterDisclaimerAcknowledged.ToString());
         }
 
         INetworkManagementService networkService = _Services.GetService<INetworkManagementService>();
@@ -380,7 +374,7 @@ public class MainMenuScreen : global::_Screen
         {
             this.PlayerCounterDisclaimerAcknowledged = true;
             IModificationService modificationService = _Services.GetService<IModificationService>();
-            modificationService.Registry.SetValue(Cyrotor.Application.RE_PlayerCounterEventAcknowledged, this.PlayerCounterDisclaimerAcknowledged.ToString());
+            modificationService.Registry.SetValue(Application.RE_PlayerCounterEventAcknowledged, this.PlayerCounterDisclaimerAcknowledged.ToString());
         }
 
         SendPlayerConnection();
@@ -388,7 +382,7 @@ public class MainMenuScreen : global::_Screen
 
     private void OnPlayerCounterDisclaimerDetailsCB()
     {
-        System.Diagnostics.Process.Start(Cyrotor.Application.PlayerCounterEventDetailsURL);
+        System.Diagnostics.Process.Start(Application.PlayerCounterEventDetailsURL);
     }
 
     /// <summary>
@@ -410,15 +404,15 @@ public class MainMenuScreen : global::_Screen
 
             if (!DLC.ExpansionPack.Activated)
             {
-                Cyrotor.Application.Registry.SetValue(Cyrotor.Application.RE_CurrentDLC, DLC.ExpansionPack.Name);
+                Application.Registry.SetValue(Application.RE_CurrentDLC, DLC.ExpansionPack.Name);
             }
             else
             {
-                Cyrotor.Application.Registry.SetValue(Cyrotor.Application.RE_CurrentDLC, Cyrotor.Application.DefaultDLCName);
+                Application.Registry.SetValue(Application.RE_CurrentDLC, Application.DefaultDLCName);
             }
             // The current mod is cleared, so the restarted process never comes back up with a mod
             // that was loaded under the other DLC.
-            Cyrotor.Application.Registry.SetValue(Cyrotor.Application.RE_CurrentMod, string.Empty);
+            Application.Registry.SetValue(Application.RE_CurrentMod, string.Empty);
             // Fullscreen is turned off before quitting, so the restarted process starts windowed
             // at the same width and height.
             if (Screen.fullScreen)
@@ -429,8 +423,8 @@ public class MainMenuScreen : global::_Screen
             // does not stop at the Quit call, so these assignments still run in this frame.
             UnityEngine.Application.Quit();
 
-            Cyrotor.Application.RestartApplicationName = fileName;
-            Cyrotor.Application.MustRestartApplication = true;
+            Application.RestartApplicationName = fileName;
+            Application.MustRestartApplication = true;
         }
     }
 
@@ -458,27 +452,27 @@ public class MainMenuScreen : global::_Screen
         string[] args = System.Environment.GetCommandLineArgs();
         string fileName = args[0];
 
-        if (!string.IsNullOrEmpty(Cyrotor.Application.RequestedDLCName))
+        if (!string.IsNullOrEmpty(Application.RequestedDLCName))
         {
-            Cyrotor.Application.Registry.SetValue(Cyrotor.Application.RE_CurrentDLC, Cyrotor.Application.RequestedDLCName);
+            Application.Registry.SetValue(Application.RE_CurrentDLC, Application.RequestedDLCName);
         }
-        Cyrotor.Application.Registry.SetValue(Cyrotor.Application.RE_CurrentMod, Cyrotor.Application.RequestedModificationName);
+        Application.Registry.SetValue(Application.RE_CurrentMod, Application.RequestedModificationName);
         if (Screen.fullScreen)
         {
             Screen.SetResolution(Screen.width, Screen.height, false);
         }
         UnityEngine.Application.Quit();
 
-        Cyrotor.Application.RestartApplicationName = fileName;
-        Cyrotor.Application.MustRestartApplication = true;
-        Cyrotor.Application.RequestedDLCName = string.Empty;
-        Cyrotor.Application.RequestedModificationName = string.Empty;
+        Application.RestartApplicationName = fileName;
+        Application.MustRestartApplication = true;
+        Application.RequestedDLCName = string.Empty;
+        Application.RequestedModificationName = string.Empty;
     }
 
     private void SendPlayerConnection()
     {
-        WWW www = new WWW(Cyrotor.Application.PlayerCounterEventDisagreeScriptURL);
-        this.sendInfoToServerCoroutine = Cyrotor.Coroutine.StartCoroutine(this.SendInfoToServerCoroutine(www, false));
+        WWW www = new WWW(Application.PlayerCounterEventDisagreeScriptURL);
+        this.sendInfoToServerCoroutine = Coroutine.StartCoroutine(this.SendInfoToServerCoroutine(www, false));
     }
 
     private void SendPlayerSteamID(string steamID)
@@ -522,8 +516,8 @@ public class MainMenuScreen : global::_Screen
             form.AddField("AppID", "STANDARD_EDITION_APP_ID_PLACEHOLDER");
         }
 
-        WWW www = new WWW(Cyrotor.Application.PlayerCounterEventAgreeScriptURL, form);
-        this.sendInfoToServerCoroutine = Cyrotor.Coroutine.StartCoroutine(this.SendInfoToServerCoroutine(www, true));
+        WWW www = new WWW(Application.PlayerCounterEventAgreeScriptURL, form);
+        this.sendInfoToServerCoroutine = Coroutine.StartCoroutine(this.SendInfoToServerCoroutine(www, true));
     }
 
     /// <summary>
@@ -552,7 +546,7 @@ public class MainMenuScreen : global::_Screen
                 {
                     this.PlayerCounterDisclaimerAcknowledged = false;
                     IModificationService modificationService = _Services.GetService<IModificationService>();
-                    modificationService.Registry.SetValue(Cyrotor.Application.RE_PlayerCounterEventAcknowledged, this.PlayerCounterDisclaimerAcknowledged.ToString());
+                    modificationService.Registry.SetValue(Application.RE_PlayerCounterEventAcknowledged, this.PlayerCounterDisclaimerAcknowledged.ToString());
                     this.playerCounterDisclaimerPostponed = true;
                 }
 
@@ -582,5 +576,5 @@ public class MainMenuScreen : global::_Screen
     }
 
     private bool playerCounterDisclaimerPostponed;
-    private Cyrotor.Coroutine sendInfoToServerCoroutine;
+    private Coroutine sendInfoToServerCoroutine;
 }

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Cyrotor;
-using Cyrotor.Unity.Framework;
-using Cyrotor.Unity.Game;
 using UnityEngine;
 
 /// <summary>

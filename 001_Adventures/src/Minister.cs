@@ -1,7 +1,4 @@
 using Cyrotor;
-using Cyrotor.Extensions;
-using Cyrotor.Xml;
-using Cyrotor.Xml.Serialization;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -738,13 +738,13 @@ public class NetworkManager : _Manager, IDisposable, IService, INetworkManagemen
 		SteamClientCallbacks.CallbackSteamServersDisconnected = new Steamworks.SteamServersDisconnectedCallback(SteamClientCallbacks_SteamServersDisconnected);
 		SteamClientCallbacks.CallbackSteamShutdown = new Steamworks.SteamShutdownCallback(SteamClientCallbacks_SteamShutdown);
 		
-		SteamGameCallbacks.Bind(Steamworks.SteamAPI_RegisterIPCFailureDelegate(SteamClientCallbacks.CallbackIPCFailure));
-		SteamGameCallbacks.Bind(Steamworks.SteamAPI_RegisterP2PSessionConnectFailDelegate(SteamClientCallbacks.CallbackP2PSessionConnectFail));
-		SteamGameCallbacks.Bind(Steamworks.SteamAPI_RegisterP2PSessionRequestDelegate(SteamClientCallbacks.CallbackP2PSessionRequest));
-		SteamGameCallbacks.Bind(Steamworks.SteamAPI_RegisterSteamServerConnectFailureDelegate(SteamClientCallbacks.CallbackSteamServerConnectFailure));
-		SteamGameCallbacks.Bind(Steamworks.SteamAPI_RegisterSteamServersConnectedDelegate(SteamClientCallbacks.CallbackSteamServersConnected));
-		SteamGameCallbacks.Bind(Steamworks.SteamAPI_RegisterSteamServersDisconnectedDelegate(SteamClientCallbacks.CallbackSteamServersDisconnected));
-		SteamGameCallbacks.Bind(Steamworks.SteamAPI_RegisterSteamShutdownDelegate(SteamClientCallbacks.CallbackSteamShutdown));
+		SteamGameCallbacks.Bind(new Steamworks.SteamAPI_RegisterIPCFailureDelegate(SteamClientCallbacks.CallbackIPCFailure));
+		SteamGameCallbacks.Bind(new Steamworks.SteamAPI_RegisterP2PSessionConnectFailDelegate(SteamClientCallbacks.CallbackP2PSessionConnectFail));
+		SteamGameCallbacks.Bind(new Steamworks.SteamAPI_RegisterP2PSessionRequestDelegate(SteamClientCallbacks.CallbackP2PSessionRequest));
+		SteamGameCallbacks.Bind(new Steamworks.SteamAPI_RegisterSteamServerConnectFailureDelegate(SteamClientCallbacks.CallbackSteamServerConnectFailure));
+		SteamGameCallbacks.Bind(new Steamworks.SteamAPI_RegisterSteamServersConnectedDelegate(SteamClientCallbacks.CallbackSteamServersConnected));
+		SteamGameCallbacks.Bind(new Steamworks.SteamAPI_RegisterSteamServersDisconnectedDelegate(SteamClientCallbacks.CallbackSteamServersDisconnected));
+		SteamGameCallbacks.Bind(new Steamworks.SteamAPI_RegisterSteamShutdownDelegate(SteamClientCallbacks.CallbackSteamShutdown));
 
 		OnServerConnected();
 
@@ -775,21 +775,21 @@ public class NetworkManager : _Manager, IDisposable, IService, INetworkManagemen
         SteamClientCallbacks.CallbackSteamServersDisconnected = new Steamworks.SteamServersDisconnectedCallback(SteamClientCallbacks_SteamServersDisconnected);
         SteamClientCallbacks.CallbackSteamShutdown = new Steamworks.SteamShutdownCallback(SteamClientCallbacks_SteamShutdown);
 
-        SteamGameCallbacks.Bind(Steamworks.SteamAPI_RegisterGSPolicyResponseDelegate(SteamServerCallbacks.CallbackGSPolicyResponse, true));
-		SteamGameCallbacks.Bind(Steamworks.SteamAPI_RegisterP2PSessionConnectFailDelegate(SteamServerCallbacks.CallbackP2PSessionConnectFail, true));
-        SteamGameCallbacks.Bind(Steamworks.SteamAPI_RegisterP2PSessionRequestDelegate(SteamServerCallbacks.CallbackP2PSessionRequest, true));
-		SteamGameCallbacks.Bind(Steamworks.SteamAPI_RegisterSteamServerConnectFailureDelegate(SteamServerCallbacks.CallbackSteamServerConnectFailure, true));
-		SteamGameCallbacks.Bind(Steamworks.SteamAPI_RegisterSteamServersConnectedDelegate(SteamServerCallbacks.CallbackSteamServersConnected, true));
-		SteamGameCallbacks.Bind(Steamworks.SteamAPI_RegisterSteamServersDisconnectedDelegate(SteamServerCallbacks.CallbackSteamServersDisconnected, true));
-		SteamGameCallbacks.Bind(Steamworks.SteamAPI_RegisterValidateAuthTicketResponseDelegate(SteamServerCallbacks.CallbackValidateAuthTicketResponse, true));
+        SteamGameCallbacks.Bind(new Steamworks.SteamAPI_RegisterGSPolicyResponseDelegate(SteamServerCallbacks.CallbackGSPolicyResponse, true));
+		SteamGameCallbacks.Bind(new Steamworks.SteamAPI_RegisterP2PSessionConnectFailDelegate(SteamServerCallbacks.CallbackP2PSessionConnectFail, true));
+        SteamGameCallbacks.Bind(new Steamworks.SteamAPI_RegisterP2PSessionRequestDelegate(SteamServerCallbacks.CallbackP2PSessionRequest, true));
+		SteamGameCallbacks.Bind(new Steamworks.SteamAPI_RegisterSteamServerConnectFailureDelegate(SteamServerCallbacks.CallbackSteamServerConnectFailure, true));
+		SteamGameCallbacks.Bind(new Steamworks.SteamAPI_RegisterSteamServersConnectedDelegate(SteamServerCallbacks.CallbackSteamServersConnected, true));
+		SteamGameCallbacks.Bind(new Steamworks.SteamAPI_RegisterSteamServersDisconnectedDelegate(SteamServerCallbacks.CallbackSteamServersDisconnected, true));
+		SteamGameCallbacks.Bind(new Steamworks.SteamAPI_RegisterValidateAuthTicketResponseDelegate(SteamServerCallbacks.CallbackValidateAuthTicketResponse, true));
 
-		SteamGameCallbacks.Bind(Steamworks.SteamAPI_RegisterIPCFailureDelegate(SteamClientCallbacks.CallbackIPCFailure));
-		SteamGameCallbacks.Bind(Steamworks.SteamAPI_RegisterP2PSessionConnectFailDelegate(SteamClientCallbacks.CallbackP2PSessionConnectFail));
-		SteamGameCallbacks.Bind(Steamworks.SteamAPI_RegisterP2PSessionRequestDelegate(SteamClientCallbacks.CallbackP2PSessionRequest));
-		SteamGameCallbacks.Bind(Steamworks.SteamAPI_RegisterSteamServerConnectFailureDelegate(SteamClientCallbacks.CallbackSteamServerConnectFailure));
-		SteamGameCallbacks.Bind(Steamworks.SteamAPI_RegisterSteamServersConnectedDelegate(SteamClientCallbacks.CallbackSteamServersConnected));
-		SteamGameCallbacks.Bind(Steamworks.SteamAPI_RegisterSteamServersDisconnectedDelegate(SteamClientCallbacks.CallbackSteamServersDisconnected));
-		SteamGameCallbacks.Bind(Steamworks.SteamAPI_RegisterSteamShutdownDelegate(SteamClientCallbacks.CallbackSteamShutdown));
+		SteamGameCallbacks.Bind(new Steamworks.SteamAPI_RegisterIPCFailureDelegate(SteamClientCallbacks.CallbackIPCFailure));
+		SteamGameCallbacks.Bind(new Steamworks.SteamAPI_RegisterP2PSessionConnectFailDelegate(SteamClientCallbacks.CallbackP2PSessionConnectFail));
+		SteamGameCallbacks.Bind(new Steamworks.SteamAPI_RegisterP2PSessionRequestDelegate(SteamClientCallbacks.CallbackP2PSessionRequest));
+		SteamGameCallbacks.Bind(new Steamworks.SteamAPI_RegisterSteamServerConnectFailureDelegate(SteamClientCallbacks.CallbackSteamServerConnectFailure));
+		SteamGameCallbacks.Bind(new Steamworks.SteamAPI_RegisterSteamServersConnectedDelegate(SteamClientCallbacks.CallbackSteamServersConnected));
+		SteamGameCallbacks.Bind(new Steamworks.SteamAPI_RegisterSteamServersDisconnectedDelegate(SteamClientCallbacks.CallbackSteamServersDisconnected));
+		SteamGameCallbacks.Bind(new Steamworks.SteamAPI_RegisterSteamShutdownDelegate(SteamClientCallbacks.CallbackSteamShutdown));
 
 		Steamworks.EServerMode serverMode = Steamworks.EServerMode.eServerModeAuthenticationAndSecure;
 
@@ -1178,10 +1178,10 @@ public class NetworkManager : _Manager, IDisposable, IService, INetworkManagemen
 		SteamClientCallbacks.CallbackGameRichPresenceJoinRequested = new Steamworks.GameRichPresenceJoinRequestedCallback(SteamClientCallbacks_GameRichPresenceJoinRequested);
 		SteamClientCallbacks.CallbackLobbyDataUpdate = new Steamworks.LobbyDataUpdateCallback(SteamClientCallbacks_LobbyDataUpdate);
 
-        SteamCallbacks.Bind(Steamworks.SteamAPI_RegisterGameOverlayActivatedDelegate(SteamClientCallbacks.CallbackGameOverlayActivated));
-		SteamCallbacks.Bind(Steamworks.SteamAPI_RegisterGameLobbyJoinRequestedDelegate(SteamClientCallbacks.CallbackGameLobbyJoinRequested));
-		SteamCallbacks.Bind(Steamworks.SteamAPI_RegisterGameRichPresenceJoinRequestedDelegate(SteamClientCallbacks.CallbackGameRichPresenceJoinRequested));
-		SteamCallbacks.Bind(Steamworks.SteamAPI_RegisterLobbyDataUpdateDelegate(SteamClientCallbacks.CallbackLobbyDataUpdate));
+        SteamCallbacks.Bind(new Steamworks.SteamAPI_RegisterGameOverlayActivatedDelegate(SteamClientCallbacks.CallbackGameOverlayActivated));
+		SteamCallbacks.Bind(new Steamworks.SteamAPI_RegisterGameLobbyJoinRequestedDelegate(SteamClientCallbacks.CallbackGameLobbyJoinRequested));
+		SteamCallbacks.Bind(new Steamworks.SteamAPI_RegisterGameRichPresenceJoinRequestedDelegate(SteamClientCallbacks.CallbackGameRichPresenceJoinRequested));
+		SteamCallbacks.Bind(new Steamworks.SteamAPI_RegisterLobbyDataUpdateDelegate(SteamClientCallbacks.CallbackLobbyDataUpdate));
 
 		_Services.AddService<INetworkManagementService>(this);
 
@@ -2291,7 +2291,7 @@ public class NetworkManager : _Manager, IDisposable, IService, INetworkManagemen
                 UInt64 nSteamAPICall = steamMatchMaking.CreateLobby(eLobbyType, capacity);
 
                 SteamServerCallbacks.CallbackLobbyCreated = new Steamworks.LobbyCreatedCallback(SteamServerCallbacks_LobbyCreated);
-			    lobbyCreatedCallResult = new Steamworks.CallResult(Steamworks.SteamAPI_RegisterLobbyCreatedDelegate(nSteamAPICall, SteamServerCallbacks.CallbackLobbyCreated));
+			    lobbyCreatedCallResult = new Steamworks.CallResult(new Steamworks.SteamAPI_RegisterLobbyCreatedDelegate(nSteamAPICall, SteamServerCallbacks.CallbackLobbyCreated));
 				break;
         }
 	}

@@ -3,8 +3,6 @@ using System;
 using UnityEngine;
 
 using Cyrotor;
-using Cyrotor.Unity.Game;
-using Cyrotor.Unity.Gui;
 
 public class OptionBase : MonoBehaviour
 {

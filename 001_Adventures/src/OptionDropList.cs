@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using UnityEngine;
 
 using Cyrotor;
-using Cyrotor.Unity.Game;
-using Cyrotor.Unity.Gui;
 
 public class OptionDropList : OptionBase
 {

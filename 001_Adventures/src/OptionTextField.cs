@@ -1,8 +1,6 @@
 using UnityEngine;
 
 using Cyrotor;
-using Cyrotor.Unity.Game;
-using Cyrotor.Unity.Gui;
 
 public class OptionTextField : OptionBase
 { 

@@ -7,11 +7,7 @@ using System.Xml.Serialization;
 using UnityEngine;
 
 using Cyrotor;
-using Cyrotor.Graphics;
-using Cyrotor.Graphics.Text;
-using Cyrotor.Graphics.Map;
 
-using Cyrotor.Utilities.Maps;
 
 public static class Dijkstra
 {

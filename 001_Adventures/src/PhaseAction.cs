@@ -1,6 +1,5 @@
 using System;
 
-using Cyrotor.Unity.Gui;
 
 using UnityEngine;
 

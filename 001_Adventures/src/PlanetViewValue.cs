@@ -1,7 +1,6 @@
 using System;
 
 using Cyrotor;
-using Cyrotor.Unity.Gui;
 
 using UnityEngine;
 

@@ -2,7 +2,6 @@ using System;
 
 using UnityEngine;
 
-using Region.Framework.View;
 
 public class RejoinGameScreen : _Screen {
     const int MaxPlayers = 8;

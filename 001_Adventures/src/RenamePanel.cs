@@ -2,9 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;	// Stack<>, List<>.
 using System.Collections.ObjectModel;
-using AGE;
 using UnityEngine;
-using AGEcontrol;
 
 /// <summary>
 /// Modal rename prompt shared by fleets and star systems; exactly one of CurrentFleet or

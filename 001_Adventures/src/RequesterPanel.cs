@@ -1,7 +1,5 @@
 using UnityEngine;
 using System.Collections;
-using AGE;
-using AGEcontrol;
 
 /// <summary>
 /// Generic modal prompt; button choices are reported to a client GameObject through SendMessage

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Xml.Serialization;
 using Cyrotor;
-using Cyrotor.Xml;
 
 /// <summary>
 /// An ordered list of researches, at most one per technology name, with the head being the research

@@ -7,5 +7,11 @@ public enum SessionMode
 {
 	Single,
 	Private,
-	Public
+	Public,
+	Multi,
+	LAN,
+	Server,
+	Tutorial,
+	SinglePlayer = Single,
+	Solo = Single
 }

@@ -1,4 +1,4 @@
-using DLC;
+using static DLC;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using AGE;
 
 /// <summary>
 /// Floating panel that follows a ship drag from a fleet or hangar list and turns the drop into a

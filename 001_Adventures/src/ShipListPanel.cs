@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using AGE;
 
 /// <summary>
 /// Lists a fleet's or a hangar's ships in a pooled table of ShipItem controls. selectedShips holds

@@ -1,8 +1,6 @@
 using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;	// Stack<>, List<>.
-using AGE;
-using AGEcontrol;
 
 /// <summary>
 /// Modal wrapper that reuses a StarSystemManagementPanel in selection mode to choose a system for a

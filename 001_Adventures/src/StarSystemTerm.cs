@@ -301,7 +301,7 @@ public class StarSystemTerm : Term
 
         StarSystemTerm starSysteTerm = genericTerm as StarSystemTerm;
 
-        IRegistry mainPropertiesSetsRegistry = gameService.GameInfo.Registry;
+        Registry mainPropertiesSetsRegistry = gameService.GameInfo.Registry;
         string mainPropertiesRefPath = "/View/Gui/Screens/SystemScreen/OutputProperties";
         string mainPropertiesRef = string.Empty;
         mainPropertiesRef = mainPropertiesSetsRegistry.GetValue(mainPropertiesRefPath);

@@ -3,12 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using Cyrotor;
-using Cyrotor.Graphics;
-using Cyrotor.Graphics.Registry;
-using Cyrotor.Graphics.Scenes.Dynamics;
-using Cyrotor.Interpreter;
-using Cyrotor.Unity;
-using Cyrotor.Unity.Gui;
 using UnityEngine;
 
 /// <summary>

@@ -2,13 +2,6 @@ using System;
 using System.Linq;
 using UnityEngine;
 using Cyrotor;
-using Cyrotor.Unity.Audio;
-using Cyrotor.Unity.Framework;
-using Cyrotor.Unity.Game;
-using Cyrotor.Unity.Gui;
-using Cyrotor.Unity.Simulation;
-using Cyrotor.Unity.View;
-using Cyrotor.Xml;
 using Object = UnityEngine.Object;
 
 public class SystemInfoPanel : _Panel

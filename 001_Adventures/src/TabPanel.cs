@@ -1,12 +1,5 @@
 using UnityEngine;
 using Cyrotor;
-using Cyrotor.Unity.Audio;
-using Cyrotor.Unity.Framework;
-using Cyrotor.Unity.Game;
-using Cyrotor.Unity.Gui;
-using Cyrotor.Unity.Simulation;
-using Cyrotor.Unity.View;
-using Cyrotor.Xml;
 
 public class TabPanel : _Panel
 {

@@ -3,13 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Cyrotor;
-using Cyrotor.Unity.Audio;
-using Cyrotor.Unity.Framework;
-using Cyrotor.Unity.Game;
-using Cyrotor.Unity.Gui;
-using Cyrotor.Unity.Simulation;
-using Cyrotor.Unity.View;
-using Cyrotor.Xml;
 
 public class TabPanelController : _Panel
 {

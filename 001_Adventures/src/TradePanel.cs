@@ -2,16 +2,6 @@ using System;
 using System.Linq;
 using UnityEngine;
 using Cyrotor;
-using Cyrotor.Unity.Audio;
-using Cyrotor.Unity.Framework;
-using Cyrotor.Unity.Game;
-using Cyrotor.Unity.Gui;
-using Cyrotor.Unity.Runtime;
-using Cyrotor.Unity.Simulation;
-using Cyrotor.Unity.Simulation.Advanced;
-using Cyrotor.Unity.View;
-using Cyrotor.Xml;
-using Cyrotor.Xml.Serialization;
 
 public class TradePanel : CollapsingPanel
 {

@@ -1,10 +1,6 @@
 using System;
 using UnityEngine;
 using Cyrotor;
-using Cyrotor.Unity.Framework;
-using Cyrotor.Unity.Game;
-using Cyrotor.Unity.Gui;
-using Cyrotor.Unity.View;
 
 public class VictoryConditionsPanel : _Panel
 {

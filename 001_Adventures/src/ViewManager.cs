@@ -52,7 +52,7 @@ public class ViewManager : _Manager, IService, IViewService
                 Parameters = this.CurrentView.Parameters
             };
             this.stack.Push(operation);
-            Diagnostics.Log("[ViewManager] BackupView: backing up '" + (string)this.CurrentView.Name + "'.", digest: this.stack.Count.ToString()); // StaticString:explicit(StaticString) => string
+            Diagnostics.Log("[ViewManager] BackupView: backing up '" + (string)this.CurrentView.Name + "'.", details: this.stack.Count.ToString()); // StaticString:explicit(StaticString) => string
         }
     }
     
@@ -123,7 +123,7 @@ public class ViewManager : _Manager, IService, IViewService
         {
             Operation operation = this.stack.Pop();
             this.pendingViewChanges.Enqueue(operation);
-            Diagnostics.Log("[ViewManager] PostViewChangeBack: backing up to '" + operation.Name + "'.", digest: this.stack.Count.ToString());
+            Diagnostics.Log("[ViewManager] PostViewChangeBack: backing up to '" + operation.Name + "'.", details: this.stack.Count.ToString());
             return true;
         }
         return false;
@@ -140,7 +140,7 @@ public class ViewManager : _Manager, IService, IViewService
         {
             Operation operation = this.stack.Pop();
             this.pendingViewChanges.Enqueue(operation);
-            Diagnostics.Log("[ViewManager] PostViewChangeBack: backing up to '" + operation.Name + "'.", digest: this.stack.Count.ToString());
+            Diagnostics.Log("[ViewManager] PostViewChangeBack: backing up to '" + operation.Name + "'.", details: this.stack.Count.ToString());
             return true;
         }
         else
@@ -253,7 +253,7 @@ public class ViewManager : _Manager, IService, IViewService
                         while((index + 1) < this.stack.Count) {
                             this.stack.Pop();
                         }
-                        Diagnostics.Log("[ViewManager] PostViewChange: popping back to static '" + (string)target.Name + "'...", digest: this.stack.Count.ToString()); // StaticString:explicit(StaticString) => string
+                        Diagnostics.Log("[ViewManager] PostViewChange: popping back to static '" + (string)target.Name + "'...", details: this.stack.Count.ToString()); // StaticString:explicit(StaticString) => string
                         // This re-enqueues the popped entry, so the switch itself happens on a
                         // later frame.
                         PostViewChangeBack();

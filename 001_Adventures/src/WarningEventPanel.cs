@@ -1,6 +1,6 @@
 using System;
 using UnityEngine;
-using Localiser = AGEcontrol.Localiser;
+using static AGEcontrol;
 
 /// <summary>
 /// Panel for the warning and notice mails listed in Load; Refresh fills title and description from

@@ -84,7 +84,7 @@ public class AGEatlas : MonoBehaviour
         // Packs afresh only when no prepared megatexture filled the map.
         if ((this.TextureMap == null) || (this.TextureMap.Count == 0))
         {
-            Diagnostics.Log("[AGEatlas] rebuilding the texture atlas...", new object[0]);
+            Diagnostics.Log("[AGEatlas] rebuilding the texture atlas...");
             this.MegaTexture = new Texture2D(this.Size, this.Size, TextureFormat.ARGB32, false);
             this.MegaTexture.filterMode = FilterMode.Bilinear;
             this.MegaTexture.wrapMode = TextureWrapMode.Clamp;
@@ -105,7 +105,7 @@ public class AGEatlas : MonoBehaviour
         }
         else
         {
-            Diagnostics.Log("[AGEatlas] rebuilt the atlas from the scriptable megatexture.", new object[] { "(" + this.TextureMap.Count + " element(s) found in texture map)." });
+            Diagnostics.Log("[AGEatlas] rebuilt the atlas from the scriptable megatexture.", "(" + this.TextureMap.Count + " element(s) found in texture map).");
         }
     }
 }

@@ -122,12 +122,12 @@ public class AGEcontrolSlider : AGEcontrol
 		// do the usual thing
 		GUIStyle loBarStyle = GetBaseStyle();
 		if (loBarStyle != null)
-			AGEcontrol.AddStyleTexture(loBarStyle, ref atlas, mode);
+			this.AddStyleTexture(loBarStyle, ref atlas, mode);
 
 		// Only the font name is registered here. The thumb textures are added below from the
 		// explicit or default thumb style.
 		if (thumbStyle != null) // very important to check otherwise you'll get a NullReferenceException
-			AGEcontrol.AddFontName(thumbStyle);
+			this.AddFontName(thumbStyle);
 
 		// AGE does not take into account default styles for thumbs so if no style is specified, let's take it
 		if (!string.IsNullOrEmpty(this.ThumbCustomStyle))
@@ -148,8 +148,8 @@ public class AGEcontrolSlider : AGEcontrol
 
 		if (loBarStyle != null)
 		{
-			AGEcontrol.AddStyleTexture(loBarStyle, ref atlas, mode);
-			AGEcontrol.AddFontName(loBarStyle);
+			this.AddStyleTexture(loBarStyle, ref atlas, mode);
+			this.AddFontName(loBarStyle);
 		}
 
 	}
@@ -227,12 +227,12 @@ public class AGEcontrolSlider : AGEcontrol
 				}
 				else
 				{
-					AGEcontrol.Diagnostics.LogError("Control " + this.name + " uses a thumb texture <" + thumbTexture.name + "> which is not found in an atlas. Style used : " + thumbStyle.name + "");
+					Diagnostics.LogError("Control " + this.name + " uses a thumb texture <" + thumbTexture.name + "> which is not found in an atlas. Style used : " + thumbStyle.name + "");
 				}
 			}
 			else
 			{
-				AGEcontrol.Diagnostics.LogError("Control " + this.name + " uses a null thumb texture in mode " + renderMode + " Style used : " + thumbStyle.name + "");
+				Diagnostics.LogError("Control " + this.name + " uses a null thumb texture in mode " + renderMode + " Style used : " + thumbStyle.name + "");
 			}
 
 			if (this.DisplayValue)

@@ -207,7 +207,7 @@ public class AGEfont : MonoBehaviour
 	}
 	#endregion
 	
-	public Object FontDefinitionFile;
+	public UnityEngine.Object FontDefinitionFile;
 	public Material FontMaterial;
 	public AGEatlas IncorporateToAtlas;
 	

@@ -9,7 +9,7 @@ public class AGErenderer : MonoBehaviour
 {
 	public float ScaleFactor = 1.0f;
 	public AGEatlas Atlas;
-	public Transform RenderCamera;
+	public Camera RenderCamera;
 	public Material DynamicMaterial;
 
 	public bool Layer1 = true;

@@ -1,6 +1,7 @@
 using UnityEngine;
 using System;
 using System.Xml;
+using XmlNode = Mapping.XmlNode;
 
 /// <summary>
 /// This class provides the addin for the game object Xml tag.

@@ -3,6 +3,7 @@ using System;
 using System.IO;
 using System.Xml;
 using System.Collections.Generic;
+using XmlNode = Mapping.XmlNode;
 
 /// <summary>
 /// Applies a shader and textures to the renderer's materials. Each texture path is built from Path,

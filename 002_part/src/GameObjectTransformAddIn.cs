@@ -1,5 +1,6 @@
 using UnityEngine;
 using System.Xml;
+using XmlNode = Mapping.XmlNode;
 
 /// <summary>
 /// This class proposes the addin for Transform node.

@@ -4,6 +4,7 @@ using System.IO;
 using System.Collections.Generic;
 using System.Collections;
 using System.Linq;
+using static SimulationObjectPropertyModifierDescriptor;
 
 [Serializable]
 public class SimulationObject : IDisposable, IComparable<SimulationObject>

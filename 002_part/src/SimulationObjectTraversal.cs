@@ -1,6 +1,7 @@
 using UnityEngine;
 using System;
 using System.Collections.Generic;
+using XmlNode = Mapping.XmlNode;
 
 /// <summary>
 /// This class is the interpretation part. It handles the nodes (tags) of a mapping.

@@ -1,6 +1,7 @@
 using UnityEngine;
 using System;
 using System.Xml;
+using XmlNode = Mapping.XmlNode;
 
 /// <summary>
 /// This class proposes the addin for Variation node.

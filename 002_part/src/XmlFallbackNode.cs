@@ -2,6 +2,7 @@ using System;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
+using XmlNode = Mapping.XmlNode;
 
 /// <summary>
 /// This class defines the Fallback tag used in macro.

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Xml;
 using System.Xml.Serialization;
+using XmlNode = Mapping.XmlNode;
 
 /// <summary>
 /// This class defines the Material tag used in macro.
@@ -33,27 +34,27 @@ public class XmlGameObjectMaterialNode : XmlNode
 	public string Path
 	{
 		get;
-		private set;
+		set;
 	}
 
 	[XmlAttribute("Shader")]
 	public string ShaderName
 	{
 		get;
-		private set;
+		set;
 	}
 
 	[XmlAttribute("Prefix")]
 	public string Prefix
 	{
 		get;
-		private set;
+		set;
 	}
 
 	[XmlAttribute("Suffix")]
 	public string Suffix
 	{
 		get;
-		internal set;
+		set;
 	}
 }

@@ -2,6 +2,7 @@ using System;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
+using XmlNode = Mapping.XmlNode;
 
 /// <summary>
 /// This class defines a GameObject tag used in macro.
@@ -24,6 +25,6 @@ public class XmlGameObjectNode : XmlNode
 	public string Prefab
 	{
 		get;
-		internal set;
+		set;
 	}
 }

@@ -2,6 +2,7 @@ using System;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
+using XmlNode = Mapping.XmlNode;
 
 /// <summary>
 /// This class defines the Transform node used in macro.
@@ -22,6 +23,6 @@ public class XmlGameObjectTransformNode : XmlNode
 	public float UniformScale
 	{
 		get;
-		internal set;
+		set;
 	}
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Xml;
 using System.Xml.Serialization;
+using XmlNode = Mapping.XmlNode;
 
 /// <summary>
 /// This class represents one mapping. It is used in the mapping collection.

@@ -3,6 +3,7 @@ using System.IO;
 using System.Xml;
 using System.Xml.Serialization;
 using System.Collections.Generic;
+using XmlNode = Mapping.XmlNode;
 
 /// <summary>
 /// This class is the future mapping manager.

@@ -2,6 +2,7 @@ using System;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
+using XmlNode = Mapping.XmlNode;
 
 /// <summary>
 /// This class define the Variation tag that can be used in macro.
@@ -24,7 +25,7 @@ public class XmlVariationNode : XmlNode
 	public string Weights
 	{
 		get;
-		private set;
+		set;
 	}
 
 	private string separators;
@@ -36,7 +37,7 @@ public class XmlVariationNode : XmlNode
 			return this.separators;
 		}
 
-		private set
+		set
 		{
 			if (!string.IsNullOrEmpty(value))
 			{

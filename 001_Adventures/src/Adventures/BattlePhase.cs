@@ -1,5 +1,3 @@
-namespace Adventures
-{
     using System;
     using System.Collections.Generic;
     using System.Text;
@@ -431,4 +429,3 @@ namespace Adventures
             }
         }
     }
-}

@@ -1,5 +1,3 @@
-namespace Adventures
-{
     using System;
     using System.Collections.Generic;
 
@@ -348,4 +346,3 @@ namespace Adventures
             Win = 2,
         }
     }
-}

@@ -1,5 +1,3 @@
-namespace Adventures
-{
     using System;
     using System.Collections.Generic;
     using System.Xml.Serialization;
@@ -221,4 +219,3 @@ namespace Adventures
         }
         #endregion
     }
-}

@@ -1,5 +1,3 @@
-namespace Adventures
-{
     using System;
     using System.Xml.Serialization;
 
@@ -98,4 +96,3 @@ namespace Adventures
             return null;
         }
     }
-}

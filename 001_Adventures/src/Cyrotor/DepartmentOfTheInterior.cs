@@ -1,3 +1,4 @@
+global using Cyrotor;
 using System;
 using System.Xml;
 using System.Collections.Generic;

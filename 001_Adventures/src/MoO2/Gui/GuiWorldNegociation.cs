@@ -1,14 +1,7 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using Constructor;
-using Constructor.Ini;
-using Constructor.Sim;
-using Constructor.Game;
-using Constructor.Unity;
-using Constructor.Games.SpaceConquest;
 
-using Profiler = Constructor.Sim.Profiler;
 
 using UnityEngine;
 

@@ -1,12 +1,6 @@
 using System;
 using System.Linq;
-using Constructor;
-using Constructor.Ini;
-using Constructor.Sim;
-using Constructor.Game;
-using Constructor.Unity;
 
-using Profiler = Constructor.Sim.Profiler;
 
 using UnityEngine;
 

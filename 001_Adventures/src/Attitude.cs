@@ -1,0 +1,6 @@
+/// <summary>
+/// TODO
+/// </summary>
+public class Attitude
+{
+}

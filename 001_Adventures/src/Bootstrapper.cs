@@ -1,0 +1,82 @@
+using UnityEngine;
+
+/// <summary>
+/// The program's start, in place of the scene: it builds the [Application] object with its
+/// databases and managers as children, the views under the view manager, and sets the fields
+/// the code cannot run without. Ignition destroys the bootstrapper's object once the services run.
+/// </summary>
+public class Bootstrapper : MonoBehaviour
+{
+	#region Methods
+	protected virtual void Awake()
+	{
+		// Built inactive, so that every field is set before the first Awake runs.
+		GameObject application = new GameObject("[Application]");
+		application.SetActive(false);
+		application.AddComponent<Application>();
+
+		Bootstrapper.AddChild<LocalizationDatabase>(application);
+		Bootstrapper.AddChild<GuiDatabase>(application);
+		Bootstrapper.AddChild<AIDiplomaticBehaviorsDatabase>(application);
+		Bootstrapper.AddChild<AIParametersDatabase>(application);
+		Bootstrapper.AddChild<AIStarSystemAssignationDatabase>(application);
+		Bootstrapper.AddChild<AchievementDatabase>(application);
+		Bootstrapper.AddChild<AgenciesDatabase>(application);
+		Bootstrapper.AddChild<AlterationDatabase>(application);
+		Bootstrapper.AddChild<AnomalyEffectDatabase>(application);
+		Bootstrapper.AddChild<BattleDatabase>(application);
+		Bootstrapper.AddChild<ConstructibleDatabase>(application);
+
+		Bootstrapper.AddChild<TimeManager>(application);
+		Bootstrapper.AddChild<AssetManager>(application).LevelNames = new string[0];
+		Bootstrapper.AddChild<AudioManager>(application);
+		CameraManager cameraManager = Bootstrapper.AddChild<CameraManager>(application);
+		cameraManager.camera = Bootstrapper.AddChild<Camera>(cameraManager.gameObject);
+		Bootstrapper.AddChild<CursorManager>(application);
+		EnvironmentManager environmentManager = Bootstrapper.AddChild<EnvironmentManager>(application);
+		environmentManager.camera = Bootstrapper.AddChild<Camera>(environmentManager.gameObject);
+		Bootstrapper.AddChild<GameManager>(application);
+		Bootstrapper.AddChild<GameOptionsManager>(application);
+		Bootstrapper.AddChild<GuiManager>(application);
+		Bootstrapper.AddChild<LocalizationManager>(application);
+		Bootstrapper.AddChild<ModificationManager>(application);
+		Bootstrapper.AddChild<NetworkManager>(application);
+		Bootstrapper.AddChild<PathFindingManager>(application);
+		Bootstrapper.AddChild<SessionManager>(application);
+		Bootstrapper.AddChild<StatisticsManager>(application);
+		Bootstrapper.AddChild<SteamAchievementManager>(application);
+		Bootstrapper.AddChild<VideoOptionsManager>(application);
+		Bootstrapper.AddChild<ViewMapper>(application);
+		ViewManager viewManager = Bootstrapper.AddChild<ViewManager>(application);
+		viewManager.Transitions = new ViewTransition[0];
+
+		// The views start inactive; the view manager activates them.
+		OutGameView outGameView = Bootstrapper.AddView<OutGameView>(viewManager);
+		Bootstrapper.AddView<EndGameView>(viewManager).OutGameView = outGameView;
+		Bootstrapper.AddView<GalaxyView>(viewManager).gameObject.AddComponent<GalaxyViewController>();
+		Bootstrapper.AddView<StarSystemView>(viewManager).gameObject.AddComponent<StarSystemViewController>();
+		Bootstrapper.AddView<EmpireManagementView>(viewManager);
+		Bootstrapper.AddView<DiplomacyView>(viewManager).gameObject.AddComponent<DiplomacyViewController>();
+		GameObject battleView = Bootstrapper.AddView<BattleView>(viewManager).gameObject;
+		battleView.AddComponent<Director>();
+		battleView.AddComponent<AudioDirector>();
+
+		application.SetActive(true);
+	}
+
+	private static T AddChild<T>(GameObject parent) where T : Component
+	{
+		GameObject child = new GameObject(typeof(T).Name);
+		child.transform.parent = parent.transform;
+		return child.AddComponent<T>();
+	}
+
+	private static T AddView<T>(ViewManager viewManager) where T : _View
+	{
+		GameObject view = new GameObject(typeof(T).Name);
+		view.SetActive(false);
+		view.transform.parent = viewManager.transform;
+		return view.AddComponent<T>();
+	}
+	#endregion
+}

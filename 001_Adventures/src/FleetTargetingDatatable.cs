@@ -1,0 +1,3 @@
+public class FleetTargetingDatatable : Datatable<FleetTargeting>, IFleetTargetingDatatable
+{
+}

@@ -1,0 +1,8 @@
+/// <summary>
+/// What a hero is assigned to.
+/// </summary>
+public enum HeroAssignmentType
+{
+	FLEET,
+	STAR_SYSTEM,
+}

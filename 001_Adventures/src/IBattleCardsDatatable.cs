@@ -1,0 +1,6 @@
+/// <summary>
+/// The battle cards, by name.
+/// </summary>
+public interface IBattleCardsDatatable : IDatatable<BattleCard>
+{
+}

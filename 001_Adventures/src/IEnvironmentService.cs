@@ -1,0 +1,10 @@
+/// <summary>
+/// The environment camera, which follows the main camera.
+/// </summary>
+public interface IEnvironmentService : IService
+{
+	UnityEngine.Camera Camera
+	{
+		get;
+	}
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// The technologies, by name.
+/// </summary>
+public interface ITechnologyElementDatatable : IDatatable<Technology>
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// The shots of the battle cinematics, by name.
+/// </summary>
+public class ShotDatatable : Datatable<Shot>
+{
+}

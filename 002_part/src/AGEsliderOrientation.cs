@@ -1,0 +1,8 @@
+/// <summary>
+/// The axis along which an AGEcontrolSlider's thumb moves.
+/// </summary>
+public enum AGEsliderOrientation
+{
+	HORIZONTAL,
+	VERTICAL
+}

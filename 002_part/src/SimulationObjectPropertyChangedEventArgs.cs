@@ -1,0 +1,22 @@
+using System;
+
+/// <summary>
+/// Raised by SimulationObjectWrapper when the base value of one of its properties changes.
+/// </summary>
+public class SimulationObjectPropertyChangedEventArgs : EventArgs
+{
+	#region Constructors
+
+	public SimulationObjectPropertyChangedEventArgs(SimulationObjectProperty property)
+	{
+		this.Property = property;
+	}
+
+	#endregion
+
+	#region Properties
+
+	public SimulationObjectProperty Property { get; private set; }
+
+	#endregion
+}

@@ -1,0 +1,7 @@
+// Stands in for the FMOD low level system object, which the code only holds.
+namespace FMOD
+{
+	public class System
+	{
+	}
+}

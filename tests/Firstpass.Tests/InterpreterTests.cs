@@ -1,0 +1,42 @@
+using Xunit;
+
+public class InterpreterTests
+{
+	private static InterpreterContext CreateContext()
+	{
+		SimulationObjectDescriptor descriptor = new SimulationObjectDescriptor("ClassColony", "Class");
+		descriptor.PropertyDescriptors.Add(new SimulationObjectPropertyDescriptor("Population", 10f));
+		descriptor.PropertyDescriptors.Add(new SimulationObjectPropertyDescriptor("Food", 1f));
+		SimulationObject colony = new SimulationObject("Colony", descriptor);
+		colony.UpdateProperties();
+		return new InterpreterContext(colony);
+	}
+
+	[Fact]
+	public void Execute_AppliesPrecedenceOfComparisonsNotAndOr()
+	{
+		// Blanks are dropped, so words are delimited by quotes, parentheses, '$', '!' and digits.
+		Assert.Equal(new[] { "a", "b", "and", "c", "or" }, Interpreter.InfixTransform("'a' and 'b' or 'c'"));
+
+		InterpreterContext context = CreateContext();
+		// (10 > 5) and not (1 >= 3) or false
+		string[] rpn = Interpreter.InfixTransform("$(Population) gt 5 and !($(Food) ge 3) or 'false'");
+		Assert.Equal(true, Interpreter.Execute(rpn, context));
+		// "and" binds tighter than "or": (false and true) or true.
+		Assert.Equal(true, Interpreter.Execute(Interpreter.InfixTransform("'false' and 'true' or 'true'"), context));
+		Assert.Equal(false, Interpreter.Execute(Interpreter.InfixTransform("'false' and ('true' or 'true')"), context));
+		Assert.Equal(false, Interpreter.Execute(Interpreter.InfixTransform("!($(Population) eq 10)"), context));
+	}
+
+	[Fact]
+	public void Execute_UnknownOperatorStaysAnOperandAndBrokenExpressionsGiveFalse()
+	{
+		InterpreterContext context = CreateContext();
+		// "xor" is no operator: it is pushed like a value and, being last, is the result.
+		Assert.Equal("xor", Interpreter.Execute(new[] { "true", "false", "xor" }, context));
+		// An operator without its operands, or with operands that are not booleans, fails to false.
+		Assert.Equal(false, Interpreter.Execute(new[] { "true", "and" }, context));
+		Assert.Equal(false, Interpreter.Execute(Interpreter.InfixTransform("'maybe' or 'true'"), context));
+		Assert.Throws<System.ArgumentNullException>(() => Interpreter.Tokenize(null));
+	}
+}
