@@ -10,30 +10,52 @@ public static class Program
 {
 	public static int Main(string[] args)
 	{
-		// The game finds its data folder beside the data path's parent.
-		UnityEngine.Application.dataPath = Path.Combine(Environment.CurrentDirectory, "Data");
-
-		Program.RegisterGuiScene("Gui");
-		Program.RegisterGuiScene("Gui_Xp1");
-
+		Program.Setup(Environment.CurrentDirectory);
 		new GameObject("Bootstrapper").AddComponent<Bootstrapper>();
 		PlayerLoop.Run();
 		return 0;
 	}
 
 	/// <summary>
+	/// What the host does before the start: the user's documents folder exists, the game finds its data
+	/// folder (Public/) beside the data path's parent, here the given root, and the placeholder scenes are
+	/// registered.
+	/// </summary>
+	public static void Setup(string root)
+	{
+		Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create));
+		UnityEngine.Application.dataPath = Path.Combine(root, "Data");
+		Program.RegisterGuiScene("Gui");
+		Program.RegisterGuiScene("Gui_Xp1");
+	}
+
+	/// <summary>
 	/// A GUI scene is one root object of the scene's name, holding the GUI manager over an empty
-	/// root control.
+	/// root control, and beside it what the manager looks up: a blank skin, an empty audio skin and
+	/// a tooltip controller over an empty panels root. It is built inactive so that the fields are
+	/// set before the manager wakes.
 	/// </summary>
 	private static void RegisterGuiScene(string name)
 	{
 		UnityEngine.Application.RegisterLevel(name, delegate
 		{
 			GameObject scene = new GameObject(name);
-			GameObject root = new GameObject("GuiRoot");
-			root.transform.parent = scene.transform;
-			AGEcontrol guiRoot = root.AddComponent<AGEcontrol>();
-			scene.AddComponent<AGEmanager>().GuiRoot = guiRoot;
+			scene.SetActive(false);
+			AGEcontrol guiRoot = Program.AddControl(scene, "GuiRoot");
+			scene.AddComponent<AGEmanagerOnGUI>();
+			scene.AddComponent<AGEtooltipController>().TooltipPanelsRoot = Program.AddControl(scene, "TooltipPanels");
+			AGEmanager manager = scene.AddComponent<AGEmanager>();
+			manager.GuiRoot = guiRoot;
+			manager.BaseSkin = ScriptableObject.CreateInstance<GUISkin>();
+			manager.AudioSkin = scene.AddComponent<AGEAudioSkin>();
+			scene.SetActive(true);
 		});
+	}
+
+	private static AGEcontrol AddControl(GameObject parent, string name)
+	{
+		GameObject control = new GameObject(name);
+		control.transform.parent = parent.transform;
+		return control.AddComponent<AGEcontrol>();
 	}
 }

@@ -85,11 +85,7 @@ public abstract class AI
 	/// </summary>
 	public void Process()
 	{
-		Coroutine coroutine = Coroutine.StartCoroutine(this.ProcessAsync());
-		while (!coroutine.Finished)
-		{
-			coroutine.Run();
-		}
+		Coroutine.StartCoroutine(this.ProcessAsync()).Finish();
 	}
 
 	public IEnumerator Tick()

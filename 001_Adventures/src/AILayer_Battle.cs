@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using DefenseModuleDatatableElement = DefenseModule.DefenseSimulation;
+using WeaponModuleDatatableElement = WeaponModule.WeaponSimulation;
 
 
 /// <summary>
@@ -699,7 +701,7 @@ public class AILayer_Battle : AILayer
         shortRange = 0.0f;
 
         // Weapons
-        IEnumerator<Ship> shipsEnumerator = fleet.Ships.GetEnumerator();
+        IEnumerator<Ship> shipsEnumerator = ((IEnumerable<Ship>)fleet.Ships).GetEnumerator();
 
         while (shipsEnumerator.MoveNext())
         {
@@ -708,7 +710,7 @@ public class AILayer_Battle : AILayer
                 continue;
             }
 
-            ReadOnlyCollection<ShipModule> modules = shipsEnumerator.Current.ShipModules;
+            IList<ShipModule> modules = shipsEnumerator.Current.ShipModules;
             if (modules == null)
             {
                 continue;
@@ -769,7 +771,7 @@ public class AILayer_Battle : AILayer
         laserDef = 0.0f;
 
         // Defenses
-        IEnumerator<Ship> shipsEnumerator = fleet.Ships.GetEnumerator();
+        IEnumerator<Ship> shipsEnumerator = ((IEnumerable<Ship>)fleet.Ships).GetEnumerator();
 
         while (shipsEnumerator.MoveNext())
         {
@@ -778,7 +780,7 @@ public class AILayer_Battle : AILayer
                 continue;
             }
 
-            ReadOnlyCollection<ShipModule> modules = shipsEnumerator.Current.ShipModules;
+            IList<ShipModule> modules = shipsEnumerator.Current.ShipModules;
             if (modules == null)
             {
                 continue;

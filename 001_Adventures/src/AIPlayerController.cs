@@ -21,6 +21,13 @@ public class AIPlayerController : LocalPlayerController
     }
     #endregion
 
+    #region Properties
+    /// <summary>
+    /// The faction the AI plays, set by the lobby when the game starts.
+    /// </summary>
+    public StaticString Race { get; set; }
+    #endregion
+
     #region Methods
     /// <summary>
     /// Turn start is handled entirely by the base class; an eliminated empire stops here so no AI

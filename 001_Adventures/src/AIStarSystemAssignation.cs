@@ -28,6 +28,12 @@ public class AIStarSystemAssignation : IDatatableElement
 		set { this.Name = value; }
 	}
 
+	/// <summary>
+	/// Where the assignation comes when the star systems are sorted by assignation.
+	/// </summary>
+	[XmlAttribute]
+	public int Priority { get; set; }
+
 	[XmlElement("Parameter")]
 	public List<AIParametersDatatableElement.AIParameter> Parameters { get; set; }
 	#endregion

@@ -205,13 +205,13 @@ public class AcademyScreen : _Screen
         AGEmodifierPosition modifierPos = this.MovingFrame.GetComponent<AGEmodifierPosition>();
         Rect        aRect = new Rect();
 
-        this.HeroSimpleListPanel.AGEcontrol.ComputeGlobalPosition(ref aRect);
+        this.HeroSimpleListPanel.AGEcontrol.ComputeGlobalPosition(out aRect);
         modifierPos.StartX = aRect.x;
         modifierPos.StartY = aRect.y;
         modifierPos.StartWidth = aRect.width;
         modifierPos.StartHeight = aRect.height;
 
-        this.heroSelectionPanel.AGEcontrol.ComputeGlobalPosition(ref aRect);
+        this.heroSelectionPanel.AGEcontrol.ComputeGlobalPosition(out aRect);
         modifierPos.EndX = aRect.x;
         modifierPos.EndY = aRect.y;
         modifierPos.EndWidth = aRect.width;

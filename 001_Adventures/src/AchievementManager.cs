@@ -156,7 +156,7 @@ public class AchievementManager
     /// even when no mail goes out, as for a non-local empire, so later calls return early. Outside
     /// the in-game state, or for names that are not narrative events, nothing is sent or recorded.
     /// </summary>
-    public void RefreshAchievement(StaticString achievementName, Empire empire, Empire other = null)
+    public void RefreshAchievement(StaticString achievementName, Empire empire = null, Empire other = null)
     {
         if (Application.Instance.FSM.CurrentState.Name != ApplicationState_InGame.Name)
             return;
@@ -1322,7 +1322,7 @@ public class AchievementManager
 
                 AchievementDatatableElement_GalaxyFXEvent galaxyFXEvent = randomEventData.RandomEvent as AchievementDatatableElement_GalaxyFXEvent;
 
-                if (galaxyFXEvent.GalaxyFXEventType == AchievementDatatableElement_GalaxyFXEvent.GalaxyFXEventTypes.Permanent)
+                if (galaxyFXEvent.GalaxyFXEventType == AchievementDatatableElement_GalaxyFXEvent.GalaxyFXEventTypes.PermanentEvent)
                 {
                     randomEventData.Range = new Range(nbGalaxyFXEventType[0], nbGalaxyFXEventType[0] + randomEvent.RandWeight - 1);
                     nbGalaxyFXEventType[0] += randomEvent.RandWeight;

@@ -52,6 +52,7 @@ public class Application : _Behaviour, IDisposable, ISingleton {
 		UserName = "Default";
 		RegistryFilePath = string.Empty;
 		Registry = new Registry();
+		LevelOfDetail = 1f;
 	}
 	#endregion
 
@@ -109,6 +110,10 @@ public class Application : _Behaviour, IDisposable, ISingleton {
 			return Application.instance;
 		}
 	}
+	/// <summary>
+	/// From 0 to 1; the lobby raises it as a game is about to begin.
+	/// </summary>
+	public static float LevelOfDetail { get; set; }
 	public static bool Loaded { get; private set; }
 	public static string Name { get; set; }
 	public static Registry Registry { get; private set; }

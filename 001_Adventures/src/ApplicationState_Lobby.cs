@@ -1066,9 +1066,8 @@ public class ApplicationState_Lobby : ApplicationState {
                                 this.SessionManagementService.Session.Empires.Length < ExpansionPackSessionSettings.EmpiresMinimum) {
                                 guiService = _Services.GetService<IGuiService>();
                                 Diagnostics.Assert(null != guiService);
-                                RequesterPanel requesterPanel;
-                                if (guiService.TryGetVallue<RequesterPanel>(RequesterPanel.Name,
-                                                                            out requesterPanel)) {
+                                RequesterPanel requesterPanel = RequesterPanel.Instance;
+                                if (null != requesterPanel) {
                                     string title = Localiser.LocalizeString("%RulesInsufficientPlayerTitle");
                                     string message1 = Localiser.LocalizeString("%RulesInsufficientPlayerMessage1");
                                     message1 = message1.Replace("$DLCNumber", Convert.ToString(ExpansionPackSessionSettings.EmpiresMinimum));

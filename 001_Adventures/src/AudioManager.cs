@@ -99,6 +99,8 @@ public class AudioManager : _Manager, IService, IAudioOptionsService, IMusicOpti
 
 	private float masterVolume;
 
+	private bool soundEnabled = true;
+
 	private bool musicMute;
 
 	private float musicVolume;
@@ -1097,6 +1099,24 @@ public class AudioManager : _Manager, IService, IAudioOptionsService, IMusicOpti
 		}
 
 		return false;
+	}
+	#endregion
+
+	#region ISoundService
+	/// <summary>
+	/// Mutes the master category while false, without touching the saved master mute.
+	/// </summary>
+	public bool SoundEnabled
+	{
+		get { return soundEnabled; }
+		set
+		{
+			soundEnabled = value;
+			if (fmodEventMasterCategory != null)
+			{
+				ERRCHECK(fmodEventMasterCategory.setMute(masterMute || !soundEnabled));
+			}
+		}
 	}
 	#endregion
 

@@ -52,7 +52,7 @@ public class BackgroundScreen : _Screen
     /// <summary>
     /// Hide the screen
     /// </summary>
-    public override void Hide(bool instant)
+    public override void Hide(bool instant = false)
     {
         postEffectsCamera.GetComponent<BlurEffect>().enabled = false;
     }

@@ -23,6 +23,22 @@ public class BattleFormation
 
 	public Formation Formation { get; private set; }
 
+	/// <summary>
+	/// The depth (z) of the rearmost slot held by a ship.
+	/// </summary>
+	public float MostBackwardPosition
+	{
+		get { return this.GetDepth(false); }
+	}
+
+	/// <summary>
+	/// The depth (z) of the foremost slot held by a ship.
+	/// </summary>
+	public float MostForwardPosition
+	{
+		get { return this.GetDepth(true); }
+	}
+
 	#endregion
 
 	#region Methods
@@ -72,6 +88,20 @@ public class BattleFormation
 
 		BattleFormationNode_Position position = this.positions.Find(match => match.IsFree && match.ShipSize == shipSize);
 		return (null != position) ? position : this.positions.Find(match => match.IsFree);
+	}
+
+	private float GetDepth(bool forward)
+	{
+		float depth = forward ? float.MinValue : float.MaxValue;
+		for (int index = 0; index < this.positions.Count; index++)
+		{
+			if (!this.positions[index].IsFree)
+			{
+				float z = this.positions[index].GetPosition().z;
+				depth = forward ? Mathf.Max(depth, z) : Mathf.Min(depth, z);
+			}
+		}
+		return (forward ? float.MinValue : float.MaxValue) == depth ? 0f : depth;
 	}
 
 	#endregion

@@ -292,7 +292,7 @@ public class BattleScreen : _Screen
         //  sets up choice panel for current phase and shows it
         AGEcontrolButton actionButton = ob.GetComponent<AGEcontrolButton>();
         Rect actionGlobalPos = new Rect();
-        actionButton.ComputeGlobalPosition(ref actionGlobalPos);
+        actionButton.ComputeGlobalPosition(out actionGlobalPos);
         // Get Phase index
         int phaseIndex = 0;
         // If the button data is not a number, TryParse leaves phaseIndex at 0 and the first phase

@@ -627,8 +627,8 @@ public class BattleView : _View
 		Diagnostics.Assert(ready == sessionManagementService.Ready);
 		
 		int			whoAmI = 0;
-		ISession	session = sessionManagementService.Session;
-		if (ISession.Mode.Offline != session.SessionMode)
+		Session	session = sessionManagementService.Session;
+		if (SessionMode.Single != session.SessionMode)
 		{
 			Encounter	encounter = this.BattleManager.BattleEncounter.Encounter;
 			whoAmI = encounter.WhoAmI;

@@ -86,6 +86,7 @@ public struct BitField
 	[Flags]
 	public enum Flag : uint
 	{
+		Population = 8
 	}
 	#endregion
 }

@@ -17,6 +17,17 @@ public class Bootstrapper : MonoBehaviour
 
 		Bootstrapper.AddChild<LocalizationDatabase>(application);
 		Bootstrapper.AddChild<GuiDatabase>(application);
+		Bootstrapper.AddChild<SimulationDatabase>(application);
+		Bootstrapper.AddChild<ResourceDatabase>(application);
+		Bootstrapper.AddChild<TechnologyDatabase>(application);
+		Bootstrapper.AddChild<ImprovementDatabase>(application);
+		Bootstrapper.AddChild<ShipDatabase>(application);
+		Bootstrapper.AddChild<FactionDatabase>(application);
+		Bootstrapper.AddChild<HeroDatabase>(application);
+		Bootstrapper.AddChild<DiplomacyDatabase>(application);
+		Bootstrapper.AddChild<GameDatabase>(application);
+		Bootstrapper.AddChild<CinematicsDatabase>(application);
+		Bootstrapper.AddChild<AIDatabase>(application);
 		Bootstrapper.AddChild<AIDiplomaticBehaviorsDatabase>(application);
 		Bootstrapper.AddChild<AIParametersDatabase>(application);
 		Bootstrapper.AddChild<AIStarSystemAssignationDatabase>(application);
@@ -26,8 +37,10 @@ public class Bootstrapper : MonoBehaviour
 		Bootstrapper.AddChild<AnomalyEffectDatabase>(application);
 		Bootstrapper.AddChild<BattleDatabase>(application);
 		Bootstrapper.AddChild<ConstructibleDatabase>(application);
+		Bootstrapper.AddChild<MusicDatabase>(application);
 
 		Bootstrapper.AddChild<TimeManager>(application);
+		Bootstrapper.AddChild<ApplicationService>(application);
 		Bootstrapper.AddChild<AssetManager>(application).LevelNames = new string[0];
 		Bootstrapper.AddChild<AudioManager>(application);
 		CameraManager cameraManager = Bootstrapper.AddChild<CameraManager>(application);
@@ -50,7 +63,7 @@ public class Bootstrapper : MonoBehaviour
 		ViewManager viewManager = Bootstrapper.AddChild<ViewManager>(application);
 		viewManager.Transitions = new ViewTransition[0];
 
-		// The views start inactive; the view manager activates them.
+		// The view manager deactivates the views as it binds, and activates them in turn.
 		OutGameView outGameView = Bootstrapper.AddView<OutGameView>(viewManager);
 		Bootstrapper.AddView<EndGameView>(viewManager).OutGameView = outGameView;
 		Bootstrapper.AddView<GalaxyView>(viewManager).gameObject.AddComponent<GalaxyViewController>();
@@ -74,7 +87,6 @@ public class Bootstrapper : MonoBehaviour
 	private static T AddView<T>(ViewManager viewManager) where T : _View
 	{
 		GameObject view = new GameObject(typeof(T).Name);
-		view.SetActive(false);
 		view.transform.parent = viewManager.transform;
 		return view.AddComponent<T>();
 	}

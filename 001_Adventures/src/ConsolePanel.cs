@@ -199,7 +199,7 @@ public class ConsolePanel : _Panel
 				// The local sender's name is cut to 15 characters with '.' and prefixed with their
 				// colour key; "#REVERT#" ends the colouring before the message text.
 				AGEutils.ColorToHexaKey(this.sessionManagementService.Session.LocalPlayer.Color, out this.format);
-				AGEutils.TruncateString(this.sessionManagementService.Session.LocalPlayer.Name, 15, out this.line, '.');
+				AGEutils.TruncateString(this.sessionManagementService.Session.LocalPlayer.Name, 15, ref this.line, '.');
 				this.format = string.Concat(this.format, this.line);
 				this.format = string.Concat(this.format, "> #REVERT#");
 				this.format = string.Concat(this.format, this.ChatInput.Text);

@@ -87,4 +87,16 @@ public abstract class ConstructibleElement : BaseElement, IEquatable<Constructib
 
 
 	#endregion
+
+	#region Nested types
+
+	/// <summary>
+	/// The prerequisites an element can fail, as they are set in its failure bits.
+	/// </summary>
+	public static class Fail
+	{
+		public const BitField.Flag Pop = BitField.Flag.Population;
+	}
+
+	#endregion
 }

@@ -223,7 +223,7 @@ public class ControlBanner : _Panel {
 		// And build appropriate GUI
 		this.sessionManagementService = _Services.GetService<ISessionManagementService>();
 		// Hotseat sessions build no player sectors, and the container stays hidden.
-		if (this.sessionManagementService.Session.SessionMode != Session.Mode.HOTSEAT) {
+		if (this.sessionManagementService.Session.SessionMode != SessionMode.HOTSEAT) {
 			this.PlayerSectorContainer.Visible = true;
 
 			int playerCount = this.sessionManagementService.Session.Players.Count;
@@ -381,7 +381,7 @@ public class ControlBanner : _Panel {
 	public void Configure( bool visible,
 						   bool compact,
 						   string screenName,
-						   GameObject closeClient) {
+						   GameObject closeClient = null) {
 		
 		// first show or hide the panel
 		// this panel is kept visible all the time, but you should still cal AGECONTROL.Visible = true/false
@@ -739,7 +739,7 @@ public class ControlBanner : _Panel {
 
 		// Update triangles in other player sectors
 		if (this.sessionManagementService != null &&
-			this.sessionManagementService.Session.SessionMode != Session.Mode.HOTSEAT) {
+			this.sessionManagementService.Session.SessionMode != SessionMode.HOTSEAT) {
 
 			this.PlayerSectorContainer.Visible = true;
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Cyrotor;
 using UnityEngine;
+using static AGEcontrol;
 
 /// <summary>
 /// Editor screen for one custom faction. Show edits a clone of the faction passed in, so the

@@ -1037,7 +1037,7 @@ public class DepartmentOfCommerce : Agency
 	/// </summary>
 	/// <param name="resourceTerm"></param>
 	/// <param name="termCanceled"></param>
-	public bool ExchangeResourcesViaTreaty(ResourceTerm resourceTerm, bool termCanceled)
+	public bool ExchangeResourcesViaTreaty(ResourceTerm resourceTerm, bool termCanceled = false)
 	{
 		// The receiving empire cannot cancel a term for a resource it never recorded, because
 		// there would be no entry to subtract from.

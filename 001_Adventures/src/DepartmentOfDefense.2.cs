@@ -25,7 +25,7 @@ public partial class DepartmentOfDefense : Agency, System.Xml.Serialization.IXml
             // Decode may return null; in that case nothing is applied and no report is raised.
             BattleReport battleReport = BattleReport.Decode(this.Empire, parameters);
             var pathFindingService = _Services.GetService<IPathFindingService>();
-            Diagnostics.Assert(!pathFindingService.IsNull());
+            Diagnostics.Assert(null != pathFindingService);
 
             if (battleReport != null)
             {
@@ -87,7 +87,7 @@ public partial class DepartmentOfDefense : Agency, System.Xml.Serialization.IXml
 
                         PathFindingManager.FleetParameters fleetParameters = new PathFindingManager.FleetParameters(empireInfo.FleetInfos[0].Fleet);
                         StarSystem fleetOrbitSystem = empireInfo.FleetInfos[0].Fleet.Orbit;
-                        StarSystem[] neighbours = pathFindingService.FindNeighbours(empireInfo.Empire, fleetOrbitSystem);
+                        StarSystem[] neighbours = pathFindingService.FindNeighbours(empireInfo.Empire, fleetOrbitSystem, 0f, true);
                         // The highest rank wins, and on a tie the first neighbour found is kept.
                         // Rank -1 is never kept, so a neighbour with an unlisted diplomatic status
                         // (neither alliance nor peace) can only win when no other authorised
@@ -859,7 +859,7 @@ public partial class DepartmentOfDefense : Agency, System.Xml.Serialization.IXml
             {
                 tagsArgument = tags.ToString(";");
             }
-            this.PlayerController.PostNewOrder(DepartmentOfDefense.Format(DepartmentOfDefense.Orders.CreateFleet), string.Format("{0},{1},{2}", fleetName, orbit.Index, tagsArgument));
+            this.PlayerController.PostNewOrder(this.Format(DepartmentOfDefense.Orders.CreateFleet), string.Format("{0},{1},{2}", fleetName, orbit.Index, tagsArgument));
 
             return true;
         }
@@ -920,7 +920,7 @@ public partial class DepartmentOfDefense : Agency, System.Xml.Serialization.IXml
                 return false;
             }
 
-            string shipsArgument = DepartmentOfDefense.ArrayToString(ships);
+            string shipsArgument = this.ArrayToString(ships);
             string tagsArgument = string.Empty;
             if (tags != null && false == tags.IsNullOrEmpty)
             {
@@ -933,7 +933,7 @@ public partial class DepartmentOfDefense : Agency, System.Xml.Serialization.IXml
                 // pending.
                 ships[i].Locked = true;
             }
-            this.PlayerController.PostNewOrder(DepartmentOfDefense.Format(DepartmentOfDefense.Orders.CreateFleetFromHangar), string.Format("{0},{1},{2},{3}", fleetName, source.Index, shipsArgument, tagsArgument));
+            this.PlayerController.PostNewOrder(this.Format(DepartmentOfDefense.Orders.CreateFleetFromHangar), string.Format("{0},{1},{2},{3}", fleetName, source.Index, shipsArgument, tagsArgument));
 
             return true;
         }
@@ -991,7 +991,7 @@ public partial class DepartmentOfDefense : Agency, System.Xml.Serialization.IXml
                 return false;
             }
 
-            string shipsArgument = DepartmentOfDefense.ArrayToString(ships);
+            string shipsArgument = this.ArrayToString(ships);
             string tagsArgument = string.Empty;
             if (tags != null && false == tags.IsNullOrEmpty)
             {
@@ -1000,7 +1000,7 @@ public partial class DepartmentOfDefense : Agency, System.Xml.Serialization.IXml
 
             // The source fleet stays locked until the order is handled.
             source.Locked = true;
-            this.PlayerController.PostNewOrder(DepartmentOfDefense.Format(DepartmentOfDefense.Orders.CreateFleetFromFleet), string.Format("{0},{1},{2},{3}", fleetName, source.Index, shipsArgument, tagsArgument));
+            this.PlayerController.PostNewOrder(this.Format(DepartmentOfDefense.Orders.CreateFleetFromFleet), string.Format("{0},{1},{2},{3}", fleetName, source.Index, shipsArgument, tagsArgument));
 
             return true;
         }
@@ -1060,7 +1060,7 @@ public partial class DepartmentOfDefense : Agency, System.Xml.Serialization.IXml
                 tagsArgument = tags.ToString(";");
             }
 
-            this.PlayerController.PostNewOrder(DepartmentOfDefense.Format(DepartmentOfDefense.Orders.CreateFleetFromShipDesigns), string.Format("{0},{1},{2},{3}", fleetName, content, spawnPoint.Index.ToString(), tagsArgument));
+            this.PlayerController.PostNewOrder(this.Format(DepartmentOfDefense.Orders.CreateFleetFromShipDesigns), string.Format("{0},{1},{2},{3}", fleetName, content, spawnPoint.Index.ToString(), tagsArgument));
 
             return true;
         }
@@ -1135,7 +1135,7 @@ public partial class DepartmentOfDefense : Agency, System.Xml.Serialization.IXml
             }
 
             string parameter = shipDesign.Encode();
-            this.PlayerController.PostNewOrder(DepartmentOfDefense.Format(DepartmentOfDefense.Orders.CreateShipDesign), parameter);
+            this.PlayerController.PostNewOrder(this.Format(DepartmentOfDefense.Orders.CreateShipDesign), parameter);
 
             return true;
         }

@@ -543,6 +543,11 @@ public partial class DepartmentOfDefense : Agency, IXmlSerializable
         return false;
     }
 
+    public bool OrderMergeFleets(Fleet destination, Fleet source)
+    {
+        return this.OrderMergeFleets(destination, new Fleet[] { source });
+    }
+
     /// <summary>
     /// Orders to merge the fleets specified in the sources list with the destination fleet.
     /// </summary>

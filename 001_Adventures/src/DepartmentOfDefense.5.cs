@@ -608,9 +608,9 @@ public partial class DepartmentOfDefense : Agency, IXmlSerializable
             }
         }
 
-        for (int i = 0; i < this.Empire.DepartmentOfIndustry.Queues.Length; i++)
+        for (int i = 0; i < this.Empire.DepartmentOfIndustry.Queues.Count; i++)
         {
-            ConstructionQueue constructionQueue = this.Empire.DepartmentOfIndustry.Queues[i];
+            ConstructionQueue constructionQueue = this.Empire.DepartmentOfIndustry.Queues.ElementAt(i);
             for (int j = 0; j < constructionQueue.Length; j++)
             {
                 Construction construction = constructionQueue.PeekAt(j);

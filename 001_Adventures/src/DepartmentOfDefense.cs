@@ -9,6 +9,7 @@ using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
 using ThreadState = System.Threading.ThreadState;
+using SessionManagementType = SessionMode;
 
 public partial class DepartmentOfDefense : Agency, System.Xml.Serialization.IXmlSerializable
 {

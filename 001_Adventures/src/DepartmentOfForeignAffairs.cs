@@ -2675,6 +2675,18 @@ public class DepartmentOfForeignAffairs: Agency, IXmlSerializable
         public static string DisabledHasPrerequisites = "Prerequisites";
         public static string DisabledBadCurrentStatus = "BadStatus";
 
+        /// <summary>
+        /// The positions of the parameters in the body of a treaty response mail.
+        /// </summary>
+        public enum SerializationParameter
+        {
+            IndexInstigatorEmpire,
+            IndexContactedEmpire,
+            AcceptedStatusName,
+            IsAccepted,
+            Count,
+        }
+
         public AllianceRequestedTreaty(int index, Empire allianceMember, Empire externalEmpire, StaticString requestedStatus, StaticString associatedTermName, Empire treatyInstigator)
         {
             Index = index;

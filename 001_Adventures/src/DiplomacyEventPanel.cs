@@ -405,7 +405,7 @@ public class DiplomacyEventPanel : EventPanel
                     }
                     else
                         newInstance.Decode(array[1]);
-                    component.SetContent(newInstance, (DepartmentOfForeignAffairs)null, string.Empty, empire);
+                    component.SetContent(newInstance, (GameObject)null, string.Empty, empire);
                 }
                 else
                     termsTable.GetChildrenControls()[index].Visible = false;

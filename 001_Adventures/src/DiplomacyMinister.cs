@@ -22,7 +22,7 @@ public class DiplomacyMinister : Minister
         public string Reasons;
         public float MaxValue;
 
-        public PossibleTerm( Term term, float score, string reasons, float maxValue)
+        public PossibleTerm( Term term, float score, string reasons, float maxValue = 0f)
         {
             Term = term;
             Score = score;

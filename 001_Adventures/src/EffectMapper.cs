@@ -194,7 +194,7 @@ public class EffectMapper : MonoBehaviour
 	///   nominalOnly : only modifier considered as base
 	///   additionOnly : do not consider X and / operation
 	/// </summary>
-	public void GenerateEffect(SimulationObject context, string propertyName, bool nominalOnly = false, bool additionOnly = false, bool diplayModifiers = true, string[] blackList = null, bool displayBaseValue = true)
+	public void GenerateEffect(SimulationObject context, string propertyName, bool nominalOnly = false, bool additionOnly = false, bool diplayModifiers = true, string[] blackList = null, bool max = true)
 	{
 		if (context == null)
 		{
@@ -225,7 +225,7 @@ public class EffectMapper : MonoBehaviour
 		
 		// A non-zero base value is shown first, with an empty element and the property name in the
 		// "per" slot.
-		if (property.BaseValue != 0.0f && displayBaseValue)
+		if (property.BaseValue != 0.0f && max)
 		{
 			CreateEffect(baseOperation, property.BaseValue, string.Empty, propertyName, scopeTo, scopePer, false, true);
 		}

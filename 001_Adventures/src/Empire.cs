@@ -650,7 +650,7 @@ public class Empire : SimulationObjectWrapper, IDisposable
                         if (false == reader.IsEmptyElement)
                         {
                             Session session = _Services.GetService<ISessionManagementService>().Session;
-                            if ((Session.Mode.Single == session.SessionMode) || session.Hosting)
+                            if ((SessionMode.Single == session.SessionMode) || session.Hosting)
                             {
                                 // Non-host multiplayer clients skip this element, so AI stays null
                                 // on them.
@@ -1154,5 +1154,6 @@ public class Empire : SimulationObjectWrapper, IDisposable
         Human = 1, 
         AI = 2, 
         Pirates = 3, 
+        Natives = 4,
     }
 }

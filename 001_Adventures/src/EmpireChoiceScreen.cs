@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using static AGEcontrol;
 
 /// <summary>
 /// Lists every faction as a toggle slot, shows the focused faction's traits, description and wide

@@ -19,6 +19,15 @@ public class Encounter
     } ;
 
     /// <summary>
+    /// The side of an actor, as its index in Actors.
+    /// </summary>
+    public enum Side
+    {
+        Attacker = Encounter.Attacker,
+        Target = Encounter.Defender
+    }
+
+    /// <summary>
     /// Represents a fighting consortium.
     /// </summary>
     public class Actor

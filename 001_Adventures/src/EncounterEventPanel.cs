@@ -576,7 +576,7 @@ public class EncounterEventPanel : EventPanel
     {
         AGEcontrolButton button = obj.GetComponent<AGEcontrolButton>();
         Rect position = default(Rect);
-        button.ComputeGlobalPosition(ref position);
+        button.ComputeGlobalPosition(out position);
 
         int actionPhaseNum = 0;
         // A button whose data does not parse opens phase 0.
@@ -1264,7 +1264,7 @@ public class EncounterEventPanel : EventPanel
             BattleCardsTitle.Text = "%EventEncounterBattleCardsTitle";
 
             // encounter mode: force value and hide animation
-            if (this.Encounter.Actors[this.Encounter.WhoAmI].Mode == Encounter.Mode.Undecided)
+            if (this.Encounter.Actors[this.Encounter.WhoAmI].Mode == Encounter.Mode.Undefined)
             {
                 AutoToggle.GetComponent<AGEmodifierAlpha>().StartAnimation();
                 InteractiveToggle.GetComponent<AGEmodifierAlpha>().StartAnimation();
@@ -1523,13 +1523,13 @@ public class EncounterEventPanel : EventPanel
             int attackerIndex = (encounter.WhoAmI + 1) % 2;
             // Status order: once the local player has chosen, wait for the enemy; else show
             // whether the enemy has chosen.
-            if (encounter.Actors[encounter.WhoAmI].Mode != Encounter.Mode.Undecided)
+            if (encounter.Actors[encounter.WhoAmI].Mode != Encounter.Mode.Undefined)
             {
                 StatusLabel.Text = "%EventEncounterStatusWaitingForEnnemyTitle";
             }
             else
             {
-                if (encounter.Actors[attackerIndex].Mode != Encounter.Mode.Undecided)
+                if (encounter.Actors[attackerIndex].Mode != Encounter.Mode.Undefined)
                 {
                     StatusLabel.Text = "%EventEncounterStatusWaitingForYouTitle";
                 }

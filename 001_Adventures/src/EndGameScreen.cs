@@ -1,4 +1,5 @@
 using UnityEngine;
+using static AGEcontrol;
 using System.Collections.Generic;
 
 /// <summary>

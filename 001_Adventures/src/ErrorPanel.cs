@@ -62,6 +62,6 @@ public class ErrorPanel : _ModalPanel
     public void OnQuitCB(GameObject obj)
     {
         // Quits the whole application, not just this panel.
-        Application.Quit();
+        UnityEngine.Application.Quit();
     }
 }

@@ -356,7 +356,7 @@ public class EventIcon : MonoBehaviour
                 // is flipped before the hit test.
                 mousePosition.y = Screen.height - mousePosition.y;
                 Rect globalPos = new Rect();
-                this.AGEcontrol.ComputeGlobalPosition(ref globalPos);
+                this.AGEcontrol.ComputeGlobalPosition(out globalPos);
 
                 if (globalPos.Contains(mousePosition))
                 {

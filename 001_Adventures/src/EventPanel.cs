@@ -27,6 +27,14 @@ public class EventPanel : _Panel
 
 	public float EventAreaWidth = 70f;
 
+	/// <summary>
+	/// The service registry, reached as base._Services by the event panels.
+	/// </summary>
+	protected _Services _Services
+	{
+		get { return _Services.Instance; }
+	}
+
 	public bool AutoShow
 	{
 		get;

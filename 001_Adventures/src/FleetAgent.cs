@@ -30,6 +30,9 @@ public class FleetAgent
         Attack,
         AttackIdle,
         Invasion,
+        AtRalliementPoint,
+        Scar,
+        None,
     }
 
     /// <summary>

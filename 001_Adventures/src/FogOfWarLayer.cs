@@ -259,7 +259,7 @@ public class FogOfWarLayer : global::Layer
                 for (int i = 0; i < galaxyFleets.Length; i++)
                 {
                     // While any fleet is moving, the fleet map is redrawn continuously.
-                    if (galaxyFleets[i].CurrentState == GalaxyFleet.State.Move)
+                    if (galaxyFleets[i].CurrentState == GalaxyFleet.GalaxyFleetState.Move)
                     {
                         this.fleetCoroutine = Coroutine.StartCoroutine(this.FleetRefreshAsync());
                         // The return also skips postRefresh handling for this frame.

@@ -567,7 +567,7 @@ public class GalaxyView : _View
                 string movieName = string.Format("{0}_Intro", affinityName);
 
                 // Set subtiles file path
-                string subtitlesPath = Application.dataPath + string.Format("/StreamingAssets/Movies/{0}/{1}_Subtitles_{2}.xml", affinityName, affinityName, language);
+                string subtitlesPath = UnityEngine.Application.dataPath + string.Format("/StreamingAssets/Movies/{0}/{1}_Subtitles_{2}.xml", affinityName, affinityName, language);
                 Diagnostics.Log("Subtitle Path = " + subtitlesPath);
 
                 // Set audio file path

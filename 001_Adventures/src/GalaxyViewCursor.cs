@@ -332,6 +332,7 @@ public class GalaxyViewCursor : _Behaviour
 	public enum Commands
 	{
 		None = 0,
+		Default = None,
 		Move,
 		Attack,
 	};

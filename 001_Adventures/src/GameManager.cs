@@ -103,6 +103,13 @@ public class GameManager : _Manager, IService, IGameService, IGameManagementServ
 		Diagnostics.Assert(null == this.galaxyGenerator, "[GameManager] CreateGame: a game is already being created.");
 		this.ReleaseGameObject();
 
+		if (string.IsNullOrEmpty(this.GameInfo.GalaxyGeneration) && null != this.GameInfo.GameSaveDescriptor && null != this.GameInfo.GameSaveDescriptor.Binary)
+		{
+			XmlNode galaxyNode = GameManager.LoadGameSave(this.GameInfo.GameSaveDescriptor).SelectSingleNode("//" + GalaxyGenerator.XmlRootName);
+			if (null != galaxyNode)
+				this.GameInfo.GalaxyGeneration = galaxyNode.OuterXml;
+		}
+
 		if (!string.IsNullOrEmpty(this.GameInfo.GalaxyGeneration))
 		{
 			XmlDocument document = new XmlDocument();
@@ -180,19 +187,17 @@ public class GameManager : _Manager, IService, IGameService, IGameManagementServ
 	}
 
 	/// <summary>
-	/// Reads the game from the save's binary into a new game, whose galaxy is made again from the
-	/// galaxy generation the save holds. The game stays null when the save cannot be read.
+	/// Reads the game info and the game from the save's binary. A game not created yet is made from
+	/// the galaxy generation the save holds. The game stays null when the save cannot be read.
 	/// </summary>
 	public IEnumerator LoadGameAsync(GameSaveDescriptor gameSaveDescriptor)
 	{
 		Diagnostics.Assert(null != gameSaveDescriptor && null != gameSaveDescriptor.Binary);
 
-		XmlDocument document = new XmlDocument();
-		document.XmlResolver = null;
+		XmlDocument document;
 		try
 		{
-			using (MemoryStream stream = new MemoryStream(StreamExtension.Uncompress(new MemoryStream(gameSaveDescriptor.Binary))))
-				document.Load(stream);
+			document = GameManager.LoadGameSave(gameSaveDescriptor);
 		}
 		catch (Exception exception)
 		{
@@ -202,14 +207,7 @@ public class GameManager : _Manager, IService, IGameService, IGameManagementServ
 
 		if (null == this.Game)
 		{
-			XmlNode galaxyNode = document.SelectSingleNode("//" + GalaxyGenerator.XmlRootName);
-			if (null == galaxyNode)
-			{
-				Diagnostics.LogError("[GameManager] LoadGameAsync: the game save holds no galaxy generation.");
-				yield break;
-			}
-
-			this.GameInfo.GalaxyGeneration = galaxyNode.OuterXml;
+			this.GameInfo.LoadGameSaveDescriptor(gameSaveDescriptor);
 			this.CreateGame();
 			while (null != this.galaxyGenerator)
 			{
@@ -221,10 +219,20 @@ public class GameManager : _Manager, IService, IGameService, IGameManagementServ
 				yield break;
 		}
 
-		XmlNode gameNode = document.SelectSingleNode(Game.XPath);
-		if (null != gameNode)
+		try
 		{
-			try
+			XmlNode gameInfoNode = document.SelectSingleNode(GameInfo.XPath);
+			if (null != gameInfoNode)
+			{
+				using (XmlReader reader = new XmlNodeReader(gameInfoNode))
+				{
+					reader.MoveToContent();
+					this.GameInfo.ReadXml(reader);
+				}
+			}
+
+			XmlNode gameNode = document.SelectSingleNode(Game.XPath);
+			if (null != gameNode)
 			{
 				using (XmlReader reader = new XmlNodeReader(gameNode))
 				{
@@ -232,11 +240,11 @@ public class GameManager : _Manager, IService, IGameService, IGameManagementServ
 					this.Game.ReadXml(reader);
 				}
 			}
-			catch (Exception exception)
-			{
-				Diagnostics.LogError("[GameManager] LoadGameAsync: cannot read the game.", exception.ToString());
-				this.ReleaseGameObject();
-			}
+		}
+		catch (Exception exception)
+		{
+			Diagnostics.LogError("[GameManager] LoadGameAsync: cannot read the game.", exception.ToString());
+			this.ReleaseGameObject();
 		}
 	}
 
@@ -261,9 +269,8 @@ public class GameManager : _Manager, IService, IGameService, IGameManagementServ
 		using (XmlWriter writer = XmlWriter.Create(stream, settings))
 		{
 			writer.WriteStartElement("GameSave");
-			this.GameInfo.WriteXml(writer);
-			writer.WriteRaw(this.GameInfo.GalaxyGeneration ?? string.Empty);
-			this.Game.WriteXml(writer);
+			this.GameInfo.WriteOuterXml(writer);
+			this.Game.WriteOuterXml(writer);
 			writer.WriteEndElement();
 		}
 
@@ -378,6 +385,15 @@ public class GameManager : _Manager, IService, IGameService, IGameManagementServ
 
 		if (null != handler)
 			handler(this);
+	}
+
+	private static XmlDocument LoadGameSave(GameSaveDescriptor gameSaveDescriptor)
+	{
+		XmlDocument document = new XmlDocument();
+		document.XmlResolver = null;
+		using (MemoryStream stream = new MemoryStream(StreamExtension.Uncompress(new MemoryStream(gameSaveDescriptor.Binary))))
+			document.Load(stream);
+		return document;
 	}
 
 	private void ReleaseGameObject()

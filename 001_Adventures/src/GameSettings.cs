@@ -81,6 +81,21 @@ public class GameSettings
 		}
 	}
 
+	/// <summary>
+	/// Sets the option of that name; a name that no option has is logged and left.
+	/// </summary>
+	public void SetValue<T>(string name, T value)
+	{
+		PropertyInfo property = this.GetType().GetProperty(name);
+		if (property == null || !property.CanWrite)
+		{
+			Diagnostics.LogWarning("[GameSettings] SetValue: no setting named '" + name + "'.");
+			return;
+		}
+
+		property.SetValue(this, value, null);
+	}
+
 	public void Reset()
 	{
 		foreach (PropertyInfo property in this.GetOptionProperties())

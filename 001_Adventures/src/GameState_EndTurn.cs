@@ -180,7 +180,7 @@ public class GameState_EndTurn : GameState
         }
 
         // dump simulation
-        string simulationProperties = player.Empire.SimulationObject.Dump().ToString();
+        string simulationProperties = player.Empire.SimulationObject.Dump(string.Empty).ToString();
         stringBuilder.Append(simulationProperties);
 
         DiplomaticStatusDatatableElement diplomaticStatus;

@@ -248,6 +248,23 @@ public class GuiManager : _Manager, IService, IGuiService
         }
     }
     
+    public void UnloadScreens()
+    {
+        this.Hide(true);
+
+        foreach(_Screen screen in this.screens.Values)
+        {
+            if(screen.IsGameLoaded)
+                screen.UnloadGame();
+        }
+
+        foreach(_ModalPanel modalPanel in this.modalPanels.Values)
+        {
+            if(modalPanel.IsGameLoaded)
+                modalPanel.UnloadGame();
+        }
+    }
+    
     #endregion -- PUBLIC --
     
     #region -- PROTECTED --

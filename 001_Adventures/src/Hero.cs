@@ -78,9 +78,9 @@ public class Hero : SimulationObjectWrapper
 
 	public Empire Empire { get; set; }
 
-	public Fleet Fleet { get; private set; }
+	public Fleet Fleet { get; set; }
 
-	public StarSystem StarSystem { get; private set; }
+	public StarSystem StarSystem { get; set; }
 
 	public List<HeroAbility> HeroAbilities { get; private set; }
 
@@ -126,12 +126,12 @@ public class Hero : SimulationObjectWrapper
 
 	/// <summary>
 	/// The fixed cost, plus the variable cost raised to the power of the heroes already hired and
-	/// scaled up by the hero's level.
+	/// scaled up by the hero's level; extraHeroes counts candidates hired before this one.
 	/// </summary>
-	public float GetRecruitmentCost(Empire empire)
+	public float GetRecruitmentCost(Empire empire, int extraHeroes = 0)
 	{
 		DepartmentOfEducation education = empire.DepartmentOfEducation;
-		int heroCount = (education.Heroes != null) ? education.Heroes.Count : 0;
+		int heroCount = ((education.Heroes != null) ? education.Heroes.Count : 0) + extraHeroes;
 		float level = this.GetPropertyValue(SimulationObjectProperties.Level);
 		float cost = education.FixedHeroRecruitmentCost + education.VariableHeroRecruitmentCost * Mathf.Pow(heroCount + 1, education.PowerHeroCountRecruitmentCost);
 		return cost * (1f + level * education.HeroRecruitmentLevelRatio);

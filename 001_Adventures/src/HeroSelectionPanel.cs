@@ -53,6 +53,11 @@ public class HeroSelectionPanel : _Panel
             return 0;
     }
 	
+	public void SetListMode(HeroListMode mode, int turnsToNextHero = 0)
+	{
+		this.SetListMode(mode, string.Empty, turnsToNextHero, null);
+	}
+
 	public void SetListMode(HeroListMode mode, string location, int turnsToNextHero, object target)
 	{
 		listMode = mode;

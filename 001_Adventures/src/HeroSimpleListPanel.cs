@@ -27,7 +27,7 @@ public class HeroSimpleListPanel : _Panel
     /// The turn text is built only in recruitment mode; assigned mode clears it. A count of 1 or
     /// less takes the singular string.
     /// </summary>
-    public void SetListMode(HeroListMode mode, int turnsToNextHero)
+    public void SetListMode(HeroListMode mode, int turnsToNextHero = 0)
     {
         this.listMode = mode;
         if (mode == HeroListMode.ASSIGNED)

@@ -18,4 +18,9 @@ public interface IGuiService : IService
 	void Hide(bool instant = false);
 
 	void Show(string name, params object[] parameters);
+
+	/// <summary>
+	/// Hides the screens and has every screen and panel forget the game.
+	/// </summary>
+	void UnloadScreens();
 }

@@ -111,6 +111,11 @@ public interface INetworkManagementService : IService
 	bool SendP2PMessage(SteamID steamIDRemote, SteamNetworking.Message message, [Optional, DefaultParameterValue(SteamNetworking.EP2PSend.k_EP2PSendReliable)] SteamNetworking.EP2PSend sendMode);
 
 	/// <summary>
+	/// Sends from the server to every player of the session connected to it.
+	/// </summary>
+	bool SendP2PMessage(SteamNetworking.Message message, SteamNetworking.EP2PSend sendMode);
+
+	/// <summary>
 	/// Sends from the server endpoint rather than from the user endpoint.
 	/// </summary>
 	bool SendP2PMessageFromServer(SteamID steamIDRemote, SteamNetworking.Message message, [Optional, DefaultParameterValue(SteamNetworking.EP2PSend.k_EP2PSendReliable)] SteamNetworking.EP2PSend sendMode);

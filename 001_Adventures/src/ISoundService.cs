@@ -14,6 +14,15 @@ public interface ISoundService : IService, ISoundOptionsService
 
 	bool IsActive();
 
+	/// <summary>
+	/// While false, no sound is heard; the options are left as they are.
+	/// </summary>
+	bool SoundEnabled
+	{
+		get;
+		set;
+	}
+
 	float GetMasterVolume();
 
 	void SetMasterVolume(float volume);

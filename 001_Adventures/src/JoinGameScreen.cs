@@ -350,7 +350,7 @@ public class JoinGameScreen : _Screen, IComparer<AGEcontrol>
 		if (false == dlcName.Equals(Application.CurrentDLCName))
 		{
 			// Requested DLC missing in this game session.
-			if (true == dlcName.Equals(Credits.DLC.ExpansionPack.Name))
+			if (true == dlcName.Equals(DLC.ExpansionPack.Name))
 			{
 				lobbyCompatibility = GameSessionLine.LobbyCompatibility.ExpansionPackRequired;
 			}

@@ -35,7 +35,7 @@ public class LayoutNode_Moon : LayoutNode
             
             if(null != this.StarSystem)
             {
-                Diagnostics.Assert(null != ((ISimulationObject)this.StarSystem.SimulationObject));
+                Diagnostics.Assert(null != this.StarSystem.SimulationObject);
                 
                 // Node assumes a hierarchy of 'GameObjects' like star-Planet-Moon(this). If this is incorrect, this node will
                 // fail to find its planet.

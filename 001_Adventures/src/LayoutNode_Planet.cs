@@ -37,7 +37,7 @@ public class LayoutNode_Planet : LayoutNode
             
             if(null != this.StarSystem)
             {
-                Diagnostics.Assert(null != ((ISimulationObject)this.StarSystem.SimulationObject));
+                Diagnostics.Assert(null != this.StarSystem.SimulationObject);
                 int planetIndex = this.Offset;
                 if(this.IsOffsetRelativeToMain)
                     planetIndex = (0 + planetIndex);

@@ -35,7 +35,7 @@ public class LayoutNode_Star : LayoutNode
             
             if(null != this.StarSystem)
             {
-                Diagnostics.Assert(null != ((ISimulationObject)this.StarSystem.SimulationObject));
+                Diagnostics.Assert(null != this.StarSystem.SimulationObject);
                 
                 // attempt to create something for the star system...
                 IViewMappingService viewMappingService = _Services.GetService<IViewMappingService>();

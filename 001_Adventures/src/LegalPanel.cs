@@ -1,4 +1,5 @@
 using UnityEngine;
+using static AGEcontrol;
 
 /// <summary>
 /// Modal prompt for legal or pre-release terms; only one instance is expected, reachable through
@@ -152,7 +153,7 @@ public class LegalPanel : _ModalPanel
 		
 		// On ALPHA or BETA builds, agreeing records the acknowledgement in the registry; other
 		// labels store nothing.
-		if( AGE.Application.Version.Label ==  "ALPHA" )
+		if( Application.Version.Label ==  "ALPHA" )
 		{
 			IModificationService modificationService = _Services.GetService<IModificationService>();
 			if( null != modificationService)
@@ -160,16 +161,16 @@ public class LegalPanel : _ModalPanel
 				// The modification service is expected to be ready at this point; the registry
 				// write follows regardless.
 				Diagnostics.Assert( toBeReady == modificationService.Ready);
-				modificationService.Registry.SetValue(AGE.Application.RE_AlphaVersionAcknowledged, true.ToString());
+				modificationService.Registry.SetValue(Application.RE_AlphaVersionAcknowledged, true.ToString());
 			}
 		}
-		else if( AGE.Application.Version.Label ==  "BETA" )
+		else if( Application.Version.Label ==  "BETA" )
 		{
 			IModificationService modificationService = _Services.GetService<IModificationService>();
 			if( null != modificationService)
 			{
 				Diagnostics.Assert( toBeReady == modificationService.Ready);
-				modificationService.Registry.SetValue(AGE.Application.RE_BetaVersionAcknowledged, true.ToString());
+				modificationService.Registry.SetValue(Application.RE_BetaVersionAcknowledged, true.ToString());
 			}
 		}
 	}
@@ -182,7 +183,7 @@ public class LegalPanel : _ModalPanel
 			onCancelEventHandler();
 		
 		// Refusing pre-release terms quits the application, after the cancel handler has run.
-		if( AGE.Application.Version.Label ==  "ALPHA" || AGE.Application.Version.Label ==  "BETA" )
+		if( Application.Version.Label ==  "ALPHA" || Application.Version.Label ==  "BETA" )
 		{
 			UnityEngine.Application.Quit();
 		}

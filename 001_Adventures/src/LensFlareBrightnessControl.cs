@@ -1,16 +1,29 @@
 using UnityEngine;
 
 /// <summary>
-/// Marks a lens flare whose brightness is driven by script (destruction fades it out).
+/// Keeps a lens flare at the brightness it was authored with, until StopEmission hands it over
+/// to a script that fades it (a destruction).
 /// </summary>
 public class LensFlareBrightnessControl : MonoBehaviour
 {
+	#region Fields
+
+	private float brightness;
+
+	#endregion
+
 	#region Properties
 
 	public LensFlare LensFlare
 	{
 		get;
 		private set;
+	}
+
+	public bool StopEmission
+	{
+		get;
+		set;
 	}
 
 	#endregion
@@ -20,6 +33,18 @@ public class LensFlareBrightnessControl : MonoBehaviour
 	protected virtual void Awake()
 	{
 		this.LensFlare = base.GetComponent<LensFlare>();
+		if (null != this.LensFlare)
+		{
+			this.brightness = this.LensFlare.brightness;
+		}
+	}
+
+	protected virtual void Update()
+	{
+		if (!this.StopEmission && null != this.LensFlare)
+		{
+			this.LensFlare.brightness = this.brightness;
+		}
 	}
 
 	#endregion

@@ -94,7 +94,7 @@ public class LoadingScreen : _Screen
 		}
 	}
 
-	public override void Hide(bool instant)
+	public override void Hide(bool instant = false)
 	{
 		base.Hide(instant);
 	}

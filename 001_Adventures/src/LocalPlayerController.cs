@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using UnityEngine;
 
 // Defines a local player controller.
 // The human, AI or local multiplayer player controllers are all local player controllers.

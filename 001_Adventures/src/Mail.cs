@@ -40,14 +40,14 @@ public class Mail
 	/// <summary>
 	/// The index of the sending empire.
 	/// </summary>
-	public int From { get; private set; }
+	public int From { get; set; }
 
 	/// <summary>
 	/// The index of the receiving empire.
 	/// </summary>
-	public int To { get; private set; }
+	public int To { get; set; }
 
-	public string Subject { get; private set; }
+	public string Subject { get; set; }
 
 	public string Body { get; set; }
 

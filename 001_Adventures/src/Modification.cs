@@ -121,10 +121,10 @@ public class Modification
   public bool Standalone { get; set; }
 
   [XmlElement(Type = typeof(string), ElementName = "Tag")]
-  public string[] Tags { get; private set; }
+  public string[] Tags { get; set; }
 
   [XmlElement(Type = typeof(string), ElementName = "Thumbnail")]
-  public string[] Thumbnails { get; private set; }
+  public string[] Thumbnails { get; set; }
 
   [XmlElement]
   public Version Version { get; set; }
@@ -537,7 +537,7 @@ public class Modification
       [XmlArrayItem("Ship", typeof(ShipTemplate))]
       [XmlArrayItem("Planet", typeof(PlanetTemplate))]
       [XmlArray("Templates")]
-      public Template[] Templates { get; private set; }
+      public Template[] Templates { get; set; }
     }
 
     public class Repository

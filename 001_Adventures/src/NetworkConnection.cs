@@ -22,6 +22,8 @@ public class NetworkConnection
       ClientConnecting,
       ClientConnectedPendingAuthentication,
       ClientConnectedAndAuthenticated,
+      ClientNone = ClientNotConnected,
+      Left = ClientNotConnected,
     }
 
     public ClientConnectionState ConnectionState { get; set; }

@@ -587,6 +587,22 @@ public class NetworkManager : _Manager, IDisposable, IService, INetworkManagemen
         return SendP2PMessage(SteamGameServerNetworkingProxy.SteamNetworking, steamIDRemote, message, sendMode);
 	}
 	/// <summary>
+	/// Sends the message from the server to every player of the session that is connected to it.
+	/// </summary>
+	/// <returns><c>true</c> when every send succeeded.</returns>
+	public bool SendP2PMessage(Steamworks.SteamNetworking.Message message, Steamworks.SteamNetworking.EP2PSend sendMode)
+	{
+		bool sent = true;
+		foreach (Player player in sessionManagementService.Session.Players)
+		{
+			if (null != player && null != player.NetworkConnection)
+			{
+				sent &= SendP2PMessageFromServer(player.NetworkConnection.SteamID, message, sendMode);
+			}
+		}
+		return sent;
+	}
+	/// <summary>
 	/// Sends the p2 p message to the server from the client to server.
 	/// </summary>
 	/// <returns><c>true</c>, if p2 p message to server was sent, <c>false</c> otherwise.</returns>

@@ -82,6 +82,40 @@ public class NewGameScreen : _Screen
 
 	public SessionMode SessionMode { get; private set; }
 
+	/// <summary>
+	/// The name the GUI service knows this screen by.
+	/// </summary>
+	public static readonly string Name = "02_NewGameScreen";
+
+	/// <summary>
+	/// Rebuilds the competitor slots and the invite button from the session.
+	/// </summary>
+	public void Refresh()
+	{
+		this.Session_PlayerCollectionChange(this, new System.ComponentModel.CollectionChangeEventArgs(System.ComponentModel.CollectionChangeAction.Refresh, null));
+		this.RefreshInviteButton();
+	}
+
+	/// <summary>
+	/// The start countdown was broken off: the screen goes back to its not-ready state.
+	/// </summary>
+	public void Restart()
+	{
+		this.SetReadyMode(false, false);
+	}
+
+	/// <summary>
+	/// Opens one more empire slot for an AI, and the galaxy setting follows.
+	/// </summary>
+	public void AddPlayer()
+	{
+		IGameService gameService = _Services.GetService<IGameService>();
+		Diagnostics.Assert(null != gameService);
+		int count = gameService.GameInfo.GalaxyConfiguration.GetValue<int>("EmpiresNumber", 4) + 1;
+		gameService.GameInfo.GalaxyConfiguration.SetValue<int>("EmpiresNumber", count);
+		ApplicationState_Lobby.Reopen(count);
+	}
+
 	public void SetHostMode(bool mode)
 	{
 		this.hostMode = mode;

@@ -210,6 +210,11 @@ public class Credits
 
 public class DLC
 {
+  /// <summary>
+  /// Stands for no downloadable content in the settings that name one.
+  /// </summary>
+  public static readonly DLC None = new DLC();
+
   public static class AdmiralEdition
   {
     internal const uint SteamAppId = 208156U;

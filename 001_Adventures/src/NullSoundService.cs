@@ -27,6 +27,8 @@ public class NullSoundService : IService, ISoundService
 	public bool SFXMute { get; set; }
 
 	public float SFXVolume { get; set; }
+
+	public bool SoundEnabled { get; set; }
 	#endregion
 
 	#region Methods

@@ -6,5 +6,9 @@ public enum PathMethod
 	GameRules,
 	NoEnemy,
 	FreeMovement,
-	NoRules
+	NoRules,
+	Standard = GameRules,
+	A_Star = GameRules,
+	AllowUnknown = FreeMovement,
+	Dijkstra = FreeMovement
 }

@@ -153,6 +153,20 @@ public class Planet : SimulationObjectWrapper
 		return failureReasons == "colonized;";
 	}
 
+	/// <summary>
+	/// The value of the property, computed again first when refresh is set (while the population
+	/// is being moved, for instance).
+	/// </summary>
+	public float GetPropertyValue(StaticString propertyName, bool refresh)
+	{
+		if (refresh)
+		{
+			this.RefreshProperties(true);
+		}
+
+		return this.GetPropertyValue(propertyName);
+	}
+
 	public void SetPlanetColonizable(Empire empire)
 	{
 		this.PlanetColonizable.SetOn((BitField.Flag)empire.Bit);

@@ -4,6 +4,7 @@
 public enum PlanetBuildOptionMode
 {
 	STATIC,
+	HIDDEN = STATIC,
 	DISABLED,
 	AVAILABLE,
 	IN_PROGRESS

@@ -309,10 +309,10 @@ public class PlanetMainPanel : _Panel
         this.MovingFrame.Visible = true;
         AGEmodifierPosition start = this.MovingFrame.GetComponent<AGEmodifierPosition>();
         Rect position = new Rect();
-        ((AGEcontrol)abstractButton).ComputeGlobalPosition(ref position);
+        ((AGEcontrol)abstractButton).ComputeGlobalPosition(out position);
         start.StartX = position.x;
         start.StartY = position.y;
-        this.QueuePanel.AGEcontrol.ComputeGlobalPosition(ref position);
+        this.QueuePanel.AGEcontrol.ComputeGlobalPosition(out position);
         // Centres the moving frame on the queue panel. For example, a queue at x=100 with width
         // 200 and a frame 40 wide gives EndX = 100 + 100 - 20 = 180.
         start.EndX = position.x + 0.5f * position.width - 0.5f * this.MovingFrame.Position.width;

@@ -83,6 +83,15 @@ public class Player : IDisposable
 
 	public PlayerController PlayerController { get; set; }
 
+	/// <summary>
+	/// Another name of PlayerController.
+	/// </summary>
+	public PlayerController Controller
+	{
+		get { return this.PlayerController; }
+		set { this.PlayerController = value; }
+	}
+
 	public NetworkConnection NetworkConnection { get; set; }
 
 	public Empire Empire { get; private set; }

@@ -391,6 +391,24 @@ public class PlayerController
     } //TakeOver
 
     /// <summary>
+    /// Opens the controller for a run of its own, as the lobby does at the end of a countdown.
+    /// </summary>
+    public void Begin ()
+    {
+        this.Opened = true;
+    }
+
+    public void Run ()
+    {
+        this.Update ();
+    }
+
+    public void End ()
+    {
+        this.Opened = false;
+    }
+
+    /// <summary>
     /// 
     /// </summary>
     internal virtual void Update ()

@@ -52,6 +52,12 @@ public class RealizationShot
 		this.time = 0f;
 		this.IsEnded = false;
 		this.Shot.Load();
+
+		// The entity of the event is the one filmed now.
+		if (null != this.BattleEvent && null != this.BattleEvent.BattleEntity)
+		{
+			this.BattleEvent.BattleEntity.Directed = true;
+		}
 	}
 
 	public void Update(float deltaTime)
@@ -70,6 +76,10 @@ public class RealizationShot
 		foreach (ActorProvider actorProvider in this.Shot.ActorProviders)
 		{
 			actorProvider.ActorTransform = null;
+		}
+		if (null != this.BattleEvent && null != this.BattleEvent.BattleEntity)
+		{
+			this.BattleEvent.BattleEntity.Directed = false;
 		}
 	}
 

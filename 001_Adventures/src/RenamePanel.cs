@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;	// Stack<>, List<>.
 using System.Collections.ObjectModel;
 using UnityEngine;
+using static AGEcontrol;
 
 /// <summary>
 /// Modal rename prompt shared by fleets and star systems; exactly one of CurrentFleet or

@@ -1,4 +1,5 @@
 using UnityEngine;
+using static AGEcontrol;
 using System.Collections;
 
 /// <summary>
@@ -27,6 +28,7 @@ public class RequesterPanel : _ModalPanel
 	GameObject client = null;
 	string button1Method = string.Empty;
 	string button2Method = string.Empty;
+	System.Action<bool> callback = null;	// told true for button 1, false for button 2
 	int remainingDuration;	// for cancel-timeout
 	string durationKey;		// for cancel-timeout, time
 
@@ -172,7 +174,7 @@ public class RequesterPanel : _ModalPanel
 		StartCoroutine("UpdateTimeout");
 	}
 	
-	public void RequestOK(string message, GameObject client, string confirmMethod)
+	public void RequestOK(string message, GameObject client, string confirmMethod = "")
 	{
 		Request(message, client, "%RequestOKTitle", string.Empty, AGEmanager.Instance.FindDynamicTexture("menuOKGreen", false), null, confirmMethod, string.Empty);
 	}
@@ -182,11 +184,24 @@ public class RequesterPanel : _ModalPanel
 		Request(message, client, string.Empty, "%RequestCancelTitle", null, AGEmanager.Instance.FindDynamicTexture("menuCancel", false), string.Empty, cancelMethod);
 	}
 	
-	public void Request(string message, GameObject client, string button1Text, string button2Text, Texture2D button1Image, Texture2D button2Image, string button1Method, string button2Method)
+	/// <summary>
+	/// Asks the question with its title above, and calls back with true for button 1 and false for
+	/// button 2.
+	/// </summary>
+	public void Request(string title, string message, string button1Text, string button2Text, System.Action<bool> callback)
+	{
+		Request(title, null, button1Text, button2Text, AGEmanager.Instance.FindDynamicTexture("menuOKGreen", false), AGEmanager.Instance.FindDynamicTexture("menuCancel", false), string.Empty, string.Empty);
+		this.callback = callback;
+		Message.Text = Message.Text + "\n" + message;
+		Message.ForceText(Message.Text, null);
+	}
+	
+	public void Request(string message, GameObject client = null, string button1Text = "", string button2Text = "", Texture2D button1Image = null, Texture2D button2Image = null, string button1Method = "", string button2Method = "")
 	{
 		// Method names are assigned only for visible buttons, so a hidden button keeps the name
 		// from an earlier request; its callback cannot run while hidden.
 		this.client = client;
+		this.callback = null;
 		
 		Button1.Visible = false;
 		Button2.Visible = false;
@@ -226,6 +241,8 @@ public class RequesterPanel : _ModalPanel
 			client.SendMessage(button1Method);
 		}
 		
+		this.Answer(true);
+		
 		Hide(false);
 	}
 	 
@@ -236,8 +253,21 @@ public class RequesterPanel : _ModalPanel
 			client.SendMessage(button2Method);
 		}
 
+		this.Answer(false);
+
 		Hide(false);
 	 }
+
+	void Answer(bool result)
+	{
+		if (null != this.callback)
+		{
+			// Cleared first, so the callback may open a new request.
+			System.Action<bool> answer = this.callback;
+			this.callback = null;
+			answer(result);
+		}
+	}
 
 	public override void HandleBackRequest()
 	{

@@ -915,7 +915,7 @@ public class ResearchScreen: _Screen
 	// Unity Update method
 	protected override void Update()
 	{
-		if(AGEcontrol.Visible && Application.isPlaying && initialized)
+		if(AGEcontrol.Visible && UnityEngine.Application.isPlaying && initialized)
 		{
 			// update
 			base.Update();
@@ -1371,7 +1371,7 @@ public class ResearchScreen: _Screen
 	// GeoWheel updating, called in the LateUpdate Unity method
 	private void LateUpdate ()
 	{
-		if(AGEcontrol.Visible && Application.isPlaying && initialized)
+		if(AGEcontrol.Visible && UnityEngine.Application.isPlaying && initialized)
 		{
 			Vector2 wheelPosition;
 			wheelPosition.x = technoFrame.GetPrivatePosition ().x + 0.5f*technoFrame.Position.width;

@@ -8,6 +8,7 @@ public class Resource : BaseElement
     public static StaticString StrategicResource = "StrategicResource";
 
     public static StaticString Luxury = "LuxuryResource";
+    public static StaticString LuxuryResource = Resource.Luxury;
 
     public BitField VisibilityBits;
 

@@ -85,6 +85,14 @@ public class ScienceMinister : Minister
 	}
 	#endregion
 
+	/// <summary>
+	/// The names of the AI parameters that the ministers' technology needs go to.
+	/// </summary>
+	public static class TechnoNeedAlerts
+	{
+		public static readonly StaticString Diplomacy = "Diplomacy";
+	}
+
 	public class TechnoOrientation
 	{
 		public TechnoOrientation() { }

@@ -67,6 +67,36 @@ public class Session : IDisposable, IXmlSerializable
         get;
         private set;
     }
+    /// <summary>
+    /// The players that hold a slot, each leading an empire.
+    /// </summary>
+    public Player[] Empires
+    {
+        get
+        {
+            List<Player> players = new List<Player>();
+            foreach (Player player in this.PlayerSlots)
+            {
+                if (null != player)
+                    players.Add(player);
+            }
+            return players.ToArray();
+        }
+    }
+    public Player ThisPlayer
+    {
+        get
+        {
+            return this.LocalPlayer;
+        }
+    }
+    public int ThisPlayerSlot
+    {
+        get
+        {
+            return this.PlayerSlots.IndexOf(this.LocalPlayer);
+        }
+    }
     public bool Opened
     {
         get
@@ -1731,7 +1761,7 @@ public class Session : IDisposable, IXmlSerializable
     {
         const bool DebugMode = true;
 
-        if (NetworkManager.Role.Server == proxy.Role)
+        if (NetworkRole.Authority == proxy.Role)
         {
             switch ((NetworkMessage.ClassID)id)
             {

@@ -12,6 +12,7 @@ public enum SessionMode
 	LAN,
 	Server,
 	Tutorial,
+	HOTSEAT,
 	SinglePlayer = Single,
 	Solo = Single
 }

@@ -1263,7 +1263,7 @@ public class ShipDesign : ConstructibleElement
         return !Deprecated && departmentOfScience.IsElementAvailable(Hull.Name);
     }
 
-    public override float GetCost(Empire owner, SimulationObjectWrapper contextWrapper)
+    public override float GetCost(Empire owner = null, SimulationObjectWrapper contextWrapper = null)
     {
         // Compute the global cost of the ship (hull + modules)
         float computedGlobalCost = Hull.GetCost(owner, contextWrapper);

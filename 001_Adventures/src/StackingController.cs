@@ -890,6 +890,31 @@ public partial class StackingController : _Behaviour
 
   #region Utility Methods
 
+  /// <summary>
+  /// Mean position of the fleets; false when none of them is left.
+  /// </summary>
+  private bool ComputeBarycentre(List<GalaxyFleet> fleets, out Vector3 position)
+  {
+    position = Vector3.zero;
+    int count = 0;
+    for (int i = 0; i < fleets.Count; i++)
+    {
+      if (fleets[i] != null)
+      {
+        position += fleets[i].transform.position;
+        ++count;
+      }
+    }
+
+    if (count == 0)
+    {
+      return false;
+    }
+
+    position /= count;
+    return true;
+  }
+
   private void SetStackInfoVisibility(float alpha)
   {
     if (this.currentStackMaterial != null)

@@ -188,7 +188,7 @@ public class StarLabel : AGEcontrol
     public override string GetTooltip(Vector2 cursor)
     {
         Rect interactionRect = new Rect();
-        ComputeGlobalPosition(ref interactionRect);
+        ComputeGlobalPosition(out interactionRect);
         interactionRect.y += ResourcesPosition.y;
         interactionRect.height -= ResourcesPosition.y;
         for (int i = 0; i < planetResources.Length; i++)

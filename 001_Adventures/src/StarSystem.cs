@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -35,6 +36,7 @@ public class StarSystem : SimulationObjectWrapper
 	private readonly List<SimulationObject> improvements = new List<SimulationObject>();
 	private readonly Dictionary<Empire, AIStarSystemSettings> aiSettings = new Dictionary<Empire, AIStarSystemSettings>();
 	private string localizedName;
+	private Empire empire;
 
 	#endregion
 
@@ -96,7 +98,30 @@ public class StarSystem : SimulationObjectWrapper
 
 	public Planet MainPlanet { get; set; }
 
-	public Empire Empire { get; set; }
+	/// <summary>
+	/// The owner; while it owns the system, the system follows the owner's diplomatic changes.
+	/// </summary>
+	public Empire Empire
+	{
+		get
+		{
+			return this.empire;
+		}
+
+		set
+		{
+			if (this.empire != null && this.empire.Galaxy != null)
+			{
+				this.empire.Galaxy.DiplomaticStatusChanged -= this.Galaxy_DiplomaticStatusChanged;
+			}
+
+			this.empire = value;
+			if (this.empire != null && this.empire.Galaxy != null)
+			{
+				this.empire.Galaxy.DiplomaticStatusChanged += this.Galaxy_DiplomaticStatusChanged;
+			}
+		}
+	}
 
 	public Empire Invader { get; protected set; }
 
@@ -120,11 +145,11 @@ public class StarSystem : SimulationObjectWrapper
 
 	public StaticString CurrentStarSystemAssignation { get; set; }
 
-	public List<Fleet> OrbitingFleets
+	public ReadOnlyCollection<Fleet> OrbitingFleets
 	{
 		get
 		{
-			return this.orbitingFleets;
+			return this.orbitingFleets.AsReadOnly();
 		}
 	}
 
@@ -383,6 +408,15 @@ public class StarSystem : SimulationObjectWrapper
 			}
 		}
 
+		this.AddImprovement(improvement);
+	}
+
+	/// <summary>
+	/// Adds an improvement built elsewhere, such as one an evacuation ship carries.
+	/// </summary>
+	public void AddImprovement(SimulationObject improvement)
+	{
+		Diagnostics.Assert(improvement != null);
 		this.improvements.Add(improvement);
 		this.SimulationObject.AddObject(improvement);
 	}
@@ -631,6 +665,18 @@ public class StarSystem : SimulationObjectWrapper
 		if (this.Invader != null && (!DiplomaticStatusDatatableElement.CanInvade(this.Invader, this) || this.GetInvadersFleetsOnOrbit() == 0))
 		{
 			this.StopInvasion();
+		}
+	}
+
+	/// <summary>
+	/// A new status between the owner and another empire may turn the fleets in orbit into
+	/// enemies, or back.
+	/// </summary>
+	protected void Galaxy_DiplomaticStatusChanged(object sender, Empire empire, Empire otherEmpire, DiplomaticStatusDatatableElement oldStatus, DiplomaticStatusDatatableElement newStatus)
+	{
+		if (empire == this.Empire || otherEmpire == this.Empire)
+		{
+			this.UpdateStarSystemMilitaryStatus();
 		}
 	}
 

@@ -53,6 +53,7 @@ public class StarSystemView : _View
 	public float TransitionAnimationDurationPlanetToPlanet = 0.5f;
 	public Color MoonStatusExploredColor = Color.white;
 	public Color MoonStatusExploredWithTempleColor = Color.white;
+	public static readonly StaticString ViewName = new StaticString("StarSystemView");
 	private readonly StaticString name = new StaticString("StarSystemView");
 	private readonly StaticString layerMaskName = new StaticString("StarSystemViewLayer");
 	private Vector3 targetPlanetView = Vector3.zero;

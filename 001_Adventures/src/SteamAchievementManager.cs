@@ -699,7 +699,7 @@ public class SteamAchievementManager : _Manager, IService, ISteamAchievementServ
                // The Swarm achievement is checked only on turn 79, and only while the home system
                // is held. It needs at least one home planet carrying the depleted quality
                // descriptor.
-               Planet depletedPlanet = Array.Find(localPlayer.Empire.HomeSystem.Planets, planet => planet.SimulationObject.GetDescriptorNamesFromType("PlanetQuality").Contains("PlanetQualityDepleted"));
+               Planet depletedPlanet = Array.Find(localPlayer.Empire.HomeSystem.Planets, planet => planet.SimulationObject.GetDescriptorNamesFromType("PlanetQuality").Contains<StaticString>("PlanetQualityDepleted"));
                if (depletedPlanet != null)
                {
                   ActivateAchievement(AchievementNames.GAME_UNIQUE_SWARM.ToString());

@@ -6,7 +6,7 @@ using ICSharpCode.SharpZipLib.GZip;
 /// </summary>
 public static class StreamExtension
 {
-	public static byte[] Compress(Stream stream)
+	public static byte[] Compress(this Stream stream)
 	{
 		using (MemoryStream output = new MemoryStream())
 		{
@@ -19,7 +19,7 @@ public static class StreamExtension
 		}
 	}
 
-	public static byte[] Uncompress(Stream stream)
+	public static byte[] Uncompress(this Stream stream)
 	{
 		using (MemoryStream output = new MemoryStream())
 		{

@@ -148,7 +148,7 @@ public class SystemScreen : _Screen
                         if (item.AGEcontrol.Visible)
                         {
                             var itemPos = new Rect();
-                            item.AGEcontrol.ComputeGlobalPosition(ref itemPos);
+                            item.AGEcontrol.ComputeGlobalPosition(out itemPos);
                             if (itemPos.Contains(AGEmanager.Instance.Cursor))
                             {
                                 // The target index comes from the item's displayed number, which
@@ -170,7 +170,7 @@ public class SystemScreen : _Screen
                 if (previousMousePosition.x != AGEmanager.Instance.Cursor.x || previousMousePosition.y != AGEmanager.Instance.Cursor.y)
                 {
                     var scrollViewPos = new Rect();
-                    queuePanel.QueueScrollView.ComputeGlobalPosition(ref scrollViewPos);
+                    queuePanel.QueueScrollView.ComputeGlobalPosition(out scrollViewPos);
                     if (!scrollViewPos.Contains(AGEmanager.Instance.Cursor))
                     {
                         queueDragPanel.CancelDrag();

@@ -374,6 +374,12 @@ public class Technology : BaseElement
         /// <summary>
         /// Invalid state.
         /// </summary>
-        Invalid
+        Invalid,
+
+        /// <summary>
+        /// Other names of Available, which some screens test.
+        /// </summary>
+        Idle = Available,
+        Discovered = Available,
     };
 }

@@ -191,7 +191,7 @@ public class TraitsList : MonoBehaviour
         this.traitList = new System.Collections.Generic.List<Trait>();
         this.validRoots = new System.Collections.Generic.List<string>();
     }
-    public void SetContentConsult(Faction faction, bool showPower, bool instant, AGEcontrol anchor, bool ingame)
+    public void SetContentConsult(Faction faction, bool showPower, bool instant = false, AGEcontrol anchor = null, bool ingame = false)
     {
         // A random faction's traits are hidden before the game starts; in game they are shown.
         if (faction.Random == true && ingame == false)

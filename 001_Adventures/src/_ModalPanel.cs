@@ -156,7 +156,7 @@ public abstract class _ModalPanel : MonoBehaviour
         }
     }
 
-    public virtual void Hide(bool instant)
+    public virtual void Hide(bool instant = false)
 	{
         // hide the panel only when visible.
         if (null != AGEcontrol && AGEcontrol.Visible)

@@ -95,7 +95,7 @@ public abstract class _Screen : _Behaviour
 		}
 	}
 
-	public virtual void Hide(bool instant)
+	public virtual void Hide(bool instant = false)
 	{
 		if ((null != this.AGEcontrol) && (this.AGEcontrol.Visible))
 		{

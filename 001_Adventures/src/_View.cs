@@ -4,10 +4,15 @@ using UnityEngine;
 
 /// <summary>
 /// Base of the views under the ViewManager. A view is activated with its parameters, loads once
-/// when it first starts, and while focused drives the main camera through its camera controller.
+/// when it is first activated, and while focused drives the main camera through its camera
+/// controller.
 /// </summary>
 public abstract class _View : _Behaviour, IView
 {
+	#region Fields
+	private bool loading;
+	#endregion
+
 	#region Properties
 	public bool Active { get; private set; }
 
@@ -42,6 +47,11 @@ public abstract class _View : _Behaviour, IView
 	{
 		get { return _Services.GetService<ICameraService>(); }
 	}
+
+	protected ISessionService SessionService
+	{
+		get { return _Services.GetService<ISessionService>(); }
+	}
 	#endregion
 
 	#region Methods
@@ -56,6 +66,9 @@ public abstract class _View : _Behaviour, IView
 		this.Active = active;
 		this.Parameters = parameters;
 		this.gameObject.SetActive(active);
+
+		if (active && !this.IsLoaded && !this.loading)
+			this.StartCoroutine(this.LoadAsync());
 	}
 
 	public virtual void Focus(bool focused)
@@ -95,16 +108,18 @@ public abstract class _View : _Behaviour, IView
 	}
 
 	/// <summary>
-	/// Runs once, when the view first starts; the overrides call the base first.
+	/// Runs once, from the first activation; the overrides call the base first.
 	/// </summary>
 	protected virtual IEnumerator Load()
 	{
 		return Enumerable.Empty<object>().GetEnumerator();
 	}
 
-	protected override IEnumerator Start()
+	private IEnumerator LoadAsync()
 	{
+		this.loading = true;
 		yield return this.StartCoroutine(this.Load());
+		this.loading = false;
 		this.IsLoaded = true;
 	}
 

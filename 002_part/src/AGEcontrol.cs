@@ -692,7 +692,7 @@ public class AGEcontrol : UnityEngine.MonoBehaviour {
             this.RenderBackground(renderInfo, combinedColor, combinedAlpha, AGEinteractionMode.NORMAL);
         }
     }
-    protected void RenderBackground(AGEmeshBuilder.RenderInfo renderInfo, UnityEngine.Color combinedColor, float combinedAlpha, AGEinteractionMode mode) {
+    protected void RenderBackground(AGEmeshBuilder.RenderInfo renderInfo, UnityEngine.Color combinedColor, float combinedAlpha, AGEinteractionMode mode = AGEinteractionMode.NORMAL) {
         UnityEngine.GUIStyle baseStyle = this.GetBaseStyle();
         UnityEngine.Texture2D texture2D = this.HookBackground(baseStyle, mode);
         if (texture2D != null && renderInfo.Atlas.TextureMap.ContainsKey(texture2D)) {
@@ -733,7 +733,7 @@ public class AGEcontrol : UnityEngine.MonoBehaviour {
             }
         }
     }
-    protected void RenderImage(AGEmeshBuilder.RenderInfo renderInfo, UnityEngine.Color combinedColor, float combinedAlpha, AGEinteractionMode mode) {
+    protected void RenderImage(AGEmeshBuilder.RenderInfo renderInfo, UnityEngine.Color combinedColor, float combinedAlpha, AGEinteractionMode mode = AGEinteractionMode.NORMAL) {
         if (this.privateImage != null) {
             UnityEngine.GUIStyle baseStyle = this.GetBaseStyle();
             if (this.UseStyleTextColorAsLocal) {
@@ -843,6 +843,8 @@ public class AGEcontrol : UnityEngine.MonoBehaviour {
         OnRelease,
         OnRightClick,
         OnSelectionChanged,
-        OnSelectionChangeCommitted
+        OnSelectionChangeCommitted,
+        LOSE_FOCUS = Lostfocus,
+        EXECUTED = OnClick
     }
 }

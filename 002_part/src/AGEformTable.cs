@@ -86,7 +86,7 @@ public class AGEformTable : MonoBehaviour
 	/// A <see cref="System.Boolean"/>: indicates if this is a frist attempt of arranging the children,
 	/// or if this is being called after computing the auto-size of the table due to child size.
 	/// </param>
-	public void ArrangeChildren(bool firstPass)
+	public void ArrangeChildren(bool firstPass = true)
 	{
 		if (transform.childCount <= 0)
 		{

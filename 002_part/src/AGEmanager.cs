@@ -305,7 +305,7 @@ public class AGEmanager : MonoBehaviour
         return isCovered;
     }
 
-    public void ForceTooltip(string tooltipString, System.Object clientData, bool showRightAway, float depth)
+    public void ForceTooltip(string tooltipString, System.Object clientData, bool showRightAway = false, float depth = 0f)
     {
         tooltipController.Force(tooltipString, clientData, showRightAway, depth);
     }

@@ -167,6 +167,38 @@ public static class AGEutils
 	}
 
 	/// <summary>
+	/// Where a truncated text loses its characters.
+	/// </summary>
+	public enum TruncationPosition
+	{
+		AtEnd,
+		AtMiddle,
+	}
+
+	public const TruncationPosition TruncateAtMiddle = TruncationPosition.AtMiddle;
+
+	/// <summary>
+	/// Shortens the text until it fits the control; at the middle, the start and end are kept around the
+	/// three dots.
+	/// </summary>
+	public static void TruncateString(string text, AGEcontrol control, out string result, TruncationPosition position)
+	{
+		result = text ?? string.Empty;
+		if (position == TruncationPosition.AtEnd)
+		{
+			AGEutils.TruncateString(text, control, ref result);
+			return;
+		}
+
+		string whole = result;
+		for (int removed = 1; removed <= whole.Length && control.ComputeTextWidth(result) > control.Position.width; removed++)
+		{
+			int head = (whole.Length - removed + 1) / 2;
+			result = whole.Substring(0, head) + "..." + whole.Substring(head + removed);
+		}
+	}
+
+	/// <summary>
 	/// Localizes format (when it is a "%" key), then replaces key in it by the value, shortened so
 	/// that the whole text fits the control.
 	/// </summary>

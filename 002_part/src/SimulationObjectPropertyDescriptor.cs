@@ -17,7 +17,10 @@ public class SimulationObjectPropertyDescriptor
         Permanent = 16,
         Output = 32,
         Modified = 256,
-        Serializable = 2048
+        Serializable = 2048,
+        ContextWideProperty = Compound,
+        ContextMinProperty = CompoundMinimum,
+        ContextMaxProperty = CompoundMaximum
     }
 
     public SimulationObjectPropertyDescriptor()

@@ -21,7 +21,11 @@ public class SimulationObjectPropertyModifierDescriptor
         Multiplication = 2,
         Division = 3,
         Percent = 4,
-        Unknown = 5
+        Unknown = 5,
+        AdditiveValue = Addition,
+        Substraction = Soustraction,
+        Multiply = Multiplication,
+        Divide = Division
     }
 
     private SimulationObjectPropertyPath path;

@@ -83,6 +83,14 @@ public class Tags
 		return tag != null && this.tags.Contains(tag);
 	}
 
+	/// <summary>
+	/// Whether every tag of the other set is here.
+	/// </summary>
+	public bool Contains(Tags other)
+	{
+		return other != null && other.tags.TrueForAll(this.tags.Contains);
+	}
+
 	public void RemoveTag(string tag)
 	{
 		if (tag != null)

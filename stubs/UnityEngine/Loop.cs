@@ -65,6 +65,11 @@ namespace UnityEngine
 					Invoke(behaviour, "Start", null, false);
 				}
 			}
+			while (Time.fixedTime + Time.fixedDeltaTime <= Time.time + 1E-05f)
+			{
+				Time.fixedTime += Time.fixedDeltaTime;
+				CallAll("FixedUpdate");
+			}
 			CallAll("Update");
 			RunInvokes();
 			PumpCoroutines(false);
@@ -538,6 +543,7 @@ namespace UnityEngine
 		public static float smoothDeltaTime { get { return deltaTime; } }
 		public static float timeScale { get; set; } = 1f;
 		public static float fixedDeltaTime { get; set; } = 0.02f;
+		public static float fixedTime { get; internal set; }
 		public static float maximumDeltaTime { get; set; } = 0.333f;
 		public static int frameCount { get; internal set; }
 		public static float timeSinceLevelLoad { get { return time - Application.LevelLoadTime; } }
@@ -546,6 +552,7 @@ namespace UnityEngine
 		internal static void Reset()
 		{
 			time = 0f;
+			fixedTime = 0f;
 			deltaTime = PlayerLoop.FrameDuration;
 			unscaledTime = 0f;
 			unscaledDeltaTime = 0f;

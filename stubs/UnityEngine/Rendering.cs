@@ -823,6 +823,45 @@ namespace UnityEngine
 		public float blurSpread = 0.6f;
 	}
 
+	public static class GeometryUtility
+	{
+		// Left, right, bottom, top, near and far planes of the camera's view, normals inward.
+		public static Plane[] CalculateFrustumPlanes(Camera camera)
+		{
+			Transform transform = camera.transform;
+			Vector3 position = transform.position;
+			Vector3 forward = transform.forward;
+			Vector3 up = transform.up;
+			Vector3 right = transform.right;
+			float halfHeight = Mathf.Tan(camera.fieldOfView * 0.5f * Mathf.Deg2Rad);
+			float halfWidth = halfHeight * camera.aspect;
+			return new[]
+			{
+				new Plane(Vector3.Cross(up, forward - right * halfWidth), position),
+				new Plane(Vector3.Cross(forward + right * halfWidth, up), position),
+				new Plane(Vector3.Cross(forward - up * halfHeight, right), position),
+				new Plane(Vector3.Cross(right, forward + up * halfHeight), position),
+				new Plane(forward, position + forward * camera.nearClipPlane),
+				new Plane(-forward, position + forward * camera.farClipPlane)
+			};
+		}
+
+		public static bool TestPlanesAABB(Plane[] planes, Bounds bounds)
+		{
+			foreach (Plane plane in planes)
+			{
+				Vector3 n = plane.normal;
+				Vector3 e = bounds.extents;
+				float reach = Mathf.Abs(n.x) * e.x + Mathf.Abs(n.y) * e.y + Mathf.Abs(n.z) * e.z;
+				if (plane.GetDistanceToPoint(bounds.center) + reach < 0f)
+				{
+					return false;
+				}
+			}
+			return true;
+		}
+	}
+
 	public static class RenderSettings
 	{
 		public static Color ambientLight { get; set; }

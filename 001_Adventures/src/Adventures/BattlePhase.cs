@@ -179,6 +179,16 @@
         }
 
         /// <summary>
+        /// The fighting phases by index in the battle sequence.
+        /// </summary>
+        public enum EPhaseType
+        {
+            LongRange,
+            MediumRange,
+            ShortRange,
+        }
+
+        /// <summary>
         /// Card state of one battle empire for one phase; Reset creates one per side.
         /// </summary>
         [Serializable()]

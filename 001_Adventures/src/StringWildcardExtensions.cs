@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 /// Wildcard matching of names, as order processors are registered: '*' stands for any run of
 /// characters and '?' for one character.
 /// </summary>
-public static class StringExtensions
+public static class StringWildcardExtensions
 {
 	extension(string)
 	{

@@ -1,0 +1,6 @@
+/// <summary>
+/// The technologies, read from the repository target "Technology".
+/// </summary>
+public class TechnologyElementDatatable : Datatable<Technology>, ITechnologyElementDatatable
+{
+}
