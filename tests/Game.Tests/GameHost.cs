@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 using Xunit;
 
@@ -11,18 +12,17 @@ public static class GameHost
 {
 	private static bool started;
 
+	/// <summary>
+	/// The repository's root, which holds Public/.
+	/// </summary>
 	public static string Root
 	{
-		get
-		{
-			string folder = AppContext.BaseDirectory;
-			while (!Directory.Exists(Path.Combine(folder, "Public")))
-			{
-				folder = Path.GetDirectoryName(folder);
-			}
+		get { return GameHost.SourceRoot(); }
+	}
 
-			return folder;
-		}
+	private static string SourceRoot([CallerFilePath] string path = "")
+	{
+		return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(path), "..", ".."));
 	}
 
 	public static void Start()
