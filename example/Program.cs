@@ -1,7 +1,7 @@
 // The host of the program, in place of the engine's player: it registers the placeholder scenes
 // that the game loads by name, creates the object holding the Bootstrapper, and runs the player
-// loop until the application quits. The command line reaches the game unchanged
-// (+dlc, +mod, +connect, +connect_lobby). Run from the folder that holds Public/.
+// loop until the application quits or Ctrl+C closes the console. The command line reaches the game
+// unchanged (+dlc, +mod, +connect, +connect_lobby). Run from the folder that holds Public/.
 using System;
 using System.IO;
 using UnityEngine;
@@ -12,7 +12,11 @@ public static class Program
 	{
 		Program.Setup(Environment.CurrentDirectory);
 		new GameObject("Bootstrapper").AddComponent<Bootstrapper>();
-		PlayerLoop.Run();
+		// Ctrl+C closes the console as closing the window would: the application quits.
+		bool closed = false;
+		Console.CancelKeyPress += delegate(object sender, ConsoleCancelEventArgs e) { e.Cancel = true; closed = true; };
+		PlayerLoop.Run(() => closed);
+		UnityEngine.Application.Quit();
 		return 0;
 	}
 

@@ -123,7 +123,7 @@ public class AchievementDatatableElement_Event : AchievementDatatableElement, IE
 	public List<AchievementEffect>											Effects
 	{
 		get;
-		protected set;
+		set;
 	}
 
 	[XmlIgnore]

@@ -38,7 +38,7 @@ public class AchievementDatatableElement_EventOption : AchievementDatatableEleme
         {
             return Type.ToString();
         }
-        private set
+        set
         {
             try
             {

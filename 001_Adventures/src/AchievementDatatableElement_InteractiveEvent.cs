@@ -42,7 +42,7 @@ public class AchievementDatatableElement_InteractiveEvent : AchievementDatatable
         /// AvailableOptions stays null until then.
         /// </summary>
         [XmlElement("InteractiveEventOption")]
-        public string[] XmlSerializedOptionsName { get; private set; }
+        public string[] XmlSerializedOptionsName { get; set; }
    #endregion
     #region IEquatable<InteractiveEvent> interface
 

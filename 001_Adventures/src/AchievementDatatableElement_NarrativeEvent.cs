@@ -42,7 +42,7 @@ public class AchievementDatatableElement_NarrativeEvent : AchievementDatatableEl
 		public string Value
 		{
 			get;
-			private set;
+			set;
 		}
 
 	#endregion

@@ -35,7 +35,7 @@ public class AchievementEffect_ActivateEvent : AchievementEffect
 
         #region XML Serializable Properties
         [XmlAttribute("Name")]
-        public string EventName { get; private set; }
+        public string EventName { get; set; }
         [XmlAttribute("RandWeight")]
         public int RandWeight { get; set; }
         [XmlAttribute("EffectDescription")]
@@ -126,7 +126,7 @@ public class AchievementEffect_ActivateEvent : AchievementEffect
     #region XML Serializable Properties
 
     [XmlElement(Type = typeof(EventData), ElementName = "Event")]
-    public EventData[] AvailableEvents { get; private set; }
+    public EventData[] AvailableEvents { get; set; }
 
     #endregion
 

@@ -26,7 +26,7 @@ public class AchievementEffect_AddAnomaly : AchievementEffect
     public string[] Anomalies { get; private set; }
 
     [XmlAttribute("PlanetsAffected")]
-    public int PlanetsAffected { get; private set; }
+    public int PlanetsAffected { get; set; }
 
     /// <summary>
     /// Anomaly names are stored as one string; ';' or ',' separate them on read, and only ';' is

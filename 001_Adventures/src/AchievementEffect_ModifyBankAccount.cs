@@ -11,7 +11,7 @@ public class AchievementEffect_ModifyBankAccount : AchievementEffect
     #region Serialized Properties
 
     [XmlAttribute("Amount")]
-    public float Amount { get; private set; }
+    public float Amount { get; set; }
 
     #endregion
 

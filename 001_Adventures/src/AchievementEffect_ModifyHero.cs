@@ -22,7 +22,7 @@ public class AchievementEffect_ModifyHero : AchievementEffect
     #region Serialized Properties
     
     [XmlAttribute("HeroesAffected")]
-    public int HeroesAffected { get; private set; }
+    public int HeroesAffected { get; set; }
 
     [XmlIgnore]
     public HeroSelection HeroSelectionMode { get; private set; }
@@ -33,7 +33,7 @@ public class AchievementEffect_ModifyHero : AchievementEffect
         {
             return HeroSelectionMode.ToString();
         }
-        private set
+        set
         {
             try
             {

@@ -13,7 +13,7 @@ public class AchievementEffect_ModifyHeroAbilityPoints : AchievementEffect_Modif
     #region Serialized Properties
     
     [XmlAttribute("AbilityPoints")]
-    public int AbilityPoints { get; private set; }
+    public int AbilityPoints { get; set; }
 
     #endregion
 

@@ -14,7 +14,7 @@ public class AchievementEffect_ModifyHeroXP : AchievementEffect_ModifyHero
     #region GainXP
 
     [XmlAttribute("GainXP")]
-    public float GainXP { get; private set; }
+    public float GainXP { get; set; }
 
     #endregion
     #endregion

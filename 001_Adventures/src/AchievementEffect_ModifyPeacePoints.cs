@@ -16,7 +16,7 @@ public class AchievementEffect_ModifyPeacePoints : AchievementEffect
     #region Serialized Properties
 
     [XmlAttribute("DiplomaticVictoryPercent")]
-    public float DiplomaticVictoryPercent { get; private set; }
+    public float DiplomaticVictoryPercent { get; set; }
 
     #endregion
 

@@ -4,6 +4,7 @@ using System.Xml;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 
 using static AGEcontrol;
 
@@ -553,6 +554,7 @@ public class ApplicationState_Lobby : ApplicationState {
         this.SessionManagementService = _Services.GetService<ISessionManagementService>();
         Diagnostics.Assert(null != this.SessionManagementService);
         Diagnostics.Assert(true == this.SessionManagementService.Ready);
+        this.SessionManagementService.CreateSession();
 
         this.soundService = _Services.GetService<ISoundService>();
         Diagnostics.Assert(null != this.soundService);
@@ -977,7 +979,12 @@ public class ApplicationState_Lobby : ApplicationState {
         };
         this.ReceiveMessageEventHandler = receiveMessageEventHandler;
 
-        if (this.GameSaveDescriptor == null) {
+        // A server to join (+connect, a lobby or the join screen) comes among the parameters.
+        SteamMatchMaking.ServerInfo joinServerInfo = this.Parameters.OfType<SteamMatchMaking.ServerInfo>().FirstOrDefault();
+        if (joinServerInfo != null) {
+            yield return JoinGame(joinServerInfo);
+        }
+        else if (this.GameSaveDescriptor == null) {
             yield return HostGame();
         }
         else {
@@ -1203,6 +1210,14 @@ public class ApplicationState_Lobby : ApplicationState {
                             break;
                     }
                 }
+            }
+
+            // The host creates the game once every slot holds a player and every player is ready.
+            if (this.SessionManagementService.Session.Hosting && state == State.Connected
+                && this.SessionManagementService.Session.Players.Count == this.SessionManagementService.Session.PlayerSlots.Count
+                && this.SessionManagementService.Session.Players.All(player => player.Ready)) {
+                Application.Instance.FSM.PostStateChange(ApplicationState_CreateGame.Name);
+                yield break;
             }
 
             yield return null;

@@ -149,6 +149,8 @@ public class BattleCard : BaseElement, ICloneable
 	public class Pack
 	{
 		[XmlElement(Type = typeof(BattleAction_Effect), ElementName = "Effect")]
+		[XmlElement(Type = typeof(BattleAction_Descriptor), ElementName = "Descriptor")]
+		[XmlElement(Type = typeof(BattleAction_Retreat), ElementName = "Retreat")]
 		public BattleAction[] BattleActions { get; set; }
 
 		[XmlAttribute("Name")]

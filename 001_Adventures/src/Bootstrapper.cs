@@ -56,6 +56,7 @@ public class Bootstrapper : MonoBehaviour
 		Bootstrapper.AddChild<NetworkManager>(application);
 		Bootstrapper.AddChild<PathFindingManager>(application);
 		Bootstrapper.AddChild<SessionManager>(application);
+		Bootstrapper.AddChild<SerializationManager>(application);
 		Bootstrapper.AddChild<StatisticsManager>(application);
 		Bootstrapper.AddChild<SteamAchievementManager>(application);
 		Bootstrapper.AddChild<VideoOptionsManager>(application);
@@ -69,7 +70,15 @@ public class Bootstrapper : MonoBehaviour
 		Bootstrapper.AddView<GalaxyView>(viewManager).gameObject.AddComponent<GalaxyViewController>();
 		Bootstrapper.AddView<StarSystemView>(viewManager).gameObject.AddComponent<StarSystemViewController>();
 		Bootstrapper.AddView<EmpireManagementView>(viewManager);
-		Bootstrapper.AddView<DiplomacyView>(viewManager).gameObject.AddComponent<DiplomacyViewController>();
+		DiplomacyView diplomacyView = Bootstrapper.AddView<DiplomacyView>(viewManager);
+		diplomacyView.gameObject.AddComponent<DiplomacyViewController>();
+		// The diplomacy view builds its rings and pedestals from these when a game loads.
+		GameObject blank = new GameObject("Blank");
+		blank.SetActive(false);
+		blank.transform.parent = diplomacyView.transform;
+		diplomacyView.Sky = diplomacyView.Socle = diplomacyView.PointSphere = blank;
+		diplomacyView.Shape = new Texture2D(1, 1);
+		diplomacyView.CircleHeightCurve = diplomacyView.CircleStretchingCurve = new AnimationCurve();
 		GameObject battleView = Bootstrapper.AddView<BattleView>(viewManager).gameObject;
 		battleView.AddComponent<Director>();
 		battleView.AddComponent<AudioDirector>();

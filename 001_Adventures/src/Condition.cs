@@ -57,7 +57,7 @@ public class Condition
 		{
 			return Name;
 		}
-		private set
+		set
 		{
 			Name = value;
 		}
@@ -70,7 +70,7 @@ public class Condition
 		{
 			return Operation.ToString();
 		}
-		private set
+		set
 		{
 			try
 			{
@@ -90,42 +90,42 @@ public class Condition
 	public float				Value
 	{
 		get;
-		private set;
+		set;
 	}
 
 	[XmlAttribute("PlayerDisplayTrigger")]
 	public float				PlayerDisplayTrigger
 	{
 		get;
-		private set;
+		set;
 	}
 
 	[XmlAttribute("DisplayTrigger")]
 	public float				DisplayTrigger
 	{
 		get;
-		private set;
+		set;
 	}
 
 	[XmlAttribute("PlayerNotificationTrigger")]
 	public float				PlayerNotificationTrigger
 	{
 		get;
-		private set;
+		set;
 	}
 
 	[XmlAttribute("NotificationTrigger")]
 	public float				NotificationTrigger
 	{
 		get;
-		private set;
+		set;
 	}
 
 	[XmlAttribute("ExcludeFromProgression")]
 	public bool					ExcludeFromProgression
 	{
 		get;
-		private set;
+		set;
 	}
 
 	[XmlIgnore]

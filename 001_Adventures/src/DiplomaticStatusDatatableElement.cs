@@ -44,14 +44,13 @@ public class DiplomaticStatusDatatableElement : IDatatableElement
     { get; set; }
 
     /// <summary>
-    /// Name itself is ignored by XML, so it is serialized through this string attribute. The
-    /// private setter still lets the serializer restore Name.
+    /// Name itself is ignored by XML, so it is serialized through this string attribute.
     /// </summary>
     [XmlAttribute("Name")]
     public string XmlSerializableName
     {
         get { return Name; }
-        private set { Name = value; }
+        set { Name = value; }
     }
 
     [XmlElement("Gui")]

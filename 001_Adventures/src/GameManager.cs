@@ -102,10 +102,24 @@ public class GameManager : _Manager, IService, IGameService, IGameManagementServ
 	{
 		Diagnostics.Assert(null == this.galaxyGenerator, "[GameManager] CreateGame: a game is already being created.");
 		this.ReleaseGameObject();
+		// The game's rules read their constants from the game registry.
+		this.GameInfo.Registry.Import(Application.Path.GetFullPath(Application.Path.PublicDirectory + "Game/Registry.xml"));
 
 		if (string.IsNullOrEmpty(this.GameInfo.GalaxyGeneration) && null != this.GameInfo.GameSaveDescriptor && null != this.GameInfo.GameSaveDescriptor.Binary)
 		{
-			XmlNode galaxyNode = GameManager.LoadGameSave(this.GameInfo.GameSaveDescriptor).SelectSingleNode("//" + GalaxyGenerator.XmlRootName);
+			XmlNode galaxyNode;
+			try
+			{
+				galaxyNode = GameManager.LoadGameSave(this.GameInfo.GameSaveDescriptor).SelectSingleNode("//" + GalaxyGenerator.XmlRootName);
+			}
+			catch (Exception exception)
+			{
+				Diagnostics.LogError("[GameManager] CreateGame: cannot read the game save.", exception.ToString());
+				if (null != this.CreateGameCompleted)
+					this.CreateGameCompleted(this, new CreateGameCompletedEventArgs(null, exception, false));
+				return;
+			}
+
 			if (null != galaxyNode)
 				this.GameInfo.GalaxyGeneration = galaxyNode.OuterXml;
 		}
@@ -202,6 +216,7 @@ public class GameManager : _Manager, IService, IGameService, IGameManagementServ
 		catch (Exception exception)
 		{
 			Diagnostics.LogError("[GameManager] LoadGameAsync: cannot read the game save.", exception.ToString());
+			this.ReleaseGameObject();
 			yield break;
 		}
 
@@ -256,13 +271,18 @@ public class GameManager : _Manager, IService, IGameService, IGameManagementServ
 	}
 
 	/// <summary>
-	/// Writes the game info and the game, compressed, into a save descriptor; the descriptor is
-	/// written to the file unless the save stays in memory only.
+	/// Writes the game info and the game, compressed, into a save descriptor with the session; the
+	/// descriptor is written to the file unless the save stays in memory only, and is kept by the
+	/// game info when the save is kept in memory. An auto save is named in the given directory,
+	/// after the turn when incremental.
 	/// </summary>
 	public IEnumerator SaveGameAsync(string fileName, GameSaveOptions options, GameSaveDescriptor gameSaveDescriptor = null)
 	{
 		Diagnostics.Assert(null != this.Game, "[GameManager] SaveGameAsync: there is no game to save.");
 		yield return null;
+
+		if (GameSaveOptions.AutoSave == (options & GameSaveOptions.AutoSave))
+			fileName = System.IO.Path.Combine(fileName, "AutoSave" + ((GameSaveOptions.Incremental == (options & GameSaveOptions.Incremental)) ? " " + this.GameInfo.Turn : string.Empty));
 
 		MemoryStream stream = new MemoryStream();
 		XmlWriterSettings settings = new XmlWriterSettings {Indent = false};
@@ -279,6 +299,11 @@ public class GameManager : _Manager, IService, IGameService, IGameManagementServ
 		gameSaveDescriptor.Title = System.IO.Path.GetFileNameWithoutExtension(fileName);
 		gameSaveDescriptor.Version = Application.Version;
 		gameSaveDescriptor.Binary = StreamExtension.Compress(new MemoryStream(stream.ToArray()));
+		ISessionManagementService sessionManagementService = _Services.GetService<ISessionManagementService>();
+		if (null != sessionManagementService)
+			gameSaveDescriptor.Session = sessionManagementService.Session;
+		if (0 != (options & (GameSaveOptions.Memory | GameSaveOptions.MemoryOnly)))
+			this.GameInfo.LoadGameSaveDescriptor(gameSaveDescriptor);
 
 		if (GameSaveOptions.MemoryOnly != (options & GameSaveOptions.MemoryOnly))
 		{
@@ -347,6 +372,8 @@ public class GameManager : _Manager, IService, IGameService, IGameManagementServ
 		{
 			this.Game = new Game();
 			this.Game.Galaxy = result.Galaxy;
+			// One empire a player of the session; the launch makes those not allocated yet.
+			this.Game.Galaxy.Empires = new Empire[_Services.GetService<ISessionService>().Players.Count];
 			this.Game.FSM.StateBegun += this.Game_StateBegun;
 			this.Game.SteamStatisticsTracker = new SteamStatisticsTracker();
 			this.Game.AchievementManager = new AchievementManager();

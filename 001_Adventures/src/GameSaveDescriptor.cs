@@ -2,8 +2,8 @@ using System;
 using System.Xml.Serialization;
 
 /// <summary>
-/// What a save file says about itself (title, date, session mode, game version) and the
-/// compressed game it holds. The file is the XML serialization of this descriptor.
+/// What a save file says about itself (title, date, session mode, game version, the session's
+/// players) and the compressed game it holds. The file is the XML serialization of this descriptor.
 /// </summary>
 [Serializable, XmlRoot("GameSaveDescriptor")]
 public class GameSaveDescriptor
@@ -32,6 +32,11 @@ public class GameSaveDescriptor
 	public SessionMode SessionMode { get; set; }
 
 	public Version Version { get; set; }
+
+	/// <summary>
+	/// The session's players, read back by the lobby to fill the player slots.
+	/// </summary>
+	public Session Session { get; set; }
 
 	public byte[] Binary { get; set; }
 

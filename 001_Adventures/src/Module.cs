@@ -43,6 +43,20 @@ public class Module : BaseElement
 		}
 	}
 
+	[XmlAttribute("Category")]
+	public string XmlSerializableCategory
+	{
+		get
+		{
+			return (string)this.Category;
+		}
+
+		set
+		{
+			this.Category = value;
+		}
+	}
+
 	[XmlAttribute("Level")]
 	public int Level { get; set; }
 

@@ -14,6 +14,8 @@ public class Player : IDisposable
 
 	private readonly Dictionary<string, string> richPresence = new Dictionary<string, string>();
 
+	private PlayerController playerController;
+
 	#endregion
 
 	#region Constructors
@@ -81,7 +83,29 @@ public class Player : IDisposable
 		}
 	}
 
-	public PlayerController PlayerController { get; set; }
+	/// <summary>
+	/// A player is tagged "AI" while an AI player controller plays it.
+	/// </summary>
+	public PlayerController PlayerController
+	{
+		get
+		{
+			return this.playerController;
+		}
+
+		set
+		{
+			this.playerController = value;
+			if (value is AIPlayerController)
+			{
+				this.Tags.AddTag("AI");
+			}
+			else
+			{
+				this.Tags.RemoveTag("AI");
+			}
+		}
+	}
 
 	/// <summary>
 	/// Another name of PlayerController.

@@ -30,6 +30,8 @@ public class ShipDatabase : _Database
 		this._Datatables.AddDatatable<ModuleDatatable>(this.modules);
 
 		this.shipDesigns.DeserializeFromTargetRepository("ShipDesign");
+		foreach (ShipDesign shipDesign in this.shipDesigns.GetValues())
+			shipDesign.Load();
 		this._Datatables.AddDatatable<IDatatable<ShipDesign>>(this.shipDesigns);
 		this.shipLevels.DeserializeFromTargetRepository("ShipLevel");
 		this._Datatables.AddDatatable<IDatatable<ShipLevel>>(this.shipLevels);

@@ -287,7 +287,7 @@ public class StarSystem : SimulationObjectWrapper
 		int count = 0;
 		for (int index = 0; index < this.orbitingFleets.Count; index++)
 		{
-			if (this.orbitingFleets[index].Empire == this.Empire)
+			if (this.orbitingFleets[index].Empire == this.Empire && this.orbitingFleets[index].Ships != null)
 			{
 				count += this.orbitingFleets[index].Ships.Length;
 			}

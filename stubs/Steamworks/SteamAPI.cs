@@ -1,10 +1,11 @@
 // Stands in for the Steam client API entry point: once initialised it hands out the client's
-// interfaces for the one local user, and delivers the client side callbacks.
+// interfaces for the one local user (whose account id is the process id, so that each process of the
+// game is another user), and delivers the client side callbacks.
 namespace Steamworks
 {
 	public static class SteamAPI
 	{
-		private static readonly SteamUser user = new SteamUser(new SteamID(1U, SteamID.TypeIndividual));
+		private static readonly SteamUser user = new SteamUser(new SteamID((uint)System.Environment.ProcessId, SteamID.TypeIndividual));
 		private static readonly SteamFriends friends = new SteamFriends(user.SteamID);
 		private static readonly SteamApps apps = new SteamApps();
 		private static readonly SteamMatchMaking matchMaking = new SteamMatchMaking();
@@ -72,6 +73,7 @@ namespace Steamworks
 
 		public static void RunCallbacks()
 		{
+			Loopback.Pump();
 			SteamAPI_CallbackDelegate.Run(false);
 		}
 	}

@@ -1,5 +1,6 @@
 // Stands in for the Steam game server that this process hosts: it logs on at once, authenticates
-// the tickets its users hand it, and has its own P2P endpoint. Its listing details go nowhere.
+// the tickets its users hand it, and has its own P2P endpoint; it listens for the other processes'
+// Loopback links. Its listing details go nowhere.
 using System.Collections.Generic;
 
 namespace Steamworks
@@ -29,6 +30,11 @@ namespace Steamworks
 		public static bool Init(uint ip, ushort steamPort, ushort gamePort, ushort queryPort, EServerMode serverMode, string version)
 		{
 			Shutdown();
+			if (!Loopback.Listen())
+			{
+				return false;
+			}
+
 			SteamAPI.SteamGameServer = new SteamGameServer(gamePort, queryPort, serverMode);
 			return true;
 		}
@@ -39,11 +45,13 @@ namespace Steamworks
 			{
 				SteamAPI.SteamGameServer.Networking.Close();
 				SteamAPI.SteamGameServer = null;
+				Loopback.Stop();
 			}
 		}
 
 		public static void RunCallbacks()
 		{
+			Loopback.Pump();
 			SteamAPI_CallbackDelegate.Run(true);
 		}
 

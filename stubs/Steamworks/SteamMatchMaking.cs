@@ -1,7 +1,11 @@
-// Stands in for the Steam matchmaking interface: lobbies live in memory for this process, with their
-// data and game server; lobby creation, lobby lists and lobby data requests answer through callbacks.
+// Stands in for the Steam matchmaking interface: lobbies live in memory in the process that created
+// them, with their data and game server; another process asks that one over the Loopback link for a
+// lobby's data (and keeps a copy) and pings its game server. Lobby creation, lobby lists and lobby data
+// requests answer through callbacks.
 using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 
 namespace Steamworks
 {
@@ -109,11 +113,62 @@ namespace Steamworks
 			return lobby.GameServer.IsValid;
 		}
 
-		/// <summary>Raises LobbyDataUpdate for the lobby, successful when the lobby exists.</summary>
+		/// <summary>
+		/// Raises LobbyDataUpdate for the lobby, successful when the lobby exists here or in the process
+		/// asked (which answers later).
+		/// </summary>
 		public bool RequestLobbyData(SteamID steamIDLobby)
 		{
-			SteamAPI_CallbackDelegate.Post(new LobbyDataUpdate { m_ulSteamIDLobby = (ulong)steamIDLobby, m_bSuccess = (byte)(this.lobbies.ContainsKey((ulong)steamIDLobby) ? 1 : 0) }, false);
+			Lobby lobby;
+			if ((this.lobbies.TryGetValue((ulong)steamIDLobby, out lobby) && !lobby.Remote) || !Loopback.Send(Loopback.LobbyRequest, (ulong)SteamAPI.SteamUser.SteamID, (ulong)steamIDLobby, new byte[0]))
+			{
+				SteamAPI_CallbackDelegate.Post(new LobbyDataUpdate { m_ulSteamIDLobby = (ulong)steamIDLobby, m_bSuccess = (byte)(lobby != null && !lobby.Remote ? 1 : 0) }, false);
+			}
+
 			return true;
+		}
+
+		/// <summary>A lobby's game server and data, as another process asks for them; empty if there is no such lobby.</summary>
+		internal byte[] Describe(ulong steamIDLobby)
+		{
+			Lobby lobby;
+			if (!this.lobbies.TryGetValue(steamIDLobby, out lobby))
+			{
+				return new byte[0];
+			}
+
+			MemoryStream stream = new MemoryStream();
+			BinaryWriter writer = new BinaryWriter(stream);
+			writer.Write((int)lobby.Type);
+			writer.Write(lobby.IP);
+			writer.Write(lobby.Port);
+			writer.Write((ulong)lobby.GameServer);
+			writer.Write(lobby.Data.Count);
+			foreach (KeyValuePair<string, string> data in lobby.Data)
+			{
+				writer.Write(data.Key);
+				writer.Write(data.Value);
+			}
+
+			return stream.ToArray();
+		}
+
+		/// <summary>Keeps the copy of another process's lobby that Describe gave, and raises LobbyDataUpdate.</summary>
+		internal void Remember(ulong steamIDLobby, byte[] description)
+		{
+			if (description.Length != 0)
+			{
+				BinaryReader reader = new BinaryReader(new MemoryStream(description));
+				Lobby lobby = new Lobby { Remote = true, Type = (ELobbyType)reader.ReadInt32(), IP = reader.ReadUInt32(), Port = reader.ReadUInt16(), GameServer = new SteamID(reader.ReadUInt64()) };
+				for (int count = reader.ReadInt32(); count > 0; count--)
+				{
+					lobby.Data[reader.ReadString()] = reader.ReadString();
+				}
+
+				this.lobbies[steamIDLobby] = lobby;
+			}
+
+			SteamAPI_CallbackDelegate.Post(new LobbyDataUpdate { m_ulSteamIDLobby = steamIDLobby, m_bSuccess = (byte)(description.Length != 0 ? 1 : 0) }, false);
 		}
 
 		public void AddRequestLobbyListDistanceFilter(ELobbyDistanceFilter filter)
@@ -149,7 +204,10 @@ namespace Steamworks
 			public string m_szServerName;
 		}
 
-		/// <summary>Pings a game server by address; only the game server hosted in this process answers.</summary>
+		/// <summary>
+		/// Pings a game server by address and query port: the one hosted in this process, else (at 127.0.0.1
+		/// only) the one the Loopback link reaches, which answers within a few seconds or not at all.
+		/// </summary>
 		public class PingResponse
 		{
 			public PingResponse()
@@ -165,9 +223,23 @@ namespace Steamworks
 				if (gameServer != null && gameServer.QueryPort == port)
 				{
 					this.SteamIDRemote = gameServer.SteamID;
+					yield break;
 				}
 
-				yield break;
+				Loopback.PingAnswer = null;
+				if (ip != SteamNetworking.LocalIP || !Loopback.Send(Loopback.PingRequest, (ulong)SteamAPI.SteamUser.SteamID, 0, System.BitConverter.GetBytes(port)))
+				{
+					yield break;
+				}
+
+				Stopwatch clock = Stopwatch.StartNew();
+				while (Loopback.PingAnswer == null && clock.Elapsed.TotalSeconds < 5)
+				{
+					yield return null;
+					Loopback.Pump();
+				}
+
+				this.SteamIDRemote = new SteamID(Loopback.PingAnswer ?? 0UL);
 			}
 		}
 
@@ -180,6 +252,7 @@ namespace Steamworks
 
 		private class Lobby
 		{
+			public bool Remote;
 			public ELobbyType Type;
 			public uint IP;
 			public ushort Port;

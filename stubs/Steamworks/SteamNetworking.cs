@@ -1,6 +1,6 @@
 // Stands in for the Steam P2P networking interface. Each endpoint belongs to one SteamID (the local
 // user, or the game server this process hosts); a packet sent to a SteamID reaches that endpoint's
-// queue in this process, and a packet to a SteamID not in this process is not sent.
+// queue in this process, or goes over the Loopback link to the process that holds it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -40,21 +40,28 @@ namespace Steamworks
 
 		public bool SendP2PPacket(ulong steamIDRemote, IntPtr data, uint length, EP2PSend sendType, int channel)
 		{
+			byte[] bytes = new byte[length];
+			Marshal.Copy(data, bytes, 0, (int)length);
 			SteamNetworking remote;
 			if (!endpoints.TryGetValue(steamIDRemote, out remote))
 			{
-				return false;
+				if (!Loopback.Send(Loopback.Packet, (ulong)this.owner, steamIDRemote, bytes))
+				{
+					return false;
+				}
+			}
+			else
+			{
+				remote.Receive((ulong)this.owner, bytes);
 			}
 
-			byte[] bytes = new byte[length];
-			Marshal.Copy(data, bytes, 0, (int)length);
 			this.sessions.Add(steamIDRemote);
-			remote.Receive((ulong)this.owner, bytes);
 			return true;
 		}
 
 		public bool IsP2PPacketAvailable(ref uint length, int channel)
 		{
+			Loopback.Pump();
 			if (this.packets.Count == 0)
 			{
 				return false;
@@ -92,14 +99,36 @@ namespace Steamworks
 		public bool GetP2PSessionState(ulong steamIDRemote, ref P2PSessionState state)
 		{
 			SteamNetworking remote;
-			if (!endpoints.TryGetValue(steamIDRemote, out remote))
+			if (!endpoints.TryGetValue(steamIDRemote, out remote) && !this.sessions.Contains(steamIDRemote))
 			{
 				return false;
 			}
 
 			state.m_nRemoteIP = LocalIP;
-			state.m_nRemotePort = remote.GamePort;
+			state.m_nRemotePort = remote != null ? remote.GamePort : Loopback.Port;
 			return true;
+		}
+
+		/// <summary>A packet from another process reaches the endpoint it is addressed to, if this process holds it.</summary>
+		internal static void Deliver(ulong steamIDRemote, ulong steamIDTarget, byte[] bytes)
+		{
+			SteamNetworking target;
+			if (endpoints.TryGetValue(steamIDTarget, out target))
+			{
+				target.Receive(steamIDRemote, bytes);
+			}
+		}
+
+		/// <summary>The link to another process is lost: every endpoint in session with that SteamID is told.</summary>
+		internal static void Lost(ulong steamIDRemote)
+		{
+			foreach (SteamNetworking endpoint in endpoints.Values)
+			{
+				if (endpoint.sessions.Remove(steamIDRemote))
+				{
+					SteamAPI_CallbackDelegate.Post(new P2PSessionConnectFail { m_steamIDRemote = steamIDRemote, m_eP2PSessionError = 1 }, endpoint.server);
+				}
+			}
 		}
 
 		internal void Close()

@@ -41,10 +41,13 @@ namespace Steamworks
 		{
 		}
 
-		/// <summary>A ticket is valid while one issued for that user and not cancelled is held.</summary>
+		/// <summary>
+		/// A ticket is valid when it names the user presenting it; the local user's must also be held (not
+		/// cancelled), another process's user's tickets are held there.
+		/// </summary>
 		internal static bool IsTicketValid(byte[] ticket, uint length, ulong steamID)
 		{
-			return length >= 8 && BitConverter.ToUInt64(ticket, 0) == steamID && tickets.ContainsValue(steamID);
+			return length >= 8 && BitConverter.ToUInt64(ticket, 0) == steamID && (tickets.ContainsValue(steamID) || steamID != (ulong)SteamAPI.SteamUser.SteamID);
 		}
 	}
 }

@@ -31,6 +31,10 @@ namespace UnityEngine
 
 		public static bool QuitRequested { get; private set; }
 
+		// A quit asked for during a frame takes effect once the frame is over, as in the engine.
+		private static bool inFrame;
+		private static bool quitPending;
+
 		public static int Frame { get { return Time.frameCount; } }
 
 		#region running
@@ -56,6 +60,7 @@ namespace UnityEngine
 				Time.time += Time.deltaTime;
 				Time.unscaledTime += FrameDuration;
 			}
+			inFrame = true;
 			LoadQueuedLevels();
 			foreach (MonoBehaviour behaviour in behaviours.ToArray())
 			{
@@ -79,6 +84,11 @@ namespace UnityEngine
 			PumpCoroutines(true);
 			ProcessDestroyQueue();
 			Time.frameCount++;
+			inFrame = false;
+			if (quitPending)
+			{
+				RequestQuit();
+			}
 		}
 
 		private static void CallAll(string message)
@@ -95,6 +105,11 @@ namespace UnityEngine
 		public static void RequestQuit()
 		{
 			if (QuitRequested)
+			{
+				return;
+			}
+			quitPending = inFrame;
+			if (inFrame)
 			{
 				return;
 			}
@@ -126,6 +141,7 @@ namespace UnityEngine
 			invokes.Clear();
 			levelQueue.Clear();
 			QuitRequested = false;
+			quitPending = false;
 			Time.Reset();
 			Application.ResetState();
 			PlayerPrefs.DeleteAll();
