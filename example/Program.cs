@@ -1,9 +1,10 @@
 // The host of the program, in place of the engine's player: it registers the placeholder scenes
 // that the game loads by name, creates the object holding the Bootstrapper, and runs the player
-// loop until the application quits or Ctrl+C closes the console. The command line reaches the game
+// loop until the application quits or is closed (Ctrl+C, SIGTERM). The command line reaches the game
 // unchanged (+dlc, +mod, +connect, +connect_lobby). Run from the folder that holds Public/.
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using UnityEngine;
 
 public static class Program
@@ -12,11 +13,15 @@ public static class Program
 	{
 		Program.Setup(Environment.CurrentDirectory);
 		new GameObject("Bootstrapper").AddComponent<Bootstrapper>();
-		// Ctrl+C closes the console as closing the window would: the application quits.
+		// Ctrl+C or a request to terminate closes the program as closing its window would: it quits.
 		bool closed = false;
-		Console.CancelKeyPress += delegate(object sender, ConsoleCancelEventArgs e) { e.Cancel = true; closed = true; };
-		PlayerLoop.Run(() => closed);
-		UnityEngine.Application.Quit();
+		Action<PosixSignalContext> close = delegate(PosixSignalContext context) { context.Cancel = true; closed = true; };
+		using (PosixSignalRegistration.Create(PosixSignal.SIGINT, close))
+		using (PosixSignalRegistration.Create(PosixSignal.SIGTERM, close))
+		{
+			PlayerLoop.Run(() => closed);
+			UnityEngine.Application.Quit();
+		}
 		return 0;
 	}
 

@@ -524,6 +524,7 @@ public class ApplicationState_Lobby : ApplicationState {
             foreach (object parameter in parameters) {
                 if (parameter is GameSaveDescriptor) {
                     GameSaveDescriptor = parameter as GameSaveDescriptor;
+                    _Services.GetService<IGameManagementService>().ReleaseGame(GameSaveDescriptor);
                     if (File.Exists(GameSaveDescriptor.FileName)) {
                         Stream stream = new FileStream(GameSaveDescriptor.FileName, FileMode.Open, FileAccess.Read, FileShare.Read);
 

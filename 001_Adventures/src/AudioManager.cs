@@ -1124,10 +1124,38 @@ public class AudioManager : _Manager, IService, IAudioOptionsService, IMusicOpti
 	protected override System.Collections.IEnumerator BindServices()
 	{
 		yield return StartCoroutine(BindService<IModificationService>(service => ModificationService = service));
+		//TMP StartFmodSystems();
 		yield return StartCoroutine(BindMusicServices());
 		yield return StartCoroutine(BindSoundServices());
 		_Services.AddService<IAudioOptionsService>(this);
 		base.BindServices();
+	}
+
+	/// <summary>
+	/// Starts the audio device unless the preferences or the registry turn audio off: the event and
+	/// music systems, and the categories that the scene names; the saved master options apply.
+	/// </summary>
+	private void StartFmodSystems()
+	{
+		if (!AudioPreferences.ActivateAudioManager || !ModificationService.Registry.GetValue<bool>(RE_Enabled, true))
+		{
+			return;
+		}
+
+		fmodSystem = new FMOD.System();
+		fmodEventSystem = new EventSystem();
+		fmodMusicSystem = new MusicSystem();
+		fmodEventMasterCategory = GetCategory(MasterCategoryName);
+		fmodEventMusicCategory = GetCategory(MusicCategoryName);
+		fmodEventSoundCategory = GetCategory(SoundCategoryName);
+		fmodEventGuiSoundCategory = GetCategory(GuiSoundCategoryName);
+		fmodEventAmbianceCategory = GetCategory(AmbianceCategoryName);
+		FmodProfilingEnabled = AudioPreferences.ActivateFModProfilingSystem;
+		FmodSystemsInitialized = true;
+		Diagnostics.Log("[AudioManager] StartFmodSystems: the audio device is started.");
+
+		MasterMute = ModificationService.Registry.GetValue<bool>(RE_MasterMute, false);
+		MasterVolume = ModificationService.Registry.GetValue<float>(RE_MasterVolume, 1.0f);
 	}
 	#endregion
 

@@ -42,7 +42,12 @@ public class Bootstrapper : MonoBehaviour
 		Bootstrapper.AddChild<TimeManager>(application);
 		Bootstrapper.AddChild<ApplicationService>(application);
 		Bootstrapper.AddChild<AssetManager>(application).LevelNames = new string[0];
-		Bootstrapper.AddChild<AudioManager>(application);
+		AudioManager audioManager = Bootstrapper.AddChild<AudioManager>(application);
+		audioManager.MasterCategoryName = "master";
+		audioManager.MusicCategoryName = "music";
+		audioManager.SoundCategoryName = "sfx";
+		audioManager.GuiSoundCategoryName = "gui";
+		audioManager.AmbianceCategoryName = "ambiance";
 		CameraManager cameraManager = Bootstrapper.AddChild<CameraManager>(application);
 		cameraManager.camera = Bootstrapper.AddChild<Camera>(cameraManager.gameObject);
 		Bootstrapper.AddChild<CursorManager>(application);
@@ -72,10 +77,9 @@ public class Bootstrapper : MonoBehaviour
 		Bootstrapper.AddView<EmpireManagementView>(viewManager);
 		DiplomacyView diplomacyView = Bootstrapper.AddView<DiplomacyView>(viewManager);
 		diplomacyView.gameObject.AddComponent<DiplomacyViewController>();
-		// The diplomacy view builds its rings and pedestals from these when a game loads.
+		// The diplomacy view builds its rings and pedestals from these prefabs when a game loads.
 		GameObject blank = new GameObject("Blank");
 		blank.SetActive(false);
-		blank.transform.parent = diplomacyView.transform;
 		diplomacyView.Sky = diplomacyView.Socle = diplomacyView.PointSphere = blank;
 		diplomacyView.Shape = new Texture2D(1, 1);
 		diplomacyView.CircleHeightCurve = diplomacyView.CircleStretchingCurve = new AnimationCurve();

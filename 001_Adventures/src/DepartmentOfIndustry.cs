@@ -576,6 +576,7 @@ public class DepartmentOfIndustry : Agency, System.Xml.Serialization.IXmlSeriali
                     else
                     {
                         construction.Locked = false;
+                        this.Empire.DepartmentOfTheTreasury.PendingMoneyTransfer += cost;
                         Diagnostics.LogWarning(string.Format("[DepartmentOfIndustry] Not enough dust to buy out {0} (bankAccount={1}, cost={2}).", construction.ConstructibleElement.Name, this.Empire.DepartmentOfTheTreasury.BankAccount, cost));
                     }
                 }

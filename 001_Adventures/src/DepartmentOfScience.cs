@@ -658,14 +658,14 @@ public class DepartmentOfScience : Agency, IXmlSerializable
         {
             writer.WriteElementString("Technology", technology.Name);
         }
-        writer.WriteEndElement();
+        writer.WriteFullEndElement();
         writer.WriteStartElement("Elements");
         writer.WriteAttributeString("Count", this.unlockedElements.Count.ToString());
         foreach (StaticString element in this.unlockedElements)
         {
             writer.WriteElementString("Element", element);
         }
-        writer.WriteEndElement();
+        writer.WriteFullEndElement();
         writer.WriteEndElement();
     }
 

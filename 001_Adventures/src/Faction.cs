@@ -96,7 +96,7 @@ public class Faction : IDatatableElement, ICloneable
 	}
 
 	[XmlIgnore]
-	public string[] Traits { get; set; }
+	public string[] Traits { get; set; } = new string[0];
 
 	/// <summary>
 	/// The trait names, comma-separated.

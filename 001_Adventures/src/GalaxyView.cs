@@ -220,6 +220,13 @@ public class GalaxyView : _View
     {
         base.UnloadGame();
 
+        // A game that the view was never shown with was never loaded into it.
+        if (this.lateLoadGame)
+        {
+            this.lateLoadGame = false;
+            return;
+        }
+
         _GameObject.Destroy(this.starSystemsLayerGameObject);
         this.starSystemsLayerGameObject = null;
 

@@ -236,15 +236,7 @@ public class GameManager : _Manager, IService, IGameService, IGameManagementServ
 
 		try
 		{
-			XmlNode gameInfoNode = document.SelectSingleNode(GameInfo.XPath);
-			if (null != gameInfoNode)
-			{
-				using (XmlReader reader = new XmlNodeReader(gameInfoNode))
-				{
-					reader.MoveToContent();
-					this.GameInfo.ReadXml(reader);
-				}
-			}
+			this.ReadGameInfo(document);
 
 			XmlNode gameNode = document.SelectSingleNode(Game.XPath);
 			if (null != gameNode)
@@ -263,11 +255,26 @@ public class GameManager : _Manager, IService, IGameService, IGameManagementServ
 		}
 	}
 
+	/// <summary>
+	/// Bound to a save, the renewed game info is the one the save holds (galaxy configuration and
+	/// generation, settings, turn), so that the lobby opens the seats and the galaxy is made again.
+	/// </summary>
 	public void ReleaseGame(GameSaveDescriptor gameSaveDescriptor = null)
 	{
 		this.ReleaseGameObject();
 		this.values.Clear();
 		this.GameInfo = (null != gameSaveDescriptor) ? new GameInfo(gameSaveDescriptor) : new GameInfo();
+		if (null != gameSaveDescriptor && null != gameSaveDescriptor.Binary)
+		{
+			try
+			{
+				this.ReadGameInfo(GameManager.LoadGameSave(gameSaveDescriptor));
+			}
+			catch (Exception exception)
+			{
+				Diagnostics.LogError("[GameManager] ReleaseGame: cannot read the game save.", exception.ToString());
+			}
+		}
 	}
 
 	/// <summary>
@@ -421,6 +428,19 @@ public class GameManager : _Manager, IService, IGameService, IGameManagementServ
 		using (MemoryStream stream = new MemoryStream(StreamExtension.Uncompress(new MemoryStream(gameSaveDescriptor.Binary))))
 			document.Load(stream);
 		return document;
+	}
+
+	private void ReadGameInfo(XmlDocument document)
+	{
+		XmlNode gameInfoNode = document.SelectSingleNode(GameInfo.XPath);
+		if (null != gameInfoNode)
+		{
+			using (XmlReader reader = new XmlNodeReader(gameInfoNode))
+			{
+				reader.MoveToContent();
+				this.GameInfo.ReadXml(reader);
+			}
+		}
 	}
 
 	private void ReleaseGameObject()

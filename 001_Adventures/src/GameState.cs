@@ -113,7 +113,7 @@ public abstract class GameState : State
 		public const short EndTurn = 3;
 		public const short JoinSession = 6;
 		public const short StartSession = 7;
-		public const short RestartSession = 8;
+		public const short RestartSession = 5;
 	}
 
 	#endregion

@@ -831,6 +831,95 @@ public class StarSystem : SimulationObjectWrapper
 
 	#region Serialization
 
+	/// <summary>
+	/// What the owner's interior saves of the system: its state, simulation, planets and
+	/// improvements.
+	/// </summary>
+	public override void WriteOuterXml(XmlWriter writer, string elementName = null)
+	{
+		writer.WriteStartElement(string.IsNullOrEmpty(elementName) ? "System" : elementName);
+		writer.WriteAttributeString("Index", this.Index.ToString());
+		writer.WriteAttributeString("State", this.SystemState.ToString());
+		writer.WriteAttributeString("TurnBeforeColony", this.TurnBeforeColony.ToString());
+		writer.WriteAttributeString("Growth", XmlConvert.ToString(this.CurrentGrowth));
+		writer.WriteAttributeString("GoldenAge", this.GoldenAgeRemainingTurns.ToString());
+		writer.WriteAttributeString("MainPlanet", (this.MainPlanet != null) ? this.MainPlanet.Index.ToString() : "-1");
+		if (!string.IsNullOrEmpty(this.localizedName))
+		{
+			writer.WriteAttributeString("Name", this.localizedName);
+		}
+
+		this.WriteXml(writer);
+		foreach (Planet planet in this.Planets)
+		{
+			writer.WriteStartElement("Planet");
+			writer.WriteAttributeString("Index", planet.Index.ToString());
+			writer.WriteAttributeString("Colonized", XmlConvert.ToString(planet.IsColonized));
+			writer.WriteAttributeString("Exploitation", planet.ExploitationType ?? string.Empty);
+			planet.WriteXml(writer);
+			writer.WriteEndElement();
+		}
+
+		foreach (SimulationObject improvement in this.improvements)
+		{
+			writer.WriteStartElement("Improvement");
+			writer.WriteAttributeString("Name", improvement.Name);
+			writer.WriteEndElement();
+		}
+
+		writer.WriteEndElement();
+	}
+
+	/// <summary>
+	/// Reads what WriteOuterXml writes, once the interior has bound the system to its owner.
+	/// </summary>
+	public override void ReadXml(XmlReader reader)
+	{
+		reader.MoveToContent();
+		this.SystemState = (StarSystem.State)Enum.Parse(typeof(StarSystem.State), reader.GetAttribute("State"));
+		this.TurnBeforeColony = XmlConvert.ToInt32(reader.GetAttribute("TurnBeforeColony"));
+		this.CurrentGrowth = XmlConvert.ToSingle(reader.GetAttribute("Growth"));
+		this.GoldenAgeRemainingTurns = XmlConvert.ToInt32(reader.GetAttribute("GoldenAge"));
+		int mainPlanet = XmlConvert.ToInt32(reader.GetAttribute("MainPlanet"));
+		this.MainPlanet = (mainPlanet >= 0) ? this.Planets[mainPlanet] : null;
+		this.localizedName = reader.GetAttribute("Name");
+		reader.ReadStartElement("System");
+		reader.MoveToContent();
+		while (reader.NodeType == XmlNodeType.Element)
+		{
+			switch (reader.Name)
+			{
+				case "Simulation":
+					base.ReadXml(reader);
+					break;
+				case "Planet":
+					Planet planet = this.Planets[XmlConvert.ToInt32(reader.GetAttribute("Index"))];
+					planet.IsColonized = XmlConvert.ToBoolean(reader.GetAttribute("Colonized"));
+					planet.ExploitationType = reader.GetAttribute("Exploitation");
+					reader.ReadStartElement("Planet");
+					planet.ReadXml(reader);
+					reader.ReadEndElement();
+					break;
+				case "Improvement":
+					ConstructibleElement improvement = this.Empire.DepartmentOfIndustry.ResolveConstructibleElementByName(reader.GetAttribute("Name"));
+					if (improvement != null)
+					{
+						this.AddImprovement(improvement);
+					}
+
+					reader.Skip();
+					break;
+				default:
+					reader.Skip();
+					break;
+			}
+
+			reader.MoveToContent();
+		}
+
+		reader.ReadEndElement();
+	}
+
 	public virtual void WriteGameInfoXml(XmlWriter writer)
 	{
 		writer.WriteStartElement("System");
@@ -961,7 +1050,6 @@ public class StarSystem : SimulationObjectWrapper
 		this.Empire = null;
 		this.Invader = null;
 		this.Hero = null;
-		this.SystemAI = null;
 		base.Dispose(disposing);
 	}
 

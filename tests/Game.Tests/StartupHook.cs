@@ -7,7 +7,7 @@ using UnityEngine;
 /// The client player's hands in the multiplayer test. The test starts the example with DOTNET_STARTUP_HOOKS
 /// naming this assembly, so that before the program's start this object joins the player loop. Each line
 /// the test writes to the process's input is what a screen's handler does (ready: the ready button, endturn:
-/// the end turn button, chat text: the chat field), done on the game's thread; and it reports on its output
+/// the end turn button, chat text: the chat field), done on the game's thread, and the program quits when the input closes; and it reports on its output
 /// the application state, the turn and the galaxy when they change, and the chat lines it receives.
 /// </summary>
 internal class StartupHook : MonoBehaviour
@@ -25,6 +25,8 @@ internal class StartupHook : MonoBehaviour
 			{
 				commands.Enqueue(line);
 			}
+
+			commands.Enqueue("quit");
 		});
 		reader.IsBackground = true;
 		reader.Start();
@@ -34,6 +36,11 @@ internal class StartupHook : MonoBehaviour
 	{
 		if (!global::Application.IsApplicationInitialized || global::Application.Instance.FSM == null || global::Application.Instance.FSM.CurrentState == null)
 		{
+			if (commands.Contains("quit"))
+			{
+				UnityEngine.Application.Quit();
+			}
+
 			return;
 		}
 
@@ -68,7 +75,11 @@ internal class StartupHook : MonoBehaviour
 		string command;
 		while (commands.TryDequeue(out command))
 		{
-			if (command == "ready")
+			if (command == "quit")
+			{
+				UnityEngine.Application.Quit();
+			}
+			else if (command == "ready")
 			{
 				this.session.SetReadyMode(true);
 			}
