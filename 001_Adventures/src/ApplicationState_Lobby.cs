@@ -1213,11 +1213,11 @@ public class ApplicationState_Lobby : ApplicationState {
                 }
             }
 
-            // The host creates the game once every slot holds a player and every player is ready.
-            if (this.SessionManagementService.Session.Hosting && state == State.Connected
+            // The host creates the game once every slot holds a player and every player is ready; a guest downloads it.
+            if ((this.SessionManagementService.Session.Hosting ? state == State.Connected : this.SessionManagementService.Session.Opened)
                 && this.SessionManagementService.Session.Players.Count == this.SessionManagementService.Session.PlayerSlots.Count
                 && this.SessionManagementService.Session.Players.All(player => player.Ready)) {
-                Application.Instance.FSM.PostStateChange(ApplicationState_CreateGame.Name);
+                Application.Instance.FSM.PostStateChange(this.SessionManagementService.Session.Hosting ? ApplicationState_CreateGame.Name : ApplicationState_DownloadGame.Name);
                 yield break;
             }
 

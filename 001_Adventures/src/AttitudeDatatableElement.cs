@@ -24,7 +24,7 @@ public class AttitudeDatatableElement : IDatatableElement
 	public string XmlSerializableName
 	{
 		get { return this.Name; }
-		private set { this.Name = value; }
+		set { this.Name = value; }
 	}
 
 	/// <summary>

@@ -53,7 +53,7 @@ public class AttitudeModifierDatatableElement : IDatatableElement
 	public string XmlSerializableName
 	{
 		get { return this.Name; }
-		private set { this.Name = value; }
+		set { this.Name = value; }
 	}
 
 	/// <summary>

@@ -1124,7 +1124,7 @@ public class AudioManager : _Manager, IService, IAudioOptionsService, IMusicOpti
 	protected override System.Collections.IEnumerator BindServices()
 	{
 		yield return StartCoroutine(BindService<IModificationService>(service => ModificationService = service));
-		//TMP StartFmodSystems();
+		StartFmodSystems();
 		yield return StartCoroutine(BindMusicServices());
 		yield return StartCoroutine(BindSoundServices());
 		_Services.AddService<IAudioOptionsService>(this);

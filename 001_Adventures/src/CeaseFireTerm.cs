@@ -10,15 +10,15 @@ public class CeaseFireTerm : DiplomaticStatusTerm
 {
     [XmlAttribute("TemporaryPeaceStatusDuring")]
     public int TemporaryPeaceStatusDuring
-    { get; private set; }
+    { get; set; }
 
     [XmlAttribute("InvasionScoreCoef")]
     public float InvasionScoreCoef
-    { get; private set; }
+    { get; set; }
 
     [XmlAttribute("InvasionScoreOffset")]
     public float InvasionScoreOffset
-    { get; private set; }
+    { get; set; }
 
     public CeaseFireTerm()
     {

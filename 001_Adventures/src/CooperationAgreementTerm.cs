@@ -9,7 +9,7 @@ public class CooperationAgreementTerm : Term
 {
     [XmlElement("CoopAgreementEffect")]
     public CoopAgreementEffect[] CoopAgreementEffects
-    { get; private set; }
+    { get; set; }
 
     public class CoopAgreementEffect
     {

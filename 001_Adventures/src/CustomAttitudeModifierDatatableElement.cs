@@ -13,18 +13,18 @@ public class CustomAttitudeModifierDatatableElement : AttitudeModifierDatatableE
     {
     }
     [XmlElement("ModifierStep")]
-    public CustomAttitudeModifierDatatableElement.ModifierStep[] ModifierSteps { get; private set; }
+    public CustomAttitudeModifierDatatableElement.ModifierStep[] ModifierSteps { get; set; }
     public class ModifierStep
     {
         public ModifierStep()
         {
         }
         [XmlAttribute("StartValue")]
-        public float StartValue { get; private set; }
+        public float StartValue { get; set; }
         [XmlAttribute("EndValue")]
-        public float EndValue { get; private set; }
+        public float EndValue { get; set; }
         [XmlAttribute("MinDuration")]
-        public float MinDuration { get; private set; }
+        public float MinDuration { get; set; }
         /// <summary>
         /// Per-turn change needed to cover a step in MinDuration turns; negative duration gives 0,
         /// zero gives an instant jump. Example: 10 to 4 over 3 gives -2.

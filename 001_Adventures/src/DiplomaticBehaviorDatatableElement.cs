@@ -28,14 +28,14 @@ public class DiplomaticBehaviorDatatableElement : IDatatableElement
     public string XmlSerializableName
     {
         get { return this.Name; }
-        private set { this.Name = value; }
+        set { this.Name = value; }
     }
 
     [XmlAttribute("Term")]
     public string XmlSerializableTerm
     {
         get { return this.Term; }
-        private set { this.Term = value; }
+        set { this.Term = value; }
     }
 
     [XmlIgnore]
@@ -47,7 +47,7 @@ public class DiplomaticBehaviorDatatableElement : IDatatableElement
         get { return Action.ToString(); }
         // Any action name that does not parse falls back to None, and None is ignored by both
         // switches of the minister.
-        private set
+        set
         {
             try
             {

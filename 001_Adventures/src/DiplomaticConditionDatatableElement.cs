@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using Cyrotor;
 
 [Serializable]
-[XmlTypeAttribute("DiplomaticBehavior")]
+[XmlTypeAttribute("DiplomaticCondition")]
 [XmlRootAttribute("DiplomaticBehavior")]
 public class DiplomaticConditionDatatableElement : IDatatableElement
 {
@@ -19,11 +19,11 @@ public class DiplomaticConditionDatatableElement : IDatatableElement
     public string XmlSerializableName
     {
         get { return this.Name; }
-        private set { this.Name = value; }
+        set { this.Name = value; }
     }
 
     [XmlAttribute("Value")]
-    public string Value { get; private set; }
+    public string Value { get; set; }
 
     /// <summary>
     /// The range is written as "min;max" with exactly two parts and min below max. For example,
@@ -33,7 +33,7 @@ public class DiplomaticConditionDatatableElement : IDatatableElement
     public string RangeValues
     {
         get { return LimitMin + ";" + LimitMax;}
-        private set {
+        set {
             var values = value.Split(new char[] { ';' });
             Diagnostics.Assert(values.Length == 2);
             // float.Parse uses the current culture and throws on text it cannot read.

@@ -14,11 +14,11 @@ public class SimpleAttitudeModifierDatatableElement : AttitudeModifierDatatableE
     {
     }
     [XmlAttribute("Value")]
-    public float Value { get; private set; }
+    public float Value { get; set; }
     [XmlAttribute("ValueWeightingCoef")]
-    public float ValueWeightingCoef { get; private set; }
+    public float ValueWeightingCoef { get; set; }
     [XmlAttribute("Trend")]
-    public float Trend { get; private set; }
+    public float Trend { get; set; }
     [XmlAttribute("TrendWeightingCoef")]
-    public float TrendWeightingCoef { get; private set; }
+    public float TrendWeightingCoef { get; set; }
 }

@@ -48,13 +48,13 @@ public class StarSystemTerm : Term
     }
 
     [XmlAttribute]
-    public float FIDSFactor { get; private set; }
+    public float FIDSFactor { get; set; }
 
     [XmlAttribute]
-    public float MoonsFactor { get; private set; }
+    public float MoonsFactor { get; set; }
 
     [XmlAttribute]
-    public float ResourcesFactor { get; private set; }
+    public float ResourcesFactor { get; set; }
 
     /// <summary>
     /// Not marked XmlAttribute; it round-trips only through Encode and Decode as a plain integer

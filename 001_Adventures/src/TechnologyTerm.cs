@@ -54,7 +54,7 @@ public class TechnologyTerm : Term
     }
 
     [XmlAttribute]
-    public float PercentPriceFactor { get; private set; }
+    public float PercentPriceFactor { get; set; }
 
     #endregion
 

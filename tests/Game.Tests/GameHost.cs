@@ -42,6 +42,8 @@ public static class GameHost
 		string home = Path.Combine(Path.GetTempPath(), "adventures-tests-" + Environment.ProcessId);
 		Directory.CreateDirectory(home);
 		Environment.SetEnvironmentVariable("HOME", home);
+		// The program runs from the folder that holds Public/, as the example does.
+		Environment.CurrentDirectory = GameHost.Root;
 		Program.Setup(GameHost.Root);
 		new GameObject("Bootstrapper").AddComponent<Bootstrapper>();
 		GameHost.RunUntil(() => global::Application.Instance != null && global::Application.Instance.FSM.CurrentState != null && global::Application.Instance.FSM.CurrentState.Name == ApplicationState_OutGame.Name);
@@ -56,7 +58,15 @@ public static class GameHost
 	{
 		GameHost.SetUpNewGame(empires, empires, seed).SetReadyMode(true);
 		IGameService gameService = _Services.GetService<IGameService>();
+		// The galaxy is generated on a worker thread: the frames wait for it in real time.
+		GameHost.RunUntil(() => null != gameService.Game || GameHost.Sleep(), 5000);
 		GameHost.RunUntil(() => null != gameService.Game && gameService.Game.FSM.CurrentState is GameState_Main, 5000);
+	}
+
+	private static bool Sleep()
+	{
+		System.Threading.Thread.Sleep(1);
+		return false;
 	}
 
 	/// <summary>

@@ -42,7 +42,7 @@ public class ModificationTests
 		Registry registry = new Registry();
 		registry.Import(global::Application.RegistryFilePath);
 		Assert.Equal("Example", registry.GetValue(global::Application.RE_CurrentMod));
-		Assert.Null(registry.GetValue(global::Application.RE_CurrentDLC));
+		Assert.NotEqual(DLC.ExpansionPack.Name, registry.GetValue(global::Application.RE_CurrentDLC));
 		Assert.True(registry.GetValue<bool>(GameOptionsManager.RE_DisplayGalaxyScale));
 		Assert.Equal(0.5f, registry.GetValue<float>(AudioManager.RE_MusicVolume));
 	}

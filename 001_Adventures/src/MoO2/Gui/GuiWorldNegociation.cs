@@ -5,7 +5,6 @@ using System.Collections.Generic;
 
 using UnityEngine;
 
-namespace MoO2.Gui {
 
     /// <summary>
     /// Alliance invitation, allowed only when the instigator is already in an alliance.
@@ -122,7 +121,7 @@ namespace MoO2.Gui {
         [System.Xml.Serialization.XmlAttribute]
         public float StrategicResourceBasePrice {
             get;
-            private set;
+            set;
         }
 
         /// <summary>
@@ -143,7 +142,7 @@ namespace MoO2.Gui {
                 }
                 return result;
             }
-            private set {
+            set {
                 // An entry that fails to parse becomes 0. An empty string yields a single 0 entry.
                 string[] strategicResourcePrices = value.Split(new char[] { ';' });
                 Diagnostics.Assert(strategicResourcePrices.Length > 0);
@@ -170,7 +169,7 @@ namespace MoO2.Gui {
                 }
                 return result;
             }
-            private set {
+            set {
                 string[] strategicResourcePrices = value.Split(new char[] { ';' });
                 Diagnostics.Assert(strategicResourcePrices.Length > 0);
                 strategicResourcePricesCoefAlt = new float[strategicResourcePrices.Length];
@@ -196,7 +195,7 @@ namespace MoO2.Gui {
                 }
                 return result;
             }
-            private set {
+            set {
                 string[] luxuryResourcePrices = value.Split(new char[] { ';' });
                 Diagnostics.Assert(luxuryResourcePrices.Length > 0);
                 luxuryResourcePricesCoef = new float[luxuryResourcePrices.Length];
@@ -211,19 +210,19 @@ namespace MoO2.Gui {
         [System.Xml.Serialization.XmlAttribute]
         public float LuxuryBasePrice {
             get;
-            private set;
+            set;
         }
 
         [System.Xml.Serialization.XmlAttribute]
         public float LuxuryFactor{
             get;
-            private set;
+            set;
         }
 
         [System.Xml.Serialization.XmlAttribute]
         public float StrategicResourceFactor {
             get;
-            private set;
+            set;
         }
 
         /// <summary>
@@ -540,13 +539,13 @@ namespace MoO2.Gui {
         [System.Xml.Serialization.XmlAttribute("DustPerTurnPriceFactor")]
         public float DustPerTurnPriceFactor {
             get;
-            private set;
+            set;
         }
 
         [System.Xml.Serialization.XmlAttribute("EconomyPowerMinValue")]
         public float EconomyPowerMinValue {
             get;
-            private set;
+            set;
         }
 
         /// <summary>
@@ -783,4 +782,3 @@ namespace MoO2.Gui {
             }
         }
     }
-}

@@ -4,7 +4,6 @@ using System.Linq;
 
 using UnityEngine;
 
-namespace MoO2.Gui {
     /// <summary>
     /// Treaty term that both empires grant each other. Only one open-borders treaty may exist
     /// between a pair of empires.
@@ -124,4 +123,3 @@ namespace MoO2.Gui {
     }
 
 
-}

@@ -1,0 +1,47 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+[Collection("Game")]
+public class AiTests
+{
+	[Fact]
+	public void Scratch()
+	{
+		StreamWriter log = new StreamWriter("/tmp/ai/log.txt") { AutoFlush = true };
+		TextWriter old = Console.Out;
+		Console.SetOut(log);
+		UnityEngine.Application.logMessageReceived += (c, st, t) => { if (t == LogType.Exception) log.WriteLine("STACK " + st.Substring(0, Math.Min(st.Length, 2500))); };
+		try
+		{
+			GameHost.NewGame(4, 1);
+			IGameService gameService = _Services.GetService<IGameService>();
+			for (int i = 0; i < 30; i++)
+			{
+				int turn = gameService.GameInfo.Turn;
+				int frames = 0;
+				PlayerLoop.Run(() => { frames++; return frames > 2 && _Services.GetService<ISessionService>().Players.All(p => p.PlayerController.Ready); }, 5000);
+				log.WriteLine("WAITED " + frames + " frames");
+				log.WriteLine("=== END TURN " + turn);
+				foreach (Player pl in _Services.GetService<ISessionService>().Players)
+				{
+					var co = (global::Coroutine)typeof(LocalPlayerController).GetField("aiCoroutine", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(pl.PlayerController);
+					log.WriteLine("PLAYER " + pl.Index + " " + pl.PlayerController.GetType().Name + " local=" + pl.IsLocal + " inter=" + pl.PlayerController.Interactive + " ready=" + pl.PlayerController.Ready + " co=" + (co == null ? "null" : co.Finished.ToString()) + " empire=" + pl.Empire.Index);
+				}
+				foreach (Empire e in gameService.Game.Galaxy.Empires)
+				{
+					log.WriteLine("EMPIRE " + e.Index + " " + e.EmpirePlayerType + " systems=" + e.DepartmentOfTheInterior.StarSystems.Count + " techs=" + e.DepartmentOfScience.UnlockedTechnologies.Count + " rq=" + e.DepartmentOfScience.Queue.Length + " bank=" + e.DepartmentOfTheTreasury.BankAccount + " fleets=" + string.Join(",", e.DepartmentOfDefense.Fleets.Select(f => f.Ships.Length + "@" + (f.Orbit != null ? f.Orbit.Name.ToString() : "?"))));
+				}
+				gameService.EndTurn();
+				GameHost.RunUntil(() => gameService.GameInfo.Turn == turn + 1 && gameService.Game.FSM.CurrentState is GameState_Main, 3000);
+
+			}
+		}
+		finally
+		{
+			Console.SetOut(old);
+		}
+	}
+}
