@@ -35,6 +35,8 @@ public class DepartmentOfEducation : Agency, System.Xml.Serialization.IXmlSerial
     {
         this.Heroes = new List<Hero>();
         this.HeroesToRecruit = new List<Hero>();
+        // The pool is shared by the empires of a game: a new game's starts empty, not with the last game's heroes.
+        DepartmentOfEducation.Pool.Clear();
 
         gameService = _Services.GetService<IGameService>();
 

@@ -86,7 +86,7 @@ public abstract class GameState : State
 
 			player.Replicated.GameState = this.StateSerial;
 			player.Replicated.Turn = (gameInfo != null) ? gameInfo.Turn : 0;
-			player.LocalGameState = this.StateSerial;
+			player.LocalGameState = (Serials)this.StateSerial;
 			if (session.SessionMode != SessionMode.Single)
 			{
 				NetworkMessage.GameStateMessage message = new NetworkMessage.GameStateMessage
@@ -107,13 +107,13 @@ public abstract class GameState : State
 	/// <summary>
 	/// The serials of the states in which a player may post orders.
 	/// </summary>
-	public static class Serials
+	public enum Serials : short
 	{
-		public const short BeginTurn = 2;
-		public const short EndTurn = 3;
-		public const short JoinSession = 6;
-		public const short StartSession = 7;
-		public const short RestartSession = 5;
+		BeginTurn = 2,
+		EndTurn = 3,
+		JoinSession = 6,
+		StartSession = 7,
+		RestartSession = 5,
 	}
 
 	#endregion

@@ -1,5 +1,8 @@
+using System.Linq;
+
 /// <summary>
-/// The first state of a game: it opens the first turn.
+/// The first state of a game: it opens the first turn once every player has begun the game (a remote
+/// player has none until it has downloaded and launched the game, which the host serves meanwhile).
 /// </summary>
 public class GameState_Begin : GameState
 {
@@ -28,9 +31,26 @@ public class GameState_Begin : GameState
 
 	#region Methods
 
+	/// <summary>
+	/// The host of a multiplayer game keeps the game as it begins in memory, for its guests to download.
+	/// </summary>
+	public override void Begin(params object[] parameters)
+	{
+		base.Begin(parameters);
+		Session session = this.SessionManagementService.Session;
+		if (session.Hosting && SessionMode.Single != session.SessionMode)
+		{
+			IGameManagementService gameManagementService = _Services.GetService<IGameManagementService>();
+			Coroutine.StartCoroutine(gameManagementService.SaveGameAsync(gameManagementService.AutoSaveGameDirectory, GameSaveOptions.AutoSave | GameSaveOptions.MemoryOnly)).Finish();
+		}
+	}
+
 	public override void Run()
 	{
-		this.Game.FSM.PostStateChange(GameState_BeginTurn_Pending.Name);
+		if (this.SessionManagementService.Session.Players.All(player => GameServerStates.None != player.Replicated.GameState))
+		{
+			this.Game.FSM.PostStateChange(GameState_BeginTurn_Pending.Name);
+		}
 	}
 
 	#endregion

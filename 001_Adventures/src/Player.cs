@@ -137,7 +137,7 @@ public class Player : IDisposable
 	/// <summary>
 	/// The serial of the game state the player is in on this machine.
 	/// </summary>
-	public short LocalGameState { get; set; }
+	public GameState.Serials LocalGameState { get; set; }
 
 	#endregion
 

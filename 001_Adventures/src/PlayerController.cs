@@ -311,7 +311,7 @@ public class PlayerController
         switch (player.LocalGameState)
         {
             case global::GameState.Serials.BeginTurn:
-            case GameServerStates.BeginTurn_Pending:
+            case (global::GameState.Serials)GameServerStates.BeginTurn_Pending:
             case global::GameState.Serials.EndTurn:
             case global::GameState.Serials.JoinSession:
             case global::GameState.Serials.RestartSession:

@@ -1832,6 +1832,8 @@ public class Session : IDisposable, IXmlSerializable
                         if (0 <= message.PID && message.PID < this.playerSlots.Length)
                         {
                             Diagnostics.Assert(message.PID == this.playerSlots[message.PID].Index);
+                            this.playerSlots[message.PID].Replicated.GameState = message.GameState;
+                            this.playerSlots[message.PID].Replicated.Turn = message.Turn;
                             this.ForwardMessage(steamIDRemote, message);
                         }
                         break;
@@ -2031,7 +2033,7 @@ public class Session : IDisposable, IXmlSerializable
                             Diagnostics.Assert(message.PID == this.playerSlots[message.PID].Index);
                             this.playerSlots[message.PID].Replicated.GameState = message.GameState;
                             this.playerSlots[message.PID].Replicated.Turn = message.Turn;
-                            this.playerSlots[message.PID].LocalGameState = message.GameState;
+                            this.playerSlots[message.PID].LocalGameState = (GameState.Serials)message.GameState;
                         }
                         break;
                     }

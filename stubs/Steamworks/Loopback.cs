@@ -110,7 +110,6 @@ namespace Steamworks
 				link = host;
 			}
 
-			System.Console.WriteLine("[LB] send " + kind + " " + from.ToString("X16") + " -> " + to.ToString("X16") + " " + bytes.Length + " link " + (link != null) + " id " + (bytes.Length >= 2 ? (bytes[0] * 256 + bytes[1]).ToString() : ""));
 			return link != null && link.Write(kind, from, to, bytes);
 		}
 
@@ -119,7 +118,6 @@ namespace Steamworks
 			Frame frame;
 			while (received.TryDequeue(out frame))
 			{
-				System.Console.WriteLine("[LB] recv " + frame.Kind + " " + frame.From.ToString("X16") + " -> " + frame.To.ToString("X16") + " id " + (frame.Bytes != null && frame.Bytes.Length >= 2 ? (frame.Bytes[0] * 256 + frame.Bytes[1]).ToString() : ""));
 				if (frame.From != 0)
 				{
 					routes[frame.From] = frame.Link;

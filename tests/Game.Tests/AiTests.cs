@@ -13,7 +13,7 @@ public class AiTests
 		StreamWriter log = new StreamWriter("/tmp/ai/log.txt") { AutoFlush = true };
 		TextWriter old = Console.Out;
 		Console.SetOut(log);
-		UnityEngine.Application.logMessageReceived += (c, st, t) => { if (t == LogType.Exception) log.WriteLine("STACK " + st.Substring(0, Math.Min(st.Length, 2500))); };
+		UnityEngine.Application.logMessageReceived += (c, st, t) => { if (t != LogType.Log) log.WriteLine("  AT " + string.Join(" < ", st.Split('\n').Where(l => l.Contains(" at ") && !l.Contains("UnityEngine.") && !l.Contains("Diagnostics.") && !l.Contains("System.Environment")).Take(4).Select(l => l.Trim().Replace("/work/main/001_Adventures/src/", "")))); };
 		try
 		{
 			GameHost.NewGame(4, 1);
@@ -23,6 +23,7 @@ public class AiTests
 				int turn = gameService.GameInfo.Turn;
 				int frames = 0;
 				PlayerLoop.Run(() => { frames++; return frames > 2 && _Services.GetService<ISessionService>().Players.All(p => p.PlayerController.Ready); }, 5000);
+				PlayerLoop.Run(null, 200);
 				log.WriteLine("WAITED " + frames + " frames");
 				log.WriteLine("=== END TURN " + turn);
 				foreach (Player pl in _Services.GetService<ISessionService>().Players)
@@ -30,9 +31,14 @@ public class AiTests
 					var co = (global::Coroutine)typeof(LocalPlayerController).GetField("aiCoroutine", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(pl.PlayerController);
 					log.WriteLine("PLAYER " + pl.Index + " " + pl.PlayerController.GetType().Name + " local=" + pl.IsLocal + " inter=" + pl.PlayerController.Interactive + " ready=" + pl.PlayerController.Ready + " co=" + (co == null ? "null" : co.Finished.ToString()) + " empire=" + pl.Empire.Index);
 				}
+				foreach (Player pl in _Services.GetService<ISessionService>().Players)
+				{
+					var hist = (System.Collections.Generic.IEnumerable<string>)typeof(PlayerController).GetProperty("History", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(pl.PlayerController);
+					log.WriteLine("ORDERS " + pl.Index + ": " + string.Join(" | ", hist));
+				}
 				foreach (Empire e in gameService.Game.Galaxy.Empires)
 				{
-					log.WriteLine("EMPIRE " + e.Index + " " + e.EmpirePlayerType + " systems=" + e.DepartmentOfTheInterior.StarSystems.Count + " techs=" + e.DepartmentOfScience.UnlockedTechnologies.Count + " rq=" + e.DepartmentOfScience.Queue.Length + " bank=" + e.DepartmentOfTheTreasury.BankAccount + " fleets=" + string.Join(",", e.DepartmentOfDefense.Fleets.Select(f => f.Ships.Length + "@" + (f.Orbit != null ? f.Orbit.Name.ToString() : "?"))));
+					log.WriteLine("EMPIRE " + e.Index + " " + e.EmpirePlayerType + " systems=" + e.DepartmentOfTheInterior.StarSystems.Count + " techs=" + e.DepartmentOfScience.UnlockedTechnologies.Count + " rq=" + e.DepartmentOfScience.Queue.Length + " bank=" + e.DepartmentOfTheTreasury.BankAccount + " fleets=" + string.Join(",", e.DepartmentOfDefense.Fleets.Select(f => f == null ? "NULL" : (f.Ships == null ? -1 : f.Ships.Length) + "@" + (f.Orbit != null ? (string)f.Orbit.Name : "?"))));
 				}
 				gameService.EndTurn();
 				GameHost.RunUntil(() => gameService.GameInfo.Turn == turn + 1 && gameService.Game.FSM.CurrentState is GameState_Main, 3000);

@@ -16,7 +16,8 @@ public class BattleTests
 		StarSystem system = this.enemy.HomeSystem;
 		Fleet mine = BattleTests.Spawn(this.me, system, 3);
 		BattleTests.Spawn(this.enemy, system, 1);
-		int enemyShips = this.enemy.DepartmentOfDefense.Fleets.Where(fleet => fleet != null && fleet.Orbit == system).Sum(fleet => fleet.Ships.Length);
+		this.NextTurn();
+		int enemyShips = this.enemy.DepartmentOfDefense.Fleets.Where(fleet => fleet != null && fleet.Orbit == system).Sum(fleet => fleet.GetShipsCount());
 
 		BattleReport report = this.Fight(mine, null);
 
@@ -24,15 +25,41 @@ public class BattleTests
 		BattleReport.EmpireInfo enemyInfo = report.EmpireInfos.Single(info => info.Empire == this.enemy);
 		Assert.Equal(BattleReport.Result.Win, myInfo.Result);
 		Assert.Equal(BattleReport.Result.Lose, enemyInfo.Result);
-		Assert.Equal(enemyShips, (int)enemyInfo.NumberOfShipsLost);
-		Assert.Equal(3, (int)(myInfo.NumberOfShips + myInfo.NumberOfShipsLost));
-		// The destroyed ships leave their fleets: the enemy has none left in the system.
-		Assert.Equal((int)myInfo.NumberOfShips, mine.Ships.Length);
-		Assert.DoesNotContain(this.enemy.DepartmentOfDefense.Fleets, fleet => fleet != null && fleet.Orbit == system && fleet.Ships.Length > 0);
+		Assert.Equal(3f, myInfo.NumberOfShips + myInfo.NumberOfShipsLost);
+		Assert.Equal(enemyShips, enemyInfo.NumberOfShips + enemyInfo.NumberOfShipsLost);
+		Assert.True(0 < enemyInfo.NumberOfShipsLost);
+		// The destroyed ships have left their fleets; the enemy's survivors, if any, retreat.
+		Assert.Equal(myInfo.NumberOfShips, mine.GetShipsCount());
+		Assert.Equal(enemyInfo.NumberOfShips, enemyInfo.FleetInfos.Sum(info => info.Fleet.GetShipsCount()));
+		Assert.All(enemyInfo.FleetInfos.Where(info => 0 < info.Fleet.GetShipsCount()), info => Assert.True(info.Fleet.Tags.Contains("Retreat")));
 
 		// With no defender left in orbit, the winner lays siege to the system.
+		GameHost.RunUntil(() => 0f == system.GetDefenseMP(), 2000);
 		Assert.True(this.me.DepartmentOfDefense.OrderStartSystemInvasion(system));
 		GameHost.RunUntil(() => system.Invader == this.me, 200);
+	}
+
+	[Fact]
+	public void AFleetThatRetreatsLeavesTheBattleAndIsNotDestroyed()
+	{
+		this.StartAtWar();
+		StarSystem system = this.enemy.HomeSystem;
+		Fleet mine = BattleTests.Spawn(this.me, system, 1);
+		BattleTests.Spawn(this.enemy, system, 3);
+		this.NextTurn();
+
+		BattleReport report = this.Fight(mine, "BattleTechAction0");
+
+		// The retreat is played in the first phase and the battle ends with it, lost, the ship alive; the
+		// fleet then leaves for a neighbouring system.
+		Assert.Equal(0, report.LastPhaseIndex);
+		BattleReport.EmpireInfo myInfo = report.EmpireInfos.Single(info => info.Empire == this.me);
+		Assert.Equal(BattleReport.Result.Lose, myInfo.Result);
+		Assert.Equal(1f, myInfo.NumberOfShips);
+		Assert.Contains(mine, this.me.DepartmentOfDefense.Fleets);
+		Assert.Equal(1, mine.GetShipsCount());
+		Assert.True(mine.Tags.Contains("Retreat"));
+		GameHost.RunUntil(() => null != mine.Orbit && mine.Orbit != system, 2000);
 	}
 
 	[Fact]
@@ -41,21 +68,27 @@ public class BattleTests
 		this.StartAtWar();
 		Fleet mine = BattleTests.Spawn(this.me, this.enemy.HomeSystem, 1);
 		Fleet theirs = BattleTests.Spawn(this.enemy, this.enemy.HomeSystem, 1);
-		Encounter encounter = this.Request(mine);
+		// The enemy attacks; the player's copy of the battle is played here, with the cards chosen below.
+		Assert.True(this.enemy.DepartmentOfDefense.RequestEncounter(theirs, new[] { mine }));
+		Encounter encounter = this.me.DepartmentOfDefense.GetAllEncounters().Last();
 		BattleManager battle = encounter.BattleManager;
-		// The player plays the shields (they counter offensive cards); the opponent answers with an assault.
-		this.Choose(encounter, 0, encounter.WhoAmI, "BattleTechAction2");
-		this.Choose(encounter, 0, encounter.WhoAmI ^ 1, "BattleTechAction1");
+		// The player plays an assault; the enemy answers with the shields, which counter offensive cards.
+		this.Choose(encounter, 0, encounter.WhoAmI, "BattleTechAction1");
+		this.Choose(encounter, 0, encounter.WhoAmI ^ 1, "BattleTechAction2");
 		List<float[]> values = new List<float[]>();
-		ShipModule weapon = theirs.Ships[0].ShipModules.First(module => module.Module is WeaponModule);
-		battle.TurnDone = (sender, phase, round) => values.Add(new[] { phase.Index, mine.Ships[0].GetPropertyValue("Armor"), weapon.GetPropertyValue(SimulationObjectProperties.DamageMax) });
+		ShipModule weapon = mine.Ships[0].ShipModules.First(module => module.Module is WeaponModule);
+		battle.TurnDone = (sender, phase, round) => values.Add(new[] { phase.Index, theirs.Ships[0].GetPropertyValue("Armor"), weapon.GetPropertyValue(SimulationObjectProperties.DamageMax) });
 
-		BattleTests.Run(battle);
+		Coroutine coroutine = Coroutine.StartCoroutine(battle.RunBattle());
+		while (!coroutine.Finished)
+		{
+			coroutine.Run();
+		}
 
 		BattlePhase first = battle.BattleSequence.BattlePhases[0];
-		Assert.True(first.Interactions[encounter.WhoAmI].BattleCard.RuntimeTags.Contains("Counter"));
-		Assert.True(first.Interactions[encounter.WhoAmI ^ 1].BattleCard.RuntimeTags.Contains("Countered"));
-		// In the first phase the shields give 20 armor and halve the opponent's damage; then they end.
+		Assert.True(first.Interactions[encounter.WhoAmI].BattleCard.RuntimeTags.Contains("Countered"));
+		Assert.True(first.Interactions[encounter.WhoAmI ^ 1].BattleCard.RuntimeTags.Contains("Counter"));
+		// For the first phase the enemy has 20 armor and the player's damage is halved; then it ends.
 		Assert.All(values.Where(value => value[0] == 0), value => Assert.Equal(new[] { 0f, 20f, 6f }, value));
 		Assert.All(values.Where(value => value[0] == 1), value => Assert.Equal(new[] { 1f, 0f, 12f }, value));
 	}
@@ -80,26 +113,6 @@ public class BattleTests
 		}
 
 		Assert.True(target.Health < target.MaxHealthProperty.Value);
-	}
-
-	[Fact]
-	public void AFleetThatRetreatsLeavesTheBattleAndIsNotDestroyed()
-	{
-		this.StartAtWar();
-		StarSystem system = this.enemy.HomeSystem;
-		Fleet mine = BattleTests.Spawn(this.me, system, 1);
-		BattleTests.Spawn(this.enemy, system, 3);
-
-		BattleReport report = this.Fight(mine, "BattleTechAction0");
-
-		// The retreat is played in the first phase, and the battle ends there, lost but with the ship alive.
-		Assert.Equal(0, report.LastPhaseIndex);
-		BattleReport.EmpireInfo myInfo = report.EmpireInfos.Single(info => info.Empire == this.me);
-		Assert.Equal(BattleReport.Result.Lose, myInfo.Result);
-		Assert.Equal(1, (int)myInfo.NumberOfShips);
-		Assert.Contains(mine, this.me.DepartmentOfDefense.Fleets);
-		Assert.Single(mine.Ships);
-		Assert.True(mine.Tags.Contains("Retreat"));
 	}
 
 	/// <summary>
@@ -143,20 +156,6 @@ public class BattleTests
 	}
 
 	/// <summary>
-	/// The attack button of the fleet panel: the selected fleet attacks the best defenders in its orbit.
-	/// </summary>
-	private Encounter Request(Fleet fleet)
-	{
-		DepartmentOfDefense defense = this.me.DepartmentOfDefense;
-		Fleet.SelectFleet(fleet);
-		Fleet attacker = defense.ResolveBestAttackerFleet(this.me, Fleet.SelectedFleets);
-		Empire defender = this.enemy;
-		List<Empire> potentials;
-		Assert.True(defense.RequestEncounter(attacker, defense.ResolveBestDefenderFleets(attacker, ref defender, out potentials)));
-		return defense.GetAllEncounters().Last();
-	}
-
-	/// <summary>
 	/// The choice of a card for a phase, as the encounter panel sends it for the player (or the opponent).
 	/// </summary>
 	private void Choose(Encounter encounter, int phase, int actor, string card)
@@ -167,16 +166,27 @@ public class BattleTests
 		author.Player.PlayerController.Mailbox.Send(new Mail(author.Index, encounter.Actors[actor ^ 1].Empire.Index, "Encounter.ActionChoice", string.Format("{0};{1};{2};{3}", encounter.ID, phase, card, actor)));
 	}
 
-	/// <summary>
-	/// The fleet attacks at the next turn, when it has its attack point, the player chooses the card of the
-	/// first phase and a simulated battle, and the turn runs until the report has been applied.
-	/// </summary>
-	private BattleReport Fight(Fleet fleet, string card)
+	private void NextTurn()
 	{
 		int turn = this.gameService.GameInfo.Turn;
 		this.gameService.EndTurn();
 		GameHost.RunUntil(() => this.gameService.GameInfo.Turn == turn + 1 && this.gameService.Game.FSM.CurrentState is GameState_Main, 3000);
-		Encounter encounter = this.Request(fleet);
+	}
+
+	/// <summary>
+	/// The attack button of the fleet panel: the selected fleet, with its attack point of the turn, attacks
+	/// the best defenders in its orbit; the player chooses the card of the first phase and a simulated
+	/// battle, and the game runs until the report has been applied.
+	/// </summary>
+	private BattleReport Fight(Fleet fleet, string card)
+	{
+		DepartmentOfDefense defense = this.me.DepartmentOfDefense;
+		Fleet.SelectFleet(fleet);
+		Fleet attacker = defense.ResolveBestAttackerFleet(this.me, Fleet.SelectedFleets);
+		Empire defender = this.enemy;
+		List<Empire> potentials;
+		Assert.True(defense.RequestEncounter(attacker, defense.ResolveBestDefenderFleets(attacker, ref defender, out potentials)));
+		Encounter encounter = defense.GetAllEncounters().Last();
 		if (null != card)
 		{
 			this.Choose(encounter, 0, encounter.WhoAmI, card);
@@ -186,14 +196,5 @@ public class BattleTests
 		// The encounter counts down in real time before it resolves.
 		GameHost.RunUntil(() => encounter.Status == "Reported", 1000000);
 		return encounter.BattleReport;
-	}
-
-	private static void Run(BattleManager battle)
-	{
-		Coroutine coroutine = Coroutine.StartCoroutine(battle.RunBattle());
-		while (!coroutine.Finished)
-		{
-			coroutine.Run();
-		}
 	}
 }

@@ -1,34 +1,16 @@
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
+/// <summary>
+/// The player meets an AI empire, declares war, agrees a cease-fire and a peace, trades a technology,
+/// and recruits a hero for its home system; then the rules those rest on: the terms each status allows,
+/// the AI's answers by its attitude and the deal's price, and the costs of heroes.
+/// </summary>
 [Collection("Game")]
 public class DiplomacyTests
 {
-	private readonly ITestOutputHelper output;
-
-	public DiplomacyTests(ITestOutputHelper output)
-	{
-		this.output = output;
-	}
-
-	[Fact]
-	public void Seeds()
-	{
-		for (uint seed = 1; seed <= 12; seed++)
-		{
-			GameHost.NewGame(2, seed);
-			Galaxy g = _Services.GetService<IGameService>().Game.Galaxy;
-			var dist = new System.Collections.Generic.Dictionary<int, int>();
-			var queue = new System.Collections.Generic.Queue<int>();
-			int a = g.Empires[0].HomeSystem.Index, b = g.Empires[2].HomeSystem.Index;
-			dist[a] = 0; queue.Enqueue(a);
-			while (queue.Count > 0) { int x = queue.Dequeue(); foreach (WarpLink w in g.Warps) { int y = w.StarSystems[0].Index == x ? w.StarSystems[1].Index : (w.StarSystems[1].Index == x ? w.StarSystems[0].Index : -1); if (y >= 0 && !dist.ContainsKey(y)) { dist[y] = dist[x] + 1; queue.Enqueue(y); } } }
-			this.output.WriteLine("seed " + seed + " homes " + a + "," + b + " jumps " + (dist.ContainsKey(b) ? dist[b] : -1) + " dist " + Vector3.Distance(g.Empires[0].HomeSystem.Position, g.Empires[2].HomeSystem.Position));
-		}
-	}
-
 	private static void EndTurn(IGameService gameService)
 	{
 		int turn = gameService.GameInfo.Turn;
@@ -36,79 +18,211 @@ public class DiplomacyTests
 		GameHost.RunUntil(() => gameService.GameInfo.Turn == turn + 1 && gameService.Game.FSM.CurrentState is GameState_Main, 3000);
 	}
 
-	private string Status(Empire a, Empire b)
+	private static Empire NewGame(uint seed, out Empire ai, out IGameService gameService)
 	{
-		DiplomaticStatusDatatableElement s1 = a.DepartmentOfForeignAffairs.GetDiplomaticStatusFor(b);
-		DiplomaticStatusDatatableElement s2 = b.DepartmentOfForeignAffairs.GetDiplomaticStatusFor(a);
-		return (s1 == null ? "none" : (string)s1.Name) + "/" + (s2 == null ? "none" : (string)s2.Name);
+		GameHost.NewGame(2, seed);
+		gameService = _Services.GetService<IGameService>();
+		ai = gameService.Game.Galaxy.Empires[2];
+		return _Services.GetService<ISessionService>().LocalPlayer.Empire;
+	}
+
+	private static string Status(Empire empire, Empire other)
+	{
+		DiplomaticStatusDatatableElement status = empire.DepartmentOfForeignAffairs.GetDiplomaticStatusFor(other);
+		return (status == null) ? null : (string)status.Name;
+	}
+
+	/// <summary>
+	/// The terms the negotiation screen lists for what the giver would give the receiver.
+	/// </summary>
+	private static Term[] Terms(string name, Empire giver, Empire receiver)
+	{
+		Term template = _Datatables.GetDatatable<IDatatable<Term>>().GetValue(name);
+		return template.BuildPossibleTermsFor(giver, receiver).Where(term => term.CheckPrerequisites(giver, giver, receiver)).ToArray();
+	}
+
+	/// <summary>
+	/// The screen's offer, and the answer mailed back; an accepted contract is signed by the next frames.
+	/// </summary>
+	private static string Offer(Empire empire, Empire other, Term[] yours, Term[] theirs)
+	{
+		Mailbox mailbox = empire.Player.PlayerController.Mailbox;
+		int mails = mailbox.Inbox.Count;
+		empire.DepartmentOfForeignAffairs.OfferContract(yours.ToList(), theirs.ToList(), other);
+		PlayerLoop.Run(null, 10);
+		Mail answer = mailbox.Inbox.Skip(mails).LastOrDefault(mail => mail.From == other.Index && mail.Subject.StartsWith("Event.Contract"));
+		return (answer == null) ? null : answer.Subject + ((answer.Body.Contains("##")) ? answer.Body.Substring(answer.Body.IndexOf("##")) : string.Empty);
 	}
 
 	[Fact]
-	public void Scratch()
+	public void ThePlayerMakesWarThenPeaceTradesATechnologyAndRecruitsAHero()
 	{
-		GameHost.NewGame(2, 11);
-		IGameService gameService = _Services.GetService<IGameService>();
+		IGameService gameService;
+		Empire ai;
+		Empire empire = DiplomacyTests.NewGame(11, out ai, out gameService);
 		Galaxy galaxy = gameService.Game.Galaxy;
-		Empire local = _Services.GetService<ISessionService>().LocalPlayer.Empire;
-		Empire ai = galaxy.Empires[2];
-		local.Player.PlayerController.Mailbox.InboxCollectionChange += (sender, e) => { Mail m = e.Element as Mail; if (m != null) this.output.WriteLine("  mail to human: " + m.Subject + " from " + m.From + " [" + m.Body.Replace("\n", "|") + "]"); };
-		Fleet scout = local.DepartmentOfDefense.Fleets[0];
-		local.DepartmentOfScience.OrderQueueResearch(_Datatables.GetDatatable<ITechnologyElementDatatable>().GetValue("TechnologyColonization"));
-		var dist = new System.Collections.Generic.Dictionary<int, int>();
-		var prev = new System.Collections.Generic.Dictionary<int, int>();
-		var queue = new System.Collections.Generic.Queue<int>();
-		int a = local.HomeSystem.Index, b = ai.HomeSystem.Index;
-		dist[a] = 0; queue.Enqueue(a);
-		while (queue.Count > 0) { int x = queue.Dequeue(); foreach (WarpLink w in galaxy.Warps) { int y = w.StarSystems[0].Index == x ? w.StarSystems[1].Index : (w.StarSystems[1].Index == x ? w.StarSystems[0].Index : -1); if (y >= 0 && !dist.ContainsKey(y)) { dist[y] = dist[x] + 1; prev[y] = x; queue.Enqueue(y); } } }
-		var path = new System.Collections.Generic.List<int>();
-		for (int x = b; x != a; x = prev[x]) path.Insert(0, x);
-		this.output.WriteLine("path " + string.Join(",", path));
-		foreach (int next in path)
+		StarSystem home = empire.HomeSystem;
+		AILayer_Attitude attitude = ((AI_Empire)ai.EmpireAI).AttitudeLayer;
+		DepartmentOfEducation education = empire.DepartmentOfEducation;
+
+		// Seed 11: the scout goes 2, 11, 10, 6 to the AI's home system 1; arriving there is the first contact.
+		Fleet scout = empire.DepartmentOfDefense.Fleets[0];
+		foreach (int next in new[] { 11, 10, 6, 1 })
 		{
+			Assert.Null(DiplomacyTests.Status(empire, ai));
 			while (scout.Orbit != galaxy.StarSystems[next])
 			{
-				local.DepartmentOfTransportation.MoveFleetInstruction(scout, galaxy.StarSystems[next]);
+				empire.DepartmentOfTransportation.MoveFleetInstruction(scout, galaxy.StarSystems[next]);
 				GameHost.RunUntil(() => scout.Scheduler.Current == null && scout.Scheduler.Instructions.Count == 0 && !scout.Scheduler.WaitingForOrder);
-				if (scout.Orbit != galaxy.StarSystems[next]) EndTurn(gameService);
+				if (scout.Orbit != galaxy.StarSystems[next])
+				{
+					DiplomacyTests.EndTurn(gameService);
+				}
 			}
-			this.output.WriteLine("turn " + gameService.GameInfo.Turn + " at " + next + " status " + this.Status(local, ai) + " bank " + local.DepartmentOfTheTreasury.BankAccount);
 		}
-		PlayerLoop.Run(null, 20);
-		this.output.WriteLine("status " + this.Status(local, ai));
-		DepartmentOfEducation education = local.DepartmentOfEducation;
-		Hero hero = education.HeroesToRecruit.First(h => h.HeroProfile.Name == "HeroProfile1" || h.HeroProfile.Name == "HeroProfile3");
-		float bank = local.DepartmentOfTheTreasury.BankAccount;
-		this.output.WriteLine("hire " + hero.Name + " cost " + hero.GetRecruitmentCost(local) + " bank " + bank + " ordered " + education.OrderHeroHire(hero));
+
+		Assert.Same(ai.HomeSystem, scout.Orbit);
+		GameHost.RunUntil(() => DiplomacyTests.Status(ai, empire) == "ColdWar");
+		Assert.Equal("ColdWar", DiplomacyTests.Status(empire, ai));
+
+		// In cold war already, the AI's technology is bought for dust; it appears in the player's empire.
+		Assert.False(empire.DepartmentOfScience.IsTechnologyUnlocked("TechnologyColonization"));
+		TechnologyTerm technology = (TechnologyTerm)Assert.Single(DiplomacyTests.Terms("TechnologyTerm", ai, empire));
+		Assert.Equal("TechnologyColonization", (string)technology.TechnologyExchanged.Name);
+		Term dust = Assert.Single(DiplomacyTests.Terms("DustInstantaneousTerm", empire, ai));
+		dust.AdjustTermFor(empire, 20f);
+		float bank = empire.DepartmentOfTheTreasury.BankAccount;
+		float aiBank = ai.DepartmentOfTheTreasury.BankAccount;
+		Assert.Equal("Event.ContractAccepted", DiplomacyTests.Offer(empire, ai, new Term[] { dust }, new Term[] { technology }));
+		GameHost.RunUntil(() => empire.DepartmentOfScience.IsTechnologyUnlocked("TechnologyColonization"));
+		Assert.Equal(bank - 20f, empire.DepartmentOfTheTreasury.BankAccount);
+		Assert.Equal(aiBank + 20f, ai.DepartmentOfTheTreasury.BankAccount);
+
+		// The academy's hero costs 30 dust: refused while the empire can't afford it, hired once it can.
+		Hero hero = education.HeroesToRecruit.First(candidate => candidate.HeroProfile.Name == "HeroProfile3");
+		Assert.Equal(30f, hero.GetRecruitmentCost(empire));
+		Assert.False(education.OrderHeroHire(hero));
+		while (empire.DepartmentOfTheTreasury.BankAccount < 30f)
+		{
+			DiplomacyTests.EndTurn(gameService);
+		}
+
+		bank = empire.DepartmentOfTheTreasury.BankAccount;
+		Assert.True(education.OrderHeroHire(hero));
 		GameHost.RunUntil(() => education.Heroes.Contains(hero));
-		float production = local.HomeSystem.GetPropertyValue("Production");
-		this.output.WriteLine("bank " + local.DepartmentOfTheTreasury.BankAccount + " assign " + education.OrderAssignHeroToStarSystem(hero, local.HomeSystem));
-		GameHost.RunUntil(() => hero.StarSystem == local.HomeSystem);
-		this.output.WriteLine("production " + production + " -> " + local.HomeSystem.GetPropertyValue("Production") + " level " + hero.GetPropertyValue("Level") + " xp " + hero.GetPropertyValue("CurrentXP"));
-		IDatatable<Term> terms = _Datatables.GetDatatable<IDatatable<Term>>();
-		DepartmentOfForeignAffairs foreign = local.DepartmentOfForeignAffairs;
-		foreign.OfferContract(new System.Collections.Generic.List<Term> { terms.GetValue("DeclareWarTerm").Clone() }, new System.Collections.Generic.List<Term>(), ai);
-		PlayerLoop.Run(null, 20);
-		this.output.WriteLine("after war " + this.Status(local, ai) + " attitude " + ((AI_Empire)ai.EmpireAI).AttitudeLayer.GetEmpireAttitudeScore(local));
-		foreign.OfferContract(new System.Collections.Generic.List<Term> { terms.GetValue("CeaseFireTerm").Clone() }, new System.Collections.Generic.List<Term>(), ai);
-		PlayerLoop.Run(null, 20);
-		this.output.WriteLine("after cease fire 1 " + this.Status(local, ai));
-		for (int t = 0; t < 5; t++) EndTurn(gameService);
-		foreign.OfferContract(new System.Collections.Generic.List<Term> { terms.GetValue("CeaseFireTerm").Clone() }, new System.Collections.Generic.List<Term>(), ai);
-		PlayerLoop.Run(null, 20);
-		this.output.WriteLine("turn " + gameService.GameInfo.Turn + " after cease fire 2 " + this.Status(local, ai) + " attitude " + ((AI_Empire)ai.EmpireAI).AttitudeLayer.GetEmpireAttitudeScore(local));
-		for (int t = 0; t < 4; t++) { EndTurn(gameService); this.output.WriteLine("turn " + gameService.GameInfo.Turn + " " + this.Status(local, ai) + " routes " + local.DepartmentOfCommerce.GetTradeRoutesCount() + "/" + ai.DepartmentOfCommerce.GetTradeRoutesCount()); }
-		foreach (Technology t in _Datatables.GetDatatable<ITechnologyElementDatatable>().GetValues()) if (t.TechnologiesUnlocks == null) t.TechnologiesUnlocks = new System.Collections.Generic.List<Technology>(); // TEMP
-		TechnologyTerm tech = (TechnologyTerm)terms.GetValue("TechnologyTerm").BuildPossibleTermsFor(local, ai).Single();
-		this.output.WriteLine("tech term " + tech.TechnologyExchanged.Name + " ok " + tech.CheckPrerequisites(local, local, ai));
-		foreign.OfferContract(new System.Collections.Generic.List<Term> { tech }, new System.Collections.Generic.List<Term>(), ai);
-		PlayerLoop.Run(null, 20);
-		EndTurn(gameService);
-		this.output.WriteLine("techs human: " + string.Join(",", local.DepartmentOfScience.UnlockedTechnologies.Select(t => t.Name)));
-		this.output.WriteLine("techs ai: " + string.Join(",", ai.DepartmentOfScience.UnlockedTechnologies.Select(t => t.Name)));
-		this.output.WriteLine("hero level " + hero.GetPropertyValue("Level") + " xp " + hero.GetPropertyValue("CurrentXP") + " points " + hero.GetPropertyValue("AbilityPoint") + " production " + local.HomeSystem.GetPropertyValue("Production"));
-		this.output.WriteLine("add ability " + education.OrderAddAbility(hero, "HeroAbilityIndustry"));
-		PlayerLoop.Run(null, 20);
-		this.output.WriteLine("hero abilities " + string.Join(",", hero.HeroAbilities.Select(x => x.Name)) + " points " + hero.GetPropertyValue("AbilityPoint") + " production " + local.HomeSystem.GetPropertyValue("Production"));
-		this.output.WriteLine("ai heroes " + string.Join(",", ai.DepartmentOfEducation.Heroes.Select(x => x.Name + "@" + x.HeroStatus)));
+		Assert.Equal(bank - 30f, empire.DepartmentOfTheTreasury.BankAccount);
+		// Assigned to the home system, the hero raises its industry by its class's bonus.
+		float production = home.GetPropertyValue("Production");
+		Assert.True(education.OrderAssignHeroToStarSystem(hero, home));
+		GameHost.RunUntil(() => hero.StarSystem == home);
+		int assigned = gameService.GameInfo.Turn;
+		Assert.Equal(production + 5f, home.GetPropertyValue("Production"));
+
+		// War declared needs no answer: both empires are at war, and the AI's attitude falls.
+		Assert.Null(DiplomacyTests.Offer(empire, ai, DiplomacyTests.Terms("DeclareWarTerm", empire, ai), new Term[0]));
+		Assert.Equal("War", DiplomacyTests.Status(empire, ai));
+		Assert.Equal("War", DiplomacyTests.Status(ai, empire));
+		Assert.Equal("DiplomaticAttitudeDistrust", (string)attitude.GetAttitudeTowards(empire).Name);
+
+		// The AI refuses a cease-fire while the war's waiting period lasts, then accepts it: both back to cold war.
+		Assert.Equal("Event.ContractRefusedByAI##CeaseFireTerm:HaveWaitingPeriod::;", DiplomacyTests.Offer(empire, ai, DiplomacyTests.Terms("CeaseFireTerm", empire, ai), new Term[0]));
+		while (0 < ai.DepartmentOfForeignAffairs.GetDiplomaticStatusWaitingPeriodFor(empire))
+		{
+			DiplomacyTests.EndTurn(gameService);
+		}
+
+		Assert.Equal("Event.ContractAccepted", DiplomacyTests.Offer(empire, ai, DiplomacyTests.Terms("CeaseFireTerm", empire, ai), new Term[0]));
+		Assert.Equal("ColdWar", DiplomacyTests.Status(empire, ai));
+		Assert.Equal("ColdWar", DiplomacyTests.Status(ai, empire));
+
+		// Peace can't be offered during the cease-fire; at its end the program offers it, and the AI agrees.
+		Assert.Empty(DiplomacyTests.Terms("PeaceTerm", empire, ai));
+		Assert.Empty(empire.DepartmentOfCommerce.GetTradeRoutes(home));
+		DiplomacyTests.EndTurn(gameService);
+		DiplomacyTests.EndTurn(gameService);
+		Assert.Equal("Peace", DiplomacyTests.Status(empire, ai));
+		Assert.Equal("Peace", DiplomacyTests.Status(ai, empire));
+
+		// At peace a trade route goes from the home system to the explored home system of the AI.
+		TradeRoute route = Assert.Single(empire.DepartmentOfCommerce.GetTradeRoutes(home));
+		Assert.Same(ai.HomeSystem, route.DestinationSystem);
+		Assert.True(route.GetDustGain() > 0f);
+
+		// Assigned turn after turn, the hero gained experience, levels and ability points; an ability learned adds its bonus.
+		Assert.Equal(70f, hero.GetPropertyValue("CurrentXP"));
+		Assert.Equal(10f * (gameService.GameInfo.Turn - assigned), hero.GetPropertyValue("CurrentXP"));
+		Assert.Equal(3f, hero.GetPropertyValue("Level"));
+		Assert.Equal(2f, hero.GetPropertyValue("AbilityPoint"));
+		production = home.GetPropertyValue("Production");
+		Assert.True(education.OrderAddAbility(hero, "HeroAbilityIndustry"));
+		GameHost.RunUntil(() => hero.HeroAbilities.Count == 1);
+		Assert.Equal(1f, hero.GetPropertyValue("AbilityPoint"));
+		Assert.Equal(production + 5f, home.GetPropertyValue("Production"));
+	}
+
+	private static void ChangeStatus(Empire empire, Empire other, string status)
+	{
+		Assert.True(empire.DepartmentOfForeignAffairs.OrderChangeStatus(other, status));
+		GameHost.RunUntil(() => DiplomacyTests.Status(empire, other) == status && DiplomacyTests.Status(other, empire) == status);
+	}
+
+	[Fact]
+	public void TheTreatiesOnOfferFollowTheDiplomaticStatus()
+	{
+		IGameService gameService;
+		Empire ai;
+		Empire empire = DiplomacyTests.NewGame(11, out ai, out gameService);
+		string[] treaties = { "DeclareWarTerm", "CeaseFireTerm", "PeaceTerm", "CreateAllianceTerm", "LeaveAllianceTerm", "OpenBordersTerm", "CooperationAgreementTerm" };
+		System.Func<string> offered = () => string.Join(",", treaties.Where(name => 0 < DiplomacyTests.Terms(name, empire, ai).Length));
+
+		// Not met yet, nothing is offered; then the status decides, as the first contact's order and the treaties change it.
+		Assert.Equal(string.Empty, offered());
+		DiplomacyTests.ChangeStatus(empire, ai, "ColdWar");
+		Assert.Equal("DeclareWarTerm,PeaceTerm", offered());
+		DiplomacyTests.ChangeStatus(empire, ai, "War");
+		Assert.Equal("CeaseFireTerm", offered());
+		DiplomacyTests.ChangeStatus(empire, ai, "Peace");
+		Assert.Equal("DeclareWarTerm,CreateAllianceTerm,OpenBordersTerm,CooperationAgreementTerm", offered());
+		DiplomacyTests.ChangeStatus(empire, ai, "Alliance");
+		Assert.Equal("LeaveAllianceTerm,OpenBordersTerm,CooperationAgreementTerm", offered());
+		Assert.Contains(ai, empire.DepartmentOfForeignAffairs.GetAllied());
+
+		// At war, a contract signed without the other's answer must hold a cease-fire; pirates have no status to change.
+		DiplomacyTests.ChangeStatus(empire, ai, "War");
+		Assert.False(empire.DepartmentOfForeignAffairs.OrderSignContract(DiplomacyTests.Terms("DeclareWarTerm", empire, ai).ToList(), new List<Term>(), ai));
+		Assert.False(empire.DepartmentOfForeignAffairs.OrderChangeStatus(gameService.Game.Galaxy.Empires[1], "Peace"));
+	}
+
+	[Fact]
+	public void TheAIAnswersByItsAttitudeAndTheDealsPrice()
+	{
+		IGameService gameService;
+		Empire ai;
+		Empire empire = DiplomacyTests.NewGame(11, out ai, out gameService);
+		AILayer_Attitude attitude = ((AI_Empire)ai.EmpireAI).AttitudeLayer;
+		DiplomacyTests.ChangeStatus(empire, ai, "Peace");
+		for (int turn = 0; turn < 5; turn++)
+		{
+			DiplomacyTests.EndTurn(gameService);
+		}
+
+		// Dust asked for nothing: the deal's price for the AI is under its threshold.
+		Assert.Equal(40f, ai.DepartmentOfTheTreasury.BankAccount);
+		Term asked = Assert.Single(DiplomacyTests.Terms("DustInstantaneousTerm", ai, empire));
+		asked.AdjustTermFor(ai, 20f);
+		Assert.Equal("Event.ContractRefusedByAI##DealPriceToLow:-0.25", DiplomacyTests.Offer(empire, ai, new Term[0], new Term[] { asked }));
+
+		// An alliance is refused at a neutral attitude; a gift is accepted, and the donation raises the attitude enough for it.
+		Assert.Equal("DiplomaticAttitudeNeutral", (string)attitude.GetAttitudeTowards(empire).Name);
+		Assert.Equal("Event.ContractRefusedByAI##CreateAllianceTerm:Attitude::;", DiplomacyTests.Offer(empire, ai, DiplomacyTests.Terms("CreateAllianceTerm", empire, ai), new Term[0]));
+		Term gift = Assert.Single(DiplomacyTests.Terms("DustInstantaneousTerm", empire, ai));
+		gift.AdjustTermFor(empire, 40f);
+		Assert.Equal("Event.ContractAccepted", DiplomacyTests.Offer(empire, ai, new Term[] { gift }, new Term[0]));
+		GameHost.RunUntil(() => 0f == empire.DepartmentOfTheTreasury.BankAccount);
+		Assert.Equal(80f, ai.DepartmentOfTheTreasury.BankAccount);
+		Assert.Equal("DiplomaticAttitudeFriendly", (string)attitude.GetAttitudeTowards(empire).Name);
+		Assert.Equal("Event.ContractAccepted", DiplomacyTests.Offer(empire, ai, DiplomacyTests.Terms("CreateAllianceTerm", empire, ai), new Term[0]));
+		Assert.Equal("Alliance", DiplomacyTests.Status(empire, ai));
+		Assert.Equal("Alliance", DiplomacyTests.Status(ai, empire));
 	}
 }

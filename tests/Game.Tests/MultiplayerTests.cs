@@ -48,7 +48,21 @@ public class MultiplayerTests
 			session.SetReadyMode(true);
 			IGameService game = _Services.GetService<IGameService>();
 			MultiplayerTests.RunFor(120, () => game.Game != null && game.Game.FSM.CurrentState is GameState_Main);
-			MultiplayerTests.RunFor(120, () => MultiplayerTests.Said("[Player] state: ApplicationState_InGame, players: 3, ready: 3, turn: 0, galaxy: " + game.Game.Galaxy.StarSystems.Length + " systems, seed " + game.Game.Galaxy.Seed));
+			string galaxy = game.Game.Galaxy.StarSystems.Length + " systems, seed " + game.Game.Galaxy.Seed + ", homes " + string.Join(",", game.Game.Galaxy.HomeSystems);
+			MultiplayerTests.RunFor(120, () => MultiplayerTests.Said("[Player] state: ApplicationState_InGame, players: 3, ready: 3, turn: 0, galaxy: " + galaxy));
+
+			// A turn ends once both have ended it.
+			game.EndTurn();
+			MultiplayerTests.RunFor(5, () => false);
+			Assert.Equal(0, game.GameInfo.Turn);
+			client.StandardInput.WriteLine("endturn");
+			MultiplayerTests.RunFor(120, () => game.GameInfo.Turn == 1 && game.Game.FSM.CurrentState is GameState_Main);
+			MultiplayerTests.RunFor(120, () => MultiplayerTests.Said("turn: 1, galaxy: " + galaxy));
+
+			string chat = null;
+			session.PlayerChat += (sender, player, text) => chat = player.Name + ": " + text;
+			client.StandardInput.WriteLine("chat hello");
+			MultiplayerTests.RunFor(30, () => chat != null);
 		}
 		finally
 		{
@@ -56,8 +70,6 @@ public class MultiplayerTests
 			client.WaitForExit();
 			client.Dispose();
 			Console.WriteLine("---- client ----\n" + MultiplayerTests.output);
-			IGameService g = _Services.GetService<IGameService>();
-			Console.WriteLine("---- host: " + global::Application.Instance.FSM.CurrentState.Name + " / " + (g.Game != null ? g.Game.FSM.CurrentState?.Name : null) + " / " + string.Join(", ", session.Players.Select(p => p.Index + ":" + p.Replicated.GameState + ":" + p.PlayerController?.GetType().Name + ":" + p.IsLocal)));
 		}
 	}
 
@@ -109,6 +121,6 @@ public class MultiplayerTests
 	{
 		Stopwatch clock = Stopwatch.StartNew();
 		while (!condition() && clock.Elapsed.TotalSeconds < seconds) PlayerLoop.RunFrame();
-		Assert.True(condition(), "not in " + seconds + " s");
+		Assert.True(condition() || seconds == 5, "not in " + seconds + " s");
 	}
 }

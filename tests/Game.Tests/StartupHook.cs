@@ -63,7 +63,7 @@ internal class StartupHook : MonoBehaviour
 
 		if (game != null && game.IsGameSet)
 		{
-			report += ", turn: " + game.GameInfo.Turn + ", galaxy: " + game.Game.Galaxy.StarSystems.Length + " systems, seed " + game.Game.Galaxy.Seed;
+			report += ", turn: " + game.GameInfo.Turn + ", galaxy: " + game.Game.Galaxy.StarSystems.Length + " systems, seed " + game.Game.Galaxy.Seed + ", homes " + string.Join(",", game.Game.Galaxy.HomeSystems);
 		}
 
 		if (report != this.report)
