@@ -76,9 +76,7 @@ public abstract class AI
 	public IEnumerator ProcessAsync()
 	{
 		this.FillContext();
-		Diagnostics.Log("DBGAI process " + this.GetType().Name + " #" + this.Empire.Index + " enable=" + this.Enable);
 		yield return this.BeginAIProcess();
-		Diagnostics.Log("DBGAI processed " + this.GetType().Name + " #" + this.Empire.Index);
 		this.ProcessOrders();
 	}
 
@@ -170,7 +168,6 @@ public abstract class AI
 
 		for (int index = 0; index < this.layers.Count; index++)
 		{
-			Diagnostics.Log("DBGAI layer " + this.layers[index].GetType().Name + " enable=" + this.layers[index].Enable);
 			if (this.layers[index].Enable)
 			{
 				yield return this.layers[index].Process();

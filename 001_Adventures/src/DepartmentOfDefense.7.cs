@@ -153,7 +153,6 @@ public partial class DepartmentOfDefense : Agency, System.Xml.Serialization.IXml
             return;
         }
 
-        Diagnostics.LogWarning("DBGFLEET destroy " + fleet.Name + " of #" + this.Empire.Index + "\n" + System.Environment.StackTrace);
         if (Fleet.IsFleetSelected(fleet))
         {
             Fleet.UnselectFleet(fleet);

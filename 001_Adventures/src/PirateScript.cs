@@ -163,7 +163,7 @@ public class PirateScript : AILayer
 			return;
 		}
 
-		PirateDifficulty pirateDifficulty = datatable.GetValue(gameService.GameInfo.GameDifficulty);
+		PirateDifficulty pirateDifficulty = datatable.GetValue(gameService.GameInfo.GameSettings.PiratesDifficulty);
 		if (pirateDifficulty == null)
 		{
 			Diagnostics.LogWarning("[PirateScript] RefreshStep: no pirate difficulty named '" + gameService.GameInfo.GameDifficulty + "'.");

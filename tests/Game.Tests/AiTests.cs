@@ -38,8 +38,9 @@ public class AiTests
 				}
 				foreach (Empire e in gameService.Game.Galaxy.Empires)
 				{
-					log.WriteLine("EMPIRE " + e.Index + " " + e.EmpirePlayerType + " systems=" + e.DepartmentOfTheInterior.StarSystems.Count + " techs=" + e.DepartmentOfScience.UnlockedTechnologies.Count + " rq=" + e.DepartmentOfScience.Queue.Length + " bank=" + e.DepartmentOfTheTreasury.BankAccount + " fleets=" + string.Join(",", e.DepartmentOfDefense.Fleets.Select(f => f == null ? "NULL" : (f.Ships == null ? -1 : f.Ships.Length) + "@" + (f.Orbit != null ? (string)f.Orbit.Name : "?"))));
+					log.WriteLine("EMPIRE " + e.Index + " " + e.EmpirePlayerType + " systems=" + e.DepartmentOfTheInterior.StarSystems.Count + " techs=" + e.DepartmentOfScience.UnlockedTechnologies.Count + " rq=" + e.DepartmentOfScience.Queue.Length + " bank=" + e.DepartmentOfTheTreasury.BankAccount + " status=" + string.Join(",", gameService.Game.Galaxy.Empires.Select(o => o == e ? "-" : (e.DepartmentOfForeignAffairs.GetDiplomaticStatusFor(o) == null ? "null" : (string)e.DepartmentOfForeignAffairs.GetDiplomaticStatusFor(o).Name))) + " fleets=" + string.Join(",", e.DepartmentOfDefense.Fleets.Select(f => f == null ? "NULL" : (f.Ships == null ? -1 : f.Ships.Length) + "@" + (f.Orbit != null ? (string)f.Orbit.Name : "?"))));
 				}
+				if (turn == 2) AchievementManager.Instance.ActivateAchievementForEmpire("RandomEventPirateRaid", gameService.Game.Galaxy.Empires[0], 0);
 				gameService.EndTurn();
 				GameHost.RunUntil(() => gameService.GameInfo.Turn == turn + 1 && gameService.Game.FSM.CurrentState is GameState_Main, 3000);
 

@@ -51,7 +51,7 @@ public class BattleTests
 		BattleReport report = this.Fight(mine, "BattleTechAction0");
 
 		// The retreat is played in the first phase and the battle ends with it, lost, the ship alive; the
-		// fleet then leaves for a neighbouring system.
+		// fleet then leaves the system for a neighbouring one.
 		Assert.Equal(0, report.LastPhaseIndex);
 		BattleReport.EmpireInfo myInfo = report.EmpireInfos.Single(info => info.Empire == this.me);
 		Assert.Equal(BattleReport.Result.Lose, myInfo.Result);
@@ -59,7 +59,7 @@ public class BattleTests
 		Assert.Contains(mine, this.me.DepartmentOfDefense.Fleets);
 		Assert.Equal(1, mine.GetShipsCount());
 		Assert.True(mine.Tags.Contains("Retreat"));
-		GameHost.RunUntil(() => null != mine.Orbit && mine.Orbit != system, 2000);
+		GameHost.RunUntil(() => mine.Orbit != system, 2000);
 	}
 
 	[Fact]

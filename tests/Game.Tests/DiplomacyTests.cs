@@ -148,8 +148,13 @@ public class DiplomacyTests
 		Assert.Same(ai.HomeSystem, route.DestinationSystem);
 		Assert.True(route.GetDustGain() > 0f);
 
+		// A cooperation agreement gives the routes between the two empires its bonus.
+		float gain = route.TradeGain;
+		Assert.Equal("Event.ContractAccepted", DiplomacyTests.Offer(empire, ai, DiplomacyTests.Terms("CooperationAgreementTerm", empire, ai), new Term[0]));
+		route = Assert.Single(empire.DepartmentOfCommerce.GetTradeRoutes(home));
+		Assert.Equal(gain * 1.25f, route.TradeGain, 3);
+
 		// Assigned turn after turn, the hero gained experience, levels and ability points; an ability learned adds its bonus.
-		Assert.Equal(70f, hero.GetPropertyValue("CurrentXP"));
 		Assert.Equal(10f * (gameService.GameInfo.Turn - assigned), hero.GetPropertyValue("CurrentXP"));
 		Assert.Equal(3f, hero.GetPropertyValue("Level"));
 		Assert.Equal(2f, hero.GetPropertyValue("AbilityPoint"));
@@ -224,5 +229,57 @@ public class DiplomacyTests
 		Assert.Equal("Event.ContractAccepted", DiplomacyTests.Offer(empire, ai, DiplomacyTests.Terms("CreateAllianceTerm", empire, ai), new Term[0]));
 		Assert.Equal("Alliance", DiplomacyTests.Status(empire, ai));
 		Assert.Equal("Alliance", DiplomacyTests.Status(ai, empire));
+	}
+
+	[Fact]
+	public void HeroesCostMoreWithEachHireAndLearnAbilitiesWithTheirPoints()
+	{
+		IGameService gameService;
+		Empire ai;
+		Empire empire = DiplomacyTests.NewGame(11, out ai, out gameService);
+		DepartmentOfEducation education = empire.DepartmentOfEducation;
+		StarSystem home = empire.HomeSystem;
+		Fleet fleet = empire.DepartmentOfDefense.Fleets[0];
+		Assert.Equal(3, education.HeroesToRecruit.Count);
+		Hero hero = education.HeroesToRecruit.First(candidate => candidate.HeroProfile.Name == "HeroProfile3");
+		while (!education.IsHeroAffordable(hero))
+		{
+			DiplomacyTests.EndTurn(gameService);
+		}
+
+		// Hired, the next hero costs more: (10 + 10 * 2^1.5) * (1 + level 1 * 0.5).
+		Assert.True(education.OrderHeroHire(hero));
+		GameHost.RunUntil(() => education.Heroes.Contains(hero));
+		Assert.Equal(57.43f, education.HeroesToRecruit[0].GetRecruitmentCost(empire), 2);
+
+		// Assigned, the hero can't be moved before its assignation delay is over.
+		float production = home.GetPropertyValue("Production");
+		float speed = fleet.GetPropertyValue("Speed");
+		Assert.True(education.OrderAssignHeroToStarSystem(hero, home));
+		GameHost.RunUntil(() => hero.StarSystem == home);
+		Assert.False(education.OrderAssignHeroToFleet(hero, fleet));
+
+		// Only the ability whose dependencies are learned is on offer, and learning it takes ability points.
+		List<HeroAbility> unlockable = null;
+		hero.GetUnlockableAbilities(ref unlockable);
+		Assert.Equal(new[] { "HeroAbilityIndustry" }, unlockable.Select(ability => (string)ability.Name));
+		Assert.True(education.OrderAddAbility(hero, "HeroAbilityIndustry"));
+		PlayerLoop.Run(null, 10);
+		Assert.Empty(hero.HeroAbilities);
+		DiplomacyTests.EndTurn(gameService);
+		DiplomacyTests.EndTurn(gameService);
+		Assert.Equal(2f, hero.GetPropertyValue("Level"));
+		Assert.True(education.OrderAddAbility(hero, "HeroAbilityIndustry"));
+		GameHost.RunUntil(() => hero.HeroAbilities.Count == 1);
+		Assert.Equal(production + 10f, home.GetPropertyValue("Production"));
+		unlockable.Clear();
+		hero.GetUnlockableAbilities(ref unlockable);
+		Assert.Equal(new[] { "HeroAbilityIndustry2" }, unlockable.Select(ability => (string)ability.Name));
+
+		// Moved to the fleet, its bonuses leave the system for the fleet.
+		Assert.True(education.OrderAssignHeroToFleet(hero, fleet));
+		GameHost.RunUntil(() => hero.Fleet == fleet);
+		Assert.Equal(production, home.GetPropertyValue("Production"));
+		Assert.Equal(speed + 1f, fleet.GetPropertyValue("Speed"));
 	}
 }

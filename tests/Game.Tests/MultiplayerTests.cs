@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -30,8 +31,12 @@ public class MultiplayerTests
 		Assert.False(global::Application.ParseCommandLineForSteamID("lobby").IsValid);
 	}
 
+	/// <summary>
+	/// The test hosts as the new game screen's host does, in this process; the clients are the example
+	/// started as a player starts it, whose hands (ready, end turn, chat) the startup hook lends.
+	/// </summary>
 	[Fact]
-	public void AClientJoinsTheHostedLobby()
+	public void AClientJoinsTheHostedGameAndBothPlayItsTurns()
 	{
 		string port = MultiplayerTests.FreePort();
 		Environment.SetEnvironmentVariable("STEAMWORKS_PORT", port);
@@ -39,37 +44,56 @@ public class MultiplayerTests
 		session.Reopen(SessionMode.Private);
 		NetworkManager network = (NetworkManager)_Services.GetService<INetworkManagementService>();
 		GameHost.RunUntil(() => network.SteamIDLobby != null);
-		Process client = MultiplayerTests.StartClient(port, "+connect", "127.0.0.1:" + port);
+		List<Process> clients = new List<Process>();
+		bool passed = false;
 		try
 		{
-			MultiplayerTests.RunFor(60, () => session.Players.Any(player => player.NetworkConnection != null && player.NetworkConnection.SteamID != network.SteamIDUser && player.NetworkConnection.ConnectionState == NetworkConnection.ClientConnectionState.ClientConnectedAndAuthenticated));
-			MultiplayerTests.RunFor(30, () => MultiplayerTests.Said("[Player] state: ApplicationState_Lobby, players: 3"));
+			Process client = MultiplayerTests.StartClient(clients, port, GameHost.Root, "+connect", "127.0.0.1:" + port);
+			MultiplayerTests.RunFor(60, () => MultiplayerTests.Said("[Player] state: ApplicationState_Lobby, players: 3, you: 2"));
+			Assert.Contains(session.Players, player => !player.IsLocal && player.NetworkConnection != null && player.NetworkConnection.ConnectionState == NetworkConnection.ClientConnectionState.ClientConnectedAndAuthenticated);
+
 			client.StandardInput.WriteLine("ready");
 			session.SetReadyMode(true);
 			IGameService game = _Services.GetService<IGameService>();
 			MultiplayerTests.RunFor(120, () => game.Game != null && game.Game.FSM.CurrentState is GameState_Main);
-			string galaxy = game.Game.Galaxy.StarSystems.Length + " systems, seed " + game.Game.Galaxy.Seed + ", homes " + string.Join(",", game.Game.Galaxy.HomeSystems);
-			MultiplayerTests.RunFor(120, () => MultiplayerTests.Said("[Player] state: ApplicationState_InGame, players: 3, ready: 3, turn: 0, galaxy: " + galaxy));
+			string galaxy = "galaxy: " + game.Game.Galaxy.StarSystems.Length + " systems, seed " + game.Game.Galaxy.Seed + ", homes " + string.Join(",", game.Game.Galaxy.HomeSystems);
+			MultiplayerTests.RunFor(120, () => MultiplayerTests.Said("[Player] state: ApplicationState_InGame, players: 3, you: 2, ready: 3, turn: 0, " + galaxy));
 
-			// A turn ends once both have ended it.
+			// The turn ends once both have ended it.
 			game.EndTurn();
-			MultiplayerTests.RunFor(5, () => false);
+			PlayerLoop.Run(null, 300);
 			Assert.Equal(0, game.GameInfo.Turn);
 			client.StandardInput.WriteLine("endturn");
 			MultiplayerTests.RunFor(120, () => game.GameInfo.Turn == 1 && game.Game.FSM.CurrentState is GameState_Main);
-			MultiplayerTests.RunFor(120, () => MultiplayerTests.Said("turn: 1, galaxy: " + galaxy));
+			MultiplayerTests.RunFor(120, () => MultiplayerTests.Said("turn: 1, " + galaxy));
 
 			string chat = null;
-			session.PlayerChat += (sender, player, text) => chat = player.Name + ": " + text;
+			session.PlayerChat += (sender, player, text) => chat = player.Index + ": " + text;
 			client.StandardInput.WriteLine("chat hello");
 			MultiplayerTests.RunFor(30, () => chat != null);
+			Assert.Equal("2: hello", chat);
+
+			// A client with other data, another version, finds the game by its lobby and is refused.
+			DirectoryInfo other = Directory.CreateTempSubdirectory("adventures-other-");
+			MultiplayerTests.Copy(Path.Combine(GameHost.Root, "Public"), Path.Combine(other.FullName, "Public"));
+			File.AppendAllText(Path.Combine(other.FullName, "Public", "Game", "GameSpeeds.xml"), "<!-- another version -->");
+			MultiplayerTests.StartClient(clients, port, other.FullName, "+connect_lobby", ((ulong)network.SteamIDLobby).ToString());
+			MultiplayerTests.RunFor(60, () => MultiplayerTests.Said("[Player] state: ApplicationState_OutGame, refused: NotSupported"));
+			passed = true;
 		}
 		finally
 		{
-			client.Kill();
-			client.WaitForExit();
-			client.Dispose();
-			Console.WriteLine("---- client ----\n" + MultiplayerTests.output);
+			foreach (Process client in clients)
+			{
+				client.Kill();
+				client.WaitForExit();
+				client.Dispose();
+			}
+
+			if (!passed)
+			{
+				Console.WriteLine("The clients said:\n" + MultiplayerTests.output);
+			}
 		}
 	}
 
@@ -90,9 +114,27 @@ public class MultiplayerTests
 		return port.ToString();
 	}
 
-	private static Process StartClient(string port, params string[] arguments)
+	private static void Copy(string from, string to)
 	{
-		ProcessStartInfo start = new ProcessStartInfo("dotnet") { WorkingDirectory = GameHost.Root, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+		Directory.CreateDirectory(to);
+		foreach (string file in Directory.GetFiles(from))
+		{
+			File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+		}
+
+		foreach (string directory in Directory.GetDirectories(from))
+		{
+			MultiplayerTests.Copy(directory, Path.Combine(to, Path.GetFileName(directory)));
+		}
+	}
+
+	/// <summary>
+	/// Starts the example from the given folder (which holds Public/) with the arguments, the port for the
+	/// Steam stand-in and the startup hook.
+	/// </summary>
+	private static Process StartClient(List<Process> clients, string port, string root, params string[] arguments)
+	{
+		ProcessStartInfo start = new ProcessStartInfo("dotnet") { WorkingDirectory = root, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
 		start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "example.dll"));
 		foreach (string argument in arguments) start.ArgumentList.Add(argument);
 		start.Environment["DOTNET_STARTUP_HOOKS"] = typeof(StartupHook).Assembly.Location;
@@ -102,6 +144,7 @@ public class MultiplayerTests
 		client.OutputDataReceived += (sender, e) => MultiplayerTests.Output(e.Data);
 		client.ErrorDataReceived += (sender, e) => MultiplayerTests.Output(e.Data);
 		client.Start();
+		clients.Add(client);
 		client.BeginOutputReadLine();
 		client.BeginErrorReadLine();
 		return client;
@@ -121,6 +164,6 @@ public class MultiplayerTests
 	{
 		Stopwatch clock = Stopwatch.StartNew();
 		while (!condition() && clock.Elapsed.TotalSeconds < seconds) PlayerLoop.RunFrame();
-		Assert.True(condition() || seconds == 5, "not in " + seconds + " s");
+		Assert.True(condition(), "the condition was not met in " + seconds + " s");
 	}
 }

@@ -8,7 +8,7 @@ using UnityEngine;
 /// naming this assembly, so that before the program's start this object joins the player loop. Each line
 /// the test writes to the process's input is what a screen's handler does (ready: the ready button, endturn:
 /// the end turn button, chat text: the chat field), done on the game's thread, and the program quits when the input closes; and it reports on its output
-/// the application state, the turn and the galaxy when they change, and the chat lines it receives.
+/// the application state, the players, the turn, the galaxy and a refusal when they change, and the chat lines it receives.
 /// </summary>
 internal class StartupHook : MonoBehaviour
 {
@@ -58,12 +58,18 @@ internal class StartupHook : MonoBehaviour
 		string report = "[Player] state: " + global::Application.Instance.FSM.CurrentState.Name;
 		if (this.session != null && this.session.Opened)
 		{
-			report += ", players: " + this.session.Players.Count + ", ready: " + this.session.Players.Count(player => player.Ready);
+			report += ", players: " + this.session.Players.Count + ", you: " + (this.session.LocalPlayer != null ? this.session.LocalPlayer.Index.ToString() : "-") + ", ready: " + this.session.Players.Count(player => player.Ready);
 		}
 
 		if (game != null && game.IsGameSet)
 		{
 			report += ", turn: " + game.GameInfo.Turn + ", galaxy: " + game.Game.Galaxy.StarSystems.Length + " systems, seed " + game.Game.Galaxy.Seed + ", homes " + string.Join(",", game.Game.Galaxy.HomeSystems);
+		}
+
+		INetworkManagementService network = _Services.GetService<INetworkManagementService>();
+		if (network != null && network.LastNetworkCompatibilityErrorType != NetworkCompatibilityError.None)
+		{
+			report += ", refused: " + network.LastNetworkCompatibilityErrorType + " " + network.LastNetworkCompatibilityErrorMessage;
 		}
 
 		if (report != this.report)
@@ -91,7 +97,7 @@ internal class StartupHook : MonoBehaviour
 			{
 				NetworkMessage.ChatMessage message = new NetworkMessage.ChatMessage();
 				message.PID = this.session.LocalPlayer.Index;
-				message.SendTime = _Services.GetService<INetworkManagementService>().Time;
+				message.SendTime = network.Time;
 				message.Text = command.Substring("chat ".Length);
 				this.session.ForwardMessage(null, message);
 			}
