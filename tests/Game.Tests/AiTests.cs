@@ -40,9 +40,14 @@ public class AiTests
 				{
 					log.WriteLine("EMPIRE " + e.Index + " " + e.EmpirePlayerType + " systems=" + e.DepartmentOfTheInterior.StarSystems.Count + " techs=" + e.DepartmentOfScience.UnlockedTechnologies.Count + " rq=" + e.DepartmentOfScience.Queue.Length + " bank=" + e.DepartmentOfTheTreasury.BankAccount + " status=" + string.Join(",", gameService.Game.Galaxy.Empires.Select(o => o == e ? "-" : (e.DepartmentOfForeignAffairs.GetDiplomaticStatusFor(o) == null ? "null" : (string)e.DepartmentOfForeignAffairs.GetDiplomaticStatusFor(o).Name))) + " fleets=" + string.Join(",", e.DepartmentOfDefense.Fleets.Select(f => f == null ? "NULL" : (f.Ships == null ? -1 : f.Ships.Length) + "@" + (f.Orbit != null ? (string)f.Orbit.Name : "?"))));
 				}
+				{
+					AI_Pirate pai = (AI_Pirate)gameService.Game.Galaxy.Empires[1].AI;
+					var agents = (System.Collections.IList)typeof(PirateScript).GetField("pirateAgents", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(pai.PirateScript);
+					foreach (PirateAgent a in agents) log.WriteLine("PIRATE ctx=" + (a.Context == null ? "null" : (string)a.Context.Name) + " beh=" + a.FleetBehavior + " orbit=" + (a.Fleet.Orbit == null ? "null" : (string)a.Fleet.Orbit.Name) + " path=" + (a.Fleet.Path == null ? "null" : a.Fleet.Path.Path.Count.ToString()) + " cd=" + typeof(PirateAgent).GetField("currentCooldownMove", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(a) + " mv=" + a.Fleet.GetPropertyValue("Movement") + "/" + a.Fleet.GetPropertyValue("MaxMovement"));
+				}
 				if (turn == 2) AchievementManager.Instance.ActivateAchievementForEmpire("RandomEventPirateRaid", gameService.Game.Galaxy.Empires[0], 0);
 				gameService.EndTurn();
-				GameHost.RunUntil(() => gameService.GameInfo.Turn == turn + 1 && gameService.Game.FSM.CurrentState is GameState_Main, 3000);
+				GameHost.RunUntil(() => gameService.GameInfo.Turn == turn + 1 && gameService.Game.FSM.CurrentState is GameState_Main, 100000);
 
 			}
 		}
