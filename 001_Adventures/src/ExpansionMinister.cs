@@ -494,7 +494,7 @@ public class ExpansionMinister : MinisterFleets
                 if (!CanColonizeSystem(fleetAgent.Context))
                 {
                     // Find new system to expand.
-                    ExpandTo(fleetAgent, GetNextExplorationTarget(fleetAgent.Fleet.Orbit));
+                    ExpandTo(fleetAgent, GetNextExplorationTarget(fleetAgent.Fleet.Orbit ?? fleetAgent.Fleet.Path.CurrentMovement.End));
                 }
             }
         }        

@@ -166,7 +166,7 @@ public class PirateScript : AILayer
 		PirateDifficulty pirateDifficulty = datatable.GetValue(gameService.GameInfo.GameSettings.PiratesDifficulty);
 		if (pirateDifficulty == null)
 		{
-			Diagnostics.LogWarning("[PirateScript] RefreshStep: no pirate difficulty named '" + gameService.GameInfo.GameDifficulty + "'.");
+			Diagnostics.LogWarning("[PirateScript] RefreshStep: no pirate difficulty named '" + gameService.GameInfo.GameSettings.PiratesDifficulty + "'.");
 			return;
 		}
 

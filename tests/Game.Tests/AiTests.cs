@@ -1,59 +1,131 @@
-using System;
-using System.IO;
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Xunit;
 
+/// <summary>
+/// The AI plays the empires no human holds and the pirates. The player only ends turns, looking at the
+/// galaxy for a few seconds each turn as a player does, while the AI players think and tick.
+/// </summary>
 [Collection("Game")]
 public class AiTests
 {
-	[Fact]
-	public void Scratch()
+	/// <summary>
+	/// The player looks at the galaxy for five seconds: the AI players think their turn and, once done,
+	/// tick (they move their fleets on ticks).
+	/// </summary>
+	private static void Think()
 	{
-		StreamWriter log = new StreamWriter("/tmp/ai/log.txt") { AutoFlush = true };
-		TextWriter old = Console.Out;
-		Console.SetOut(log);
-		UnityEngine.Application.logMessageReceived += (c, st, t) => { if (t != LogType.Log) log.WriteLine("  AT " + string.Join(" < ", st.Split('\n').Where(l => l.Contains(" at ") && !l.Contains("UnityEngine.") && !l.Contains("Diagnostics.") && !l.Contains("System.Environment")).Take(4).Select(l => l.Trim().Replace("/work/main/001_Adventures/src/", "")))); };
-		try
-		{
-			GameHost.NewGame(4, 1);
-			IGameService gameService = _Services.GetService<IGameService>();
-			for (int i = 0; i < 30; i++)
-			{
-				int turn = gameService.GameInfo.Turn;
-				int frames = 0;
-				PlayerLoop.Run(() => { frames++; return frames > 2 && _Services.GetService<ISessionService>().Players.All(p => p.PlayerController.Ready); }, 5000);
-				PlayerLoop.Run(null, 200);
-				log.WriteLine("WAITED " + frames + " frames");
-				log.WriteLine("=== END TURN " + turn);
-				foreach (Player pl in _Services.GetService<ISessionService>().Players)
-				{
-					var co = (global::Coroutine)typeof(LocalPlayerController).GetField("aiCoroutine", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(pl.PlayerController);
-					log.WriteLine("PLAYER " + pl.Index + " " + pl.PlayerController.GetType().Name + " local=" + pl.IsLocal + " inter=" + pl.PlayerController.Interactive + " ready=" + pl.PlayerController.Ready + " co=" + (co == null ? "null" : co.Finished.ToString()) + " empire=" + pl.Empire.Index);
-				}
-				foreach (Player pl in _Services.GetService<ISessionService>().Players)
-				{
-					var hist = (System.Collections.Generic.IEnumerable<string>)typeof(PlayerController).GetProperty("History", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(pl.PlayerController);
-					log.WriteLine("ORDERS " + pl.Index + ": " + string.Join(" | ", hist));
-				}
-				foreach (Empire e in gameService.Game.Galaxy.Empires)
-				{
-					log.WriteLine("EMPIRE " + e.Index + " " + e.EmpirePlayerType + " systems=" + e.DepartmentOfTheInterior.StarSystems.Count + " techs=" + e.DepartmentOfScience.UnlockedTechnologies.Count + " rq=" + e.DepartmentOfScience.Queue.Length + " bank=" + e.DepartmentOfTheTreasury.BankAccount + " status=" + string.Join(",", gameService.Game.Galaxy.Empires.Select(o => o == e ? "-" : (e.DepartmentOfForeignAffairs.GetDiplomaticStatusFor(o) == null ? "null" : (string)e.DepartmentOfForeignAffairs.GetDiplomaticStatusFor(o).Name))) + " fleets=" + string.Join(",", e.DepartmentOfDefense.Fleets.Select(f => f == null ? "NULL" : (f.Ships == null ? -1 : f.Ships.Length) + "@" + (f.Orbit != null ? (string)f.Orbit.Name : "?"))));
-				}
-				{
-					AI_Pirate pai = (AI_Pirate)gameService.Game.Galaxy.Empires[1].AI;
-					var agents = (System.Collections.IList)typeof(PirateScript).GetField("pirateAgents", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(pai.PirateScript);
-					foreach (PirateAgent a in agents) log.WriteLine("PIRATE ctx=" + (a.Context == null ? "null" : (string)a.Context.Name) + " beh=" + a.FleetBehavior + " orbit=" + (a.Fleet.Orbit == null ? "null" : (string)a.Fleet.Orbit.Name) + " path=" + (a.Fleet.Path == null ? "null" : a.Fleet.Path.Path.Count.ToString()) + " cd=" + typeof(PirateAgent).GetField("currentCooldownMove", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(a) + " mv=" + a.Fleet.GetPropertyValue("Movement") + "/" + a.Fleet.GetPropertyValue("MaxMovement"));
-				}
-				if (turn == 2) AchievementManager.Instance.ActivateAchievementForEmpire("RandomEventPirateRaid", gameService.Game.Galaxy.Empires[0], 0);
-				gameService.EndTurn();
-				GameHost.RunUntil(() => gameService.GameInfo.Turn == turn + 1 && gameService.Game.FSM.CurrentState is GameState_Main, 100000);
+		float until = Time.time + 5f;
+		GameHost.RunUntil(() => Time.time >= until, 1000);
+	}
 
-			}
-		}
-		finally
+	private static void EndTurn(IGameService gameService)
+	{
+		int turn = gameService.GameInfo.Turn;
+		gameService.EndTurn();
+		GameHost.RunUntil(() => gameService.GameInfo.Turn == turn + 1 && gameService.Game.FSM.CurrentState is GameState_Main, 100000);
+	}
+
+	[Fact]
+	public void AIEmpiresResearchBuildColoniseExploreAndMakePeaceWhileThePlayerEndsTurns()
+	{
+		GameHost.NewGame(4, 1);
+		IGameService gameService = _Services.GetService<IGameService>();
+		Empire[] ais = gameService.Game.Galaxy.Empires.Where(empire => empire.EmpirePlayerType == Empire.PlayerType.AI).ToArray();
+		Assert.Equal(3, ais.Length);
+		Assert.All(ais, ai => Assert.IsType<AI_Master>(ai.AI));
+		Assert.IsType<AI_Pirate>(gameService.Game.Galaxy.Empires[1].AI);
+		Dictionary<Empire, HashSet<StarSystem>> visited = ais.ToDictionary(ai => ai, ai => new HashSet<StarSystem>());
+		List<string> orders = new List<string>();
+		for (int turn = 0; turn < 14; turn++)
 		{
-			Console.SetOut(old);
+			AiTests.Think();
+			foreach (Empire ai in ais)
+			{
+				visited[ai].UnionWith(ai.DepartmentOfDefense.Fleets.Where(fleet => fleet != null && fleet.Orbit != null).Select(fleet => fleet.Orbit));
+				orders.AddRange(ai.Player.PlayerController.History);
+			}
+
+			AiTests.EndTurn(gameService);
 		}
+
+		foreach (Empire ai in ais)
+		{
+			// Each AI researched past its starting technology, settled more planets or systems than its
+			// home planet and sent its fleets to other systems.
+			Assert.True(ai.DepartmentOfScience.UnlockedTechnologies.Count > 1);
+			Assert.True(ai.DepartmentOfTheInterior.StarSystems.Count > 1 || ai.HomeSystem.Planets.Count(planet => planet.IsColonized) > 1);
+			Assert.True(visited[ai].Count(system => system != ai.HomeSystem) >= 2);
+		}
+
+		// Its orders went through the players' controllers like the player's: research, constructions,
+		// fleets and a treaty.
+		foreach (string order in new[] { "Research.Queue", "Construction.Queue", "Fleet.Schedule", "ChangeStarSystemAssignation", "Contract.Sign" })
+		{
+			Assert.Contains(orders, text => text.Contains(order));
+		}
+
+		Assert.Contains(ais, ai => ais.Any(other => ai != other && ai.DepartmentOfForeignAffairs.GetDiplomaticStatusFor(other) != null && ai.DepartmentOfForeignAffairs.GetDiplomaticStatusFor(other).Name == DiplomaticStatusDatatableElement.Peace));
+	}
+
+	[Fact]
+	public void AStarSystemAssignationWeighsItsAIAndNoneLeavesTheSystemToThePlayer()
+	{
+		GameHost.NewGame(4, 1);
+		IGameService gameService = _Services.GetService<IGameService>();
+		Empire empire = _Services.GetService<ISessionService>().LocalPlayer.Empire;
+		Empire ai = gameService.Game.Galaxy.Empires[2];
+		AiTests.Think();
+
+		// The player's systems keep the assignation None: their AI builds and moves nobody.
+		AI_System systemAI = (AI_System)empire.HomeSystem.SystemAI;
+		Assert.Equal("AIStarSystemAssignationNone", (string)systemAI.Assignation.Name);
+		Assert.False(systemAI.ProductionLayer.Enable || systemAI.PopulationLayer.Enable);
+
+		// The AI gave its home system an assignation, whose weights its system AI works with (times the
+		// personality's modifiers, 1 when it has none).
+		systemAI = (AI_System)ai.HomeSystem.SystemAI;
+		Assert.Equal(ai.HomeSystem.CurrentStarSystemAssignation, systemAI.Assignation.Name);
+		Assert.True(systemAI.ProductionLayer.Enable && systemAI.PopulationLayer.Enable);
+		foreach (AIParametersDatatableElement.AIParameter parameter in systemAI.Assignation.Parameters)
+		{
+			Assert.Equal(parameter.Value, (float)systemAI.AIContext[parameter.Name]);
+		}
+
+		// A value comes from the empire's personality, else from the game's registry.
+		Assert.Equal("AIStarSystemAssignationBalanced", ai.PersonalityController.GetRegistryValue("/Game/AI/System/SystemSettings/Default"));
+		Assert.Equal(0.1f, ai.PersonalityController.GetRegistryValue<float>("/Game/Galaxy/PathFinding/FreeDistanceCoef", 0f));
+	}
+
+	[Fact]
+	public void APirateRaidBringsAPirateFleetThatItsScriptTakesThroughFreeSystems()
+	{
+		GameHost.NewGame(4, 1);
+		IGameService gameService = _Services.GetService<IGameService>();
+		Empire empire = _Services.GetService<ISessionService>().LocalPlayer.Empire;
+		Empire pirates = gameService.Game.Galaxy.Empires[1];
+		AiTests.Think();
+
+		// The raid drawn for the player's empire comes: a pirate fleet next to its home system.
+		AchievementManager.Instance.ActivateAchievementForEmpire("RandomEventPirateRaid", empire, 0);
+		Fleet fleet = pirates.DepartmentOfDefense.Fleets.Single();
+		StarSystem spawn = fleet.Orbit;
+		Assert.Equal(new[] { "ShipDesignAttacker", "ShipDesignAttacker" }, fleet.Ships.Select(ship => (string)ship.ShipDesign.Name));
+		Assert.NotEqual(empire, spawn.Empire);
+
+		// From the next turn its script sends it, tick after tick, to a neighbouring system that no
+		// empire holds, and it goes there.
+		for (int turn = 0; turn < 4 && fleet.Orbit == spawn; turn++)
+		{
+			AiTests.EndTurn(gameService);
+			AiTests.Think();
+		}
+
+		Assert.IsType<PirateAgent>(fleet.FleetAgent);
+		Assert.NotEqual(spawn, fleet.FleetAgent.Context);
+		Assert.Null(fleet.FleetAgent.Context.Empire);
+		AiTests.EndTurn(gameService);
+		Assert.Equal(fleet.FleetAgent.Context, fleet.Orbit);
 	}
 }
