@@ -252,7 +252,7 @@ public class BattleShipWeapons : _Behaviour
 		ITimeService timeService;
 		timeService = _Services.GetService<ITimeService>();
 
-		Timer = timeService.Timers[(int)TimerKinds.Interface];
+		Timer = timeService.Timers[(int)Timers.Battle];
 
 		base.enabled = true;
 	}

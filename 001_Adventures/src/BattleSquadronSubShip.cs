@@ -850,7 +850,7 @@ public class BattleSquadronSubShip : _Behaviour
 		ITimeService timeService = _Services.GetService<ITimeService>();
 		// The battle timer drives all per-frame deltas here, so the ship's motion follows battle
 		// time rather than real time.
-		battleTimer = timeService.Timers[(int)TimerId.TimerId_Battle];
+		battleTimer = timeService.Timers[(int)Timers.Battle];
 		Loaded = true;
 		yield break;
 	}

@@ -1,9 +1,7 @@
 /// <summary>
-/// When a modifier starts: as soon as it is reset (IMMEDIATE), or only when StartAnimation or
-/// StartAnimationReverse is called (MANUAL).
+/// When a modifier starts: as soon as it is reset (IMMEDIATE).
 /// </summary>
 public enum AGEtriggerMode
 {
-	IMMEDIATE,
-	MANUAL
+	IMMEDIATE
 }

@@ -171,7 +171,6 @@ public static class AGEutils
 	/// </summary>
 	public enum TruncationPosition
 	{
-		AtEnd,
 		AtMiddle,
 	}
 
@@ -184,12 +183,6 @@ public static class AGEutils
 	public static void TruncateString(string text, AGEcontrol control, out string result, TruncationPosition position)
 	{
 		result = text ?? string.Empty;
-		if (position == TruncationPosition.AtEnd)
-		{
-			AGEutils.TruncateString(text, control, ref result);
-			return;
-		}
-
 		string whole = result;
 		for (int removed = 1; removed <= whole.Length && control.ComputeTextWidth(result) > control.Position.width; removed++)
 		{

@@ -9,14 +9,7 @@ public class SimulationObjectPropertyChangedEventArgs : EventArgs
 
 	public SimulationObjectPropertyChangedEventArgs(SimulationObjectProperty property)
 	{
-		this.Property = property;
 	}
-
-	#endregion
-
-	#region Properties
-
-	public SimulationObjectProperty Property { get; private set; }
 
 	#endregion
 }

@@ -1,5 +1,5 @@
-// Stands in for the FMOD event (a sound instance of the audio device): it keeps its name, position and
-// parameters, plays nothing and reports stopped.
+// Stands in for the FMOD event (a sound instance of the audio device): it keeps its parameters, plays
+// nothing and reports stopped.
 using System.Collections.Generic;
 
 namespace FMOD
@@ -7,15 +7,6 @@ namespace FMOD
 	public class Event
 	{
 		private readonly Dictionary<string, EventParameter> parameters = new Dictionary<string, EventParameter>();
-
-		public Event(string name)
-		{
-			this.Name = name;
-		}
-
-		public string Name { get; private set; }
-
-		public VECTOR Position { get; private set; }
 
 		public RESULT start()
 		{
@@ -35,13 +26,11 @@ namespace FMOD
 
 		public RESULT set3DAttributes(ref VECTOR position, ref VECTOR velocity)
 		{
-			this.Position = position;
 			return RESULT.OK;
 		}
 
 		public RESULT set3DAttributes(ref VECTOR position, ref VECTOR velocity, ref VECTOR orientation)
 		{
-			this.Position = position;
 			return RESULT.OK;
 		}
 

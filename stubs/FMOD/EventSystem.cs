@@ -34,7 +34,7 @@ namespace FMOD
 
 		public RESULT getEvent(string name, EVENT_MODE mode, ref Event fmodEvent)
 		{
-			fmodEvent = new Event(name);
+			fmodEvent = new Event();
 			return RESULT.OK;
 		}
 

@@ -4,14 +4,12 @@ namespace Steamworks
 	public enum EResult
 	{
 		k_EResultOK = 1,
-		k_EResultFail,
 		k_EResultInvalidParam,
 	}
 
 	public enum EAuthSessionResponse
 	{
 		k_EAuthSessionResponseOK,
-		k_EAuthSessionResponseAuthTicketInvalid,
 	}
 
 	public enum EBeginAuthSessionResult

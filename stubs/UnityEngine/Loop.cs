@@ -1,13 +1,12 @@
 // Part of the Unity engine stand-in: the player loop, coroutines, time, application, logging and files.
 //
 // Host hooks (not part of the engine's API): PlayerLoop.RunFrame / Run / Reset / QuitRequested /
-// FrameDuration, Application.RegisterLevel(name, builder), Application.dataPath and
-// persistentDataPath setters, Resources.Root. A host (the console start or a test) registers its
+// FrameDuration, Application.RegisterLevel(name, builder), Application.dataPath
+// setter, Resources.Root. A host (the console start or a test) registers its
 // level builders, creates its first GameObject and runs PlayerLoop.Run until Application.Quit.
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Text;
@@ -24,7 +23,6 @@ namespace UnityEngine
 		private static readonly List<InvokeEntry> invokes = new List<InvokeEntry>();
 		private static readonly List<KeyValuePair<string, AsyncOperation>> levelQueue = new List<KeyValuePair<string, AsyncOperation>>();
 		private static readonly Dictionary<Type, Dictionary<string, MethodInfo[]>> methodCache = new Dictionary<Type, Dictionary<string, MethodInfo[]>>();
-		internal static readonly Stopwatch Clock = Stopwatch.StartNew();
 
 		// Game time that one frame lasts (before Time.timeScale).
 		public static float FrameDuration = 0.02f;
@@ -34,8 +32,6 @@ namespace UnityEngine
 		// A quit asked for during a frame takes effect once the frame is over, as in the engine.
 		private static bool inFrame;
 		private static bool quitPending;
-
-		public static int Frame { get { return Time.frameCount; } }
 
 		#region running
 
@@ -55,10 +51,8 @@ namespace UnityEngine
 		{
 			if (Time.frameCount > 0)
 			{
-				Time.unscaledDeltaTime = FrameDuration;
 				Time.deltaTime = FrameDuration * Time.timeScale;
 				Time.time += Time.deltaTime;
-				Time.unscaledTime += FrameDuration;
 			}
 			inFrame = true;
 			LoadQueuedLevels();
@@ -144,7 +138,6 @@ namespace UnityEngine
 			quitPending = false;
 			Time.Reset();
 			Application.ResetState();
-			PlayerPrefs.DeleteAll();
 			Random.InitState(0);
 			Screen.SetResolution(1920, 1080, false);
 		}
@@ -207,19 +200,8 @@ namespace UnityEngine
 			{
 				KeyValuePair<string, AsyncOperation> pair = levelQueue[0];
 				levelQueue.RemoveAt(0);
-				Application.BuildLevel(pair.Key, true);
+				Application.BuildLevel(pair.Key);
 				pair.Value.Complete();
-			}
-		}
-
-		internal static void DestroySceneObjects()
-		{
-			foreach (GameObject gameObject in gameObjects.ToArray())
-			{
-				if (!gameObject.destroyed && gameObject.transform.parent == null && !gameObject.dontDestroyOnLoad)
-				{
-					Object.DestroyImmediate(gameObject);
-				}
 			}
 		}
 
@@ -349,16 +331,6 @@ namespace UnityEngine
 			invokes.Add(new InvokeEntry { Behaviour = behaviour, MethodName = methodName, Time = Time.time + time, RepeatRate = repeatRate });
 		}
 
-		internal static void CancelInvoke(MonoBehaviour behaviour, string methodName)
-		{
-			invokes.RemoveAll(entry => entry.Behaviour == behaviour && (methodName == null || entry.MethodName == methodName));
-		}
-
-		internal static bool IsInvoking(MonoBehaviour behaviour, string methodName)
-		{
-			return invokes.Exists(entry => entry.Behaviour == behaviour && (methodName == null || entry.MethodName == methodName));
-		}
-
 		private static void RunInvokes()
 		{
 			foreach (InvokeEntry entry in invokes.ToArray())
@@ -397,10 +369,6 @@ namespace UnityEngine
 	}
 
 	public sealed class WaitForEndOfFrame : YieldInstruction
-	{
-	}
-
-	public sealed class WaitForFixedUpdate : YieldInstruction
 	{
 	}
 
@@ -543,9 +511,6 @@ namespace UnityEngine
 		private bool done;
 
 		public bool isDone { get { return this.done; } }
-		public float progress { get { return this.done ? 1f : 0f; } }
-		public int priority { get; set; }
-		public bool allowSceneActivation { get; set; }
 
 		internal void Complete() { this.done = true; }
 	}
@@ -554,24 +519,16 @@ namespace UnityEngine
 	{
 		public static float time { get; internal set; }
 		public static float deltaTime { get; internal set; } = 0.02f;
-		public static float unscaledTime { get; internal set; }
-		public static float unscaledDeltaTime { get; internal set; }
-		public static float smoothDeltaTime { get { return deltaTime; } }
 		public static float timeScale { get; set; } = 1f;
 		public static float fixedDeltaTime { get; set; } = 0.02f;
 		public static float fixedTime { get; internal set; }
-		public static float maximumDeltaTime { get; set; } = 0.333f;
 		public static int frameCount { get; internal set; }
-		public static float timeSinceLevelLoad { get { return time - Application.LevelLoadTime; } }
-		public static float realtimeSinceStartup { get { return (float)PlayerLoop.Clock.Elapsed.TotalSeconds; } }
 
 		internal static void Reset()
 		{
 			time = 0f;
 			fixedTime = 0f;
 			deltaTime = PlayerLoop.FrameDuration;
-			unscaledTime = 0f;
-			unscaledDeltaTime = 0f;
 			timeScale = 1f;
 			frameCount = 0;
 		}
@@ -603,17 +560,6 @@ namespace UnityEngine
 		LinuxPlayer = 13
 	}
 
-	public enum SystemLanguage
-	{
-		English,
-		French,
-		German,
-		Spanish,
-		Italian,
-		Russian,
-		Unknown
-	}
-
 	public static class Application
 	{
 		public delegate void LogCallback(string condition, string stackTrace, LogType type);
@@ -621,22 +567,12 @@ namespace UnityEngine
 		private static readonly Dictionary<string, Action> levels = new Dictionary<string, Action>();
 		private static LogCallback logCallback;
 		private static string data;
-		private static string persistentData;
 
 		public static event LogCallback logMessageReceived;
 
 		public static bool isPlaying { get { return true; } }
-		public static bool isEditor { get { return false; } }
-		public static bool isWebPlayer { get { return false; } }
-		public static bool isLoadingLevel { get { return false; } }
 		public static bool runInBackground { get; set; }
 		public static int targetFrameRate { get; set; } = -1;
-		public static string loadedLevelName { get; private set; } = string.Empty;
-		public static int loadedLevel { get; private set; }
-		public static int levelCount { get { return levels.Count; } }
-		public static string unityVersion { get { return "4.0.0"; } }
-		public static SystemLanguage systemLanguage { get { return SystemLanguage.English; } }
-		internal static float LevelLoadTime { get; private set; }
 
 		public static RuntimePlatform platform
 		{
@@ -650,33 +586,18 @@ namespace UnityEngine
 			}
 		}
 
-		// The host may set the data folders; by default they lie beside the program.
+		// The host may set the data folder; by default it lies beside the program.
 		public static string dataPath
 		{
 			get { return data ?? Path.Combine(AppContext.BaseDirectory, "Data").Replace('\\', '/'); }
 			set { data = value; }
 		}
 
-		public static string persistentDataPath
-		{
-			get { return persistentData ?? Path.Combine(AppContext.BaseDirectory, "Persistent").Replace('\\', '/'); }
-			set { persistentData = value; }
-		}
-
-		public static string streamingAssetsPath { get { return dataPath + "/StreamingAssets"; } }
-		public static string temporaryCachePath { get { return Path.GetTempPath().Replace('\\', '/'); } }
-
 		public static void Quit() { PlayerLoop.RequestQuit(); }
-
-		public static void OpenURL(string url) { }
-
-		public static void CaptureScreenshot(string filename) { }
 
 		#region logging
 
 		public static void RegisterLogCallback(LogCallback handler) { logCallback = handler; }
-
-		public static void RegisterLogCallbackThreaded(LogCallback handler) { logCallback = handler; }
 
 		internal static void DispatchLog(string condition, string stackTrace, LogType type)
 		{
@@ -693,24 +614,6 @@ namespace UnityEngine
 		// Host hook: the builder creates the objects of the level loaded under that name.
 		public static void RegisterLevel(string name, Action builder) { levels[name] = builder; }
 
-		public static void LoadLevel(string name)
-		{
-			PlayerLoop.DestroySceneObjects();
-			BuildLevel(name, false);
-		}
-
-		public static void LoadLevel(int index) { LoadLevel(LevelName(index)); }
-
-		public static void LoadLevelAdditive(string name) { BuildLevel(name, true); }
-
-		public static void LoadLevelAdditive(int index) { BuildLevel(LevelName(index), true); }
-
-		public static AsyncOperation LoadLevelAsync(string name)
-		{
-			PlayerLoop.DestroySceneObjects();
-			return LoadLevelAdditiveAsync(name);
-		}
-
 		public static AsyncOperation LoadLevelAdditiveAsync(string name)
 		{
 			AsyncOperation operation = new AsyncOperation();
@@ -718,20 +621,7 @@ namespace UnityEngine
 			return operation;
 		}
 
-		private static string LevelName(int index)
-		{
-			int current = 0;
-			foreach (string name in levels.Keys)
-			{
-				if (current++ == index)
-				{
-					return name;
-				}
-			}
-			return index.ToString();
-		}
-
-		internal static void BuildLevel(string name, bool additive)
+		internal static void BuildLevel(string name)
 		{
 			if (name == null || !levels.TryGetValue(name, out Action builder))
 			{
@@ -739,21 +629,12 @@ namespace UnityEngine
 				return;
 			}
 			builder();
-			if (!additive)
-			{
-				loadedLevelName = name;
-				loadedLevel = new List<string>(levels.Keys).IndexOf(name);
-				LevelLoadTime = Time.time;
-			}
 		}
 
 		internal static void ResetState()
 		{
 			logCallback = null;
 			logMessageReceived = null;
-			loadedLevelName = string.Empty;
-			loadedLevel = 0;
-			LevelLoadTime = 0f;
 		}
 
 		#endregion
@@ -761,46 +642,18 @@ namespace UnityEngine
 
 	public static class Debug
 	{
-		public static bool isDebugBuild { get { return true; } }
-
 		public static void Log(object message) { Write(message, LogType.Log, string.Empty); }
-		public static void Log(object message, Object context) { Log(message); }
 		public static void LogWarning(object message) { Write(message, LogType.Warning, string.Empty); }
-		public static void LogWarning(object message, Object context) { LogWarning(message); }
 		public static void LogError(object message) { Write(message, LogType.Error, Environment.StackTrace); }
-		public static void LogError(object message, Object context) { LogError(message); }
 
 		public static void LogException(Exception exception)
 		{
 			Write(exception.GetType().Name + ": " + exception.Message, LogType.Exception, exception.StackTrace ?? string.Empty);
 		}
 
-		public static void LogException(Exception exception, Object context) { LogException(exception); }
-
-		public static void Assert(bool condition)
-		{
-			if (!condition)
-			{
-				Write("Assertion failed", LogType.Assert, Environment.StackTrace);
-			}
-		}
-
-		public static void Assert(bool condition, object message)
-		{
-			if (!condition)
-			{
-				Write(message, LogType.Assert, Environment.StackTrace);
-			}
-		}
-
 		public static void Break() { }
 
-		public static void DrawLine(Vector3 start, Vector3 end) { }
 		public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
-		public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
-		public static void DrawRay(Vector3 start, Vector3 dir) { }
-		public static void DrawRay(Vector3 start, Vector3 dir, Color color) { }
-		public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration) { }
 
 		private static bool dispatching;
 
@@ -902,10 +755,6 @@ namespace UnityEngine
 			return file != null ? TextAsset.FromFile(file) : null;
 		}
 
-		public static T Load<T>(string path) where T : Object { return Load(path, typeof(T)) as T; }
-
-		public static Object[] LoadAll(string path) { return LoadAll(path, typeof(Object)); }
-
 		public static Object[] LoadAll(string path, Type systemTypeInstance)
 		{
 			List<Object> result = new List<Object>();
@@ -922,22 +771,12 @@ namespace UnityEngine
 			return result.ToArray();
 		}
 
-		public static T[] LoadAll<T>(string path) where T : Object
-		{
-			Object[] found = LoadAll(path, typeof(T));
-			T[] result = new T[found.Length];
-			Array.Copy(found, result, found.Length);
-			return result;
-		}
-
 		public static AsyncOperation UnloadUnusedAssets()
 		{
 			AsyncOperation operation = new AsyncOperation();
 			operation.Complete();
 			return operation;
 		}
-
-		public static void UnloadAsset(Object assetToUnload) { }
 	}
 
 	// Reads file:// URLs and local paths; other URLs answer an error.
@@ -973,16 +812,12 @@ namespace UnityEngine
 			this.bytes = this.bytes ?? new byte[0];
 		}
 
-		public WWW(string url, byte[] postData) : this(url) { }
-
 		public WWW(string url, WWWForm form) : this(url) { }
 
 		public string url { get; private set; }
 		public byte[] bytes { get; private set; }
 		public string error { get; private set; }
 		public bool isDone { get { return true; } }
-		public float progress { get { return 1f; } }
-		public float uploadProgress { get { return 1f; } }
 
 		public string text
 		{
@@ -997,12 +832,7 @@ namespace UnityEngine
 
 		public Texture2D texture { get { return new Texture2D(2, 2); } }
 
-		public void LoadImageIntoTexture(Texture2D texture) { }
-
 		public void Dispose() { }
-
-		public static string EscapeURL(string s) { return Uri.EscapeDataString(s); }
-		public static string UnEscapeURL(string s) { return Uri.UnescapeDataString(s); }
 	}
 
 	public class WWWForm
@@ -1010,8 +840,6 @@ namespace UnityEngine
 		private readonly Dictionary<string, string> fields = new Dictionary<string, string>();
 
 		public void AddField(string fieldName, string value) { this.fields[fieldName] = value; }
-		public void AddField(string fieldName, int i) { this.fields[fieldName] = i.ToString(); }
-		public void AddBinaryData(string fieldName, byte[] contents) { this.fields[fieldName] = Convert.ToBase64String(contents); }
 
 		public byte[] data
 		{
@@ -1027,25 +855,6 @@ namespace UnityEngine
 		}
 	}
 
-	public static class PlayerPrefs
-	{
-		private static readonly Dictionary<string, object> values = new Dictionary<string, object>();
-
-		public static void SetInt(string key, int value) { values[key] = value; }
-		public static void SetFloat(string key, float value) { values[key] = value; }
-		public static void SetString(string key, string value) { values[key] = value; }
-		public static int GetInt(string key) { return GetInt(key, 0); }
-		public static int GetInt(string key, int defaultValue) { return values.TryGetValue(key, out object value) && value is int i ? i : defaultValue; }
-		public static float GetFloat(string key) { return GetFloat(key, 0f); }
-		public static float GetFloat(string key, float defaultValue) { return values.TryGetValue(key, out object value) && value is float f ? f : defaultValue; }
-		public static string GetString(string key) { return GetString(key, string.Empty); }
-		public static string GetString(string key, string defaultValue) { return values.TryGetValue(key, out object value) && value is string s ? s : defaultValue; }
-		public static bool HasKey(string key) { return values.ContainsKey(key); }
-		public static void DeleteKey(string key) { values.Remove(key); }
-		public static void DeleteAll() { values.Clear(); }
-		public static void Save() { }
-	}
-
 	public static class Screen
 	{
 		private static readonly Resolution[] modes =
@@ -1059,8 +868,6 @@ namespace UnityEngine
 		public static int height { get; private set; } = 1080;
 		public static bool fullScreen { get; set; }
 		public static bool showCursor { get; set; } = true;
-		public static bool lockCursor { get; set; }
-		public static float dpi { get { return 96f; } }
 		public static Resolution[] resolutions { get { return (Resolution[])modes.Clone(); } }
 		public static Resolution currentResolution { get { return new Resolution { width = width, height = height, refreshRate = 60 }; } }
 
@@ -1080,33 +887,9 @@ namespace UnityEngine
 
 		public static string[] names { get { return new[] { "Fastest", "Fast", "Simple", "Good", "Beautiful", "Fantastic" }; } }
 		public static int vSyncCount { get; set; }
-		public static int antiAliasing { get; set; }
-		public static int masterTextureLimit { get; set; }
-		public static int pixelLightCount { get; set; }
-		public static float shadowDistance { get; set; }
-		public static float lodBias { get; set; } = 1f;
-		public static int maximumLODLevel { get; set; }
 
 		public static int GetQualityLevel() { return level; }
 		public static void SetQualityLevel(int index) { level = Mathf.Clamp(index, 0, names.Length - 1); }
 		public static void SetQualityLevel(int index, bool applyExpensiveChanges) { SetQualityLevel(index); }
-	}
-
-	public static class SystemInfo
-	{
-		public static string operatingSystem { get { return Environment.OSVersion.ToString(); } }
-		public static string processorType { get { return "CPU"; } }
-		public static int processorCount { get { return Environment.ProcessorCount; } }
-		public static int systemMemorySize { get { return 8192; } }
-		public static string graphicsDeviceName { get { return "Null Device"; } }
-		public static string graphicsDeviceVendor { get { return "None"; } }
-		public static string graphicsDeviceVersion { get { return "Null"; } }
-		public static int graphicsMemorySize { get { return 1024; } }
-		public static int graphicsShaderLevel { get { return 30; } }
-		public static bool supportsImageEffects { get { return false; } }
-		public static bool supportsRenderTextures { get { return false; } }
-		public static string deviceUniqueIdentifier { get { return "00000000000000000000000000000000"; } }
-		public static string deviceName { get { return Environment.MachineName; } }
-		public static string deviceModel { get { return "PC"; } }
 	}
 }

@@ -9,7 +9,6 @@ namespace UnityEngine
 	{
 		public const float PI = (float)Math.PI;
 		public const float Infinity = float.PositiveInfinity;
-		public const float NegativeInfinity = float.NegativeInfinity;
 		public const float Deg2Rad = PI / 180f;
 		public const float Rad2Deg = 180f / PI;
 		public const float Epsilon = float.Epsilon;
@@ -19,24 +18,14 @@ namespace UnityEngine
 		public static float Tan(float f) { return (float)Math.Tan(f); }
 		public static float Asin(float f) { return (float)Math.Asin(f); }
 		public static float Acos(float f) { return (float)Math.Acos(f); }
-		public static float Atan(float f) { return (float)Math.Atan(f); }
 		public static float Atan2(float y, float x) { return (float)Math.Atan2(y, x); }
 		public static float Sqrt(float f) { return (float)Math.Sqrt(f); }
 		public static float Abs(float f) { return Math.Abs(f); }
-		public static int Abs(int i) { return Math.Abs(i); }
 		public static float Min(float a, float b) { return a < b ? a : b; }
 		public static int Min(int a, int b) { return a < b ? a : b; }
-		public static float Min(params float[] values) { float m = values.Length > 0 ? values[0] : 0f; foreach (float v in values) { if (v < m) m = v; } return m; }
-		public static int Min(params int[] values) { int m = values.Length > 0 ? values[0] : 0; foreach (int v in values) { if (v < m) m = v; } return m; }
 		public static float Max(float a, float b) { return a > b ? a : b; }
 		public static int Max(int a, int b) { return a > b ? a : b; }
-		public static float Max(params float[] values) { float m = values.Length > 0 ? values[0] : 0f; foreach (float v in values) { if (v > m) m = v; } return m; }
-		public static int Max(params int[] values) { int m = values.Length > 0 ? values[0] : 0; foreach (int v in values) { if (v > m) m = v; } return m; }
 		public static float Pow(float f, float p) { return (float)Math.Pow(f, p); }
-		public static float Exp(float p) { return (float)Math.Exp(p); }
-		public static float Log(float f) { return (float)Math.Log(f); }
-		public static float Log(float f, float p) { return (float)Math.Log(f, p); }
-		public static float Log10(float f) { return (float)Math.Log10(f); }
 		public static float Ceil(float f) { return (float)Math.Ceiling(f); }
 		public static float Floor(float f) { return (float)Math.Floor(f); }
 		public static float Round(float f) { return (float)Math.Round(f); }
@@ -48,13 +37,11 @@ namespace UnityEngine
 		public static int Clamp(int value, int min, int max) { return value < min ? min : (value > max ? max : value); }
 		public static float Clamp01(float value) { return Clamp(value, 0f, 1f); }
 		public static float Lerp(float a, float b, float t) { return a + (b - a) * Clamp01(t); }
-		public static float InverseLerp(float a, float b, float value) { return a != b ? Clamp01((value - a) / (b - a)) : 0f; }
 		public static float Repeat(float t, float length) { return t - Floor(t / length) * length; }
 		public static float PingPong(float t, float length) { t = Repeat(t, length * 2f); return length - Abs(t - length); }
 		public static bool Approximately(float a, float b) { return Abs(b - a) < Max(1E-06f * Max(Abs(a), Abs(b)), 1.1E-44f); }
 		public static float MoveTowards(float current, float target, float maxDelta) { return Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta; }
 		public static float DeltaAngle(float current, float target) { float d = Repeat(target - current, 360f); return d > 180f ? d - 360f : d; }
-		public static float LerpAngle(float a, float b, float t) { return a + DeltaAngle(a, b) * Clamp01(t); }
 
 		public static float SmoothStep(float from, float to, float t)
 		{
@@ -66,11 +53,6 @@ namespace UnityEngine
 		public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime)
 		{
 			return SmoothDamp(current, target, ref currentVelocity, smoothTime, Infinity, Time.deltaTime);
-		}
-
-		public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed)
-		{
-			return SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, Time.deltaTime);
 		}
 
 		// Critically damped spring towards target.
@@ -105,37 +87,14 @@ namespace UnityEngine
 		public Vector2(float x, float y) { this.x = x; this.y = y; }
 
 		public static Vector2 zero { get { return new Vector2(0f, 0f); } }
-		public static Vector2 one { get { return new Vector2(1f, 1f); } }
-		public static Vector2 up { get { return new Vector2(0f, 1f); } }
-		public static Vector2 right { get { return new Vector2(1f, 0f); } }
-
-		public float this[int index]
-		{
-			get { return index == 0 ? this.x : this.y; }
-			set { if (index == 0) this.x = value; else this.y = value; }
-		}
 
 		public float magnitude { get { return Mathf.Sqrt(this.x * this.x + this.y * this.y); } }
 		public float sqrMagnitude { get { return this.x * this.x + this.y * this.y; } }
 		public Vector2 normalized { get { float m = this.magnitude; return m > 1E-05f ? this / m : zero; } }
 
 		public void Normalize() { this = this.normalized; }
-		public void Set(float x, float y) { this.x = x; this.y = y; }
-		public void Scale(Vector2 scale) { this.x *= scale.x; this.y *= scale.y; }
 
-		public static float Distance(Vector2 a, Vector2 b) { return (a - b).magnitude; }
-		public static float Dot(Vector2 a, Vector2 b) { return a.x * b.x + a.y * b.y; }
-		public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t); }
-		public static Vector2 Scale(Vector2 a, Vector2 b) { return new Vector2(a.x * b.x, a.y * b.y); }
-		public static Vector2 Min(Vector2 a, Vector2 b) { return new Vector2(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y)); }
-		public static Vector2 Max(Vector2 a, Vector2 b) { return new Vector2(Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y)); }
-		public static float Angle(Vector2 from, Vector2 to) { return Mathf.Acos(Mathf.Clamp(Dot(from.normalized, to.normalized), -1f, 1f)) * Mathf.Rad2Deg; }
-
-		public static Vector2 operator +(Vector2 a, Vector2 b) { return new Vector2(a.x + b.x, a.y + b.y); }
 		public static Vector2 operator -(Vector2 a, Vector2 b) { return new Vector2(a.x - b.x, a.y - b.y); }
-		public static Vector2 operator -(Vector2 a) { return new Vector2(-a.x, -a.y); }
-		public static Vector2 operator *(Vector2 a, float d) { return new Vector2(a.x * d, a.y * d); }
-		public static Vector2 operator *(float d, Vector2 a) { return new Vector2(a.x * d, a.y * d); }
 		public static Vector2 operator /(Vector2 a, float d) { return new Vector2(a.x / d, a.y / d); }
 		public static bool operator ==(Vector2 a, Vector2 b) { return (a - b).sqrMagnitude < 9.99999944E-11f; }
 		public static bool operator !=(Vector2 a, Vector2 b) { return !(a == b); }
@@ -154,7 +113,6 @@ namespace UnityEngine
 		public float z;
 
 		public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-		public Vector3(float x, float y) { this.x = x; this.y = y; this.z = 0f; }
 
 		public static Vector3 zero { get { return new Vector3(0f, 0f, 0f); } }
 		public static Vector3 one { get { return new Vector3(1f, 1f, 1f); } }
@@ -176,8 +134,6 @@ namespace UnityEngine
 		public Vector3 normalized { get { return Normalize(this); } }
 
 		public void Normalize() { this = Normalize(this); }
-		public void Set(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-		public void Scale(Vector3 scale) { this.x *= scale.x; this.y *= scale.y; this.z *= scale.z; }
 
 		public static Vector3 Normalize(Vector3 v) { float m = v.magnitude; return m > 1E-05f ? v / m : zero; }
 		public static float Magnitude(Vector3 v) { return v.magnitude; }
@@ -190,17 +146,7 @@ namespace UnityEngine
 		public static Vector3 Max(Vector3 a, Vector3 b) { return new Vector3(Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y), Mathf.Max(a.z, b.z)); }
 		public static Vector3 Lerp(Vector3 a, Vector3 b, float t) { t = Mathf.Clamp01(t); return new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t); }
 		public static Vector3 Project(Vector3 vector, Vector3 onNormal) { float d = Dot(onNormal, onNormal); return d < Mathf.Epsilon ? zero : onNormal * Dot(vector, onNormal) / d; }
-		public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal) { return vector - Project(vector, planeNormal); }
-		public static Vector3 Reflect(Vector3 direction, Vector3 normal) { return -2f * Dot(normal, direction) * normal + direction; }
 		public static float Angle(Vector3 from, Vector3 to) { return Mathf.Acos(Mathf.Clamp(Dot(from.normalized, to.normalized), -1f, 1f)) * Mathf.Rad2Deg; }
-		public static Vector3 ClampMagnitude(Vector3 v, float maxLength) { return v.sqrMagnitude > maxLength * maxLength ? v.normalized * maxLength : v; }
-
-		public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta)
-		{
-			Vector3 d = target - current;
-			float m = d.magnitude;
-			return m <= maxDistanceDelta || m == 0f ? target : current + d / m * maxDistanceDelta;
-		}
 
 		public static void OrthoNormalize(ref Vector3 normal, ref Vector3 tangent)
 		{
@@ -228,11 +174,6 @@ namespace UnityEngine
 		public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime)
 		{
 			return SmoothDamp(current, target, ref currentVelocity, smoothTime, Mathf.Infinity, Time.deltaTime);
-		}
-
-		public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime, float maxSpeed)
-		{
-			return SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, Time.deltaTime);
 		}
 
 		public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime, float maxSpeed, float deltaTime)
@@ -270,36 +211,15 @@ namespace UnityEngine
 		public float w;
 
 		public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-		public Vector4(float x, float y, float z) { this.x = x; this.y = y; this.z = z; this.w = 0f; }
 
-		public static Vector4 zero { get { return new Vector4(0f, 0f, 0f, 0f); } }
-		public static Vector4 one { get { return new Vector4(1f, 1f, 1f, 1f); } }
-
-		public float this[int index]
-		{
-			get { switch (index) { case 0: return this.x; case 1: return this.y; case 2: return this.z; default: return this.w; } }
-			set { switch (index) { case 0: this.x = value; break; case 1: this.y = value; break; case 2: this.z = value; break; default: this.w = value; break; } }
-		}
-
-		public float magnitude { get { return Mathf.Sqrt(Dot(this, this)); } }
 		public float sqrMagnitude { get { return Dot(this, this); } }
-		public Vector4 normalized { get { float m = this.magnitude; return m > 1E-05f ? this / m : zero; } }
 
 		public static float Dot(Vector4 a, Vector4 b) { return a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w; }
-		public static Vector4 Lerp(Vector4 a, Vector4 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
 
-		public static Vector4 operator +(Vector4 a, Vector4 b) { return new Vector4(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w); }
 		public static Vector4 operator -(Vector4 a, Vector4 b) { return new Vector4(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w); }
-		public static Vector4 operator -(Vector4 a) { return new Vector4(-a.x, -a.y, -a.z, -a.w); }
-		public static Vector4 operator *(Vector4 a, float d) { return new Vector4(a.x * d, a.y * d, a.z * d, a.w * d); }
-		public static Vector4 operator *(float d, Vector4 a) { return a * d; }
-		public static Vector4 operator /(Vector4 a, float d) { return new Vector4(a.x / d, a.y / d, a.z / d, a.w / d); }
 		public static bool operator ==(Vector4 a, Vector4 b) { return (a - b).sqrMagnitude < 9.99999944E-11f; }
 		public static bool operator !=(Vector4 a, Vector4 b) { return !(a == b); }
 		public static implicit operator Vector4(Vector3 v) { return new Vector4(v.x, v.y, v.z, 0f); }
-		public static implicit operator Vector3(Vector4 v) { return new Vector3(v.x, v.y, v.z); }
-		public static implicit operator Vector4(Vector2 v) { return new Vector4(v.x, v.y, 0f, 0f); }
-		public static implicit operator Vector2(Vector4 v) { return new Vector2(v.x, v.y); }
 
 		public override bool Equals(object other) { return other is Vector4 v && this.x.Equals(v.x) && this.y.Equals(v.y) && this.z.Equals(v.z) && this.w.Equals(v.w); }
 		public override int GetHashCode() { return this.x.GetHashCode() ^ (this.y.GetHashCode() << 2) ^ (this.z.GetHashCode() >> 2) ^ (this.w.GetHashCode() >> 1); }
@@ -316,12 +236,6 @@ namespace UnityEngine
 		public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
 
 		public static Quaternion identity { get { return new Quaternion(0f, 0f, 0f, 1f); } }
-
-		public float this[int index]
-		{
-			get { switch (index) { case 0: return this.x; case 1: return this.y; case 2: return this.z; default: return this.w; } }
-			set { switch (index) { case 0: this.x = value; break; case 1: this.y = value; break; case 2: this.z = value; break; default: this.w = value; break; } }
-		}
 
 		// Euler angles in degrees; the rotation applies z, then x, then y.
 		public Vector3 eulerAngles
@@ -361,14 +275,6 @@ namespace UnityEngine
 			float half = angle * Mathf.Deg2Rad * 0.5f;
 			float s = Mathf.Sin(half);
 			return new Quaternion(axis.x * s, axis.y * s, axis.z * s, Mathf.Cos(half));
-		}
-
-		public void ToAngleAxis(out float angle, out Vector3 axis)
-		{
-			Quaternion q = Normalize(this);
-			angle = 2f * Mathf.Acos(Mathf.Clamp(q.w, -1f, 1f)) * Mathf.Rad2Deg;
-			float s = Mathf.Sqrt(1f - q.w * q.w);
-			axis = s < 0.0001f ? Vector3.right : new Vector3(q.x / s, q.y / s, q.z / s);
 		}
 
 		public static Quaternion LookRotation(Vector3 forward) { return LookRotation(forward, Vector3.up); }
@@ -435,7 +341,6 @@ namespace UnityEngine
 
 		public static Quaternion Inverse(Quaternion q) { float n = Dot(q, q); return n > 0f ? new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n) : q; }
 		public static float Dot(Quaternion a, Quaternion b) { return a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w; }
-		public static float Angle(Quaternion a, Quaternion b) { float d = Mathf.Min(Mathf.Abs(Dot(a, b)), 1f); return d > 0.999999f ? 0f : Mathf.Acos(d) * 2f * Mathf.Rad2Deg; }
 
 		private static Quaternion Normalize(Quaternion q)
 		{
@@ -472,12 +377,6 @@ namespace UnityEngine
 			float wa = Mathf.Sin((1f - t) * theta) / sin;
 			float wb = Mathf.Sin(t * theta) / sin;
 			return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb);
-		}
-
-		public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
-		{
-			float angle = Angle(from, to);
-			return angle == 0f ? to : Slerp(from, to, Mathf.Min(1f, maxDegreesDelta / angle));
 		}
 
 		public static Quaternion operator *(Quaternion a, Quaternion b)
@@ -547,45 +446,12 @@ namespace UnityEngine
 
 		public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) { this = TRS(pos, q, s); }
 
-		public Vector3 MultiplyPoint(Vector3 v)
-		{
-			Vector3 r = this.MultiplyPoint3x4(v);
-			float w = this[3, 0] * v.x + this[3, 1] * v.y + this[3, 2] * v.z + this[3, 3];
-			return w != 0f && w != 1f ? r / w : r;
-		}
-
 		public Vector3 MultiplyPoint3x4(Vector3 v)
 		{
 			return new Vector3(
 				this[0, 0] * v.x + this[0, 1] * v.y + this[0, 2] * v.z + this[0, 3],
 				this[1, 0] * v.x + this[1, 1] * v.y + this[1, 2] * v.z + this[1, 3],
 				this[2, 0] * v.x + this[2, 1] * v.y + this[2, 2] * v.z + this[2, 3]);
-		}
-
-		public Vector3 MultiplyVector(Vector3 v)
-		{
-			return new Vector3(
-				this[0, 0] * v.x + this[0, 1] * v.y + this[0, 2] * v.z,
-				this[1, 0] * v.x + this[1, 1] * v.y + this[1, 2] * v.z,
-				this[2, 0] * v.x + this[2, 1] * v.y + this[2, 2] * v.z);
-		}
-
-		public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
-		{
-			Matrix4x4 r = zero;
-			for (int i = 0; i < 4; i++)
-			{
-				for (int j = 0; j < 4; j++)
-				{
-					float s = 0f;
-					for (int k = 0; k < 4; k++)
-					{
-						s += a[i, k] * b[k, j];
-					}
-					r[i, j] = s;
-				}
-			}
-			return r;
 		}
 	}
 
@@ -607,58 +473,20 @@ namespace UnityEngine
 		public static Color yellow { get { return new Color(1f, 0.921568632f, 0.0156862754f, 1f); } }
 		public static Color cyan { get { return new Color(0f, 1f, 1f, 1f); } }
 		public static Color magenta { get { return new Color(1f, 0f, 1f, 1f); } }
-		public static Color gray { get { return new Color(0.5f, 0.5f, 0.5f, 1f); } }
 		public static Color grey { get { return new Color(0.5f, 0.5f, 0.5f, 1f); } }
 		public static Color clear { get { return new Color(0f, 0f, 0f, 0f); } }
 
-		public float grayscale { get { return 0.299f * this.r + 0.587f * this.g + 0.114f * this.b; } }
-
-		public float this[int index]
-		{
-			get { switch (index) { case 0: return this.r; case 1: return this.g; case 2: return this.b; default: return this.a; } }
-			set { switch (index) { case 0: this.r = value; break; case 1: this.g = value; break; case 2: this.b = value; break; default: this.a = value; break; } }
-		}
-
-		public static Color Lerp(Color a, Color b, float t)
-		{
-			t = Mathf.Clamp01(t);
-			return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
-		}
-
 		public static Color operator +(Color a, Color b) { return new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a); }
-		public static Color operator -(Color a, Color b) { return new Color(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a); }
 		public static Color operator *(Color a, Color b) { return new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a); }
 		public static Color operator *(Color a, float b) { return new Color(a.r * b, a.g * b, a.b * b, a.a * b); }
 		public static Color operator *(float b, Color a) { return a * b; }
-		public static Color operator /(Color a, float b) { return new Color(a.r / b, a.g / b, a.b / b, a.a / b); }
 		public static bool operator ==(Color a, Color b) { return a.r == b.r && a.g == b.g && a.b == b.b && a.a == b.a; }
 		public static bool operator !=(Color a, Color b) { return !(a == b); }
-		public static implicit operator Vector4(Color c) { return new Vector4(c.r, c.g, c.b, c.a); }
-		public static implicit operator Color(Vector4 v) { return new Color(v.x, v.y, v.z, v.w); }
 
 		public override bool Equals(object other) { return other is Color c && this == c; }
 		public override int GetHashCode() { return this.r.GetHashCode() ^ (this.g.GetHashCode() << 2) ^ (this.b.GetHashCode() >> 2) ^ (this.a.GetHashCode() >> 1); }
 		public override string ToString() { return string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", this.r, this.g, this.b, this.a); }
 		public string ToString(string format) { return string.Format(CultureInfo.InvariantCulture, "RGBA({0}, {1}, {2}, {3})", this.r.ToString(format), this.g.ToString(format), this.b.ToString(format), this.a.ToString(format)); }
-	}
-
-	public struct Color32
-	{
-		public byte r;
-		public byte g;
-		public byte b;
-		public byte a;
-
-		public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
-
-		public static implicit operator Color(Color32 c) { return new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f); }
-
-		public static implicit operator Color32(Color c)
-		{
-			return new Color32((byte)(Mathf.Clamp01(c.r) * 255f), (byte)(Mathf.Clamp01(c.g) * 255f), (byte)(Mathf.Clamp01(c.b) * 255f), (byte)(Mathf.Clamp01(c.a) * 255f));
-		}
-
-		public override string ToString() { return string.Format(CultureInfo.InvariantCulture, "RGBA({0}, {1}, {2}, {3})", this.r, this.g, this.b, this.a); }
 	}
 
 	public struct Rect
@@ -669,7 +497,6 @@ namespace UnityEngine
 		public float height;
 
 		public Rect(float left, float top, float width, float height) { this.x = left; this.y = top; this.width = width; this.height = height; }
-		public Rect(Rect source) { this = source; }
 
 		public static Rect MinMaxRect(float left, float top, float right, float bottom) { return new Rect(left, top, right - left, bottom - top); }
 
@@ -677,29 +504,14 @@ namespace UnityEngine
 		public float yMin { get { return this.y; } set { float yMax = this.yMax; this.y = value; this.height = yMax - value; } }
 		public float xMax { get { return this.x + this.width; } set { this.width = value - this.x; } }
 		public float yMax { get { return this.y + this.height; } set { this.height = value - this.y; } }
-		public float left { get { return this.x; } }
-		public float right { get { return this.x + this.width; } }
-		public float top { get { return this.y; } }
-		public float bottom { get { return this.y + this.height; } }
 		public Vector2 position { get { return new Vector2(this.x, this.y); } set { this.x = value.x; this.y = value.y; } }
-		public Vector2 size { get { return new Vector2(this.width, this.height); } set { this.width = value.x; this.height = value.y; } }
 		public Vector2 center
 		{
 			get { return new Vector2(this.x + this.width / 2f, this.y + this.height / 2f); }
 			set { this.x = value.x - this.width / 2f; this.y = value.y - this.height / 2f; }
 		}
-		public Vector2 min { get { return new Vector2(this.xMin, this.yMin); } }
-		public Vector2 max { get { return new Vector2(this.xMax, this.yMax); } }
 
 		public bool Contains(Vector2 point) { return point.x >= this.xMin && point.x < this.xMax && point.y >= this.yMin && point.y < this.yMax; }
-		public bool Contains(Vector3 point) { return this.Contains((Vector2)point); }
-
-		public bool Overlaps(Rect other)
-		{
-			return other.xMax > this.xMin && other.xMin < this.xMax && other.yMax > this.yMin && other.yMin < this.yMax;
-		}
-
-		public void Set(float left, float top, float width, float height) { this.x = left; this.y = top; this.width = width; this.height = height; }
 
 		public static bool operator ==(Rect a, Rect b) { return a.x == b.x && a.y == b.y && a.width == b.width && a.height == b.height; }
 		public static bool operator !=(Rect a, Rect b) { return !(a == b); }
@@ -718,13 +530,9 @@ namespace UnityEngine
 		public int bottom;
 
 		public RectOffset() { }
-		public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
 
 		public int horizontal { get { return this.left + this.right; } }
 		public int vertical { get { return this.top + this.bottom; } }
-
-		public Rect Add(Rect rect) { return new Rect(rect.x - this.left, rect.y - this.top, rect.width + this.horizontal, rect.height + this.vertical); }
-		public Rect Remove(Rect rect) { return new Rect(rect.x + this.left, rect.y + this.top, rect.width - this.horizontal, rect.height - this.vertical); }
 
 		public override string ToString() { return string.Format(CultureInfo.InvariantCulture, "RectOffset (l:{0} r:{1} t:{2} b:{3})", this.left, this.right, this.top, this.bottom); }
 	}
@@ -750,19 +558,6 @@ namespace UnityEngine
 
 		public void Encapsulate(Vector3 point) { this.SetMinMax(Vector3.Min(this.min, point), Vector3.Max(this.max, point)); }
 		public void Encapsulate(Bounds bounds) { this.Encapsulate(bounds.min); this.Encapsulate(bounds.max); }
-		public void Expand(float amount) { this.m_Extents += new Vector3(amount, amount, amount) * 0.5f; }
-
-		public bool Contains(Vector3 point)
-		{
-			Vector3 min = this.min, max = this.max;
-			return point.x >= min.x && point.y >= min.y && point.z >= min.z && point.x <= max.x && point.y <= max.y && point.z <= max.z;
-		}
-
-		public bool Intersects(Bounds other)
-		{
-			Vector3 a0 = this.min, a1 = this.max, b0 = other.min, b1 = other.max;
-			return a0.x <= b1.x && a1.x >= b0.x && a0.y <= b1.y && a1.y >= b0.y && a0.z <= b1.z && a1.z >= b0.z;
-		}
 
 		// Slab test along the ray.
 		public bool IntersectRay(Ray ray)
@@ -790,13 +585,6 @@ namespace UnityEngine
 			return exit >= Mathf.Max(enter, 0f);
 		}
 
-		public float SqrDistance(Vector3 point)
-		{
-			Vector3 min = this.min, max = this.max;
-			Vector3 clamped = new Vector3(Mathf.Clamp(point.x, min.x, max.x), Mathf.Clamp(point.y, min.y, max.y), Mathf.Clamp(point.z, min.z, max.z));
-			return (point - clamped).sqrMagnitude;
-		}
-
 		public override string ToString() { return string.Format(CultureInfo.InvariantCulture, "Center: {0}, Extents: {1}", this.m_Center, this.m_Extents); }
 	}
 
@@ -819,14 +607,10 @@ namespace UnityEngine
 		private float m_Distance;
 
 		public Plane(Vector3 inNormal, Vector3 inPoint) { this.m_Normal = inNormal.normalized; this.m_Distance = -Vector3.Dot(this.m_Normal, inPoint); }
-		public Plane(Vector3 inNormal, float d) { this.m_Normal = inNormal.normalized; this.m_Distance = d; }
-		public Plane(Vector3 a, Vector3 b, Vector3 c) { this.m_Normal = Vector3.Cross(b - a, c - a).normalized; this.m_Distance = -Vector3.Dot(this.m_Normal, a); }
 
 		public Vector3 normal { get { return this.m_Normal; } set { this.m_Normal = value; } }
-		public float distance { get { return this.m_Distance; } set { this.m_Distance = value; } }
 
 		public float GetDistanceToPoint(Vector3 point) { return Vector3.Dot(this.m_Normal, point) + this.m_Distance; }
-		public bool GetSide(Vector3 point) { return this.GetDistanceToPoint(point) > 0f; }
 
 		public bool Raycast(Ray ray, out float enter)
 		{
@@ -889,23 +673,6 @@ namespace UnityEngine
 				return v;
 			}
 		}
-
-		public static Vector2 insideUnitCircle
-		{
-			get
-			{
-				Vector2 v;
-				do
-				{
-					v = new Vector2(Range(-1f, 1f), Range(-1f, 1f));
-				}
-				while (v.sqrMagnitude > 1f);
-				return v;
-			}
-		}
-
-		public static Vector3 onUnitSphere { get { return insideUnitSphere.normalized; } }
-		public static Quaternion rotation { get { return Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f)); } }
 	}
 
 	public struct Keyframe
@@ -914,19 +681,15 @@ namespace UnityEngine
 		public float value;
 		public float inTangent;
 		public float outTangent;
-		public int tangentMode;
 
-		public Keyframe(float time, float value) { this.time = time; this.value = value; this.inTangent = 0f; this.outTangent = 0f; this.tangentMode = 0; }
-		public Keyframe(float time, float value, float inTangent, float outTangent) { this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent; this.tangentMode = 0; }
+		public Keyframe(float time, float value, float inTangent, float outTangent) { this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent; }
 	}
 
 	public enum WrapMode
 	{
-		Once = 1,
 		Loop = 2,
 		PingPong = 4,
 		Default = 0,
-		ClampForever = 8,
 		Clamp = 1
 	}
 
@@ -948,39 +711,11 @@ namespace UnityEngine
 			set { this.keyList = new List<Keyframe>(value ?? new Keyframe[0]); this.keyList.Sort((a, b) => a.time.CompareTo(b.time)); }
 		}
 
-		public int length { get { return this.keyList.Count; } }
-
-		public Keyframe this[int index] { get { return this.keyList[index]; } }
-
 		public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
 		{
 			float tangent = timeEnd != timeStart ? (valueEnd - valueStart) / (timeEnd - timeStart) : 0f;
 			return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, tangent), new Keyframe(timeEnd, valueEnd, tangent, 0f));
 		}
-
-		public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
-		{
-			return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, 0f), new Keyframe(timeEnd, valueEnd, 0f, 0f));
-		}
-
-		public int AddKey(float time, float value) { return this.AddKey(new Keyframe(time, value)); }
-
-		public int AddKey(Keyframe key)
-		{
-			int index = this.keyList.FindIndex(k => k.time >= key.time);
-			if (index >= 0 && this.keyList[index].time == key.time)
-			{
-				return -1;
-			}
-			if (index < 0)
-			{
-				index = this.keyList.Count;
-			}
-			this.keyList.Insert(index, key);
-			return index;
-		}
-
-		public void RemoveKey(int index) { this.keyList.RemoveAt(index); }
 
 		public float Evaluate(float time)
 		{

@@ -6,16 +6,6 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-	public enum HideFlags
-	{
-		None = 0,
-		HideInHierarchy = 1,
-		HideInInspector = 2,
-		DontSave = 4,
-		NotEditable = 8,
-		HideAndDontSave = 13
-	}
-
 	public enum SendMessageOptions
 	{
 		RequireReceiver,
@@ -28,34 +18,19 @@ namespace UnityEngine
 		Self
 	}
 
-	public enum PrimitiveType
-	{
-		Sphere,
-		Capsule,
-		Cylinder,
-		Cube,
-		Plane,
-		Quad
-	}
-
 	public class Object
 	{
 		private static int nextInstanceId = 1;
 
 		internal bool destroyed;
-		internal bool dontDestroyOnLoad;
 		private int instanceId = nextInstanceId++;
 		private string objectName = string.Empty;
-
-		public HideFlags hideFlags { get; set; }
 
 		public string name
 		{
 			get { Component component = this as Component; return component != null && (object)component.gameObjectRef != null ? component.gameObjectRef.name : this.objectName; }
 			set { Component component = this as Component; if (component != null && (object)component.gameObjectRef != null) component.gameObjectRef.name = value; else this.objectName = value; }
 		}
-
-		public int GetInstanceID() { return this.instanceId; }
 
 		public override bool Equals(object other) { return other is Object o ? this == o : other == null && this.destroyed; }
 		public override int GetHashCode() { return this.instanceId; }
@@ -110,18 +85,6 @@ namespace UnityEngine
 			}
 		}
 
-		public static void DontDestroyOnLoad(Object target)
-		{
-			if (target is Component component)
-			{
-				target = component.gameObject;
-			}
-			if (target is GameObject gameObject)
-			{
-				gameObject.transform.root.gameObject.dontDestroyOnLoad = true;
-			}
-		}
-
 		#endregion
 
 		#region instantiation
@@ -136,24 +99,9 @@ namespace UnityEngine
 			return CloneObject(original, position, rotation, null);
 		}
 
-		public static Object Instantiate(Object original, Transform parent)
-		{
-			return CloneObject(original, null, null, parent);
-		}
-
 		public static T Instantiate<T>(T original) where T : Object
 		{
 			return (T)CloneObject(original, null, null, null);
-		}
-
-		public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-		{
-			return (T)CloneObject(original, position, rotation, null);
-		}
-
-		public static T Instantiate<T>(T original, Transform parent) where T : Object
-		{
-			return (T)CloneObject(original, null, null, parent);
 		}
 
 		private static Object CloneObject(Object original, Vector3? position, Quaternion? rotation, Transform parent)
@@ -258,11 +206,6 @@ namespace UnityEngine
 			return found.Length > 0 ? found[0] : null;
 		}
 
-		public static T FindObjectOfType<T>() where T : Object
-		{
-			return (T)FindObjectOfType(typeof(T));
-		}
-
 		public static Object[] FindObjectsOfType(Type type)
 		{
 			List<Object> result = new List<Object>();
@@ -286,14 +229,6 @@ namespace UnityEngine
 				}
 			}
 			return result.ToArray();
-		}
-
-		public static T[] FindObjectsOfType<T>() where T : Object
-		{
-			Object[] found = FindObjectsOfType(typeof(T));
-			T[] result = new T[found.Length];
-			Array.Copy(found, result, found.Length);
-			return result;
 		}
 
 		#endregion
@@ -329,26 +264,10 @@ namespace UnityEngine
 
 		public string tag { get; set; }
 		public int layer { get; set; }
-		public bool isStatic { get; set; }
-		public GameObject gameObject { get { return this; } }
 		public Transform transform { get { return this.transformComponent; } }
 
 		public Renderer renderer { get { return this.GetComponent<Renderer>(); } }
-		public Collider collider { get { return this.GetComponent<Collider>(); } }
 		public Camera camera { get { return this.GetComponent<Camera>(); } }
-		public Light light { get { return this.GetComponent<Light>(); } }
-		public ParticleSystem particleSystem { get { return this.GetComponent<ParticleSystem>(); } }
-		public ParticleEmitter particleEmitter { get { return this.GetComponent<ParticleEmitter>(); } }
-		public AudioSource audio { get { return this.GetComponent<AudioSource>(); } }
-		public Animation animation { get { return this.GetComponent<Animation>(); } }
-
-		public static GameObject CreatePrimitive(PrimitiveType type)
-		{
-			GameObject gameObject = new GameObject(type.ToString());
-			gameObject.AddComponent<MeshFilter>().mesh = new Mesh();
-			gameObject.AddComponent<MeshRenderer>();
-			return gameObject;
-		}
 
 		#region activity
 
@@ -367,12 +286,6 @@ namespace UnityEngine
 				}
 				return !this.destroyed;
 			}
-		}
-
-		public bool active
-		{
-			get { return this.activeInHierarchy; }
-			set { this.SetActive(value); }
 		}
 
 		public void SetActive(bool value)
@@ -415,7 +328,7 @@ namespace UnityEngine
 		{
 			foreach (RequireComponent requirement in componentType.GetCustomAttributes(typeof(RequireComponent), true))
 			{
-				foreach (Type required in new[] { requirement.m_Type0, requirement.m_Type1, requirement.m_Type2 })
+				foreach (Type required in new[] { requirement.m_Type0 })
 				{
 					if (required != null && this.GetComponent(required) == null)
 					{
@@ -464,18 +377,6 @@ namespace UnityEngine
 			return null;
 		}
 
-		public Component GetComponent(string type)
-		{
-			foreach (Component component in this.components)
-			{
-				if (component.GetType().Name == type && !component.destroyed)
-				{
-					return component;
-				}
-			}
-			return null;
-		}
-
 		public T GetComponent<T>() { return (T)(object)this.GetComponent(typeof(T)); }
 
 		public Component[] GetComponents(Type type)
@@ -493,8 +394,6 @@ namespace UnityEngine
 
 		public T GetComponentInChildren<T>() { return (T)(object)this.GetComponentInChildren(typeof(T)); }
 
-		public Component[] GetComponentsInChildren(Type type) { return this.GetComponentsInChildren(type, false); }
-
 		public Component[] GetComponentsInChildren(Type type, bool includeInactive)
 		{
 			List<Component> result = new List<Component>();
@@ -504,24 +403,6 @@ namespace UnityEngine
 
 		public T[] GetComponentsInChildren<T>() { return this.GetComponentsInChildren<T>(false); }
 		public T[] GetComponentsInChildren<T>(bool includeInactive) { return Cast<T>(this.GetComponentsInChildren(typeof(T), includeInactive)); }
-
-		public Component GetComponentInParent(Type type)
-		{
-			for (Transform current = this.transformComponent; current != null; current = current.ParentRef)
-			{
-				if (current.gameObjectRef.activeInHierarchy)
-				{
-					Component component = current.gameObjectRef.GetComponent(type);
-					if (component != null)
-					{
-						return component;
-					}
-				}
-			}
-			return null;
-		}
-
-		public T GetComponentInParent<T>() { return (T)(object)this.GetComponentInParent(typeof(T)); }
 
 		private void CollectInChildren(Type type, bool includeInactive, List<Component> result)
 		{
@@ -556,8 +437,6 @@ namespace UnityEngine
 
 		#region messages
 
-		public bool CompareTag(string tag) { return this.tag == tag; }
-
 		public void SendMessage(string methodName) { this.SendMessage(methodName, null, SendMessageOptions.RequireReceiver); }
 		public void SendMessage(string methodName, object value) { this.SendMessage(methodName, value, SendMessageOptions.RequireReceiver); }
 		public void SendMessage(string methodName, SendMessageOptions options) { this.SendMessage(methodName, null, options); }
@@ -568,45 +447,6 @@ namespace UnityEngine
 			{
 				Debug.LogError("SendMessage " + methodName + " has no receiver!");
 			}
-		}
-
-		public void SendMessageUpwards(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-		{
-			bool received = false;
-			for (Transform current = this.transformComponent; current != null; current = current.ParentRef)
-			{
-				received |= current.gameObjectRef.Deliver(methodName, value);
-			}
-			if (!received && options == SendMessageOptions.RequireReceiver)
-			{
-				Debug.LogError("SendMessage " + methodName + " has no receiver!");
-			}
-		}
-
-		public void BroadcastMessage(string methodName) { this.BroadcastMessage(methodName, null, SendMessageOptions.RequireReceiver); }
-		public void BroadcastMessage(string methodName, object parameter) { this.BroadcastMessage(methodName, parameter, SendMessageOptions.RequireReceiver); }
-		public void BroadcastMessage(string methodName, SendMessageOptions options) { this.BroadcastMessage(methodName, null, options); }
-
-		public void BroadcastMessage(string methodName, object parameter, SendMessageOptions options)
-		{
-			if (!this.Broadcast(methodName, parameter) && options == SendMessageOptions.RequireReceiver)
-			{
-				Debug.LogError("BroadcastMessage " + methodName + " has no receiver!");
-			}
-		}
-
-		private bool Broadcast(string methodName, object parameter)
-		{
-			if (!this.activeInHierarchy)
-			{
-				return false;
-			}
-			bool received = this.Deliver(methodName, parameter);
-			foreach (Transform child in this.transformComponent.Children.ToArray())
-			{
-				received |= child.gameObjectRef.Broadcast(methodName, parameter);
-			}
-			return received;
 		}
 
 		internal bool Deliver(string methodName, object value)
@@ -654,8 +494,6 @@ namespace UnityEngine
 			}
 			return null;
 		}
-
-		public static GameObject FindWithTag(string tag) { return FindGameObjectWithTag(tag); }
 
 		public static GameObject FindGameObjectWithTag(string tag)
 		{
@@ -763,42 +601,20 @@ namespace UnityEngine
 
 		public GameObject gameObject { get { return this.gameObjectRef; } }
 		public Transform transform { get { return (object)this.gameObjectRef != null ? this.gameObjectRef.transform : null; } }
-		public string tag { get { return this.gameObjectRef.tag; } set { this.gameObjectRef.tag = value; } }
 
 		public Renderer renderer { get { return this.GetComponent<Renderer>(); } }
 		public Collider collider { get { return this.GetComponent<Collider>(); } }
 		public Camera camera { get { return this.GetComponent<Camera>(); } }
-		public Light light { get { return this.GetComponent<Light>(); } }
-		public ParticleSystem particleSystem { get { return this.GetComponent<ParticleSystem>(); } }
-		public ParticleEmitter particleEmitter { get { return this.GetComponent<ParticleEmitter>(); } }
 		public AudioSource audio { get { return this.GetComponent<AudioSource>(); } }
-		public Animation animation { get { return this.GetComponent<Animation>(); } }
-
-		public bool CompareTag(string tag) { return this.gameObjectRef.tag == tag; }
 
 		public Component GetComponent(Type type) { return this.gameObjectRef.GetComponent(type); }
-		public Component GetComponent(string type) { return this.gameObjectRef.GetComponent(type); }
 		public T GetComponent<T>() { return this.gameObjectRef.GetComponent<T>(); }
-		public Component[] GetComponents(Type type) { return this.gameObjectRef.GetComponents(type); }
 		public T[] GetComponents<T>() { return this.gameObjectRef.GetComponents<T>(); }
-		public Component GetComponentInChildren(Type type) { return this.gameObjectRef.GetComponentInChildren(type); }
 		public T GetComponentInChildren<T>() { return this.gameObjectRef.GetComponentInChildren<T>(); }
-		public Component[] GetComponentsInChildren(Type type) { return this.gameObjectRef.GetComponentsInChildren(type, false); }
-		public Component[] GetComponentsInChildren(Type type, bool includeInactive) { return this.gameObjectRef.GetComponentsInChildren(type, includeInactive); }
 		public T[] GetComponentsInChildren<T>() { return this.gameObjectRef.GetComponentsInChildren<T>(false); }
 		public T[] GetComponentsInChildren<T>(bool includeInactive) { return this.gameObjectRef.GetComponentsInChildren<T>(includeInactive); }
-		public Component GetComponentInParent(Type type) { return this.gameObjectRef.GetComponentInParent(type); }
-		public T GetComponentInParent<T>() { return this.gameObjectRef.GetComponentInParent<T>(); }
 
 		public void SendMessage(string methodName) { this.gameObjectRef.SendMessage(methodName); }
-		public void SendMessage(string methodName, object value) { this.gameObjectRef.SendMessage(methodName, value); }
-		public void SendMessage(string methodName, SendMessageOptions options) { this.gameObjectRef.SendMessage(methodName, options); }
-		public void SendMessage(string methodName, object value, SendMessageOptions options) { this.gameObjectRef.SendMessage(methodName, value, options); }
-		public void SendMessageUpwards(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) { this.gameObjectRef.SendMessageUpwards(methodName, value, options); }
-		public void BroadcastMessage(string methodName) { this.gameObjectRef.BroadcastMessage(methodName); }
-		public void BroadcastMessage(string methodName, object parameter) { this.gameObjectRef.BroadcastMessage(methodName, parameter); }
-		public void BroadcastMessage(string methodName, SendMessageOptions options) { this.gameObjectRef.BroadcastMessage(methodName, options); }
-		public void BroadcastMessage(string methodName, object parameter, SendMessageOptions options) { this.gameObjectRef.BroadcastMessage(methodName, parameter, options); }
 
 		internal virtual void ResetForClone(GameObject owner)
 		{
@@ -854,8 +670,6 @@ namespace UnityEngine
 			set { this.SetParent(value, true); }
 		}
 
-		public void SetParent(Transform parent) { this.SetParent(parent, true); }
-
 		public void SetParent(Transform parent, bool worldPositionStays)
 		{
 			if (parent == this.ParentRef)
@@ -897,38 +711,11 @@ namespace UnityEngine
 			}
 		}
 
-		public Transform root
-		{
-			get
-			{
-				Transform current = this;
-				while (current.ParentRef != null)
-				{
-					current = current.ParentRef;
-				}
-				return current;
-			}
-		}
-
 		public int childCount { get { return this.Children.Count; } }
 
 		public int GetChildCount() { return this.Children.Count; }
 
 		public Transform GetChild(int index) { return this.Children[index]; }
-
-		public int GetSiblingIndex() { return this.ParentRef != null ? this.ParentRef.Children.IndexOf(this) : 0; }
-
-		public void SetSiblingIndex(int index)
-		{
-			if (this.ParentRef != null)
-			{
-				RemoveReference(this.ParentRef.Children, this);
-				this.ParentRef.Children.Insert(Mathf.Clamp(index, 0, this.ParentRef.Children.Count), this);
-			}
-		}
-
-		public void SetAsFirstSibling() { this.SetSiblingIndex(0); }
-		public void SetAsLastSibling() { this.SetSiblingIndex(int.MaxValue); }
 
 		public Transform Find(string name)
 		{
@@ -954,26 +741,6 @@ namespace UnityEngine
 		}
 
 		public Transform FindChild(string name) { return this.Find(name); }
-
-		public bool IsChildOf(Transform parent)
-		{
-			for (Transform current = this; current != null; current = current.ParentRef)
-			{
-				if (current == parent)
-				{
-					return true;
-				}
-			}
-			return false;
-		}
-
-		public void DetachChildren()
-		{
-			foreach (Transform child in this.Children.ToArray())
-			{
-				child.SetParent(null, true);
-			}
-		}
 
 		public IEnumerator GetEnumerator() { return this.Children.ToArray().GetEnumerator(); }
 
@@ -1040,25 +807,11 @@ namespace UnityEngine
 		public Vector3 up { get { return this.rotation * Vector3.up; } set { this.rotation = Quaternion.FromToRotation(Vector3.up, value); } }
 		public Vector3 right { get { return this.rotation * Vector3.right; } set { this.rotation = Quaternion.FromToRotation(Vector3.right, value); } }
 
-		public Matrix4x4 localToWorldMatrix { get { return Matrix4x4.TRS(this.position, this.rotation, this.lossyScale); } }
-
-		public Matrix4x4 worldToLocalMatrix
-		{
-			get
-			{
-				Vector3 s = this.lossyScale;
-				Quaternion inverse = Quaternion.Inverse(this.rotation);
-				return Matrix4x4.TRS(Vector3.zero, Quaternion.identity, new Vector3(SafeDivide(1f, s.x), SafeDivide(1f, s.y), SafeDivide(1f, s.z))) * Matrix4x4.TRS(inverse * -this.position, inverse, Vector3.one);
-			}
-		}
-
 		public Vector3 TransformPoint(Vector3 point)
 		{
 			Vector3 result = this.m_LocalRotation * Vector3.Scale(this.m_LocalScale, point) + this.m_LocalPosition;
 			return this.ParentRef != null ? this.ParentRef.TransformPoint(result) : result;
 		}
-
-		public Vector3 TransformPoint(float x, float y, float z) { return this.TransformPoint(new Vector3(x, y, z)); }
 
 		public Vector3 InverseTransformPoint(Vector3 point)
 		{
@@ -1070,12 +823,7 @@ namespace UnityEngine
 			return new Vector3(SafeDivide(local.x, this.m_LocalScale.x), SafeDivide(local.y, this.m_LocalScale.y), SafeDivide(local.z, this.m_LocalScale.z));
 		}
 
-		public Vector3 InverseTransformPoint(float x, float y, float z) { return this.InverseTransformPoint(new Vector3(x, y, z)); }
 		public Vector3 TransformDirection(Vector3 direction) { return this.rotation * direction; }
-		public Vector3 TransformDirection(float x, float y, float z) { return this.TransformDirection(new Vector3(x, y, z)); }
-		public Vector3 InverseTransformDirection(Vector3 direction) { return Quaternion.Inverse(this.rotation) * direction; }
-		public Vector3 TransformVector(Vector3 vector) { return this.TransformPoint(vector) - this.TransformPoint(Vector3.zero); }
-		public Vector3 InverseTransformVector(Vector3 vector) { return this.InverseTransformPoint(vector) - this.InverseTransformPoint(Vector3.zero); }
 
 		public void Translate(Vector3 translation) { this.Translate(translation, Space.Self); }
 
@@ -1083,10 +831,6 @@ namespace UnityEngine
 		{
 			this.position += relativeTo == Space.World ? translation : this.TransformDirection(translation);
 		}
-
-		public void Translate(float x, float y, float z) { this.Translate(new Vector3(x, y, z), Space.Self); }
-		public void Translate(float x, float y, float z, Space relativeTo) { this.Translate(new Vector3(x, y, z), relativeTo); }
-		public void Translate(Vector3 translation, Transform relativeTo) { this.position += relativeTo != null ? relativeTo.TransformDirection(translation) : translation; }
 
 		public void Rotate(Vector3 eulerAngles) { this.Rotate(eulerAngles, Space.Self); }
 
@@ -1103,8 +847,6 @@ namespace UnityEngine
 			}
 		}
 
-		public void Rotate(float x, float y, float z) { this.Rotate(new Vector3(x, y, z), Space.Self); }
-		public void Rotate(float x, float y, float z, Space relativeTo) { this.Rotate(new Vector3(x, y, z), relativeTo); }
 		public void Rotate(Vector3 axis, float angle) { this.Rotate(axis, angle, Space.Self); }
 
 		public void Rotate(Vector3 axis, float angle, Space relativeTo)
@@ -1127,7 +869,6 @@ namespace UnityEngine
 		}
 
 		public void LookAt(Transform target) { this.LookAt(target.position, Vector3.up); }
-		public void LookAt(Transform target, Vector3 worldUp) { this.LookAt(target.position, worldUp); }
 		public void LookAt(Vector3 worldPosition) { this.LookAt(worldPosition, Vector3.up); }
 
 		public void LookAt(Vector3 worldPosition, Vector3 worldUp)
@@ -1173,8 +914,6 @@ namespace UnityEngine
 		internal bool awoken;
 		internal bool started;
 		internal List<Coroutine> coroutines = new List<Coroutine>();
-
-		public bool useGUILayout { get; set; }
 
 		internal override void ResetForClone(GameObject owner)
 		{
@@ -1245,8 +984,6 @@ namespace UnityEngine
 			return coroutine;
 		}
 
-		public Coroutine StartCoroutine_Auto(IEnumerator routine) { return this.StartCoroutine(routine); }
-
 		public void StopCoroutine(string methodName)
 		{
 			foreach (Coroutine coroutine in this.coroutines.ToArray())
@@ -1255,25 +992,6 @@ namespace UnityEngine
 				{
 					coroutine.Stop();
 				}
-			}
-		}
-
-		public void StopCoroutine(IEnumerator routine)
-		{
-			foreach (Coroutine coroutine in this.coroutines.ToArray())
-			{
-				if (coroutine.Routine == routine)
-				{
-					coroutine.Stop();
-				}
-			}
-		}
-
-		public void StopCoroutine(Coroutine routine)
-		{
-			if (routine != null)
-			{
-				routine.Stop();
 			}
 		}
 
@@ -1290,11 +1008,6 @@ namespace UnityEngine
 		#region invoke
 
 		public void Invoke(string methodName, float time) { PlayerLoop.AddInvoke(this, methodName, time, -1f); }
-		public void InvokeRepeating(string methodName, float time, float repeatRate) { PlayerLoop.AddInvoke(this, methodName, time, repeatRate); }
-		public void CancelInvoke() { PlayerLoop.CancelInvoke(this, null); }
-		public void CancelInvoke(string methodName) { PlayerLoop.CancelInvoke(this, methodName); }
-		public bool IsInvoking(string methodName) { return PlayerLoop.IsInvoking(this, methodName); }
-		public bool IsInvoking() { return PlayerLoop.IsInvoking(this, null); }
 
 		#endregion
 	}
@@ -1309,19 +1022,6 @@ namespace UnityEngine
 			return instance;
 		}
 
-		public static ScriptableObject CreateInstance(string className)
-		{
-			foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
-			{
-				Type type = assembly.GetType(className, false);
-				if (type != null && typeof(ScriptableObject).IsAssignableFrom(type))
-				{
-					return CreateInstance(type);
-				}
-			}
-			return null;
-		}
-
 		public static T CreateInstance<T>() where T : ScriptableObject { return (T)CreateInstance(typeof(T)); }
 	}
 
@@ -1329,53 +1029,15 @@ namespace UnityEngine
 	public sealed class RequireComponent : Attribute
 	{
 		public Type m_Type0;
-		public Type m_Type1;
-		public Type m_Type2;
 
 		public RequireComponent(Type requiredComponent) { this.m_Type0 = requiredComponent; }
-		public RequireComponent(Type requiredComponent, Type requiredComponent2) { this.m_Type0 = requiredComponent; this.m_Type1 = requiredComponent2; }
-		public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) { this.m_Type0 = requiredComponent; this.m_Type1 = requiredComponent2; this.m_Type2 = requiredComponent3; }
 	}
 
 	[AttributeUsage(AttributeTargets.Class)]
 	public sealed class ExecuteInEditMode : Attribute { }
 
-	[AttributeUsage(AttributeTargets.Class)]
-	public sealed class AddComponentMenu : Attribute { public AddComponentMenu(string menuName) { } }
-
-	[AttributeUsage(AttributeTargets.Field)]
-	public sealed class SerializeField : Attribute { }
-
-	[AttributeUsage(AttributeTargets.Field)]
-	public sealed class HideInInspector : Attribute { }
-
-	[AttributeUsage(AttributeTargets.Field)]
-	public sealed class RangeAttribute : Attribute
-	{
-		public readonly float min;
-		public readonly float max;
-
-		public RangeAttribute(float min, float max) { this.min = min; this.max = max; }
-	}
-
-	[AttributeUsage(AttributeTargets.Field)]
-	public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string tooltip) { } }
-
-	[AttributeUsage(AttributeTargets.Field)]
-	public sealed class HeaderAttribute : Attribute { public HeaderAttribute(string header) { } }
-
-	[AttributeUsage(AttributeTargets.Field)]
-	public sealed class MultilineAttribute : Attribute { public MultilineAttribute() { } public MultilineAttribute(int lines) { } }
-
 	public struct LayerMask
 	{
-		private int mask;
-
-		public int value { get { return this.mask; } set { this.mask = value; } }
-
-		public static implicit operator int(LayerMask mask) { return mask.mask; }
-		public static implicit operator LayerMask(int intVal) { return new LayerMask { mask = intVal }; }
-
 		// The project's layer settings are not shipped: the built-in names keep their numbers, a new name takes the next user layer.
 		private static readonly Dictionary<string, int> layerNames = new Dictionary<string, int> { { "Default", 0 }, { "TransparentFX", 1 }, { "Ignore Raycast", 2 }, { "Water", 4 }, { "UI", 5 } };
 
@@ -1395,32 +1057,6 @@ namespace UnityEngine
 				}
 			}
 			return -1;
-		}
-
-		public static string LayerToName(int layer)
-		{
-			foreach (KeyValuePair<string, int> pair in layerNames)
-			{
-				if (pair.Value == layer)
-				{
-					return pair.Key;
-				}
-			}
-			return string.Empty;
-		}
-
-		public static int GetMask(params string[] layerNames)
-		{
-			int result = 0;
-			foreach (string layerName in layerNames)
-			{
-				int layer = NameToLayer(layerName);
-				if (layer >= 0)
-				{
-					result |= 1 << layer;
-				}
-			}
-			return result;
 		}
 	}
 }

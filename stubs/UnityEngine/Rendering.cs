@@ -8,34 +8,19 @@ namespace UnityEngine
 	public enum TextureFormat
 	{
 		Alpha8 = 1,
-		ARGB4444 = 2,
-		RGB24 = 3,
-		RGBA32 = 4,
-		ARGB32 = 5,
-		RGB565 = 7,
-		DXT1 = 10,
-		DXT5 = 12
+		ARGB32 = 5
 	}
 
 	public enum FilterMode
 	{
 		Point,
-		Bilinear,
-		Trilinear
+		Bilinear
 	}
 
 	public enum TextureWrapMode
 	{
 		Repeat,
 		Clamp
-	}
-
-	public enum RenderTextureFormat
-	{
-		ARGB32,
-		Depth,
-		ARGBHalf,
-		Default = 7
 	}
 
 	public enum CameraClearFlags
@@ -51,15 +36,7 @@ namespace UnityEngine
 	{
 		Spot,
 		Directional,
-		Point,
-		Area
-	}
-
-	public enum LightShadows
-	{
-		None,
-		Hard,
-		Soft
+		Point
 	}
 
 	public class Texture : Object
@@ -68,8 +45,6 @@ namespace UnityEngine
 		public virtual int height { get; set; }
 		public FilterMode filterMode { get; set; }
 		public TextureWrapMode wrapMode { get; set; }
-		public int anisoLevel { get; set; }
-		public float mipMapBias { get; set; }
 	}
 
 	public class Texture2D : Texture
@@ -89,7 +64,6 @@ namespace UnityEngine
 		internal override void OnCloned() { this.pixels = (Color[])this.pixels.Clone(); }
 
 		public TextureFormat format { get; private set; }
-		public int mipmapCount { get { return 1; } }
 
 		public Color GetPixel(int x, int y)
 		{
@@ -102,11 +76,6 @@ namespace UnityEngine
 			return this.pixels[y * this.width + x];
 		}
 
-		public Color GetPixelBilinear(float u, float v)
-		{
-			return this.GetPixel((int)(u * this.width), (int)(v * this.height));
-		}
-
 		public void SetPixel(int x, int y, Color color)
 		{
 			if (x >= 0 && y >= 0 && x < this.width && y < this.height)
@@ -114,8 +83,6 @@ namespace UnityEngine
 				this.pixels[y * this.width + x] = color;
 			}
 		}
-
-		public Color[] GetPixels() { return (Color[])this.pixels.Clone(); }
 
 		public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
 		{
@@ -135,59 +102,8 @@ namespace UnityEngine
 			Array.Copy(colors, this.pixels, Math.Min(colors.Length, this.pixels.Length));
 		}
 
-		public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
-		{
-			for (int j = 0; j < blockHeight; j++)
-			{
-				for (int i = 0; i < blockWidth; i++)
-				{
-					this.SetPixel(x + i, y + j, colors[j * blockWidth + i]);
-				}
-			}
-		}
-
-		public Color32[] GetPixels32()
-		{
-			Color32[] result = new Color32[this.pixels.Length];
-			for (int index = 0; index < result.Length; index++)
-			{
-				result[index] = this.pixels[index];
-			}
-			return result;
-		}
-
-		public void SetPixels32(Color32[] colors)
-		{
-			for (int index = 0; index < colors.Length && index < this.pixels.Length; index++)
-			{
-				this.pixels[index] = colors[index];
-			}
-		}
-
-		public bool Resize(int width, int height)
-		{
-			this.width = width;
-			this.height = height;
-			this.pixels = new Color[width * height];
-			return true;
-		}
-
-		public bool Resize(int width, int height, TextureFormat format, bool hasMipMap)
-		{
-			this.format = format;
-			return this.Resize(width, height);
-		}
-
 		public void Apply() { }
-		public void Apply(bool updateMipmaps) { }
-		public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
-		public void ReadPixels(Rect source, int destX, int destY) { }
-		public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps) { }
-		public bool LoadImage(byte[] data) { return false; }
 		public byte[] EncodeToPNG() { return new byte[0]; }
-		public void Compress(bool highQuality) { }
-
-		public Rect[] PackTextures(Texture2D[] textures, int padding, int maximumAtlasSize) { return this.PackTextures(textures, padding, maximumAtlasSize, false); }
 
 		public Rect[] PackTextures(Texture2D[] textures, int padding, int maximumAtlasSize, bool makeNoLongerReadable)
 		{
@@ -202,54 +118,24 @@ namespace UnityEngine
 
 	public class RenderTexture : Texture
 	{
-		public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; this.depth = depth; }
-		public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth) { this.format = format; }
-
-		public static RenderTexture active { get; set; }
-
-		public int depth { get; set; }
-		public RenderTextureFormat format { get; set; }
-		public bool isPowerOfTwo { get; set; }
-
-		public bool Create() { return true; }
-		public void Release() { }
-		public bool IsCreated() { return true; }
-		public void DiscardContents() { }
-
-		public static RenderTexture GetTemporary(int width, int height) { return new RenderTexture(width, height, 0); }
-		public static RenderTexture GetTemporary(int width, int height, int depthBuffer) { return new RenderTexture(width, height, depthBuffer); }
-		public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) { return new RenderTexture(width, height, depthBuffer, format); }
-		public static void ReleaseTemporary(RenderTexture temp) { }
 	}
 
 	public class MovieTexture : Texture
 	{
-		public bool isPlaying { get; private set; }
-		public bool isReadyToPlay { get { return true; } }
 		public bool loop { get; set; }
 		public float duration { get { return 0f; } }
 		public AudioClip audioClip { get { return null; } }
 
 		public void Play() { }
-		public void Pause() { }
 		public void Stop() { }
 	}
 
 	public class Shader : Object
 	{
-		private static readonly Dictionary<string, float> globalFloats = new Dictionary<string, float>();
-		private static readonly Dictionary<string, Vector4> globalVectors = new Dictionary<string, Vector4>();
-
-		public bool isSupported { get { return true; } }
-		public int maximumLOD { get; set; }
-
 		public static Shader Find(string name) { return new Shader { name = name }; }
 
-		public static void SetGlobalFloat(string propertyName, float value) { globalFloats[propertyName] = value; }
-		public static void SetGlobalVector(string propertyName, Vector4 vec) { globalVectors[propertyName] = vec; }
-		public static void SetGlobalColor(string propertyName, Color color) { globalVectors[propertyName] = color; }
-		public static void SetGlobalTexture(string propertyName, Texture tex) { }
-		public static int PropertyToID(string name) { return name.GetHashCode(); }
+		public static void SetGlobalFloat(string propertyName, float value) { }
+		public static void SetGlobalVector(string propertyName, Vector4 vec) { }
 	}
 
 	// Keeps the properties set on it; a material "has" a property once it is set or named in its shader's standard set.
@@ -270,16 +156,11 @@ namespace UnityEngine
 			this.renderQueue = source.renderQueue;
 		}
 
-		public Material(string contents) { this.shader = new Shader(); }
-
 		public Shader shader { get; set; }
 		public int renderQueue { get; set; }
-		public int passCount { get { return 1; } }
 
 		public Color color { get { return this.GetColor("_Color"); } set { this.SetColor("_Color", value); } }
 		public Texture mainTexture { get { return this.GetTexture("_MainTex"); } set { this.SetTexture("_MainTex", value); } }
-		public Vector2 mainTextureOffset { get { return this.GetTextureOffset("_MainTex"); } set { this.SetTextureOffset("_MainTex", value); } }
-		public Vector2 mainTextureScale { get { return this.GetTextureScale("_MainTex"); } set { this.SetTextureScale("_MainTex", value); } }
 
 		public bool HasProperty(string propertyName)
 		{
@@ -291,20 +172,10 @@ namespace UnityEngine
 		public void SetColor(string propertyName, Color color) { this.properties[propertyName] = color; }
 		public Color GetColor(string propertyName) { return this.Get(propertyName, Color.white); }
 		public void SetFloat(string propertyName, float value) { this.properties[propertyName] = value; }
-		public float GetFloat(string propertyName) { return this.Get(propertyName, 0f); }
-		public void SetInt(string propertyName, int value) { this.properties[propertyName] = (float)value; }
-		public int GetInt(string propertyName) { return (int)this.Get(propertyName, 0f); }
 		public void SetVector(string propertyName, Vector4 vector) { this.properties[propertyName] = vector; }
-		public Vector4 GetVector(string propertyName) { return this.Get(propertyName, Vector4.zero); }
 		public void SetTexture(string propertyName, Texture texture) { this.properties[propertyName] = texture; }
 		public Texture GetTexture(string propertyName) { return this.Get<Texture>(propertyName, null); }
-		public void SetTextureOffset(string propertyName, Vector2 offset) { this.properties[propertyName + "_Offset"] = offset; }
-		public Vector2 GetTextureOffset(string propertyName) { return this.Get(propertyName + "_Offset", Vector2.zero); }
-		public void SetTextureScale(string propertyName, Vector2 scale) { this.properties[propertyName + "_Scale"] = scale; }
-		public Vector2 GetTextureScale(string propertyName) { return this.Get(propertyName + "_Scale", Vector2.one); }
-		public void SetMatrix(string propertyName, Matrix4x4 matrix) { this.properties[propertyName] = matrix; }
 		public bool SetPass(int pass) { return true; }
-		public void CopyPropertiesFromMaterial(Material mat) { foreach (KeyValuePair<string, object> pair in mat.properties) this.properties[pair.Key] = pair.Value; }
 	}
 
 	public class Mesh : Object
@@ -324,10 +195,7 @@ namespace UnityEngine
 		public Vector3[] normals { get; set; } = new Vector3[0];
 		public Vector4[] tangents { get; set; } = new Vector4[0];
 		public Vector2[] uv { get; set; } = new Vector2[0];
-		public Vector2[] uv1 { get { return this.uv2; } set { this.uv2 = value; } }
-		public Vector2[] uv2 { get; set; } = new Vector2[0];
 		public Color[] colors { get; set; } = new Color[0];
-		public Color32[] colors32 { get; set; } = new Color32[0];
 		public Bounds bounds { get; set; }
 
 		public int subMeshCount
@@ -354,9 +222,6 @@ namespace UnityEngine
 			}
 		}
 
-		public int[] GetTriangles(int submesh) { return (int[])this.submeshes[submesh].Clone(); }
-		public int[] GetIndices(int submesh) { return this.GetTriangles(submesh); }
-
 		public void SetTriangles(int[] triangles, int submesh)
 		{
 			this.subMeshCount = Math.Max(this.subMeshCount, submesh + 1);
@@ -371,25 +236,8 @@ namespace UnityEngine
 			this.normals = new Vector3[0];
 			this.tangents = new Vector4[0];
 			this.uv = new Vector2[0];
-			this.uv2 = new Vector2[0];
 			this.colors = new Color[0];
-			this.colors32 = new Color32[0];
 			this.submeshes = new List<int[]> { new int[0] };
-		}
-
-		public void RecalculateBounds()
-		{
-			if (this.meshVertices.Length == 0)
-			{
-				this.bounds = new Bounds();
-				return;
-			}
-			Bounds result = new Bounds(this.meshVertices[0], Vector3.zero);
-			foreach (Vector3 vertex in this.meshVertices)
-			{
-				result.Encapsulate(vertex);
-			}
-			this.bounds = result;
 		}
 
 		public void RecalculateNormals()
@@ -416,7 +264,6 @@ namespace UnityEngine
 		}
 
 		public void Optimize() { }
-		public void MarkDynamic() { }
 	}
 
 	public class MeshFilter : Component
@@ -455,11 +302,6 @@ namespace UnityEngine
 		private Material[] shared = new Material[0];
 
 		public bool enabled { get; set; } = true;
-		public bool isVisible { get { return false; } }
-		public bool castShadows { get; set; }
-		public bool receiveShadows { get; set; }
-		public int lightmapIndex { get; set; } = -1;
-		public int sortingOrder { get; set; }
 
 		public Bounds bounds
 		{
@@ -536,26 +378,12 @@ namespace UnityEngine
 	{
 	}
 
-	public class SkinnedMeshRenderer : Renderer
-	{
-		public Mesh sharedMesh { get; set; }
-	}
-
 	public class TrailRenderer : Renderer
 	{
 		public float time { get; set; }
 		public float startWidth { get; set; }
 		public float endWidth { get; set; }
 		public bool autodestruct { get; set; }
-	}
-
-	public class LineRenderer : Renderer
-	{
-		public void SetVertexCount(int count) { }
-		public void SetPosition(int index, Vector3 position) { }
-		public void SetWidth(float start, float end) { }
-		public void SetColors(Color start, Color end) { }
-		public bool useWorldSpace { get; set; }
 	}
 
 	public class ParticleRenderer : Renderer
@@ -574,8 +402,6 @@ namespace UnityEngine
 	public class LensFlare : Behaviour
 	{
 		public float brightness { get; set; } = 1f;
-		public Color color { get; set; } = Color.white;
-		public float fadeSpeed { get; set; }
 	}
 
 	public class AnimationClip : Object
@@ -588,9 +414,6 @@ namespace UnityEngine
 		public float time { get; set; }
 		public float speed { get; set; } = 1f;
 		public float length { get; set; }
-		public float weight { get; set; }
-		public bool enabled { get; set; }
-		public WrapMode wrapMode { get; set; }
 		public string name { get; set; }
 		public AnimationClip clip { get; set; }
 	}
@@ -603,9 +426,6 @@ namespace UnityEngine
 		internal override void OnCloned() { this.states = new Dictionary<string, AnimationState>(); }
 
 		public AnimationClip clip { get; set; }
-		public bool playAutomatically { get; set; } = true;
-		public WrapMode wrapMode { get; set; }
-		public bool isPlaying { get { return false; } }
 
 		public AnimationState this[string name]
 		{
@@ -619,50 +439,19 @@ namespace UnityEngine
 				return state;
 			}
 		}
-
-		public bool Play() { return false; }
-		public bool Play(string animation) { return false; }
-		public void Stop() { }
-		public void Stop(string name) { }
-		public void CrossFade(string animation) { }
-		public bool IsPlaying(string name) { return false; }
-		public void Sample() { }
 	}
 
 	public class ParticleSystem : Component
 	{
 		public bool isPlaying { get; private set; }
-		public bool isPaused { get; private set; }
-		public bool isStopped { get { return !this.isPlaying; } }
 		public bool loop { get; set; }
-		public bool playOnAwake { get; set; }
 		public bool enableEmission { get; set; } = true;
-		public float emissionRate { get; set; }
-		public float duration { get; set; }
-		public float time { get; set; }
-		public float playbackSpeed { get; set; } = 1f;
 		public float startDelay { get; set; }
-		public float startLifetime { get; set; }
-		public float startSpeed { get; set; }
 		public float startSize { get; set; }
-		public float startRotation { get; set; }
-		public Color startColor { get; set; } = Color.white;
-		public float gravityModifier { get; set; }
-		public int particleCount { get { return 0; } }
-		public int maxParticles { get; set; }
 		public bool IsAlive() { return false; }
-		public bool IsAlive(bool withChildren) { return false; }
 
 		public void Play() { }
-		public void Play(bool withChildren) { this.Play(); }
 		public void Stop() { this.isPlaying = false; }
-		public void Stop(bool withChildren) { this.Stop(); }
-		public void Pause() { this.isPaused = true; }
-		public void Pause(bool withChildren) { this.Pause(); }
-		public void Clear() { }
-		public void Clear(bool withChildren) { }
-		public void Emit(int count) { }
-		public void Simulate(float t) { }
 	}
 
 	public class ParticleEmitter : Component
@@ -670,29 +459,14 @@ namespace UnityEngine
 		public bool emit { get; set; }
 		public float minSize { get; set; }
 		public float maxSize { get; set; }
-		public float minEnergy { get; set; }
-		public float maxEnergy { get; set; }
-		public float minEmission { get; set; }
-		public float maxEmission { get; set; }
-		public Vector3 localVelocity { get; set; }
-		public Vector3 worldVelocity { get; set; }
 		public int particleCount { get { return 0; } }
-		public bool enabled { get; set; } = true;
-
-		public void Emit() { }
-		public void Emit(int count) { }
-		public void ClearParticles() { }
 	}
 
 	public class Light : Behaviour
 	{
 		public LightType type { get; set; } = LightType.Point;
-		public Color color { get; set; } = Color.white;
 		public float intensity { get; set; } = 1f;
 		public float range { get; set; } = 10f;
-		public float spotAngle { get; set; } = 30f;
-		public LightShadows shadows { get; set; }
-		public int cullingMask { get; set; } = -1;
 	}
 
 	// A camera of the screen's size: points project with a plain pinhole model so the code's math holds.
@@ -716,8 +490,6 @@ namespace UnityEngine
 
 		public static Camera current { get { return null; } }
 
-		public static Camera[] allCameras { get { return Object.FindObjectsOfType<Camera>(); } }
-
 		public float fieldOfView { get; set; } = 60f;
 		public float fov { get { return this.fieldOfView; } set { this.fieldOfView = value; } }
 		public float nearClipPlane { get; set; } = 0.3f;
@@ -730,8 +502,6 @@ namespace UnityEngine
 		public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
 		public RenderTexture targetTexture { get; set; }
 		public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
-		public bool useOcclusionCulling { get; set; }
-		public bool hdr { get; set; }
 
 		public Rect pixelRect
 		{
@@ -739,12 +509,8 @@ namespace UnityEngine
 			set { this.rect = new Rect(value.x / Screen.width, value.y / Screen.height, value.width / Screen.width, value.height / Screen.height); }
 		}
 
-		public float pixelWidth { get { return this.pixelRect.width; } }
 		public float pixelHeight { get { return this.pixelRect.height; } }
 		public float aspect { get { Rect p = this.pixelRect; return p.height > 0f ? p.width / p.height : 1f; } set { } }
-
-		public void Render() { }
-		public void ResetAspect() { }
 
 		private float FocalLength { get { return this.pixelHeight * 0.5f / Mathf.Tan(this.fieldOfView * 0.5f * Mathf.Deg2Rad); } }
 
@@ -784,43 +550,16 @@ namespace UnityEngine
 			return new Ray(origin, this.orthographic ? this.transform.forward : through - origin);
 		}
 
-		public Vector3 WorldToViewportPoint(Vector3 position)
-		{
-			Vector3 screen = this.WorldToScreenPoint(position);
-			Rect p = this.pixelRect;
-			return new Vector3((screen.x - p.x) / p.width, (screen.y - p.y) / p.height, screen.z);
-		}
-
-		public Vector3 ViewportToWorldPoint(Vector3 position)
-		{
-			Rect p = this.pixelRect;
-			return this.ScreenToWorldPoint(new Vector3(p.x + position.x * p.width, p.y + position.y * p.height, position.z));
-		}
-
-		public Ray ViewportPointToRay(Vector3 position)
-		{
-			Rect p = this.pixelRect;
-			return this.ScreenPointToRay(new Vector3(p.x + position.x * p.width, p.y + position.y * p.height, 0f));
-		}
-
 		public Vector3 ScreenToViewportPoint(Vector3 position)
 		{
 			Rect p = this.pixelRect;
 			return new Vector3((position.x - p.x) / p.width, (position.y - p.y) / p.height, position.z);
-		}
-
-		public Vector3 ViewportToScreenPoint(Vector3 position)
-		{
-			Rect p = this.pixelRect;
-			return new Vector3(p.x + position.x * p.width, p.y + position.y * p.height, position.z);
 		}
 	}
 
 	// Stands for the engine's standard blur image effect script.
 	public class BlurEffect : MonoBehaviour
 	{
-		public int iterations = 3;
-		public float blurSpread = 0.6f;
 	}
 
 	public static class GeometryUtility
@@ -862,30 +601,16 @@ namespace UnityEngine
 		}
 	}
 
-	public static class RenderSettings
-	{
-		public static Color ambientLight { get; set; }
-		public static bool fog { get; set; }
-		public static Color fogColor { get; set; }
-		public static float fogDensity { get; set; }
-		public static Material skybox { get; set; }
-	}
-
 	public struct RaycastHit
 	{
-		public Vector3 point { get; set; }
-		public Vector3 normal { get; set; }
 		public float distance { get; set; }
 		public Collider collider { get; set; }
 		public Transform transform { get { return this.collider != null ? this.collider.transform : null; } }
-		public Vector2 textureCoord { get; set; }
-		public int triangleIndex { get; set; }
 	}
 
 	public class Collider : Component
 	{
 		public bool enabled { get; set; } = true;
-		public bool isTrigger { get; set; }
 
 		public virtual Bounds bounds { get { return new Bounds(this.transform.position, Vector3.zero); } }
 
@@ -910,136 +635,59 @@ namespace UnityEngine
 
 	public class SphereCollider : Collider
 	{
-		public Vector3 center { get; set; }
 		public float radius { get; set; } = 0.5f;
-	}
-
-	public class CapsuleCollider : Collider
-	{
-		public Vector3 center { get; set; }
-		public float radius { get; set; } = 0.5f;
-		public float height { get; set; } = 2f;
 	}
 
 	public class MeshCollider : Collider
 	{
 		public Mesh sharedMesh { get; set; }
-		public bool convex { get; set; }
-		public bool smoothSphereCollisions { get; set; }
-	}
-
-	public class Rigidbody : Component
-	{
-		public bool isKinematic { get; set; }
-		public bool useGravity { get; set; }
-		public Vector3 velocity { get; set; }
-		public float mass { get; set; } = 1f;
 	}
 
 	public static class Physics
 	{
-		public static bool Raycast(Ray ray) { return false; }
-		public static bool Raycast(Ray ray, float distance) { return false; }
-		public static bool Raycast(Ray ray, float distance, int layerMask) { return false; }
 		public static bool Raycast(Ray ray, out RaycastHit hitInfo) { hitInfo = new RaycastHit(); return false; }
-		public static bool Raycast(Ray ray, out RaycastHit hitInfo, float distance) { hitInfo = new RaycastHit(); return false; }
-		public static bool Raycast(Ray ray, out RaycastHit hitInfo, float distance, int layerMask) { hitInfo = new RaycastHit(); return false; }
-		public static bool Raycast(Vector3 origin, Vector3 direction) { return false; }
-		public static bool Raycast(Vector3 origin, Vector3 direction, float distance) { return false; }
-		public static bool Raycast(Vector3 origin, Vector3 direction, float distance, int layerMask) { return false; }
-		public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float distance) { hitInfo = new RaycastHit(); return false; }
-		public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float distance, int layerMask) { hitInfo = new RaycastHit(); return false; }
 		public static RaycastHit[] RaycastAll(Ray ray) { return new RaycastHit[0]; }
-		public static RaycastHit[] RaycastAll(Ray ray, float distance) { return new RaycastHit[0]; }
-		public static RaycastHit[] RaycastAll(Ray ray, float distance, int layerMask) { return new RaycastHit[0]; }
-		public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float distance, int layerMask) { return new RaycastHit[0]; }
-		public static Collider[] OverlapSphere(Vector3 position, float radius) { return new Collider[0]; }
-		public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) { return new Collider[0]; }
 	}
 
 	public static class GL
 	{
-		public const int TRIANGLES = 4;
-		public const int TRIANGLE_STRIP = 5;
 		public const int QUADS = 7;
-		public const int LINES = 1;
 
 		public static void Begin(int mode) { }
 		public static void End() { }
-		public static void Vertex(Vector3 v) { }
 		public static void Vertex3(float x, float y, float z) { }
-		public static void TexCoord(Vector3 v) { }
 		public static void TexCoord2(float x, float y) { }
-		public static void TexCoord3(float x, float y, float z) { }
 		public static void Color(Color c) { }
 		public static void PushMatrix() { }
 		public static void PopMatrix() { }
-		public static void LoadOrtho() { }
-		public static void LoadIdentity() { }
-		public static void LoadPixelMatrix() { }
 		public static void LoadPixelMatrix(float left, float right, float bottom, float top) { }
-		public static void MultMatrix(Matrix4x4 m) { }
 		public static void Viewport(Rect pixelRect) { }
-		public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) { }
 	}
 
 	public static class Graphics
 	{
 		public static void Blit(Texture source, RenderTexture dest) { }
-		public static void Blit(Texture source, RenderTexture dest, Material mat) { }
-		public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) { }
-		public static void DrawTexture(Rect screenRect, Texture texture) { }
-		public static void DrawTexture(Rect screenRect, Texture texture, Material mat) { }
-		public static void DrawTexture(Rect screenRect, Texture texture, Rect sourceRect, int leftBorder, int rightBorder, int topBorder, int bottomBorder, Material mat) { }
-		public static void DrawTexture(Rect screenRect, Texture texture, Rect sourceRect, int leftBorder, int rightBorder, int topBorder, int bottomBorder, Color color, Material mat) { }
-		public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) { }
-		public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
-		public static void DrawMeshNow(Mesh mesh, Vector3 position, Quaternion rotation) { }
-		public static void DrawMeshNow(Mesh mesh, Matrix4x4 matrix) { }
 	}
 
 	public static class Gizmos
 	{
 		public static Color color { get; set; }
-		public static Matrix4x4 matrix { get; set; }
 
 		public static void DrawLine(Vector3 from, Vector3 to) { }
 		public static void DrawSphere(Vector3 center, float radius) { }
 		public static void DrawWireSphere(Vector3 center, float radius) { }
-		public static void DrawCube(Vector3 center, Vector3 size) { }
-		public static void DrawWireCube(Vector3 center, Vector3 size) { }
-		public static void DrawRay(Vector3 from, Vector3 direction) { }
-		public static void DrawIcon(Vector3 center, string name) { }
 	}
 
 	public class AudioClip : Object
 	{
-		public float length { get { return 0f; } }
 	}
 
 	public class AudioSource : Behaviour
 	{
 		public AudioClip clip { get; set; }
-		public float volume { get; set; } = 1f;
-		public float pitch { get; set; } = 1f;
-		public bool loop { get; set; }
-		public bool mute { get; set; }
-		public bool playOnAwake { get; set; }
-		public bool isPlaying { get { return false; } }
-		public float time { get; set; }
 
 		public void Play() { }
-		public void Play(ulong delay) { }
-		public void PlayOneShot(AudioClip clip) { }
-		public void PlayOneShot(AudioClip clip, float volumeScale) { }
 		public void Stop() { }
-		public void Pause() { }
-	}
-
-	public class AudioListener : Behaviour
-	{
-		public static float volume { get; set; } = 1f;
-		public static bool pause { get; set; }
 	}
 }
 
@@ -1048,8 +696,6 @@ namespace UnityEngine.Rendering
 	public enum ShadowCastingMode
 	{
 		Off,
-		On,
-		TwoSided,
-		ShadowsOnly
+		On
 	}
 }
