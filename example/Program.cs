@@ -19,7 +19,13 @@ public static class Program
 		using (PosixSignalRegistration.Create(PosixSignal.SIGINT, close))
 		using (PosixSignalRegistration.Create(PosixSignal.SIGTERM, close))
 		{
-			PlayerLoop.Run(() => closed);
+			// A frame lasts at least its game time on the clock, as the engine's time follows the clock.
+			System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+			PlayerLoop.Run(delegate
+			{
+				System.Threading.Thread.Sleep(Math.Max(0, (int)(Time.time * 1000 - clock.ElapsedMilliseconds)));
+				return closed;
+			});
 			UnityEngine.Application.Quit();
 		}
 		return 0;

@@ -61,7 +61,7 @@ public class MultiplayerTests
 
 			// The turn ends once both have ended it.
 			game.EndTurn();
-			PlayerLoop.Run(null, 300);
+			MultiplayerTests.RunFor(6, () => false, false);
 			Assert.Equal(0, game.GameInfo.Turn);
 			client.StandardInput.WriteLine("endturn");
 			MultiplayerTests.RunFor(120, () => game.GameInfo.Turn == 1 && game.Game.FSM.CurrentState is GameState_Main);
@@ -160,10 +160,20 @@ public class MultiplayerTests
 		}
 	}
 
-	private static void RunFor(double seconds, Func<bool> condition)
+	/// <summary>
+	/// Runs frames until the condition is met or the seconds passed, each frame lasting its game time on
+	/// the clock as in the clients, so that both sides' timeouts count the same seconds.
+	/// </summary>
+	private static void RunFor(double seconds, Func<bool> condition, bool mustBeMet = true)
 	{
 		Stopwatch clock = Stopwatch.StartNew();
-		while (!condition() && clock.Elapsed.TotalSeconds < seconds) PlayerLoop.RunFrame();
-		Assert.True(condition(), "the condition was not met in " + seconds + " s");
+		float start = Time.time;
+		while (!condition() && clock.Elapsed.TotalSeconds < seconds)
+		{
+			PlayerLoop.RunFrame();
+			System.Threading.Thread.Sleep(Math.Max(0, (int)((Time.time - start) * 1000 - clock.ElapsedMilliseconds)));
+		}
+
+		Assert.True(!mustBeMet || condition(), "the condition was not met in " + seconds + " s");
 	}
 }
