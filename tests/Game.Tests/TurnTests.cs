@@ -145,12 +145,13 @@ public class TurnTests
 		Assert.False(industry.OrderQueueConstruction(TurnTests.Constructible("Colonize"), home, home.Planets[0]));
 		Assert.Equal(Mathf.CeilToInt(40f / home.GetPropertyValue("Production")), industry.GetConstructibleElementTurnCost(home, laboratory));
 
-		// A unique improvement is queued once.
+		// A unique improvement is queued once; a farm goes after it.
 		Assert.True(industry.OrderQueueConstruction(laboratory, home));
 		Assert.True(industry.OrderQueueConstruction(laboratory, home));
+		Assert.True(industry.OrderQueueConstruction(TurnTests.Constructible("PlanetInfrastructureFarm"), home, home.Planets[0]));
 		PlayerLoop.Run(null, 5);
 		ConstructionQueue queue = industry.GetConstructionQueueByStarSystem(home);
-		Assert.Equal(1, queue.Length);
+		Assert.Equal(2, queue.Length);
 
 		// Buying it out costs more dust than the empire has: the order changes nothing.
 		Assert.True(industry.GetConstructionBuyCost(queue.Peek()) > empire.DepartmentOfTheTreasury.BankAccount);
@@ -160,7 +161,7 @@ public class TurnTests
 		Assert.Equal(0f, empire.DepartmentOfTheTreasury.BankAccount);
 		Assert.Equal(0f, empire.DepartmentOfTheTreasury.PendingMoneyTransfer);
 
-		// Built, the unique improvement cannot be queued again.
+		// Built, the unique improvement cannot be queued again, and the farm adds its food to the system's.
 		while (0 < queue.Length)
 		{
 			TurnTests.EndTurn(gameService);
@@ -168,6 +169,7 @@ public class TurnTests
 
 		Assert.True(home.ContainsImprovement("StarSystemImprovementLaboratory"));
 		Assert.False(industry.OrderQueueConstruction(laboratory, home));
+		Assert.Equal(home.GetPropertyValue("Population") * 2f + 5f, home.GetPropertyValue("Food"));
 	}
 
 	[Fact]

@@ -84,6 +84,8 @@ public class VictoryTests
 		Game game = _Services.GetService<IGameService>().Game;
 		Empire local = _Services.GetService<ISessionService>().LocalPlayer.Empire;
 		Empire[] others = game.Galaxy.Empires.Where(empire => empire != local && empire.EmpirePlayerType == Empire.PlayerType.AI).ToArray();
+		SteamAchievementManager.SteamStat wonOnNormal = ((SteamAchievementManager)_Services.GetService<ISteamAchievementService>()).RetrieveStat(SteamAchievementManager.StatName.GAME_WON_DIFF_NORMAL);
+		int wonOnNormalBefore = wonOnNormal.IntValue;
 		foreach (Empire other in others)
 		{
 			foreach (StarSystem system in other.DepartmentOfTheInterior.StarSystems.ToArray())
@@ -100,6 +102,8 @@ public class VictoryTests
 		GameHost.RunUntil(() => game.FSM.CurrentState is GameState_Victory, 5000);
 		Assert.Equal("SupremacyVictory", (string)VictoryController.GetVictoryDescriptor(local).Name);
 		Assert.All(others, empire => Assert.True(empire.IsEliminated));
+		// The game's default difficulty, "Normal", counts its statistic.
+		Assert.Equal(wonOnNormalBefore + 1, wonOnNormal.IntValue);
 	}
 
 	[Fact]
