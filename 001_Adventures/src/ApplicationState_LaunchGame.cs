@@ -513,6 +513,12 @@ public class ApplicationState_LaunchGame : ApplicationState
 
 		IGameService gameService = _Services.GetService<IGameService>();
 		Diagnostics.Assert(gameService != null);
+		if (null == gameService.GameInfo.GameSaveDescriptor)
+		{
+			// A new game, not a loaded one, draws its events.
+			gameService.Game.AchievementManager.GenerateAchievements();
+		}
+
 		gameService.Game.AchievementManager.PostPass();
 
 		// Explore every star system for the empires allowed to discover the galaxy.

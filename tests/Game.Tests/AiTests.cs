@@ -99,33 +99,44 @@ public class AiTests
 	}
 
 	[Fact]
-	public void APirateRaidBringsAPirateFleetThatItsScriptTakesThroughFreeSystems()
+	public void AtAFastSpeedTheDrawnPirateRaidComesOnItsTurnAndItsFleetFollowsThePiratesDifficulty()
 	{
-		GameHost.NewGame(4, 1);
+		// A fast game ends at turn 30: the events drawn at its start begin from turn 3 to turn 36.
+		GameHost.NewGame(4, 7, "GameSpeedFast");
 		IGameService gameService = _Services.GetService<IGameService>();
 		Empire empire = _Services.GetService<ISessionService>().LocalPlayer.Empire;
 		Empire pirates = gameService.Game.Galaxy.Empires[1];
-		AiTests.Think();
+		AchievementDatatableElement_RandomEvent raid = Assert.IsAssignableFrom<AchievementDatatableElement_RandomEvent>(AchievementManager.Instance.GetPendingAchievementByName("RandomEventPirateRaid", empire));
+		Assert.InRange(raid.BeginAtTurn, 3, 36);
+		Assert.Null(AchievementManager.Instance.GetPendingAchievementByName("RandomEventPirateRaid", pirates));
 
-		// The raid drawn for the player's empire comes: a pirate fleet next to its home system.
-		AchievementManager.Instance.ActivateAchievementForEmpire("RandomEventPirateRaid", empire, 0);
+		// On its turn the raid comes: a pirate fleet next to the player's home system.
+		while (gameService.GameInfo.Turn < raid.BeginAtTurn)
+		{
+			Assert.Empty(pirates.DepartmentOfDefense.Fleets);
+			AiTests.EndTurn(gameService);
+		}
+
 		Fleet fleet = pirates.DepartmentOfDefense.Fleets.Single();
 		StarSystem spawn = fleet.Orbit;
 		Assert.Equal(new[] { "ShipDesignAttacker", "ShipDesignAttacker" }, fleet.Ships.Select(ship => (string)ship.ShipDesign.Name));
 		Assert.NotEqual(empire, spawn.Empire);
+		AiTests.Think();
 
-		// From the next turn its script sends it, tick after tick, to a neighbouring system that no
-		// empire holds, and it goes there.
-		for (int turn = 0; turn < 4 && fleet.Orbit == spawn; turn++)
+		// The pirates' script takes the first step of their difficulty: enter no empire's system, invade
+		// none, wait 3 turns in orbit. It sends the fleet to a neighbouring system that no empire holds,
+		// and the fleet goes there.
+		PirateAgent agent = Assert.IsType<PirateAgent>(fleet.FleetAgent);
+		Assert.False(agent.CanMoveOnEmpire || agent.CanInvade);
+		Assert.Equal(3, agent.CoolDownMove);
+		Assert.NotEqual(spawn, agent.Context);
+		Assert.Null(agent.Context.Empire);
+		for (int turn = 0; turn < 4 && fleet.Orbit != agent.Context; turn++)
 		{
 			AiTests.EndTurn(gameService);
 			AiTests.Think();
 		}
 
-		Assert.IsType<PirateAgent>(fleet.FleetAgent);
-		Assert.NotEqual(spawn, fleet.FleetAgent.Context);
-		Assert.Null(fleet.FleetAgent.Context.Empire);
-		AiTests.EndTurn(gameService);
-		Assert.Equal(fleet.FleetAgent.Context, fleet.Orbit);
+		Assert.Equal(agent.Context, fleet.Orbit);
 	}
 }

@@ -51,13 +51,21 @@ public static class GameHost
 
 	/// <summary>
 	/// Starts a new single-player game as the player does from the main menu, with that many empires
-	/// and the galaxy made from that seed, and runs it to its first turn. A game already running is
-	/// quit first, back to the main menu.
+	/// and the galaxy made from that seed, at that game speed (else the default one), and runs it to its
+	/// first turn. A game already running is quit first, back to the main menu.
 	/// </summary>
-	public static void NewGame(int empires = 4, uint seed = 1)
+	public static void NewGame(int empires = 4, uint seed = 1, string gameSpeed = null)
 	{
-		GameHost.SetUpNewGame(empires, empires, seed).SetReadyMode(true);
+		Session session = GameHost.SetUpNewGame(empires, empires, seed);
 		IGameService gameService = _Services.GetService<IGameService>();
+		if (gameSpeed != null)
+		{
+			// The game setup's speed droplist.
+			gameService.GameInfo.GameSpeed = gameSpeed;
+			session.InvalidateGameOptions();
+		}
+
+		session.SetReadyMode(true);
 		// The galaxy is generated on a worker thread: the frames wait for it in real time.
 		GameHost.RunUntil(() => null != gameService.Game || GameHost.Sleep(), 5000);
 		GameHost.RunUntil(() => null != gameService.Game && gameService.Game.FSM.CurrentState is GameState_Main, 5000);
@@ -108,6 +116,8 @@ public static class GameHost
 		GameSettings gameSettings = _Services.GetService<IGameService>().GameInfo.GameSettings;
 		gameSettings.RandomGalaxyGenerationSeed = false;
 		gameSettings.GalaxyGenerationSeed = seed;
+		// The seed draws the game's events too.
+		gameSettings.UseGalaxySeedForEvents = true;
 		session.InvalidateGameSettings();
 		session.LocalPlayer.Faction = (Faction)CompetitorSlot.Factions.GetValue("FactionTerran").Clone();
 		return session;
