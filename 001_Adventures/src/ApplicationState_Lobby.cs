@@ -873,6 +873,8 @@ public class ApplicationState_Lobby : ApplicationState {
                     loadingScreen.Hide(false);
                 }
 
+                this.SessionManagementService.Session.SessionOpeningFailed += Session_SessionOpeningFailed;
+                this.SessionManagementService.Session.SessionClosed += Session_SessionClosed;
                 this.SessionManagementService.Session.PlayerSlotOpening += Session_PlayerSlotOpening;
                 this.SessionManagementService.Session.PlayerSlotClosing += Session_PlayerSlotClosing;
                 this.SessionManagementService.Session.PlayerSlotPicking += Session_PlayerSlotPicking;

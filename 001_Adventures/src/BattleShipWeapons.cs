@@ -244,7 +244,7 @@ public class BattleShipWeapons : _Behaviour
 	}
 
 	protected override IEnumerator Start() {
-		// Kept disabled until the interface timer is fetched, since Update reads Timer.
+		// Kept disabled until the battle timer is fetched, since Update reads Timer.
 		base.enabled = false;
 
 		yield return StartCoroutine(base.Start());

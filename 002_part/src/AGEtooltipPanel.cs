@@ -25,8 +25,7 @@ public class AGEtooltipPanel : MonoBehaviour
 
 	public AGEcontrol AGEcontrol
 	{
-		get;
-		private set;
+		get { return this.GetComponent<AGEcontrol>(); }
 	}
 
 	#endregion
@@ -39,7 +38,6 @@ public class AGEtooltipPanel : MonoBehaviour
 	/// </summary>
 	public virtual void InitTooltip(float fadeDuration)
 	{
-		this.AGEcontrol = this.GetComponent<AGEcontrol>();
 		Diagnostics.Assert(null != this.AGEcontrol, "[AGEtooltipPanel] InitTooltip: the panel " + this.name + " has no AGEcontrol.");
 		this.fadeModifiers = this.GetComponents<AGEmodifierAlpha>();
 		for (int index = 0; index < this.fadeModifiers.Length; index++)

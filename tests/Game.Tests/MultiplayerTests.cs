@@ -97,6 +97,36 @@ public class MultiplayerTests
 		}
 	}
 
+	/// <summary>
+	/// A guest that the host turns away, every seat being taken, goes back to the main menu.
+	/// </summary>
+	[Fact]
+	public void AGuestThatAFullSessionRefusesIsBackAtTheMainMenu()
+	{
+		string port = MultiplayerTests.FreePort();
+		Environment.SetEnvironmentVariable("STEAMWORKS_PORT", port);
+		GameHost.SetUpNewGame(1, 1, 1).Reopen(SessionMode.Private);
+		NetworkManager network = (NetworkManager)_Services.GetService<INetworkManagementService>();
+		GameHost.RunUntil(() => network.SteamIDLobby != null);
+		// Only this guest's lines count: an earlier client may have gone back to the main menu too.
+		lock (MultiplayerTests.output)
+		{
+			MultiplayerTests.output.Clear();
+		}
+
+		List<Process> clients = new List<Process>();
+		try
+		{
+			MultiplayerTests.StartClient(clients, port, GameHost.Root, "+connect", "127.0.0.1:" + port);
+			MultiplayerTests.RunFor(60, () => MultiplayerTests.Said("[Player] state: ApplicationState_OutGame"));
+		}
+		finally
+		{
+			clients[0].Kill();
+			clients[0].WaitForExit();
+		}
+	}
+
 	private static bool Said(string line)
 	{
 		lock (MultiplayerTests.output)

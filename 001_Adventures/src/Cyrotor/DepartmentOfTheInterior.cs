@@ -1,4 +1,3 @@
-global using Cyrotor;
 using System;
 using System.Xml;
 using System.Collections.Generic;
