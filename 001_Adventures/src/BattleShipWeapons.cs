@@ -258,7 +258,7 @@ public class BattleShipWeapons : _Behaviour
 	}
 
 	protected virtual void Update() {
-		// Weapons advance only on the interface timer, and not while it is paused or has zero
+		// Weapons advance only on the battle timer, and not while it is paused or has zero
 		// delta.
 		if(!Timer.Paused && Timer.Delta > 0f)
 		{
