@@ -86,6 +86,26 @@ public class Bootstrapper : MonoBehaviour
 		GameObject battleView = Bootstrapper.AddView<BattleView>(viewManager).gameObject;
 		battleView.AddComponent<Director>();
 		battleView.AddComponent<AudioDirector>();
+		// The battle view's one layout is blank: a spline through two points for each side of the battle.
+		GameObject layout = new GameObject("BattleLayout");
+		layout.SetActive(false);
+		BattleLayout battleLayout = layout.AddComponent<BattleLayout>();
+		battleLayout.Splines = new Spline[2];
+		for (int side = 0; side < battleLayout.Splines.Length; side++)
+		{
+			Spline spline = battleLayout.Splines[side] = Bootstrapper.AddChild<Spline>(layout);
+			spline.IsRightSided = 1 == side;
+			foreach (float distance in new[] { 100f, 20f })
+			{
+				Transform point = new GameObject("Point").transform;
+				point.parent = spline.transform;
+				point.position = new Vector3(spline.IsRightSided ? distance : -distance, 0f, 0f);
+			}
+		}
+
+		battleView.AddComponent<BattleLayouts>().Layouts = new[] { battleLayout };
+		// The prefabs that the view mappings name are art: each maps to a blank placeholder.
+		GameObjectAddIn.Hook += delegate(string path, ref GameObject instance) { instance = new GameObject(path); return true; };
 
 		application.SetActive(true);
 	}

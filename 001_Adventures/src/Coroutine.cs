@@ -68,6 +68,9 @@ public class Coroutine
 		this.Step(false);
 	}
 
+	/// <summary>
+	/// Steps for up to that many seconds, until a CoroutineOrder value ends the frame's step.
+	/// </summary>
 	public void RunFor(float seconds)
 	{
 		Stopwatch stopwatch = Stopwatch.StartNew();
@@ -75,7 +78,7 @@ public class Coroutine
 		{
 			this.Step(false);
 		}
-		while (!this.Finished && stopwatch.Elapsed.TotalSeconds < seconds);
+		while (!this.Finished && !(this.pending is CoroutineOrder) && stopwatch.Elapsed.TotalSeconds < seconds);
 	}
 
 	/// <summary>
@@ -123,9 +126,9 @@ public class Coroutine
 				continue;
 			}
 
+			this.pending = yielded;
 			if (yielded is Wait || yielded is Coroutine)
 			{
-				this.pending = yielded;
 				continue;
 			}
 

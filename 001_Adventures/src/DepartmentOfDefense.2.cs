@@ -408,6 +408,7 @@ public partial class DepartmentOfDefense : Agency, System.Xml.Serialization.IXml
         BattleManager battleManager = encounter.BattleManager;
         Diagnostics.Assert(battleManager != null, "[DepartmentOfDefense][Encounters] ResolveSimulatedEncounterAsync: the encounter battle hasn't been properly init");
 
+        viewService.BackupView();
         viewService.PostViewChange("BattleView", battleManager);
 
         while (battleManager.BattleEncounter.Status != "Finished")

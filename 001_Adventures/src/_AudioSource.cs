@@ -22,12 +22,12 @@ public class _AudioSource : _Behaviour
 	public FMOD.Event Play(string eventName, PlayingMode mode = PlayingMode.Normal, params object[] parameters)
 	{
 		FMOD.Event fmodEvent;
-		if (PlayingMode.Persistent == mode && this.persistentEvents.TryGetValue(eventName, out fmodEvent))
-			return fmodEvent;
-
 		ISoundService soundService = _Services.GetService<ISoundService>();
 		if (null == soundService || string.IsNullOrEmpty(eventName))
 			return null;
+
+		if (PlayingMode.Persistent == mode && this.persistentEvents.TryGetValue(eventName, out fmodEvent))
+			return fmodEvent;
 
 		fmodEvent = soundService.Get3dEvent(eventName, FMOD.EVENT_MODE.DEFAULT, AudioManager.UnityVectorToFmodVector(this.transform.position), AudioManager.UnityVectorToFmodVector(Vector3.zero), AudioManager.UnityVectorToFmodVector(this.Orientation));
 		if (null == fmodEvent)
@@ -48,7 +48,7 @@ public class _AudioSource : _Behaviour
 	public void StopPersistentEvent(string eventName, bool immediate)
 	{
 		FMOD.Event fmodEvent;
-		if (this.persistentEvents.TryGetValue(eventName, out fmodEvent))
+		if (!string.IsNullOrEmpty(eventName) && this.persistentEvents.TryGetValue(eventName, out fmodEvent))
 		{
 			fmodEvent.stop(immediate);
 			this.persistentEvents.Remove(eventName);

@@ -63,6 +63,51 @@ public class BattleTests
 	}
 
 	[Fact]
+	public void AnInteractiveBattleRunsPhaseByPhaseWithTheCardsThePlayerChoosesThenTheGameGoesOn()
+	{
+		this.StartAtWar();
+		StarSystem system = this.enemy.HomeSystem;
+		Fleet mine = BattleTests.Spawn(this.me, system, 3);
+		BattleTests.Spawn(this.enemy, system, 1);
+		this.NextTurn();
+		BattleView view = (BattleView)_Services.GetService<IViewService>().FindByName("BattleView");
+		List<string> played = new List<string>();
+		List<bool> enemyPlayed = new List<bool>();
+		BattleView.PhaseEventHandler choose = delegate(object sender, BattlePhase phase)
+		{
+			// As the battle screen does: the cards played in this phase are seen, and the player
+			// chooses one for the next phase but the report.
+			Encounter encounter = view.BattleManager.BattleEncounter.Encounter;
+			BattleCard card = phase.Interactions[encounter.WhoAmI].BattleCard;
+			played.Add(null != card ? (string)card.Name : null);
+			enemyPlayed.Add(null != phase.Interactions[encounter.WhoAmI ^ 1].BattleCard);
+			if (phase.Index + 2 < view.BattleManager.BattleSequence.BattlePhases.Length)
+			{
+				this.Choose(encounter, phase.Index + 1, encounter.WhoAmI, "BattleTechAction2");
+			}
+		};
+		view.BeginPhase += choose;
+
+		BattleReport report = this.Fight(mine, "BattleTechAction1", Encounter.Mode.Interactive);
+		view.BeginPhase -= choose;
+
+		Assert.Equal(new[] { "BattleTechAction1", "BattleTechAction2", "BattleTechAction2", null }, played);
+		Assert.True(enemyPlayed[0]);
+		BattleReport.EmpireInfo myInfo = report.EmpireInfos.Single(info => info.Empire == this.me);
+		BattleReport.EmpireInfo enemyInfo = report.EmpireInfos.Single(info => info.Empire == this.enemy);
+		Assert.Equal(BattleReport.Result.Win, myInfo.Result);
+		Assert.Equal(BattleReport.Result.Lose, enemyInfo.Result);
+		Assert.True(0 < enemyInfo.NumberOfShipsLost);
+		Assert.Equal(myInfo.NumberOfShips, mine.GetShipsCount());
+		Assert.All(enemyInfo.FleetInfos.Where(info => 0 < info.Fleet.GetShipsCount()), info => Assert.True(info.Fleet.Tags.Contains("Retreat")));
+
+		// The game goes on to the next turn, and a second battle, where the player chooses no card, ends too.
+		BattleTests.Spawn(this.enemy, system, 1);
+		this.NextTurn();
+		Assert.Equal(BattleReport.Result.Win, this.Fight(mine, null, Encounter.Mode.Interactive).EmpireInfos.Single(info => info.Empire == this.me).Result);
+	}
+
+	[Fact]
 	public void ACardThatCountersTheOpponentsCardCancelsItAndAppliesItsCounter()
 	{
 		this.StartAtWar();
@@ -176,9 +221,9 @@ public class BattleTests
 	/// <summary>
 	/// The attack button of the fleet panel: the selected fleet, with its attack point of the turn, attacks
 	/// the best defenders in its orbit; the player chooses the card of the first phase and a simulated
-	/// battle, and the game runs until the report has been applied.
+	/// battle (or the battle view's, interactive), and the game runs until the report has been applied.
 	/// </summary>
-	private BattleReport Fight(Fleet fleet, string card)
+	private BattleReport Fight(Fleet fleet, string card, Encounter.Mode mode = Encounter.Mode.Simulated)
 	{
 		DepartmentOfDefense defense = this.me.DepartmentOfDefense;
 		Fleet.SelectFleet(fleet);
@@ -192,7 +237,7 @@ public class BattleTests
 			this.Choose(encounter, 0, encounter.WhoAmI, card);
 		}
 
-		this.me.Player.PlayerController.Mailbox.Send(new Mail(this.me.Index, encounter.Actors[0].Empire.Index, "Encounter.Mode", encounter.ID + ";" + Encounter.Mode.Simulated));
+		this.me.Player.PlayerController.Mailbox.Send(new Mail(this.me.Index, encounter.Actors[0].Empire.Index, "Encounter.Mode", encounter.ID + ";" + mode));
 		// The encounter counts down in real time before it resolves.
 		GameHost.RunUntil(() => encounter.Status == "Reported", 1000000);
 		return encounter.BattleReport;
