@@ -47,8 +47,11 @@ public static class Program
 	/// <summary>
 	/// A GUI scene is one root object of the scene's name, holding the GUI manager over an empty
 	/// root control, and beside it what the manager looks up: a blank skin, an empty audio skin and
-	/// a tooltip controller over an empty panels root. It is built inactive so that the fields are
-	/// set before the manager wakes.
+	/// a tooltip controller over an empty panels root, an empty atlas and the camera whose blur the
+	/// panels switch. Under the root stand blank instances of the panels that the game's own flow
+	/// calls (the end of the game, each turn's start and finish, and the cutscene panel that the
+	/// tutorial panel waits for), holding only the controls those calls touch. It is built inactive so
+	/// that the fields are set before the manager wakes.
 	/// </summary>
 	private static void RegisterGuiScene(string name)
 	{
@@ -63,8 +66,30 @@ public static class Program
 			manager.GuiRoot = guiRoot;
 			manager.BaseSkin = ScriptableObject.CreateInstance<GUISkin>();
 			manager.AudioSkin = scene.AddComponent<AGEAudioSkin>();
+			scene.AddComponent<AGEatlas>().AtlasMaterial = new Material((Shader)null);
+			_ModalPanel.BackgroundGUICamera = scene.AddComponent<AGErenderCamera>();
+			ContinuePanel continuePanel = Program.AddPanel<ContinuePanel>(guiRoot, "ContinuePanel");
+			continuePanel.ContinueImage = Program.AddControl(continuePanel.gameObject, "ContinueImage");
+			continuePanel.ContinueTitle = Program.AddControl(continuePanel.gameObject, "ContinueTitle");
+			continuePanel.ContinueMessage = Program.AddControl(continuePanel.gameObject, "ContinueMessage");
+			continuePanel.ContinueButton = new GameObject("ContinueButton").AddComponent<AGEcontrolButton>();
+			continuePanel.ContinueButton.transform.parent = continuePanel.transform;
+			Program.AddPanel<EndTurnOverlay>(guiRoot, "EndTurnOverlay");
+			TutorialPanel tutorialPanel = Program.AddPanel<TutorialPanel>(guiRoot, "TutorialPanel");
+			tutorialPanel.TutorialItemsArea = Program.AddControl(tutorialPanel.gameObject, "TutorialItemsArea");
+			Program.AddPanel<CutscenePanel>(guiRoot, "CutscenePanel");
 			scene.SetActive(true);
 		});
+	}
+
+	/// <summary>
+	/// A panel is a hidden control under the root, as the scene saves its panels.
+	/// </summary>
+	private static T AddPanel<T>(AGEcontrol guiRoot, string name) where T : _ModalPanel
+	{
+		AGEcontrol panel = Program.AddControl(guiRoot.gameObject, name);
+		panel.Visible = false;
+		return panel.gameObject.AddComponent<T>();
 	}
 
 	private static AGEcontrol AddControl(GameObject parent, string name)

@@ -34,8 +34,8 @@ public class VictoryTests
 		StatisticsManager.GameSnapshot snapshot = _Services.GetService<IStatisticsService>().GameSnapshots.Last();
 		Assert.Equal("ScoreVictory", (string)snapshot.Empires[winner.Index].VictoryDescriptor.Name);
 
-		// The player stops playing: the game is released and the end game view comes.
-		global::Application.Instance.gameObject.SendMessage("OnVictoryStopPlayingCB");
+		// The player stops playing on the end of game panel: the game is released and the end game view comes.
+		ContinuePanel.Instance.OnVictoryStopPlayingCB(null);
 		GameHost.RunUntil(() => global::Application.Instance.FSM.CurrentState.Name == ApplicationState_EndGame.Name);
 		Assert.Null(gameService.Game);
 	}
@@ -102,8 +102,11 @@ public class VictoryTests
 		GameHost.RunUntil(() => game.FSM.CurrentState is GameState_Victory, 5000);
 		Assert.Equal("SupremacyVictory", (string)VictoryController.GetVictoryDescriptor(local).Name);
 		Assert.All(others, empire => Assert.True(empire.IsEliminated));
-		// The game's default difficulty, "Normal", counts its statistic.
+		// The game's default difficulty, "Normal", counts its statistic, and the win is stored on Steam.
 		Assert.Equal(wonOnNormalBefore + 1, wonOnNormal.IntValue);
+		int stored;
+		SteamAPI.SteamUserStats.GetStat(wonOnNormal.Name, out stored);
+		Assert.Equal(wonOnNormal.IntValue, stored);
 	}
 
 	[Fact]
@@ -119,7 +122,7 @@ public class VictoryTests
 		GameHost.RunUntil(() => game.FSM.CurrentState is GameState_Victory, 5000);
 
 		// The panel's continue button: the outcomes are withdrawn and the score victory cannot be won again.
-		global::Application.Instance.gameObject.SendMessage("OnVictoryContinuePlayingCB");
+		ContinuePanel.Instance.OnVictoryContinuePlayingCB(null);
 		GameHost.RunUntil(() => game.FSM.CurrentState is GameState_Main);
 		Assert.False(game.VictoryController.IsVictoryActivated("ScoreVictory"));
 		Assert.Equal(SimulationObjectProperties.GameOverContinuePlaying, local.SimulationObject.GetDescriptorNameFromType("GameOver"));
