@@ -73,27 +73,34 @@ public class BattleTests
 		BattleView view = (BattleView)_Services.GetService<IViewService>().FindByName("BattleView");
 		List<string> played = new List<string>();
 		List<bool> enemyPlayed = new List<bool>();
+		BattleView.PhaseEventHandler see = delegate(object sender, BattlePhase phase)
+		{
+			// As the battle screen does: the cards played in this phase are seen.
+			Encounter encounter = view.BattleManager.BattleEncounter.Encounter;
+			BattleEvent_BattleCard card = phase.BattleEvents.OfType<BattleEvent_BattleCard>().SingleOrDefault(battleEvent => battleEvent.Index == encounter.WhoAmI);
+			played.Add(null != card ? (string)card.BattleCard.Name : null);
+			enemyPlayed.Add(null != phase.Interactions[encounter.WhoAmI ^ 1].BattleCard);
+		};
 		BattleView.PhaseEventHandler choose = delegate(object sender, BattlePhase phase)
 		{
-			// As the battle screen does: the cards played in this phase are seen, and the player
-			// chooses one for the next phase but the report.
+			// The lock is the battle screen's last moment to choose the card of a later phase but the report.
 			Encounter encounter = view.BattleManager.BattleEncounter.Encounter;
-			BattleCard card = phase.Interactions[encounter.WhoAmI].BattleCard;
-			played.Add(null != card ? (string)card.Name : null);
-			enemyPlayed.Add(null != phase.Interactions[encounter.WhoAmI ^ 1].BattleCard);
-			if (phase.Index + 2 < view.BattleManager.BattleSequence.BattlePhases.Length)
+			if (0 < phase.Index && phase.Index + 1 < view.BattleManager.BattleSequence.BattlePhases.Length)
 			{
-				this.Choose(encounter, phase.Index + 1, encounter.WhoAmI, "BattleTechAction2");
+				this.Choose(encounter, phase.Index, encounter.WhoAmI, "BattleTechAction2");
 			}
 		};
-		view.BeginPhase += choose;
+		view.BeginPhase += see;
+		view.LockPhase += choose;
 
 		BattleReport report = this.Fight(mine, "BattleTechAction1", Encounter.Mode.Interactive);
-		view.BeginPhase -= choose;
+		view.BeginPhase -= see;
+		view.LockPhase -= choose;
 
 		Assert.Equal(new[] { "BattleTechAction1", "BattleTechAction2", "BattleTechAction2", null }, played);
 		Assert.True(enemyPlayed[0]);
 		BattleReport.EmpireInfo myInfo = report.EmpireInfos.Single(info => info.Empire == this.me);
+		Assert.Equal(played, myInfo.BattleCards);
 		BattleReport.EmpireInfo enemyInfo = report.EmpireInfos.Single(info => info.Empire == this.enemy);
 		Assert.Equal(BattleReport.Result.Win, myInfo.Result);
 		Assert.Equal(BattleReport.Result.Lose, enemyInfo.Result);
