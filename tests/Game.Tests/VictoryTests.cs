@@ -110,6 +110,35 @@ public class VictoryTests
 	}
 
 	[Fact]
+	public void WhenAnotherEmpireWinsByExpansionThePlayerStillInTheGameSeesTheDefeatPanel()
+	{
+		GameHost.NewGame();
+		Game game = _Services.GetService<IGameService>().Game;
+		Empire local = _Services.GetService<ISessionService>().LocalPlayer.Empire;
+		Empire winner = game.Galaxy.Empires.First(empire => empire != local && empire.EmpirePlayerType == Empire.PlayerType.AI);
+		foreach (StarSystem system in game.Galaxy.StarSystems.Where(system => system.Empire != local && system.Empire != winner).ToArray())
+		{
+			Empire owner = system.Empire;
+			if (owner != null)
+			{
+				owner.DepartmentOfTheInterior.UnbindStarSystem(system);
+				owner.DepartmentOfTheInterior.OnStarSystemsCollectionChanged(system, CollectionChangeAction.Remove);
+			}
+
+			winner.DepartmentOfTheInterior.BindStarSystem(system, system.MainPlanet, false);
+			winner.DepartmentOfTheInterior.OnStarSystemsCollectionChanged(system, CollectionChangeAction.Add);
+		}
+
+		_Services.GetService<IGameService>().EndTurn();
+		GameHost.RunUntil(() => game.FSM.CurrentState is GameState_Victory, 5000);
+		Assert.Equal("ExpansionVictory", (string)VictoryController.GetVictoryDescriptor(winner).Name);
+		Assert.Equal(VictoryController.Defeat, VictoryController.GetVictoryDescriptor(local).Type);
+		Assert.False(local.IsEliminated);
+		Assert.True(ContinuePanel.Instance.AGEcontrol.Visible);
+		Assert.Equal(AGEcontrol.Localiser.LocalizeString("%EndGameDefeatTitle"), ContinuePanel.Instance.ContinueTitle.Text);
+	}
+
+	[Fact]
 	public void AfterAVictoryTheSinglePlayerMayPlayOn()
 	{
 		GameHost.NewGame();
