@@ -90,11 +90,7 @@ public class VictoryTests
 		{
 			foreach (StarSystem system in other.DepartmentOfTheInterior.StarSystems.ToArray())
 			{
-				// What an invasion does when the system's control is gone.
-				other.DepartmentOfTheInterior.UnbindStarSystem(system);
-				other.DepartmentOfTheInterior.OnStarSystemsCollectionChanged(system, CollectionChangeAction.Remove);
-				local.DepartmentOfTheInterior.BindStarSystem(system, system.MainPlanet, false);
-				local.DepartmentOfTheInterior.OnStarSystemsCollectionChanged(system, CollectionChangeAction.Add);
+				VictoryTests.TakeStarSystem(local, system);
 			}
 		}
 
@@ -118,15 +114,7 @@ public class VictoryTests
 		Empire winner = game.Galaxy.Empires.First(empire => empire != local && empire.EmpirePlayerType == Empire.PlayerType.AI);
 		foreach (StarSystem system in game.Galaxy.StarSystems.Where(system => system.Empire != local && system.Empire != winner).ToArray())
 		{
-			Empire owner = system.Empire;
-			if (owner != null)
-			{
-				owner.DepartmentOfTheInterior.UnbindStarSystem(system);
-				owner.DepartmentOfTheInterior.OnStarSystemsCollectionChanged(system, CollectionChangeAction.Remove);
-			}
-
-			winner.DepartmentOfTheInterior.BindStarSystem(system, system.MainPlanet, false);
-			winner.DepartmentOfTheInterior.OnStarSystemsCollectionChanged(system, CollectionChangeAction.Add);
+			VictoryTests.TakeStarSystem(winner, system);
 		}
 
 		_Services.GetService<IGameService>().EndTurn();
@@ -157,6 +145,22 @@ public class VictoryTests
 		Assert.Equal(SimulationObjectProperties.GameOverContinuePlaying, local.SimulationObject.GetDescriptorNameFromType("GameOver"));
 		VictoryTests.EndTurns(1);
 		Assert.All(game.Galaxy.Empires, empire => Assert.Null(VictoryController.GetVictoryDescriptor(empire)));
+	}
+
+	/// <summary>
+	/// What an invasion does when the system's control is gone; a free system is settled.
+	/// </summary>
+	private static void TakeStarSystem(Empire empire, StarSystem system)
+	{
+		Empire owner = system.Empire;
+		if (owner != null)
+		{
+			owner.DepartmentOfTheInterior.UnbindStarSystem(system);
+			owner.DepartmentOfTheInterior.OnStarSystemsCollectionChanged(system, CollectionChangeAction.Remove);
+		}
+
+		empire.DepartmentOfTheInterior.BindStarSystem(system, system.MainPlanet, false);
+		empire.DepartmentOfTheInterior.OnStarSystemsCollectionChanged(system, CollectionChangeAction.Add);
 	}
 
 	private static void EndTurns(int count)
