@@ -718,10 +718,10 @@ public class AILayer_Attitude : AILayer
                 // Other enemy
                 if (DiplomaticStatusDatatableElement.War == firstDiplomaticStatus.Name && DiplomaticStatusDatatableElement.War == otherDiplomaticStatus.Name)
                 {
-                    PushModifier(otherEmpire, AttitudeModifierDatatableElement.CommonEnemy, single: false, index: targetEmpire.Index);
+                    PushModifier(otherEmpire, AttitudeModifierDatatableElement.CommonEnemy, single: true, index: targetEmpire.Index);
                     if (aIEmpire != null)
                     {
-                        aIEmpire.AttitudeLayer.PushModifier(Empire, AttitudeModifierDatatableElement.CommonEnemy, single: false, index: targetEmpire.Index);
+                        aIEmpire.AttitudeLayer.PushModifier(Empire, AttitudeModifierDatatableElement.CommonEnemy, single: true, index: targetEmpire.Index);
                     }
                 }
                 else
@@ -738,10 +738,10 @@ public class AILayer_Attitude : AILayer
                 {
                     if (DiplomaticStatusDatatableElement.Peace == otherDiplomaticStatus.Name || DiplomaticStatusDatatableElement.Alliance == otherDiplomaticStatus.Name)
                     {
-                        PushModifier(otherEmpire, AttitudeModifierDatatableElement.CommonFriends, single: false, index: targetEmpire.Index);
+                        PushModifier(otherEmpire, AttitudeModifierDatatableElement.CommonFriends, single: true, index: targetEmpire.Index);
                         if (aIEmpire != null)
                         {
-                            aIEmpire.AttitudeLayer.PushModifier(Empire, AttitudeModifierDatatableElement.CommonFriends, single: false, index: targetEmpire.Index);
+                            aIEmpire.AttitudeLayer.PushModifier(Empire, AttitudeModifierDatatableElement.CommonFriends, single: true, index: targetEmpire.Index);
                         }
                         // Skips the CommonFriends removal just below, so the modifier that was
                         // just pushed is kept.
