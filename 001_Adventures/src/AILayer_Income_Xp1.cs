@@ -172,7 +172,7 @@ public class AILayer_Income_Xp1 : AILayer_Income
     var empireScience = this.Empire.Scoring.GetScore(Scoring.ScoreNames.Science);
     var poleScience = (medianScience + maxScience) / 2.0f;
     // Example: median 40, max 80 gives a target of 60; an empire at 45 gets 1 - 45/60 = 0.25.
-    this.sciencePercentage = Mathf.Max(0.0f, 1.0f - empireScience / poleScience);
+    this.sciencePercentage = poleScience > 0.0f ? Mathf.Max(0.0f, 1.0f - empireScience / poleScience) : 0.0f;
   }
 
   IEnumerator HarmonyTaxComponent()
