@@ -371,7 +371,7 @@ public class AILayer_Production : AILayer
                 // with max population 8 and weight 1 adds 4. Otherwise the element's own parameter
                 // value is used.
                 propertyValue = planet.SimulationObject.GetPropertyBaseValue(aiParameter.Name, 0f);
-                if (propertyValue > 0f)
+                if (propertyValue > 0f && this.Parent.AIContext.ContainsKey(aiParameter.Name))
                 {
                     priority += propertyValue * maxPopulation / 4f * (float)Parent.AIContext[aiParameter.Name];
                 }
