@@ -142,14 +142,15 @@ public class AILayer_Science : AILayer
 			float science = Empire.GetPropertyValue(SimulationObjectProperties.ScienceNet);
 			// Keeps choosing the best technology until the science budget goes negative, so the
 			// last pick may overshoot it. At least one is always chosen while science is positive.
-			while ((science > 0) && (productionElements.Count > 0))
+			int index = 0;
+			while ((science > 0) && (index < productionElements.Count))
 			{
-				if (productionElements[0].Technology != null)
+				if (productionElements[index].Technology != null)
 				{
-					science -= (productionElements[0].Technology.GetCost(Empire, null));
-					choosenTechnologies.Add(productionElements[0]);
+					science -= (productionElements[index].Technology.GetCost(Empire, null));
+					choosenTechnologies.Add(productionElements[index]);
 				}
-				productionElements.RemoveAt(0);
+				index++;
 			}
 
 			if (choosenTechnologies.Count > 0)
