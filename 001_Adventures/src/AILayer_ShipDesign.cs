@@ -620,12 +620,12 @@ public class AILayer_ShipDesign : AILayer
 		// The categories are rebuilt every turn from the current bonuses. Both Add calls throw on
 		// a duplicate key, and the family prefix keeps weapon and defense keys apart.
 		moduleCategories.Clear();
-		// The sort is ascending, so the least efficient class gets rank 0 and the largest
+		// The sort is descending, so the most efficient class gets rank 0 and the largest
 		// potential bonus.
 		weaponClassAnalyzes.Sort(
 			delegate(WeaponClassAnalyze left, WeaponClassAnalyze right)
 			{
-				return left.CompareByWeaponStat(right);
+				return right.CompareByWeaponStat(left);
 			});
 		for (int i = 0; i < weaponClassAnalyzes.Count; i++)
 		{
