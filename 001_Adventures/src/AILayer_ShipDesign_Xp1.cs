@@ -146,6 +146,9 @@ public class AILayer_ShipDesign_Xp1 : AILayer_ShipDesign
 	{
 		base.RefreshRegistryValues();
 
+		rangeEfficiencies.Clear();
+		weaponClassEfficiencies.Clear();
+
 		// Efficiency of the weapon class used by the allies
 		{
 			// For all types of range class
@@ -159,8 +162,6 @@ public class AILayer_ShipDesign_Xp1 : AILayer_ShipDesign
 				List<KeyValuePair<StaticString, float>> effs = new List<KeyValuePair<StaticString, float>>();
 				for (int j = 0; j < RangeClassAnalyzes.Count; j++)
 					effs.Add(new KeyValuePair<StaticString, float>(RangeClassAnalyzes[j].RangeClass, Empire.PersonalityController.GetRegistryValue<float>(path + "RangeClasses/" + RangeClassAnalyzes[j].RangeClass, 1)));
-				// Dictionary.Add throws on a duplicate key, so this only works when the
-				// dictionaries are empty or the range classes are new.
 				rangeEfficiencies.Add(RangeClassAnalyzes[i].RangeClass, effs);
 
 				// Weapon class efficiencies
