@@ -460,6 +460,7 @@ public class AIStarSystemSettings
 		this.colonizedPlanets = 0;
 		this.colonizablePlanets = 0;
 		this.TotalPopulationOnColonizablePlanet = 0;
+		this.bestPlanetIndex = 0;
 		float maxPopulation = 0.0f;
 		float hasLuxuryWithAccess = 0.0f;
 		float luxuryFound = 0.0f;
@@ -470,7 +471,7 @@ public class AIStarSystemSettings
 		{
 			this.planetScore[indexPlanet] = 0.0f;
 			float maxPopulationValue = this.starSystem.Planets[indexPlanet].GetPropertyValue(SimulationObjectProperties.MaxPopulation);
-			float currentPopulationValue = 0.0f;
+			float currentPopulationValue = this.starSystem.Planets[indexPlanet].GetPropertyValue(SimulationObjectProperties.Population);
 			if (this.starSystem.Planets[indexPlanet].Resource != null)
 			{
 				if (this.starSystem.Planets[indexPlanet].Resource.Type == Resource.Luxury)
@@ -519,8 +520,8 @@ public class AIStarSystemSettings
 
 				if (this.starSystem.Planets[indexPlanet].IsColonized)
 				{
-					// currentPopulationValue is still 0 at this point, because it is assigned
-					// further down. So this adds fimValue × maxPopulation in full.
+					// currentPopulationValue holds the current population, so this adds only the
+					// room left between current and max population.
 					this.potentialStrengthValuesByPropertyName[registry.fims[indexFims]] += (fimValue * maxPopulationValue) - (fimValue * currentPopulationValue);
 				}
 
@@ -552,8 +553,8 @@ public class AIStarSystemSettings
 				}
 			}
 
-			// bestPlanetIndex is a field and is not reset here, so the best pick carries over
-			// between refreshes. It moves only when another planet strictly beats the current
+			// bestPlanetIndex is reset at the start of this method, so it is compared only with
+			// scores of this refresh. It moves only when another planet strictly beats the current
 			// best.
 			if (indexPlanet == this.bestPlanetIndex)
 			{
@@ -710,19 +711,7 @@ public class AIStarSystemSettings
 			return;
 		}
 
-		// Repeats the neighbour search and resets turnToReach and the link counts. This overwrites
-		// what RefreshNeighboursInfo computed, so turnToReach ends as int.MaxValue on this path.
-		this.Neighbours.Clear();
-		this.Neighbours.AddRange(
-			this.pathFindingService.FindNeighbours(
-				this.ownerEmpire,
-				this.starSystem,
-				registry.turnToReachNeighbours,
-				true,
-				false));
-		this.turnToReach = int.MaxValue;
-		this.LinkToMyEmpire = 0;
-		this.LinkToMyFriends = 0;
+		// Reads the neighbours that RefreshNeighboursInfo found just before.
 		int connexionWithAnEnemy = 0;
 		for (int indexNeighbour = 0; indexNeighbour < this.Neighbours.Count; indexNeighbour++)
 		{
