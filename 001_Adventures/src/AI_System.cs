@@ -70,15 +70,15 @@ public class AI_System : AI
         if (bool.TryParse(reader.GetAttribute("Enable"), out boolValue))
             Enable = boolValue;
 
+        // An attribute that is absent makes GetAttribute return null, which is passed straight
+        // into the lookup. WriteXml leaves the attribute out when Assignation is null.
+        ChangeSystemSettingsTo(reader.GetAttribute("Assignation"));
+
         if (bool.TryParse(reader.GetAttribute("ProductionEnable"), out boolValue))
             ProductionLayer.Enable = boolValue;
 
         if (bool.TryParse(reader.GetAttribute("PopulationEnable"), out boolValue))
             PopulationLayer.Enable = boolValue;
-
-        // An attribute that is absent makes GetAttribute return null, which is passed straight
-        // into the lookup. WriteXml leaves the attribute out when Assignation is null.
-        ChangeSystemSettingsTo(reader.GetAttribute("Assignation"));
 
         reader.Skip();
     }
@@ -301,7 +301,8 @@ public class AI_System : AI
                     string defaultSystemSettings = string.Empty;
                     Empire.PersonalityController.TryGetRegistryValue(AISystemRegistryPath + "SystemSettings/Default", out defaultSystemSettings);
 
-                    ChangeSystemSettingsTo(defaultSystemSettings);
+                    if ((null == Assignation) || (Assignation.Name != defaultSystemSettings))
+                        ChangeSystemSettingsTo(defaultSystemSettings);
                 }
                 else
                     ChangeSystemSettingsTo(this.StarSystem.CurrentStarSystemAssignation);
