@@ -123,14 +123,14 @@ public class AcademyScreen : _Screen
         }
         else if (this.CurrentEmpire.DepartmentOfEducation.HeroesToRecruit.Contains(activeHero))
         {
-            this.activeHeroes = this.CurrentEmpire.DepartmentOfEducation.HeroesToRecruit;
-            this.recruitementHeroes = this.CurrentEmpire.DepartmentOfEducation.Heroes;
-            // This field still reads true although the recruitment list is on top, so the first
-            // switch puts the owned heroes on top again.
-            this.activeHeroesOnTop = true;
+            this.activeHeroes = this.CurrentEmpire.DepartmentOfEducation.Heroes;
+            this.recruitementHeroes = this.CurrentEmpire.DepartmentOfEducation.HeroesToRecruit;
+            // This field reads false because the recruitment list is on top, so the first
+            // switch puts the owned heroes on top.
+            this.activeHeroesOnTop = false;
 
-            this.heroSelectionPanel.SetHeroesList(this.activeHeroes);
-            this.HeroSimpleListPanel.SetHeroesList(this.recruitementHeroes);
+            this.heroSelectionPanel.SetHeroesList(this.recruitementHeroes);
+            this.HeroSimpleListPanel.SetHeroesList(this.activeHeroes);
             this.heroSelectionPanel.SetListMode(HeroListMode.RECRUITEMENT, this.CurrentEmpire.DepartmentOfEducation.NewHeroRemainingTurns);
             this.heroSelectionPanel.Show(parameters);
 
