@@ -446,7 +446,8 @@ public class AchievementDatatableElement_Event : AchievementDatatableElement, IE
 					// Any extra saved effects beyond the datatable's list are ignored.
 					if (i >= Effects.Count)
 					{
-						break;
+						reader.ReadToNextSibling("Effect");
+						continue;
 					}
 					Effects[i++].ReadXml(reader);
 
