@@ -125,12 +125,12 @@ public class AchievementDatatableElement_ExplorationEvent : AchievementDatatable
     }
 
     /// <summary>
-    /// target.Player and its controller are not null-checked here, unlike the self-notification
+    /// Targets without a player or player controller are skipped, as in the self-notification
     /// path.
     /// </summary>
     protected override void SendActivationNotificationToExternalTarget(Empire target)
     {
-        if (EmpireIndex == -1)
+        if (EmpireIndex == -1 || target.Player == null || target.Player.PlayerController == null)
             return;
 
         string myarg = string.Format("{0};{1}", UID, StarSystemIndex);
