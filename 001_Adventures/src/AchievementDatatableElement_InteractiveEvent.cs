@@ -124,10 +124,9 @@ public class AchievementDatatableElement_InteractiveEvent : AchievementDatatable
                         AvailableOptions.Add(optionClone);
                         if(Status == EventStatus.Pending)
                         {
-                            // This mutates the datatable option, not the clone just added;
-                            // restoring a pending event relies on it.
-                            option.ActivationContexts = ActivationContexts;
-                            option.InitEffectsContext();
+                            // Restoring a pending event gives the clone just added the event's contexts.
+                            optionClone.ActivationContexts = ActivationContexts;
+                            optionClone.InitEffectsContext();
                         }
                     }
                 }
@@ -419,7 +418,9 @@ public class AchievementDatatableElement_InteractiveEvent : AchievementDatatable
 
         EmpiresChoices.Clear();
         Targets.Clear();
-        // Expects the EmpiresChoices element; Targets are rebuilt from the saved indexes.
+        // Reads the EmpiresChoices element when present; Targets are rebuilt from the saved indexes.
+        if (!reader.IsStartElement("EmpiresChoices"))
+            return;
         reader.ReadStartElement("EmpiresChoices");
         reader.MoveToContent();
         while (reader.NodeType == XmlNodeType.Element && reader.Name == "Empire")
