@@ -276,9 +276,9 @@ public class AchievementEffect_ActivateEvent : AchievementEffect
 
         if (availableEventsCopy.Count > 0)
         {
-            // With a single remaining event no draw is made and index 0 is taken, which is always
-            // the first entry of AvailableEvents, not of the filtered copy.
-            int selectedEvent = 0;
+            // With a single remaining event no draw is made and the first entry of the filtered
+            // copy is taken.
+            int selectedEvent = availableEventsCopy[0].Index;
             if (availableEventsCopy.Count > 1)
             {
                 // With weights 3, 1 and 6 the total is 10; a target of 0-2 picks the first, 3 the
@@ -291,7 +291,7 @@ public class AchievementEffect_ActivateEvent : AchievementEffect
                 {
                     cumulatedWeight += availableEventsCopy[iEvent].RandWeight;
                     // If totalWeights is 0, Next returns 0 and no event satisfies the test, so
-                    // index 0 stays selected.
+                    // the first remaining event stays selected.
                     if (targetWeight < cumulatedWeight)
                     {
                         selectedEvent = availableEventsCopy[iEvent].Index;
