@@ -106,13 +106,13 @@ public class AchievementEffect_ModifyHeroExpel : AchievementEffect_ModifyHero
 
         // Weakest, Strongest, Random and Context return a separate list, so firing heroes does not
         // alter the list being iterated.
-        List<Hero> heroes = ComputeHeroesToUpdate(target);
+        List<Hero> heroes = new List<Hero>(ComputeHeroesToUpdate(target));
 
         int affectedThreshold = Mathf.Min(this.HeroesAffected, heroes.Count);
         for (int iHero = 0; iHero < affectedThreshold; iHero++)
         {
-            // With All the list is the empire's own, which firing may change while the loop runs
-            // over it.
+            // With All the list returned is the empire's own, so a copy of it is iterated here
+            // and firing does not change it while the loop runs over it.
             target.DepartmentOfEducation.FireHero(heroes[iHero], true);
         }
     }
