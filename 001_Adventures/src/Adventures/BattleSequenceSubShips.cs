@@ -13,11 +13,11 @@
         }
 
         /// <summary>
-        /// The setter is private; XmlSerializer fills an array property only through a setter it
-        /// can access, so whether these load from XML depends on that serializer's rules.
+        /// The setter is public; XmlSerializer fills an array property only through a setter it
+        /// can access.
         /// </summary>
         [XmlElement(Type = typeof(BattleStateSubShips), ElementName = "BattleState")]
-        public BattleStateSubShips[] BattleStates { get; private set; }
+        public BattleStateSubShips[] BattleStates { get; set; }
 
         /// <summary>
         /// Gets the battle sequence name.
@@ -40,10 +40,10 @@
         }
 
         [XmlAttribute("InitialState")]
-        public string InitialStateName { get; private set; }
+        public string InitialStateName { get; set; }
 
         [XmlAttribute("InterruptionState")]
-        public string InterruptionStateName { get; private set; }
+        public string InterruptionStateName { get; set; }
 
         /// <summary>
         /// Gets a list of the possible next states.
