@@ -71,7 +71,7 @@ public class AllianceEventPanel : EventPanel
         Empire playerEmpire = null;
         if (-1 < CurrentEvent.Message.To && CurrentEvent.Message.To < gameServices.Game.Galaxy.Empires.Length)
         {
-            playerEmpire = gameServices.Game.Galaxy.Empires[CurrentEvent.Message.From];
+            playerEmpire = gameServices.Game.Galaxy.Empires[CurrentEvent.Message.To];
         }
 
         requestedTreatyIndex = -1;
