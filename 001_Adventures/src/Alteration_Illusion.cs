@@ -33,6 +33,7 @@ public class Alteration_Illusion : Alteration
 	FMOD.Event illusionEvent;
 	float counter;
 	IllusionState illusionState;
+	UnityEngine.Coroutine updateEffectCoroutine;
 
 	#region Public
 
@@ -137,7 +138,7 @@ public class Alteration_Illusion : Alteration
 		illusionState = IllusionState.Apparition;
 		// Each call runs a fresh coroutine that resets counter to 0, so the fade-out restarts
 		// timing from zero.
-		StartCoroutine(FiniteStateMachine("UpdateEffect"));
+		updateEffectCoroutine = StartCoroutine(FiniteStateMachine("UpdateEffect"));
 	}
 
 	void StopEffect()
@@ -151,7 +152,11 @@ public class Alteration_Illusion : Alteration
 		}
 
 		illusionState = IllusionState.Extinction;
-		StartCoroutine(FiniteStateMachine("UpdateEffect"));
+		if (null != updateEffectCoroutine)
+		{
+			StopCoroutine(updateEffectCoroutine);
+		}
+		updateEffectCoroutine = StartCoroutine(FiniteStateMachine("UpdateEffect"));
 	}
 
 	IEnumerator FSM_UpdateEffect()
@@ -182,9 +187,8 @@ public class Alteration_Illusion : Alteration
 				counter += Time.deltaTime;
 				if (counter < VariationOpacityLength)
 				{
-					// With VariationOpacityLength 1 this runs from 1 down to 0; other lengths give
-					// other ranges, e.g. length 2 gives 2 down to 1.
-					float factor = VariationOpacityLength - (counter / VariationOpacityLength);
+					// This runs from 1 down to 0 whatever VariationOpacityLength is.
+					float factor = 1.0f - (counter / VariationOpacityLength);
 					VariationOpacity(factor);
 				}
 				else

@@ -995,6 +995,14 @@ namespace UnityEngine
 			}
 		}
 
+		public void StopCoroutine(Coroutine routine)
+		{
+			if (routine != null)
+			{
+				routine.Stop();
+			}
+		}
+
 		public void StopAllCoroutines()
 		{
 			foreach (Coroutine coroutine in this.coroutines.ToArray())
