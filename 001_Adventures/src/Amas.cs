@@ -631,7 +631,7 @@ public class Amas : Minister
     List<Agent> warPeaceAgentList = new List<Agent>();
     foreach (Agent item in agentList)
     {
-      AgentComputed tmpAgent = item as AgentComputed;
+      Agent tmpAgent = item;
       if (tmpAgent.Type.ToString().Equals("DeclareWarTerm"))
       {
         if (tmpAgent.ValueTarget.Index == target.Index)
@@ -1050,7 +1050,7 @@ public class Amas : Minister
               agent.AddInfluence(tmpAgent, AmasTrendType.UP, 50);
             }
           }
-          else if (tmpAgent.Type.ToString().Equals("DeclareWar"))
+          else if (tmpAgent.Type.ToString().Equals("DeclareWarTerm"))
           {
             if (agent.ValueTarget.Index == tmpAgent.ValueTarget.Index)
             {
@@ -1095,7 +1095,7 @@ public class Amas : Minister
               agent.AddInfluence(tmpAgent, AmasTrendType.UP, 50);
             }
           }
-          else if (tmpAgent.Type.ToString().Equals("DeclareWar"))
+          else if (tmpAgent.Type.ToString().Equals("DeclareWarTerm"))
           {
             if (agent.ValueTarget.Index == tmpAgent.ValueTarget.Index)
             {
@@ -1143,7 +1143,7 @@ public class Amas : Minister
         for (int i = 0; i < agentList.Count; i++)
         {
           Agent tmpAgent = agentList[i];
-          if (tmpAgent.Type.ToString().Equals("DeclareWar"))
+          if (tmpAgent.Type.ToString().Equals("DeclareWarTerm"))
           {
             agent.AddInfluence(tmpAgent, AmasTrendType.UP, 20);
           }
@@ -1159,7 +1159,7 @@ public class Amas : Minister
         for (int i = 0; i < agentList.Count; i++)
         {
           Agent tmpAgent = agentList[i];
-          if (tmpAgent.Type.ToString().Equals("CreateAlliance"))
+          if (tmpAgent.Type.ToString().Equals("CreateAllianceTerm"))
           {
             agent.AddInfluence(tmpAgent, AmasTrendType.UP, 20);
           }
