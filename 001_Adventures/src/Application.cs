@@ -237,7 +237,7 @@ public class Application : _Behaviour, IDisposable, ISingleton {
 					ip = Convert.ToUInt32(addressUnits[0], 16);
 				else
 					ip = Convert.ToUInt32(addressUnits[0]);
-				ip = (uint) System.Net.IPAddress.NetworkToHostOrder((long) ip);
+				ip = unchecked((uint) System.Net.IPAddress.NetworkToHostOrder(unchecked((int) ip)));
 
 				port = Convert.ToUInt16(addressUnits[1]);
 			}
