@@ -1007,6 +1007,8 @@ public class ApplicationState_Lobby : ApplicationState {
             }
         }
 
+        this.ReceiveMessageEventHandler = receiveMessageEventHandler;
+
         while (true) {
             if (oldState != state || oldStateTime != countdownTime) {
                 oldState = state;
