@@ -74,8 +74,11 @@ public class AttitudeChangeEventPanel : EventPanel
 
         Attitude.AmasAttitudeChangeMessageDeserializer(CurrentEvent.Message.Body, out destinationStatus, out diploEventType, out diploAgreementToChangeAttitude, out param);
 
-        string civColorText;
-        AGEutils.ColorToHexaKey(sourceEmpire.Color, out civColorText);
+        string civColorText = string.Empty;
+        if (sourceEmpire != null)
+        {
+            AGEutils.ColorToHexaKey(sourceEmpire.Color, out civColorText);
+        }
 
         string description = diploAgreementToChangeAttitude;
         string[] diploAgreements = description.Split(new char[] { '-' });
@@ -83,11 +86,17 @@ public class AttitudeChangeEventPanel : EventPanel
         for (int i = 0; i < diploAgreements.Length; i++)
         {
             GameEventDescription.Text = AGEcontrol.Localiser.LocalizeString("%AMAS" + diploAgreements[i] + "Title");
-            GameEventDescription.Text = GameEventDescription.Text.Replace("$Empire", civColorText + GuiHelpers.GetEmpireName(sourceEmpire.Player, sourceEmpire.Player.Faction) + "#REVERT#");
+            if (sourceEmpire != null)
+            {
+                GameEventDescription.Text = GameEventDescription.Text.Replace("$Empire", civColorText + GuiHelpers.GetEmpireName(sourceEmpire.Player, sourceEmpire.Player.Faction) + "#REVERT#");
+            }
         }
 
         GameEventDescription.Text += "\n \n" + AGEcontrol.Localiser.LocalizeString("%AMAS" + destinationStatus + "Format");
-        GameEventDescription.Text = GameEventDescription.Text.Replace("$Empire", civColorText + GuiHelpers.GetEmpireName(sourceEmpire.Player, sourceEmpire.Player.Faction) + "#REVERT#");
+        if (sourceEmpire != null)
+        {
+            GameEventDescription.Text = GameEventDescription.Text.Replace("$Empire", civColorText + GuiHelpers.GetEmpireName(sourceEmpire.Player, sourceEmpire.Player.Faction) + "#REVERT#");
+        }
     }
 
     private void FillGuiClassic(Empire sourceEmpire, Empire destinationEmpire)
