@@ -298,8 +298,9 @@ public class BackgroundVideo : MonoBehaviour
 	/// </summary>
 	protected virtual void Update()
 	{
-		if (null != moviePlayer) {
-			if (moviePlayer.IsFinishedPlaying || Input.GetKeyDown(KeyCode.Escape) || Input.GetMouseButtonDown(0)) {
+		if (null != moviePlayer || null != movieTexture) {
+			bool finished = (null != moviePlayer) ? moviePlayer.IsFinishedPlaying : !movieTexture.isPlaying;
+			if (finished || Input.GetKeyDown(KeyCode.Escape) || Input.GetMouseButtonDown(0)) {
 				if (!PlayNext()) {
 					OnPlaybackComplete(true);
 				}

@@ -124,6 +124,7 @@ namespace UnityEngine
 	{
 		public bool loop { get; set; }
 		public float duration { get { return 0f; } }
+		public bool isPlaying { get { return false; } }
 		public AudioClip audioClip { get { return null; } }
 
 		public void Play() { }
