@@ -90,7 +90,7 @@ public class BailiffDistrainee : IDatatableElement
 		bool loopStatus = true;
 		// Buildings and ships alternate one batch at a time; either batch can end the loop by
 		// restoring money.
-		while(loopStatus && (this.gatheredShips.Count > 0 || this.gatheredSystems.Count > 0))
+		while(loopStatus && (this.gatheredShips.Count > 0 || this.gatheredSystems.Count > 0 || this.fleets.Count > 0 || this.currentSystemImprovements.Count > 0))
 		{
 			loopStatus = this.BuildingComponent(empire);
 			if (loopStatus)
