@@ -108,13 +108,17 @@ public class BannerGalaxyTooltip : BannerGenericTooltip, IComparer<AGEcontrol>
 
     /// <summary>
     /// Orders cells by descending total score; hidden or non-score cells compare as smaller than
-    /// the other cell.
+    /// a visible score cell and equal to each other.
     /// </summary>
     public int Compare(AGEcontrol x, AGEcontrol y)
     {
         PlayerScoreInfo playerCellX = x.GetComponent<PlayerScoreInfo>();
         PlayerScoreInfo playerCellY = y.GetComponent<PlayerScoreInfo>();
 
+        if ((null == playerCellX || !x.Visible) && (null == playerCellY || !y.Visible))
+        {
+            return 0;
+        }
         if (null == playerCellX || !x.Visible)
         {
             return -1;
