@@ -263,13 +263,13 @@ public abstract class BaseElement : IDatatableElement
                 this.prerequisitesFail.SetOn((BitField.Flag)BaseElement.PrerequisitesFailMask.IsUnique);
             }
         }
-        // A blockaded star system, or a null context, falls back to the empire's stock. Otherwise
-        // every listed resource must be present on a planet of the context's system.
+        // In a blockaded star system every listed resource must be present on a planet of the
+        // context's system. Otherwise, or with a null context, the empire's stock counts.
         if (this.ResourcesPrerequisites != null && this.ResourcesPrerequisites.Length > 0)
         {
             BaseElement.resourceFailureBuilder.Length = 0;
             SimulationObjectPropertyPath simulationObjectPropertyPath = new SimulationObjectPropertyPath("../ClassStarSystem,StarSystemStatusBlocus");
-            bool flag3 = context == null || simulationObjectPropertyPath.CheckValidity(context);
+            bool flag3 = context != null && simulationObjectPropertyPath.CheckValidity(context);
             bool flag4 = true;
             if (flag3)
             {
