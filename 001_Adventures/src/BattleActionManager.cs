@@ -8,6 +8,11 @@ public class BattleActionManager
 	/// </summary>
 	Dictionary<int, List<BattleAction>> actions = new Dictionary<int, List<BattleAction>>();
 
+	/// <summary>
+	/// Template actions passed to Start, in the same order as the clones in actions.
+	/// </summary>
+	Dictionary<int, List<BattleAction>> templates = new Dictionary<int, List<BattleAction>>();
+
 	public BattleFleet[] BattleFleets { get; set; }
 	public BattleSimulation_Fleet[] SimulationFleets { get; set; }
 
@@ -35,6 +40,7 @@ public class BattleActionManager
 		{
 			battleActions = new List<BattleAction>();
 			actions.Add(index, battleActions);
+			templates.Add(index, new List<BattleAction>());
 		}
 		// The template action is cloned so one card action can run for several sources.
 		BattleAction clone = battleAction.Clone() as BattleAction;
@@ -43,22 +49,26 @@ public class BattleActionManager
 		clone.Start(BattleFleets, battleCard, battlePhase);
 		Diagnostics.Assert(false == battleActions.Contains(clone));
 		battleActions.Add(clone);
+		templates[index].Add(battleAction);
 	}
 
 	/// <summary>
-	/// Only matches the exact started clone, not the template passed to Start.
+	/// Matches the started clone or the template passed to Start.
 	/// </summary>
 	public void Stop(int index, BattleAction battleAction, BattlePhase battlePhase)
 	{
 		List<BattleAction> battleActions = null;
 		if (actions.TryGetValue(index, out battleActions))
 		{
-			foreach (BattleAction battleActionClone in battleActions)
+			List<BattleAction> battleActionTemplates = templates[index];
+			for (int cloneIndex = 0; cloneIndex < battleActions.Count; cloneIndex++)
 			{
-				if (ReferenceEquals(battleActionClone, battleAction))
+				BattleAction battleActionClone = battleActions[cloneIndex];
+				if (ReferenceEquals(battleActionClone, battleAction) || ReferenceEquals(battleActionTemplates[cloneIndex], battleAction))
 				{
 					battleActionClone.Stop(battlePhase);
-					battleActions.Remove(battleAction);
+					battleActions.RemoveAt(cloneIndex);
+					battleActionTemplates.RemoveAt(cloneIndex);
 					break;
 				}
 			}
@@ -77,11 +87,13 @@ public class BattleActionManager
 		}
 		// Stop is called on every action before the lists are cleared.
 		actions.Clear();
+		templates.Clear();
 	}
 
 	public void Shutdown()
 	{
 		actions.Clear();
+		templates.Clear();
 		BattleFleets = new BattleFleet[0];
 	}
 
