@@ -266,8 +266,11 @@ public class BattleFleet : _Behaviour
 
         for (int i = 0; i < this.BattleSquadrons.Count; ++i) {
             // Looks the mothership up by simulation ship index, so BattleShips must still match
-            // simulation order and that slot must not be null.
+            // simulation order; squadrons whose slot is null are skipped.
             BattleShip motherShip = this.BattleShips[this.BattleSquadrons[i].BattleSimulationSubShip.BattleSimulationShip.Index];
+            if (null == motherShip) {
+                continue;
+            }
             Vector3 motherShipLocalPosition = motherShip.gameObject.transform.position;
             Quaternion motherShipRotation = motherShip.gameObject.transform.rotation;
             // Squadrons start behind their mothership, one bounds extent back along its forward
