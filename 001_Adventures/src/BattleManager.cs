@@ -584,6 +584,12 @@ public class BattleManager
                 }
             }
         }
+
+        // Notif @p - Battle Begun
+        if (this.BattleBegun != null)
+        {
+            this.BattleBegun(this);
+        }
     }
 
     private void OnBeginBattle_Xp1()
