@@ -357,6 +357,10 @@ public class BattleScreen : _Screen
             cardName = (string)interaction.BattleCard.Name;
         }
         Encounter encounter = BattleView.BattleManager.BattleEncounter.Encounter;
+        if (encounter == null)
+        {
+            return;
+        }
         // Enemy side is the other of the two encounter slots, as in Show.
         int EnemyPlayer = encounter.WhoAmI ^ 1;
         int PlayerEmpire = encounter.Actors[encounter.WhoAmI].Empire.Index;
@@ -808,7 +812,7 @@ public class BattleScreen : _Screen
             {
                 result = "Regular";
             }
-            Fleet fleet = BattleView.BattleFleets[playerIndex].BattleSimulationFleet.Fleet;
+            Fleet fleet = BattleView.BattleFleets[fleetIndex].BattleSimulationFleet.Fleet;
             actionCards[playerIndex].GetComponent<ActionCard>().SetContent(card, -1, fleet, true);
             actionCards[playerIndex].GetComponent<ActionCard>().ApplySuccess(result);
         }
