@@ -35,7 +35,7 @@ public class BattleScreenXp1 : BattleScreen
 	{
 		base.Load();
 		
-		ActionChoicePanel.Load();
+		FleetTargetingChoicePanel.Load();
 	}
 	
 	public override void Show(params object[] parameters)
