@@ -173,7 +173,7 @@ public class BattleShipPointDefense
   /// <param name="doesHit">If set to <c>true</c> does hit.</param>
   private void SpawnExplosion(bool doesHit)
   {
-    if (Target != null)
+    if (Target != null && ExplosionPrefab != null)
     {
       var explosionGo = Object.Instantiate(ExplosionPrefab) as GameObject;
 
