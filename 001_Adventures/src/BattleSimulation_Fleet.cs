@@ -240,13 +240,13 @@ public class BattleSimulation_Fleet
 			{
 				BattleSimulation_SubShip subShip = subShipsDuo.Value[j];
 
-				// Reset new round flags
-				subShip.StateChangedThisRound = false;
-			
 				if (null == subShip)
 				{
 					continue;
 				}
+
+				// Reset new round flags
+				subShip.StateChangedThisRound = false;
 				if (subShip.IsAlive())
 				{
 					LivingSubShips[subShipsDuo.Key].Add(subShip);
@@ -739,13 +739,24 @@ public class BattleSimulation_Fleet
 			{
 				if (SubShipsBySubShipClasses.ContainsKey(subShipDuo.Key))
 				{
-					SubShipsBySubShipClasses[subShipDuo.Key].AddRange(subShipDuo.Value);
+					AddMissingSubShips(SubShipsBySubShipClasses[subShipDuo.Key], subShipDuo.Value);
 				}
 				else
 				{
 					SubShipsBySubShipClasses.Add(subShipDuo.Key, new List<BattleSimulation_SubShip>());
-					SubShipsBySubShipClasses[subShipDuo.Key].AddRange(subShipDuo.Value);
+					AddMissingSubShips(SubShipsBySubShipClasses[subShipDuo.Key], subShipDuo.Value);
 				}
+			}
+		}
+	}
+
+	private static void AddMissingSubShips(List<BattleSimulation_SubShip> list, List<BattleSimulation_SubShip> subShips)
+	{
+		for (int k = 0; k < subShips.Count; k++)
+		{
+			if (!list.Contains(subShips[k]))
+			{
+				list.Add(subShips[k]);
 			}
 		}
 	}
