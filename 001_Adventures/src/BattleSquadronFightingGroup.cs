@@ -178,6 +178,7 @@ public class BattleSquadronFightingGroup
     /// </summary>
     private void ComputeRequestedDelay(float roundStartTime)
     {
+        requestedDelay = 0.0f;
         for (int i = 0 ; i < InvolvedSquadrons.Count ; i++)
         {
             BattleSquadron battleSquadron = InvolvedSquadrons[i];
@@ -199,8 +200,7 @@ public class BattleSquadronFightingGroup
             // Save the smallest delay
             if (squadronDelay < requestedDelay)
             {
-                // The comparison starts from the delay left by any earlier call, because the field
-                // is not reset here.
+                // The comparison starts from the value set at the beginning of this call.
                 requestedDelay = squadronDelay;
             }
         }
