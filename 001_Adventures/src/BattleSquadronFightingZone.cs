@@ -235,8 +235,8 @@ public class BattleSquadronFightingZone
 			// Vertical angle
 			float vAngle = multiplyHAngle * Random.Range((int)AttackDirectionVariationVAngleMin, (int)AttackDirectionVariationVAngleMax);
 			
-			Quaternion hRotation = Quaternion.AngleAxis(hAngle, axisAttachDirection);
-			Quaternion vRotation = Quaternion.AngleAxis(vAngle, rotationAxis);
+			Quaternion hRotation = Quaternion.AngleAxis(hAngle, Vector3.up);
+			Quaternion vRotation = Quaternion.AngleAxis(vAngle, Vector3.right);
 			
 			newAttackDirectionRotation = newAttackDirectionRotation * hRotation;
 			newAttackDirectionRotation = newAttackDirectionRotation * vRotation;
