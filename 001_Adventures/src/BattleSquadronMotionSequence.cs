@@ -1,5 +1,6 @@
 using UnityEngine;
 using System.Xml.Serialization;
+using System.Globalization;
 
 /// <summary>
 /// A chain of motion states read from XML. After the last state, the sequence can loop back to a
@@ -77,6 +78,8 @@ public class BattleSquadronMotionSequence
             
             AttackStartingRatioMin = attackStartingRatioMin;
             AttackStartingRatioMax = attackStartingRatioMax;
+            AttackEndingRatioMin = 1.0f;
+            AttackEndingRatioMax = 1.0f;
 
 			DurationType = DurationManagementType.AbsoluteValue;
         }
@@ -164,17 +167,17 @@ public class BattleSquadronMotionSequence
 		[XmlAttribute("Position")]
 		public string XmlSerializablePosition
 		{
-			get { return string.Format("{0},{1},{2}", Position.x, Position.y, Position.z); }
+			get { return string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", Position.x, Position.y, Position.z); }
 
 			private set 
 			{
-				// Accepts either ',' or ';' as a separator. float.Parse uses the current culture
+				// Accepts either ',' or ';' as a separator. float.Parse uses the invariant culture
 				// and throws on bad numbers rather than falling back.
 				string[] position = value.Split(new char[] { ',', ';' });
                 
 				if (position.Length == 3)
                 {
-                    Position = new Vector3(float.Parse(position[0]), float.Parse(position[1]), float.Parse(position[2]));
+                    Position = new Vector3(float.Parse(position[0], CultureInfo.InvariantCulture), float.Parse(position[1], CultureInfo.InvariantCulture), float.Parse(position[2], CultureInfo.InvariantCulture));
                 }
                 else 
                 {
@@ -189,13 +192,13 @@ public class BattleSquadronMotionSequence
 		{
 			// Writes only the maximum, so a state read back gets min = max and loses any random
 			// range.
-			get { return NumberOfRoundsDurationMax.ToString(); }
+			get { return NumberOfRoundsDurationMax.ToString(CultureInfo.InvariantCulture); }
 
 			set 
 			{ 
 				// A single value fixes the duration. The separate Min and Max attributes can set a
 				// range, and whichever attribute is read last wins.
-				NumberOfRoundsDurationMin = float.Parse(value);
+				NumberOfRoundsDurationMin = float.Parse(value, CultureInfo.InvariantCulture);
 				NumberOfRoundsDurationMax = NumberOfRoundsDurationMin;
 			}
 		}
