@@ -817,9 +817,9 @@ public class BattleSquadronSubShip : _Behaviour
 	{
 		boostActivated = false;
 		
-		if (TrailRenderers != null)
+		if (TrailBoostData != null)
 		{
-			// Checks TrailRenderers but iterates TrailBoostData.
+			// Checks and iterates TrailBoostData.
 			for (int i = 0; i < TrailBoostData.Count; ++i)
 			{
 				TrailBoostData[i].ResetDamping();
@@ -1319,8 +1319,8 @@ public class BattleSquadronSubShip : _Behaviour
 			separationShip /= (float)considerableShipsCount;
 			separationShip *= Squadron.SubShipsSpeedMax;
 			
-			// The cap is taken from the accumulated squadron separation, not from the ship term.
-			float magnitude = Mathf.Clamp(separationVelocity.magnitude, 0.0f, Squadron.SubShipSteeringShipSeparationLimit);
+			// The cap is taken from the ship term itself.
+			float magnitude = Mathf.Clamp(separationShip.magnitude, 0.0f, Squadron.SubShipSteeringShipSeparationLimit);
 			
 			separationShip = Vector3.Normalize(separationShip) * magnitude;
 			
