@@ -361,8 +361,9 @@ public class ColonizationPanel : _ModalPanel
         Diagnostics.Assert(colonizers != null);
         foreach (PlanetColonizer colonizer in colonizers)
         {
-            // The handler is removed in DoHide; each call of DoShow adds one more subscription per
-            // colonizer, while DoHide removes only one.
+            // The handler is removed in DoHide; each call of DoShow keeps a single subscription per
+            // colonizer, so DoHide removes it fully.
+            colonizer.PlanetColonized -= this.PlanetColonizer_PlanetColonized;
             colonizer.PlanetColonized += this.PlanetColonizer_PlanetColonized;
         }
 
