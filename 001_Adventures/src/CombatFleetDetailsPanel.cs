@@ -36,10 +36,13 @@ public class CombatFleetDetailsPanel : CollapsingPanel
     {
         base.Refresh();
         int visibleSlotCount = 0;
-        // Walks every counted ship, including those InitFleetsContent skipped, so content can
-        // shift against the controls set there.
+        // Walks the counted ships, skipping those InitFleetsContent skipped, so content stays
+        // aligned with the controls set there.
         for (int i = 0; i < battleShipCounts.Count; i++)
         {
+            if (battleShipCounts[i].BattleSimulationShip == null
+                || battleShipCounts[i].BattleSimulationShip.Ship == null)
+                continue;
 
             // if there are more ships then we have control items to visualize them.
             if (visibleSlotCount >= ItemsTable.GetChildrenControls().Count)
