@@ -102,16 +102,15 @@ public class ContinuePanel : _ModalPanel
 
             // Get highest score empire in case of tie -- make sure to actually get the exact victory descriptor first
             int empireId = player.EmpireId;
-            // A later empire with a victory descriptor overrides an earlier one; a later
-            // score-only leader can also override the victory winner, since victoryScore is reset
-            // to the winner's score.
+            // A later empire with a victory descriptor overrides an earlier one; a score-only
+            // leader never overrides the victory winner.
             if (null != lastSnapshot.Empires[empireId].VictoryDescriptor && VictoryController.Victory == lastSnapshot.Empires[empireId].VictoryDescriptor.Type)
             {
                 winningPlayerSnapshot = player;
                 victoryScore = lastSnapshot.Empires[winningPlayerSnapshot.EmpireId].Score.GetScore(Scoring.ScoreNames.FinalScore);
                 victoryName = (string)lastSnapshot.Empires[empireId].VictoryDescriptor.Name;
             }
-            else if (null == lastSnapshot.Empires[empireId].VictoryDescriptor)
+            else if (null == lastSnapshot.Empires[empireId].VictoryDescriptor && (null == winningPlayerSnapshot || null == lastSnapshot.Empires[winningPlayerSnapshot.EmpireId].VictoryDescriptor))
             {
                 float empireScore = lastSnapshot.Empires[empireId].Score.GetScore(Scoring.ScoreNames.FinalScore);
                 if (empireScore > victoryScore)
