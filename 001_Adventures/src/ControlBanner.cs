@@ -294,8 +294,9 @@ public class ControlBanner : _Panel {
 		}
 
 		this.LocalEmpire = sessionService.LocalPlayer.Empire;
-		// Hide removes this handler and clears LocalEmpire, so each Show should be paired with a
-		// Hide.
+		// Hide removes this handler and clears LocalEmpire; removing it first here keeps a repeated
+		// Show from adding it twice.
+		this.LocalEmpire.DepartmentOfTheTreasury.BankAccountChanged -= this.DepartmentOfTheTreasury_BankAccountChanged;
 		this.LocalEmpire.DepartmentOfTheTreasury.BankAccountChanged += this.DepartmentOfTheTreasury_BankAccountChanged;
 
 		this.GameService = _Services.GetService<IGameService>();
