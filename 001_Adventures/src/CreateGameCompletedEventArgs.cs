@@ -16,10 +16,10 @@ public class CreateGameCompletedEventArgs : RunWorkerCompletedEventArgs
     }
 
     /// <summary>
-    /// Copies another completion's Result, Error and Cancelled. Reading Result rethrows when that
-    /// completion has an Error.
+    /// Copies another completion's Result, Error and Cancelled. Result is copied only when that
+    /// completion has no Error and was not cancelled, since reading it otherwise rethrows.
     /// </summary>
-    public CreateGameCompletedEventArgs(RunWorkerCompletedEventArgs e) : base(e.Result, e.Error, e.Cancelled)
+    public CreateGameCompletedEventArgs(RunWorkerCompletedEventArgs e) : base(e.Error == null && !e.Cancelled ? e.Result : null, e.Error, e.Cancelled)
     {
     }
 }

@@ -388,7 +388,7 @@ public class GameManager : _Manager, IService, IGameService, IGameManagementServ
 				this.GameInfo.GalaxyGeneration = result.GalaxyNode.OuterXml;
 		}
 
-		CreateGameCompletedEventArgs e = new CreateGameCompletedEventArgs(completed.Result, completed.Error ?? ((null == result || null == result.Galaxy) && !completed.Cancelled ? new InvalidOperationException("The galaxy generation has failed.") : null), completed.Cancelled);
+		CreateGameCompletedEventArgs e = new CreateGameCompletedEventArgs(result, completed.Error ?? ((null == result || null == result.Galaxy) && !completed.Cancelled ? new InvalidOperationException("The galaxy generation has failed.") : null), completed.Cancelled);
 		if (null != this.CreateGameCompleted)
 			this.CreateGameCompleted(this, e);
 	}
