@@ -144,13 +144,15 @@ public class CustomFactionsScreen : _Screen
             }
             this.familyMap[family].Add(trait.Name);
 
-            // A trait with no Root is the root of its own group. rootMap.Add throws if a second
-            // rootless trait has the same name, or if a child listed earlier already created that
-            // key.
+            // A trait with no Root is the root of its own group. A child listed earlier may
+            // already have created that key, so the root is put at the front of its list.
             if (string.IsNullOrEmpty(trait.Root))
             {
-                this.rootMap.Add(trait.Name, new List<string>());
-                this.rootMap[trait.Name].Add(trait.Name);
+                if (this.rootMap.ContainsKey(trait.Name) == false)
+                {
+                    this.rootMap.Add(trait.Name, new List<string>());
+                }
+                this.rootMap[trait.Name].Insert(0, trait.Name);
             }
             else
             {
