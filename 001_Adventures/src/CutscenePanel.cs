@@ -223,6 +223,7 @@ public class CutscenePanel : _ModalPanel
             this.CutsceneSubtitle.SetPrivateAlpha(0f);
 
             // Initialize on the first subtitles
+            this.currentIndex = 0;
             this.currentSubtitleData = this.InitializeNextSubtitles();
         }
         catch
@@ -403,9 +404,9 @@ public class CutscenePanel : _ModalPanel
         {
             this.subCounter += Time.deltaTime;
 
-            // The lerp uses raw elapsed seconds and stops at 0.15, so alpha only reaches 0.15 from
-            // its start value, not full opacity.
-            float alpha = Mathf.Lerp(from, to, this.subCounter);
+            // The lerp scales elapsed seconds over the 0.15 s fade, so alpha reaches its target
+            // value on the last step.
+            float alpha = Mathf.Lerp(from, to, this.subCounter / 0.15f);
             this.CutsceneSubtitle.SetPrivateAlpha(alpha);
 
             yield return null;
