@@ -1942,6 +1942,7 @@ namespace Cyrotor
 				float evacuatedPopulation = 0f;
 				while (populationToEvacuate > evacuatedPopulation)
 				{
+					float evacuatedBeforePass = evacuatedPopulation;
 					for (int index = 0; index < starSystem.Planets.Length; index++)
 					{
 						float population = starSystem.Planets[index].GetPropertyValue(SimulationObjectProperties.Population);
@@ -1953,6 +1954,11 @@ namespace Cyrotor
 							starSystem.RefreshProperties(false);
 							evacuatedPopulation += takenPopulation;
 						}
+					}
+
+					if (evacuatedPopulation <= evacuatedBeforePass)
+					{
+						break;
 					}
 				}
 			}
