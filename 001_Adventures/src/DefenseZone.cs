@@ -436,7 +436,7 @@ public class DefenseZone : Garnison
         var remaining = Mathf.Min(requisitionAuthorization, request.RequisitionMax);
         var moveFromFleet = new List<Ship>();
         Fleet sourceFleet = null;
-        while (remaining > 0 && availableFleets.Count > 0)
+        while (remaining > 0 && (availableFleets.Count > 0 || availableShips.Count > 0))
         {
             if (availableShips.Count == 0)
             {
@@ -535,6 +535,7 @@ public class DefenseZone : Garnison
                 }
             }
             honored = HonorRequisition(requisitions[i], availableFleets, availableShips, powerProperty, otherPowerProperty, otherPowerPropertyFactor, wantedPower, overallPower);
+            lastHonored = requisitions[i].Priority;
             if (availableShips.Count == 0 && availableFleets.Count == 0)
             {
                 break;
