@@ -197,7 +197,7 @@ public partial class DepartmentOfDefense : Agency, System.Xml.Serialization.IXml
 
 
                         // WORKAROUND - Fix 12385: Battlenet: Subship destruction achievement doesn't work.
-                        if (localPlayer.Empire.Index == this.Empire.Index && localPlayer.Empire.Index != empireInfo.Empire.Index)
+                        if (localPlayer != null && localPlayer.Empire.Index == this.Empire.Index && localPlayer.Empire.Index != empireInfo.Empire.Index)
                         {
                             int subShipsDestroyed = 0;
                             for (int j = 0; j < fleetInfo.ShipInfos.Length; ++j)
