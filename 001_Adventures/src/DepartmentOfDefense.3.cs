@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.Xml.Serialization;
 
 /// <summary>
@@ -827,7 +828,7 @@ public partial class DepartmentOfDefense : Agency, IXmlSerializable
 
             // "R" round-trips the float, so the value that is applied is the same one that was
             // sent.
-            this.PlayerController.PostNewOrder(Format(DepartmentOfDefense.Orders.ModifyPirateEmpireSimulation), string.Format("{0},{1}", propertyName, value.ToString("R"))); // R is for exact floating point representation in a string
+            this.PlayerController.PostNewOrder(Format(DepartmentOfDefense.Orders.ModifyPirateEmpireSimulation), string.Format("{0},{1}", propertyName, value.ToString("R", CultureInfo.InvariantCulture))); // R is for exact floating point representation in a string
             return true;
         }
         return false;

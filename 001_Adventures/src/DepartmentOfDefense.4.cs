@@ -765,7 +765,7 @@ public partial class DepartmentOfDefense : Agency, IXmlSerializable
             string[] tokens = parameters.Split(new char[] { ',' });
             Diagnostics.Assert(tokens.Length == 2, "[DepartmentOfDefense] ModifyPirateEmpireSimulationProcessor: invalid number of parameters (" + parameters + ").");
             StaticString propertyName = tokens[0];
-            float propertyValue = float.Parse(tokens[1]);
+            float propertyValue = float.Parse(tokens[1], System.Globalization.CultureInfo.InvariantCulture);
             // Update the pirate empire simulation property.
             this.Empire.SetPropertyBaseValue(propertyName, propertyValue);
         }
