@@ -335,6 +335,8 @@ public partial class DepartmentOfDefense : Agency, IXmlSerializable
                 }
 
                 Ship ship = targetFleet.Ships[shipIndex];
+                if (ship == null)
+                    continue;
                 ShipDesign retrofitedShipDesign;
                 if (ship.CanRetrofit(out retrofitedShipDesign, out retrofitCosts, out retrofitFailureReason))
                 {
@@ -367,7 +369,10 @@ public partial class DepartmentOfDefense : Agency, IXmlSerializable
             this.Empire.RefreshLocalProperties(false);
             this.NotifyFleetsCollectionChanged(null, CollectionChangeAction.Refresh);
         }
-        catch { }
+        catch (Exception e)
+        {
+            Diagnostics.LogError("[DepartmentOfDefense] RetrofitFleetProcessor: exception caught.", e.ToString());
+        }
     }
 
     void StartAutoExploreProcessor(string name, string parameters)
