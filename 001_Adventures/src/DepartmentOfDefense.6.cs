@@ -998,6 +998,7 @@ public partial class DepartmentOfDefense : Agency, IXmlSerializable
 				// their new positions and lose the Zombie tag.
 				if (ships[index].GetPropertyValue(SimulationObjectProperties.Health) <= 0f)
 				{
+					ships[index].Index = index;
 					this.DestroyShip(ships[index]);
 					ships.RemoveAt(index);
 					index--;
