@@ -221,6 +221,7 @@ public partial class DepartmentOfDefense : Agency, System.Xml.Serialization.IXml
         {
             // force sentry fleet at top of the list
             if (x.IsGuarding && !y.IsGuarding) return -1;
+            if (!x.IsGuarding && y.IsGuarding) return 1;
 
             // Both powers are cut to int before subtracting, so fleets whose power differs by less
             // than one compare as equal.
@@ -598,10 +599,9 @@ public partial class DepartmentOfDefense : Agency, System.Xml.Serialization.IXml
                         fleet.Ships[i].SetPropertyBaseValue(SimulationObjectProperties.AttackPoint, 1f);
                     }
                 }
-                // This adds the fleet's whole invasion property once for every slot in the array,
-                // including null slots, not once per fleet.
-                this.EmpireMilitaryPowerInvasion += fleet.GetPropertyValue(SimulationObjectProperties.MilitaryPowerInvasion);
             }
+            // This adds the fleet's whole invasion property once per fleet.
+            this.EmpireMilitaryPowerInvasion += fleet.GetPropertyValue(SimulationObjectProperties.MilitaryPowerInvasion);
 
             if (fleet.Orbit != null)
             {
