@@ -1523,11 +1523,10 @@ public class DepartmentOfEducation : Agency, System.Xml.Serialization.IXmlSerial
                         // pops two classes for one hero; the next sees 3 > 2 and pops two more;
                         // the last sees 1 > 1 fail and pops one. That gives 3 heroes from 5
                         // classes.
-                        if (classesQueue.Count > heroesLimit--)
+                        if (classesQueue.Count > 1 && classesQueue.Count > heroesLimit--)
                         {
                             // Pops two classes for one hero. This is reached only while more than
-                            // one class is left, because the count exceeded the decremented limit,
-                            // so the second Pop has a class to take.
+                            // one class is left, so the second Pop has a class to take.
                             this.GetHeroFromPool(classesQueue.Pop(), classesQueue.Pop());
                         }
                         else
@@ -1972,7 +1971,7 @@ public class DepartmentOfEducation : Agency, System.Xml.Serialization.IXmlSerial
             // pick depends only on the seed and the pool's state. This also resets the random
             // sequence for any other code that uses UnityEngine.Random.
             UnityEngine.Random.seed = (int)this.Empire.Galaxy.Seed;
-            while (null == hero && false == poolFull)
+            while (null == hero)
             {
                 // Makes Pool.Count random picks, not a walk through every entry. A hero the empire
                 // can take may be missed, and the pool is then refilled and searched again.
@@ -1990,13 +1989,14 @@ public class DepartmentOfEducation : Agency, System.Xml.Serialization.IXmlSerial
                         {
                             if (!hero.SimulationObject.DescriptorExists(d => (d.Name == forcedClass1)))
                             {
-                                // A "continue" after setting hero still leaves hero non-null, so
-                                // once this inner loop ends, the outer while stops without a
-                                // recruit.
+                                // hero is cleared before each "continue", so a rejected pick
+                                // does not stop the outer while.
+                                hero = null;
                                 continue;
                             }
                             if (!string.IsNullOrEmpty(forcedClass2) && !hero.SimulationObject.DescriptorExists(d => (d.Name == forcedClass2)))
                             {
+                                hero = null;
                                 continue;
                             }
                         }
@@ -2020,6 +2020,7 @@ public class DepartmentOfEducation : Agency, System.Xml.Serialization.IXmlSerial
                                     else
                                     {
                                         // Dispatching
+                                        hero = null;
                                         continue;
                                     }
                                 }
@@ -2036,6 +2037,7 @@ public class DepartmentOfEducation : Agency, System.Xml.Serialization.IXmlSerial
                                 else
                                 {
                                     // Dispatching
+                                    hero = null;
                                     continue;
                                 }
                             }
@@ -2069,6 +2071,10 @@ public class DepartmentOfEducation : Agency, System.Xml.Serialization.IXmlSerial
                 // The for loop ran without returning, so no pick was available to this empire. The
                 // pool is refilled once and searched a second time; poolFull stops a third try
                 // even if that fails.
+                if (poolFull)
+                {
+                    break;
+                }
                 poolFull = true;
                 this.FillGlobalPool();
             }
