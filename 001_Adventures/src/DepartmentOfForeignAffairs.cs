@@ -356,7 +356,7 @@ public class DepartmentOfForeignAffairs: Agency, IXmlSerializable
 
         DiplomaticStatusDatatableElement aWithC = GetDiplomaticStatusFor(requestedtreaty.ExternalEmpire);
 
-        if (requestedtreaty.IsTreatyAvailableWithStatus(aWithC.Name))
+        if (aWithC != null && requestedtreaty.IsTreatyAvailableWithStatus(aWithC.Name))
         {
             requestedtreaty.RemoveDisabledTag(AllianceRequestedTreaty.DisabledBadCurrentStatus);
         }
