@@ -1253,7 +1253,7 @@ public class DepartmentOfScience : Agency, IXmlSerializable
 
         if (this.GetTechnologyState(technology) == Technology.State.Researched)
         {
-            return false;
+            return true;
         }
 
         if (!technology.CheckPrerequisites(this.Empire, this.Empire.SimulationObject))
@@ -1407,6 +1407,7 @@ public class DepartmentOfScience : Agency, IXmlSerializable
         // Dependencies are alternatives; only the cheapest reachable one counts. An empty list
         // costs nothing, and a list where none is reachable leaves infinity.
         float dependenciesCost = float.PositiveInfinity;
+        List<Technology> dependencyPath = null;
         if (technology.TechnologiesDependencies.Length == 0)
         {
             dependenciesCost = 0.0f;
@@ -1424,10 +1425,9 @@ public class DepartmentOfScience : Agency, IXmlSerializable
                     if (technologyCost < dependenciesCost)
                     {
                         dependenciesCost = technologyCost;
-                        // This replaces the whole path rather than appending to it, so the
-                        // prerequisite technologies gathered above are dropped whenever a
-                        // dependency wins.
-                        researchPath = technologies;
+                        // The cheapest dependency path is kept and appended after the
+                        // prerequisite technologies gathered above.
+                        dependencyPath = technologies;
                     }
                 }
                 else
@@ -1435,6 +1435,10 @@ public class DepartmentOfScience : Agency, IXmlSerializable
                     Diagnostics.LogError("[DepartmentOfScience] FindResearchPath: failed to resolve technology '" + dependencyTechnologyName + "'.");
                 }
             }
+        }
+        if (dependencyPath != null)
+        {
+            researchPath.AddRange(dependencyPath);
         }
         cost += dependenciesCost;
 
