@@ -365,9 +365,9 @@ public class DepartmentOfTheTreasury : Agency, IXmlSerializable
                 }
             }
 
-            // This per-partner check compares net income alone, without the bank account that the
-            // per-contract check adds.
-            if(this.moneyNetProperty.Value >= MoneyNetLimitToStop)
+            // This per-partner check compares net income plus bank account, like the per-contract
+            // check.
+            if(this.moneyNetProperty.Value + this.BankAccount >= MoneyNetLimitToStop)
                 return false;
          }
 
