@@ -710,8 +710,8 @@ public class DepartmentOfTransportation : Agency
             movement.FleetSpeed,
             movement.FleetStartCapacity,
             movement.ViewOffset,
-            movement.End.Index,
-            movement.Start.Index);
+            movement.Start.Index,
+            movement.End.Index);
     }
 
 
