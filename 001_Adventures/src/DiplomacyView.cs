@@ -956,6 +956,7 @@ public class DiplomacyView : _View
 
     private void DisplayDeathIcons()
     {
+        this.indexDeathIcons = 0;
         foreach (var playerFaction in this.players)
         {
             if (playerFaction.Value.IsEliminated == true)
@@ -972,8 +973,8 @@ public class DiplomacyView : _View
 
                 if (dummyAttitude != null)
                 {
-                    // Assumes DeathIcons has a slot for every eliminated empire; the index only
-                    // goes back to 0 on deactivate or unload.
+                    // Assumes DeathIcons has a slot for every eliminated empire; the index goes
+                    // back to 0 at the start of each pass.
                     var ageControlParent = DiplomacyScreen.Instance.DeathIcons[this.indexDeathIcons++].GetComponent<AGEcontrol>();
                     if (ageControlParent != null)
                     {
