@@ -1,6 +1,7 @@
 using System;
 using System.Xml.Serialization;
 using System.Collections.Generic;
+using System.Globalization;
 using Cyrotor;
 
 [Serializable]
@@ -36,9 +37,9 @@ public class DiplomaticConditionDatatableElement : IDatatableElement
         set {
             var values = value.Split(new char[] { ';' });
             Diagnostics.Assert(values.Length == 2);
-            // float.Parse uses the current culture and throws on text it cannot read.
-            LimitMin = float.Parse(values[0]);
-            LimitMax = float.Parse(values[1]);
+            // float.Parse uses the invariant culture and throws on text it cannot read.
+            LimitMin = float.Parse(values[0], CultureInfo.InvariantCulture);
+            LimitMax = float.Parse(values[1], CultureInfo.InvariantCulture);
             Diagnostics.Assert(LimitMin < LimitMax);
         }
     }
