@@ -148,9 +148,9 @@ public class Director : _Behaviour, ICameraController
                 delegate(BattleSquadron left, BattleSquadron right)
                 {
                     // Savage sides if needed
-                    if (left.BattleFleet.Index == myFleetIndex)
+                    if (left.BattleFleet.Index == myFleetIndex && right.BattleFleet.Index != myFleetIndex)
                         return -1;
-                    else if (right.BattleFleet.Index == myFleetIndex)
+                    else if (right.BattleFleet.Index == myFleetIndex && left.BattleFleet.Index != myFleetIndex)
                         return 1;
 
                     return 0;
