@@ -291,7 +291,7 @@ public class EconomyMinister : Minister
         upKeepNeed = Mathf.Abs(upKeepNeed) * newHeroUpkeepFactor + newHeroUpkeepAddition;
         for (int i = 0; i < Empire.DepartmentOfEducation.Heroes.Count; i++)
         {
-          upKeepNeed += (Empire.DepartmentOfEducation.Heroes[i].GetPropertyValue(SimulationObjectProperties.Upkeep) * engagedHeroUpkeepFactor + engagedHeroUpkeepAddition);
+          upKeepNeed += (Mathf.Abs(Empire.DepartmentOfEducation.Heroes[i].GetPropertyValue(SimulationObjectProperties.Upkeep)) * engagedHeroUpkeepFactor + engagedHeroUpkeepAddition);
         }
         for (int i = 0; i < ratio; i++)
         {
