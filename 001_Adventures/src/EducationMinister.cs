@@ -372,16 +372,17 @@ public class EducationMinister : Minister
         {
             if (Empire.DepartmentOfEducation.IsHeroAffordable(heroToRecruit.Hero))
             {
-                // The check and the message use the top-ranked entry heroToRecruitInfos[0], not
-                // the loop variable, so the loop only gates on whether any candidate is affordable
-                // and may post the same message once per affordable entry.
-                if (Empire.DepartmentOfEducation.Heroes.Contains(heroToRecruitInfos[0].Hero))
+                // The best-ranked affordable entry is ordered, and the loop stops once a message
+                // is posted.
+                if (Empire.DepartmentOfEducation.Heroes.Contains(heroToRecruit.Hero))
                 {
-                    Parent.AIBlackboard.AddMessage(new AIMessage(this, AI_Master.Message.EducationHeroClone, AIMessage.AIMessageType.Alert, 1, 1, heroToRecruitInfos[0]));
+                    Parent.AIBlackboard.AddMessage(new AIMessage(this, AI_Master.Message.EducationHeroClone, AIMessage.AIMessageType.Alert, 1, 1, heroToRecruit));
+                    break;
                 }
-                else if (Empire.DepartmentOfEducation.CanHireHero(heroToRecruitInfos[0].Hero))
+                else if (Empire.DepartmentOfEducation.CanHireHero(heroToRecruit.Hero))
                 {
-                    Parent.AIBlackboard.AddMessage(new AIMessage(this, AI_Master.Message.EducationHeroEngage, AIMessage.AIMessageType.Alert, 1, 1, heroToRecruitInfos[0]));
+                    Parent.AIBlackboard.AddMessage(new AIMessage(this, AI_Master.Message.EducationHeroEngage, AIMessage.AIMessageType.Alert, 1, 1, heroToRecruit));
+                    break;
                 }
             }
         }
