@@ -487,7 +487,7 @@ public class EffectMapper : MonoBehaviour
 			}
 			else
 			{
-				string propertyUsedName = GetPropertyNameFromBinding(descriptor.PropertyModifierDescriptors[i].Value);
+				string propertyUsedName = descriptor.PropertyModifierDescriptors[i].Value != null ? GetPropertyNameFromBinding(descriptor.PropertyModifierDescriptors[i].Value) : string.Empty;
 				
 				if (propertyUsedName.Equals(usedPropertyName))
 				{
