@@ -381,7 +381,7 @@ public class Empire : SimulationObjectWrapper, IDisposable
         }
 
         //VictoryProgress Notifications
-        if (this.Index != 1)
+        if (this.Index != -1)
         {
             IGameService gameService = _Services.GetService<IGameService>();
             ISessionService sessionService = _Services.GetService<ISessionService>();
