@@ -133,6 +133,7 @@ public class EmpireInspectionPanel : _ModalPanel
             {
                 UnityEngine.Object.DestroyImmediate(this.DealsList.GetChildrenControls()[i].gameObject);
             }
+            this.DealsList.GetChildrenControls().Clear();
         }
     }
 
