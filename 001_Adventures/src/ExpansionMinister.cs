@@ -558,14 +558,14 @@ public class ExpansionMinister : MinisterFleets
     {
         IPathFindingService pathFindingService = _Services.GetService<IPathFindingService>();
         List<StarSystem> home = new List<StarSystem>(interior.StarSystems);
-        // Sorts owned systems by path distance to the fleet's current target and sends the fleet
+        // Sorts owned systems by path distance to the fleet's current position and sends the fleet
         // to the closest; this throws if the empire owns no system.
         home.Sort
             (
                 (left, right) =>
                 {
-                    float lDist = pathFindingService.GetDistance(left, fleetAgent.Context);
-                    float rDist = pathFindingService.GetDistance(right, fleetAgent.Context);
+                    float lDist = pathFindingService.GetDistance(left, fleetAgent.Fleet.Orbit ?? fleetAgent.Fleet.Path.CurrentMovement.End);
+                    float rDist = pathFindingService.GetDistance(right, fleetAgent.Fleet.Orbit ?? fleetAgent.Fleet.Path.CurrentMovement.End);
                     return lDist.CompareTo(rDist);
                 }
             );
