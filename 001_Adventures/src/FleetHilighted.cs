@@ -11,6 +11,7 @@ public class FleetHilighted : _Behaviour
     private ParticleSystem[] particleSystems = null;
     private Material mouseOverMaterial = null;
     private float counter = 0f;
+    private UnityEngine.Coroutine fadeCoroutine = null;
     #endregion
 
     #region Properties
@@ -23,7 +24,11 @@ public class FleetHilighted : _Behaviour
     {
         // The fade starts even when no particle systems were found; it does nothing itself without
         // a ramp material.
-        StartCoroutine(FadeEffect(value));
+        if(fadeCoroutine != null)
+        {
+            StopCoroutine(fadeCoroutine);
+        }
+        fadeCoroutine = StartCoroutine(FadeEffect(value));
         if(particleSystems != null)
         {
             foreach(ParticleSystem particleSystem in particleSystems)
@@ -115,8 +120,8 @@ public class FleetHilighted : _Behaviour
     #endregion
     #region Coroutines
     /// <summary>
-    /// Fades _Fade from 0 to 1, or 1 to 0, over half a second; calling it again resets the shared
-    /// counter, so overlapping fades fight over the same value.
+    /// Fades _Fade from 0 to 1, or 1 to 0, over half a second; starting a new fade stops the
+    /// previous one, which shares the same counter.
     /// </summary>
     IEnumerator FadeEffect(bool enable)
     {
