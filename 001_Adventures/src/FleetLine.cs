@@ -384,6 +384,8 @@ public class FleetLine : _Panel
 	{
 		// Dropping the fleet reference stops later callbacks on a destroyed row from reading the
 		// old fleet.
+		if (Fleet != null && Fleet.Empire != null)
+			Fleet.Empire.DepartmentOfEducation.MyHeroesCollectionChanged -= this.DepartmentOfEducation_HeroesCollectionChanged;
 		Fleet = null;
 	}
 }
