@@ -439,6 +439,9 @@ public class FleetListPanel : _Panel
                         toggle.State = false;
                         return;
                     }
+
+                    toggle.State = true;
+                    return;
                 }
                 else
                 {
