@@ -121,18 +121,23 @@ public class FleetManagementPanel : _Panel, IComparer<AGEcontrol>
 	}
 
 	/// <summary>
-	/// Assumes table child i shows fleets[i]. Only fleets in the same orbit as the dragged fleet,
+	/// Reads each visible line's own fleet. Only fleets in the same orbit as the dragged fleet,
 	/// other than the dragged fleet itself, stay clickable. All other lines are dimmed to half
 	/// alpha.
 	/// </summary>
 	public void StartDrag(Fleet selection)
 	{
-		for (int i = 0; i < this.fleets.Count; i++)
+		List<AGEcontrol> lineControls = this.FleetTable.GetChildrenControls();
+		for (int i = 0; i < lineControls.Count; i++)
 		{
-			FleetLine fleetLine = this.FleetTable.GetChildrenControls()[i].GetComponent<FleetLine>();
+			if (!lineControls[i].Visible)
+			{
+				continue;
+			}
+			FleetLine fleetLine = lineControls[i].GetComponent<FleetLine>();
 			fleetLine.SelectionToggle.Visible = false;
 			fleetLine.SelectionButton.Visible = true;
-			if (selection.Orbit != null && this.fleets[i].Orbit == selection.Orbit && this.fleets[i] != selection)
+			if (selection.Orbit != null && fleetLine.Fleet.Orbit == selection.Orbit && fleetLine.Fleet != selection)
 			{
 				fleetLine.SelectionButton.Enable = true;
 			}
@@ -149,7 +154,7 @@ public class FleetManagementPanel : _Panel, IComparer<AGEcontrol>
 	/// </summary>
 	public void StopDrag()
 	{
-		for (int i = 0; i < this.fleets.Count; i++)
+		for (int i = 0; i < this.FleetTable.GetChildrenControls().Count; i++)
 		{
 			FleetLine fleetLine = this.FleetTable.GetChildrenControls()[i].GetComponent<FleetLine>();
 			fleetLine.SelectionToggle.Visible = true;
