@@ -404,12 +404,12 @@ public class FogOfWarLayer : global::Layer
                 List<Fleet> fleets = keyValuePair.Value;
                 for (int fleetIndex = 0; fleetIndex < fleets.Count; ++fleetIndex)
                 {
-                    // break, not continue: the first null or hero-less fleet stops the scan of
-                    // that system's fleets.
+                    // Null or hero-less fleets are skipped, so the rest of that system's fleets
+                    // are still scanned.
                     if (fleets[fleetIndex] == null)
-                        break;
+                        continue;
                     if (fleets[fleetIndex].Hero == null)
-                        break;
+                        continue;
                     
                     StaticString[] abilities = fleets[fleetIndex].Hero.SimulationObject.GetDescriptorNamesFromType("HeroAbilities");
                     for(int ability = 0; ability < abilities.Length; ++ability)
