@@ -357,7 +357,7 @@ public class GalaxyScreen : _Screen
 			{
 				if (left.Orbit == null)
 				{
-					return -1;
+					return (right.Orbit == null) ? 0 : -1;
 				}
 				else if (right.Orbit == null)
 				{
@@ -572,7 +572,7 @@ public class GalaxyScreen : _Screen
 		{
 			if (endTurnState == EndTurnState.NORMAL)
 			{
-				if (SessionMode.Single != sessionManagementService.Session.SessionMode)
+				if (sessionManagementService != null && sessionManagementService.Session != null && SessionMode.Single != sessionManagementService.Session.SessionMode)
 				{
 					bool canEndTurn = true;
 					bool atLeastWaitingForOnePlayer = false;
