@@ -54,7 +54,17 @@ public class GalaxyViewCursor : _Behaviour
 
 	public void					ClearSelection()
 	{
-		this.Selection.Clear();
+		if (this.Selection.Count > 0)
+		{
+			foreach (GalaxyViewCursorTarget selected in this.Selection)
+			{
+				selected.SelectedChanged -= new EventHandler(this.Target_SelectedChanged);
+				selected.Selected = false;
+			}
+
+			this.Selection.Clear();
+			this.OnSelectionChanged(new CollectionChangeEventArgs(CollectionChangeAction.Refresh, null));
+		}
 		this.Target = null;
 		// Three slots, one per mouse button, matching hasDrag and mousePositionOnDown.
 		this.highlightedTargetOnDown = new GalaxyViewCursorTarget[3];
@@ -172,6 +182,8 @@ public class GalaxyViewCursor : _Behaviour
 				{
 					break;
 				}
+
+				newTarget = null;
 			}
 		}
 
