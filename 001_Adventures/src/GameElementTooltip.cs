@@ -1642,8 +1642,8 @@ public class GameElementTooltip : GameVariableTooltip
 		Dictionary<string, WeaponModule> weaponModules = new Dictionary<string, WeaponModule>();
 		for (int i = 0; i < ship.ShipModules.Length; i++)
 		{
-			// Ship modules are not null-checked here, unlike in the loop above.
-			if (ship.ShipModules[i].Module is WeaponModule)
+			// Empty module slots are skipped, as in the loop above.
+			if (ship.ShipModules[i] != null && ship.ShipModules[i].Module is WeaponModule)
 			{
 				WeaponModule weaponModule = ship.ShipModules[i].Module as WeaponModule;
 				if (!weaponModules.ContainsKey(weaponModule.FullCategory))
@@ -1708,6 +1708,10 @@ public class GameElementTooltip : GameVariableTooltip
 
 		for (int i = 0; i < ship.ShipModules.Length; i++)
 		{
+			if (ship.ShipModules[i] == null)
+			{
+				continue;
+			}
 			if (ship.ShipModules[i].Module.FullCategory == SpecialModule.TroopsSpecialModuleCategory)
 			{
 				troopsCount += Mathf.RoundToInt(ship.ShipModules[i].GetPropertyValue("Count"));
@@ -1974,7 +1978,7 @@ public class GameElementTooltip : GameVariableTooltip
 				{
 					AGEcontrol.Localiser.LocalizeString("%RequirementFormat", out this.line);
 					Technology require = technologyDatatable.GetValue(tech.TechnologiesPrerequisites[i]);
-					this.warnings = this.warnings + this.line.Replace("$Req", require._GuiDatatableElement.Title);
+					this.warnings = this.warnings + this.line.Replace("$Req", AGEcontrol.Localiser.LocalizeString(require._GuiDatatableElement.Title));
 				}
 			}
 		}
