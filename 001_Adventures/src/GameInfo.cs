@@ -203,6 +203,10 @@ public class GameInfo : IXmlSerializable
                 case "Turn":
                     Turn = XmlConvert.ToInt32(reader.ReadElementString("Turn"));
                     break;
+
+                default:
+                    reader.Skip();
+                    break;
             }
             reader.MoveToContent();
         }
