@@ -177,8 +177,8 @@ public class GameVariableTooltip : SimpleTooltip
 
 	                // Turns before next step
 	                int turnBefore = 0;
-	                // At max population the turn count stays 0.
-	                if (maxPopulation != currentPopulation)
+	                // At max population the turn count stays 0 unless the system starves.
+	                if (maxPopulation != currentPopulation || foodSurplus < 0)
 	                {
 	                    // Calculating in how many turns the system will evolve to max (or min) population
 	                    var growth = currentStarSystem.CurrentGrowth;
