@@ -780,7 +780,7 @@ public abstract class Garnison
 					gatherFleets[i].FleetAgent.AIAlreadyUseIt = true;
 					if (currentCommandPoint == maxCommandPoint)
                     {
-                        myFleets.RemoveAt(0);
+                        myFleets.RemoveAt(index);
                     }
                 }
 
@@ -850,9 +850,9 @@ public abstract class Garnison
         float maxCommandPoint =  this.Owner.GetPropertyValue(SimulationObjectProperties.MaxCommandPoint);
         for (int i = 0; i < gathering.Count; i++)
         {
-            // Fleets with no orbit, fleets in an orbit where the owner is in an encounter, and
-            // fleets already used are not considered.
-            if ((gathering[i].Orbit == null || gathering[i].Orbit.EncounterBits.AnyOn(this.Owner.Bit)) || (gathering[i].FleetAgent != null && gathering[i].FleetAgent.AIAlreadyUseIt))
+            // Fleets with no orbit, fleets in an orbit where the owner is in an encounter, fleets
+            // without an agent and fleets already used are not considered.
+            if ((gathering[i].Orbit == null || gathering[i].Orbit.EncounterBits.AnyOn(this.Owner.Bit)) || (gathering[i].FleetAgent == null || gathering[i].FleetAgent.AIAlreadyUseIt))
             {
                 continue;
             }
