@@ -471,8 +471,8 @@ public class GuiManager : _Manager, IService, IGuiService
     }
 
     /// <summary>
-    /// Returns false with a null texture when the path is not remapped. The WWW is read at once
-    /// without waiting for it to finish.
+    /// Returns false with a null texture when the path is not remapped. The WWW is read only after
+    /// it has finished.
     /// </summary>
     private bool AgeManagerOnLoadDynamicTexture(string path, out Texture2D texture)
     {
@@ -482,6 +482,8 @@ public class GuiManager : _Manager, IService, IGuiService
         if(Modification.Current.CustomTextures.TryGetValue(path, out cachedPath))
         {
             WWW www = new WWW(cachedPath);
+            while(false == www.isDone) {
+            }
             texture = www.texture;
             Diagnostics.Assert(null != www.texture);
         }
