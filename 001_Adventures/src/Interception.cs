@@ -115,10 +115,13 @@ public class Interception : Garnison
         this.UpdateHangar(ref waitingMilitaryPower);
         this.UpdateShips(waitingMilitaryPower);
 
-        // Invasion fleets are never kept here; they go straight to the defense zone, which must be
-        // set by now.
-        this.ForwardToDefenseZone(this.invasionAtDestination);
-        this.ForwardToDefenseZone(this.invasionGathering);
+        // Invasion fleets are not kept here; they go straight to the defense zone once one is
+        // set.
+        if (this.DefenseZone != null)
+        {
+            this.ForwardToDefenseZone(this.invasionAtDestination);
+            this.ForwardToDefenseZone(this.invasionGathering);
+        }
     }
 
     public override void Dispose()
