@@ -166,8 +166,7 @@ public class FleetManagementPanel : _Panel, IComparer<AGEcontrol>
 
 	#region Sorting
 	/// <summary>
-	/// Invisible lines or lines without a FleetLine sort first. When both lines are invisible the
-	/// result is still -1, so the order among hidden lines is not stable.
+	/// Invisible lines or lines without a FleetLine sort first; two such lines compare as equal.
 	/// </summary>
 	public int Compare(AGEcontrol x, AGEcontrol y)
 	{
@@ -176,7 +175,7 @@ public class FleetManagementPanel : _Panel, IComparer<AGEcontrol>
 
 		if (null == leftLine || !x.Visible)
 		{
-			return -1;
+			return (null == rightLine || !y.Visible) ? 0 : -1;
 		}
 
 		if (null == rightLine || !y.Visible)

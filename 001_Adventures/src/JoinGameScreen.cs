@@ -70,7 +70,7 @@ public class JoinGameScreen : _Screen, IComparer<AGEcontrol>
 		if ((null == a)
 			|| (false == x.Visible))
 		{
-			return -1;
+			return ((null == b) || (false == y.Visible)) ? 0 : -1;
 		}
 
 		if ((null == b)

@@ -302,10 +302,10 @@ public class LoadSavePanel : _Panel, IComparer<AGEcontrol>
 		LoadSaveLine line1 = x.GetComponent<LoadSaveLine>();
 		LoadSaveLine line2 = y.GetComponent<LoadSaveLine>();
 		// Missing or hidden lines compare as smaller, so they gather at one end. When neither line
-		// is usable, this returns -1 both ways, which is not a consistent ordering.
+		// is usable, they compare as equal.
 		if (line1 == null || x.Visible == false)
 		{
-			return -1;
+			return (line2 == null || y.Visible == false) ? 0 : -1;
 		}
 		if (line2 == null || y.Visible == false)
 		{

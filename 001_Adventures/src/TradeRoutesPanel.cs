@@ -215,12 +215,11 @@ public class TradeRoutesPanel : _ModalPanel, IComparer<AGEcontrol> {
     #region IComparer implemented
     /// <summary>
     /// Hidden rows compare as smaller than any visible row, so they collect at one end of the
-    /// table. When both rows are hidden the result is -1 both ways, so the order among hidden rows
-    /// depends on the sort algorithm.
+    /// table. Two hidden rows compare as equal.
     /// </summary>
     public int Compare(AGEcontrol x, AGEcontrol y) {
         if (x.Visible == false)
-            return -1;
+            return (y.Visible == false) ? 0 : -1;
         if (y.Visible == false)
             return 1;
 
