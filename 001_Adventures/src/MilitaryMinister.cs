@@ -987,9 +987,8 @@ public class MilitaryMinister : MinisterFleets
                     {
                         DefenseZone defenseZone = this.FindCommandoDefenseZone(fleet.Orbit);
                         // For our own systems the fleet takes the tag of the matching
-                        // interception; elsewhere it takes the zone tag. defenseZone is used here
-                        // without a null check.
-                        if (fleet.Orbit.Empire == this.Empire)
+                        // interception; elsewhere it takes the zone tag.
+                        if (null != defenseZone && fleet.Orbit.Empire == this.Empire)
                         {
                             for (int index2 = 0; index2 < defenseZone.Interceptions.Count; index2++)
                             {
@@ -1213,12 +1212,11 @@ public class MilitaryMinister : MinisterFleets
         for (int index = 0; index < this.interceptions.Count; ++index)
         {
             currentSystem = this.interceptions[index].GarnisonRalliementPoint;
-            // This reads the settings object left over from the previous system (or from the fleet
-            // pass above), not the system being processed; the value is replaced by the neighbour
-            // maximum only when a neighbour is higher.
+            // This reads the threat of the system being processed; the value is replaced by the
+            // neighbour maximum only when a neighbour is higher.
+            systemSettings = currentSystem.GetAISettings(this.Empire);
             systemThreat = systemSettings.ThreatsByEmpire[this.Empire.Index];
             forwardThreat = 0f;
-            systemSettings = currentSystem.GetAISettings(this.Empire);
             for (int neighbourIndex = 0; neighbourIndex < systemSettings.Neighbours.Count; neighbourIndex++)
             {
                 if (systemSettings.Neighbours[neighbourIndex].Empire != this.Empire)
@@ -1268,8 +1266,8 @@ public class MilitaryMinister : MinisterFleets
                 neighbourSettings = systemSettings.Neighbours[neighbourIndex].GetAISettings(this.Empire);
 
                 int turnToReach = Mathf.CeilToInt(this.pathFindingService.FindPathLength(this.Empire, currentSystem, systemSettings.Neighbours[neighbourIndex], PathMethod.GameRules) / empireSpeed);
-                // forwardThreat is not refreshed from neighbourSettings here, so it carries
-                // whatever value the previous loop left and is scaled again for each neighbour.
+                // forwardThreat is read from neighbourSettings and scaled by distance.
+                forwardThreat = neighbourSettings.ThreatsByEmpire[this.Empire.Index];
                 forwardThreat *= this.ComputeDistanceThreatFactor(turnToReach);
                 if (systemThreat < forwardThreat)
                 {
@@ -1286,11 +1284,10 @@ public class MilitaryMinister : MinisterFleets
         for (int index = 0; index < this.interceptions.Count; ++index)
         {
             currentSystem = this.interceptions[index].GarnisonRalliementPoint;
-            // As in the forward pass, this starts from the settings of the previously handled
-            // system before systemSettings is reassigned.
+            // As in the forward pass, this starts from the threat of the system being processed.
+            systemSettings = currentSystem.GetAISettings(this.Empire);
             systemThreat = systemSettings.ThreatsByEmpire[this.Empire.Index];
             forwardThreat = 0f;
-            systemSettings = currentSystem.GetAISettings(this.Empire);
             for (int neighbourIndex = 0; neighbourIndex < systemSettings.Neighbours.Count; neighbourIndex++)
             {
                 if (systemSettings.Neighbours[neighbourIndex].Empire == this.Empire)
