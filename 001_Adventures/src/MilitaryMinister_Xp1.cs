@@ -137,7 +137,7 @@ public class MilitaryMinister_Xp1 : MilitaryMinister
             }
             else if (isAtWar)
             {
-                productionModifier = this.militaryProductionPercentMedium;
+                productionModifier = Mathf.Max(productionModifier, this.militaryProductionPercentMedium);
                 invasionScienceModifier = this.invasionScienceBonusMedium;
             }
 
