@@ -150,6 +150,12 @@ public class MilitaryScreen : _Screen
         DesignOverviewPanel.UnloadGame();
         DesignsTable.DestroyAllChildren();
 
+        if (this.Empire != null)
+        {
+            this.Empire.DepartmentOfDefense.AvailableShipDesignsCollectionChanged -= new System.ComponentModel.CollectionChangeEventHandler(DepartmentOfDefense_AvailableShipDesignsCollectionChanged);
+            this.Empire.DepartmentOfDefense.FleetsCollectionChanged -= new System.ComponentModel.CollectionChangeEventHandler(DepartmentOfDefense_FleetsCollectionChanged);
+        }
+
         Empire = null;
 
         SelectedShip = null;
