@@ -401,7 +401,7 @@ public class MilitaryViewportTab : TabPanel {
     public override void Update() {
         base.Update();
 
-        if (this.AGEcontrol.Visible && null != ShipDesignViewport) {
+        if (this.AGEcontrol.Visible && null != ShipDesignViewport && null != realShipPivot) {
             if (Input.GetMouseButton(0)) {
                 Vector3 viewportPoint = viewportCameraGameObject.camera.ScreenToViewportPoint(new Vector3(Input.mousePosition.x, Input.mousePosition.y, 0));
                 // Rotation only happens while the cursor is inside the viewport horizontally and
