@@ -38,9 +38,8 @@ public class Modification
   static Modification()
   {
     current = null;
-    // Starts as an empty non-null array, so Enumerate returns it until it is called with reset
-    // true.
-    enumeration = new Modification[0];
+    // Starts as null, so the first call to Enumerate scans the mod folder.
+    enumeration = null;
   }
 
   #endregion
