@@ -481,17 +481,26 @@ public class ModuleDesignItemXp1 : MonoBehaviour
 
     private void OnSelectionDropList()
     {
-        Module newModule = modules.Find(m =>
+        Predicate<Module> matches = m =>
         {
-            // A module matches when its localized tag equals the text shown in each drop list; a
-            // null property matches anything. The first match wins.
-            return (propertyDropList1 == null || 0 == string.CompareOrdinal(Convert.ToString(AGEcontrol.Localiser.LocalizeString("%" + propertyDropList1.GetValue(m, new object[] { }) + "Title")), ModuleDropList1.Text))
-            && (propertyDropList2 == null || 0 == string.CompareOrdinal(Convert.ToString(AGEcontrol.Localiser.LocalizeString("%" + propertyDropList2.GetValue(m, new object[] { }) + "Title")), ModuleDropList2.Text));
-        });
+            // A module matches when its localized, truncated tag equals the text shown in each drop
+            // list; a null property matches anything. The current selection is kept when it
+            // matches; otherwise the first match wins.
+            return (propertyDropList1 == null || 0 == string.CompareOrdinal(DropListLabel(propertyDropList1, m), ModuleDropList1.Text))
+            && (propertyDropList2 == null || 0 == string.CompareOrdinal(DropListLabel(propertyDropList2, m), ModuleDropList2.Text));
+        };
+        Module newModule = (selectedModule != null && matches(selectedModule)) ? selectedModule : modules.Find(matches);
         if (newModule != null)
         {
             SwitchSelectedModule(selectedModule, newModule);
         }
+    }
+
+    private string DropListLabel(PropertyInfo property, Module module)
+    {
+        string label = string.Empty;
+        AGEutils.TruncateString(AGEcontrol.Localiser.LocalizeString("%" + Convert.ToString(property.GetValue(module, new object[] { })) + "Title"), 15, ref label);
+        return label;
     }
 
     /// <summary> Switches current module with new one </summary>
