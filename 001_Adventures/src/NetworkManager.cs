@@ -188,7 +188,7 @@ public class NetworkManager : _Manager, IDisposable, IService, INetworkManagemen
             {
                 double differance = Math.Abs(average - serverSyncSamples[ii].Offset);
 
-                if (differance <= variance)
+                if (differance <= Math.Sqrt(variance))
                 {
                     offset += serverSyncSamples[ii].Offset;
                     ++ii;
@@ -1884,6 +1884,11 @@ public class NetworkManager : _Manager, IDisposable, IService, INetworkManagemen
 
 			#region Server
 			case NetworkMessage.ClassID.ClientInitiateConnection:
+				if (null == SteamGameServer)
+				{
+					break;
+				}
+
 				NetworkMessage.ServerSendInfoMessage serverInfoMessage = new NetworkMessage.ServerSendInfoMessage();
             
 				serverInfoMessage.ServerName = this.ServerName;
@@ -2018,8 +2023,6 @@ public class NetworkManager : _Manager, IDisposable, IService, INetworkManagemen
             }
 
             ProcessMessage(proxy, ref receiveMessagesBuffer, availableSize, steamIDRemote);
-
-            break;
         }
     }
 
