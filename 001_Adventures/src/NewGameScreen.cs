@@ -244,10 +244,10 @@ public class NewGameScreen : _Screen
 			this.SettingsGroup.LocalAlpha = NewGameScreen.InactiveAlpha;
 
 			
-			// Consult mode is switched off here even though the groups are disabled, so the setup
-			// screens stay in their editable layout while the groups are blocked.
-			this.GalaxySetupScreen.SetConsultMode(false);
-			this.GameSetupScreen.SetConsultMode(false);
+			// Consult mode is switched on here as well as disabling the groups, so the setup
+			// screens only show the settings while the player is ready.
+			this.GalaxySetupScreen.SetConsultMode(true);
+			this.GameSetupScreen.SetConsultMode(true);
 
 			this.BaseSettingsGroup.Enable = false;
 			this.BaseSettingsGroup.LocalAlpha = NewGameScreen.InactiveAlpha;
