@@ -38,7 +38,7 @@ public class OrbitCursorTarget : GalaxyViewCursorTarget
 
 		ActiveFogOfWar();
 
-		if (renderer != null)
+		if (renderers != null)
 		{
 			for (int iMesh = 0; iMesh < renderers.Length; ++iMesh)
 				for (int iMat = 0; iMat < renderers[iMesh].materials.Length; ++iMat)
