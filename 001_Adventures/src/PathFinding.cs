@@ -525,8 +525,8 @@ public class Movement : IXmlSerializable
 
 		MovementMethod method;
 
-		// FleetSpeed is still 0 here because it is set only below, so the capacity passed is 0.
-		PathFindingManager.DistanceBetween(start.Index, end.Index, graph, fleetParams, 0.0f, fleetParams.MvtCapacity * this.FleetSpeed, out method, out dist, out cost, 1.0f);
+		// The capacity is passed in movement points, as the path search does, since FleetSpeed is set only below.
+		PathFindingManager.DistanceBetween(start.Index, end.Index, graph, fleetParams, 0.0f, fleetParams.MvtCapacity, out method, out dist, out cost, 1.0f);
 
 		this.Cost = cost;
 		this.Method = method;
