@@ -438,9 +438,9 @@ public class PathFindingManager : _Manager, IService, IPathFindingService
 					}
 					// A power-0 parameter set, as built from an empire, passes only when no
 					// hostile power is present.
-					if (0.0f >= enemyStrength || fleetParams.MilitaryPower > enemyStrength)
+					if (!(0.0f >= enemyStrength || fleetParams.MilitaryPower > enemyStrength))
 					{
-						result = true;
+						result = false;
 					}
 				}
 
