@@ -804,9 +804,9 @@ public class PlanetMainPanel : _Panel
     {
         bool hasMoon = (this.CurrentPlanet.Moons != null) && (0 < this.CurrentPlanet.Moons.Length);
 
-        // Only the first moon is shown. Unlike the other sections, this check does not test
-        // ownership.
-        if ((hasMoon == false) || (this.CurrentPlanet.IsColonized == false))
+        // Only the first moon is shown. Unlike the other sections, a charted moon is shown whoever
+        // owns the system; an unexplored one, which offers the survey, only in the player's own.
+        if ((hasMoon == false) || (this.CurrentPlanet.IsColonized == false) || (this.CurrentPlanet.Moons[0].Explored == false && this.CurrentPlanet.StarSystem.Empire != this.PlayerEmpire))
         {
             this.PlanetMoonPanel.Visible = false;
             return;
@@ -1039,9 +1039,12 @@ public class PlanetMainPanel : _Panel
                     AGEcontrol.Localiser.LocalizeString(elementType + "MissingTechTitle", out status.Text);
                     Technology tech = this.FindUnlockTechnology(element);
                     // FindUnlockTechnology returns null when no visible, valid technology lists
-                    // this element, and this line reads its data without a check.
-                    status.Text = status.Text.Replace("$Tech", AGEcontrol.Localiser.LocalizeString(tech._GuiDatatableElement.Title));
-                    status.Tooltip = "Technology:" + (string)tech.Name;
+                    // this element; the technology is then left out of the status.
+                    if (tech != null)
+                    {
+                        status.Text = status.Text.Replace("$Tech", AGEcontrol.Localiser.LocalizeString(tech._GuiDatatableElement.Title));
+                        status.Tooltip = "Technology:" + (string)tech.Name;
+                    }
                     status.TooltipClientData = this.PlayerEmpire;
                 }
             }
