@@ -580,12 +580,13 @@ public class PlayerController
                                                 continue;
                                             else
                                             {
-                                                for (int i = 0; i < ereq.Actors.Length; i++)
+                                                for (int i = 0; i < e_.Actors.Length; i++)
                                                 {
-                                                    if (ereq.Actors [i].Empire == Defender)
+                                                    if (e_.Actors [i].Empire == Defender)
                                                     {
                                                         sn += ";";
                                                         sn += e_.ID;
+                                                        break;
                                                     }
                                                 }
 
