@@ -112,11 +112,10 @@ public class Projectile : _Behaviour
             {
             }
 
-            // Yields at most one frame per emitter that still holds particles; it does not wait
-            // for every particle to die.
+            // Yields frame by frame until every emitter has no live particles left.
             for (int index = 0; index < particleEmitters.Length; index++)
             {
-                if (0 != particleEmitters[index].particleCount)
+                while (0 != particleEmitters[index].particleCount)
                 {
                     yield return null;
                 }
