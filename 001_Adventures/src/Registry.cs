@@ -92,19 +92,20 @@ public class Registry
 
                 // ensure the directory exists
                 string path2 = Path.GetDirectoryName(path);
-                if (!Directory.Exists(path2))
+                if (!string.IsNullOrEmpty(path2) && !Directory.Exists(path2))
                 {
                     Directory.CreateDirectory(path2);
                 }
 
                 // save the document
                 dom.Save(path);
+
+                // states we are not modified
+                this.Modified = false;
             }
             catch
             {
             }
-            // states we are not modified
-            this.Modified = false;
         }
         catch
         {
