@@ -190,6 +190,7 @@ public class ReservePanel : CollapsingPanel
             else
             {
                 ImprovementsTable.GetChildrenControls()[i].Visible = false;
+                ImprovementsTable.GetChildrenControls()[i].GetComponent<AGEcontrolToggle>().State = false;
             }
         }
 
