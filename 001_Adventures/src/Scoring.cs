@@ -100,7 +100,7 @@ public class Scoring
         List<int> pirateBlockadeIndexes = new List<int>();
         // Starts from the stored counter, so this value accumulates across refreshes instead of
         // being reset each time.
-        float pirateBlockadeStartedThisTurn = score.GetScore(ScoreNames.PirateBlockadeStarted);
+        float pirateBlockadeStartedThisTurn = score.GetBaseScore(ScoreNames.PirateBlockadeStarted);
         for (int i = 0; i < starSystems.Count; i++)
         {
             nbConstruction += starSystems[i].Improvements.Count;
