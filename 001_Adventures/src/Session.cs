@@ -1281,7 +1281,7 @@ public class Session : IDisposable, IXmlSerializable
                     for (int playerSlot = 2; playerSlot < this.Capacity; playerSlot++)
                     {
                         Player player = this.playerSlots[playerSlot];
-                        if (player.PlayerController is RemotePlayerController)
+                        if (null != player && player.PlayerController is RemotePlayerController)
                         {
                             if (null != this.PlayerSlotClosing)
                             {
@@ -1640,11 +1640,11 @@ public class Session : IDisposable, IXmlSerializable
                     Diagnostics.Assert(player.IsHost);
                     for (int i = 0; i < this.playerSlots.Length; i++)
                     {
-                        if (this.playerSlots[i] == player)
+                        if (null == this.playerSlots[i] || this.playerSlots[i] == player)
                             continue;
                         if (this.playerSlots[i].ColorIndex == player.ColorIndex)
                         {
-                            if (!playerSlots[i].CheckColor())
+                            if (!playerSlots[i].CheckColor() && null != this.PlayerCollectionChange)
                                 this.PlayerCollectionChange(this, new CollectionChangeEventArgs(CollectionChangeAction.Refresh, this.playerSlots[i]));
                         }
                     }
