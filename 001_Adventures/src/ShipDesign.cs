@@ -696,7 +696,7 @@ public class ShipDesign : ConstructibleElement
                     modulesToRemove.Add(module, count);
                     // The removal and the addition are collected first and applied after the loop,
                     // because changing shipDesign.Modules while enumerating its keys would throw.
-                    modulesToPushOnTop.Add(bestModule, count);
+                    modulesToPushOnTop[bestModule] = (modulesToPushOnTop.ContainsKey(bestModule) ? modulesToPushOnTop[bestModule] : 0) + count;
                 }
 
             }
