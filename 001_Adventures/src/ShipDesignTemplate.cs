@@ -203,7 +203,10 @@ public class ShipDesignTemplate : IDatatableElement
             if (!string.IsNullOrEmpty(moduleRepartition.ModuleName))
             {
                 Module module = availableModules.Find((Module item) => item.Name == moduleRepartition.ModuleName);
-                list.Add(module);
+                if (module != null)
+                {
+                    list.Add(module);
+                }
             }
             else if (!string.IsNullOrEmpty(moduleRepartition.ModuleFamily))
             {
