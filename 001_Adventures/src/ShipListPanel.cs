@@ -258,7 +258,7 @@ public class ShipListPanel : _Panel, IComparer<AGEcontrol>
 		// case the unused pool items collect at one end.
 		if(null == l || false == x.Visible)
 		{
-			return -1;
+			return (null == r || false == y.Visible) ? 0 : -1;
 		}
 		if(null == r || false == y.Visible)
 		{
@@ -510,9 +510,8 @@ public class ShipListPanel : _Panel, IComparer<AGEcontrol>
 		{
 			return;
 		}
-		// Reads fleet's empire, so this path needs a bound fleet; the hangar view has no such
-		// guard here.
-		this.fleet.Empire.DepartmentOfDefense.OrderRetrofitFleet(fleetShips);
+		// Orders through the owner's empire, which serves both the fleet and the hangar view.
+		this.owner.DepartmentOfDefense.OrderRetrofitFleet(fleetShips);
 	}
 
 	private void SelectAllButton_Activate()
@@ -575,18 +574,19 @@ public class ShipListPanel : _Panel, IComparer<AGEcontrol>
 		List<AGEcontrol> children = this.shipTable.GetChildrenControls();
 		for (int i = 0; i < children.Count; i++)
 		{
-			if (this.ships != null && i < this.ships.Count)
+			ShipItem draggedShip = children[i].GetComponent<ShipItem>();
+			int shipIndex = children[i].Visible ? int.Parse(draggedShip.ShipToggle.OnSwitchData) : -1;
+			if (this.ships != null && shipIndex >= 0 && shipIndex < this.ships.Count)
 			{
-				ShipItem draggedShip = children[i].GetComponent<ShipItem>();
 				children[i].Visible = true;
-				if (this.ships[i].Tags.Contains("Stuck") || this.ships[i].Locked)
+				if (this.ships[shipIndex].Tags.Contains("Stuck") || this.ships[shipIndex].Locked)
 				{
 					children[i].Enable = false;
 					children[i].LocalAlpha = 0.5f;
 					// Unlike Refresh, this also switches off the toggle, because the items are not
 					// rebuilt here.
-					this.buttons[i].State = false;
-					this.selectedShips.Remove(i);
+					this.buttons[shipIndex].State = false;
+					this.selectedShips.Remove(shipIndex);
 				}
 				else
 				{
@@ -613,7 +613,7 @@ public class ShipListPanel : _Panel, IComparer<AGEcontrol>
 
 	private bool IsScrapEnabled()
 	{
-		if (this.starSystem != null && this.starSystem.EncounterBits.AnyOn(this.owner.Bit))
+		if (this.starSystem != null && this.owner != null && this.starSystem.EncounterBits.AnyOn(this.owner.Bit))
 		{
 			return false;
 		}
@@ -631,7 +631,7 @@ public class ShipListPanel : _Panel, IComparer<AGEcontrol>
 
 	private bool IsCreateFleetEnabled()
 	{
-		if (this.starSystem != null && this.starSystem.EncounterBits.AnyOn(this.owner.Bit))
+		if (this.starSystem != null && this.owner != null && this.starSystem.EncounterBits.AnyOn(this.owner.Bit))
 		{
 			return false;
 		}
@@ -660,7 +660,7 @@ public class ShipListPanel : _Panel, IComparer<AGEcontrol>
 
 	private bool IsRetrofitEnabled()
 	{
-		if (this.starSystem != null && this.starSystem.EncounterBits.AnyOn(this.owner.Bit))
+		if (this.starSystem != null && this.owner != null && this.starSystem.EncounterBits.AnyOn(this.owner.Bit))
 		{
 			return false;
 		}
@@ -710,7 +710,7 @@ public class ShipListPanel : _Panel, IComparer<AGEcontrol>
 				// Shows the cost rounded down, for example a cost of 1234.7 shows as 1234, while
 				// the comparison with the bank uses the unrounded sum.
 				this.retrofitButton.Text += "\n" + Mathf.FloorToInt(fleetCost) + " " + AGEmanager.Instance.FetchSymbol("Money");
-				if (fleetCost <= this.fleet.Empire.DepartmentOfTheTreasury.BankAccount)
+				if (fleetCost <= this.owner.DepartmentOfTheTreasury.BankAccount)
 				{
 					this.retrofitButton.Tooltip = "General:RetrofitValid";
 				}
