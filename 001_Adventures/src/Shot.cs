@@ -38,35 +38,35 @@ public class Shot : IComparable, IDatatableElement, IShot {
 	[XmlAttribute]
 	public float PreferedStart {
 		get;
-		private set;
+		set;
 	}
 	
 	
 	[XmlAttribute]
 	public float PreferedEnd {
 		get;
-		private set;
+		set;
 	}
 	
 	
 	[XmlAttribute]
 	public float MaxDuration {
 		get;
-		private set;
+		set;
 	}
 	
 	
 	[XmlAttribute]
 	public float EventTime {
 		get;
-		private set;
+		set;
 	}
 	
 	
 	[XmlAttribute]
 	public bool IsInfinite {
 		get;
-		private set;
+		set;
 	}
 		
 
