@@ -480,7 +480,7 @@ public partial class StackingController : _Behaviour
       {
         Vector3[] destination = new Vector3[2];
 
-        destination[0] = center;
+        destination[0] = (j == 0) ? center : group[j].transform.position;
 
         float offset = 0;
         // Row of 3 with width 3.0: offsets 0, 1.5 and 3.0. A lone fleet keeps offset 0.
