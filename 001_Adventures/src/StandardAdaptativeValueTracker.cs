@@ -42,8 +42,8 @@ public class StandardAdaptativeValueTracker : IAdaptativeValueTracker, IAdvanced
         get {return value;}
         set{
             if(double.IsNaN(value)) throw new ArgumentException("value isNaN");
-            // This check looks at the current value, not at the incoming one.
-            if(this.value < this.lowerBound || this.value > this.upperBound) throw new ArgumentException("the value to set \"" + value + "\" is outside [" + this.lowerBound + ";" + this.upperBound + "]");
+            // This check looks at the incoming value.
+            if(value < this.lowerBound || value > this.upperBound) throw new ArgumentException("the value to set \"" + value + "\" is outside [" + this.lowerBound + ";" + this.upperBound + "]");
             this.value = value;
             deltaManager.AdvancedDM.resetState();
         }
@@ -131,9 +131,9 @@ public class StandardAdaptativeValueTracker : IAdaptativeValueTracker, IAdvanced
             if(value < 0) throw new ArgumentException("criticity < 0");
             if(value > 1) throw new ArgumentException("criticity > 1");
             
-            // This is not the inverse of the getter: the value is multiplied by NbGeometricSteps
-            // with no offset of 1. Example: 0.5 with 5 steps gives round(2.5) = 2.
-            int toSet = (int)Math.Round((float)(value * deltaManager.AdvancedDM.NbGeometricSteps));
+            // This is the inverse of the getter: the value is multiplied by NbGeometricSteps - 1
+            // with an offset of 1. Example: 0.5 with 5 steps gives round(2) + 1 = 3.
+            int toSet = (int)Math.Round((float)(value * (deltaManager.AdvancedDM.NbGeometricSteps - 1))) + 1;
             deltaManager.AdvancedDM.GeometricStepNumber = toSet;
         }
 	}
