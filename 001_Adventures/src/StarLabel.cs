@@ -233,12 +233,12 @@ public class StarLabel : AGEcontrol
 
             drawSimpleExplorationReward = false;
             BitField.Flag allianceFlag = (BitField.Flag)(int)sessionService.LocalPlayer.Empire.AllianceBits.Bits; // ExplorationBits registered for player emprires belonging to some alliance.
-            if (!CurrentStarSystem.StarSystem.ExplorationBits.AnyOn(allianceFlag))
+            if (drawExplorationReward && !CurrentStarSystem.StarSystem.ExplorationBits.AnyOn(allianceFlag))
             {
                 drawSimpleExplorationReward = true;
-                // When exploration events are shown and no allied empire has explored this system,
-                // only the reward icon is drawn, so the rest of the label state is left as it was
-                // from the previous star and is never refreshed here.
+                // When exploration events are shown, the system has an exploration event and no
+                // allied empire has explored it, only the reward icon is drawn, so the rest of the
+                // label state is left as it was from the previous star and is never refreshed here.
                 return;
             }
         }
@@ -479,9 +479,8 @@ public class StarLabel : AGEcontrol
         // end.
         if (MainTransparency > 0f)
         {
-            // This branch needs both flags; a system whose simple flag is set but which has no
-            // exploration event falls through and draws the full label with state left over from
-            // an earlier SetContent call.
+            // This branch needs both flags; the simple flag is only set for a system that has an
+            // exploration event.
             if (drawExplorationReward && drawSimpleExplorationReward)// Simple exploration event indicator
             {
                 if (ExplorationRewardTransparency > 0f)
