@@ -292,13 +292,19 @@ public class StarSystemManagementPanel : _Panel, IComparer<AGEcontrol>
 		StarSystemManagementLine left = x.GetComponent<StarSystemManagementLine>();
 		StarSystemManagementLine right = y.GetComponent<StarSystemManagementLine>();
 
-		// Hidden rows or ones without a line compare as smaller, and the left operand is checked
-		// first, so two hidden rows return -1 both ways.
-		if (null == left || false == x.Visible)
+		// Hidden rows or ones without a line compare as smaller, and two such rows compare as
+		// equal.
+		bool leftHidden = null == left || false == x.Visible;
+		bool rightHidden = null == right || false == y.Visible;
+		if (leftHidden && rightHidden)
+		{
+			return 0;
+		}
+		if (leftHidden)
 		{
 			return -1;
 		}
-		if (null == right || false == y.Visible)
+		if (rightHidden)
 		{
 			return 1;
 		}
