@@ -288,7 +288,7 @@ public class StarSystemView : _View
 						Transform moonTransform = PlanetController.FocusedPlanet.PlanetGameObject.transform.parent.Find("DummyMoon/Moon");
 						if (moonTransform != null)
 						{
-							this.currentMoon = moonTransform.gameObject;
+							this.SwitchCurrentMoon(moonTransform.gameObject);
 						}
 						break;
 					}
@@ -309,7 +309,7 @@ public class StarSystemView : _View
 						Transform moonTransform = PlanetController.FocusedPlanet.PlanetGameObject.transform.parent.Find("DummyMoon/Moon");
 						if (moonTransform != null)
 						{
-							this.currentMoon = moonTransform.gameObject;
+							this.SwitchCurrentMoon(moonTransform.gameObject);
 						}
 						break;
 					}
@@ -1517,6 +1517,28 @@ public class StarSystemView : _View
 				}
 			}
 		}
+	}
+	private void SwitchCurrentMoon(GameObject newMoon)
+	{
+		if (this.currentMoon == newMoon)
+		{
+			return;
+		}
+		if (this.currentMoon != null)
+		{
+			OrbitAround oldOrbitAround = this.currentMoon.GetComponent<OrbitAround>();
+			if (oldOrbitAround != null)
+			{
+				UnityEngine.Object.Destroy(oldOrbitAround);
+			}
+			this.currentMoon.transform.localPosition = Vector3.zero;
+			this.currentMoon.transform.localScale = new Vector3(this.MoonScaleSystemView, this.MoonScaleSystemView, this.MoonScaleSystemView);
+		}
+		this.currentMoon = newMoon;
+		OrbitAround orbitAround = this.currentMoon.AddComponent<OrbitAround>();
+		orbitAround.Orbit = PlanetController.FocusedPlanet.PlanetGameObject.transform;
+		orbitAround.RotationSpeed = this.MoonRotationSpeed;
+		orbitAround.Axis = new Vector3(1f, 0.8f, 0f);
 	}
 	private void ActiveRenderersForSpecificPlanet(GameObject orbit, bool value)
 	{
