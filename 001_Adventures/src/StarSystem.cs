@@ -925,7 +925,7 @@ public class StarSystem : SimulationObjectWrapper
 		writer.WriteStartElement("System");
 		writer.WriteAttributeString("Index", this.Index.ToString());
 		writer.WriteAttributeString("InvasionState", ((int)this.CurrentInvasionState).ToString());
-		writer.WriteAttributeString("SystemControl", this.systemControl.ToString("R"));
+		writer.WriteAttributeString("SystemControl", XmlConvert.ToString(this.systemControl));
 		writer.WriteStartElement("Bits");
 		writer.WriteAttributeString("Visit", "0x" + this.VisitBits.ToStringHexadecimal());
 		writer.WriteAttributeString("Exploration", "0x" + this.ExplorationBits.ToStringHexadecimal());
@@ -962,7 +962,7 @@ public class StarSystem : SimulationObjectWrapper
 			{
 				writer.WriteStartElement("Empire");
 				writer.WriteAttributeString("Index", index.ToString());
-				writer.WriteAttributeString("OwnershipValue", this.ownership[index].ToString("R"));
+				writer.WriteAttributeString("OwnershipValue", XmlConvert.ToString(this.ownership[index]));
 				writer.WriteEndElement();
 			}
 

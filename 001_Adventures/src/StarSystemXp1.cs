@@ -494,7 +494,7 @@ public class StarSystemXp1 : StarSystem
         }
 
         // e.g. strength 6 against anti-aircraft 2 gives 1 + 3 = 4 kills.
-        var strengthModifier = 1f + invasionStrength / defenseAntiAircraft;
+        var strengthModifier = 1f + (defenseAntiAircraft > 0f ? invasionStrength / defenseAntiAircraft : invasionStrength);
         var moduleKillCount = Mathf.RoundToInt(strengthModifier);
         var popKillCount = 0;
         var baseKillCount = 0;
@@ -1068,8 +1068,8 @@ public class StarSystemXp1 : StarSystem
 
         int StarSystemInvasionStateAsInt = (int)CurrentInvasionState;
         writer.WriteAttributeString("InvasionState", StarSystemInvasionStateAsInt.ToString());
-        // "R" round-trips the float exactly on reload.
-        writer.WriteAttributeString("SystemControl", systemControl.ToString("R"));
+        // XmlConvert writes the float culture-invariantly and round-trips it exactly on reload.
+        writer.WriteAttributeString("SystemControl", XmlConvert.ToString(systemControl));
         writer.WriteAttributeString("Purified", XmlConvert.ToString(ContainsImprovement("StarSystemImprovementDefense4Harmony")));
 
         writer.WriteStartElement("Bits");
