@@ -278,7 +278,7 @@ public class SystemInfoPanel : _Panel
 			this.systemOutputGroups[i].TooltipAnchor = this.AGEcontrol;
 			this.systemOutputGroups[i].TooltipAnchorMode = AGEtooltipAnchorMode.FormTopRightInside;
 			// Harmony empires get a different net money tooltip for this one output.
-			if (this.outputProperties[i] == "MoneyNet" && this.starSystem.Empire.SimulationObject.Tags.Contains("AffinityHarmony"))
+			if (this.outputProperties[i] == "MoneyNet" && this.starSystem.Empire != null && this.starSystem.Empire.SimulationObject.Tags.Contains("AffinityHarmony"))
 			{
 				this.systemOutputGroups[i].Tooltip = "General:SystemVariableMoneyNetHarmony";
 			}
