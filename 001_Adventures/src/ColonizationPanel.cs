@@ -445,6 +445,7 @@ public class ColonizationPanel : _ModalPanel
     {
         for (int i = 0; i < 6; i++)
         {
+            this.planetInfoPanels[i].PanelControl.Visible = i < this.currentStarSystem.Planets.Length;
             if (i < this.currentStarSystem.Planets.Length)
             {
                 this.planetInfoPanels[i].CurrentPlanet = this.currentStarSystem.Planets[i];

@@ -445,7 +445,8 @@ public class SystemScreen : _Screen
     {
         for (int index = 0; index < 6; index++)
         {
-            // Panels past the planet count are left as they are.
+            // Panels past the planet count are hidden.
+            this.planetPanels[index].PanelControl.Visible = index < this.CurrentStarSystem.Planets.Length;
             if (index < this.CurrentStarSystem.Planets.Length)
             {
                 this.planetPanels[index].CanEdit = canManageSystem && this.CurrentStarSystem.Planets[index].IsColonized;
