@@ -65,7 +65,7 @@ public class TabPanelController : _Panel
 	{
 		// Choosing the tab that is already open only refreshes it with the new parameters; an
 		// unknown name changes nothing.
-		if (this.currentTabIndex >= 0 && this.tabs[this.currentTabIndex].name == tabName)
+		if (this.currentTabIndex >= 0 && this.currentTabIndex < this.tabs.Count && this.tabs[this.currentTabIndex].name == tabName)
 		{
 			this.RefreshTab(parameters);
 		}
@@ -96,7 +96,7 @@ public class TabPanelController : _Panel
 
 	public void Update()
 	{
-		if (this.currentTabIndex >= 0)
+		if (this.currentTabIndex >= 0 && this.currentTabIndex < this.tabs.Count)
 		{
 			this.tabs[this.currentTabIndex].Update();
 		}
