@@ -22,8 +22,7 @@ public class CeaseFireTerm : DiplomaticStatusTerm
 
     public CeaseFireTerm()
     {
-        // The cease-fire template is not cancelable. The constructor that takes empires leaves
-        // IsCancelable at its inherited value.
+        // A cease-fire is not cancelable, whichever constructor makes it.
         Duration = 0;
         IsCancelable = false;
     }
@@ -32,6 +31,7 @@ public class CeaseFireTerm : DiplomaticStatusTerm
 		base(local, remote)
 	{
         Duration = 0;
+        IsCancelable = false;
 	}
 
     /// <summary>

@@ -129,6 +129,7 @@ public abstract class Term:BaseElement,IEquatable<Term>
 		NeedAutomaticAdjustment = false;
 		ExclusiveTerm = false;
 		CanBeReseted = true;
+		IsCancelable = true;
 		IsValid = true;
 
 		// Template values are loaded before Contractors is set, because they key only on Name.
