@@ -499,7 +499,8 @@ public class TradeRoutesPanel : _ModalPanel, IComparer<AGEcontrol> {
                     var routeDestination = tradeRoutes[j].DestinationSystem.Empire;
                     if (routeDestination != null && this.tradeRoutesByEmpire.ContainsKey(routeDestination) == false)
                         this.tradeRoutesByEmpire.Add(routeDestination, new EmpireTradeRoutesSummary());
-                    this.tradeRoutesByEmpire[routeDestination].AddTradeRoute(tradeRoutes[j]);
+                    if (routeDestination != null)
+                        this.tradeRoutesByEmpire[routeDestination].AddTradeRoute(tradeRoutes[j]);
                     this.tradeRoutesCount += 1;
                 }
             }
@@ -518,8 +519,8 @@ public class TradeRoutesPanel : _ModalPanel, IComparer<AGEcontrol> {
     }
 
     private void RefreshTradeRoutesInfo() {
-        if (this.TradeRouteInfoTable.GetChildrenControls().Count < this.availableEmpiresForTradingCount) {
-            for (int i = this.TradeRouteInfoTable.GetChildrenControls().Count; i < this.availableEmpiresForTradingCount; ++i){
+        if (this.TradeRouteInfoTable.GetChildrenControls().Count < this.tradeRoutesByEmpire.Count) {
+            for (int i = this.TradeRouteInfoTable.GetChildrenControls().Count; i < this.tradeRoutesByEmpire.Count; ++i){
                 var routeInfoTransform = Instantiate(this.TradeRouteInfoPrefab) as Transform;
                 if (routeInfoTransform != null) {
                     routeInfoTransform.parent = this.TradeRouteInfoTable.transform;
