@@ -51,20 +51,27 @@ public class TreeNode_Parallel : TreeNode_Collection
         // Set to false at the start of each pass and to true only when some child reports Running.
         bool hasSomeoneRunning = true;
         TreeResult childResult = TreeResult.Fail;
+        bool[] finished = new bool[Children.Count];
 
         // Keep executing children until nothing's running.
         do
         {
             // Assume nothing's running until we see a child that's running.
             hasSomeoneRunning = false;
-            // Every child is ticked on every pass, including children that already finished on an
-            // earlier pass.
+            // Every unfinished child is ticked on every pass; children that already finished on an
+            // earlier pass are skipped.
             for (int i = 0; i < Children.Count; ++i)
             {
+                if (finished[i])
+                    continue;
                 childResult = Children[i].Tick(context);
                 if (childResult == TreeResult.Running)
                 {
                     hasSomeoneRunning = true;
+                }
+                else
+                {
+                    finished[i] = true;
                 }
 
                 // With FirstFail, children after the failing one are not ticked on this pass.
@@ -82,7 +89,7 @@ public class TreeNode_Parallel : TreeNode_Collection
                     yield break;
                 }
             }
-            // One Running is yielded per pass, so each step ticks every child once.
+            // One Running is yielded per pass, so each step ticks every unfinished child once.
             if (hasSomeoneRunning)
                 yield return TreeResult.Running;
         } while (hasSomeoneRunning);
