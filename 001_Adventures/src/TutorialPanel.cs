@@ -82,6 +82,7 @@ public class TutorialPanel : _ModalPanel
         AchievementDatatableElement_Tutorial achievement = parameters[0] as AchievementDatatableElement_Tutorial;
 
         imageName = string.Empty;
+        currentFrame = null;
 
         // A tutorial without frames still pushes the panel and shows it, but without title, items
         // or pausing.
@@ -203,7 +204,7 @@ public class TutorialPanel : _ModalPanel
     {
         // Next reveals remaining items; on the last item the button, relabelled to OK, closes the
         // panel.
-        if (currentItem < currentFrame.Items.Length - 1)
+        if (currentFrame != null && currentFrame.Items != null && currentItem < currentFrame.Items.Length - 1)
         {
             DisplayNextItem();
         }
@@ -300,6 +301,11 @@ public class TutorialPanel : _ModalPanel
 
     private void DisplayNextItem()
     {
+        if (currentFrame == null || currentFrame.Items == null)
+        {
+            return;
+        }
+
         // Previously revealed marker has its alpha animation reset.
         if (currentItem >= 0)
         {
@@ -343,7 +349,7 @@ public class TutorialPanel : _ModalPanel
 
     private void DisplayAllItems()
     {
-        if (currentItem < currentFrame.Items.Length)
+        if (currentFrame != null && currentFrame.Items != null && currentItem < currentFrame.Items.Length)
         {
             // Runs until currentItem equals the item count, revealing everything, then animations
             // are jumped to their end state.
