@@ -422,9 +422,9 @@ public class VictoryController
         // same outcome. Index 0 is the best-ranked empire.
         victoryStates.Sort(empireScoreComparer);
 
-        // Nothing is decided until the top-ranked empire has a descriptor. Because Victory sorts
+        // Nothing is decided until the top-ranked empire has a Victory descriptor. Because Victory sorts
         // first, a winner is always at index 0 when one exists.
-        if (victoryStates[0].Descriptor != null)
+        if (victoryStates[0].Descriptor != null && victoryStates[0].Descriptor.Type == VictoryController.Victory)
         {
             SimulationObjectDescriptor defeatDescriptor;
             if (!simulationObjectDescriptorDatatable.TryGetValue(VictoryController.Defeat, out defeatDescriptor))
