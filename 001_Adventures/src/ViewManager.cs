@@ -244,13 +244,13 @@ public class ViewManager : _Manager, IService, IViewService
                 // ... look to see if it is on the stack... if so, pop back to it...
                 int index = 0;
                 // Stack enumeration starts at the top, so index counts from the newest entry. For
-                // example, with a count of 4 and a match at index 1, the loop pops until 2 entries
-                // remain, not just down to the match.
+                // example, with a count of 4 and a match at index 1, the loop pops 1 entry so the
+                // match is on top.
                 foreach(Operation element in this.stack)
                 {
                     if((StaticString)element.Name == target.Name) { // StaticString:==(StaticString, StaticString) => bool
                         // collapse the stack.
-                        while((index + 1) < this.stack.Count) {
+                        for(; 0 < index; --index) {
                             this.stack.Pop();
                         }
                         Diagnostics.Log("[ViewManager] PostViewChange: popping back to static '" + (string)target.Name + "'...", details: this.stack.Count.ToString()); // StaticString:explicit(StaticString) => string
