@@ -125,10 +125,9 @@ public abstract class _Screen : _Behaviour
 					this.scaleModifier.StartAnimationReverse();
 				}
 
-				// A modifier that is present but disabled starts no animation and does not count
-				// as missing here. In that case the screen stays visible until CheckTransitionOver
-				// runs.
-				if (this.alphaModifier == null && this.scaleModifier == null)
+				// A modifier that is present but disabled starts no animation and counts
+				// as missing here. In that case the screen is hidden at once.
+				if ((this.alphaModifier == null || !this.alphaModifier.enabled) && (this.scaleModifier == null || !this.scaleModifier.enabled))
 				{
 					// If there isn't any transition, instant hide
 					this.AGEcontrol.Visible = false;
