@@ -25,12 +25,14 @@ public class AGEatlas : MonoBehaviour
     }
 
     /// <summary>
-    /// Awake must have run first. TextureLookup and TextureOwner keep their entries here.
+    /// Awake must have run first. TextureLookup and TextureOwner are cleared here as well.
     /// </summary>
     public void Init()
     {
         this.textureList.Clear();
         this.TextureMap.Clear();
+        this.TextureLookup.Clear();
+        this.TextureOwner.Clear();
         if (!string.IsNullOrEmpty(this.DynamicTexturesPath))
         {
             Object[] objArray = Resources.LoadAll(this.DynamicTexturesPath, typeof(Texture2D));
