@@ -164,7 +164,7 @@ public class AGEcontrolButton : AGEcontrol
 		{
 			// Activate is only sent if the cursor is still over this control on release, so
 			// dragging off the button cancels it.
-			if( AGEcontrol.ActiveControl == this && OnActivateObject && !String.IsNullOrEmpty( OnActivateMethod ) )
+			if( AGEcontrol.ActiveControl == this )
 			{
 				// Register the OnRelase event
 				controlEvents.Enqueue( AGEEvent.OnRelease ) ;
@@ -173,7 +173,8 @@ public class AGEcontrolButton : AGEcontrol
 				// listeners run first.
 				ProcessEvents( ) ;
 
-				OnActivateObject.SendMessage( OnActivateMethod, this.gameObject ) ;
+				if( OnActivateObject && !String.IsNullOrEmpty( OnActivateMethod ) )
+					OnActivateObject.SendMessage( OnActivateMethod, this.gameObject ) ;
 			}
 
 			// Reset the flag anyway!
