@@ -144,9 +144,11 @@ public class AGEcontrolDropList : AGEcontrol
 				Diagnostics.LogError( "Control <" + name + "> has no valid custom style (" + DropItemStyle + ")" ) ;
 			}
 
-			// Used without a null check, so DropBoxStyle must name a valid style whenever the menu
-			// opens.
-			rectangle.height += style.border.top + style.border.bottom ;
+			// Borders are only added when DropBoxStyle names a valid style.
+			if( style != null )
+			{
+				rectangle.height += style.border.top + style.border.bottom ;
+			}
 
 			if( !String.IsNullOrEmpty( DropBoxStyle ) )
 			{
@@ -475,9 +477,8 @@ public class AGEcontrolDropList : AGEcontrol
 
 			// Display the temporary full screen viewport...
 			{
-				// The background is only drawn when DropItemStyle is named, yet it uses
-				// dropBoxStyle without a null check.
-				if( !String.IsNullOrEmpty( DropItemStyle ) )
+				// The background is only drawn when DropItemStyle is named and dropBoxStyle exists.
+				if( !String.IsNullOrEmpty( DropItemStyle ) && dropBoxStyle != null )
 				{
 					// List background
 					// Move to the left above control (or bellow control)
@@ -537,6 +538,11 @@ public class AGEcontrolDropList : AGEcontrol
 						// Render each of the ItemsList using the DropItemStyle
 
 						// Item background
+						mode = AGEinteractionMode.NORMAL ;
+						if( itemOverroll == i )
+						{
+							mode = AGEinteractionMode.HOVER ;
+						}
 						Texture2D background = HookBackground( dropItemStyle, mode ) ;
 						if( background != null )
 						{
@@ -556,8 +562,8 @@ public class AGEcontrolDropList : AGEcontrol
 						// Item text/image
 						if( !String.IsNullOrEmpty( ItemsList[i] ) )
 						{
-							// mode is reused for each item and only handles hover; the background
-							// call above uses the last item's mode.
+							// mode is reused for each item and only handles hover; it is also set
+							// for this item before the background call above.
 							mode = AGEinteractionMode.NORMAL ;
 							if( itemOverroll == i )
 							{
@@ -615,6 +621,9 @@ public class AGEcontrolDropList : AGEcontrol
 					// Restore values...
 					renderInfo.RenderPosition.y = oldControlY ;
 
+				}
+
+				{
 					// Restore the old viewport
 					renderInfo.Viewport = oldViewport ;
 			
