@@ -296,7 +296,7 @@ public class AGEcontrolScrollView : AGEcontrol
         }
 
         // A press only starts a drag while this view is the active control and the cursor is
-        // inside the bar strip. The vertical bar is tested only when there is no horizontal bar.
+        // inside the bar strip. Each shown bar is tested.
         if (Input.GetMouseButtonDown(0))
         {
             if (AGEcontrol.ActiveControl == this)
@@ -316,7 +316,7 @@ public class AGEcontrolScrollView : AGEcontrol
                         lastCursor = cursor;
                     }
                 }
-                else if (verticalScroll)
+                if (verticalScroll)
                 {
                     Rect r;
                     ComputeGlobalPosition(out r);
