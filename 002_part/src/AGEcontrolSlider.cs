@@ -101,17 +101,15 @@ public class AGEcontrolSlider : AGEcontrol
 		}
 		if (Enable)
 		{
-			// Compares against the value before truncation, so a sub-unit drag can report a change
-			// even though the stored value stays the same.
+			// Compares against the stored value, so any movement of the thumb reports a change.
 			if ((newValue != this.Value) && this.OnChangeObject && !string.IsNullOrEmpty(this.OnChangeMethod))
 			{
 				this.OnChangeObject.SendMessage(this.OnChangeMethod, this.gameObject,
 				SendMessageOptions.DontRequireReceiver);
 			}
 
-			// The (int) cast drops the fraction, so in UnityGUI mode the value moves only in whole
-			// units, whatever Increment is set to.
-			this.Value = (int)newValue;
+			// The value is stored as returned by the slider, fraction included.
+			this.Value = newValue;
 		}
 		if (ClipContent)
 			GUI.BeginGroup(GetPrivatePosition());
@@ -247,12 +245,11 @@ public class AGEcontrolSlider : AGEcontrol
 				// no effects)
 				var font = thumbStyle.font;
 
-				// Looks the font up in the map before the null check below, so the thumb font must
+				// Looks the font up in the map after the null check below, so a set thumb font must
 				// already be registered in FontNames and in the render font map.
-				renderedFont = renderInfo.FontMap[AGEcontrol.FontNames[font]];
-
 				if (font != null)
 				{
+					renderedFont = renderInfo.FontMap[AGEcontrol.FontNames[font]];
 
 
 
