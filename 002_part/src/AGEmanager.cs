@@ -145,11 +145,11 @@ public class AGEmanager : MonoBehaviour
             AtextContent.text = "A";
 
             // Each custom style's measured height of "A" overrides the font's line height; a style
-            // font missing from FontMap throws here.
+            // font missing from FontMap is skipped here.
             foreach (GUIStyle style in BaseSkin.customStyles)
             {
                 Font font = style.font;
-                if (font != null)
+                if (font != null && FontMap.ContainsKey(font.name))
                 {
                     Vector2 computedSize = style.CalcSize(AtextContent);
                     if (computedSize.y != FontMap[font.name].FontDef.FontCommon.LineHeight)
@@ -219,7 +219,7 @@ public class AGEmanager : MonoBehaviour
 
         // Every atlas is scanned without stopping, so when several atlases hold the same key the
         // last one wins; a hit in DynamicTextures below then overrides any atlas hit.
-        for (int atlasIndex = 0; atlasIndex < atlases.Length; atlasIndex++)
+        for (int atlasIndex = 0; atlases != null && atlasIndex < atlases.Length; atlasIndex++)
         {
             if (atlases[atlasIndex].TextureLookup.ContainsKey(textureName))
             {
@@ -267,7 +267,7 @@ public class AGEmanager : MonoBehaviour
                 Diagnostics.LogWarning("Failed to load image " + path);
                 // This check assumes at least one atlas exists; it only adds a second warning and
                 // does not change the result.
-                if (!atlases[0].TextureLookup.ContainsKey(textureName))
+                if (atlases != null && !atlases[0].TextureLookup.ContainsKey(textureName))
                 {
                     Diagnostics.LogWarning("Image " + textureName + " was not found in the main atlas either ");
                 }
@@ -406,7 +406,7 @@ public class AGEmanager : MonoBehaviour
 
     private void InitControls(AGEcontrol control)
     {
-        if (Application.isPlaying)
+        if (Application.isPlaying && control != null)
         {
             if (control != null)
             {
