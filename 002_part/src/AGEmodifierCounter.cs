@@ -9,9 +9,9 @@ public class AGEmodifierCounter : AGEmodifierBase
 		if(started) {
 			UpdateTiming();
 			string newText = string.Empty;
-			// The float result is appended without rounding, so intermediate values show decimals,
-			// for example 5.5.
-			newText += EvaluateValue(StartValue,EndValue);
+			// The float result is rounded to the nearest whole number before it is appended,
+			// so intermediate values show whole counts.
+			newText += Mathf.RoundToInt(EvaluateValue(StartValue,EndValue));
 			control.SetPrivateText(newText);
 		}
 	}
