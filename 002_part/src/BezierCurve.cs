@@ -163,12 +163,13 @@ public class BezierCurve : System.ICloneable
         
         Vector3 crtDir = Vector3.forward, currentUp = InitialRotation * Vector3.up, finalUp = FinalRotation * Vector3.up, tmpInc = currentUp;
 
-        // The loop stops before t + PrecisionStep exceeds 1; the remaining stretch up to t = 1 is
-        // covered only by the final zero-length arc added below.
-        for (float t = 0; t < 1 - PrecisionStep; t += PrecisionStep)
+        // The last sampled arc is stretched to end exactly at t = 1; the final zero-length arc
+        // added below only carries the end rotation.
+        for (float t = 0; t < 1; t += PrecisionStep)
         {
+            float tNext = t + PrecisionStep * 1.5f >= 1f ? 1f : t + PrecisionStep;
             var p1 = GetPointAtTime(t);
-            var p2 = GetPointAtTime(t + PrecisionStep);
+            var p2 = GetPointAtTime(tNext);
             crtDir = p2 - p1;
             float distance = crtDir.magnitude;            
             crtDir = Vector3.Normalize(crtDir);
@@ -187,11 +188,14 @@ public class BezierCurve : System.ICloneable
             //add the new arcData and search if it change the speed coef of the others
             arcData.Add(arcDataAux);
 
-            Vector3 tmp = Vector3.Lerp(currentUp, finalUp, t + PrecisionStep);
+            Vector3 tmp = Vector3.Lerp(currentUp, finalUp, tNext);
             // Skips a near-zero lerp result, for instance opposite up vectors midway, so the
             // previous up is kept instead of normalizing zero.
             if(tmp.sqrMagnitude > 0.0001f)
                 tmpInc = Vector3.Normalize(tmp);
+
+            if (tNext >= 1f)
+                break;
         }
 
         //In order to make a good rotation, we add the last Arc -> last position
