@@ -231,9 +231,9 @@ public class Datatable<T> : Dictionary<StaticString,T>, IDatatable<T> where T : 
 
             // Create directory if it is not exist.
             string directoryName = Path.GetDirectoryName(xmlPath);
-            // A bare file name gives an empty directory name, which makes CreateDirectory throw;
-            // the catch below then logs it as a warning.
-            if (!Directory.Exists(directoryName))
+            // A bare file name gives an empty directory name; the file is then saved in the
+            // current directory without creating one.
+            if (!string.IsNullOrEmpty(directoryName) && !Directory.Exists(directoryName))
             {
                 Directory.CreateDirectory(directoryName);
             }
