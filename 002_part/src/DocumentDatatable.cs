@@ -65,10 +65,12 @@ public class DocumentDatatable<T> : Datatable<T> where T : IDatatableElement
         List<string> xmlElementNameList;
         if (XmlElementNameByType.TryGetValue(typeof(T), out xmlElementNameList))
         {
-            // Each call appends the type name again, so repeated loads search the same node name
-            // several times and can re-add elements; a second file's pass also re-reads every
-            // registered name.
-            xmlElementNameList.Add(typeName);
+            // The type name is registered only once, so repeated loads do not search the same node
+            // name several times; a second file's pass still re-reads every registered name.
+            if (!xmlElementNameList.Contains(typeName))
+            {
+                xmlElementNameList.Add(typeName);
+            }
         }
         else
         {
@@ -94,7 +96,7 @@ public class DocumentDatatable<T> : Datatable<T> where T : IDatatableElement
                     if (string.IsNullOrEmpty((string)element.Name))
                     {
                         XmlNode parentNode = node.ParentNode;
-                        if (null != parentNode)
+                        if (null != parentNode && null != parentNode.Attributes)
                         {
                             // An element without its own name falls back to its parent node's
                             // "Name" attribute.
