@@ -58,7 +58,7 @@ public class GameObjectMaterialAddIn : SimulationObjectTraversal.AddIn
 						// Keeps the text after "-base", or else after the last dash. For example,
 						// "crate-baseWood" gives "Wood" and "crate-old-Wood" gives "Wood"; a name
 						// without a dash is kept whole.
-						materialName = materialName.Replace("(instance)", string.Empty).Trim();
+						materialName = materialName.Replace("(Instance)", string.Empty).Trim();
 						if (materialName.Contains("-base"))
 						{
 							materialName = materialName.Substring(materialName.IndexOf("-base") + "-base".Length);
@@ -94,7 +94,7 @@ public class GameObjectMaterialAddIn : SimulationObjectTraversal.AddIn
 			string name = traversal.InterpreterContext.Evaluate(xmlNode.Name).ToString();
 			string suffix = traversal.InterpreterContext.Evaluate(xmlNode.Suffix).ToString();
 
-			for (int index = 0; index < materials.Length; ++index)
+			for (int index = 0; index < names.Count; ++index)
 			{
 				// Three names are tried per texture. With Path "Tex", Prefix "p_", Name "Rock",
 				// Suffix "_b" and part "Top", they are "Tex/p_Rock_bTop_DIFF", then
