@@ -109,13 +109,18 @@ public class GeometryBuffer
     GroupData currentGroupData;
 
     /// <summary>
-    /// The previous object is dropped when its current group has no faces, so an object declared
-    /// with no faces leaves no entry.
+    /// An empty current group is discarded and the previous object is dropped when it has no faces,
+    /// so an object declared with no faces leaves no entry.
     /// </summary>
     public void PushObject(string name)
     {
 
         if (currentGroupData.Empty)
+        {
+            current.Groups.Remove(currentGroupData);
+        }
+
+        if (current.AllFaces.Count == 0)
         {
             Objects.Remove(current);
         }
