@@ -141,11 +141,11 @@ public abstract class Interpreter {
 				}
 				else if(operatorsByPrecedence.ContainsKey(token)) {
 					while(0 != stack.Count && operatorsByPrecedence.ContainsKey(stack.Peek())) {
-						// Pops only operators with a strictly larger precedence number, so
-						// equal-level operators stay stacked and later ones reach the output
-						// first. For "a and b or c", and (4) is popped when or (5) arrives, giving
+						// Pops operators with a larger or equal precedence number, so equal-level
+						// binary operators group left-to-right; the unary not stays stacked. For
+						// "a and b or c", and (4) is popped when or (5) arrives, giving
 						// "a b and c or".
-						if(0 < stack.Count && operatorsByPrecedence[token] > operatorsByPrecedence[stack.Peek()]) {
+						if(0 < stack.Count && (operatorsByPrecedence[token] > operatorsByPrecedence[stack.Peek()] || (token != "not" && operatorsByPrecedence[token] == operatorsByPrecedence[stack.Peek()]))) {
 							string op = stack.Pop();
 							queue.Enqueue(op);
 						}
