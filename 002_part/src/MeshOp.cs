@@ -15,7 +15,7 @@ public class MeshOp : MonoBehaviour {
       case "progmesh":
         for (var i = 0; i < gs.Length; i++)
         {
-          if (gs[i].GetComponent<MeshFilter>().mesh != null)
+          if (gs[i].GetComponent<MeshFilter>() != null && gs[i].GetComponent<MeshFilter>().mesh != null)
           {
             var merge = gs[i].GetComponent<MeshFilter>().mesh;
             var newname = "_CM_" + merge.name;
