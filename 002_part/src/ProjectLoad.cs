@@ -46,7 +46,7 @@ public class ProjectLoad : MonoBehaviour {
 	void Start () {
 	  if (PrjPath != "")
 	  {
-      if (!PrjPath.Contains("http://"))
+      if (!PrjPath.Contains("http://") && !PrjPath.Contains("https://"))
       {
         basepath = Path.GetDirectoryName(PrjPath);
         PrjPath = "file://" + PrjPath;
