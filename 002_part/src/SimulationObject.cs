@@ -84,10 +84,12 @@ public class SimulationObject : IDisposable, IComparable<SimulationObject>
 
         // Root-routed providers of the child are withdrawn before linking and routed again below
         // through the new ancestors.
-        foreach (SimulationObjectPropertyModifierProvider simulationObjectPropertyModifierProvider in other.AscendingPropertyModifierProviders)
+        List<SimulationObjectPropertyModifierProvider> rootProviders = new List<SimulationObjectPropertyModifierProvider>();
+        foreach (SimulationObjectPropertyModifierProvider simulationObjectPropertyModifierProvider in other.AscendingPropertyModifierProviders.ToList())
         {
             if (simulationObjectPropertyModifierProvider.Path[simulationObjectPropertyModifierProvider.Index] == SimulationObjectPropertyPath.Root)
             {
+                rootProviders.Add(simulationObjectPropertyModifierProvider);
                 other.RemoveModifierDescriptorWithPath(simulationObjectPropertyModifierProvider);
             }
         }
@@ -117,6 +119,11 @@ public class SimulationObject : IDisposable, IComparable<SimulationObject>
         foreach (SimulationObjectPropertyModifierProvider simulationObjectPropertyModifierProvider in other.AscendingPropertyModifierProviders)
         {
             AddModifierDescriptorWithPath(simulationObjectPropertyModifierProvider);
+        }
+
+        foreach (SimulationObjectPropertyModifierProvider simulationObjectPropertyModifierProvider in rootProviders)
+        {
+            other.AddModifierDescriptorWithPath(simulationObjectPropertyModifierProvider);
         }
     }
 
@@ -400,10 +407,11 @@ public class SimulationObject : IDisposable, IComparable<SimulationObject>
 
         // Providers whose current element is the "..." string literal are routed again on the
         // now-detached child.
-        foreach (SimulationObjectPropertyModifierProvider simulationObjectPropertyModifierProvider in other.AscendingPropertyModifierProviders)
+        foreach (SimulationObjectPropertyModifierProvider simulationObjectPropertyModifierProvider in other.AscendingPropertyModifierProviders.ToList())
         {
             if (simulationObjectPropertyModifierProvider.Path[simulationObjectPropertyModifierProvider.Index] == "...")
             {
+                other.RemoveModifierDescriptorWithPath(simulationObjectPropertyModifierProvider);
                 other.AddModifierDescriptorWithPath(simulationObjectPropertyModifierProvider);
             }
         }
@@ -489,7 +497,7 @@ public class SimulationObject : IDisposable, IComparable<SimulationObject>
             {
                 if (simulationObjectProperty.PropertyModifiers[k].PropertyModifierDescriptor.Path.ContainsAt(descriptor.Name, simulationObjectProperty.PropertyModifiers[k].PropertyModifierDescriptor.Path.Length - 1))
                 {
-                    simulationObjectProperty.PropertyModifiers.RemoveAt(k);
+                    RemovePropertyModifier(simulationObjectProperty, simulationObjectProperty.PropertyModifiers[k]);
                     k--;
                 }
             }
@@ -666,9 +674,8 @@ public class SimulationObject : IDisposable, IComparable<SimulationObject>
         {
             if (descriptors[i].Type == type)
             {
-                // Here the prefix is cut without any check, so a name shorter than the type would
-                // throw.
-                descriptorsName.Add(descriptors[i].Name.ToString().Substring(type.ToString().Length));
+                // Removes the type prefix from the name. A name without the prefix is kept whole.
+                descriptorsName.Add(descriptors[i].Name.ToString().StartsWith(type) ? descriptors[i].Name.ToString().Substring(type.ToString().Length) : descriptors[i].Name.ToString());
             }
         }
 
@@ -888,12 +895,12 @@ public class SimulationObject : IDisposable, IComparable<SimulationObject>
                 // so that detaching a subtree can find it and remove it. The rest of the path is
                 // then resolved downward from the root.
                 SimulationObject root = this;
-                root.AddOrRemoveProvider(provider, isRemoving, AscendingPropertyModifierProviders);
+                root.AddOrRemoveProvider(provider, isRemoving, root.AscendingPropertyModifierProviders);
 
                 while (root.Parent != null)
                 {
                     root = root.Parent;
-                    root.AddOrRemoveProvider(provider, isRemoving, AscendingPropertyModifierProviders);
+                    root.AddOrRemoveProvider(provider, isRemoving, root.AscendingPropertyModifierProviders);
                 }
 
                 SimulationObjectPropertyModifierProvider prover = new SimulationObjectPropertyModifierProvider(provider.Index + 1, provider.Source, provider.PropertyModifierDescriptor, provider.DescriptorSource);
@@ -1049,9 +1056,8 @@ public class SimulationObject : IDisposable, IComparable<SimulationObject>
 
     /// <summary>
     /// Bound properties must be computed before the property that depends on them. The property is
-    /// moved ahead of the earliest bound property in the list, which becomes the new earliest
-    /// position. A binding that would close a cycle is reported to stderr, and then the modifier is
-    /// not added at all.
+    /// moved just after the latest bound property in the list when it stands before it. A binding
+    /// that would close a cycle is reported to stderr, and then the modifier is not added at all.
     /// </summary>
     private void AddPropertyModifier(SimulationObjectProperty property, SimulationObjectPropertyModifier propertyModifier)
     {
@@ -1062,9 +1068,9 @@ public class SimulationObject : IDisposable, IComparable<SimulationObject>
 
             FillBindingDependance(dependsOf, property);
 
-            // Starts at the last index; it drops to the lowest index among the bound properties. A
-            // bound property not found in the list gives -1.
-            int index = properties.Count - 1;
+            // Starts at -1; it rises to the highest index among the bound properties. A bound
+            // property not found in the list gives -1.
+            int index = -1;
 
             for (int i = 0; i < propertyModifier.BindedProperties.Count; i++)
             {
@@ -1077,7 +1083,7 @@ public class SimulationObject : IDisposable, IComparable<SimulationObject>
                 propertyModifier.BindedProperties[i].Bindings.Add(property);
 
                 int j = properties.IndexOf(propertyModifier.BindedProperties[i]);
-                if (index > j)
+                if (index < j)
                 {
                     index = j;
                 }
