@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml.Serialization;
 
 [Serializable]
@@ -229,7 +230,7 @@ public class SimulationObjectPropertyDescriptor
                 return "Negative";
             }
 
-            return MinValue.ToString();
+            return MinValue.ToString(CultureInfo.InvariantCulture);
         }
         set
         {
@@ -241,7 +242,7 @@ public class SimulationObjectPropertyDescriptor
             {
                 float minValue = 0f;
                 // If parsing fails the result is 0, so an unreadable MinValue silently becomes 0.
-                float.TryParse(value, out minValue);
+                float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out minValue);
                 MinValue = minValue;
             }
         }
@@ -261,7 +262,7 @@ public class SimulationObjectPropertyDescriptor
                 return string.Empty;
             }
 
-            return MaxValue.ToString();
+            return MaxValue.ToString(CultureInfo.InvariantCulture);
         }
         set
         {
@@ -274,7 +275,7 @@ public class SimulationObjectPropertyDescriptor
                 float maxValue = 0f;
                 // If parsing fails the result is 0, so an unreadable non-empty MaxValue silently
                 // becomes a ceiling of 0.
-                float.TryParse(value, out maxValue);
+                float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out maxValue);
                 MaxValue = maxValue;
             }
         }

@@ -254,7 +254,7 @@ public class SimulationObjectPropertyModifier : IComparable<SimulationObjectProp
             // A "$" binding that names no existing property falls through to numeric parsing of
             // the bare name.
             float number = 0.0f;
-            if (float.TryParse(binding, out number))
+            if (float.TryParse(binding, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out number))
             {
                 return number;
             }
