@@ -4,6 +4,7 @@ using System.Xml.Serialization;
 using System.Xml;
 using System.Xml.Schema;
 using System.Collections.Generic;
+using System.Globalization;
 
 /// <summary>
 /// Wraps a SimulationObject and raises change events for descriptor and property edits. It also
@@ -138,9 +139,9 @@ public class SimulationObjectWrapper : IDisposable, IXmlSerializable
 							{
 								String propertyName = reader.GetAttribute("Name");
 								reader.ReadStartElement("Property");
-								// Parsed with the current culture, matching the current-culture
-								// "R" formatting in WriteXml.
-								double propertyValue = Convert.ToDouble(reader.ReadString());
+								// The "R" formatting in WriteXml uses no group separators, so a comma
+								// is a decimal separator and the value is parsed invariantly.
+								double propertyValue = Convert.ToDouble(reader.ReadString().Replace(',', '.'), CultureInfo.InvariantCulture);
 								// Names that match no property are ignored by
 								// SetPropertyBaseValue.
 								SetPropertyBaseValue(propertyName, (float)propertyValue);
