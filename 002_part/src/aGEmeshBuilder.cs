@@ -565,7 +565,7 @@ public class AGEmeshBuilder : MonoBehaviour
         float angle;
 
         // Determine angular increment per segment iteration
-        float deltaAngle = ((maxAngle - minAngle) / (float)count);
+        float deltaAngle = completeMode ? (360.0f / (float)count) : ((maxAngle - minAngle) / (float)count);
 
         // Fix up inverted Y axis going from screen space to render space
 		center.y = renderInfo.RenderArea.height + 1.0f - center.y;
@@ -681,7 +681,7 @@ public class AGEmeshBuilder : MonoBehaviour
         float angle;
 
         // Determine angular increment per segment iteration
-        float deltaAngle = ((maxAngle - minAngle) / (float)count);
+        float deltaAngle = completeMode ? (360.0f / (float)count) : ((maxAngle - minAngle) / (float)count);
 
         // Fix up inverted Y axis going from screen space to render space
 		center.y = renderInfo.RenderArea.height + 1.0f - center.y;
