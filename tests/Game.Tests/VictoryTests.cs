@@ -127,6 +127,39 @@ public class VictoryTests
 	}
 
 	[Fact]
+	public void AnEliminatedEmpireWithTheBestScoreDefeatsNoOneWhileNobodyHasWon()
+	{
+		GameHost.NewGame();
+		IGameService gameService = _Services.GetService<IGameService>();
+		Game game = gameService.Game;
+		Empire local = _Services.GetService<ISessionService>().LocalPlayer.Empire;
+		Empire fallen = game.Galaxy.Empires.First(empire => empire != local && empire.EmpirePlayerType == Empire.PlayerType.AI);
+
+		// Only this empire researches a technology: its score stays the best once its systems are taken.
+		DepartmentOfScience science = fallen.DepartmentOfScience;
+		Technology colonization = science.GetTechnologyByName("TechnologyColonization");
+		Assert.True(science.OrderQueueResearch(colonization));
+		for (int turn = 1; science.GetTechnologyState(colonization) != Technology.State.Researched; turn++)
+		{
+			Assert.True(turn < 10);
+			VictoryTests.EndTurns(1);
+		}
+
+		foreach (StarSystem system in fallen.DepartmentOfTheInterior.StarSystems.ToArray())
+		{
+			VictoryTests.TakeStarSystem(local, system);
+		}
+
+		int next = gameService.GameInfo.Turn + 1;
+		gameService.EndTurn();
+		GameHost.RunUntil(() => gameService.GameInfo.Turn == next && (game.FSM.CurrentState is GameState_Main || game.FSM.CurrentState is GameState_Victory), 5000);
+		Assert.True(fallen.IsEliminated);
+		Assert.Equal(game.Galaxy.Empires.Max(empire => empire.Scoring.GetScore(Scoring.ScoreNames.TotalScore)), fallen.Scoring.GetScore(Scoring.ScoreNames.TotalScore));
+		Assert.All(game.Galaxy.Empires.Where(empire => empire != fallen), empire => Assert.Null(VictoryController.GetVictoryDescriptor(empire)));
+		Assert.IsType<GameState_Main>(game.FSM.CurrentState);
+	}
+
+	[Fact]
 	public void AfterAVictoryTheSinglePlayerMayPlayOn()
 	{
 		GameHost.NewGame();
