@@ -128,6 +128,25 @@ public class TurnTests
 	}
 
 	[Fact]
+	public void CancellingAResearchKeepsQueuedTechnologiesWhosePrerequisiteIsResearched()
+	{
+		IGameService gameService;
+		Empire empire = TurnTests.NewGame(out gameService);
+		DepartmentOfScience science = empire.DepartmentOfScience;
+		science.DirectUnlockTechnology("TechnologyColonization");
+
+		Assert.True(science.OrderQueueResearch(TurnTests.Technology("TechnologyScienceVictory")));
+		PlayerLoop.Run(null, 5);
+		Assert.Equal(2, science.Queue.Length);
+
+		// Only the cancelled technology leaves the queue; the one before it, its prerequisite researched, stays.
+		Assert.True(science.OrderCancelResearch(TurnTests.Technology("TechnologyScienceVictory")));
+		PlayerLoop.Run(null, 5);
+		Assert.Equal(1, science.Queue.Length);
+		Assert.Equal("TechnologyIndustry", (string)science.Queue.Peek().Technology.Name);
+	}
+
+	[Fact]
 	public void ConstructionsThatAreNotAllowedOrAffordableAreRefused()
 	{
 		IGameService gameService;
