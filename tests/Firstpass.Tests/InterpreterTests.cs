@@ -26,6 +26,11 @@ public class InterpreterTests
 		Assert.Equal(true, Interpreter.Execute(Interpreter.InfixTransform("'false' and 'true' or 'true'"), context));
 		Assert.Equal(false, Interpreter.Execute(Interpreter.InfixTransform("'false' and ('true' or 'true')"), context));
 		Assert.Equal(false, Interpreter.Execute(Interpreter.InfixTransform("!($(Population) eq 10)"), context));
+		// Operators of one level group left to right: (true andnot true) and false, (false ornot true) or true;
+		// stacked nots still apply one after the other.
+		Assert.Equal(false, Interpreter.Execute(Interpreter.InfixTransform("'true' andnot 'true' and 'false'"), context));
+		Assert.Equal(true, Interpreter.Execute(Interpreter.InfixTransform("'false' ornot 'true' or 'true'"), context));
+		Assert.Equal(true, Interpreter.Execute(Interpreter.InfixTransform("!!'true'"), context));
 	}
 
 	[Fact]

@@ -130,5 +130,9 @@ public class MeshTests
 		line.GetCurvePositionAndRotation(3f, out position, out rotation);
 		Assert.Equal(3f, position.x, 3);
 		Assert.Equal(0f, position.y, 3);
+		// Sampled up to t = 1: the line is 10 long and a point just short of the end lies on it.
+		Assert.Equal(10f, line.CurveLength, 3);
+		line.GetCurvePositionAndRotation(9.5f, out position, out rotation);
+		Assert.Equal(9.5f, position.x, 3);
 	}
 }

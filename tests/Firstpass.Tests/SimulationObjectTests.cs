@@ -1,3 +1,5 @@
+using System.Globalization;
+using UnityEngine;
 using Xunit;
 
 public class SimulationObjectTests
@@ -50,5 +52,38 @@ public class SimulationObjectTests
 		empire.UpdateProperties();
 		Assert.Equal(72f, planet1.GetPropertyValue("Food"));
 		Assert.Equal(77f, empire.GetPropertyValue("Food"));
+	}
+
+	[Fact]
+	public void UpdateProperties_ReadsDecimalValuesLikeTheDataUnderACommaDecimalCulture()
+	{
+		CultureInfo culture = CultureInfo.CurrentCulture;
+		CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+		try
+		{
+			Datatable<SimulationObjectDescriptor> datatable = new Datatable<SimulationObjectDescriptor>();
+			datatable.Deserialize(new TextAsset(
+				"<Datatable>\n" +
+				"  <SimulationDescriptor Name=\"ClassPlanet\" Type=\"Class\">\n" +
+				"    <SimulationPropertyDescriptors>\n" +
+				"      <SimulationPropertyDescriptor Name=\"Food\" Value=\"10\"/>\n" +
+				"      <SimulationPropertyDescriptor Name=\"Approval\" Value=\"100\" MaxValue=\"99.5\"/>\n" +
+				"    </SimulationPropertyDescriptors>\n" +
+				"    <SimulationModifierDescriptors>\n" +
+				"      <SimulationModifierDescriptor TargetProperty=\"Food\" Path=\"ClassPlanet\" Value=\"0.5\" OperationType=\"Percent\"/>\n" +
+				"    </SimulationModifierDescriptors>\n" +
+				"  </SimulationDescriptor>\n" +
+				"</Datatable>\n"));
+			SimulationObject planet = new SimulationObject("Planet", datatable.GetValue("ClassPlanet"));
+			planet.UpdateProperties();
+
+			// "0.5" is +50%, not +500%, and the ceiling is 99.5, not 995.
+			Assert.Equal(15f, planet.GetPropertyValue("Food"));
+			Assert.Equal(99.5f, planet.GetPropertyValue("Approval"));
+		}
+		finally
+		{
+			CultureInfo.CurrentCulture = culture;
+		}
 	}
 }
