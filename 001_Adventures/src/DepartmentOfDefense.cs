@@ -168,13 +168,13 @@ public partial class DepartmentOfDefense : Agency, System.Xml.Serialization.IXml
 			}
 			// The order string is "id,host,defenderEmpireIndex,mode0,mode1".
 			// ResolveEncounterProcessor reads it back and requires exactly five fields.
-			string s = string.Format("{0},{1}", encounter.ID, host);
-			s += string.Format(",{0},{1},{2}",
+			string orderParameters = string.Format("{0},{1}", encounter.ID, host);
+			orderParameters += string.Format(",{0},{1},{2}",
 				encounter.Actors[1].Empire.Index,
 				(int)encounter.Actors[0].Mode,
 				(int)encounter.Actors[1].Mode
 			);
-			this.PlayerController.PostNewOrder(this.Format(DepartmentOfDefense.Orders.ResolveEncounter), s);
+			this.PlayerController.PostNewOrder(this.Format(DepartmentOfDefense.Orders.ResolveEncounter), orderParameters);
 			return true;
 		}
 		return false;
@@ -313,7 +313,7 @@ public partial class DepartmentOfDefense : Agency, System.Xml.Serialization.IXml
 			{
 				continue;
 			}
-			float keep = 0.0f;
+			float fleetScore = 0.0f;
 			Ship[] ships = fleets[fleetIndex].Ships;
 			foreach (Ship ship in ships)
 			{
@@ -321,15 +321,15 @@ public partial class DepartmentOfDefense : Agency, System.Xml.Serialization.IXml
 				{
 					continue;
 				}
-				keep += this.EvaluateShipForAttack(ship);
+				fleetScore += this.EvaluateShipForAttack(ship);
 			}
 			// The comparison is strict and best starts at 0, so a fleet scoring 0 (for example one
 			// made only of civilian ships) is never chosen. On a tie the earlier fleet wins. The
 			// result is null when nothing qualifies.
-			if (keep > best)
+			if (fleetScore > best)
 			{
 				attackers = fleets[fleetIndex];
-				best = keep;
+				best = fleetScore;
 			}
 		}
 		return attackers;
