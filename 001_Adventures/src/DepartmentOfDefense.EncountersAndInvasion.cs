@@ -1084,17 +1084,17 @@ public partial class DepartmentOfDefense : Agency, System.Xml.Serialization.IXml
         gameInfoRegistry.TryGetValue("/Game/Empire/Agencies/DepartmentOfDefense/FleetNameMaxIndex", out maxIndex);
         
         int idx = 0;
-        int num = 1;
+        int nameSuffix = 1;
         bool found = false;
         ILocalizationDatatable localizationDatatable = _Datatables.GetDatatable<ILocalizationDatatable>();
         while (!found)
         {
-            StaticString str;
-            localizationDatatable.TryGetValue("%FleetNameIndex" + idx, out str);
-            fleetName = str;
-            if (num > 1)
+            StaticString baseFleetName;
+            localizationDatatable.TryGetValue("%FleetNameIndex" + idx, out baseFleetName);
+            fleetName = baseFleetName;
+            if (nameSuffix > 1)
             {
-                fleetName += num.ToString();
+                fleetName += nameSuffix.ToString();
             }
             bool foundFleetName = false;
             for (int j = 0; j < Fleets.Count; j++)
@@ -1115,7 +1115,7 @@ public partial class DepartmentOfDefense : Agency, System.Xml.Serialization.IXml
             if (idx >= maxIndex)
             {
                 idx = 0;
-                num++;
+                nameSuffix++;
             }
         }
         return fleetName;
