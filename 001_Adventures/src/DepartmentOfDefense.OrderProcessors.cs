@@ -271,8 +271,8 @@ public partial class DepartmentOfDefense : Agency, IXmlSerializable
                 targetFleet.IsGuarding = true;
             }
 
-            string array = ArrayToString(sourceFleet.Ships);
-            TransfertShips(sourceFleet, targetFleet, array.Split(new char[] { ';' }));
+            string sourceShipIndices = ArrayToString(sourceFleet.Ships);
+            TransfertShips(sourceFleet, targetFleet, sourceShipIndices.Split(new char[] { ';' }));
             if (IsFleetEmpty(sourceFleet))
             {
                 DeleteFleet(sourceFleet);
