@@ -860,8 +860,8 @@ public partial class DepartmentOfDefense : Agency, IXmlSerializable
             }
             // The direct cast throws if the system is not a StarSystemXp1. Siege state exists only
             // on that type.
-            StarSystemXp1 system1 = (StarSystemXp1)system;
-            if (system1.IsUnderSiege == false)
+            StarSystemXp1 systemXp1 = (StarSystemXp1)system;
+            if (systemXp1.IsUnderSiege == false)
             {
                 Diagnostics.LogError("[DepartmentOfDefense][Orders] OrderStartSystemBomb: Can't bomb, system isn't under siege.");
                 return false;
@@ -899,8 +899,8 @@ public partial class DepartmentOfDefense : Agency, IXmlSerializable
                 Diagnostics.LogError("[DepartmentOfDefense][Orders] OrderStartSystemLandInvasion: Can't invade, system is mine.");
                 return false;
             }
-            StarSystemXp1 system1 = (StarSystemXp1)system;
-            if (system1.IsUnderSiege == false)
+            StarSystemXp1 systemXp1 = (StarSystemXp1)system;
+            if (systemXp1.IsUnderSiege == false)
             {
                 Diagnostics.LogError("[DepartmentOfDefense][Orders] OrderStartSystemLandInvasion: Can't invade, system isn't under siege.");
                 return false;
