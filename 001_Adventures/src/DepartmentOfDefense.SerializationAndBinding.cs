@@ -188,13 +188,13 @@ public partial class DepartmentOfDefense : Agency, IXmlSerializable
                                 // A fleet without an orbit has no star-system entry.
                                 if (null != fleet.Orbit)
                                 {
-                                    List<Fleet> list = null;
-                                    if (false == this.fleetsByStarSystemIndex.TryGetValue(fleet.Orbit.Index, out list))
+                                    List<Fleet> orbitingFleets = null;
+                                    if (false == this.fleetsByStarSystemIndex.TryGetValue(fleet.Orbit.Index, out orbitingFleets))
                                     {
-                                        list = new List<Fleet>();
-                                        this.fleetsByStarSystemIndex.Add(fleet.Orbit.Index, list);
+                                        orbitingFleets = new List<Fleet>();
+                                        this.fleetsByStarSystemIndex.Add(fleet.Orbit.Index, orbitingFleets);
                                     }
-                                    list.Add(fleet);
+                                    orbitingFleets.Add(fleet);
                                 }
                             }
 
