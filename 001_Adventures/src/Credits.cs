@@ -41,19 +41,19 @@ public class Credits
   /// </summary>
   public static Credits Deserialize(string path)
   {
-    Credits elements = (Credits) null;
+    Credits credits = null;
     try
     {
       using (FileStream fileStream = new FileStream(path, FileMode.Open))
       {
         XmlSerializer xmlSerializer = new XmlSerializer(typeof (Credits));
-        elements = (Credits) xmlSerializer.Deserialize((Stream) fileStream);
+        credits = (Credits) xmlSerializer.Deserialize(fileStream);
       }
     }
     catch
     {
     }
-    return elements;
+    return credits;
   }
 
   /// <summary>
@@ -62,19 +62,19 @@ public class Credits
   /// </summary>
   public static Credits Deserialize(TextAsset textAsset)
   {
-    Credits elements = (Credits) null;
+    Credits credits = null;
     try
     {
-      using (TextReader textReader = (TextReader) new StringReader(textAsset.text))
+      using (TextReader textReader = new StringReader(textAsset.text))
       {
         XmlSerializer xmlSerializer = new XmlSerializer(typeof (Credits));
-        elements = (Credits) xmlSerializer.Deserialize(textReader);
+        credits = (Credits) xmlSerializer.Deserialize(textReader);
       }
     }
     catch
     {
     }
-    return elements;
+    return credits;
   }
 
   public class Element
