@@ -18,9 +18,9 @@ public class AchievementElementDatatable : Datatable<AchievementDatatableElement
   /// </summary>
   public StaticString[] GetCategories()
   {
-    StaticString[] array = new StaticString[this.achievementElementsByCategory.Keys.Count];
-    this.achievementElementsByCategory.Keys.CopyTo(array, 0);
-    return array;
+    StaticString[] categories = new StaticString[this.achievementElementsByCategory.Keys.Count];
+    this.achievementElementsByCategory.Keys.CopyTo(categories, 0);
+    return categories;
   }
 
   /// <summary>
@@ -29,10 +29,10 @@ public class AchievementElementDatatable : Datatable<AchievementDatatableElement
   /// </summary>
   public AchievementDatatableElement[] GetElementsByCategory(StaticString category)
   {
-    List<AchievementDatatableElement> childList;
-    if (this.achievementElementsByCategory.TryGetValue(category, out childList))
-      return childList.ToArray();
-    return (AchievementDatatableElement[]) null;
+    List<AchievementDatatableElement> categoryElements;
+    if (this.achievementElementsByCategory.TryGetValue(category, out categoryElements))
+      return categoryElements.ToArray();
+    return null;
   }
 
   /// <summary>
