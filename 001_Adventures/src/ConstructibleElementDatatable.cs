@@ -18,9 +18,9 @@ public class ConstructibleElementDatatable : Datatable<ConstructibleElement>, ID
   /// </summary>
   public StaticString[] GetCategories()
   {
-    StaticString[] array = new StaticString[this.constructibleElementsByCategory.Keys.Count];
-    this.constructibleElementsByCategory.Keys.CopyTo(array, 0);
-    return array;
+    StaticString[] categories = new StaticString[this.constructibleElementsByCategory.Keys.Count];
+    this.constructibleElementsByCategory.Keys.CopyTo(categories, 0);
+    return categories;
   }
 
   /// <summary>
@@ -28,10 +28,10 @@ public class ConstructibleElementDatatable : Datatable<ConstructibleElement>, ID
   /// </summary>
   public ConstructibleElement[] GetConstructibleElementsByCategory(StaticString category)
   {
-    List<ConstructibleElement> childList;
-    if (this.constructibleElementsByCategory.TryGetValue(category, out childList))
-      return childList.ToArray();
-    return (ConstructibleElement[]) null;
+    List<ConstructibleElement> categoryElements;
+    if (this.constructibleElementsByCategory.TryGetValue(category, out categoryElements))
+      return categoryElements.ToArray();
+    return null;
   }
 
   /// <summary>
@@ -51,7 +51,7 @@ public class ConstructibleElementDatatable : Datatable<ConstructibleElement>, ID
     }
     // Matching is by Name only. An element whose Category changed on redefinition stays listed
     // under its old category as well.
-    ConstructibleElement constructibleElement = constructibleElementList.Find((Predicate<ConstructibleElement>) (constructible => constructible.Name == dataElement.Name));
+    ConstructibleElement constructibleElement = constructibleElementList.Find(constructible => constructible.Name == dataElement.Name);
     if (null != constructibleElement)
       constructibleElementList.Remove(constructibleElement);
     constructibleElementList.Add(dataElement);
