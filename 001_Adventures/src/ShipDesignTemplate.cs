@@ -128,8 +128,8 @@ public class ShipDesignTemplate : IDatatableElement
         public void ComputeOverallWeight(Empire empire)
         {
             this.OverallWeight = 0f;
-            List<Module> list = new List<Module>();
-            list.AddRange(this.moduleDatatable.GetValues());
+            List<Module> modules = new List<Module>();
+            modules.AddRange(this.moduleDatatable.GetValues());
             for (int i = 0; i < this.ModuleRepartitions.Count; i++)
             {
                 if (this.ModuleRepartitions[i].Weight > 0f)
@@ -138,7 +138,7 @@ public class ShipDesignTemplate : IDatatableElement
                     {
                         // Name takes precedence over family, and family over category alone,
                         // matching the order used when populating.
-                        int num = list.FindIndex(delegate (Module item)
+                        int unlockedModuleIndex = modules.FindIndex(delegate (Module item)
                         {
                             if (!string.IsNullOrEmpty(this.ModuleRepartitions[i].ModuleName))
                             {
@@ -157,7 +157,7 @@ public class ShipDesignTemplate : IDatatableElement
                                 return !string.IsNullOrEmpty(this.ModuleRepartitions[i].ModuleCategory) && this.ModuleRepartitions[i].ModuleCategory == item.Category && item.CheckUnlocked(empire.DepartmentOfScience);
                             }
                         });
-                        if (num < 0)
+                        if (unlockedModuleIndex < 0)
                         {
                             continue;
                         }
@@ -166,7 +166,7 @@ public class ShipDesignTemplate : IDatatableElement
                 }
                 else if (this.ModuleRepartitions[i].Weight < 0f)
                 {
-                    this.UniqueModulesCount -= (float)this.ModuleRepartitions[i].Weight;
+                    this.UniqueModulesCount -= this.ModuleRepartitions[i].Weight;
                 }
             }
         }
@@ -179,12 +179,12 @@ public class ShipDesignTemplate : IDatatableElement
             this.currentIndexPerFamily.Clear();
             // Remaining total weight shrinks as each share is placed, so later shares split what
             // is left.
-            float num = this.OverallWeight;
+            float remainingOverallWeight = this.OverallWeight;
             for (int i = 0; i < this.ModuleRepartitions.Count; i++)
             {
                 if (this.ModuleRepartitions[i].Weight < 0f)
                 {
-                    this.GenerateModuleRepartitions(owner, shipDesign, ship, this.ModuleRepartitions[i], availableModules, ref num);
+                    this.GenerateModuleRepartitions(owner, shipDesign, ship, this.ModuleRepartitions[i], availableModules, ref remainingOverallWeight);
                 }
             }
             ship.RefreshProperties(true);
@@ -192,35 +192,35 @@ public class ShipDesignTemplate : IDatatableElement
             {
                 if (this.ModuleRepartitions[j].Weight > 0f)
                 {
-                    this.GenerateModuleRepartitions(owner, shipDesign, ship, this.ModuleRepartitions[j], availableModules, ref num);
+                    this.GenerateModuleRepartitions(owner, shipDesign, ship, this.ModuleRepartitions[j], availableModules, ref remainingOverallWeight);
                 }
             }
             this.currentIndexPerFamily.Clear();
         }
         private void GenerateModuleRepartitions(Empire owner, ShipDesign shipDesign, Ship ship, ShipDesignTemplate.ModuleRepartition moduleRepartition, List<Module> availableModules, ref float remainingOverallWeight)
         {
-            List<Module> list = new List<Module>();
+            List<Module> candidates = new List<Module>();
             if (!string.IsNullOrEmpty(moduleRepartition.ModuleName))
             {
                 Module module = availableModules.Find((Module item) => item.Name == moduleRepartition.ModuleName);
                 if (module != null)
                 {
-                    list.Add(module);
+                    candidates.Add(module);
                 }
             }
             else if (!string.IsNullOrEmpty(moduleRepartition.ModuleFamily))
             {
                 // This full module list is replaced on every path below.
-                list.AddRange(this.moduleDatatable.GetValues());
+                candidates.AddRange(this.moduleDatatable.GetValues());
                 if (!string.IsNullOrEmpty(moduleRepartition.ModuleCategory))
                 {
-                    list = availableModules.FindAll((Module item) => item.Category == moduleRepartition.ModuleCategory && item.ModuleFamily == moduleRepartition.ModuleFamily);
+                    candidates = availableModules.FindAll((Module item) => item.Category == moduleRepartition.ModuleCategory && item.ModuleFamily == moduleRepartition.ModuleFamily);
                 }
                 else
                 {
-                    list = availableModules.FindAll((Module item) => item.ModuleFamily == moduleRepartition.ModuleFamily);
-                    SortedList<float, StaticString> sortedList;
-                    if (this.SortedCategoriesByFamily != null && this.SortedCategoriesByFamily.TryGetValue(moduleRepartition.ModuleFamily, out sortedList))
+                    candidates = availableModules.FindAll((Module item) => item.ModuleFamily == moduleRepartition.ModuleFamily);
+                    SortedList<float, StaticString> sortedCategories;
+                    if (this.SortedCategoriesByFamily != null && this.SortedCategoriesByFamily.TryGetValue(moduleRepartition.ModuleFamily, out sortedCategories))
                     {
                         // Per-family cursor walks the family's sorted categories, so successive
                         // family entries in one design take successive categories.
@@ -230,29 +230,23 @@ public class ShipDesignTemplate : IDatatableElement
                         }
                         // Categories with no available module are skipped; if the cursor runs off
                         // the end the whole family list is kept.
-                        while (this.currentIndexPerFamily[moduleRepartition.ModuleFamily] < sortedList.Count)
+                        while (this.currentIndexPerFamily[moduleRepartition.ModuleFamily] < sortedCategories.Count)
                         {
-                            if (list.Exists((Module item) => item.Category == sortedList.Values[this.currentIndexPerFamily[moduleRepartition.ModuleFamily]]))
+                            if (candidates.Exists((Module item) => item.Category == sortedCategories.Values[this.currentIndexPerFamily[moduleRepartition.ModuleFamily]]))
                             {
-                                list = list.FindAll((Module item) => item.Category == sortedList.Values[this.currentIndexPerFamily[moduleRepartition.ModuleFamily]]);
-                                Dictionary<StaticString, int> dictionary = this.currentIndexPerFamily;
-                                StaticString key = moduleRepartition.ModuleFamily;
-                                int num = dictionary[key];
-                                dictionary[key] = num + 1;
+                                candidates = candidates.FindAll((Module item) => item.Category == sortedCategories.Values[this.currentIndexPerFamily[moduleRepartition.ModuleFamily]]);
+                                this.currentIndexPerFamily[moduleRepartition.ModuleFamily]++;
                                 break;
                             }
-                            Dictionary<StaticString, int> dictionary2 = this.currentIndexPerFamily;
-                            StaticString key2 = moduleRepartition.ModuleFamily;
-                            int num2 = dictionary2[key2];
-                            dictionary2[key2] = num2 + 1;
+                            this.currentIndexPerFamily[moduleRepartition.ModuleFamily]++;
                         }
                     }
                 }
             }
-            if (list.Count > 0)
+            if (candidates.Count > 0)
             {
                 // Highest priority first.
-                list.Sort((Module left, Module right) => -1 * left.Priority.CompareTo(right.Priority));
+                candidates.Sort((Module left, Module right) => -1 * left.Priority.CompareTo(right.Priority));
                 SimulationObject transmitter = null;
                 if (ship != null)
                 {
@@ -260,61 +254,61 @@ public class ShipDesignTemplate : IDatatableElement
                 }
                 if (moduleRepartition.Weight > 0f)
                 {
-                    SimulationObjectProperty property = ship.SimulationObject.GetProperty(SimulationObjectProperties.MaxWeight);
-                    SimulationObjectProperty property2 = ship.SimulationObject.GetProperty(SimulationObjectProperties.Weight);
+                    SimulationObjectProperty maxWeightProperty = ship.SimulationObject.GetProperty(SimulationObjectProperties.MaxWeight);
+                    SimulationObjectProperty weightProperty = ship.SimulationObject.GetProperty(SimulationObjectProperties.Weight);
                     // Fill ratio of current weight over max weight.
-                    float num3 = property2.Value / property.Value;
+                    float initialFillRatio = weightProperty.Value / maxWeightProperty.Value;
                     // This entry's share of the still-empty capacity. Example: ratio 0.4, weight 2
                     // of remaining 4 gives a budget of 0.5 * 0.6 = 0.3.
-                    float num4 = moduleRepartition.Weight / remainingOverallWeight * (1f - num3);
-                    int num5 = 0;
-                    float num6 = num3;
+                    float fillBudget = moduleRepartition.Weight / remainingOverallWeight * (1f - initialFillRatio);
+                    int moduleIndex = 0;
+                    float currentFillRatio = initialFillRatio;
                     // The same module is added repeatedly until it overshoots the budget, then it
                     // is removed and the next, lower-priority one is tried.
-                    while (num5 < list.Count && num6 - num3 <= num4)
+                    while (moduleIndex < candidates.Count && currentFillRatio - initialFillRatio <= fillBudget)
                     {
-                        if (list[num5].CheckPrerequisites(owner, transmitter))
+                        if (candidates[moduleIndex].CheckPrerequisites(owner, transmitter))
                         {
-                            if (shipDesign.AddModule(ship, list[num5]))
+                            if (shipDesign.AddModule(ship, candidates[moduleIndex]))
                             {
-                                num6 = property2.Value / property.Value;
-                                if (num6 - num3 > num4)
+                                currentFillRatio = weightProperty.Value / maxWeightProperty.Value;
+                                if (currentFillRatio - initialFillRatio > fillBudget)
                                 {
-                                    shipDesign.RemoveModule(ship, list[num5].Name, 1);
-                                    num5++;
+                                    shipDesign.RemoveModule(ship, candidates[moduleIndex].Name, 1);
+                                    moduleIndex++;
                                 }
                             }
                             else
                             {
-                                num5++;
+                                moduleIndex++;
                             }
                         }
                         else
                         {
-                            num5++;
+                            moduleIndex++;
                         }
                     }
                     // Subtracted even if nothing fitted, so the next entry's share is not inflated
                     // by this one.
-                    remainingOverallWeight -= (float)moduleRepartition.Weight;
+                    remainingOverallWeight -= moduleRepartition.Weight;
                     return;
                 }
                 if (moduleRepartition.Weight < 0f)
                 {
-                    float num7 = (float)moduleRepartition.Weight;
-                    int num8 = 0;
+                    float forcedRemaining = moduleRepartition.Weight;
+                    int moduleIndex = 0;
                     // Each accepted module counts toward the forced total; the index only advances
                     // on a failed prerequisite, so one module may be added many times.
-                    while (num7 < 0f && num8 < list.Count)
+                    while (forcedRemaining < 0f && moduleIndex < candidates.Count)
                     {
-                        if (list[num8].CheckPrerequisites(owner, transmitter))
+                        if (candidates[moduleIndex].CheckPrerequisites(owner, transmitter))
                         {
-                            num7 += 1f;
-                            shipDesign.AddModule(ship, list[num8]);
+                            forcedRemaining += 1f;
+                            shipDesign.AddModule(ship, candidates[moduleIndex]);
                         }
                         else
                         {
-                            num8++;
+                            moduleIndex++;
                         }
                     }
                 }
@@ -326,12 +320,12 @@ public class ShipDesignTemplate : IDatatableElement
         public void PopulateShipDesign_Xp1(Empire owner, ShipDesign shipDesign, Ship ship, List<Module> availableModules)
         {
             this.alreadyUsedCategory.Clear();
-            float num = this.OverallWeight;
+            float remainingOverallWeight = this.OverallWeight;
             for (int i = 0; i < this.ModuleRepartitions.Count; i++)
             {
                 if (this.ModuleRepartitions[i].Weight < 0f)
                 {
-                    this.GenerateModuleRepartitions_Xp1(owner, shipDesign, ship, this.ModuleRepartitions[i], availableModules, ref num);
+                    this.GenerateModuleRepartitions_Xp1(owner, shipDesign, ship, this.ModuleRepartitions[i], availableModules, ref remainingOverallWeight);
                 }
             }
             ship.RefreshProperties(true);
@@ -339,52 +333,52 @@ public class ShipDesignTemplate : IDatatableElement
             {
                 if (this.ModuleRepartitions[j].Weight > 0f)
                 {
-                    this.GenerateModuleRepartitions_Xp1(owner, shipDesign, ship, this.ModuleRepartitions[j], availableModules, ref num);
+                    this.GenerateModuleRepartitions_Xp1(owner, shipDesign, ship, this.ModuleRepartitions[j], availableModules, ref remainingOverallWeight);
                 }
             }
             this.alreadyUsedCategory.Clear();
         }
         private void GenerateModuleRepartitions_Xp1(Empire owner, ShipDesign shipDesign, Ship ship, ShipDesignTemplate.ModuleRepartition moduleRepartition, List<Module> availableModules, ref float remainingOverallWeight)
         {
-            List<Module> list = new List<Module>();
+            List<Module> candidates = new List<Module>();
             if (!string.IsNullOrEmpty(moduleRepartition.ModuleName))
             {
                 Module module = availableModules.Find((Module match) => match.Name == moduleRepartition.ModuleName);
                 // Committing to a named weapon removes other ranges of its weapon class from later
                 // choices.
                 this.ClearOtherRange(availableModules, module);
-                list.Add(module);
+                candidates.Add(module);
             }
             else if (!string.IsNullOrEmpty(moduleRepartition.ModuleFamily))
             {
                 if (!string.IsNullOrEmpty(moduleRepartition.ModuleCategory))
                 {
-                    list = availableModules.FindAll((Module match) => match.Category == moduleRepartition.ModuleCategory && match.ModuleFamily == moduleRepartition.ModuleFamily);
+                    candidates = availableModules.FindAll((Module match) => match.Category == moduleRepartition.ModuleCategory && match.ModuleFamily == moduleRepartition.ModuleFamily);
                     if (!string.IsNullOrEmpty(moduleRepartition.ModuleRange))
                     {
-                        this.RemoveByRange(moduleRepartition.ModuleRange, list);
+                        this.RemoveByRange(moduleRepartition.ModuleRange, candidates);
                     }
                     if (!string.IsNullOrEmpty(moduleRepartition.ModuleSpecialization))
                     {
-                        this.RemoveBySpecialization(moduleRepartition.ModuleSpecialization, list);
+                        this.RemoveBySpecialization(moduleRepartition.ModuleSpecialization, candidates);
                     }
                 }
                 else
                 {
-                    list = availableModules.FindAll((Module match) => match.ModuleFamily == moduleRepartition.ModuleFamily);
+                    candidates = availableModules.FindAll((Module match) => match.ModuleFamily == moduleRepartition.ModuleFamily);
                     // Summaries are tried in descending score; unused categories first, then any
                     // category; if none match the entry places nothing.
                     if (this.ModuleRepartitionSummaries != null)
                     {
-                        List<AILayer_ShipDesign_Xp1.ModuleRepartitionSummary> list2 = this.ModuleRepartitionSummaries.FindAll((AILayer_ShipDesign_Xp1.ModuleRepartitionSummary match) => match.Match(moduleRepartition));
-                        list2.Sort((AILayer_ShipDesign_Xp1.ModuleRepartitionSummary left, AILayer_ShipDesign_Xp1.ModuleRepartitionSummary right) => -1 * left.Scoring.CompareTo(right.Scoring));
-                        bool flag = this.FindCategory(list, list2, false);
-                        if (!flag)
+                        List<AILayer_ShipDesign_Xp1.ModuleRepartitionSummary> matchingSummaries = this.ModuleRepartitionSummaries.FindAll((AILayer_ShipDesign_Xp1.ModuleRepartitionSummary match) => match.Match(moduleRepartition));
+                        matchingSummaries.Sort((AILayer_ShipDesign_Xp1.ModuleRepartitionSummary left, AILayer_ShipDesign_Xp1.ModuleRepartitionSummary right) => -1 * left.Scoring.CompareTo(right.Scoring));
+                        bool categoryFound = this.FindCategory(candidates, matchingSummaries, false);
+                        if (!categoryFound)
                         {
-                            flag = this.FindCategory(list, list2, true);
-                            if (!flag)
+                            categoryFound = this.FindCategory(candidates, matchingSummaries, true);
+                            if (!categoryFound)
                             {
-                                list.Clear();
+                                candidates.Clear();
                             }
                         }
                     }
@@ -392,18 +386,18 @@ public class ShipDesignTemplate : IDatatableElement
                     {
                         if (!string.IsNullOrEmpty(moduleRepartition.ModuleRange))
                         {
-                            this.RemoveByRange(moduleRepartition.ModuleRange, list);
+                            this.RemoveByRange(moduleRepartition.ModuleRange, candidates);
                         }
                         if (!string.IsNullOrEmpty(moduleRepartition.ModuleSpecialization))
                         {
-                            this.RemoveBySpecialization(moduleRepartition.ModuleSpecialization, list);
+                            this.RemoveBySpecialization(moduleRepartition.ModuleSpecialization, candidates);
                         }
                     }
                 }
             }
-            if (list.Count > 0)
+            if (candidates.Count > 0)
             {
-                list.Sort((Module left, Module right) => -1 * left.Priority.CompareTo(right.Priority));
+                candidates.Sort((Module left, Module right) => -1 * left.Priority.CompareTo(right.Priority));
                 SimulationObject transmitter = null;
                 if (ship != null)
                 {
@@ -411,81 +405,81 @@ public class ShipDesignTemplate : IDatatableElement
                 }
                 // Marks that the current module's range and category are already recorded, so that
                 // work is done once per module.
-                bool flag2 = false;
+                bool moduleRecorded = false;
                 if (moduleRepartition.Weight > 0f)
                 {
-                    SimulationObjectProperty property = ship.SimulationObject.GetProperty(SimulationObjectProperties.MaxWeight);
-                    SimulationObjectProperty property2 = ship.SimulationObject.GetProperty(SimulationObjectProperties.Weight);
-                    float num = property2.Value / property.Value;
-                    float num2 = moduleRepartition.Weight / remainingOverallWeight * (1f - num);
-                    int num3 = 0;
-                    float num4 = num;
-                    while (num3 < list.Count && num4 - num <= num2)
+                    SimulationObjectProperty maxWeightProperty = ship.SimulationObject.GetProperty(SimulationObjectProperties.MaxWeight);
+                    SimulationObjectProperty weightProperty = ship.SimulationObject.GetProperty(SimulationObjectProperties.Weight);
+                    float initialFillRatio = weightProperty.Value / maxWeightProperty.Value;
+                    float fillBudget = moduleRepartition.Weight / remainingOverallWeight * (1f - initialFillRatio);
+                    int moduleIndex = 0;
+                    float currentFillRatio = initialFillRatio;
+                    while (moduleIndex < candidates.Count && currentFillRatio - initialFillRatio <= fillBudget)
                     {
-                        if (list[num3].CheckPrerequisites(owner, transmitter))
+                        if (candidates[moduleIndex].CheckPrerequisites(owner, transmitter))
                         {
-                            if (shipDesign.AddModule(ship, list[num3]))
+                            if (shipDesign.AddModule(ship, candidates[moduleIndex]))
                             {
-                                num4 = property2.Value / property.Value;
-                                if (num4 - num > num2)
+                                currentFillRatio = weightProperty.Value / maxWeightProperty.Value;
+                                if (currentFillRatio - initialFillRatio > fillBudget)
                                 {
-                                    shipDesign.RemoveModule(ship, list[num3].Name, 1);
-                                    num3++;
-                                    flag2 = false;
+                                    shipDesign.RemoveModule(ship, candidates[moduleIndex].Name, 1);
+                                    moduleIndex++;
+                                    moduleRecorded = false;
                                 }
-                                else if (!flag2)
+                                else if (!moduleRecorded)
                                 {
                                     // Pruning both lists keeps the design to one range per weapon
                                     // class and keeps later indices pointing at the same kept
                                     // modules.
-                                    this.ClearOtherRange(availableModules, list[num3]);
-                                    this.ClearOtherRange(list, list[num3]);
-                                    if (!this.alreadyUsedCategory.Contains(list[num3].Category))
+                                    this.ClearOtherRange(availableModules, candidates[moduleIndex]);
+                                    this.ClearOtherRange(candidates, candidates[moduleIndex]);
+                                    if (!this.alreadyUsedCategory.Contains(candidates[moduleIndex].Category))
                                     {
-                                        this.alreadyUsedCategory.Add(list[num3].Category);
+                                        this.alreadyUsedCategory.Add(candidates[moduleIndex].Category);
                                     }
-                                    flag2 = true;
+                                    moduleRecorded = true;
                                 }
                             }
                             else
                             {
-                                num3++;
-                                flag2 = false;
+                                moduleIndex++;
+                                moduleRecorded = false;
                             }
                         }
                         else
                         {
-                            num3++;
-                            flag2 = false;
+                            moduleIndex++;
+                            moduleRecorded = false;
                         }
                     }
-                    remainingOverallWeight -= (float)moduleRepartition.Weight;
+                    remainingOverallWeight -= moduleRepartition.Weight;
                     return;
                 }
                 if (moduleRepartition.Weight < 0f)
                 {
-                    float num5 = (float)moduleRepartition.Weight;
-                    int num6 = 0;
-                    while (num5 < 0f && num6 < list.Count)
+                    float forcedRemaining = moduleRepartition.Weight;
+                    int moduleIndex = 0;
+                    while (forcedRemaining < 0f && moduleIndex < candidates.Count)
                     {
-                        if (list[num6].CheckPrerequisites(owner, transmitter))
+                        if (candidates[moduleIndex].CheckPrerequisites(owner, transmitter))
                         {
-                            num5 += 1f;
-                            if (shipDesign.AddModule(ship, list[num6]) && !flag2)
+                            forcedRemaining += 1f;
+                            if (shipDesign.AddModule(ship, candidates[moduleIndex]) && !moduleRecorded)
                             {
-                                this.ClearOtherRange(availableModules, list[num6]);
-                                this.ClearOtherRange(list, list[num6]);
-                                if (!this.alreadyUsedCategory.Contains(list[num6].Category))
+                                this.ClearOtherRange(availableModules, candidates[moduleIndex]);
+                                this.ClearOtherRange(candidates, candidates[moduleIndex]);
+                                if (!this.alreadyUsedCategory.Contains(candidates[moduleIndex].Category))
                                 {
-                                    this.alreadyUsedCategory.Add(list[num6].Category);
+                                    this.alreadyUsedCategory.Add(candidates[moduleIndex].Category);
                                 }
-                                flag2 = true;
+                                moduleRecorded = true;
                             }
                         }
                         else
                         {
-                            num6++;
-                            flag2 = false;
+                            moduleIndex++;
+                            moduleRecorded = false;
                         }
                     }
                 }
