@@ -117,14 +117,14 @@ public abstract class BaseElement : IDatatableElement
     /// </summary>
     public virtual bool CheckAIPrerequisites(Empire owner, InterpreterContext interpreter)
     {
-        bool flag = true;
+        bool prerequisitesMet = true;
         if (this.AIPathsPrerequisites != null && this.AIPathsPrerequisites.Length > 0)
         {
             string[] infix = global::Interpreter.InfixTransform(this.AIPathsPrerequisites);
-            object obj = global::Interpreter.Execute(infix, interpreter);
-            if (obj != null && obj is bool)
+            object result = global::Interpreter.Execute(infix, interpreter);
+            if (result != null && result is bool)
             {
-                flag = ((bool) obj);
+                prerequisitesMet = ((bool) result);
             }
             else
             {
@@ -135,26 +135,26 @@ public abstract class BaseElement : IDatatableElement
                     ", path:",
                     this.AIPathsPrerequisites,
                     ", value type:",
-                    (obj != null) ? obj.GetType().ToString() : "null",
+                    (result != null) ? result.GetType().ToString() : "null",
                     ", value.ToString():",
-                    (obj != null) ? obj.ToString() : "null"
+                    (result != null) ? result.ToString() : "null"
                 }));
             }
         }
 
-        return flag;
+        return prerequisitesMet;
     }
 
     public virtual bool CheckScrapPrerequisites(Empire owner, InterpreterContext interpreter)
     {
-        bool flag = true;
+        bool prerequisitesMet = true;
         if (this.ScrapPathsPrerequisites != null && this.ScrapPathsPrerequisites.Length > 0)
         {
             string[] infix = global::Interpreter.InfixTransform(this.ScrapPathsPrerequisites);
-            object obj = global::Interpreter.Execute(infix, interpreter);
-            if (obj != null && obj is bool)
+            object result = global::Interpreter.Execute(infix, interpreter);
+            if (result != null && result is bool)
             {
-                flag = ((bool) obj);
+                prerequisitesMet = ((bool) result);
             }
             else
             {
@@ -165,14 +165,14 @@ public abstract class BaseElement : IDatatableElement
                     ", path:",
                     this.ScrapPathsPrerequisites,
                     ", value type:",
-                    (obj != null) ? obj.GetType().ToString() : "null",
+                    (result != null) ? result.GetType().ToString() : "null",
                     ", value.ToString():",
-                    (obj != null) ? obj.ToString() : "null"
+                    (result != null) ? result.ToString() : "null"
                 }));
             }
         }
 
-        return flag;
+        return prerequisitesMet;
     }
 
     /// <summary>
@@ -218,23 +218,23 @@ public abstract class BaseElement : IDatatableElement
     /// </summary>
     public virtual bool CheckPrerequisites(Empire owner, SimulationObject context, InterpreterContext interpreter)
     {
-        bool flag = true;
+        bool prerequisitesMet = true;
         BaseElement.failureBuilder.Length = 0;
         if (this.PathsPrerequisites != null && this.PathsPrerequisites.Length > 0)
         {
             string[] infix = global::Interpreter.InfixTransform(this.PathsPrerequisites);
-            object obj = global::Interpreter.Execute(infix, interpreter);
-            if (obj != null && obj is bool)
+            object result = global::Interpreter.Execute(infix, interpreter);
+            if (result != null && result is bool)
             {
-                flag = ((bool) obj);
+                prerequisitesMet = ((bool) result);
             }
             else
             {
-                // A non-boolean result keeps flag true, so a badly typed path never blocks
-                // building.
-                global::Diagnostics.LogWarning("[BaseElement] CheckPrerequisites: Path check does not return a boolean value." + ((obj != null) ? obj.GetType().ToString() : "null"));
+                // A non-boolean result keeps prerequisitesMet true, so a badly typed path never
+                // blocks building.
+                global::Diagnostics.LogWarning("[BaseElement] CheckPrerequisites: Path check does not return a boolean value." + ((result != null) ? result.GetType().ToString() : "null"));
             }
-            if (!flag)
+            if (!prerequisitesMet)
             {
                 if (BaseElement.failureBuilder.Length > 0)
                 {
@@ -247,10 +247,10 @@ public abstract class BaseElement : IDatatableElement
         }
         if (this.IsUnique && this.Descriptors != null)
         {
-            string text = string.Empty;
-            bool flag2 = this.CheckIsUnique(owner, context, out text);
-            flag &= flag2;
-            if (!flag2)
+            string uniqueFailure = string.Empty;
+            bool isUnique = this.CheckIsUnique(owner, context, out uniqueFailure);
+            prerequisitesMet &= isUnique;
+            if (!isUnique)
             {
                 if (BaseElement.failureBuilder.Length > 0)
                 {
@@ -259,7 +259,7 @@ public abstract class BaseElement : IDatatableElement
                 BaseElement.failureBuilder.Append('!');
                 BaseElement.failureBuilder.Append(BaseElement.PrerequisitesFailMask.IsUnique.ToString());
                 BaseElement.failureBuilder.Append(':');
-                BaseElement.failureBuilder.Append(text);
+                BaseElement.failureBuilder.Append(uniqueFailure);
                 this.prerequisitesFail.SetOn((BitField.Flag)BaseElement.PrerequisitesFailMask.IsUnique);
             }
         }
@@ -269,19 +269,19 @@ public abstract class BaseElement : IDatatableElement
         {
             BaseElement.resourceFailureBuilder.Length = 0;
             SimulationObjectPropertyPath simulationObjectPropertyPath = new SimulationObjectPropertyPath("../ClassStarSystem,StarSystemStatusBlocus");
-            bool flag3 = context != null && simulationObjectPropertyPath.CheckValidity(context);
-            bool flag4 = true;
-            if (flag3)
+            bool isBlockaded = context != null && simulationObjectPropertyPath.CheckValidity(context);
+            bool resourcesAvailable = true;
+            if (isBlockaded)
             {
-                string text2 = "../ClassStarSystem/ClassPlanet,";
+                string planetPathPrefix = "../ClassStarSystem/ClassPlanet,";
                 for (int i = 0; i < this.ResourcesPrerequisites.Length; i++)
                 {
-                    simulationObjectPropertyPath = new SimulationObjectPropertyPath(text2 + this.ResourcesPrerequisites[i]);
-                    bool flag5 = simulationObjectPropertyPath.CheckValidity(context);
+                    simulationObjectPropertyPath = new SimulationObjectPropertyPath(planetPathPrefix + this.ResourcesPrerequisites[i]);
+                    bool resourcePresent = simulationObjectPropertyPath.CheckValidity(context);
                     // Resource names are only gathered here when this.failures is non-null. That
                     // means a previous check in the CheckPrerequisites(owner, context) path left
                     // text behind, so the detail may be empty even on failure.
-                    if (!flag5 && this.failures != null)
+                    if (!resourcePresent && this.failures != null)
                     {
                         if (BaseElement.resourceFailureBuilder.Length > 0)
                         {
@@ -289,7 +289,7 @@ public abstract class BaseElement : IDatatableElement
                         }
                         BaseElement.resourceFailureBuilder.Append(this.ResourcesPrerequisites[i]);
                     }
-                    flag4 &= flag5;
+                    resourcesAvailable &= resourcePresent;
                 }
             }
             else
@@ -299,7 +299,7 @@ public abstract class BaseElement : IDatatableElement
                     int resourceEmpireStock = owner.DepartmentOfCommerce.GetResourceEmpireStock(this.ResourcesPrerequisites[j]);
                     if (resourceEmpireStock <= 0)
                     {
-                        flag4 = false;
+                        resourcesAvailable = false;
                         if (BaseElement.resourceFailureBuilder.Length > 0)
                         {
                             BaseElement.resourceFailureBuilder.Append(',');
@@ -308,7 +308,7 @@ public abstract class BaseElement : IDatatableElement
                     }
                 }
             }
-            if (!flag4)
+            if (!resourcesAvailable)
             {
                 if (BaseElement.failureBuilder.Length > 0)
                 {
@@ -320,23 +320,22 @@ public abstract class BaseElement : IDatatableElement
                 BaseElement.failureBuilder.Append(BaseElement.resourceFailureBuilder);
                 this.prerequisitesFail.SetOn((BitField.Flag)BaseElement.PrerequisitesFailMask.Resource);
             }
-            flag &= flag4;
+            prerequisitesMet &= resourcesAvailable;
         }
         // Stored so the ref-string overload can hand the text back to its caller.
         this.failures = BaseElement.failureBuilder.ToString();
-        return flag;
+        return prerequisitesMet;
     }
 
     public virtual float GetCost(Empire owner, SimulationObjectWrapper contextWrapper)
     {
-        float num = this.Cost;
-        return num * this.GetResourceBonusCost(owner, contextWrapper);
+        return this.Cost * this.GetResourceBonusCost(owner, contextWrapper);
     }
 
     /// <summary>
     /// Returns a cost multiplier from 0 to 1. Only the most negative production bonus counts, and
-    /// positive bonuses are ignored because num starts at 0. For example, bonuses of -0.25 and -0.5
-    /// give 1 + (-0.5) = 0.5.
+    /// positive bonuses are ignored because lowestBonus starts at 0. For example, bonuses of -0.25
+    /// and -0.5 give 1 + (-0.5) = 0.5.
     /// </summary>
     public float GetResourceBonusCost(Empire owner, SimulationObjectWrapper contextWrapper)
     {
@@ -351,16 +350,16 @@ public abstract class BaseElement : IDatatableElement
             Planet planet = contextWrapper as Planet;
             starSystem = planet.StarSystem;
         }
-        float num = 0f;
+        float lowestBonus = 0f;
         for (int i = 0; i < this.ResourcesPrerequisites.Length; i++)
         {
             float strategicResourceProductionBonus = owner.DepartmentOfCommerce.GetStrategicResourceProductionBonus(this.ResourcesPrerequisites[i], starSystem);
-            if (strategicResourceProductionBonus < num)
+            if (strategicResourceProductionBonus < lowestBonus)
             {
-                num = strategicResourceProductionBonus;
+                lowestBonus = strategicResourceProductionBonus;
             }
         }
-        return Mathf.Clamp(1f + num, 0f, 1f);
+        return Mathf.Clamp(1f + lowestBonus, 0f, 1f);
     }
 
     /// <summary>
@@ -374,24 +373,24 @@ public abstract class BaseElement : IDatatableElement
         {
             return 1f;
         }
-        float num = 1f;
-        SimulationObjectProperty property = contextWrapper.SimulationObject.GetProperty(bonusPropertyName);
-        if (property != null)
+        float bonusFactor = 1f;
+        SimulationObjectProperty bonusProperty = contextWrapper.SimulationObject.GetProperty(bonusPropertyName);
+        if (bonusProperty != null)
         {
-            num *= contextWrapper.SimulationObject.GetPropertyValue(bonusPropertyName, 0f);
+            bonusFactor *= contextWrapper.SimulationObject.GetPropertyValue(bonusPropertyName, 0f);
         }
         if (contextWrapper is Planet)
         {
             Planet planet = contextWrapper as Planet;
             contextWrapper = planet.StarSystem;
             global::Diagnostics.Assert(contextWrapper != null, "[BaseElement] GetCost: planet found without a star system associated.");
-            property = contextWrapper.SimulationObject.GetProperty(bonusPropertyName);
-            if (property != null)
+            bonusProperty = contextWrapper.SimulationObject.GetProperty(bonusPropertyName);
+            if (bonusProperty != null)
             {
-                num *= contextWrapper.SimulationObject.GetPropertyValue(bonusPropertyName, 0f);
+                bonusFactor *= contextWrapper.SimulationObject.GetPropertyValue(bonusPropertyName, 0f);
             }
         }
-        return num;
+        return bonusFactor;
     }
 
     /// <summary>
@@ -401,13 +400,13 @@ public abstract class BaseElement : IDatatableElement
     protected virtual bool CheckIsUnique(Empire owner, SimulationObject context, out string uniquefailure)
     {
         uniquefailure = string.Empty;
-        bool flag = true;
-        bool flag2 = true;
+        bool isUnique = true;
+        bool descriptorAbsent = true;
         for (int i = 0; i < this.Descriptors.Length; i++)
         {
             SimulationObjectPropertyPath simulationObjectPropertyPath = new SimulationObjectPropertyPath(this.Descriptors[i]);
-            flag2 = !simulationObjectPropertyPath.CheckValidity(context);
-            if (!flag2 && this.failures != null)
+            descriptorAbsent = !simulationObjectPropertyPath.CheckValidity(context);
+            if (!descriptorAbsent && this.failures != null)
             {
                 if (!string.IsNullOrEmpty(uniquefailure))
                 {
@@ -415,9 +414,9 @@ public abstract class BaseElement : IDatatableElement
                 }
                 uniquefailure += simulationObjectPropertyPath.ToString();
             }
-            flag &= flag2;
+            isUnique &= descriptorAbsent;
         }
-        return flag;
+        return isUnique;
     }
 
     [XmlIgnore]
@@ -494,11 +493,11 @@ public abstract class BaseElement : IDatatableElement
 
         set
         {
-            string[] array = value.Split(ElementSeparators, StringSplitOptions.RemoveEmptyEntries);
-            this.ResourcesPrerequisites = new StaticString[array.Length];
-            for (int i = 0; i < array.Length; i++)
+            string[] resourceNames = value.Split(ElementSeparators, StringSplitOptions.RemoveEmptyEntries);
+            this.ResourcesPrerequisites = new StaticString[resourceNames.Length];
+            for (int i = 0; i < resourceNames.Length; i++)
             {
-                this.ResourcesPrerequisites[i] = array[i];
+                this.ResourcesPrerequisites[i] = resourceNames[i];
             }
         }
     }
