@@ -14,7 +14,7 @@ public class GameState_BeginTurn : GameState
 
     static GameState_BeginTurn()
     {
-        GameState_BeginTurn.Serial = 2;
+        GameState_BeginTurn.Serial = GameServerStates.BeginTurn;
         GameState_BeginTurn.Name = "GameState_BeginTurn";
     }
 

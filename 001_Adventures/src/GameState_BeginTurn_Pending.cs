@@ -15,7 +15,7 @@ public class GameState_BeginTurn_Pending : GameState
 
     static GameState_BeginTurn_Pending()
     {
-        GameState_BeginTurn_Pending.Serial = 10;
+        GameState_BeginTurn_Pending.Serial = GameServerStates.BeginTurn_Pending;
         GameState_BeginTurn_Pending.Name = "GameState_BeginTurn_Pending";
     }
 

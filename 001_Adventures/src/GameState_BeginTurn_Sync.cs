@@ -12,7 +12,7 @@ public class GameState_BeginTurn_Sync : GameState
 
     static GameState_BeginTurn_Sync()
     {
-        GameState_BeginTurn_Sync.Serial = 11;
+        GameState_BeginTurn_Sync.Serial = GameServerStates.BeginTurn_Synchronized;
         GameState_BeginTurn_Sync.Name = "GameState_BeginTurn_Sync";
     }
 

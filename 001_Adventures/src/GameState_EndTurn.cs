@@ -18,7 +18,7 @@ public class GameState_EndTurn : GameState
 
     static GameState_EndTurn()
     {
-        GameState_EndTurn.Serial = 3;
+        GameState_EndTurn.Serial = GameServerStates.EndTurn;
         GameState_EndTurn.Name = "GameState_EndTurn";
     }
 

@@ -12,7 +12,7 @@ public class GameState_EndTurn_Pending : GameState
 
     static GameState_EndTurn_Pending()
     {
-        GameState_EndTurn_Pending.Serial = 4;
+        GameState_EndTurn_Pending.Serial = GameServerStates.EndTurn_Pending;
         GameState_EndTurn_Pending.Name = "GameState_EndTurn_Pending";
     }
 

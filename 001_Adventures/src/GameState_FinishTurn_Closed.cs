@@ -10,7 +10,7 @@ public class GameState_FinishTurn_Closed : GameState
 
     static GameState_FinishTurn_Closed()
     {
-        GameState_FinishTurn_Closed.Serial = 5;
+        GameState_FinishTurn_Closed.Serial = GameServerStates.FinishTurn_Closed;
         GameState_FinishTurn_Closed.Name = "GameState_FinishTurn_Closed";
     }
 

@@ -12,7 +12,7 @@ public class GameState_Main : GameState
 
     static GameState_Main()
     {
-        GameState_Main.Serial = 7;
+        GameState_Main.Serial = GameServerStates.Main;
         GameState_Main.Name = "GameState_Main";
     }
 

@@ -23,7 +23,7 @@ public class GameState_Transition : GameState
 
   static GameState_Transition()
   {
-    Serial = 8;
+    Serial = GameServerStates.Transition;
     Name = new StaticString("GameState_Transition");
   }
 
@@ -250,10 +250,10 @@ public class GameState_Transition : GameState
         // Because we know this player has a pending transition.
         synchronized = false;
 
-        // Game states 1 and 8 are the acknowledgement values from the remote client. Clearing
-        // Transition removes the player from later passes.
-        if (1 == player.Replicated.GameState ||
-          8 == player.Replicated.GameState)
+        // Game states Initializing and Transition are the acknowledgement values from the remote
+        // client. Clearing Transition removes the player from later passes.
+        if (GameServerStates.Initializing == player.Replicated.GameState ||
+          GameServerStates.Transition == player.Replicated.GameState)
         {
           Diagnostics.Log("[GameState_Transition] RunAsync: player with transition '" + player.Transition + "' has been acknowledged.");
 

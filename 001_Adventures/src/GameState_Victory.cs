@@ -15,7 +15,7 @@ public class GameState_Victory : GameState
   static GameState_Victory()
   {
     // This uses the same serial value as GameState_Transition.
-    Serial = 8;
+    Serial = GameState.GameOver;
     Name = new StaticString("GameState_Victory");
   }
 
