@@ -1,7 +1,5 @@
 using UnityEngine;
 
-using Language = System.Math; 
-
 public class Thread {	
 	
 	private Vector3 from;
@@ -90,7 +88,7 @@ public class Thread {
 	{
 		// The time is clamped to [0,1] as a fraction of Duration. For example, time 3 with
 		// Duration 2 gives 1. A zero Duration divides by zero.
-		time = Language.Min(1.0f, Language.Max(0.0f, time/this.Duration));
+		time = System.Math.Min(1.0f, System.Math.Max(0.0f, time/this.Duration));
 		return this.LerpByPercent(time);
 	}
 
