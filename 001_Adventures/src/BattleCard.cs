@@ -107,7 +107,7 @@ public class BattleCard : BaseElement, ICloneable
 			return (bool)result;
 		}
 
-		Diagnostics.LogWarning("[BattleCard] CheckEnablePrerequisites: path check does not return a boolean value (" + (string)this.Name + ").");
+		Diagnostics.LogWarning("[BattleCard] CheckEnablePrerequisites: path check does not return a boolean value (" + this.Name + ").");
 		return true;
 	}
 

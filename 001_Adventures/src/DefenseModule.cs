@@ -46,7 +46,7 @@ public class DefenseModule : Module
 		[XmlAttribute("WeaponClass")]
 		public string XmlSerializableWeaponClass
 		{
-			get { return (string)this.WeaponClass; }
+			get { return this.WeaponClass; }
 			set { this.WeaponClass = value; }
 		}
 

@@ -111,7 +111,7 @@ public class EmpireResourcesPanel : _Panel
 				row.Text = "#FFFF00#" + row.Text;
 			}
 
-			row.Tooltip = "Resource:" + (string)resource.Name;
+			row.Tooltip = "Resource:" + resource.Name;
 			row.TooltipClientData = this.empire;
 		}
 	}

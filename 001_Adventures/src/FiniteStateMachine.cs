@@ -32,9 +32,9 @@ public class FiniteStateMachine
 	public void PostStateChange(StaticString name, params object[] parameters)
 	{
 		State state;
-		if (!this.states.TryGetValue((string) name, out state))
+		if (!this.states.TryGetValue(name, out state))
 		{
-			Diagnostics.LogError("[FiniteStateMachine] PostStateChange: unknown state '" + (string) name + "'.");
+			Diagnostics.LogError("[FiniteStateMachine] PostStateChange: unknown state '" + name + "'.");
 			return;
 		}
 
@@ -45,8 +45,8 @@ public class FiniteStateMachine
 	public void RegisterState(State state)
 	{
 		Diagnostics.Assert(null != state);
-		Diagnostics.Assert(!this.states.ContainsKey((string) state.Name), "[FiniteStateMachine] RegisterState: the state '" + (string) state.Name + "' is already registered.");
-		this.states.Add((string) state.Name, state);
+		Diagnostics.Assert(!this.states.ContainsKey(state.Name), "[FiniteStateMachine] RegisterState: the state '" + state.Name + "' is already registered.");
+		this.states.Add(state.Name, state);
 	}
 
 	/// <summary>

@@ -39,7 +39,7 @@ public class Module : BaseElement
 	{
 		get
 		{
-			return (string)this.ModuleFamily + "/" + (string)this.Category;
+			return this.ModuleFamily + "/" + this.Category;
 		}
 	}
 
@@ -48,7 +48,7 @@ public class Module : BaseElement
 	{
 		get
 		{
-			return (string)this.Category;
+			return this.Category;
 		}
 
 		set

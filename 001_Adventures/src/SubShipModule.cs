@@ -34,7 +34,7 @@ public class SubShipModule : Module
 	[XmlAttribute("SubShipClass")]
 	public string XmlSerializableSubShipClass
 	{
-		get { return (string)this.SubShipClass; }
+		get { return this.SubShipClass; }
 		set { this.SubShipClass = value; }
 	}
 
