@@ -260,10 +260,10 @@ public class AGEcontrol : UnityEngine.MonoBehaviour {
         if (!UnityEngine.Application.isPlaying) {
             UnityEngine.GUIStyle guistyle = null;
             if (BaseSkin != null) {
-                UnityEngine.GUIStyle[] array = BaseSkin.customStyles;
-                for (int i = 0; i < array.Length; i++) {
-                    if (string.Compare(array[i].name, styleName, true) == 0) {
-                        guistyle = array[i];
+                UnityEngine.GUIStyle[] customStyles = BaseSkin.customStyles;
+                for (int i = 0; i < customStyles.Length; i++) {
+                    if (string.Compare(customStyles[i].name, styleName, true) == 0) {
+                        guistyle = customStyles[i];
                         break;
                     }
                 }
@@ -297,11 +297,11 @@ public class AGEcontrol : UnityEngine.MonoBehaviour {
     public void UpdateText() {
         if (this.previousText != this.Text) {
             this.previousText = this.Text;
-            bool flag = false;
+            bool isLocalizationKey = false;
             if (!string.IsNullOrEmpty(this.Text) && this.Text[0] == '%' && AGEcontrol.Localiser != null) {
-                flag = true;
+                isLocalizationKey = true;
             }
-            if (flag) {
+            if (isLocalizationKey) {
                 AGEcontrol.Localiser.LocalizeString(this.Text, out this.privateText);
             } else {
                 this.privateText = this.Text;
@@ -342,26 +342,26 @@ public class AGEcontrol : UnityEngine.MonoBehaviour {
         this.CurrentCharInLine = -1;
         int startIndex = 0;
         int i = 0;
-        bool flag = false;
+        bool previousWasBreak = false;
         this.textLines.Clear();
         for (int j = 0; j < this.privateText.Length; j++) {
             char c = this.privateText[j];
             // A CR followed by LF (or any two line-break characters in a row) counts as one break.
             // The second character only advances startIndex. For "a\r\nb" this gives "a" and "b";
             // a third break in a row would start an empty line.
-            if (!flag) {
+            if (!previousWasBreak) {
                 if (c == '\n' || c == '\r') {
                     this.textLines.Add(this.privateText.Substring(startIndex, i - startIndex));
                     startIndex = i + 1;
-                    flag = true;
+                    previousWasBreak = true;
                 } else {
-                    flag = false;
+                    previousWasBreak = false;
                 }
             } else {
                 if (c == '\n' || c == '\r') {
                     startIndex++;
                 }
-                flag = false;
+                previousWasBreak = false;
             }
             i++;
         }
@@ -374,31 +374,31 @@ public class AGEcontrol : UnityEngine.MonoBehaviour {
         if (style.wordWrap) {
             for (int k = 0; k < this.textLines.Count; k++) {
                 float width = this.GetPrivatePosition().width;
-                float num = this.ComputeTextWidth(this.textLines[k], style);
-                if (num > width) {
-                    int startIndex2 = 0;
-                    int num2 = -1;
-                    num = 0f;
-                    while (num < width && startIndex2 < this.textLines[k].Length) {
-                        char c2 = this.textLines[k][startIndex2];
+                float lineWidth = this.ComputeTextWidth(this.textLines[k], style);
+                if (lineWidth > width) {
+                    int charIndex = 0;
+                    int lastSpaceIndex = -1;
+                    lineWidth = 0f;
+                    while (lineWidth < width && charIndex < this.textLines[k].Length) {
+                        char c = this.textLines[k][charIndex];
                         // A '#' starts an 8-character inline tag. It is skipped without measuring,
                         // so it never counts toward width or becomes a break point.
-                        if (c2 == '#') {
-                            startIndex2 += 8;
+                        if (c == '#') {
+                            charIndex += 8;
                         } else {
-                            this.subString = this.textLines[k].Substring(0, startIndex2 + 1);
-                            if (this.textLines[k][startIndex2] == ' ') {
-                                num2 = startIndex2;
+                            this.subString = this.textLines[k].Substring(0, charIndex + 1);
+                            if (this.textLines[k][charIndex] == ' ') {
+                                lastSpaceIndex = charIndex;
                             }
-                            num = this.ComputeTextWidth(this.subString, style);
-                            startIndex2++;
+                            lineWidth = this.ComputeTextWidth(this.subString, style);
+                            charIndex++;
                         }
                     }
                     // Break at the last space found before the width ran out and drop that space.
                     // If no space was found, fall back to a hard break by characters.
-                    if (num2 != -1) {
-                        this.subString = this.textLines[k].Substring(0, num2);
-                        this.remainingString = this.textLines[k].Substring(num2 + 1);
+                    if (lastSpaceIndex != -1) {
+                        this.subString = this.textLines[k].Substring(0, lastSpaceIndex);
+                        this.remainingString = this.textLines[k].Substring(lastSpaceIndex + 1);
                         this.textLines[k] = this.subString;
                         if (k == this.textLines.Count - 1) {
                             this.textLines.Add(this.remainingString);
@@ -406,20 +406,20 @@ public class AGEcontrol : UnityEngine.MonoBehaviour {
                             this.textLines.Insert(k + 1, this.remainingString);
                         }
                     } else if (this.textLines[k].Length > 0) {
-                        startIndex2 = 0;
-                        num = 0f;
+                        charIndex = 0;
+                        lineWidth = 0f;
                         // Hard break: this stops one character past the overflow, then keeps
-                        // startIndex2 - 1 characters (at least 1). That always leaves at least one
+                        // charIndex - 1 characters (at least 1). That always leaves at least one
                         // character on each side, so the loop cannot run forever.
-                        while (num < width && startIndex2 < this.textLines[k].Length - 1) {
-                            this.subString = this.textLines[k].Substring(0, startIndex2 + 1);
-                            num = this.ComputeTextWidth(this.subString, style);
-                            startIndex2++;
+                        while (lineWidth < width && charIndex < this.textLines[k].Length - 1) {
+                            this.subString = this.textLines[k].Substring(0, charIndex + 1);
+                            lineWidth = this.ComputeTextWidth(this.subString, style);
+                            charIndex++;
                         }
-                        if (startIndex2 > 0) {
-                            int num3 = UnityEngine.Mathf.Max(1, startIndex2 - 1);
-                            this.subString = this.textLines[k].Substring(0, num3);
-                            this.remainingString = this.textLines[k].Substring(num3);
+                        if (charIndex > 0) {
+                            int breakLength = UnityEngine.Mathf.Max(1, charIndex - 1);
+                            this.subString = this.textLines[k].Substring(0, breakLength);
+                            this.remainingString = this.textLines[k].Substring(breakLength);
                             this.textLines[k] = this.subString;
                             if (k == this.textLines.Count - 1) {
                                 this.textLines.Add(this.remainingString);
@@ -435,11 +435,11 @@ public class AGEcontrol : UnityEngine.MonoBehaviour {
         // only once the control has rendered and has a font; otherwise each line is measured
         // through IMGUI.
         if (this.FitHeightToTextContent) {
-            float num4 = 0f;
+            float totalHeight = 0f;
             for (int l = 0; l < this.textLines.Count; l++) {
-                UnityEngine.Vector2 zero = UnityEngine.Vector2.zero;
+                UnityEngine.Vector2 lineSize = UnityEngine.Vector2.zero;
                 if (this.renderedControl && this.renderedFont != null) {
-                    zero.y = this.renderedFont.GetLineHeight();
+                    lineSize.y = this.renderedFont.GetLineHeight();
                 } else {
                     UnityEngine.GUIContent guicontent;
                     if (UnityEngine.Application.isPlaying) {
@@ -449,13 +449,13 @@ public class AGEcontrol : UnityEngine.MonoBehaviour {
                         guicontent.image = null;
                     }
                     guicontent.text = this.textLines[l];
-                    zero = style.CalcSize(guicontent);
+                    lineSize = style.CalcSize(guicontent);
                 }
-                num4 += zero.y;
+                totalHeight += lineSize.y;
             }
-            num4 += 2f * style.contentOffset.y;
-            if (num4 > this.Position.height) {
-                this.Position.height = num4;
+            totalHeight += 2f * style.contentOffset.y;
+            if (totalHeight > this.Position.height) {
+                this.Position.height = totalHeight;
             }
         }
     }
@@ -481,14 +481,14 @@ public class AGEcontrol : UnityEngine.MonoBehaviour {
         // IMGUI cannot measure the special symbols, so any character above SpecialSymbolsOffset
         // hands the whole line to the rendered font.
         if (this.renderedControl && this.renderedFont != null) {
-            bool flag = false;
+            bool hasSpecialSymbol = false;
             for (int i = 0; i < AGEcontrol.CleanLine.Length; i++) {
-                if (AGEcontrol.CleanLine[i] > 7700) {
-                    flag = true;
+                if (AGEcontrol.CleanLine[i] > AGEcontrol.SpecialSymbolsOffset) {
+                    hasSpecialSymbol = true;
                     break;
                 }
             }
-            if (flag) {
+            if (hasSpecialSymbol) {
                 vector.x = this.renderedFont.ComputeTextWidth(AGEcontrol.CleanLine);
                 vector.x += 2f * style.contentOffset.x;
             }
@@ -550,13 +550,13 @@ public class AGEcontrol : UnityEngine.MonoBehaviour {
     /// </summary>
     public UnityEngine.Font GetFont(bool initMode) {
         UnityEngine.Font result = null;
-        bool flag;
+        bool hasText;
         if (initMode) {
-            flag = !string.IsNullOrEmpty(this.Text);
+            hasText = !string.IsNullOrEmpty(this.Text);
         } else {
-            flag = !string.IsNullOrEmpty(this.privateText);
+            hasText = !string.IsNullOrEmpty(this.privateText);
         }
-        if (flag) {
+        if (hasText) {
             result = BaseSkin.font;
             if (!object.ReferenceEquals(this.baseStyle, null) && this.baseStyle.font != null) {
                 result = this.baseStyle.font;
@@ -746,11 +746,11 @@ public class AGEcontrol : UnityEngine.MonoBehaviour {
                 // bilinear sampling does not bleed in neighbouring atlas entries. For a 2048-wide
                 // atlas that is about 0.00049.
                 if (renderInfo.Scale != 1f) {
-                    float num = 1f / (float)renderInfo.Atlas.MegaTexture.width;
-                    rect.xMin += num;
-                    rect.xMax -= num;
-                    rect.yMin += num;
-                    rect.yMax -= num;
+                    float texelWidth = 1f / renderInfo.Atlas.MegaTexture.width;
+                    rect.xMin += texelWidth;
+                    rect.xMax -= texelWidth;
+                    rect.yMin += texelWidth;
+                    rect.yMax -= texelWidth;
                 }
                 renderInfo.MeshBuilder.CheckMaterialSwitch(renderInfo.Atlas.AtlasMaterial);
             } else {
@@ -824,11 +824,11 @@ public class AGEcontrol : UnityEngine.MonoBehaviour {
     /// </summary>
     protected void AddChild(AGEcontrol child) {
         if (! enabled) return;
-        int num = ListExtension.BinarySearchForMatch<AGEcontrol, string>(this.childrenControls, child.name, new System.Func<AGEcontrol, string, int>(this.BinarySearchByName));
-        if (num < 0) {
-            num = ~num;
+        int index = ListExtension.BinarySearchForMatch<AGEcontrol, string>(this.childrenControls, child.name, new System.Func<AGEcontrol, string, int>(this.BinarySearchByName));
+        if (index < 0) {
+            index = ~index;
         }
-        this.childrenControls.Insert(num, child);
+        this.childrenControls.Insert(index, child);
     }
     int BinarySearchByName(AGEcontrol left, string name) {
         return left.name.CompareTo(name);
