@@ -71,7 +71,7 @@ public class Ship : SimulationObjectWrapper, IDisposable {
         shipDesign = null;
         cost = 0f;
         failures = string.Empty;
-        bool flag = false;
+        bool canRetrofit = false;
         Empire empire = this.Fleet.Empire;
         StarSystem orbit = this.Fleet.Orbit;
 
@@ -94,19 +94,19 @@ public class Ship : SimulationObjectWrapper, IDisposable {
                             {
                                 // A revision may not lose colonization modules. If the newer
                                 // design has more than the current one, the retrofit is refused.
-                                float num = this.ShipDesign.GetColonizationModuleCount();
-                                float num2 = item.GetColonizationModuleCount();
-                                if (num < num2)
+                                float currentModuleCount = this.ShipDesign.GetColonizationModuleCount();
+                                float revisionModuleCount = item.GetColonizationModuleCount();
+                                if (currentModuleCount < revisionModuleCount)
                                 {
                                     failures = "InvalidColonizationModuleCount";
-                                    return flag;
+                                    return canRetrofit;
                                 }
                                 shipDesign = item;
                                 // The current design is passed so the prerequisites can be judged
                                 // against what the ship already has.
                                 if (shipDesign.CheckPrerequisites(empire, orbit.SimulationObject, ref failures, this.ShipDesign))
                                 {
-                                    flag = true;
+                                    canRetrofit = true;
                                     // The cost is the full price of the new design scaled by the
                                     // empire's retrofit percentage. Example: a price of 200 with a
                                     // percentage of 0.5 costs 100.
@@ -115,7 +115,7 @@ public class Ship : SimulationObjectWrapper, IDisposable {
                             }
                             // If the matching design is not newer, the method returns false with
                             // no failure text.
-                            return flag;
+                            return canRetrofit;
                         }
                     }
                     failures = "DeprecatedDesign";
@@ -134,7 +134,7 @@ public class Ship : SimulationObjectWrapper, IDisposable {
         {
             failures = "AffinityHarmony"; // no retrofit with Harmony affinity
         }
-        return flag;
+        return canRetrofit;
     }
     public virtual void RepairModules(bool allied)
     {
@@ -263,11 +263,11 @@ public class Ship : SimulationObjectWrapper, IDisposable {
 
     public void Retrofit(ShipDesign revision)
     {
-        float propertyValue = this.GetPropertyValue(SimulationObjectProperties.Health);
-        float num2 = this.GetPropertyValue(SimulationObjectProperties.MaxHealth);
+        float health = this.GetPropertyValue(SimulationObjectProperties.Health);
+        float maxHealth = this.GetPropertyValue(SimulationObjectProperties.MaxHealth);
         // A zero max health gives a ratio of NaN or infinity, which is then carried into the new
         // health.
-        float num3 = propertyValue / num2;
+        float healthRatio = health / maxHealth;
         foreach (ShipModule module in this.ShipModules)
         {
             base.SimulationObject.RemoveObject(module.SimulationObject);
@@ -276,18 +276,18 @@ public class Ship : SimulationObjectWrapper, IDisposable {
         // Each module's simulation object is then added under this ship's own object.
         Ship ship = revision.CreateShip(-1);
         this.ShipModules = ship.ShipModules;
-        foreach (ShipModule module2 in this.ShipModules)
+        foreach (ShipModule module in this.ShipModules)
         {
-            base.SimulationObject.AddObject(module2.SimulationObject);
+            base.SimulationObject.AddObject(module.SimulationObject);
         }
         // The movement base value is reset to 1 after the swap and before the local refresh.
         base.SimulationObject.SetPropertyBaseValue(SimulationObjectProperties.Movement, 1f);
         // The refresh must run before max health is read again, or the old design's value would be
         // used.
         base.SimulationObject.RefreshLocalProperties();
-        num2 = this.GetPropertyValue(SimulationObjectProperties.MaxHealth);
-        propertyValue = num3 * num2;
-        this.SetPropertyBaseValue(SimulationObjectProperties.Health, propertyValue);
+        maxHealth = this.GetPropertyValue(SimulationObjectProperties.MaxHealth);
+        health = healthRatio * maxHealth;
+        this.SetPropertyBaseValue(SimulationObjectProperties.Health, health);
         // The reference count moves from the old design to the new one before the design is
         // replaced. The count is left unbalanced if this order is changed.
         this.ShipDesign.ReferenceCount--;
@@ -346,19 +346,19 @@ public class Ship : SimulationObjectWrapper, IDisposable {
         writer.WriteStartElement("DamagedModules");
         for (int j = 0; j < this.ShipModules.Length; j++)
         {
-            SimulationObjectProperty property = this.ShipModules[j].SimulationObject.GetProperty(SimulationObjectProperties.Count);
-            SimulationObjectProperty property2 = this.ShipModules[j].SimulationObject.GetProperty(SimulationObjectProperties.EffectiveCount);
-            if ((property != null) && (property2 != null))
+            SimulationObjectProperty countProperty = this.ShipModules[j].SimulationObject.GetProperty(SimulationObjectProperties.Count);
+            SimulationObjectProperty effectiveCountProperty = this.ShipModules[j].SimulationObject.GetProperty(SimulationObjectProperties.EffectiveCount);
+            if ((countProperty != null) && (effectiveCountProperty != null))
             {
                 // Counts are rounded so float drift does not mark a whole module as damaged. Only
                 // modules that are really short are written.
-                int num3 = Mathf.RoundToInt(property2.Value);
-                int num4 = Mathf.RoundToInt(property.Value);
-                if (num3 < num4)
+                int effectiveCount = Mathf.RoundToInt(effectiveCountProperty.Value);
+                int count = Mathf.RoundToInt(countProperty.Value);
+                if (effectiveCount < count)
                 {
                     writer.WriteStartElement("DamagedModule");
                     writer.WriteAttributeString("Name", this.ShipModules[j].SimulationObject.Name);
-                    writer.WriteAttributeString("EffectiveCount", num3.ToString());
+                    writer.WriteAttributeString("EffectiveCount", effectiveCount.ToString());
                     writer.WriteEndElement();
                 }
             }
