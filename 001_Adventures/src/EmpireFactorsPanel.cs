@@ -178,12 +178,12 @@ public class EmpireFactorsPanel : _ModalPanel
         this.ContentPanel.Position.width = this.EmpireFactorsContentPanel.Position.width + this.RandomEventsContentPanel.Position.width + 28f;
         // One row per own event, plus one shared row when any external effects exist. Example: 3
         // events and 5 external effects give 4 rows.
-        int num = this.appliedEffectsByEvents.Keys.Count + ((this.appliedExternalEffects.Count <= 0) ? 0 : 1);
+        int rowCount = this.appliedEffectsByEvents.Keys.Count + ((this.appliedExternalEffects.Count <= 0) ? 0 : 1);
         // Rows are only ever added, never destroyed; spare rows are hidden further down so they
         // can be reused.
-        if (this.EventsTable.GetChildrenControls().Count < num)
+        if (this.EventsTable.GetChildrenControls().Count < rowCount)
         {
-            for (int i = this.EventsTable.GetChildrenControls().Count; i < num; i++)
+            for (int i = this.EventsTable.GetChildrenControls().Count; i < rowCount; i++)
             {
                 Transform transform = UnityEngine.Object.Instantiate(this.EventEffectsPrefab) as Transform;
                 if (transform != null)
@@ -196,7 +196,7 @@ public class EmpireFactorsPanel : _ModalPanel
             }
         }
         int j = 0;
-        float num2 = 0f;
+        float rowY = 0f;
         this.EventsTable.Position.height = 0f;
         foreach (KeyValuePair<AchievementDatatableElement_Event, List<AchievementEffect>> current in this.appliedEffectsByEvents)
         {
@@ -204,21 +204,21 @@ public class EmpireFactorsPanel : _ModalPanel
             component.AGEcontrol.Visible = true;
             component.SetContent(current.Key, current.Value);
             j++;
-            component.AGEcontrol.Position.y = num2;
+            component.AGEcontrol.Position.y = rowY;
             // Rows stack downward with a 4 pixel gap, and the table height grows by the same
             // amount.
-            num2 += component.PositionHeight + 4f;
+            rowY += component.PositionHeight + 4f;
             this.EventsTable.Position.height = this.EventsTable.Position.height + (component.PositionHeight + 4f);
         }
         if (this.appliedExternalEffects.Count > 0)
         {
-            EventEffectsItem component2 = this.EventsTable.GetChildrenControls()[j].GetComponent<EventEffectsItem>();
+            EventEffectsItem component = this.EventsTable.GetChildrenControls()[j].GetComponent<EventEffectsItem>();
             this.EventsTable.GetChildrenControls()[j].GetComponent<AGEcontrol>().Visible = true;
-            component2.SetContent(null, this.appliedExternalEffects);
+            component.SetContent(null, this.appliedExternalEffects);
             j++;
-            component2.AGEcontrol.Position.y = num2;
-            num2 += component2.PositionHeight + 4f;
-            this.EventsTable.Position.height = this.EventsTable.Position.height + (component2.PositionHeight + 4f);
+            component.AGEcontrol.Position.y = rowY;
+            rowY += component.PositionHeight + 4f;
+            this.EventsTable.Position.height = this.EventsTable.Position.height + (component.PositionHeight + 4f);
         }
         // Hides pooled rows left over from an earlier, longer list.
         for (; j < this.EventsTable.GetChildrenControls().Count; j++)
