@@ -58,13 +58,13 @@ public class GalaxyPathView
                 // Interpolates along the movement segment; for example, time 0.5 places the dot at
                 // the segment midpoint.
                 Vector3 point = move.Start.Position + ((move.End.Position - move.Start.Position) * time);
-                GameObject obj = UnityEngine.Object.Instantiate (pointPathPrefab) as GameObject;
-                obj.transform.parent = pathParent.transform;
+                GameObject pathPoint = UnityEngine.Object.Instantiate (pointPathPrefab) as GameObject;
+                pathPoint.transform.parent = pathParent.transform;
                 // Adds to the prefab's own local offset instead of replacing it, so any offset
                 // built into the prefab is kept.
-                obj.transform.localPosition += point;
-                GameObjectExtension.SetLayerRecursively (obj, LayerMask.NameToLayer (GalaxyView.Instance.LayerMaskName));
-                pathPoints.Add (obj);
+                pathPoint.transform.localPosition += point;
+                GameObjectExtension.SetLayerRecursively (pathPoint, LayerMask.NameToLayer (GalaxyView.Instance.LayerMaskName));
+                pathPoints.Add (pathPoint);
             }
 
             // These handlers must be removed in ClearPath, or the fleet and movements keep calling

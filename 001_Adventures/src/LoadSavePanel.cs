@@ -140,12 +140,12 @@ public class LoadSavePanel : _Panel, IComparer<AGEcontrol>
 	public void Refresh()
 	{
         IGameManagementService gameManagementService = _Services.GetService<IGameManagementService>();
-		List<GameSaveDescriptor> list = gameManagementService.ListGameSaveDescritors(gameManagementService.SaveGameDirectory);
+		List<GameSaveDescriptor> saveDescriptors = gameManagementService.ListGameSaveDescritors(gameManagementService.SaveGameDirectory);
 		// Line controls are pooled. They are created only when there are more saves than lines,
 		// and surplus lines are hidden.
-		if (this.SaveLinesTable.GetChildrenControls().Count < list.Count)
+		if (this.SaveLinesTable.GetChildrenControls().Count < saveDescriptors.Count)
 		{
-			for (int i = this.SaveLinesTable.GetChildrenControls().Count; i < list.Count; i++)
+			for (int i = this.SaveLinesTable.GetChildrenControls().Count; i < saveDescriptors.Count; i++)
 			{
 				Transform t = GameObject.Instantiate(this.LoadSaveLinePrefab) as Transform;
 				t.parent = null;
@@ -158,10 +158,10 @@ public class LoadSavePanel : _Panel, IComparer<AGEcontrol>
 		List<AGEcontrol> childrenControls = this.SaveLinesTable.GetChildrenControls();
 		for (int i = 0; i < childrenControls.Count; i++)
 		{
-			if (i < list.Count)
+			if (i < saveDescriptors.Count)
 			{
 				LoadSaveLine line = childrenControls[i].GetComponent<LoadSaveLine>();
-				line.GameSaveDescriptor = list[i];
+				line.GameSaveDescriptor = saveDescriptors[i];
 				line.Toggle.Visible = !this.saveMode;
 				// All load toggles are cleared on each refresh, but Selection keeps pointing to
 				// its old line.

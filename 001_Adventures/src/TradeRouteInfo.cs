@@ -28,18 +28,18 @@ public class TradeRouteInfo : MonoBehaviour {
     /// column.
     /// </summary>
     private void SetContent_Xp1(Empire empire, Empire otherEmpire, bool tradeAvailable, int tradeRoutesCount, float moneyIncome, float scienceIncome, float incomePercentage, TradeRoute.TradeRouteBonus tradeBonus, int incomoingTradeRoutesCount) {
-        string text = string.Empty;
+        string empireName = string.Empty;
         if (!empire.DepartmentOfForeignAffairs.HasContactWith(otherEmpire)) {
-            AGEcontrol.Localiser.LocalizeString("%PlayerNoContactTitle", out text);
+            AGEcontrol.Localiser.LocalizeString("%PlayerNoContactTitle", out empireName);
         }
         else {
-            AGEutils.TruncateString(GuiHelpers.GetEmpireName(otherEmpire.Player, otherEmpire.Player.Faction), this.EmpireName, ref text, '.');
+            AGEutils.TruncateString(GuiHelpers.GetEmpireName(otherEmpire.Player, otherEmpire.Player.Faction), this.EmpireName, ref empireName, '.');
         }
-        string text2 = string.Empty;
+        string colorKey = string.Empty;
         // The name is tinted with the rival's colour even when it is the no-contact title.
-        AGEutils.ColorToHexaKey(otherEmpire.Color, out text2);
-        text = text2 + text + "#REVERT#";
-        this.EmpireName.Text = text;
+        AGEutils.ColorToHexaKey(otherEmpire.Color, out colorKey);
+        empireName = colorKey + empireName + "#REVERT#";
+        this.EmpireName.Text = empireName;
         // Raw values are kept in public fields next to the formatted text. CoopAgreementBonusValue
         // is reset to 0 so an inactive bonus never keeps an earlier value.
         this.OutgoingTradeRoutesCount = tradeRoutesCount;
@@ -159,17 +159,17 @@ public class TradeRouteInfo : MonoBehaviour {
     /// Base layout. Money always uses the money symbol and the standard tooltip.
     /// </summary>
     private void SetContent_Vanilla(Empire empire, Empire otherEmpire, bool tradeAvailable, int tradeRoutesCount, float moneyIncome, float scienceIncome, float incomePercentage, TradeRoute.TradeRouteBonus tradeBonus, int incomoingTradeRoutesCount) {
-        string text = string.Empty;
+        string empireName = string.Empty;
         if (!empire.DepartmentOfForeignAffairs.HasContactWith(otherEmpire)) {
-            AGEcontrol.Localiser.LocalizeString("%PlayerNoContactTitle", out text);
+            AGEcontrol.Localiser.LocalizeString("%PlayerNoContactTitle", out empireName);
         }
         else {
-            AGEutils.TruncateString(GuiHelpers.GetEmpireName(otherEmpire.Player, otherEmpire.Player.Faction), this.EmpireName, ref text, '.');
+            AGEutils.TruncateString(GuiHelpers.GetEmpireName(otherEmpire.Player, otherEmpire.Player.Faction), this.EmpireName, ref empireName, '.');
         }
-        string text2 = string.Empty;
-        AGEutils.ColorToHexaKey(otherEmpire.Color, out text2);
-        text = text2 + text + "#REVERT#";
-        this.EmpireName.Text = text;
+        string colorKey = string.Empty;
+        AGEutils.ColorToHexaKey(otherEmpire.Color, out colorKey);
+        empireName = colorKey + empireName + "#REVERT#";
+        this.EmpireName.Text = empireName;
         this.OutgoingTradeRoutesCount = tradeRoutesCount;
         this.ScienceIncomeValue = scienceIncome;
         this.MoneyIncomeValue = moneyIncome;
