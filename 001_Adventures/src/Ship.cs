@@ -144,32 +144,32 @@ public class Ship : SimulationObjectWrapper, IDisposable {
     {
         reader.MoveToContent();
         this.Index = Convert.ToInt32(reader.GetAttribute("Index"));
-        IDatatable<SimulationObjectDescriptor> datatable = _Datatables.GetDatatable<IDatatable<SimulationObjectDescriptor>>();
-        string attribute = reader.GetAttribute("Tags");
-        if (attribute != null)
+        IDatatable<SimulationObjectDescriptor> descriptorDatatable = _Datatables.GetDatatable<IDatatable<SimulationObjectDescriptor>>();
+        string tagsAttribute = reader.GetAttribute("Tags");
+        if (tagsAttribute != null)
         {
-            this.tags = new Tags(attribute);
+            this.tags = new Tags(tagsAttribute);
             // A nomad city ship gets its evacuation descriptor back from the tag on load. A
             // missing descriptor is skipped without an error.
             if (this.tags.Contains(NomadCityTag) )
             {
-                SimulationObjectDescriptor value2 = null;
-                if (datatable.TryGetValue(NomadCityDescriptor, out value2))
+                SimulationObjectDescriptor evacuationDescriptor = null;
+                if (descriptorDatatable.TryGetValue(NomadCityDescriptor, out evacuationDescriptor))
                 {
-                    AddDescriptor(value2);
+                    AddDescriptor(evacuationDescriptor);
                 }
 
             }
         }
-        string s = reader.GetAttribute("ExtraPopulationOnBoard");
-        if (!string.IsNullOrEmpty(s))
+        string extraPopulationOnBoard = reader.GetAttribute("ExtraPopulationOnBoard");
+        if (!string.IsNullOrEmpty(extraPopulationOnBoard))
         {
-            this.ExtraPopulationOnBoard = Convert.ToSingle(s);
+            this.ExtraPopulationOnBoard = Convert.ToSingle(extraPopulationOnBoard);
         }
-        string xml = reader.GetAttribute("LastLevelWithDescriptors");
-        if (!string.IsNullOrEmpty(xml))
+        string lastLevelWithDescriptors = reader.GetAttribute("LastLevelWithDescriptors");
+        if (!string.IsNullOrEmpty(lastLevelWithDescriptors))
         {
-            this.LastLevelWithDescriptors = Convert.ToInt32(xml);
+            this.LastLevelWithDescriptors = Convert.ToInt32(lastLevelWithDescriptors);
         }
         // The attributes must be read before this call, because it moves the reader past the start
         // tag.
@@ -177,7 +177,7 @@ public class Ship : SimulationObjectWrapper, IDisposable {
         reader.MoveToContent();
         if ((reader.NodeType == XmlNodeType.Element) && (reader.Name == "StarSystemImprovements"))
         {
-            IConstructibleElementDatatable datatable2 = _Datatables.GetDatatable<IConstructibleElementDatatable>();
+            IConstructibleElementDatatable improvementDatatable = _Datatables.GetDatatable<IConstructibleElementDatatable>();
             this.StarSystemImprovements = new List<SimulationObject>();
             if (reader.IsEmptyElement)
             {
@@ -191,22 +191,22 @@ public class Ship : SimulationObjectWrapper, IDisposable {
                 // the next sibling.
                 while ((reader.NodeType == XmlNodeType.Element) && ((reader.Name == "StarSystemImprovement") || reader.ReadToNextSibling("StarSystemImprovement")))
                 {
-                    string element = reader.ReadElementContentAsString();
-                    ConstructibleElement element2 = ((IDatatable<ConstructibleElement>)datatable2).GetValue(element);
+                    string improvementName = reader.ReadElementContentAsString();
+                    ConstructibleElement improvement = ((IDatatable<ConstructibleElement>)improvementDatatable).GetValue(improvementName);
                     // An improvement missing from the datatable is dropped. It is not written back
                     // on the next save.
-                    if (element2 != null)
+                    if (improvement != null)
                     {
-                        SimulationObjectDescriptor descriptor = datatable.GetValue("ClassStarSystemImprovement");
-                        SimulationObject item = new SimulationObject(element, descriptor);
+                        SimulationObjectDescriptor descriptor = descriptorDatatable.GetValue("ClassStarSystemImprovement");
+                        SimulationObject item = new SimulationObject(improvementName, descriptor);
                         if (item != null)
                         {
-                            for (int i = 0; i < element2.Descriptors.Length; i++)
+                            for (int i = 0; i < improvement.Descriptors.Length; i++)
                             {
-                                SimulationObjectDescriptor descriptor2 = datatable.GetValue(element2.Descriptors[i]);
-                                if (descriptor2 != null)
+                                SimulationObjectDescriptor improvementDescriptor = descriptorDatatable.GetValue(improvement.Descriptors[i]);
+                                if (improvementDescriptor != null)
                                 {
-                                    item.AddDescriptor(descriptor2);
+                                    item.AddDescriptor(improvementDescriptor);
                                 }
                             }
                             this.StarSystemImprovements.Add(item);
@@ -231,13 +231,13 @@ public class Ship : SimulationObjectWrapper, IDisposable {
                 reader.MoveToContent();
                 while ((reader.NodeType == XmlNodeType.Element) && (reader.Name == "DamagedModule"))
                 {
-                    string a = reader.GetAttribute("Name");
+                    string moduleName = reader.GetAttribute("Name");
                     for (int j = 0; j < this.ShipModules.Length; j++)
                     {
-                        if (this.ShipModules[j].Module.Name == a)
+                        if (this.ShipModules[j].Module.Name == moduleName)
                         {
-                            float value = float.Parse(reader.GetAttribute("EffectiveCount"));
-                            this.ShipModules[j].SimulationObject.SetPropertyBaseValue(SimulationObjectProperties.EffectiveCount, value);
+                            float effectiveCount = float.Parse(reader.GetAttribute("EffectiveCount"));
+                            this.ShipModules[j].SimulationObject.SetPropertyBaseValue(SimulationObjectProperties.EffectiveCount, effectiveCount);
                         }
                     }
                     // This moves past the current element; when there are no more siblings, the
