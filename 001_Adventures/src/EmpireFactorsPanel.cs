@@ -70,12 +70,12 @@ public class EmpireFactorsPanel : _ModalPanel
         this.effectMapper.Init(this.EmpireFactorsTable, this.EffectPrefab, base.name, false);
         IGameService service = _Services.GetService<IGameService>();
         Diagnostics.Assert(!(service == null));
-        IDatatable<GameDifficultyFactor> datatable = _Datatables.GetDatatable<IDatatable<GameDifficultyFactor>>();
-        Diagnostics.Assert(!(datatable == null));
-        IDatatable<GameSpeedFactor> datatable2 = _Datatables.GetDatatable<IDatatable<GameSpeedFactor>>();
-        Diagnostics.Assert(!(datatable2 == null));
-        this.gameSpeed = datatable2.GetValue(service.GameInfo.GameSpeed);
-        this.gameDifficulty = datatable.GetValue(service.GameInfo.GameDifficulty);
+        IDatatable<GameDifficultyFactor> difficultyDatatable = _Datatables.GetDatatable<IDatatable<GameDifficultyFactor>>();
+        Diagnostics.Assert(!(difficultyDatatable == null));
+        IDatatable<GameSpeedFactor> speedDatatable = _Datatables.GetDatatable<IDatatable<GameSpeedFactor>>();
+        Diagnostics.Assert(!(speedDatatable == null));
+        this.gameSpeed = speedDatatable.GetValue(service.GameInfo.GameSpeed);
+        this.gameDifficulty = difficultyDatatable.GetValue(service.GameInfo.GameDifficulty);
         this.descriptorDatatable = _Datatables.GetDatatable<IDatatable<SimulationObjectDescriptor>>();
         Diagnostics.Assert(!(this.descriptorDatatable == null));
         this.appliedEffectsByEvents = new Dictionary<AchievementDatatableElement_Event, List<AchievementEffect>>();
@@ -121,15 +121,15 @@ public class EmpireFactorsPanel : _ModalPanel
         }
         for (int j = 0; j < this.gameSpeed.Descriptors.Length; j++)
         {
-            SimulationObjectDescriptor value = this.descriptorDatatable.GetValue(this.gameSpeed.Descriptors[j]);
+            SimulationObjectDescriptor speedDescriptor = this.descriptorDatatable.GetValue(this.gameSpeed.Descriptors[j]);
             // Speed and difficulty modifiers are not providers on the empire, so they are
             // generated from their descriptors against the empire's simulation object.
-            this.effectMapper.GenerateEffect(value, this.CurrentEmpire.SimulationObject, true, true, false, false);
+            this.effectMapper.GenerateEffect(speedDescriptor, this.CurrentEmpire.SimulationObject, true, true, false, false);
         }
         for (int k = 0; k < this.gameDifficulty.Descriptors.Length; k++)
         {
-            SimulationObjectDescriptor value2 = this.descriptorDatatable.GetValue(this.gameDifficulty.Descriptors[k]);
-            this.effectMapper.GenerateEffect(value2, this.CurrentEmpire.SimulationObject, true, true, false, false);
+            SimulationObjectDescriptor difficultyDescriptor = this.descriptorDatatable.GetValue(this.gameDifficulty.Descriptors[k]);
+            this.effectMapper.GenerateEffect(difficultyDescriptor, this.CurrentEmpire.SimulationObject, true, true, false, false);
         }
         this.effectMapper.SortEffects();
         this.RefreshAppliedEvents();
@@ -243,21 +243,21 @@ public class EmpireFactorsPanel : _ModalPanel
         this.ContentPanel.GetComponent<AGEformAnchor>().PixelOffsetLeft = Convert.ToInt32(-0.5f * this.ContentPanel.Position.width);
         for (int i = 0; i < currentAchievements.Count; i++)
         {
-            AchievementDatatableElement_Event achievementDatatableElement_Event = currentAchievements[i] as AchievementDatatableElement_Event;
-            if (achievementDatatableElement_Event != null && achievementDatatableElement_Event.Status == AchievementDatatableElement_Event.EventStatus.InProgress)
+            AchievementDatatableElement_Event currentEvent = currentAchievements[i] as AchievementDatatableElement_Event;
+            if (currentEvent != null && currentEvent.Status == AchievementDatatableElement_Event.EventStatus.InProgress)
             {
-                List<AchievementEffect> effectsThatAreAppliedTo = achievementDatatableElement_Event.GetEffectsThatAreAppliedTo(this.CurrentEmpire, true);
-                if (effectsThatAreAppliedTo.Count > 0)
+                List<AchievementEffect> appliedEffects = currentEvent.GetEffectsThatAreAppliedTo(this.CurrentEmpire, true);
+                if (appliedEffects.Count > 0)
                 {
                     // Dictionary.Add throws on a duplicate key, so the same event must not appear
                     // twice across the two collections.
-                    if (achievementDatatableElement_Event.EmpireIndex == -1 || achievementDatatableElement_Event.EmpireIndex == this.CurrentEmpire.Index)
+                    if (currentEvent.EmpireIndex == -1 || currentEvent.EmpireIndex == this.CurrentEmpire.Index)
                     {
-                        this.appliedEffectsByEvents.Add(achievementDatatableElement_Event, effectsThatAreAppliedTo);
+                        this.appliedEffectsByEvents.Add(currentEvent, appliedEffects);
                     }
                     else
                     {
-                        this.appliedExternalEffects.AddRange(effectsThatAreAppliedTo);
+                        this.appliedExternalEffects.AddRange(appliedEffects);
                     }
                 }
             }
@@ -266,19 +266,19 @@ public class EmpireFactorsPanel : _ModalPanel
         // Exploration events are kept in a separate collection and are sorted by the same rules.
         foreach (KeyValuePair<int, AchievementDatatableElement> current in currentExplorationAchievements)
         {
-            AchievementDatatableElement_Event achievementDatatableElement_Event2 = current.Value as AchievementDatatableElement_Event;
-            if (achievementDatatableElement_Event2 != null && achievementDatatableElement_Event2.Status == AchievementDatatableElement_Event.EventStatus.InProgress)
+            AchievementDatatableElement_Event explorationEvent = current.Value as AchievementDatatableElement_Event;
+            if (explorationEvent != null && explorationEvent.Status == AchievementDatatableElement_Event.EventStatus.InProgress)
             {
-                List<AchievementEffect> effectsThatAreAppliedTo2 = achievementDatatableElement_Event2.GetEffectsThatAreAppliedTo(this.CurrentEmpire, true);
-                if (effectsThatAreAppliedTo2.Count > 0)
+                List<AchievementEffect> appliedEffects = explorationEvent.GetEffectsThatAreAppliedTo(this.CurrentEmpire, true);
+                if (appliedEffects.Count > 0)
                 {
-                    if (achievementDatatableElement_Event2.EmpireIndex == -1 || achievementDatatableElement_Event2.EmpireIndex == this.CurrentEmpire.Index)
+                    if (explorationEvent.EmpireIndex == -1 || explorationEvent.EmpireIndex == this.CurrentEmpire.Index)
                     {
-                        this.appliedEffectsByEvents.Add(achievementDatatableElement_Event2, effectsThatAreAppliedTo2);
+                        this.appliedEffectsByEvents.Add(explorationEvent, appliedEffects);
                     }
                     else
                     {
-                        this.appliedExternalEffects.AddRange(effectsThatAreAppliedTo2);
+                        this.appliedExternalEffects.AddRange(appliedEffects);
                     }
                 }
             }
