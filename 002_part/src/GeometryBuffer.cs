@@ -241,7 +241,7 @@ public class GeometryBuffer
     public bool ResolveLimit()
     {
         var clist = new List<ObjectData>();
-        var flag = true;
+        var allGroupsFit = true;
         var success = false;
         foreach (var od in Objects)
         {
@@ -251,11 +251,11 @@ public class GeometryBuffer
                 {
                     if (gd.Faces.Count > 65000)
                     {
-                        flag = false;
+                        allGroupsFit = false;
                         Diagnostics.Log("Group with more than 65000 Verts");
                     }
                 }
-                if (flag)
+                if (allGroupsFit)
                 {
                     Diagnostics.Log("Trying to Resolve");
                     foreach (var gd in od.Groups)
@@ -279,7 +279,7 @@ public class GeometryBuffer
                 clist.Add(od);
             }
         }
-        if (flag)
+        if (allGroupsFit)
         {
             Objects = clist;
             success = true;
