@@ -282,13 +282,13 @@ public class FleetManagementPanel : _Panel, IComparer<AGEcontrol>
 			fleetLine.GetComponent<FleetLine>().Init();
 		}
 
-		int num = 0;
+		int visibleLineCount = 0;
 		List<AGEcontrol> childrenFleetLines = this.FleetTable.GetChildrenControls();
 		for (int i = 0; i < this.fleets.Count; i++)
 		{
 			if (this.fleets[i] != null)
 			{
-				FleetLine line = childrenFleetLines[num].GetComponent<FleetLine>();
+				FleetLine line = childrenFleetLines[visibleLineCount].GetComponent<FleetLine>();
 				line.AGEcontrol.Visible = true;
 				line.AGEcontrol.Position.width = this.FleetTable.GetPrivatePosition().width;
 				line.SetContent(this.fleets[i]);
@@ -326,11 +326,11 @@ public class FleetManagementPanel : _Panel, IComparer<AGEcontrol>
 					line.SelectionToggle.Enable = true;
 					line.SelectionToggle.LocalAlpha = 1f;
 				}
-				num++;
+				visibleLineCount++;
 			}
 		}
 
-		for (int i = num; i < childrenFleetLines.Count; i++)
+		for (int i = visibleLineCount; i < childrenFleetLines.Count; i++)
 		{
 			childrenFleetLines[i].Visible = false;
 		}
