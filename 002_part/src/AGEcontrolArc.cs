@@ -80,9 +80,9 @@ public class AGEcontrolArc : AGEcontrol {
             // Counter-clockwise arcs are swapped so that RenderArc always receives the lower angle
             // first.
             if (!this.ClockWise) {
-                float num = this.privateStartAngle;
+                float startAngle = this.privateStartAngle;
                 this.privateStartAngle = this.privateEndAngle;
-                this.privateEndAngle = num;
+                this.privateEndAngle = startAngle;
             }
             if (renderInfo.Atlas.TextureMap.ContainsKey(privateImage)) {
                 renderInfo.MeshBuilder.RenderArc(renderInfo, this.privateStartAngle, this.privateEndAngle, this.RadiusFactor, this.Thickness, this.SegmentsPerRevolution, this.Z, rect, renderInfo.Atlas.MegaTexture.width, renderInfo.Atlas.MegaTexture.height, combinedColor, combinedAlpha);
