@@ -237,9 +237,7 @@ public class Technology : BaseElement
 
     public override bool CheckPrerequisites(Empire owner, SimulationObject context)
     {
-        bool flag = base.CheckPrerequisites(owner, context);
-        
-        return flag;
+        return base.CheckPrerequisites(owner, context);
     }
 
 
