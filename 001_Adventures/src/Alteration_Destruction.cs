@@ -117,12 +117,11 @@ public class Alteration_Destruction : Alteration
 
 	private void DetermineIfBattleShipShouldSink()
 	{
-		string text = this.BattleShip.BattleSimulationShip.ShipSize;
-		StaticString path = new StaticString("/View/Views/BattleView/BattleShipSinkingProbability/" + text);
-		float num;
+		StaticString path = new StaticString("/View/Views/BattleView/BattleShipSinkingProbability/" + this.BattleShip.BattleSimulationShip.ShipSize);
+		float sinkProbability;
 		// The sink chance is read per ship size from the registry. A missing entry means the ship
 		// never sinks.
-		if (this.registry.TryGetValue<float>(path, out num) && UnityEngine.Random.value < num)
+		if (this.registry.TryGetValue<float>(path, out sinkProbability) && UnityEngine.Random.value < sinkProbability)
 		{
 			this.BattleShip.IsSinking = true;
 			float d = UnityEngine.Random.Range(this.SinkDuration.Min, this.SinkDuration.Max);
@@ -163,50 +162,50 @@ public class Alteration_Destruction : Alteration
 
 	private void StopAllEffectsAttachedOnShip()
 	{
-		ParticleEmitter[] componentsInChildren = base.gameObject.GetComponentsInChildren<ParticleEmitter>();
-		if (componentsInChildren != null)
+		ParticleEmitter[] particleEmitters = base.gameObject.GetComponentsInChildren<ParticleEmitter>();
+		if (particleEmitters != null)
 		{
-			for (int i = 0; i < componentsInChildren.Length; i++)
+			for (int i = 0; i < particleEmitters.Length; i++)
 			{
-				componentsInChildren[i].emit = false;
+				particleEmitters[i].emit = false;
 			}
 		}
-		ParticleSystem[] componentsInChildren2 = base.gameObject.GetComponentsInChildren<ParticleSystem>();
-		if (componentsInChildren2 != null)
+		ParticleSystem[] particleSystems = base.gameObject.GetComponentsInChildren<ParticleSystem>();
+		if (particleSystems != null)
 		{
-			for (int j = 0; j < componentsInChildren2.Length; j++)
+			for (int j = 0; j < particleSystems.Length; j++)
 			{
-				if (componentsInChildren2[j].renderer.material.HasProperty("FadeAttenuation"))
+				if (particleSystems[j].renderer.material.HasProperty("FadeAttenuation"))
 				{
-					this.materialsToFadeDuringExplosion.Add(componentsInChildren2[j].renderer.material);
+					this.materialsToFadeDuringExplosion.Add(particleSystems[j].renderer.material);
 				}
-				if (componentsInChildren2[j].loop)
+				if (particleSystems[j].loop)
 				{
 					// Looping is turned off so Stop lets the existing particles finish instead of
 					// emitting more.
-					componentsInChildren2[j].loop = false;
+					particleSystems[j].loop = false;
 				}
-				componentsInChildren2[j].Stop();
+				particleSystems[j].Stop();
 			}
 		}
-		TrailRenderer[] componentsInChildren3 = base.gameObject.GetComponentsInChildren<TrailRenderer>();
-		if (componentsInChildren3 != null)
+		TrailRenderer[] trailRenderers = base.gameObject.GetComponentsInChildren<TrailRenderer>();
+		if (trailRenderers != null)
 		{
-			for (int k = 0; k < componentsInChildren3.Length; k++)
+			for (int k = 0; k < trailRenderers.Length; k++)
 			{
-				if (componentsInChildren3[k].material.HasProperty("FadeAttenuation"))
+				if (trailRenderers[k].material.HasProperty("FadeAttenuation"))
 				{
-					this.materialsToFadeDuringExplosion.Add(componentsInChildren3[k].material);
+					this.materialsToFadeDuringExplosion.Add(trailRenderers[k].material);
 				}
 			}
 		}
-		LensFlareBrightnessControl[] componentsInChildren4 = base.gameObject.GetComponentsInChildren<LensFlareBrightnessControl>();
-		if (componentsInChildren4 != null)
+		LensFlareBrightnessControl[] lensFlareControls = base.gameObject.GetComponentsInChildren<LensFlareBrightnessControl>();
+		if (lensFlareControls != null)
 		{
-			for (int l = 0; l < componentsInChildren4.Length; l++)
+			for (int l = 0; l < lensFlareControls.Length; l++)
 			{
-				componentsInChildren4[l].StopEmission = true;
-				this.lensFlareToFadeDuringExplosion.Add(componentsInChildren4[l]);
+				lensFlareControls[l].StopEmission = true;
+				this.lensFlareToFadeDuringExplosion.Add(lensFlareControls[l]);
 			}
 		}
 	}
