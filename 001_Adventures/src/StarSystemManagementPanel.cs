@@ -405,35 +405,35 @@ public class StarSystemManagementPanel : _Panel, IComparer<AGEcontrol>
 		{
 			for (int index = 0; index < this.starSystemLines.Count; index++)
 			{
-				this.starSystemLines[index].Comparable = this.starSystemLines[index].StarSystem.GetPropertyValue(SimulationObjectProperties.Population) as IComparable;
+				this.starSystemLines[index].Comparable = this.starSystemLines[index].StarSystem.GetPropertyValue(SimulationObjectProperties.Population);
 			}
 		}
 		else if (sender == this.DustHeader.gameObject)
 		{
 			for (int index = 0; index < this.starSystemLines.Count; index++)
 			{
-				this.starSystemLines[index].Comparable = this.starSystemLines[index].StarSystem.GetPropertyValue(SimulationObjectProperties.MoneyNet) as IComparable;
+				this.starSystemLines[index].Comparable = this.starSystemLines[index].StarSystem.GetPropertyValue(SimulationObjectProperties.MoneyNet);
 			}
 		}
 		else if (sender == this.FoodHeader.gameObject)
 		{
 			for (int index = 0; index < this.starSystemLines.Count; index++)
 			{
-				this.starSystemLines[index].Comparable = this.starSystemLines[index].StarSystem.GetPropertyValue(SimulationObjectProperties.Food) as IComparable;
+				this.starSystemLines[index].Comparable = this.starSystemLines[index].StarSystem.GetPropertyValue(SimulationObjectProperties.Food);
 			}
 		}
 		else if (sender == this.ScienceHeader.gameObject)
 		{
 			for (int index = 0; index < this.starSystemLines.Count; index++)
 			{
-				this.starSystemLines[index].Comparable = this.starSystemLines[index].StarSystem.GetPropertyValue(SimulationObjectProperties.ScienceNet) as IComparable;
+				this.starSystemLines[index].Comparable = this.starSystemLines[index].StarSystem.GetPropertyValue(SimulationObjectProperties.ScienceNet);
 			}
 		}
 		else if (sender == this.IndustryHeader.gameObject)
 		{
 			for (int index = 0; index < this.starSystemLines.Count; index++)
 			{
-				this.starSystemLines[index].Comparable = this.starSystemLines[index].StarSystem.GetPropertyValue(SimulationObjectProperties.Production) as IComparable;
+				this.starSystemLines[index].Comparable = this.starSystemLines[index].StarSystem.GetPropertyValue(SimulationObjectProperties.Production);
 			}
 		}
 		else if (sender == this.ProductionHeader.gameObject)
@@ -442,7 +442,7 @@ public class StarSystemManagementPanel : _Panel, IComparer<AGEcontrol>
 			for (int index = 0; index < this.starSystemLines.Count; index++)
 			{
 				// Systems with an empty construction queue sort with 0.
-				this.starSystemLines[index].Comparable = 0 as IComparable;
+				this.starSystemLines[index].Comparable = 0;
 				
 				ConstructionQueue queue = indus.GetConstructionQueueByStarSystem(this.starSystemLines[index].StarSystem);
 				if (queue.Length > 0)
@@ -451,13 +451,13 @@ public class StarSystemManagementPanel : _Panel, IComparer<AGEcontrol>
 
 					// Remaining turns are rounded up and nonnegative values are held to at least
 					// 1, so 0.2 turns shows as 1; a negative value passes through unchanged.
-					int turns = Mathf.CeilToInt((float)queue.GetConstructionRemainingTurn(c));
+					int turns = Mathf.CeilToInt(queue.GetConstructionRemainingTurn(c));
 					if (turns >= 0)
 					{
 						turns = Mathf.Max(1, turns);
 					}
 					
-					this.starSystemLines[index].Comparable = turns as IComparable;
+					this.starSystemLines[index].Comparable = turns;
 				}
 			}
 		}
@@ -465,7 +465,7 @@ public class StarSystemManagementPanel : _Panel, IComparer<AGEcontrol>
 		{
 			for (int index = 0; index < this.starSystemLines.Count; index++)
 			{
-				this.starSystemLines[index].Comparable = this.starSystemLines[index].StarSystem.GetPropertyValue("Approval") as IComparable;
+				this.starSystemLines[index].Comparable = this.starSystemLines[index].StarSystem.GetPropertyValue("Approval");
 			}
 		}
 		else if (sender == this.GovernorHeader.gameObject)
@@ -494,19 +494,19 @@ public class StarSystemManagementPanel : _Panel, IComparer<AGEcontrol>
 				Ship[] hangar = this.starSystemLines[index].StarSystem.Empire.DepartmentOfDefense.GetHangarByStarSystem(this.starSystemLines[index].StarSystem.Index);
 				if (hangar == null)
 				{
-					this.starSystemLines[index].Comparable = 0 as IComparable;
+					this.starSystemLines[index].Comparable = 0;
 				}
 				else
 				{
 					int nbShips = 0;
-					for (int index2 = 0; index2 < hangar.Length; index2++)
+					for (int slotIndex = 0; slotIndex < hangar.Length; slotIndex++)
 					{
-						if (hangar[index2] != null)
+						if (hangar[slotIndex] != null)
 						{
 							nbShips++;
 						}
 					}
-					this.starSystemLines[index].Comparable = nbShips as IComparable;
+					this.starSystemLines[index].Comparable = nbShips;
 				}
 			}
 		}
@@ -515,7 +515,7 @@ public class StarSystemManagementPanel : _Panel, IComparer<AGEcontrol>
 			for (int index = 0; index < this.starSystemLines.Count; index++) 
 			{
 				AI_System ai = this.starSystemLines[index].StarSystem.SystemAI as AI_System;
-				this.starSystemLines[index].Comparable = ai.Assignation.Priority as IComparable;
+				this.starSystemLines[index].Comparable = ai.Assignation.Priority;
 			}
 		}
         // A null or unmatched sender leaves the Comparable values as they are and only re-sorts.
