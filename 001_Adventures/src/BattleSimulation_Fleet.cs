@@ -900,7 +900,7 @@ public class BattleSimulation_Fleet
 				break;
 
 			case BattleStateSubShips.TargetType.Fighter:
-				BattleSimulation_SubShip target2 = null;
+				BattleSimulation_SubShip fighterTarget = null;
 				for (int i = 0; i < subShip.SubShipChasers.Count; i++)
 				{
 					// Chasers that are fighters, alive and targetable are preferred. The last
@@ -908,17 +908,17 @@ public class BattleSimulation_Fleet
 					// none matches.
 					if (subShip.SubShipChasers[i].SubShipClass == SubShipModule.SubShipClass_Fighter && subShip.SubShipChasers[i].IsAlive() && subShip.SubShipChasers[i].CanBeTargetedBySubShip())
 					{
-						target2 = subShip.SubShipChasers[i];
+						fighterTarget = subShip.SubShipChasers[i];
 					}
 				}
-				if (target2 == null)
+				if (fighterTarget == null)
 				{
-					target2 = GetSubShipTargetByType(SubShipModule.SubShipClass_Fighter, ennemyFleet);
+					fighterTarget = GetSubShipTargetByType(SubShipModule.SubShipClass_Fighter, ennemyFleet);
 				}
-				subShip.SetTargetAsSubShip(target2);
-				if (target2 != null && !target2.HasValidTarget())
+				subShip.SetTargetAsSubShip(fighterTarget);
+				if (fighterTarget != null && !fighterTarget.HasValidTarget())
 				{
-					target2.SetTargetAsSubShip(subShip)	;
+					fighterTarget.SetTargetAsSubShip(subShip)	;
 				}
 				break;
 
