@@ -476,8 +476,8 @@ public class AGEcontrol : UnityEngine.MonoBehaviour {
         if (object.ReferenceEquals(style, null)) {
             style = this.GetBaseStyle();
         }
-        UnityEngine.Vector2 vector = style.CalcSize(guicontent);
-        vector.x += 2f * style.contentOffset.x;
+        UnityEngine.Vector2 textSize = style.CalcSize(guicontent);
+        textSize.x += 2f * style.contentOffset.x;
         // IMGUI cannot measure the special symbols, so any character above SpecialSymbolsOffset
         // hands the whole line to the rendered font.
         if (this.renderedControl && this.renderedFont != null) {
@@ -489,11 +489,11 @@ public class AGEcontrol : UnityEngine.MonoBehaviour {
                 }
             }
             if (hasSpecialSymbol) {
-                vector.x = this.renderedFont.ComputeTextWidth(AGEcontrol.CleanLine);
-                vector.x += 2f * style.contentOffset.x;
+                textSize.x = this.renderedFont.ComputeTextWidth(AGEcontrol.CleanLine);
+                textSize.x += 2f * style.contentOffset.x;
             }
         }
-        return vector.x;
+        return textSize.x;
     }
     /// <summary>
     /// Colour and alpha accumulate multiplicatively down the hierarchy through the ref arguments.
