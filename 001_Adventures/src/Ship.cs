@@ -87,21 +87,21 @@ public class Ship : SimulationObjectWrapper, IDisposable {
                     // is decided by that one design, even when it is not a newer revision.
                     for (int i = 0; i < empire.DepartmentOfDefense.AvailableShipDesigns.Count; i++)
                     {
-                        ShipDesign item = empire.DepartmentOfDefense.AvailableShipDesigns[i];
-                        if (item.Model == this.ShipDesign.Model)
+                        ShipDesign availableDesign = empire.DepartmentOfDefense.AvailableShipDesigns[i];
+                        if (availableDesign.Model == this.ShipDesign.Model)
                         {
-                            if (item.ModelRevision > this.ShipDesign.ModelRevision)
+                            if (availableDesign.ModelRevision > this.ShipDesign.ModelRevision)
                             {
                                 // A revision may not lose colonization modules. If the newer
                                 // design has more than the current one, the retrofit is refused.
                                 float currentModuleCount = this.ShipDesign.GetColonizationModuleCount();
-                                float revisionModuleCount = item.GetColonizationModuleCount();
+                                float revisionModuleCount = availableDesign.GetColonizationModuleCount();
                                 if (currentModuleCount < revisionModuleCount)
                                 {
                                     failures = "InvalidColonizationModuleCount";
                                     return canRetrofit;
                                 }
-                                shipDesign = item;
+                                shipDesign = availableDesign;
                                 // The current design is passed so the prerequisites can be judged
                                 // against what the ship already has.
                                 if (shipDesign.CheckPrerequisites(empire, orbit.SimulationObject, ref failures, this.ShipDesign))
@@ -198,18 +198,18 @@ public class Ship : SimulationObjectWrapper, IDisposable {
                     if (improvement != null)
                     {
                         SimulationObjectDescriptor descriptor = descriptorDatatable.GetValue("ClassStarSystemImprovement");
-                        SimulationObject item = new SimulationObject(improvementName, descriptor);
-                        if (item != null)
+                        SimulationObject improvementObject = new SimulationObject(improvementName, descriptor);
+                        if (improvementObject != null)
                         {
                             for (int i = 0; i < improvement.Descriptors.Length; i++)
                             {
                                 SimulationObjectDescriptor improvementDescriptor = descriptorDatatable.GetValue(improvement.Descriptors[i]);
                                 if (improvementDescriptor != null)
                                 {
-                                    item.AddDescriptor(improvementDescriptor);
+                                    improvementObject.AddDescriptor(improvementDescriptor);
                                 }
                             }
-                            this.StarSystemImprovements.Add(item);
+                            this.StarSystemImprovements.Add(improvementObject);
                         }
                     }
                     reader.MoveToContent();
