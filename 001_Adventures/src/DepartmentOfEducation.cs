@@ -2156,7 +2156,7 @@ public class DepartmentOfEducation : Agency, System.Xml.Serialization.IXmlSerial
                     int abilityPoints = (int)hero.SimulationObject.GetPropertyBaseValue("AbilityPoint");
                     abilityPoints += heroLevelings[i].AbilityPointGain;
 
-                    hero.SetPropertyBaseValue("AbilityPoint", (int)abilityPoints);
+                    hero.SetPropertyBaseValue("AbilityPoint", abilityPoints);
 
                     hero.RefreshProperties();
 
