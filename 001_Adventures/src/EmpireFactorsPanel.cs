@@ -70,12 +70,12 @@ public class EmpireFactorsPanel : _ModalPanel
         this.effectMapper.Init(this.EmpireFactorsTable, this.EffectPrefab, base.name, false);
         IGameService service = _Services.GetService<IGameService>();
         Diagnostics.Assert(!(service == null));
-        IDatatable<GameDifficultyFactor> datatable = _Datatables.GetDatatable<IDatatable<GameDifficultyFactor>>();
-        Diagnostics.Assert(!(datatable == null));
-        IDatatable<GameSpeedFactor> datatable2 = _Datatables.GetDatatable<IDatatable<GameSpeedFactor>>();
-        Diagnostics.Assert(!(datatable2 == null));
-        this.gameSpeed = datatable2.GetValue(service.GameInfo.GameSpeed);
-        this.gameDifficulty = datatable.GetValue(service.GameInfo.GameDifficulty);
+        IDatatable<GameDifficultyFactor> difficultyDatatable = _Datatables.GetDatatable<IDatatable<GameDifficultyFactor>>();
+        Diagnostics.Assert(!(difficultyDatatable == null));
+        IDatatable<GameSpeedFactor> speedDatatable = _Datatables.GetDatatable<IDatatable<GameSpeedFactor>>();
+        Diagnostics.Assert(!(speedDatatable == null));
+        this.gameSpeed = speedDatatable.GetValue(service.GameInfo.GameSpeed);
+        this.gameDifficulty = difficultyDatatable.GetValue(service.GameInfo.GameDifficulty);
         this.descriptorDatatable = _Datatables.GetDatatable<IDatatable<SimulationObjectDescriptor>>();
         Diagnostics.Assert(!(this.descriptorDatatable == null));
         this.appliedEffectsByEvents = new Dictionary<AchievementDatatableElement_Event, List<AchievementEffect>>();
@@ -121,15 +121,15 @@ public class EmpireFactorsPanel : _ModalPanel
         }
         for (int j = 0; j < this.gameSpeed.Descriptors.Length; j++)
         {
-            SimulationObjectDescriptor value = this.descriptorDatatable.GetValue(this.gameSpeed.Descriptors[j]);
+            SimulationObjectDescriptor speedDescriptor = this.descriptorDatatable.GetValue(this.gameSpeed.Descriptors[j]);
             // Speed and difficulty modifiers are not providers on the empire, so they are
             // generated from their descriptors against the empire's simulation object.
-            this.effectMapper.GenerateEffect(value, this.CurrentEmpire.SimulationObject, true, true, false, false);
+            this.effectMapper.GenerateEffect(speedDescriptor, this.CurrentEmpire.SimulationObject, true, true, false, false);
         }
         for (int k = 0; k < this.gameDifficulty.Descriptors.Length; k++)
         {
-            SimulationObjectDescriptor value2 = this.descriptorDatatable.GetValue(this.gameDifficulty.Descriptors[k]);
-            this.effectMapper.GenerateEffect(value2, this.CurrentEmpire.SimulationObject, true, true, false, false);
+            SimulationObjectDescriptor difficultyDescriptor = this.descriptorDatatable.GetValue(this.gameDifficulty.Descriptors[k]);
+            this.effectMapper.GenerateEffect(difficultyDescriptor, this.CurrentEmpire.SimulationObject, true, true, false, false);
         }
         this.effectMapper.SortEffects();
         this.RefreshAppliedEvents();
@@ -178,12 +178,12 @@ public class EmpireFactorsPanel : _ModalPanel
         this.ContentPanel.Position.width = this.EmpireFactorsContentPanel.Position.width + this.RandomEventsContentPanel.Position.width + 28f;
         // One row per own event, plus one shared row when any external effects exist. Example: 3
         // events and 5 external effects give 4 rows.
-        int num = this.appliedEffectsByEvents.Keys.Count + ((this.appliedExternalEffects.Count <= 0) ? 0 : 1);
+        int rowCount = this.appliedEffectsByEvents.Keys.Count + ((this.appliedExternalEffects.Count <= 0) ? 0 : 1);
         // Rows are only ever added, never destroyed; spare rows are hidden further down so they
         // can be reused.
-        if (this.EventsTable.GetChildrenControls().Count < num)
+        if (this.EventsTable.GetChildrenControls().Count < rowCount)
         {
-            for (int i = this.EventsTable.GetChildrenControls().Count; i < num; i++)
+            for (int i = this.EventsTable.GetChildrenControls().Count; i < rowCount; i++)
             {
                 Transform transform = UnityEngine.Object.Instantiate(this.EventEffectsPrefab) as Transform;
                 if (transform != null)
@@ -196,7 +196,7 @@ public class EmpireFactorsPanel : _ModalPanel
             }
         }
         int j = 0;
-        float num2 = 0f;
+        float rowY = 0f;
         this.EventsTable.Position.height = 0f;
         foreach (KeyValuePair<AchievementDatatableElement_Event, List<AchievementEffect>> current in this.appliedEffectsByEvents)
         {
@@ -204,21 +204,21 @@ public class EmpireFactorsPanel : _ModalPanel
             component.AGEcontrol.Visible = true;
             component.SetContent(current.Key, current.Value);
             j++;
-            component.AGEcontrol.Position.y = num2;
+            component.AGEcontrol.Position.y = rowY;
             // Rows stack downward with a 4 pixel gap, and the table height grows by the same
             // amount.
-            num2 += component.PositionHeight + 4f;
+            rowY += component.PositionHeight + 4f;
             this.EventsTable.Position.height = this.EventsTable.Position.height + (component.PositionHeight + 4f);
         }
         if (this.appliedExternalEffects.Count > 0)
         {
-            EventEffectsItem component2 = this.EventsTable.GetChildrenControls()[j].GetComponent<EventEffectsItem>();
+            EventEffectsItem component = this.EventsTable.GetChildrenControls()[j].GetComponent<EventEffectsItem>();
             this.EventsTable.GetChildrenControls()[j].GetComponent<AGEcontrol>().Visible = true;
-            component2.SetContent(null, this.appliedExternalEffects);
+            component.SetContent(null, this.appliedExternalEffects);
             j++;
-            component2.AGEcontrol.Position.y = num2;
-            num2 += component2.PositionHeight + 4f;
-            this.EventsTable.Position.height = this.EventsTable.Position.height + (component2.PositionHeight + 4f);
+            component.AGEcontrol.Position.y = rowY;
+            rowY += component.PositionHeight + 4f;
+            this.EventsTable.Position.height = this.EventsTable.Position.height + (component.PositionHeight + 4f);
         }
         // Hides pooled rows left over from an earlier, longer list.
         for (; j < this.EventsTable.GetChildrenControls().Count; j++)
@@ -243,21 +243,21 @@ public class EmpireFactorsPanel : _ModalPanel
         this.ContentPanel.GetComponent<AGEformAnchor>().PixelOffsetLeft = Convert.ToInt32(-0.5f * this.ContentPanel.Position.width);
         for (int i = 0; i < currentAchievements.Count; i++)
         {
-            AchievementDatatableElement_Event achievementDatatableElement_Event = currentAchievements[i] as AchievementDatatableElement_Event;
-            if (achievementDatatableElement_Event != null && achievementDatatableElement_Event.Status == AchievementDatatableElement_Event.EventStatus.InProgress)
+            AchievementDatatableElement_Event currentEvent = currentAchievements[i] as AchievementDatatableElement_Event;
+            if (currentEvent != null && currentEvent.Status == AchievementDatatableElement_Event.EventStatus.InProgress)
             {
-                List<AchievementEffect> effectsThatAreAppliedTo = achievementDatatableElement_Event.GetEffectsThatAreAppliedTo(this.CurrentEmpire, true);
-                if (effectsThatAreAppliedTo.Count > 0)
+                List<AchievementEffect> appliedEffects = currentEvent.GetEffectsThatAreAppliedTo(this.CurrentEmpire, true);
+                if (appliedEffects.Count > 0)
                 {
                     // Dictionary.Add throws on a duplicate key, so the same event must not appear
                     // twice across the two collections.
-                    if (achievementDatatableElement_Event.EmpireIndex == -1 || achievementDatatableElement_Event.EmpireIndex == this.CurrentEmpire.Index)
+                    if (currentEvent.EmpireIndex == -1 || currentEvent.EmpireIndex == this.CurrentEmpire.Index)
                     {
-                        this.appliedEffectsByEvents.Add(achievementDatatableElement_Event, effectsThatAreAppliedTo);
+                        this.appliedEffectsByEvents.Add(currentEvent, appliedEffects);
                     }
                     else
                     {
-                        this.appliedExternalEffects.AddRange(effectsThatAreAppliedTo);
+                        this.appliedExternalEffects.AddRange(appliedEffects);
                     }
                 }
             }
@@ -266,19 +266,19 @@ public class EmpireFactorsPanel : _ModalPanel
         // Exploration events are kept in a separate collection and are sorted by the same rules.
         foreach (KeyValuePair<int, AchievementDatatableElement> current in currentExplorationAchievements)
         {
-            AchievementDatatableElement_Event achievementDatatableElement_Event2 = current.Value as AchievementDatatableElement_Event;
-            if (achievementDatatableElement_Event2 != null && achievementDatatableElement_Event2.Status == AchievementDatatableElement_Event.EventStatus.InProgress)
+            AchievementDatatableElement_Event explorationEvent = current.Value as AchievementDatatableElement_Event;
+            if (explorationEvent != null && explorationEvent.Status == AchievementDatatableElement_Event.EventStatus.InProgress)
             {
-                List<AchievementEffect> effectsThatAreAppliedTo2 = achievementDatatableElement_Event2.GetEffectsThatAreAppliedTo(this.CurrentEmpire, true);
-                if (effectsThatAreAppliedTo2.Count > 0)
+                List<AchievementEffect> appliedEffects = explorationEvent.GetEffectsThatAreAppliedTo(this.CurrentEmpire, true);
+                if (appliedEffects.Count > 0)
                 {
-                    if (achievementDatatableElement_Event2.EmpireIndex == -1 || achievementDatatableElement_Event2.EmpireIndex == this.CurrentEmpire.Index)
+                    if (explorationEvent.EmpireIndex == -1 || explorationEvent.EmpireIndex == this.CurrentEmpire.Index)
                     {
-                        this.appliedEffectsByEvents.Add(achievementDatatableElement_Event2, effectsThatAreAppliedTo2);
+                        this.appliedEffectsByEvents.Add(explorationEvent, appliedEffects);
                     }
                     else
                     {
-                        this.appliedExternalEffects.AddRange(effectsThatAreAppliedTo2);
+                        this.appliedExternalEffects.AddRange(appliedEffects);
                     }
                 }
             }

@@ -71,7 +71,7 @@ public class Ship : SimulationObjectWrapper, IDisposable {
         shipDesign = null;
         cost = 0f;
         failures = string.Empty;
-        bool flag = false;
+        bool canRetrofit = false;
         Empire empire = this.Fleet.Empire;
         StarSystem orbit = this.Fleet.Orbit;
 
@@ -87,26 +87,26 @@ public class Ship : SimulationObjectWrapper, IDisposable {
                     // is decided by that one design, even when it is not a newer revision.
                     for (int i = 0; i < empire.DepartmentOfDefense.AvailableShipDesigns.Count; i++)
                     {
-                        ShipDesign item = empire.DepartmentOfDefense.AvailableShipDesigns[i];
-                        if (item.Model == this.ShipDesign.Model)
+                        ShipDesign availableDesign = empire.DepartmentOfDefense.AvailableShipDesigns[i];
+                        if (availableDesign.Model == this.ShipDesign.Model)
                         {
-                            if (item.ModelRevision > this.ShipDesign.ModelRevision)
+                            if (availableDesign.ModelRevision > this.ShipDesign.ModelRevision)
                             {
                                 // A revision may not lose colonization modules. If the newer
                                 // design has more than the current one, the retrofit is refused.
-                                float num = this.ShipDesign.GetColonizationModuleCount();
-                                float num2 = item.GetColonizationModuleCount();
-                                if (num < num2)
+                                float currentModuleCount = this.ShipDesign.GetColonizationModuleCount();
+                                float revisionModuleCount = availableDesign.GetColonizationModuleCount();
+                                if (currentModuleCount < revisionModuleCount)
                                 {
                                     failures = "InvalidColonizationModuleCount";
-                                    return flag;
+                                    return canRetrofit;
                                 }
-                                shipDesign = item;
+                                shipDesign = availableDesign;
                                 // The current design is passed so the prerequisites can be judged
                                 // against what the ship already has.
                                 if (shipDesign.CheckPrerequisites(empire, orbit.SimulationObject, ref failures, this.ShipDesign))
                                 {
-                                    flag = true;
+                                    canRetrofit = true;
                                     // The cost is the full price of the new design scaled by the
                                     // empire's retrofit percentage. Example: a price of 200 with a
                                     // percentage of 0.5 costs 100.
@@ -115,7 +115,7 @@ public class Ship : SimulationObjectWrapper, IDisposable {
                             }
                             // If the matching design is not newer, the method returns false with
                             // no failure text.
-                            return flag;
+                            return canRetrofit;
                         }
                     }
                     failures = "DeprecatedDesign";
@@ -134,7 +134,7 @@ public class Ship : SimulationObjectWrapper, IDisposable {
         {
             failures = "AffinityHarmony"; // no retrofit with Harmony affinity
         }
-        return flag;
+        return canRetrofit;
     }
     public virtual void RepairModules(bool allied)
     {
@@ -144,32 +144,32 @@ public class Ship : SimulationObjectWrapper, IDisposable {
     {
         reader.MoveToContent();
         this.Index = Convert.ToInt32(reader.GetAttribute("Index"));
-        IDatatable<SimulationObjectDescriptor> datatable = _Datatables.GetDatatable<IDatatable<SimulationObjectDescriptor>>();
-        string attribute = reader.GetAttribute("Tags");
-        if (attribute != null)
+        IDatatable<SimulationObjectDescriptor> descriptorDatatable = _Datatables.GetDatatable<IDatatable<SimulationObjectDescriptor>>();
+        string tagsAttribute = reader.GetAttribute("Tags");
+        if (tagsAttribute != null)
         {
-            this.tags = new Tags(attribute);
+            this.tags = new Tags(tagsAttribute);
             // A nomad city ship gets its evacuation descriptor back from the tag on load. A
             // missing descriptor is skipped without an error.
             if (this.tags.Contains(NomadCityTag) )
             {
-                SimulationObjectDescriptor value2 = null;
-                if (datatable.TryGetValue(NomadCityDescriptor, out value2))
+                SimulationObjectDescriptor evacuationDescriptor = null;
+                if (descriptorDatatable.TryGetValue(NomadCityDescriptor, out evacuationDescriptor))
                 {
-                    AddDescriptor(value2);
+                    AddDescriptor(evacuationDescriptor);
                 }
 
             }
         }
-        string s = reader.GetAttribute("ExtraPopulationOnBoard");
-        if (!string.IsNullOrEmpty(s))
+        string extraPopulationOnBoard = reader.GetAttribute("ExtraPopulationOnBoard");
+        if (!string.IsNullOrEmpty(extraPopulationOnBoard))
         {
-            this.ExtraPopulationOnBoard = Convert.ToSingle(s);
+            this.ExtraPopulationOnBoard = Convert.ToSingle(extraPopulationOnBoard);
         }
-        string xml = reader.GetAttribute("LastLevelWithDescriptors");
-        if (!string.IsNullOrEmpty(xml))
+        string lastLevelWithDescriptors = reader.GetAttribute("LastLevelWithDescriptors");
+        if (!string.IsNullOrEmpty(lastLevelWithDescriptors))
         {
-            this.LastLevelWithDescriptors = Convert.ToInt32(xml);
+            this.LastLevelWithDescriptors = Convert.ToInt32(lastLevelWithDescriptors);
         }
         // The attributes must be read before this call, because it moves the reader past the start
         // tag.
@@ -177,7 +177,7 @@ public class Ship : SimulationObjectWrapper, IDisposable {
         reader.MoveToContent();
         if ((reader.NodeType == XmlNodeType.Element) && (reader.Name == "StarSystemImprovements"))
         {
-            IConstructibleElementDatatable datatable2 = _Datatables.GetDatatable<IConstructibleElementDatatable>();
+            IConstructibleElementDatatable improvementDatatable = _Datatables.GetDatatable<IConstructibleElementDatatable>();
             this.StarSystemImprovements = new List<SimulationObject>();
             if (reader.IsEmptyElement)
             {
@@ -191,25 +191,25 @@ public class Ship : SimulationObjectWrapper, IDisposable {
                 // the next sibling.
                 while ((reader.NodeType == XmlNodeType.Element) && ((reader.Name == "StarSystemImprovement") || reader.ReadToNextSibling("StarSystemImprovement")))
                 {
-                    string element = reader.ReadElementContentAsString();
-                    ConstructibleElement element2 = ((IDatatable<ConstructibleElement>)datatable2).GetValue(element);
+                    string improvementName = reader.ReadElementContentAsString();
+                    ConstructibleElement improvement = ((IDatatable<ConstructibleElement>)improvementDatatable).GetValue(improvementName);
                     // An improvement missing from the datatable is dropped. It is not written back
                     // on the next save.
-                    if (element2 != null)
+                    if (improvement != null)
                     {
-                        SimulationObjectDescriptor descriptor = datatable.GetValue("ClassStarSystemImprovement");
-                        SimulationObject item = new SimulationObject(element, descriptor);
-                        if (item != null)
+                        SimulationObjectDescriptor descriptor = descriptorDatatable.GetValue("ClassStarSystemImprovement");
+                        SimulationObject improvementObject = new SimulationObject(improvementName, descriptor);
+                        if (improvementObject != null)
                         {
-                            for (int i = 0; i < element2.Descriptors.Length; i++)
+                            for (int i = 0; i < improvement.Descriptors.Length; i++)
                             {
-                                SimulationObjectDescriptor descriptor2 = datatable.GetValue(element2.Descriptors[i]);
-                                if (descriptor2 != null)
+                                SimulationObjectDescriptor improvementDescriptor = descriptorDatatable.GetValue(improvement.Descriptors[i]);
+                                if (improvementDescriptor != null)
                                 {
-                                    item.AddDescriptor(descriptor2);
+                                    improvementObject.AddDescriptor(improvementDescriptor);
                                 }
                             }
-                            this.StarSystemImprovements.Add(item);
+                            this.StarSystemImprovements.Add(improvementObject);
                         }
                     }
                     reader.MoveToContent();
@@ -231,13 +231,13 @@ public class Ship : SimulationObjectWrapper, IDisposable {
                 reader.MoveToContent();
                 while ((reader.NodeType == XmlNodeType.Element) && (reader.Name == "DamagedModule"))
                 {
-                    string a = reader.GetAttribute("Name");
+                    string moduleName = reader.GetAttribute("Name");
                     for (int j = 0; j < this.ShipModules.Length; j++)
                     {
-                        if (this.ShipModules[j].Module.Name == a)
+                        if (this.ShipModules[j].Module.Name == moduleName)
                         {
-                            float value = float.Parse(reader.GetAttribute("EffectiveCount"));
-                            this.ShipModules[j].SimulationObject.SetPropertyBaseValue(SimulationObjectProperties.EffectiveCount, value);
+                            float effectiveCount = float.Parse(reader.GetAttribute("EffectiveCount"));
+                            this.ShipModules[j].SimulationObject.SetPropertyBaseValue(SimulationObjectProperties.EffectiveCount, effectiveCount);
                         }
                     }
                     // This moves past the current element; when there are no more siblings, the
@@ -263,11 +263,11 @@ public class Ship : SimulationObjectWrapper, IDisposable {
 
     public void Retrofit(ShipDesign revision)
     {
-        float propertyValue = this.GetPropertyValue(SimulationObjectProperties.Health);
-        float num2 = this.GetPropertyValue(SimulationObjectProperties.MaxHealth);
+        float health = this.GetPropertyValue(SimulationObjectProperties.Health);
+        float maxHealth = this.GetPropertyValue(SimulationObjectProperties.MaxHealth);
         // A zero max health gives a ratio of NaN or infinity, which is then carried into the new
         // health.
-        float num3 = propertyValue / num2;
+        float healthRatio = health / maxHealth;
         foreach (ShipModule module in this.ShipModules)
         {
             base.SimulationObject.RemoveObject(module.SimulationObject);
@@ -276,18 +276,18 @@ public class Ship : SimulationObjectWrapper, IDisposable {
         // Each module's simulation object is then added under this ship's own object.
         Ship ship = revision.CreateShip(-1);
         this.ShipModules = ship.ShipModules;
-        foreach (ShipModule module2 in this.ShipModules)
+        foreach (ShipModule module in this.ShipModules)
         {
-            base.SimulationObject.AddObject(module2.SimulationObject);
+            base.SimulationObject.AddObject(module.SimulationObject);
         }
         // The movement base value is reset to 1 after the swap and before the local refresh.
         base.SimulationObject.SetPropertyBaseValue(SimulationObjectProperties.Movement, 1f);
         // The refresh must run before max health is read again, or the old design's value would be
         // used.
         base.SimulationObject.RefreshLocalProperties();
-        num2 = this.GetPropertyValue(SimulationObjectProperties.MaxHealth);
-        propertyValue = num3 * num2;
-        this.SetPropertyBaseValue(SimulationObjectProperties.Health, propertyValue);
+        maxHealth = this.GetPropertyValue(SimulationObjectProperties.MaxHealth);
+        health = healthRatio * maxHealth;
+        this.SetPropertyBaseValue(SimulationObjectProperties.Health, health);
         // The reference count moves from the old design to the new one before the design is
         // replaced. The count is left unbalanced if this order is changed.
         this.ShipDesign.ReferenceCount--;
@@ -346,19 +346,19 @@ public class Ship : SimulationObjectWrapper, IDisposable {
         writer.WriteStartElement("DamagedModules");
         for (int j = 0; j < this.ShipModules.Length; j++)
         {
-            SimulationObjectProperty property = this.ShipModules[j].SimulationObject.GetProperty(SimulationObjectProperties.Count);
-            SimulationObjectProperty property2 = this.ShipModules[j].SimulationObject.GetProperty(SimulationObjectProperties.EffectiveCount);
-            if ((property != null) && (property2 != null))
+            SimulationObjectProperty countProperty = this.ShipModules[j].SimulationObject.GetProperty(SimulationObjectProperties.Count);
+            SimulationObjectProperty effectiveCountProperty = this.ShipModules[j].SimulationObject.GetProperty(SimulationObjectProperties.EffectiveCount);
+            if ((countProperty != null) && (effectiveCountProperty != null))
             {
                 // Counts are rounded so float drift does not mark a whole module as damaged. Only
                 // modules that are really short are written.
-                int num3 = Mathf.RoundToInt(property2.Value);
-                int num4 = Mathf.RoundToInt(property.Value);
-                if (num3 < num4)
+                int effectiveCount = Mathf.RoundToInt(effectiveCountProperty.Value);
+                int count = Mathf.RoundToInt(countProperty.Value);
+                if (effectiveCount < count)
                 {
                     writer.WriteStartElement("DamagedModule");
                     writer.WriteAttributeString("Name", this.ShipModules[j].SimulationObject.Name);
-                    writer.WriteAttributeString("EffectiveCount", num3.ToString());
+                    writer.WriteAttributeString("EffectiveCount", effectiveCount.ToString());
                     writer.WriteEndElement();
                 }
             }
