@@ -756,19 +756,19 @@ public class CustomFactionsScreen : _Screen
     /// </summary>
     private bool IsNameValid()
     {
-        bool flag = false;
+        bool isValid = false;
         if (!string.IsNullOrEmpty(this.CurrentFaction.LocalizedName))
         {
-            flag = true;
-            for (int num = 0; num < this.factions.Length; num++)
+            isValid = true;
+            for (int index = 0; index < this.factions.Length; index++)
             {
-                if (this.factions[num].Name != this.CurrentFaction.Name && this.factions[num].LocalizedName.ToUpper() == this.CurrentFaction.LocalizedName.ToUpper())
+                if (this.factions[index].Name != this.CurrentFaction.Name && this.factions[index].LocalizedName.ToUpper() == this.CurrentFaction.LocalizedName.ToUpper())
                 {
-                    flag = false;
+                    isValid = false;
                     break;
                 }
             }
         }
-        return flag;
+        return isValid;
     }
 }
