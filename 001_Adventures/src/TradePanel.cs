@@ -77,10 +77,10 @@ public class TradePanel : CollapsingPanel
 			{
 				// Rows are laid out in two columns, so the height uses rows rounded up: 5 routes
 				// at 20 each gives 3 times 20, or 60.
-				float num = ((count + 1) / 2 * this.TradeRoutesTable.GetChildrenControls()[0].Position.height);
-				if (num > this.TradeRoutesTable.Position.height)
+				float tableHeight = ((count + 1) / 2 * this.TradeRoutesTable.GetChildrenControls()[0].Position.height);
+				if (tableHeight > this.TradeRoutesTable.Position.height)
 				{
-					this.TradeRoutesTable.Position.height = num;
+					this.TradeRoutesTable.Position.height = tableHeight;
 				}
 			}
 		}
@@ -183,10 +183,10 @@ public class TradePanel : CollapsingPanel
 			if (count > 0)
 			{
 				// Two routes per row, rounded up, times the height of the first row control.
-				var num = ((count + 1) / 2 * TradeRoutesTable.GetChildrenControls()[0].Position.height);
-				if (num > TradeRoutesTable.Position.height)
+				var tableHeight = ((count + 1) / 2 * TradeRoutesTable.GetChildrenControls()[0].Position.height);
+				if (tableHeight > TradeRoutesTable.Position.height)
 				{
-					TradeRoutesTable.Position.height = num;
+					TradeRoutesTable.Position.height = tableHeight;
 				}
 			}
 		}
