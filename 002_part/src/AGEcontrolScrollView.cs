@@ -372,10 +372,10 @@ public class AGEcontrolScrollView : AGEcontrol
         {
             // The wheel applies when no control is active, or when the active control is this view
             // or one of its descendants. The parent chain is walked to find out.
-            bool flag = false;
+            bool wheelApplies = false;
             if (AGEcontrol.ActiveControl == null)
             {
-                flag = true;
+                wheelApplies = true;
             }
             else
             {
@@ -383,12 +383,12 @@ public class AGEcontrolScrollView : AGEcontrol
                 {
                     if (ageControl == this)
                     {
-                        flag = true;
+                        wheelApplies = true;
                         break;
                     }
                 }
             }
-            if (flag)
+            if (wheelApplies)
             {
                 Rect r;
                 ComputeGlobalPosition(out r);
