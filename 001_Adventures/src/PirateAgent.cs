@@ -125,10 +125,10 @@ public class PirateAgent : FleetAgent
 		string attribute = reader.GetAttribute("AgentContext");
 		if (!string.IsNullOrEmpty(attribute))
 		{
-			int num = int.Parse(attribute);
+			int contextIndex = int.Parse(attribute);
 			// The context index is looked up in the galaxy's star system list, matching what
 			// WriteXml stores.
-			this.Context = this.Fleet.Empire.Galaxy.StarSystems[num];
+			this.Context = this.Fleet.Empire.Galaxy.StarSystems[contextIndex];
 		}
 		reader.Skip();
 	}
