@@ -157,15 +157,15 @@ public class StarSystemView : _View
 			{
 				service.Hide(false);
 			}
-			IEnvironmentService service2 = _Services.GetService<IEnvironmentService>();
-			if (service2 != null)
+			IEnvironmentService environmentService = _Services.GetService<IEnvironmentService>();
+			if (environmentService != null)
 			{
 				// Colour correction on the environment camera stays on only while this view has
 				// focus.
-				ColorCorrectionCurves component = service2.Camera.GetComponent<ColorCorrectionCurves>();
-				if (null != component)
+				ColorCorrectionCurves colorCorrection = environmentService.Camera.GetComponent<ColorCorrectionCurves>();
+				if (null != colorCorrection)
 				{
-					component.enabled = focused;
+					colorCorrection.enabled = focused;
 				}
 			}
 		}
@@ -194,10 +194,10 @@ public class StarSystemView : _View
 		{
 			if (this.CameraService != null && this.CameraService.Camera != null)
 			{
-				BlurEffect component = this.CameraService.Camera.gameObject.GetComponent<BlurEffect>();
-				if (component != null)
+				BlurEffect blurEffect = this.CameraService.Camera.gameObject.GetComponent<BlurEffect>();
+				if (blurEffect != null)
 				{
-					component.enabled = false;
+					blurEffect.enabled = false;
 				}
 			}
 			if (this.skyboxSettingsInstance != null)
