@@ -304,8 +304,7 @@ public class BattleSimulation
 	public void Unload() {
 		for (int index = 0; index <= 1; index++)
 		{
-			var fleet2 = this.BattleSimulationFleets[index];
-			fleet2.RemoveDescriptorByName("AffectedByBattleNet");
+			this.BattleSimulationFleets[index].RemoveDescriptorByName("AffectedByBattleNet");
 		}
 		for (int i = 0; i < BattleSimulationFleets.Length; i++) {
 			BattleSimulationFleets[i].Unload();
