@@ -732,13 +732,13 @@ public class AchievementManager
                                 string[] achievements = reader.GetAttribute("Achievements").Split(';');
                                 Diagnostics.Assert(achievements.Length > 0);
 
-                                List<StaticString> list = new List<StaticString>();
+                                List<StaticString> achievementNames = new List<StaticString>();
                                 for (int i=0; i < achievements.Length; i++)
                                 {
-                                    list.Add(achievements[i]);
+                                    achievementNames.Add(achievements[i]);
                                 }
 
-                                oldAchievements.Add(empire, list);
+                                oldAchievements.Add(empire, achievementNames);
 
                                 reader.Skip();
                                 reader.MoveToContent();
@@ -1350,12 +1350,12 @@ public class AchievementManager
         sizeValue = sizeValue.Remove(0, "GalaxySize".Length);
         
         int nb = gameService.GameInfo.Registry.GetValue<int>("/View/Views/GalaxyView/GalaxyFXEvent/PermanentEventsOn" + sizeValue, 2);
-        List<AchievementDatatableElement_RandomEvent> list = RandomEventGeneration(permanentGalaxyFXEvents, nb, -1, random);
-        if (list != null)
+        List<AchievementDatatableElement_RandomEvent> generatedEvents = RandomEventGeneration(permanentGalaxyFXEvents, nb, -1, random);
+        if (generatedEvents != null)
         {
-            for (int i = 0; i < list.Count; i++)
+            for (int i = 0; i < generatedEvents.Count; i++)
             {
-                AchievementDatatableElement_GalaxyFXEvent newPendingAchievement = (AchievementDatatableElement_GalaxyFXEvent)list[i].Clone();
+                AchievementDatatableElement_GalaxyFXEvent newPendingAchievement = (AchievementDatatableElement_GalaxyFXEvent)generatedEvents[i].Clone();
                 // Permanent effects start at turn 0. Temporary ones keep the begin turn drawn
                 // within spreadingLimit.
                 newPendingAchievement.BeginAtTurn   = 0; // can use gameService.GameInfo.Turn anymore, cause gameinfo is nothing until first update
@@ -1363,21 +1363,21 @@ public class AchievementManager
 
                 pendingGalaxyFXAchievements.Add(newPendingAchievement);
             }
-            list.Clear();
+            generatedEvents.Clear();
         }
 
         nb = gameService.GameInfo.Registry.GetValue<int>("/View/Views/GalaxyView/GalaxyFXEvent/TemporaryEventsOn" + sizeValue, 2);
-        list = RandomEventGeneration(temporaryGalaxyFXEvents, nb, -1, random);
+        generatedEvents = RandomEventGeneration(temporaryGalaxyFXEvents, nb, -1, random);
 
-        if (list != null)
+        if (generatedEvents != null)
         {
-            for (int i = 0; i < list.Count; i++)
+            for (int i = 0; i < generatedEvents.Count; i++)
             {
-                AchievementDatatableElement_GalaxyFXEvent newPendingAchievement = (AchievementDatatableElement_GalaxyFXEvent)list[i].Clone();
+                AchievementDatatableElement_GalaxyFXEvent newPendingAchievement = (AchievementDatatableElement_GalaxyFXEvent)generatedEvents[i].Clone();
                 newPendingAchievement.UID = NextAchievementUID++;
                 pendingGalaxyFXAchievements.Add(newPendingAchievement);
             }
-            list.Clear();
+            generatedEvents.Clear();
         }
     }
 
@@ -1550,38 +1550,38 @@ public class AchievementManager
         // Per faction
         for (int i = 0; i < gameService.Game.Galaxy.Empires.Length; i++)
         {
-            List<AchievementDatatableElement_RandomEvent> list     = RandomEventGeneration(fPositiveEventList, nbFaction - nbFactionInteractive, i, random);
+            List<AchievementDatatableElement_RandomEvent> generatedEvents     = RandomEventGeneration(fPositiveEventList, nbFaction - nbFactionInteractive, i, random);
             List<AchievementDatatableElement_RandomEvent> interactiveList = RandomEventGeneration(fPositiveInteractiveEventList, nbFactionInteractive, i, random);
-            if (list == null)
-                list = interactiveList;
+            if (generatedEvents == null)
+                generatedEvents = interactiveList;
             else if (interactiveList != null)
-                list.AddRange(interactiveList);
-            if (list != null)
+                generatedEvents.AddRange(interactiveList);
+            if (generatedEvents != null)
             {
-                for (int j = 0; j < list.Count; j++)
+                for (int j = 0; j < generatedEvents.Count; j++)
                 {
-                    AchievementDatatableElement_RandomEvent newPendingAchievement = (AchievementDatatableElement_RandomEvent)list[j].Clone();
+                    AchievementDatatableElement_RandomEvent newPendingAchievement = (AchievementDatatableElement_RandomEvent)generatedEvents[j].Clone();
                     newPendingAchievement.UID = NextAchievementUID++;
                     pendingAchievements.Add(newPendingAchievement);
                 }
-                list.Clear();
+                generatedEvents.Clear();
             }
 
-            list = RandomEventGeneration(fNegativeEventList, nbFaction - nbFactionInteractive, i, random);
+            generatedEvents = RandomEventGeneration(fNegativeEventList, nbFaction - nbFactionInteractive, i, random);
             interactiveList = RandomEventGeneration(fNegativeInteractiveEventList, nbFactionInteractive, i, random);
-            if (list == null)
-                list = interactiveList;
+            if (generatedEvents == null)
+                generatedEvents = interactiveList;
             else if (interactiveList != null)
-                list.AddRange(interactiveList);
-            if (list != null)
+                generatedEvents.AddRange(interactiveList);
+            if (generatedEvents != null)
             {
-                for (int j = 0; j < list.Count; j++)
+                for (int j = 0; j < generatedEvents.Count; j++)
                 {
-                    AchievementDatatableElement_RandomEvent newPendingAchievement = (AchievementDatatableElement_RandomEvent)list[j].Clone();
+                    AchievementDatatableElement_RandomEvent newPendingAchievement = (AchievementDatatableElement_RandomEvent)generatedEvents[j].Clone();
                     newPendingAchievement.UID = NextAchievementUID++;
                     pendingAchievements.Add(newPendingAchievement);
                 }
-                list.Clear();
+                generatedEvents.Clear();
             }
         }
     }
