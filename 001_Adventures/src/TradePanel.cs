@@ -53,10 +53,10 @@ public class TradePanel : CollapsingPanel
 			}
 			for (int k = 0; k < this.TradeRoutesTable.GetChildrenControls().Count; k++)
 			{
-				AGEcontrol agecontrol = this.TradeRoutesTable.GetChildrenControls()[k];
+				AGEcontrol routeControl = this.TradeRoutesTable.GetChildrenControls()[k];
 				if (k < tradeRoutes.Count)
 				{
-					agecontrol.Visible = true;
+					routeControl.Visible = true;
 					String symbol = "MoneyTiny";
 					// Harmony empires with this technology show the route gain as food rather than
 					// money.
@@ -65,11 +65,11 @@ public class TradePanel : CollapsingPanel
 					{
 						symbol = "FoodTiny";
 					}
-					agecontrol.Text = tradeRoutes[k].DestinationSystem.LocalizedName + "  " + ((int)tradeRoutes[k].GetDustGain()) + AGEmanager.Instance.FetchSymbol(symbol) + " " + ((int)tradeRoutes[k].GetScienceGain()) + AGEmanager.Instance.FetchSymbol("ScienceTiny");
+					routeControl.Text = tradeRoutes[k].DestinationSystem.LocalizedName + "  " + ((int)tradeRoutes[k].GetDustGain()) + AGEmanager.Instance.FetchSymbol(symbol) + " " + ((int)tradeRoutes[k].GetScienceGain()) + AGEmanager.Instance.FetchSymbol("ScienceTiny");
 				}
 				else
 				{
-					agecontrol.Visible = false;
+					routeControl.Visible = false;
 				}
 			}
 			count = tradeRoutes.Count;
@@ -165,18 +165,18 @@ public class TradePanel : CollapsingPanel
 			}
 			for (int k = 0; k < TradeRoutesTable.GetChildrenControls().Count; k++)
 			{
-				var agecontrol = TradeRoutesTable.GetChildrenControls()[k];
+				var routeControl = TradeRoutesTable.GetChildrenControls()[k];
 				if (k < tradeRoutes.Count)
 				{
-					agecontrol.Visible = true;
-					agecontrol.Text = 
+					routeControl.Visible = true;
+					routeControl.Text = 
 						tradeRoutes[k].DestinationSystem.LocalizedName + "  " + 
 						((int)tradeRoutes[k].GetDustGain()) + AGEmanager.Instance.FetchSymbol("MoneyTiny") + " " + 
 						((int)tradeRoutes[k].GetScienceGain()) + AGEmanager.Instance.FetchSymbol("ScienceTiny");
 				}
 				else
 				{
-					agecontrol.Visible = false;
+					routeControl.Visible = false;
 				}
 			}
 			count = tradeRoutes.Count;
