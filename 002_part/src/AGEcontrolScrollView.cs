@@ -399,10 +399,10 @@ public class AGEcontrolScrollView : AGEcontrol
                     // ScrollWheelIncrement. The value is subtracted so that a positive axis moves
                     // toward the top. Example: axis 0.1 with increment 20 moves the thumb by 10
                     // px.
-                    AGEformTable component = child != null ? child.GetComponent<AGEformTable>() : null;
-                    if (component != null)
+                    AGEformTable formTable = child != null ? child.GetComponent<AGEformTable>() : null;
+                    if (formTable != null)
                     {
-                        verticalScrollThumbPosition -= 5f * axis * component.ChildHeight;
+                        verticalScrollThumbPosition -= 5f * axis * formTable.ChildHeight;
                     }
                     else
                     {
