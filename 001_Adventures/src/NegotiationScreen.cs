@@ -1520,11 +1520,11 @@ public class NegotiationScreen : _Screen
         selectedTerms.Remove(term);
         for (int index = 0; index < selectedTermsTable.GetChildrenControls().Count; ++index)
         {
-            TermSelected component = selectedTermsTable.GetChildrenControls()[index].GetComponent<TermSelected>();
+            TermSelected selectedTermRow = selectedTermsTable.GetChildrenControls()[index].GetComponent<TermSelected>();
             // Every selected-term row of the same type is destroyed, not only the one for this
             // instance; DestroyImmediate is used so the child list is already shorter when the
             // table is rebuilt.
-            if (null != component && component.Term.GetType() == term.GetType())
+            if (null != selectedTermRow && selectedTermRow.Term.GetType() == term.GetType())
                 GameObject.DestroyImmediate(selectedTermsTable.GetChildrenControls()[index].gameObject);
         }
     }
@@ -1545,8 +1545,8 @@ public class NegotiationScreen : _Screen
             selectedTerms.RemoveAt(index);
             for (int j = 0; j < selectedTermsTable.GetChildrenControls().Count; ++j)
             {
-                TermSelected component = selectedTermsTable.GetChildrenControls()[j].GetComponent<TermSelected>();
-                if (null != component && component.Term.GetType() == term.GetType())
+                TermSelected selectedTermRow = selectedTermsTable.GetChildrenControls()[j].GetComponent<TermSelected>();
+                if (null != selectedTermRow && selectedTermRow.Term.GetType() == term.GetType())
                     GameObject.DestroyImmediate(selectedTermsTable.GetChildrenControls()[j].gameObject);
             }
         }
