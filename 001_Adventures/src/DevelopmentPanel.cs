@@ -103,11 +103,9 @@ public class DevelopmentPanel : CollapsingPanel
 
     public void OnItemSelectCB(GameObject obj)
     {
-        AGEcontrolButton agecontrol = obj.GetComponent<AGEcontrolButton>();
-
         // The activate data is read as "kind:name", for example "ShipDesign:serial"; anything
         // other than ShipDesign is matched by name against the currently filtered elements.
-        string[] elements = agecontrol.OnActivateData.Split(':');
+        string[] elements = obj.GetComponent<AGEcontrolButton>().OnActivateData.Split(':');
 
         if (elements[0] == "ShipDesign")
         {
