@@ -53,10 +53,10 @@ public class TradePanel : CollapsingPanel
 			}
 			for (int k = 0; k < this.TradeRoutesTable.GetChildrenControls().Count; k++)
 			{
-				AGEcontrol agecontrol = this.TradeRoutesTable.GetChildrenControls()[k];
+				AGEcontrol routeControl = this.TradeRoutesTable.GetChildrenControls()[k];
 				if (k < tradeRoutes.Count)
 				{
-					agecontrol.Visible = true;
+					routeControl.Visible = true;
 					String symbol = "MoneyTiny";
 					// Harmony empires with this technology show the route gain as food rather than
 					// money.
@@ -65,11 +65,11 @@ public class TradePanel : CollapsingPanel
 					{
 						symbol = "FoodTiny";
 					}
-					agecontrol.Text = tradeRoutes[k].DestinationSystem.LocalizedName + "  " + ((int)tradeRoutes[k].GetDustGain()) + AGEmanager.Instance.FetchSymbol(symbol) + " " + ((int)tradeRoutes[k].GetScienceGain()) + AGEmanager.Instance.FetchSymbol("ScienceTiny");
+					routeControl.Text = tradeRoutes[k].DestinationSystem.LocalizedName + "  " + ((int)tradeRoutes[k].GetDustGain()) + AGEmanager.Instance.FetchSymbol(symbol) + " " + ((int)tradeRoutes[k].GetScienceGain()) + AGEmanager.Instance.FetchSymbol("ScienceTiny");
 				}
 				else
 				{
-					agecontrol.Visible = false;
+					routeControl.Visible = false;
 				}
 			}
 			count = tradeRoutes.Count;
@@ -77,10 +77,10 @@ public class TradePanel : CollapsingPanel
 			{
 				// Rows are laid out in two columns, so the height uses rows rounded up: 5 routes
 				// at 20 each gives 3 times 20, or 60.
-				float num = ((count + 1) / 2 * this.TradeRoutesTable.GetChildrenControls()[0].Position.height);
-				if (num > this.TradeRoutesTable.Position.height)
+				float tableHeight = ((count + 1) / 2 * this.TradeRoutesTable.GetChildrenControls()[0].Position.height);
+				if (tableHeight > this.TradeRoutesTable.Position.height)
 				{
-					this.TradeRoutesTable.Position.height = num;
+					this.TradeRoutesTable.Position.height = tableHeight;
 				}
 			}
 		}
@@ -165,28 +165,28 @@ public class TradePanel : CollapsingPanel
 			}
 			for (int k = 0; k < TradeRoutesTable.GetChildrenControls().Count; k++)
 			{
-				var agecontrol = TradeRoutesTable.GetChildrenControls()[k];
+				var routeControl = TradeRoutesTable.GetChildrenControls()[k];
 				if (k < tradeRoutes.Count)
 				{
-					agecontrol.Visible = true;
-					agecontrol.Text = 
+					routeControl.Visible = true;
+					routeControl.Text = 
 						tradeRoutes[k].DestinationSystem.LocalizedName + "  " + 
 						((int)tradeRoutes[k].GetDustGain()) + AGEmanager.Instance.FetchSymbol("MoneyTiny") + " " + 
 						((int)tradeRoutes[k].GetScienceGain()) + AGEmanager.Instance.FetchSymbol("ScienceTiny");
 				}
 				else
 				{
-					agecontrol.Visible = false;
+					routeControl.Visible = false;
 				}
 			}
 			count = tradeRoutes.Count;
 			if (count > 0)
 			{
 				// Two routes per row, rounded up, times the height of the first row control.
-				var num = ((count + 1) / 2 * TradeRoutesTable.GetChildrenControls()[0].Position.height);
-				if (num > TradeRoutesTable.Position.height)
+				var tableHeight = ((count + 1) / 2 * TradeRoutesTable.GetChildrenControls()[0].Position.height);
+				if (tableHeight > TradeRoutesTable.Position.height)
 				{
-					TradeRoutesTable.Position.height = num;
+					TradeRoutesTable.Position.height = tableHeight;
 				}
 			}
 		}

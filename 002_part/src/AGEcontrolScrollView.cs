@@ -372,10 +372,10 @@ public class AGEcontrolScrollView : AGEcontrol
         {
             // The wheel applies when no control is active, or when the active control is this view
             // or one of its descendants. The parent chain is walked to find out.
-            bool flag = false;
+            bool wheelApplies = false;
             if (AGEcontrol.ActiveControl == null)
             {
-                flag = true;
+                wheelApplies = true;
             }
             else
             {
@@ -383,12 +383,12 @@ public class AGEcontrolScrollView : AGEcontrol
                 {
                     if (ageControl == this)
                     {
-                        flag = true;
+                        wheelApplies = true;
                         break;
                     }
                 }
             }
-            if (flag)
+            if (wheelApplies)
             {
                 Rect r;
                 ComputeGlobalPosition(out r);
@@ -399,10 +399,10 @@ public class AGEcontrolScrollView : AGEcontrol
                     // ScrollWheelIncrement. The value is subtracted so that a positive axis moves
                     // toward the top. Example: axis 0.1 with increment 20 moves the thumb by 10
                     // px.
-                    AGEformTable component = child != null ? child.GetComponent<AGEformTable>() : null;
-                    if (component != null)
+                    AGEformTable formTable = child != null ? child.GetComponent<AGEformTable>() : null;
+                    if (formTable != null)
                     {
-                        verticalScrollThumbPosition -= 5f * axis * component.ChildHeight;
+                        verticalScrollThumbPosition -= 5f * axis * formTable.ChildHeight;
                     }
                     else
                     {
