@@ -171,32 +171,32 @@ public class DesignOverviewPanel : _Panel
 		}
 		// The registry lists the category names separated by ';'. Each name is also a key for two
 		// further registry entries.
-		string value = registry.GetValue<string>(DesignOverviewPanel.moduleCategoriesPath);
-		string[] array = value.Split(new char[]
+		string categoryList = registry.GetValue<string>(DesignOverviewPanel.moduleCategoriesPath);
+		string[] categoryNames = categoryList.Split(new char[]
 		{
 			';'
 		});
 		this.moduleCategoriesMap = new Dictionary<string, ModuleSummaryItem>();
-		for (int i = 0; i < array.Length; i++)
+		for (int i = 0; i < categoryNames.Length; i++)
 		{
-			string text = array[i];
-			string value2 = registry.GetValue<string>(DesignOverviewPanel.designOverviewPanelPath + text + DesignOverviewPanel.simulationModulePath);
+			string categoryName = categoryNames[i];
+			string moduleList = registry.GetValue<string>(DesignOverviewPanel.designOverviewPanelPath + categoryName + DesignOverviewPanel.simulationModulePath);
 			string[] moduleNames = null;
 			// A category with no module list passes null to InitModuleCategory.
-			if (!string.IsNullOrEmpty(value2))
+			if (!string.IsNullOrEmpty(moduleList))
 			{
-				moduleNames = value2.Split(new char[]
+				moduleNames = moduleList.Split(new char[]
 				{
 					';'
 				});
 			}
 			// The location index is required; int.Parse throws if the entry is missing or not a
 			// number.
-			int value3 = int.Parse(registry.GetValue<string>(DesignOverviewPanel.designOverviewPanelPath + text + DesignOverviewPanel.moduleLocationPath));
+			int locationIndex = int.Parse(registry.GetValue<string>(DesignOverviewPanel.designOverviewPanelPath + categoryName + DesignOverviewPanel.moduleLocationPath));
 			Transform transform = UnityEngine.Object.Instantiate(this.ModuleSummaryPrefab) as Transform;
 			transform.parent = this.ModulesTable.transform;
-			this.moduleCategoriesMap[text] = transform.GetComponent<ModuleSummaryItem>();
-			this.moduleCategoriesMap[text].InitModuleCategory(text, moduleNames);
+			this.moduleCategoriesMap[categoryName] = transform.GetComponent<ModuleSummaryItem>();
+			this.moduleCategoriesMap[categoryName].InitModuleCategory(categoryName, moduleNames);
 			if (this.ModulesLocations != null)
 			{
 				// The name carries the loop index so the table's later Sort can order these items.
@@ -205,23 +205,23 @@ public class DesignOverviewPanel : _Panel
 			transform.GetComponent<AGEcontrol>().Init();
 			if (this.ModulesLocations != null)
 			{
-				string name = "ModuleLocation" + value3;
-				Transform transform2 = this.ModulesLocations.transform.Find(name);
-				if (transform2 != null)
+				string name = "ModuleLocation" + locationIndex;
+				Transform location = this.ModulesLocations.transform.Find(name);
+				if (location != null)
 				{
-					Rect privatePosition = transform2.GetComponent<AGEcontrol>().GetPrivatePosition();
+					Rect privatePosition = location.GetComponent<AGEcontrol>().GetPrivatePosition();
 					// Each item is placed 4 units inside the location control that matches its
 					// index. If no such control exists, the item keeps its table position.
-					this.moduleCategoriesMap[text].MainControl.Position.x = privatePosition.x + 4f;
-					this.moduleCategoriesMap[text].MainControl.Position.y = privatePosition.y + 4f;
+					this.moduleCategoriesMap[categoryName].MainControl.Position.x = privatePosition.x + 4f;
+					this.moduleCategoriesMap[categoryName].MainControl.Position.y = privatePosition.y + 4f;
 				}
 			}
 			else
 			{
 				// Without location controls there is nothing to connect to, so the connector
 				// visuals stay hidden.
-				this.moduleCategoriesMap[text].ConnectorTarget.Visible = false;
-				this.moduleCategoriesMap[text].ModuleConnector.Visible = false;
+				this.moduleCategoriesMap[categoryName].ConnectorTarget.Visible = false;
+				this.moduleCategoriesMap[categoryName].ModuleConnector.Visible = false;
 			}
 		}
 		if (this.ModulesTable.GetComponent<AGEformTable>() != null)
@@ -248,10 +248,10 @@ public class DesignOverviewPanel : _Panel
 		// table stay.
 		for (int i = 0; i < this.ModulesTable.GetChildrenControls().Count; i++)
 		{
-			ModuleSummaryItem component = this.ModulesTable.GetChildrenControls()[i].GetComponent<ModuleSummaryItem>();
-			if (component != null)
+			ModuleSummaryItem moduleSummaryItem = this.ModulesTable.GetChildrenControls()[i].GetComponent<ModuleSummaryItem>();
+			if (moduleSummaryItem != null)
 			{
-				UnityEngine.Object.Destroy(component.gameObject);
+				UnityEngine.Object.Destroy(moduleSummaryItem.gameObject);
 			}
 		}
 		this.moduleCategoriesMap = null;
@@ -337,46 +337,46 @@ public class DesignOverviewPanel : _Panel
 		// field in designer mode.
 		this.NewDesignMode = (0u == this.ShipDesign.Model);
 		AGEcontrol.Localiser.LocalizeString("%MilitaryShipDesignTonnageFormat", out this.DesignTonnage.Text);
-		float propertyValue = this.Ship.GetPropertyValue(SimulationObjectProperties.Weight);
-		float propertyValue2 = this.Ship.GetPropertyValue(SimulationObjectProperties.MaxWeight);
-		this.DesignTonnage.Text = this.DesignTonnage.Text.Replace("$Current", GuiHelpers.FormatGui(propertyValue, false, true));
-		this.DesignTonnage.Text = this.DesignTonnage.Text.Replace("$Max", GuiHelpers.FormatGui(propertyValue2, false, false));
+		float weight = this.Ship.GetPropertyValue(SimulationObjectProperties.Weight);
+		float maxWeight = this.Ship.GetPropertyValue(SimulationObjectProperties.MaxWeight);
+		this.DesignTonnage.Text = this.DesignTonnage.Text.Replace("$Current", GuiHelpers.FormatGui(weight, false, true));
+		this.DesignTonnage.Text = this.DesignTonnage.Text.Replace("$Max", GuiHelpers.FormatGui(maxWeight, false, false));
 		// A zero maximum would divide by zero below, so in that case the gauge is left as it was.
-		if (this.DesignTonnageGauge != null && propertyValue2 != 0f)
+		if (this.DesignTonnageGauge != null && maxWeight != 0f)
 		{
 			// When the ship is overweight, the value is clamped before the percentage is taken, so
 			// the gauge never passes 100. For example, 120 of 100 shows red at 100, and 80 of 100
 			// fills to 80.
-			if (propertyValue > propertyValue2)
+			if (weight > maxWeight)
 			{
 				this.DesignTonnageGauge.LocalColor = this.InvalidTonnageColor;
 				this.DesignTonnageGaugeModifier.StartAnimation();
-				propertyValue = propertyValue2;
+				weight = maxWeight;
 			}
 			else
 			{
 				this.DesignTonnageGauge.LocalColor = this.ValidTonnageColor;
 				this.DesignTonnageGaugeModifier.Reset();
 			}
-			this.DesignTonnageGauge.GetComponent<AGEformAnchor>().PercentRight = (float)Mathf.FloorToInt(100f * propertyValue / propertyValue2);
+			this.DesignTonnageGauge.GetComponent<AGEformAnchor>().PercentRight = Mathf.FloorToInt(100f * weight / maxWeight);
 		}
 		if (null != this.DesignSpecialSlot)
 		{
 			AGEcontrol.Localiser.LocalizeString("%MilitaryShipDesignTonnageFormat", out this.DesignSpecialSlot.Text);
-			float propertyValue3 = this.Ship.GetPropertyValue(SimulationObjectProperties.SpecialSlotWeight);
-			float propertyValue4 = this.Ship.GetPropertyValue(SimulationObjectProperties.MaxSpecialSlotWeight);
-			this.DesignSpecialSlot.Text = this.DesignSpecialSlot.Text.Replace("$Current", GuiHelpers.FormatGui(propertyValue3, false, true));
-			this.DesignSpecialSlot.Text = this.DesignSpecialSlot.Text.Replace("$Max", GuiHelpers.FormatGui(propertyValue4, false, false) + AGEmanager.Instance.FetchSymbol("Weight"));
+			float specialSlotWeight = this.Ship.GetPropertyValue(SimulationObjectProperties.SpecialSlotWeight);
+			float maxSpecialSlotWeight = this.Ship.GetPropertyValue(SimulationObjectProperties.MaxSpecialSlotWeight);
+			this.DesignSpecialSlot.Text = this.DesignSpecialSlot.Text.Replace("$Current", GuiHelpers.FormatGui(specialSlotWeight, false, true));
+			this.DesignSpecialSlot.Text = this.DesignSpecialSlot.Text.Replace("$Max", GuiHelpers.FormatGui(maxSpecialSlotWeight, false, false) + AGEmanager.Instance.FetchSymbol("Weight"));
 			// Without any special capacity, the ratio below would divide by zero. Such hulls show
 			// a full gauge and leave the toggles untouched.
-			if (propertyValue4 > float.Epsilon)
+			if (maxSpecialSlotWeight > float.Epsilon)
 			{
 				for (int i = 0; i < 4; i++)
 				{
 					// A warning toggle shows only for slot indices from the capacity up to the
 					// current special weight. With capacity 2 and weight 3, only index 2 blinks;
 					// indices 0–1 are within capacity and index 3 is past the weight.
-					if (i < propertyValue4 || i >= propertyValue3)
+					if (i < maxSpecialSlotWeight || i >= specialSlotWeight)
 					{
 						this.SpecialSlotLabelToggles[i].Visible = false;
 						this.SpecialSlotLabelToggles[i].State = false;
@@ -392,18 +392,18 @@ public class DesignOverviewPanel : _Panel
 				}
 				// The same clamping is used as for tonnage, so an exceeded special weight draws a
 				// full, red, animated gauge.
-				if (propertyValue3 > propertyValue4)
+				if (specialSlotWeight > maxSpecialSlotWeight)
 				{
 					this.DesignSpecialSlotGauge.LocalColor = this.InvalidSpecialSlotColor;
 					this.DesignSpecialSlotGaugeModifier.StartAnimation();
-					propertyValue3 = propertyValue4;
+					specialSlotWeight = maxSpecialSlotWeight;
 				}
 				else
 				{
 					this.DesignSpecialSlotGauge.LocalColor = this.ValidSpecialSlotColor;
 					this.DesignSpecialSlotGaugeModifier.Reset();
 				}
-				this.DesignSpecialSlotGauge.GetComponent<AGEformAnchor>().PercentRight = (float)Mathf.FloorToInt(100f * propertyValue3 / propertyValue4);
+				this.DesignSpecialSlotGauge.GetComponent<AGEformAnchor>().PercentRight = Mathf.FloorToInt(100f * specialSlotWeight / maxSpecialSlotWeight);
 			}
 			else
 			{
@@ -412,49 +412,49 @@ public class DesignOverviewPanel : _Panel
 		}
 		if (this.SpecialSlotLabels.Length == 4)
 		{
-			int num = 0;
+			int labelIndex = 0;
 			// Capacity is rounded before it is compared with label indices. A capacity of 2.6
 			// therefore unlocks three slots.
-			int num2 = Mathf.RoundToInt(this.Ship.GetPropertyValue(SimulationObjectProperties.MaxSpecialSlotWeight));
+			int unlockedSlotCount = Mathf.RoundToInt(this.Ship.GetPropertyValue(SimulationObjectProperties.MaxSpecialSlotWeight));
 			// Four labels are assumed, with at most four unlocked slots.
-			Diagnostics.Assert(4 >= num2);
+			Diagnostics.Assert(4 >= unlockedSlotCount);
 			Diagnostics.Assert(4 == this.SpecialSlotLabels.Length);
 			foreach (KeyValuePair<Module, int> keyValuePair in this.Ship.ShipDesign.Modules)
 			{
 				if (keyValuePair.Key.ModuleFamily == SpecialModule.SpecialModuleFamily)
 				{
 					// Each special module fills as many labels as its count times its
-					// SpecialSlotWeight. Two modules of weight 1 fill two labels in a row, so num
+					// SpecialSlotWeight. Two modules of weight 1 fill two labels in a row, so labelIndex
 					// keeps running across modules.
 					for (int j = 0; j < keyValuePair.Value * keyValuePair.Key.SpecialSlotWeight; j++)
 					{
-						this.SpecialSlotLabels[num].Text = string.Empty;
+						this.SpecialSlotLabels[labelIndex].Text = string.Empty;
 						// An overflow slot keeps the capacity-exceeded tooltip set above. Only
 						// slots without an active toggle get the module tooltip.
-						if (!this.SpecialSlotLabelToggles[num].State)
+						if (!this.SpecialSlotLabelToggles[labelIndex].State)
 						{
-							this.SpecialSlotLabels[num].Tooltip = "ShipModule:" + keyValuePair.Key.Name;
-							this.SpecialSlotLabels[num].TooltipClientData = new object[]
+							this.SpecialSlotLabels[labelIndex].Tooltip = "ShipModule:" + keyValuePair.Key.Name;
+							this.SpecialSlotLabels[labelIndex].TooltipClientData = new object[]
 							{
 								this.Empire,
 								this.Ship
 							};
 						}
-						this.SpecialSlotLabels[num++].Image = AGEmanager.Instance.FindDynamicTexture("fulfilledSlot", false);
+						this.SpecialSlotLabels[labelIndex++].Image = AGEmanager.Instance.FindDynamicTexture("fulfilledSlot", false);
 					}
 				}
 			}
 			// The slot order is fixed: filled slots first, then unlocked slots up to the rounded
 			// capacity, then locked slots for the rest of the four labels.
-			while (num < num2)
+			while (labelIndex < unlockedSlotCount)
 			{
-				this.SpecialSlotLabels[num].Tooltip = "General:UnlockedSlotModuleSpecialization";
-				this.SpecialSlotLabels[num++].Image = AGEmanager.Instance.FindDynamicTexture("unlockedSlot", false);
+				this.SpecialSlotLabels[labelIndex].Tooltip = "General:UnlockedSlotModuleSpecialization";
+				this.SpecialSlotLabels[labelIndex++].Image = AGEmanager.Instance.FindDynamicTexture("unlockedSlot", false);
 			}
-			while (num < this.SpecialSlotLabels.Length)
+			while (labelIndex < this.SpecialSlotLabels.Length)
 			{
-				this.SpecialSlotLabels[num].Tooltip = "General:LockedSlotModuleSpecialization";
-				this.SpecialSlotLabels[num++].Image = AGEmanager.Instance.FindDynamicTexture("lockedSlot", false);
+				this.SpecialSlotLabels[labelIndex].Tooltip = "General:LockedSlotModuleSpecialization";
+				this.SpecialSlotLabels[labelIndex++].Image = AGEmanager.Instance.FindDynamicTexture("lockedSlot", false);
 			}
 		}
 		AGEutils.TruncateString(AGEcontrol.Localiser.LocalizeString(this.ShipDesign.Hull._GuiDatatableElement.Title).ToUpper(), this.DesignClass, ref this.DesignClass.Text, '.');
@@ -468,10 +468,10 @@ public class DesignOverviewPanel : _Panel
 			this.DesignCommandPoints.Text = Mathf.FloorToInt(this.Ship.GetPropertyValue(SimulationObjectProperties.CommandPoint)).ToString();
 		}
 		// A non-positive maximum health is shown as "0".
-		float propertyValue5 = this.Ship.GetPropertyValue(SimulationObjectProperties.MaxHealth);
-		if (propertyValue5 > 0f)
+		float maxHealth = this.Ship.GetPropertyValue(SimulationObjectProperties.MaxHealth);
+		if (maxHealth > 0f)
 		{
-			this.DesignHitPoints.Text = Mathf.FloorToInt(propertyValue5).ToString();
+			this.DesignHitPoints.Text = Mathf.FloorToInt(maxHealth).ToString();
 		}
 		else
 		{
@@ -479,18 +479,18 @@ public class DesignOverviewPanel : _Panel
 		}
 		if (null != this.DesignInvasionMilitaryPower)
 		{
-			float propertyValue6 = this.Ship.GetPropertyValue(SimulationObjectProperties.MilitaryPowerInvasion);
-			this.DesignInvasionMilitaryPower.Text = Mathf.CeilToInt(propertyValue6).ToString();
+			float invasionPower = this.Ship.GetPropertyValue(SimulationObjectProperties.MilitaryPowerInvasion);
+			this.DesignInvasionMilitaryPower.Text = Mathf.CeilToInt(invasionPower).ToString();
 		}
 		if (null != this.DesignAccuracy)
 		{
-			float propertyValue7 = this.Ship.GetPropertyValue(SimulationObjectProperties.Accuracy);
-			this.DesignAccuracy.Text = GuiHelpers.FormatGui(propertyValue7, true, false);
+			float accuracy = this.Ship.GetPropertyValue(SimulationObjectProperties.Accuracy);
+			this.DesignAccuracy.Text = GuiHelpers.FormatGui(accuracy, true, false);
 		}
 		if (null != this.DesignEvade)
 		{
-			float propertyValue8 = this.Ship.GetPropertyValue(SimulationObjectProperties.Evade);
-			this.DesignEvade.Text = GuiHelpers.FormatGui(propertyValue8, true, false);
+			float evade = this.Ship.GetPropertyValue(SimulationObjectProperties.Evade);
+			this.DesignEvade.Text = GuiHelpers.FormatGui(evade, true, false);
 		}
 		// The cost is shown in industry, followed by the industry symbol.
 		float cost = this.ShipDesign.GetCost(this.Empire, null);
@@ -516,9 +516,9 @@ public class DesignOverviewPanel : _Panel
 				// Two-digit names, such as Resource03, keep the children in order.
 				transform.name = "Resource" + l.ToString("D2");
 				transform.parent = this.ResourceTable.transform;
-				AGEcontrol component = transform.GetComponent<AGEcontrol>();
-				component.Init();
-				component.Position.width = 16f;
+				AGEcontrol control = transform.GetComponent<AGEcontrol>();
+				control.Init();
+				control.Position.width = 16f;
 			}
 			for (int m = 0; m < this.ResourceTable.GetChildrenControls().Count; m++)
 			{
@@ -535,9 +535,9 @@ public class DesignOverviewPanel : _Panel
 				}
 			}
 		}
-		foreach (KeyValuePair<string, ModuleSummaryItem> keyValuePair2 in this.moduleCategoriesMap)
+		foreach (KeyValuePair<string, ModuleSummaryItem> keyValuePair in this.moduleCategoriesMap)
 		{
-			keyValuePair2.Value.SetContentCategory(this.Empire, this.Ship);
+			keyValuePair.Value.SetContentCategory(this.Empire, this.Ship);
 		}
 		if (complete && DesignOverviewPanel.ShipDesignViewportTabInstance != null)
 		{
@@ -573,7 +573,7 @@ public class DesignOverviewPanel : _Panel
 				this.DesignTonnageGauge.LocalColor = this.ValidTonnageColor;
 				this.DesignTonnageGaugeModifier.Reset();
 			}
-			this.DesignTonnageGauge.GetComponent<AGEformAnchor>().PercentRight = (float)Mathf.FloorToInt(100f * weight / maxWeight);
+			this.DesignTonnageGauge.GetComponent<AGEformAnchor>().PercentRight = Mathf.FloorToInt(100f * weight / maxWeight);
 		}
 		AGEutils.TruncateString(AGEcontrol.Localiser.LocalizeString(this.ShipDesign.Hull._GuiDatatableElement.Title).ToUpper(), this.DesignClass, ref this.DesignClass.Text, '.');
 		if (this.DesignTotalPower != null)
