@@ -53,31 +53,31 @@ public class TradeRouteSummaryLine : MonoBehaviour {
         string graphicsKey = "StarSystemSecurityNeutral";
         ReadOnlyCollection<Fleet> orbitingFleets = origin.OrbitingFleets;
         if (orbitingFleets.Count > 0) {
-            bool flag = false;
-            bool flag2 = false;
+            bool isInDanger = false;
+            bool isProtected = false;
             for (int i = 0; i < orbitingFleets.Count; i++) {
                 Fleet fleet = orbitingFleets[i];
                 // A foreign fleet marks danger if it belongs to pirates, or if the origin empire
                 // is at war or cold war with its owner.
-                if (!flag && fleet.Empire != origin.Empire) {
+                if (!isInDanger && fleet.Empire != origin.Empire) {
                     if (fleet.Empire.EmpirePlayerType == Empire.PlayerType.Pirates) {
-                        flag = true;
+                        isInDanger = true;
                     }
                     else {
                         DiplomaticStatusDatatableElement diplomaticStatusFor = origin.Empire.DepartmentOfForeignAffairs.GetDiplomaticStatusFor(fleet.Empire, DiplomaticStatusDatatableElement.ColdWar);
                         if (diplomaticStatusFor.Name == DiplomaticStatusDatatableElement.War || diplomaticStatusFor.Name == DiplomaticStatusDatatableElement.ColdWar) {
-                            flag = true;
+                            isInDanger = true;
                         }
                     }
                 }
-                else if (!flag2 && fleet.GetPropertyValue(SimulationObjectProperties.MilitaryPower) > 0f) {
-                    flag2 = true;
+                else if (!isProtected && fleet.GetPropertyValue(SimulationObjectProperties.MilitaryPower) > 0f) {
+                    isProtected = true;
                 }
             }
-            if (flag) {
+            if (isInDanger) {
                 graphicsKey = "StarSystemSecurityDanger";
             }
-            else if (flag2) {
+            else if (isProtected) {
                 graphicsKey = "StarSystemSecurityProtected";
             }
         }
@@ -96,9 +96,9 @@ public class TradeRouteSummaryLine : MonoBehaviour {
         this.ScienceIncomeValue.Text = "#33CCFF#" + GuiHelpers.FormatGui(scienceIncome, false, false);
         this.MoneyIncomeValue.Text = "#33CCFF#" + GuiHelpers.FormatGui(moneyIncome, false, false);
         this.LeaderValue.GetComponent<HeroCard>().SetContent(origin.Hero, HeroCardMode.OVERVIEW, HeroAssignmentType.STAR_SYSTEM);
-        float propertyValue = origin.GetPropertyValue(SimulationObjectProperties.TradeRoutesDistanceBonusFactor);
-        float propertyValue2 = origin.GetPropertyValue(SimulationObjectProperties.TradeRoutesBonuses);
-        float num = 0f;
+        float distanceBonusFactor = origin.GetPropertyValue(SimulationObjectProperties.TradeRoutesDistanceBonusFactor);
+        float tradeRoutesBonus = origin.GetPropertyValue(SimulationObjectProperties.TradeRoutesBonuses);
+        float coopAgreementBonus = 0f;
         int index = 0;
         string effectDescription = string.Empty;
         AGEcontrol.Localiser.LocalizeString("%TradeRouteDistanceFormat", out effectDescription);
@@ -108,10 +108,10 @@ public class TradeRouteSummaryLine : MonoBehaviour {
         // slot.
         this.EffectTable.GetChildrenControls()[index].GetComponent<AGEcontrol>().Tooltip = "General:TradeRouteDistance";
         this.AddTradeRouteEffect(effectDescription, ref index);
-        float propertyValue3 = origin.GetPropertyValue(SimulationObjectProperties.BypassBlockade);
+        float bypassBlockade = origin.GetPropertyValue(SimulationObjectProperties.BypassBlockade);
         // Blockade bypass shows when the property is at least 1 or the empire has the trait. It
         // turns green only when the system is in danger.
-        if (propertyValue3 >= 1f || origin.Empire.SimulationObject.Tags.Contains("TraitEconomy07Norm1")) {
+        if (bypassBlockade >= 1f || origin.Empire.SimulationObject.Tags.Contains("TraitEconomy07Norm1")) {
             AGEcontrol.Localiser.LocalizeString("%TradeRouteEffectBypassBlockadeTitle", out effectDescription);
             if (graphicsKey.Equals("StarSystemSecurityDanger")) {
                 effectDescription = "#33FF00#" + effectDescription + "#REVERT#";
@@ -124,41 +124,41 @@ public class TradeRouteSummaryLine : MonoBehaviour {
         }
         // A factor of 1 means no change, so no line is added. 1.25 shows as "+25" and 0.8 as
         // "-20".
-        if (Mathf.Abs(propertyValue - 1f) > float.Epsilon) {
+        if (Mathf.Abs(distanceBonusFactor - 1f) > float.Epsilon) {
             AGEcontrol.Localiser.LocalizeString("%TradeRouteDistanceBonusEffectFormat", out effectDescription);
-            propertyValue = (propertyValue - 1f) * 100f;
-            if (propertyValue > 0f) {
-                effectDescription = effectDescription.Replace("$Value", "+" + Mathf.RoundToInt(propertyValue).ToString());
+            distanceBonusFactor = (distanceBonusFactor - 1f) * 100f;
+            if (distanceBonusFactor > 0f) {
+                effectDescription = effectDescription.Replace("$Value", "+" + Mathf.RoundToInt(distanceBonusFactor).ToString());
             }
             else {
-                effectDescription = effectDescription.Replace("$Value", Mathf.RoundToInt(propertyValue).ToString());
+                effectDescription = effectDescription.Replace("$Value", Mathf.RoundToInt(distanceBonusFactor).ToString());
             }
             this.EffectTable.GetChildrenControls()[index].GetComponent<AGEcontrol>().Tooltip = "SystemVariable:" + SimulationObjectProperties.TradeRoutesDistanceBonusFactor;
             this.EffectTable.GetChildrenControls()[index].GetComponent<AGEcontrol>().TooltipClientData = origin;
             this.AddTradeRouteEffect(effectDescription, ref index);
         }
-        if (Mathf.Abs(propertyValue2 - 1f) > float.Epsilon) {
+        if (Mathf.Abs(tradeRoutesBonus - 1f) > float.Epsilon) {
             AGEcontrol.Localiser.LocalizeString("%TradeRouteBonusEffectFormat", out effectDescription);
-            propertyValue2 = (propertyValue2 - 1f) * 100f;
-            if (propertyValue2 > 0f) {
-                effectDescription = effectDescription.Replace("$Value", "+" + Mathf.RoundToInt(propertyValue2).ToString());
+            tradeRoutesBonus = (tradeRoutesBonus - 1f) * 100f;
+            if (tradeRoutesBonus > 0f) {
+                effectDescription = effectDescription.Replace("$Value", "+" + Mathf.RoundToInt(tradeRoutesBonus).ToString());
             }
             else {
-                effectDescription = effectDescription.Replace("$Value", Mathf.RoundToInt(propertyValue2).ToString());
+                effectDescription = effectDescription.Replace("$Value", Mathf.RoundToInt(tradeRoutesBonus).ToString());
             }
             this.EffectTable.GetChildrenControls()[index].GetComponent<AGEcontrol>().Tooltip = "SystemVariable:" + SimulationObjectProperties.TradeRoutesBonuses;
             this.EffectTable.GetChildrenControls()[index].GetComponent<AGEcontrol>().TooltipClientData = origin;
             this.AddTradeRouteEffect(effectDescription, ref index);
         }
-        if (Mathf.Abs(num) - float.Epsilon > 0f) {
+        if (Mathf.Abs(coopAgreementBonus) - float.Epsilon > 0f) {
             AGEcontrol.Localiser.LocalizeString("%TradeRouteCoopAgreementBonusEffectFormat", out effectDescription);
-            num *= 100f;
-            effectDescription = effectDescription.Replace("$Value", Mathf.RoundToInt(num).ToString());
+            coopAgreementBonus *= 100f;
+            effectDescription = effectDescription.Replace("$Value", Mathf.RoundToInt(coopAgreementBonus).ToString());
             this.AddTradeRouteEffect(effectDescription, ref index);
         }
         // Number of slots filled. The remaining slots are hidden so an earlier route's effects
         // don't stay visible.
-        this.EffectsCount = (float)index;
+        this.EffectsCount = index;
         while (index < this.tradeRouteEffectMaxCount) {
             this.EffectTable.GetChildrenControls()[index].GetComponent<AGEcontrol>().Visible = false;
             index++;
