@@ -63,17 +63,17 @@ public class FleetChoicePanel : _ModalPanel
         Diagnostics.Assert(null != this.CurrentHero, "[FleetChoiceScreen] Show : Invalid second parameter. This must be an hero.");
         ReadOnlyCollection<Fleet> fleets = this.CurrentEmpire.DepartmentOfDefense.Fleets;
         // Counts only non-null fleets; the rows map to them in order.
-        int num = 0;
+        int fleetCount = 0;
         for (int i = 0; i < fleets.Count; i++)
         {
             if (fleets[i] != null)
             {
-                num++;
+                fleetCount++;
             }
         }
-        if (this.FleetTable.GetChildrenControls().Count < num)
+        if (this.FleetTable.GetChildrenControls().Count < fleetCount)
         {
-            for (int j = this.FleetTable.GetChildrenControls().Count; j < num; j++)
+            for (int j = this.FleetTable.GetChildrenControls().Count; j < fleetCount; j++)
             {
                 Transform transform;
                 if (DLC.ExpansionPack.Activated)
@@ -92,49 +92,49 @@ public class FleetChoicePanel : _ModalPanel
                 transform.GetComponent<AGEcontrol>().Init();
             }
         }
-        int num2 = 0;
+        int fleetIndex = 0;
         for (int k = 0; k < this.FleetTable.GetChildrenControls().Count; k++)
         {
-            if (k < num)
+            if (k < fleetCount)
             {
                 this.FleetTable.GetChildrenControls()[k].Visible = true;
-                FleetLine component = this.FleetTable.GetChildrenControls()[k].GetComponent<FleetLine>();
-                component.Init();
-                component.SelectionToggle.Visible = false;
-                component.SelectionButton.Visible = true;
-                component.SelectionButton.OnActivateMethod = "OnSelectLineCB";
-                component.SelectionButton.OnActivateObject = base.gameObject;
-                // Skips null fleet slots so num2 stays the real index into Fleets, which
+                FleetLine fleetLine = this.FleetTable.GetChildrenControls()[k].GetComponent<FleetLine>();
+                fleetLine.Init();
+                fleetLine.SelectionToggle.Visible = false;
+                fleetLine.SelectionButton.Visible = true;
+                fleetLine.SelectionButton.OnActivateMethod = "OnSelectLineCB";
+                fleetLine.SelectionButton.OnActivateObject = base.gameObject;
+                // Skips null fleet slots so fleetIndex stays the real index into Fleets, which
                 // OnSelectLineCB uses.
-                while (num2 < fleets.Count && fleets[num2] == null)
+                while (fleetIndex < fleets.Count && fleets[fleetIndex] == null)
                 {
-                    num2++;
+                    fleetIndex++;
                 }
-                component.SelectionButton.OnActivateData = num2.ToString();
-                Hero hero = fleets[num2].Hero;
+                fleetLine.SelectionButton.OnActivateData = fleetIndex.ToString();
+                Hero hero = fleets[fleetIndex].Hero;
                 // A fleet is greyed out when its hero cannot be reassigned or when its orbit has
                 // an encounter involving its own empire.
                 if (hero != null && !hero.CanChangeAssignation)
                 {
-                    component.SelectionButton.Enable = false;
-                    component.AGEcontrol.LocalAlpha = 0.5f;
+                    fleetLine.SelectionButton.Enable = false;
+                    fleetLine.AGEcontrol.LocalAlpha = 0.5f;
                 }
-                else if (fleets[num2].Orbit != null && fleets[num2].Orbit.EncounterBits.AnyOn(fleets[num2].Empire.Bit))
+                else if (fleets[fleetIndex].Orbit != null && fleets[fleetIndex].Orbit.EncounterBits.AnyOn(fleets[fleetIndex].Empire.Bit))
                 {
-                    component.SelectionButton.Enable = false;
-                    component.AGEcontrol.LocalAlpha = 0.5f;
+                    fleetLine.SelectionButton.Enable = false;
+                    fleetLine.AGEcontrol.LocalAlpha = 0.5f;
                 }
                 else
                 {
-                    component.SelectionButton.Enable = true;
-                    component.AGEcontrol.LocalAlpha = 1f;
+                    fleetLine.SelectionButton.Enable = true;
+                    fleetLine.AGEcontrol.LocalAlpha = 1f;
                 }
-                // num2 moves past this fleet only after its content is set.
-                component.SetContent(fleets[num2++]);
-                component.HeroZone.Enable = false;
-                HeroCard component2 = component.HeroZone.GetComponent<HeroCard>();
-                component2.ChangeButton.Visible = false;
-                component2.Image.Tooltip = string.Empty;
+                // fleetIndex moves past this fleet only after its content is set.
+                fleetLine.SetContent(fleets[fleetIndex++]);
+                fleetLine.HeroZone.Enable = false;
+                HeroCard heroCard = fleetLine.HeroZone.GetComponent<HeroCard>();
+                heroCard.ChangeButton.Visible = false;
+                heroCard.Image.Tooltip = string.Empty;
             }
             else
             {
@@ -151,8 +151,8 @@ public class FleetChoicePanel : _ModalPanel
 
     public void OnSelectLineCB(GameObject obj)
     {
-        AGEcontrolButton component = obj.GetComponent<AGEcontrolButton>();
-        int index = int.Parse(component.OnActivateData);
+        AGEcontrolButton button = obj.GetComponent<AGEcontrolButton>();
+        int index = int.Parse(button.OnActivateData);
         // The index refers to the whole Fleets list, null slots included.
         this.AcademyScreen.AcknowledgeFleetAssignment(this.CurrentHero, this.CurrentEmpire.DepartmentOfDefense.Fleets[index]);
         this.Hide(false);
