@@ -60,19 +60,19 @@ public class CreditsScreen : _Screen
 			{
 				Credits.Element elt = creditsData.Elements[i];
 				
-				Transform	obj = null;
+				Transform	itemTransform = null;
 				AGEcontrol	control = null;
 				
 				if (elt is Credits.H0)
 				{
-					obj = Instantiate(CreditH0Prefab) as Transform;
-					control = obj.GetComponent<AGEcontrol>();
+					itemTransform = Instantiate(CreditH0Prefab) as Transform;
+					control = itemTransform.GetComponent<AGEcontrol>();
 					control.Text = (elt as Credits.H0).Text;
 				}
 				else if (elt is Credits.Image)
 				{
-					obj = Instantiate(CreditImagePrefab) as Transform;
-					control = obj.GetComponent<AGEcontrol>();
+					itemTransform = Instantiate(CreditImagePrefab) as Transform;
+					control = itemTransform.GetComponent<AGEcontrol>();
 					control.Image = AGEmanager.Instance.FindDynamicTexture((elt as Credits.Image).Src, false);
 					// The image item takes the texture height, so the next item sits just below
 					// it.
@@ -80,8 +80,8 @@ public class CreditsScreen : _Screen
 				}
 				else if (elt is Credits.CreditLine)
 				{
-					obj = Instantiate(CreditLinePrefab) as Transform;
-					control = obj.GetComponent<AGEcontrol>();
+					itemTransform = Instantiate(CreditLinePrefab) as Transform;
+					control = itemTransform.GetComponent<AGEcontrol>();
 					
 					foreach (Transform child in control.transform)
 					{
@@ -127,10 +127,10 @@ public class CreditsScreen : _Screen
 					
 					for (int j = 0; j < creditsList.Count; j++)
 					{
-						obj = Instantiate(CreditParagraphPrefab) as Transform;
-						control = obj.GetComponent<AGEcontrol>();
+						itemTransform = Instantiate(CreditParagraphPrefab) as Transform;
+						control = itemTransform.GetComponent<AGEcontrol>();
 						
-						obj.parent = CreditsContent.transform;
+						itemTransform.parent = CreditsContent.transform;
 						
 						control.Init();
 						control.GetComponent<AGEformAnchor>().ComputeExtents();
@@ -138,7 +138,7 @@ public class CreditsScreen : _Screen
 						control.ForceText(control.Text, null);
 						// Names use i + j, so lines of one paragraph can share a name with the
 						// items that follow.
-						obj.name = "Item" + (i + j).ToString("D3");
+						itemTransform.name = "Item" + (i + j).ToString("D3");
 						control.Position.y = posY;
 						posY += control.Position.height;
 					}
@@ -147,11 +147,11 @@ public class CreditsScreen : _Screen
 				// Paragraph lines were already parented and positioned inside the loop above.
 				if(!(elt is Credits.Paragraph))
 				{
-					if (null != obj && null != control)
+					if (null != itemTransform && null != control)
 					{
-						obj.parent = CreditsContent.transform;
+						itemTransform.parent = CreditsContent.transform;
 						
-						obj.name = "Item" + i.ToString("D3");
+						itemTransform.name = "Item" + i.ToString("D3");
 						control.Position.y = posY;
 				
 						posY += control.Position.height;
