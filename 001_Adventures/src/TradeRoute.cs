@@ -38,25 +38,25 @@ public class TradeRoute : IComparable<TradeRoute>
 
     private void ApplyEffect_Xp1()
     {
-        SimulationObjectPropertyModifierDescriptor item;
+        SimulationObjectPropertyModifierDescriptor dustModifier;
         // With the Harmony affinity and that technology, the dust gain is credited as food instead
         // of money.
         if (HomeSystem.Empire.SimulationObject.Tags.Contains("AffinityHarmony") && HomeSystem.Empire.DepartmentOfScience.IsTechnologyUnlocked("TechT13Harmony"))
         {
-            item = new SimulationObjectPropertyModifierDescriptor((StaticString)"ClassStarSystem", SimulationObjectProperties.Food, GetDustGain().ToString(), SimulationObjectPropertyModifierDescriptor.OperationTypes.AdditiveValue);
+            dustModifier = new SimulationObjectPropertyModifierDescriptor((StaticString)"ClassStarSystem", SimulationObjectProperties.Food, GetDustGain().ToString(), SimulationObjectPropertyModifierDescriptor.OperationTypes.AdditiveValue);
         }
         else
         {
-            item = new SimulationObjectPropertyModifierDescriptor((StaticString)"ClassStarSystem", SimulationObjectProperties.Money, GetDustGain().ToString(), SimulationObjectPropertyModifierDescriptor.OperationTypes.AdditiveValue);
+            dustModifier = new SimulationObjectPropertyModifierDescriptor((StaticString)"ClassStarSystem", SimulationObjectProperties.Money, GetDustGain().ToString(), SimulationObjectPropertyModifierDescriptor.OperationTypes.AdditiveValue);
         }
-        item.Priority = 2f;
-        SimulationObjectPropertyModifierDescriptor item2 = new SimulationObjectPropertyModifierDescriptor((StaticString)"ClassStarSystem", SimulationObjectProperties.Science, GetScienceGain().ToString(), SimulationObjectPropertyModifierDescriptor.OperationTypes.AdditiveValue);
-        item2.Priority = 2f;
+        dustModifier.Priority = 2f;
+        SimulationObjectPropertyModifierDescriptor scienceModifier = new SimulationObjectPropertyModifierDescriptor((StaticString)"ClassStarSystem", SimulationObjectProperties.Science, GetScienceGain().ToString(), SimulationObjectPropertyModifierDescriptor.OperationTypes.AdditiveValue);
+        scienceModifier.Priority = 2f;
         descriptor = new SimulationObjectDescriptor("TradeRoutesGain", "TradeRoutesGain");
         // The descriptor is kept so RemoveEffect can take it off again; calling ApplyEffect twice
         // overwrites the reference to the first one.
-        descriptor.PropertyModifierDescriptors.Add(item);
-        descriptor.PropertyModifierDescriptors.Add(item2);
+        descriptor.PropertyModifierDescriptors.Add(dustModifier);
+        descriptor.PropertyModifierDescriptors.Add(scienceModifier);
         this.HomeSystem.AddDescriptor(descriptor);
         this.HomeSystem.RefreshProperties(false);
     }
@@ -67,25 +67,25 @@ public class TradeRoute : IComparable<TradeRoute>
     /// </summary>
     public void ComputeTradeGain()
     {
-        float propertyValue = HomeSystem.GetPropertyValue(SimulationObjectProperties.TradeRoutesBonuses);
-        float propertyValue2 = HomeSystem.GetPropertyValue(SimulationObjectProperties.Population);
-        propertyValue2 *= HomeSystem.Empire.DepartmentOfCommerce.TradeRoutePopulationMultiplier;
+        float tradeRoutesBonuses = HomeSystem.GetPropertyValue(SimulationObjectProperties.TradeRoutesBonuses);
+        float population = HomeSystem.GetPropertyValue(SimulationObjectProperties.Population);
+        population *= HomeSystem.Empire.DepartmentOfCommerce.TradeRoutePopulationMultiplier;
         float tradeRouteDistanceBonusMultiplier = HomeSystem.Empire.DepartmentOfCommerce.TradeRouteDistanceBonusMultiplier;
         float tradeRouteDistanceBonusAdditiveValue = HomeSystem.Empire.DepartmentOfCommerce.TradeRouteDistanceBonusAdditiveValue;
         // Distance is normalised by the galaxy diameter; with multiplier 2, distance 50, diameter
         // 200 and additive 0.3, this gives 2 * 0.25 + 0.3 = 0.8.
-        float num = tradeRouteDistanceBonusMultiplier * ((float)Math.Sqrt((double)SqrDistance) / galaxyDiameter) + tradeRouteDistanceBonusAdditiveValue;
+        float distanceFactor = tradeRouteDistanceBonusMultiplier * ((float)Math.Sqrt(SqrDistance) / galaxyDiameter) + tradeRouteDistanceBonusAdditiveValue;
         // The distance factor is floored at 1 before the system factor is applied, so short routes
         // never reduce the gain.
-        if (num < 1)
+        if (distanceFactor < 1)
         {
-            num = 1;
+            distanceFactor = 1;
         }
-        num *= HomeSystem.GetPropertyValue(SimulationObjectProperties.TradeRoutesDistanceBonusFactor);
+        distanceFactor *= HomeSystem.GetPropertyValue(SimulationObjectProperties.TradeRoutesDistanceBonusFactor);
         float tradeBonusValueForEmpire = HomeSystem.Empire.DepartmentOfCommerce.GetTradeBonusValueForEmpire(DestinationSystem.Empire);
         // Population (after the commerce multiplier) times distance factor times the system's
         // trade route bonuses.
-        TradeGain = num * propertyValue2 * propertyValue;
+        TradeGain = distanceFactor * population * tradeRoutesBonuses;
         // The per-empire trade bonus scales the gain by (1 + bonus); a bonus of 0.5 turns 40 into
         // 60.
         TradeGain = TradeGain + TradeGain * tradeBonusValueForEmpire;
@@ -98,13 +98,13 @@ public class TradeRoute : IComparable<TradeRoute>
 
     private void ApplyEffect_Vanilla()
     {
-        SimulationObjectPropertyModifierDescriptor item = new SimulationObjectPropertyModifierDescriptor((StaticString)"ClassStarSystem", SimulationObjectProperties.Money, GetDustGain().ToString(), SimulationObjectPropertyModifierDescriptor.OperationTypes.AdditiveValue);
-        item.Priority = 2f;
-        SimulationObjectPropertyModifierDescriptor item2 = new SimulationObjectPropertyModifierDescriptor((StaticString)"ClassStarSystem", SimulationObjectProperties.Science, GetScienceGain().ToString(), SimulationObjectPropertyModifierDescriptor.OperationTypes.AdditiveValue);
-        item2.Priority = 2f;
+        SimulationObjectPropertyModifierDescriptor dustModifier = new SimulationObjectPropertyModifierDescriptor((StaticString)"ClassStarSystem", SimulationObjectProperties.Money, GetDustGain().ToString(), SimulationObjectPropertyModifierDescriptor.OperationTypes.AdditiveValue);
+        dustModifier.Priority = 2f;
+        SimulationObjectPropertyModifierDescriptor scienceModifier = new SimulationObjectPropertyModifierDescriptor((StaticString)"ClassStarSystem", SimulationObjectProperties.Science, GetScienceGain().ToString(), SimulationObjectPropertyModifierDescriptor.OperationTypes.AdditiveValue);
+        scienceModifier.Priority = 2f;
         descriptor = new SimulationObjectDescriptor("TradeRoutesGain", "TradeRoutesGain");
-        descriptor.PropertyModifierDescriptors.Add(item);
-        descriptor.PropertyModifierDescriptors.Add(item2);
+        descriptor.PropertyModifierDescriptors.Add(dustModifier);
+        descriptor.PropertyModifierDescriptors.Add(scienceModifier);
         this.HomeSystem.AddDescriptor(descriptor);
         this.HomeSystem.RefreshProperties(false);
     }
@@ -123,14 +123,14 @@ public class TradeRoute : IComparable<TradeRoute>
 
     public float GetDustGain()
     {
-        float propertyValue = HomeSystem.GetPropertyValue(SimulationObjectProperties.TradeRoutesDustBonus);
-        return TradeGain * propertyValue;
+        float dustBonus = HomeSystem.GetPropertyValue(SimulationObjectProperties.TradeRoutesDustBonus);
+        return TradeGain * dustBonus;
     }
 
     public float GetScienceGain()
     {
-        float propertyValue = HomeSystem.GetPropertyValue(SimulationObjectProperties.TradeRoutesScienceBonus);
-        return HomeSystem.Empire.DepartmentOfCommerce.TradeRouteDustToScienceRatio * TradeGain * propertyValue;
+        float scienceBonus = HomeSystem.GetPropertyValue(SimulationObjectProperties.TradeRoutesScienceBonus);
+        return HomeSystem.Empire.DepartmentOfCommerce.TradeRouteDustToScienceRatio * TradeGain * scienceBonus;
     }
 
     /// <summary>
