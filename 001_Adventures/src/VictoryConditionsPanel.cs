@@ -22,9 +22,9 @@ public class VictoryConditionsPanel : _Panel
 			Transform transform = UnityEngine.Object.Instantiate(this.VictoryConditionPrefab) as Transform;
 			transform.name = "VictoryCondition" + i.ToString("D2");
 			transform.parent = this.VictoryConditionsTable.transform;
-			AGEcontrol component = transform.GetComponent<AGEcontrol>();
-			component.Init();
-			component.Visible = false;
+			AGEcontrol control = transform.GetComponent<AGEcontrol>();
+			control.Init();
+			control.Visible = false;
 		}
 	}
 
@@ -40,13 +40,13 @@ public class VictoryConditionsPanel : _Panel
 	{
 		for (int i = 0; i < this.VictoryConditionsTable.GetChildrenControls().Count; i++)
 		{
-			PlayerScoreInfo component = this.VictoryConditionsTable.GetChildrenControls()[i].GetComponent<PlayerScoreInfo>();
+			PlayerScoreInfo scoreInfo = this.VictoryConditionsTable.GetChildrenControls()[i].GetComponent<PlayerScoreInfo>();
 			// The first hidden row is used, so ResetVictoryStatuses must run before scores are
 			// added again.
-			if (!component.AGEcontrol.Visible)
+			if (!scoreInfo.AGEcontrol.Visible)
 			{
-				component.AGEcontrol.Visible = true;
-				component.SetVictoryContent(player, mainPlayer, score);
+				scoreInfo.AGEcontrol.Visible = true;
+				scoreInfo.SetVictoryContent(player, mainPlayer, score);
 				break;
 			}
 		}
@@ -54,22 +54,22 @@ public class VictoryConditionsPanel : _Panel
 
 	public float ComputeHeight()
 	{
-		int num = 0;
+		int visibleRowCount = 0;
 		for (int i = 0; i < this.VictoryConditionsTable.GetChildrenControls().Count; i++)
 		{
 			if (this.VictoryConditionsTable.GetChildrenControls()[i].Visible)
 			{
-				num++;
+				visibleRowCount++;
 			}
 		}
-		if (num == 0)
+		if (visibleRowCount == 0)
 		{
 			return 0f;
 		}
-		float num2 = this.Title.Position.height;
+		float height = this.Title.Position.height;
 		// Rows pair into two columns: 3 visible rows at child height 30 give 2 times 30, added to
 		// the title height.
-		num2 += (float)((num + 1) / 2 * this.VictoryConditionsTable.GetComponent<AGEformTable>().ChildHeight);
-		return num2;
+		height += (visibleRowCount + 1) / 2 * this.VictoryConditionsTable.GetComponent<AGEformTable>().ChildHeight;
+		return height;
 	}
 }
