@@ -74,10 +74,10 @@ public class Alteration_Arrival : Alteration
 		// The offset is negative until the ship reaches its spawn distance. Raising it to the
 		// fourth power keeps the result positive, so the ship is held back along its heading; a
 		// distance 2 units short puts it 16 units back.
-		float num = this.BattleShip.FlightDistance - this.flightDistanceAtSpawn;
-		if (num < 0f)
+		float distancePastSpawn = this.BattleShip.FlightDistance - this.flightDistanceAtSpawn;
+		if (distancePastSpawn < 0f)
 		{
-			point -= rhs * Vector3.forward * num * num * num * num;
+			point -= rhs * Vector3.forward * distancePastSpawn * distancePastSpawn * distancePastSpawn * distancePastSpawn;
 		}
 		this.BattleShip.MoveTo(point, rhs);
 	}

@@ -364,9 +364,9 @@ public class StarSystemTooltip : SimpleTooltip
 		float controlLoss = this.currentStarSystem.GetControlLossForNextTurn() / this.currentStarSystem.ControlMax;
 		// 999 stands for "never" when no control is lost. Otherwise turns = ceil(control / loss),
 		// so control 0.5 at a loss of 0.2 gives 3.
-		int num = 999;
+		int turnsToLoseControl = 999;
 		if (controlLoss > 0)
-			num = Mathf.CeilToInt(this.currentStarSystem.SystemControl / controlLoss);
+			turnsToLoseControl = Mathf.CeilToInt(this.currentStarSystem.SystemControl / controlLoss);
 		float requiredMP = this.currentStarSystem.GetInvaderRequiredMPForInvasion();
 		float complete = 1.0f - this.currentStarSystem.SystemControl;
 		float mp = this.currentStarSystem.GetInvaderMP();
@@ -378,7 +378,7 @@ public class StarSystemTooltip : SimpleTooltip
 			this.InvasionMPValue.Text = Mathf.Floor(mp) + AGEmanager.Instance.FetchSymbol("MilitaryPowerInvasion");
 
 		this.MPTresholdValue.Text = Mathf.CeilToInt(requiredMP) + AGEmanager.Instance.FetchSymbol("MilitaryPower");
-	    this.InvasionRemainingTurnsValue.Text = num + " " + AGEmanager.Instance.FetchSymbol("Turn");
+	    this.InvasionRemainingTurnsValue.Text = turnsToLoseControl + " " + AGEmanager.Instance.FetchSymbol("Turn");
 		AGEcontrol.Localiser.LocalizeString("%StarTooltipInvasionProgressFormat", out this.InvasionCompleteValue.Text);
 		this.InvasionCompleteValue.Text = this.InvasionCompleteValue.Text.Replace("$Value", Mathf.Floor(complete * 100).ToString());
 		AGEcontrol.Localiser.LocalizeString("%StarTooltipInvasionGainFormat", out this.InvasionGainValue.Text);
