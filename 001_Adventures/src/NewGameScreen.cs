@@ -1027,7 +1027,7 @@ public class NewGameScreen : _Screen
 						// A string value is first looked up as a key of its own; if that gives
 						// back another key, the lookup is tried again with the property title
 						// prepended.
-						syspropertyValue = (string)localizationDatatable.GetValue("%" + (string)syspropertyValue + "Title");
+						syspropertyValue = (string)localizationDatatable.GetValue("%" + syspropertyValue + "Title");
 						if (syspropertyValue.StartsWith("%"))
 							syspropertyValue = (string)localizationDatatable.GetValue("%" + syspropertyName + syspropertyValue + "Title");
 					}
