@@ -743,15 +743,15 @@ public class Application : _Behaviour, IDisposable, ISingleton {
 				return path;
 
 			string modPath = Path.FullPath;
-			string modPath2 = path;
+			string relativePath = path;
 
 			if (null != Modification.Current) {
 				modPath = Modification.Current.Path;
-				if (modPath2.StartsWith(Path.PublicDirectory))
-					modPath2 = modPath2.Substring(Path.PublicDirectory.Length);
+				if (relativePath.StartsWith(Path.PublicDirectory))
+					relativePath = relativePath.Substring(Path.PublicDirectory.Length);
 			}
 
-			return modPath + modPath2;
+			return modPath + relativePath;
 		}
 		#endregion
 	}

@@ -102,8 +102,8 @@ public class ConsolePanel : _Panel
 		ILocalizationDatatable datatable = _Datatables.GetDatatable<ILocalizationDatatable>();
 		// The localization key is built from the state name, e.g. "%OnClientNoneTitle"; states
 		// with no text are not announced at all.
-		string str = (string)datatable.GetValue(string.Concat("%On", clientConnectionState, "Title"), StaticString.Empty);
-		if (!string.IsNullOrEmpty(str))
+		string notification = (string)datatable.GetValue(string.Concat("%On", clientConnectionState, "Title"), StaticString.Empty);
+		if (!string.IsNullOrEmpty(notification))
 		{
 			service = _Services.GetService<ISoundService>();
 			// Only the authenticated-connect and ClientNone states play a sound; other states with
@@ -116,8 +116,8 @@ public class ConsolePanel : _Panel
 			{
 				service.Play2DSound(ConsolePanel.playerQuitFmodEvent);
 			}
-			str = str.Replace("$PlayerName", playerName);
-			this.OnSystemNotification(str);
+			notification = notification.Replace("$PlayerName", playerName);
+			this.OnSystemNotification(notification);
 		}
 	}
 

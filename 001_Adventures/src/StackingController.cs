@@ -267,10 +267,10 @@ public partial class StackingController : _Behaviour
     foreach (var pair in potentialStacksTmp)
     {
       bool found = false;
-      List<List<GalaxyFleet>> list = pair.Value;
-      for (int i = 0; i < list.Count; i++)
+      List<List<GalaxyFleet>> stacks = pair.Value;
+      for (int i = 0; i < stacks.Count; i++)
       {
-        if (list[i].Contains(galaxyFleet) == true)
+        if (stacks[i].Contains(galaxyFleet) == true)
         {
           // Stops at the first stack found; an emptied stack stays in place so stack indices and
           // effect names keep matching.
