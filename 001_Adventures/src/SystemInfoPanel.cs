@@ -84,17 +84,17 @@ public class SystemInfoPanel : _Panel
 	{
 		// Read before the display logic so a falling growth rate on a minimal system can be shown
 		// as stable instead of as a loss.
-		bool flag = SystemInfoPanel.IsMinimalPopulationReached(starSystem);
-		float propertyValue = starSystem.GetPropertyValue("Population");
-		float propertyValue2 = starSystem.GetPropertyValue("MaxSystemPopulation");
+		bool minimalPopulationReached = SystemInfoPanel.IsMinimalPopulationReached(starSystem);
+		float population = starSystem.GetPropertyValue("Population");
+		float maxPopulation = starSystem.GetPropertyValue("MaxSystemPopulation");
 		String text;
 		global::AGEcontrol.Localiser.LocalizeString("%SystemPopulationFormat", out text);
-		String text2 = text.Replace("$Population", GuiHelpers.FormatGui(propertyValue, false, false));
-		text2 = text2.Replace("$Max", GuiHelpers.FormatGui(propertyValue2, false, false));
-		populationValue.Text = text2;
+		String populationText = text.Replace("$Population", GuiHelpers.FormatGui(population, false, false));
+		populationText = populationText.Replace("$Max", GuiHelpers.FormatGui(maxPopulation, false, false));
+		populationValue.Text = populationText;
 		// The gauge fills by the ratio of current to maximum population, e.g. 6 of 8 gives 75. A
 		// maximum of zero yields a non-finite value here.
-		populationGauge.GetComponent<AGEformAnchor>().PercentRight = 100f * (propertyValue / propertyValue2);
+		populationGauge.GetComponent<AGEformAnchor>().PercentRight = 100f * (population / maxPopulation);
 		populationValue.Tooltip = "SystemVariable:Population";
 		populationValue.TooltipClientData = starSystem;
 		populationValue.TooltipAnchor = anchor;
@@ -105,44 +105,44 @@ public class SystemInfoPanel : _Panel
 		populationGauge.DuplicateTooltip(populationValue);
 		// Surplus food is scaled by a separate factor for growth and for decline, so the same
 		// surplus size can move population at different speeds each way.
-		float num = starSystem.GetPropertyValue(SimulationObjectProperties.FoodSurplus);
-		if (num > 0f)
+		float growthRate = starSystem.GetPropertyValue(SimulationObjectProperties.FoodSurplus);
+		if (growthRate > 0f)
 		{
-			num *= starSystem.GetPropertyValue(SimulationObjectProperties.PositiveGrowthFactor);
+			growthRate *= starSystem.GetPropertyValue(SimulationObjectProperties.PositiveGrowthFactor);
 		}
 		else
 		{
-			num *= starSystem.GetPropertyValue(SimulationObjectProperties.NegativeGrowthFactor);
+			growthRate *= starSystem.GetPropertyValue(SimulationObjectProperties.NegativeGrowthFactor);
 		}
 		float currentGrowth = starSystem.CurrentGrowth;
 		// Progress through the current population step as a percentage: with thresholds 40 and 60
 		// and growth at 50, this gives 50.
-		float num2 = (currentGrowth - starSystem.NeededGrowthForPopulation) / (starSystem.NeededGrowthForPopulationPlusOne - starSystem.NeededGrowthForPopulation) * 100f;
+		float stepProgress = (currentGrowth - starSystem.NeededGrowthForPopulation) / (starSystem.NeededGrowthForPopulationPlusOne - starSystem.NeededGrowthForPopulation) * 100f;
 		// Per-turn change as a percentage of the same step, e.g. a rate of 5 on a step of 20 gives
 		// 25.
-		float num3 = num / (starSystem.NeededGrowthForPopulationPlusOne - starSystem.NeededGrowthForPopulation) * 100f;
+		float growthRatePercent = growthRate / (starSystem.NeededGrowthForPopulationPlusOne - starSystem.NeededGrowthForPopulation) * 100f;
 		// At the cap, positive growth cannot add population, so the bar shows full and the trend
 		// is forced to stable.
-		if (propertyValue == propertyValue2 && num3 > 0f)
+		if (population == maxPopulation && growthRatePercent > 0f)
 		{
-			num2 = 100f;
-			num3 = 0f;
+			stepProgress = 100f;
+			growthRatePercent = 0f;
 		}
-		num2 = Mathf.Clamp(num2, 0f, 100f);
+		stepProgress = Mathf.Clamp(stepProgress, 0f, 100f);
 		stableImage.Visible = false;
 		gainImage.Visible = false;
 		lossImage.Visible = false;
 		// The trend icons are mutually exclusive; all are hidden first so only one ends up
 		// visible.
-		if (num3 == 0f)
+		if (growthRatePercent == 0f)
 		{
 			stableImage.Visible = true;
 		}
-		else if (num3 > 0f)
+		else if (growthRatePercent > 0f)
 		{
 			gainImage.Visible = true;
 		}
-		else if (flag)
+		else if (minimalPopulationReached)
 		{
 			stableImage.Visible = true;
 		}
@@ -150,36 +150,36 @@ public class SystemInfoPanel : _Panel
 		{
 			lossImage.Visible = true;
 		}
-		int num4 = 0;
+		int turnsToChange = 0;
 		// No turn count is computed at the cap or when the rate is exactly zero; the label then
 		// shows a dash.
-		if (propertyValue2 != propertyValue)
+		if (maxPopulation != population)
 		{
-			if (num > 0f)
+			if (growthRate > 0f)
 			{
 				// Turns to the next threshold, rounded up and at least one, e.g. 10 growth missing
 				// at 3 per turn gives 4.
-				num4 = Mathf.CeilToInt((starSystem.NeededGrowthForPopulationPlusOne - currentGrowth) / num);
-				num4 = Mathf.Max(1, num4);
+				turnsToChange = Mathf.CeilToInt((starSystem.NeededGrowthForPopulationPlusOne - currentGrowth) / growthRate);
+				turnsToChange = Mathf.Max(1, turnsToChange);
 			}
-			else if (num < 0f)
+			else if (growthRate < 0f)
 			{
 				// Turns until growth falls back below the current threshold, rounded up and at
 				// least one.
-				num4 = Mathf.CeilToInt((currentGrowth - starSystem.NeededGrowthForPopulation) / Mathf.Abs(num));
-				num4 = Mathf.Max(1, num4);
+				turnsToChange = Mathf.CeilToInt((currentGrowth - starSystem.NeededGrowthForPopulation) / Mathf.Abs(growthRate));
+				turnsToChange = Mathf.Max(1, turnsToChange);
 			}
 		}
-		if (num4 > 0)
+		if (turnsToChange > 0)
 		{
-			turnsLabel.Text = GuiHelpers.FormatGui(num4);
+			turnsLabel.Text = GuiHelpers.FormatGui(turnsToChange);
 		}
 		else
 		{
 			turnsLabel.Text = "-";
 		}
 		// Overrides the countdown so a minimal system does not announce a loss that cannot happen.
-		if (num3 < 0f && flag)
+		if (growthRatePercent < 0f && minimalPopulationReached)
 		{
 			turnsLabel.Text = "-";
 		}
@@ -315,8 +315,7 @@ public class SystemInfoPanel : _Panel
 		// The class label is reset from the datatable on every refresh, so appending the state
 		// text and golden age suffix below does not pile up.
 		global::AGEcontrol.Localiser.LocalizeString(value.Title, out this.SystemClass.Text);
-		AGEcontrolLabel systemClass = this.SystemClass;
-		systemClass.Text += text;
+		this.SystemClass.Text += text;
 		// Names wider than the normal label switch to the smaller label; only one of the two is
 		// visible.
 		if (this.SystemName.ComputeTextWidth(this.starSystem.LocalizedName, null) > this.SystemName.GetPrivatePosition().width)
@@ -336,40 +335,37 @@ public class SystemInfoPanel : _Panel
 		{
 			this.SystemName.Text = String.Format("#FFC000#{0}#REVERT#", this.SystemName.Text);
 			this.SystemNameSmall.Text = String.Format("#FFC000#{0}#REVERT#", this.SystemNameSmall.Text);
-			AGEcontrolLabel systemClass2 = this.SystemClass;
-			systemClass2.Text += String.Format("  {0}{1}{2}", AGEmanager.Instance.FetchSymbol("GoldenAge"), this.starSystem.GoldenAgeRemainingTurns, AGEmanager.Instance.FetchSymbol("TurnTiny"));
-			AGEcontrolLabel systemClass3 = this.SystemClass;
+			this.SystemClass.Text += String.Format("  {0}{1}{2}", AGEmanager.Instance.FetchSymbol("GoldenAge"), this.starSystem.GoldenAgeRemainingTurns, AGEmanager.Instance.FetchSymbol("TurnTiny"));
 			// Tooltip suffixes are appended in a fixed order, golden age then assimilation, so the
 			// combined key has to exist in that form.
-			systemClass3.Tooltip += "GoldenAge";
+			this.SystemClass.Tooltip += "GoldenAge";
 		}
 		if (currentOwnership < 1f)
 		{
-			AGEcontrolLabel systemClass5 = this.SystemClass;
-			systemClass5.Tooltip += "Assimilation";
+			this.SystemClass.Tooltip += "Assimilation";
 		}
 		SystemInfoPanel.DisplayPopulationInfo(this.starSystem, this.AGEcontrol, this.SystemPopulationValue, this.SystemPopulationGauge, this.SystemPopulationGaugeBack, this.PopulationGainImage, this.PopulationStableImage, this.PopulationLossImage, this.PopulationGrowthHourGlass, this.PopulationGrowthTurns);
 		// The approval descriptor name serves both as the label's localisation key and as the
 		// datatable key for the gauge colour.
-		String text2 = (String)this.starSystem.SimulationObject.GetDescriptorNameFromType("ApprovalStatus");
-		this.SystemApprovalValue.Text = "%" + text2 + "Title";
+		String approvalStatus = this.starSystem.SimulationObject.GetDescriptorNameFromType("ApprovalStatus");
+		this.SystemApprovalValue.Text = "%" + approvalStatus + "Title";
 		this.SystemApprovalValue.Tooltip = "SystemVariable:ApprovalState";
 		this.SystemApprovalValue.TooltipClientData = this.starSystem;
 		this.SystemApprovalValue.TooltipAnchor = this.AGEcontrol;
 		this.SystemApprovalValue.TooltipAnchorMode = AGEtooltipAnchorMode.FormTopRightInside;
-		float num = this.starSystem.SimulationObject.GetPropertyValue("Approval", 0f);
+		float approval = this.starSystem.SimulationObject.GetPropertyValue("Approval", 0f);
 		// Approval is clamped to 0 through 100 because it is used directly as the gauge fill
 		// percentage.
-		num = ((num < 0f) ? 0f : num);
-		num = ((num > 100f) ? 100f : num);
-		this.SystemApprovalGauge.GetComponent<AGEformAnchor>().PercentRight = num;
+		approval = ((approval < 0f) ? 0f : approval);
+		approval = ((approval > 100f) ? 100f : approval);
+		this.SystemApprovalGauge.GetComponent<AGEformAnchor>().PercentRight = approval;
 		this.SystemApprovalGauge.Tooltip = "SystemVariable:Approval";
 		this.SystemApprovalGauge.TooltipClientData = this.starSystem;
 		this.SystemApprovalGauge.TooltipAnchor = this.AGEcontrol;
 		this.SystemApprovalGauge.TooltipAnchorMode = AGEtooltipAnchorMode.FormTopRightInside;
 		this.SystemApprovalGaugeBack.DuplicateTooltip(this.SystemApprovalGauge);
-		_GuiDatatableElement value2 = datatable.GetValue(text2);
-		AGEutils.HexaKeyToColor(value2.ColorCode, ref this.SystemApprovalGauge.LocalColor);
+		_GuiDatatableElement approvalElement = datatable.GetValue(approvalStatus);
+		AGEutils.HexaKeyToColor(approvalElement.ColorCode, ref this.SystemApprovalGauge.LocalColor);
 	}
 
 	/// <summary>
