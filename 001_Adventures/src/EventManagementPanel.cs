@@ -38,8 +38,8 @@ public class EventManagementPanel : _Panel
 		this.eventPanels = new Dictionary<string, EventPanel>();
 		EventPanel[] componentsInChildren = this.EventPanelsContainer.GetComponentsInChildren<EventPanel>();
 		int i = 0;
-		int num = componentsInChildren.Length;
-		while (i < num)
+		int panelCount = componentsInChildren.Length;
+		while (i < panelCount)
 		{
 			componentsInChildren[i].Load();
 			componentsInChildren[i].Hide();
@@ -58,8 +58,8 @@ public class EventManagementPanel : _Panel
 		base.LoadGame();
 		EventPanel[] componentsInChildren = this.EventPanelsContainer.GetComponentsInChildren<EventPanel>();
 		int i = 0;
-		int num = componentsInChildren.Length;
-		while (i < num)
+		int panelCount = componentsInChildren.Length;
+		while (i < panelCount)
 		{
 			componentsInChildren[i].LoadGame();
 			i++;
@@ -72,8 +72,8 @@ public class EventManagementPanel : _Panel
 		this.EventIconsTable.DestroyAllChildren();
 		EventPanel[] componentsInChildren = this.EventPanelsContainer.GetComponentsInChildren<EventPanel>();
 		int i = 0;
-		int num = componentsInChildren.Length;
-		while (i < num)
+		int panelCount = componentsInChildren.Length;
+		while (i < panelCount)
 		{
 			componentsInChildren[i].UnloadGame();
 			i++;
@@ -147,14 +147,14 @@ public class EventManagementPanel : _Panel
 
 	/// <summary>
 	/// Removes one icon and shifts every visible icon after it down by the number of slots freed so
-	/// far. num counts visible icons seen, num2 counts slots; num2 gets an extra step at the
+	/// far. visibleCount counts visible icons seen, slotCount counts slots; slotCount gets an extra step at the
 	/// removed icon, so the gap grows by one per removal.
 	/// </summary>
 	public void OnEventRemoved(object obj)
 	{
 		EventIcon eventIcon = obj as EventIcon;
-		int num = 0;
-		int num2 = 0;
+		int visibleCount = 0;
+		int slotCount = 0;
 		for (int i = 0; i < this.EventIconsTable.GetChildrenControls().Count; i++)
 		{
 			EventIcon component = this.EventIconsTable.GetChildrenControls()[i].GetComponent<EventIcon>();
@@ -170,18 +170,18 @@ public class EventManagementPanel : _Panel
 					// Zero delay fades the dismissed icon at once, unlike ClearEvents which
 					// staggers the fades.
 					component.FadeOut(0f);
-					num2++;
+					slotCount++;
 				}
-				else if (num2 > num)
+				else if (slotCount > visibleCount)
 				{
 					component.InitShift();
-					for (int j = 0; j < num2 - num; j++)
+					for (int j = 0; j < slotCount - visibleCount; j++)
 					{
 						component.ShiftDown();
 					}
 				}
-				num++;
-				num2++;
+				visibleCount++;
+				slotCount++;
 			}
 		}
 		this.UpdateTableHeight();
@@ -260,7 +260,6 @@ public class EventManagementPanel : _Panel
 
 	protected virtual void OnMessage(Mail message)
 	{
-		bool flag = true;
 		Diagnostics.Assert(null != message);
 		// Mail whose subject no panel registered is ignored.
 		if (this.eventPanels.TryGetValue(message.Subject, out var value))
@@ -295,7 +294,7 @@ public class EventManagementPanel : _Panel
 					{
 						ISessionManagementService service = _Services.GetService<ISessionManagementService>();
 						Diagnostics.Assert(null != service);
-						Diagnostics.Assert(flag == service.Ready);
+						Diagnostics.Assert(service.Ready);
 						if (service.Session.Opened && service.Session.LocalPlayer.PlayerController.Interactive && !value.AGEcontrol.Visible)
 						{
 							this.OnEventIconClick(icon.gameObject);
@@ -381,18 +380,18 @@ public class EventManagementPanel : _Panel
 
 	private void UpdateTableHeight()
 	{
-		int num = 0;
+		int visibleCount = 0;
 		for (int i = 0; i < this.EventIconsTable.GetChildrenControls().Count; i++)
 		{
 			if (this.EventIconsTable.GetChildrenControls()[i].Visible)
 			{
-				num++;
+				visibleCount++;
 			}
 		}
 		AGEformTable component = this.EventIconsTable.GetComponent<AGEformTable>();
 		// With n visible icons: margin + n heights + (n-1) spacings. For n = 0 the spacing term is
 		// negative.
-		this.EventIconsTable.Position.height = component.VerticalMargin + component.ChildHeight * num + component.VerticalSpacing * (num - 1);
+		this.EventIconsTable.Position.height = component.VerticalMargin + component.ChildHeight * visibleCount + component.VerticalSpacing * (visibleCount - 1);
 		// A table shorter than the viewport is stretched to fill it and scrolled to the top; a
 		// longer one is scrolled to the bottom.
 		if (this.EventIconsTable.Position.height < this.EventListPanel.Position.height)
