@@ -601,15 +601,14 @@ public class PlayerController
 
                         case "Encounter.Cancel":
                             Diagnostics.Assert (!string.IsNullOrEmpty (mail.Body));
-                            var body_ = mail.Body;
-                            this.Player.Empire.DepartmentOfDefense.UnregisterEncounter (body_);
+                            this.Player.Empire.DepartmentOfDefense.UnregisterEncounter (mail.Body);
                             break;
 
                         case "Encounter.Acknowledge":
                             Diagnostics.Assert (!string.IsNullOrEmpty (mail.Body));
                             var bodies = mail.Body.Split (new char [] { ';' });
-                            var id_ = bodies [0];
-                            this.Player.Empire.DepartmentOfDefense.AcknowledgeEncounter (id_, bodies);
+                            var encounterId_acknowledge = bodies [0];
+                            this.Player.Empire.DepartmentOfDefense.AcknowledgeEncounter (encounterId_acknowledge, bodies);
                             break;
 
                         case "Encounter.ActionChoice":
@@ -723,31 +722,31 @@ public class PlayerController
                             Diagnostics.Assert(!string.IsNullOrEmpty(mail.Body));
                             try
                             {
-                                var tokens_2 = mail.Body.Split(new char[] { ';' });
-                                Diagnostics.Assert(5 == tokens_2.Length);
-                                var encounterID_2 = tokens_2[0];
-                                var phaseIndex_2 = Convert.ToInt32(tokens_2[1]);
-                                var actorIndex_2 = Convert.ToInt32(tokens_2[2]);
-                                var cost = Convert.ToSingle(tokens_2[4]);
+                                var tokens_play = mail.Body.Split(new char[] { ';' });
+                                Diagnostics.Assert(5 == tokens_play.Length);
+                                var encounterID_play = tokens_play[0];
+                                var phaseIndex_play = Convert.ToInt32(tokens_play[1]);
+                                var actorIndex_play = Convert.ToInt32(tokens_play[2]);
+                                var cost = Convert.ToSingle(tokens_play[4]);
                                 if (cost > 0.0f)
                                 {
-                                    var encounter_2 = this.Player.Empire.DepartmentOfDefense.FindEncounterByID(encounterID_2);
+                                    var encounter_play = this.Player.Empire.DepartmentOfDefense.FindEncounterByID(encounterID_play);
 
-                                    Diagnostics.Assert(null != encounter_2,
+                                    Diagnostics.Assert(null != encounter_play,
                                         "[PlayerController][Mail] Encounter.PlayBattleAction: encounter null for empire #" + this.Player.Empire.Index + ". Message's body is " + mail.Body
                                     );
 
-                                    if (null == encounter_2 || actorIndex_2 < 0 || actorIndex_2 >= encounter_2.Actors.Length)
+                                    if (null == encounter_play || actorIndex_play < 0 || actorIndex_play >= encounter_play.Actors.Length)
                                     {
                                         Diagnostics.LogWarning("[PlayerController][Mail] Encounter.PlayBattleAction: invalid message.", mail.Body);
                                         break;
                                     }
 
-                                    var interaction_2 = encounter_2.BattleManager.BattleSequence.BattlePhases[phaseIndex_2].Interactions [actorIndex_2];
+                                    var interaction_play = encounter_play.BattleManager.BattleSequence.BattlePhases[phaseIndex_play].Interactions [actorIndex_play];
 
-                                    var actor = encounter_2.Actors [actorIndex_2].Empire.Index;
+                                    var actor = encounter_play.Actors [actorIndex_play].Empire.Index;
 
-                                    if(actor == mail.From && interaction_2.BattleCard != null)
+                                    if(actor == mail.From && interaction_play.BattleCard != null)
                                     {
                                         Player.Empire.DepartmentOfTheTreasury.OrderTransferMoney(-cost);
                                     }
@@ -978,8 +977,8 @@ public class PlayerController
                 return null;
             }
 
-            var fields_ = fields [0].Split (headerSeparators, StringSplitOptions.RemoveEmptyEntries);
-            if (2 != fields_.Length)
+            var headerFields = fields [0].Split (headerSeparators, StringSplitOptions.RemoveEmptyEntries);
+            if (2 != headerFields.Length)
             {
                 Diagnostics.LogError ("[Order] Decode: invalid order [" + expression + "].", "Wrong header.");
                 return null;
@@ -988,7 +987,7 @@ public class PlayerController
             int empire     = -1;
             int number      = -1;
 
-            if (!int.TryParse (fields_ [0], out empire) || !int.TryParse(fields_[ 1], out number))
+            if (!int.TryParse (headerFields [0], out empire) || !int.TryParse(headerFields[ 1], out number))
             {
                 Diagnostics.LogError ("[Order] Decode: invalid order [" + expression + "].", "Invalid header.");
                 return null;
