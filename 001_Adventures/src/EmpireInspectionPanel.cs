@@ -237,34 +237,34 @@ public class EmpireInspectionPanel : _ModalPanel
         }
         else if (this.PlayerEmpire.DepartmentOfForeignAffairs.ContractsBetweenEmpires != null)
         {
-            int lineIndex2 = 0;
-            foreach (KeyValuePair<Empire, List<DepartmentOfForeignAffairs.Contract>> current in this.PlayerEmpire.DepartmentOfForeignAffairs.ContractsBetweenEmpires)
+            int lineIndex = 0;
+            foreach (KeyValuePair<Empire, List<DepartmentOfForeignAffairs.Contract>> empireContracts in this.PlayerEmpire.DepartmentOfForeignAffairs.ContractsBetweenEmpires)
             {
-                foreach (DepartmentOfForeignAffairs.Contract current2 in current.Value)
+                foreach (DepartmentOfForeignAffairs.Contract contract in empireContracts.Value)
                 {
-                    this.ProcessContract(current2, ref lineIndex2);
+                    this.ProcessContract(contract, ref lineIndex);
                 }
             }
         }
-        float num = 0f;
+        float dealsHeight = 0f;
         for (int k = 0; k < this.DealsList.GetChildrenControls().Count; k++)
         {
-            this.DealsList.GetChildrenControls()[k].Position.y = num;
-            num += this.DealsList.GetChildrenControls()[k].Position.height + 4f;
+            this.DealsList.GetChildrenControls()[k].Position.y = dealsHeight;
+            dealsHeight += this.DealsList.GetChildrenControls()[k].Position.height + 4f;
         }
-        this.DealsList.Position.height = num;
+        this.DealsList.Position.height = dealsHeight;
     }
 
     public void OnBreakDealCB(GameObject obj)
     {
         Diagnostics.Assert(obj != null);
-        AGEcontrolButton component = obj.GetComponent<AGEcontrolButton>();
-        Diagnostics.Assert(component != null);
+        AGEcontrolButton button = obj.GetComponent<AGEcontrolButton>();
+        Diagnostics.Assert(button != null);
         // OnActivateData holds the row index set by ProcessContract.
-        int index = int.Parse(component.OnActivateData);
+        int index = int.Parse(button.OnActivateData);
         Diagnostics.Assert(index <= this.DealsList.GetChildrenControls().Count);
-        CurrentDeal component2 = this.DealsList.GetChildrenControls()[index].GetComponent<CurrentDeal>();
-        this.contractToCancel = component2.Contract;
+        CurrentDeal currentDeal = this.DealsList.GetChildrenControls()[index].GetComponent<CurrentDeal>();
+        this.contractToCancel = currentDeal.Contract;
         Diagnostics.Assert(!(this.contractToCancel == null));
         // A negative penalty asks for confirmation first; the requester calls DoBreakDeal by name
         // when confirmed.
