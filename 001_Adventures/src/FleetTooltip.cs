@@ -122,17 +122,18 @@ public class FleetTooltip : SimpleTooltip {
         }
         // The table may keep rows left over from a larger earlier display; only visible rows count
         // towards its height.
-        Int32 num = 0;
-        Int32 index2 = 0;
-        while (index2 < this.FleetsTable.GetChildrenControls().Count) {
-            if (this.FleetsTable.GetChildrenControls()[index2].Visible) {
-                num++;
+        Int32 visibleRowCount = 0;
+        Int32 rowIndex = 0;
+        while (rowIndex < this.FleetsTable.GetChildrenControls().Count) {
+            if (this.FleetsTable.GetChildrenControls()[rowIndex].Visible) {
+                visibleRowCount++;
             }
-            index2++;
+            rowIndex++;
         }
-        // Height of num rows with num - 1 gaps between them. For 3 rows of height 20 and spacing
-        // 4: 3*20 + 2*4 = 68. With no visible rows this comes out as minus one spacing.
-        this.FleetsTable.Position.height = (float)((double)this.FleetsTable.GetComponent<AGEformTable>().ChildHeight * (double)num + (double)this.FleetsTable.GetComponent<AGEformTable>().VerticalSpacing * ((double)num - 1.0));
+        // Height of visibleRowCount rows with visibleRowCount - 1 gaps between them. For 3 rows of
+        // height 20 and spacing 4: 3*20 + 2*4 = 68. With no visible rows this comes out as minus
+        // one spacing.
+        this.FleetsTable.Position.height = (float)((double)this.FleetsTable.GetComponent<AGEformTable>().ChildHeight * (double)visibleRowCount + (double)this.FleetsTable.GetComponent<AGEformTable>().VerticalSpacing * ((double)visibleRowCount - 1.0));
         this.AGEcontrol.Position.width = this.FleetLinePrefab.GetComponent<AGEcontrol>().Position.width + 8f;
         // Title area and fleet table, with a margin above, between and below.
         this.AGEcontrol.Position.height = this.Margin + this.TitleArea.Position.height + this.Margin + (this.FleetsTable.Position.height + this.Margin);
@@ -222,8 +223,8 @@ public class FleetTooltip : SimpleTooltip {
             transform.GetComponent<FleetLine>().Init();
         }
         AGEcontrol[] components = this.FleetsTable.GetComponentsInChildren<AGEcontrol>();
-        for (Int32 index2 = 0; index2 < components.Length; index2++) {
-            components[index2].Z = 0.99f;
+        for (Int32 index = 0; index < components.Length; index++) {
+            components[index].Z = 0.99f;
         }
     }
 
