@@ -129,9 +129,9 @@ public class SimulationObject : IDisposable, IComparable<SimulationObject>
 
     public void AddObjects(IEnumerable<SimulationObject> objects)
     {
-        foreach (SimulationObject obj in objects)
+        foreach (SimulationObject simulationObject in objects)
         {
-            AddObject(obj);
+            AddObject(simulationObject);
         }
     }
 
@@ -150,11 +150,11 @@ public class SimulationObject : IDisposable, IComparable<SimulationObject>
         {
             SimulationObjectProperty simulationObjectProperty = null;
 
-            foreach (SimulationObjectProperty simulationObject in Properties)
+            foreach (SimulationObjectProperty property in Properties)
             {
-                if (simulationObject.Name == propertyDescriptor.Name)
+                if (property.Name == propertyDescriptor.Name)
                 {
-                    simulationObjectProperty = simulationObject;
+                    simulationObjectProperty = property;
                     break;
                 }
             }
@@ -221,9 +221,9 @@ public class SimulationObject : IDisposable, IComparable<SimulationObject>
 
     public void AddDescriptors(IEnumerable<SimulationObjectDescriptor> descriptors)
     {
-        foreach(SimulationObjectDescriptor obj in descriptors)
+        foreach(SimulationObjectDescriptor descriptor in descriptors)
         {
-            AddDescriptor(obj);
+            AddDescriptor(descriptor);
         }
 
     }
@@ -506,9 +506,9 @@ public class SimulationObject : IDisposable, IComparable<SimulationObject>
 
     public void RemoveDescriptors(IEnumerable<SimulationObjectDescriptor> descriptors)
     {
-        foreach (SimulationObjectDescriptor obj in descriptors)
+        foreach (SimulationObjectDescriptor descriptor in descriptors)
         {
-            RemoveDescriptor(obj);
+            RemoveDescriptor(descriptor);
         }
     }
 
