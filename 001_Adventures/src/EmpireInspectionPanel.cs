@@ -177,17 +177,16 @@ public class EmpireInspectionPanel : _ModalPanel
         {
             this.EmpireAttitude.Visible = true;
             AttitudeDatatableElement attitudeDatatableElement = null;
-            AI_Empire aI_Empire = this.InspectedEmpire.EmpireAI as AI_Empire;
-            if (aI_Empire != null)
+            AI_Empire aiEmpire = this.InspectedEmpire.EmpireAI as AI_Empire;
+            if (aiEmpire != null)
             {
-                attitudeDatatableElement = aI_Empire.AttitudeLayer.GetAttitudeTowards(this.PlayerEmpire);
+                attitudeDatatableElement = aiEmpire.AttitudeLayer.GetAttitudeTowards(this.PlayerEmpire);
                 if (attitudeDatatableElement != null)
                 {
-                    Attitude empireAttitude = aI_Empire.AttitudeLayer.GetEmpireAttitude(this.PlayerEmpire);
+                    Attitude empireAttitude = aiEmpire.AttitudeLayer.GetEmpireAttitude(this.PlayerEmpire);
                     this.EmpireAttitude.Text = AGEcontrol.Localiser.LocalizeString(attitudeDatatableElement._GuiDatatableElement.Title);
-                    AGEcontrol empireAttitude2 = this.EmpireAttitude;
                     // Appends a symbol for the attitude trend to the localized attitude title.
-                    empireAttitude2.Text = empireAttitude2.Text + " " + AGEmanager.Instance.FetchSymbol(empireAttitude.GetEmpireAttitudeRealTrendState().ToString());
+                    this.EmpireAttitude.Text = this.EmpireAttitude.Text + " " + AGEmanager.Instance.FetchSymbol(empireAttitude.GetEmpireAttitudeRealTrendState().ToString());
                     this.EmpireAttitude.Tooltip = "DiplomacyAttitude:" + attitudeDatatableElement.Name;
                     this.EmpireAttitude.TooltipClientData = empireAttitude;
                 }
