@@ -260,8 +260,7 @@ public class FileIO : MonoBehaviour
 		}
 	}
 	public static void SaveTextureToProject(Texture2D ct, bool replace) {
-		Texture2D[] ct2 = new Texture2D[] { ct };
-		FileIO.SaveTexturesToProject(ct2, replace);
+		FileIO.SaveTexturesToProject(new Texture2D[] { ct }, replace);
 	}
 
 	public static void SaveTexturesToProject(Texture2D[] textures, bool replace)
@@ -512,23 +511,23 @@ public class FileIO : MonoBehaviour
 				// (longest first) joined with every suffix of the file path (longest first). The
 				// first existing file wins, so a project or model moved together with its files is
 				// still found. Returns empty when nothing matches.
-				string[] path1 = filepath.Split(ss.ToCharArray());
-				string[] path2 = basepath.Split(ss.ToCharArray());
+				string[] fileParts = filepath.Split(ss.ToCharArray());
+				string[] baseParts = basepath.Split(ss.ToCharArray());
 				bool found = false;
-				for (int r = path2.Length - 1; r >= 0; r--)
+				for (int r = baseParts.Length - 1; r >= 0; r--)
 				{
-					for (int t = path1.Length - 1; t >= 0; t--)
+					for (int t = fileParts.Length - 1; t >= 0; t--)
 					{
 						if (!found)
 						{
 							StringBuilder sb = new StringBuilder();
 							for (int s = 0; s < r; s++)
 							{ //Append basepath portion
-								sb.Append(path2[s]).Append(ss);
+								sb.Append(baseParts[s]).Append(ss);
 							}
-							for (int u = t; u < path1.Length; u++)
+							for (int u = t; u < fileParts.Length; u++)
 							{ //Append 
-								sb.Append(path1[u]).Append(ss);
+								sb.Append(fileParts[u]).Append(ss);
 							}
 							// Drops the trailing separator added by the last append. The suffix
 							// loop always appends at least one part, so the builder is never empty
@@ -657,14 +656,14 @@ public class FileIO : MonoBehaviour
 	}
 	private static string GenerateFolderName(string basefolder, string foldername, string amend)
 	{
-		string foldername2 = foldername;
+		string newname = foldername;
 		int i = 1;
 		bool test = true;
 		while (test)
 		{
-			if (Directory.Exists(basefolder + foldername2 + amend))
+			if (Directory.Exists(basefolder + newname + amend))
 			{
-				foldername2 = foldername + "_" + i;
+				newname = foldername + "_" + i;
 				i++;
 			}
 			else
@@ -672,7 +671,7 @@ public class FileIO : MonoBehaviour
 				test = false;
 			}
 		}
-		return foldername2;
+		return newname;
 	}
 	/// <summary>
 	/// Returns the first free name among origname, origname_1, origname_2, and so on. Each suffix
