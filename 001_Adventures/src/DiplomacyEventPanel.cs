@@ -245,22 +245,22 @@ public class DiplomacyEventPanel : EventPanel
         this.OpponentTitle.Visible = true;
         // The body must split into exactly two parts. DuplicateDiplomaticTerm asserts this, and
         // the side indexing below reads both parts.
-        string[] strArray1 = this.CurrentEvent.Message.Body.Split('\n');
+        string[] sideBodies = this.CurrentEvent.Message.Body.Split('\n');
         // Before the sides are drawn, a treaty term present on only one side is copied to the
         // front of the other, and the source side's treaty is moved to the front too.
-        this.DuplicateDiplomaticTerm(strArray1);
+        this.DuplicateDiplomaticTerm(sideBodies);
         switch (this.CurrentEvent.Message.Subject)
         {
             case "Event.ContractProposal":
                 // The treaty is looked up on the sender's side first, then on the player's side.
                 // If neither side has one, the description uses "OtherTerm".
-                Term involvedTreaty = this.GetInvolvedTreaty(strArray1[0]) ?? this.GetInvolvedTreaty(strArray1[1]);
+                Term involvedTreaty = this.GetInvolvedTreaty(sideBodies[0]) ?? this.GetInvolvedTreaty(sideBodies[1]);
                 this.EventDescription.Text = AGEcontrol.Localiser.LocalizeString(this.BuildContractProposalDescription(this.currentEmpire, empire, involvedTreaty));
                 // For a proposal, part 0 holds the sender's terms. Accepted, refused and most
                 // other replies swap the parts because the mail went back the other way. The
                 // "Reverse" subjects flip this again, so each case pairs its parts deliberately.
-                this.AddTermsAsNeeded(this.OpponentTermTable, strArray1[0], empire);
-                this.AddTermsAsNeeded(this.PlayerTermTable, strArray1[1], this.currentEmpire);
+                this.AddTermsAsNeeded(this.OpponentTermTable, sideBodies[0], empire);
+                this.AddTermsAsNeeded(this.PlayerTermTable, sideBodies[1], this.currentEmpire);
                 this.RefuseButton.Visible = true;
                 // Buttons invoke callbacks by method name on this gameObject, so renaming
                 // OnRefuseCB or OnAcceptCB breaks them silently.
@@ -272,74 +272,74 @@ public class DiplomacyEventPanel : EventPanel
                 break;
             case "Event.ContractAccepted":
                 AGEcontrol.Localiser.LocalizeString("%DiplomaticDealAcceptedTitle", out this.EventDescription.Text);
-                this.AddTermsAsNeeded(this.OpponentTermTable, strArray1[1], empire);
-                this.AddTermsAsNeeded(this.PlayerTermTable, strArray1[0], this.currentEmpire);
+                this.AddTermsAsNeeded(this.OpponentTermTable, sideBodies[1], empire);
+                this.AddTermsAsNeeded(this.PlayerTermTable, sideBodies[0], this.currentEmpire);
                 this.dismissButton.Visible = true;
                 break;
             case "Event.ContractRefused":
                 AGEcontrol.Localiser.LocalizeString("%DiplomaticDealRejectedTitle", out this.EventDescription.Text);
-                this.AddTermsAsNeeded(this.OpponentTermTable, strArray1[1], empire);
-                this.AddTermsAsNeeded(this.PlayerTermTable, strArray1[0], this.currentEmpire);
+                this.AddTermsAsNeeded(this.OpponentTermTable, sideBodies[1], empire);
+                this.AddTermsAsNeeded(this.PlayerTermTable, sideBodies[0], this.currentEmpire);
                 this.dismissButton.Visible = true;
                 break;
             case "Event.ContractBroken":
                 AGEcontrol.Localiser.LocalizeString("%DiplomaticDealBrokenTitle", out this.EventDescription.Text);
-                this.AddTermsAsNeeded(this.OpponentTermTable, strArray1[0], empire);
-                this.AddTermsAsNeeded(this.PlayerTermTable, strArray1[1], this.currentEmpire);
+                this.AddTermsAsNeeded(this.OpponentTermTable, sideBodies[0], empire);
+                this.AddTermsAsNeeded(this.PlayerTermTable, sideBodies[1], this.currentEmpire);
                 this.dismissButton.Visible = true;
                 break;
             case "Event.ContractBrokenReverse":
                 AGEcontrol.Localiser.LocalizeString("%DiplomaticDealBrokenTitle", out this.EventDescription.Text);
-                this.AddTermsAsNeeded(this.OpponentTermTable, strArray1[1], empire);
-                this.AddTermsAsNeeded(this.PlayerTermTable, strArray1[0], this.currentEmpire);
+                this.AddTermsAsNeeded(this.OpponentTermTable, sideBodies[1], empire);
+                this.AddTermsAsNeeded(this.PlayerTermTable, sideBodies[0], this.currentEmpire);
                 this.dismissButton.Visible = true;
                 break;
             case "Event.ContractFinished":
                 AGEcontrol.Localiser.LocalizeString("%DiplomaticDealFinishedDescription", out this.EventDescription.Text);
-                this.AddTermsAsNeeded(this.OpponentTermTable, strArray1[1], empire);
-                this.AddTermsAsNeeded(this.PlayerTermTable, strArray1[0], this.currentEmpire);
+                this.AddTermsAsNeeded(this.OpponentTermTable, sideBodies[1], empire);
+                this.AddTermsAsNeeded(this.PlayerTermTable, sideBodies[0], this.currentEmpire);
                 this.dismissButton.Visible = true;
                 break;
             case "Event.ContractFinishedReverse":
                 AGEcontrol.Localiser.LocalizeString("%DiplomaticDealFinishedDescription", out this.EventDescription.Text);
-                this.AddTermsAsNeeded(this.OpponentTermTable, strArray1[0], empire);
-                this.AddTermsAsNeeded(this.PlayerTermTable, strArray1[1], this.currentEmpire);
+                this.AddTermsAsNeeded(this.OpponentTermTable, sideBodies[0], empire);
+                this.AddTermsAsNeeded(this.PlayerTermTable, sideBodies[1], this.currentEmpire);
                 this.dismissButton.Visible = true;
                 break;
             case "Event.ContractDisabled":
                 AGEcontrol.Localiser.LocalizeString("%DiplomaticDealCanceledDescription", out this.EventDescription.Text);
-                this.AddTermsAsNeeded(this.OpponentTermTable, strArray1[1], empire);
-                this.AddTermsAsNeeded(this.PlayerTermTable, strArray1[0], this.currentEmpire);
+                this.AddTermsAsNeeded(this.OpponentTermTable, sideBodies[1], empire);
+                this.AddTermsAsNeeded(this.PlayerTermTable, sideBodies[0], this.currentEmpire);
                 this.dismissButton.Visible = true;
                 break;
             case "Event.ContractDisabledByContact":
                 AGEcontrol.Localiser.LocalizeString("%DiplomaticDealCanceledByContactDescription", out this.EventDescription.Text);
-                this.AddTermsAsNeeded(this.OpponentTermTable, strArray1[0], empire);
-                this.AddTermsAsNeeded(this.PlayerTermTable, strArray1[1], this.currentEmpire);
+                this.AddTermsAsNeeded(this.OpponentTermTable, sideBodies[0], empire);
+                this.AddTermsAsNeeded(this.PlayerTermTable, sideBodies[1], this.currentEmpire);
                 this.dismissButton.Visible = true;
                 break;
             case "Event.ContractDisabledReverse":
                 AGEcontrol.Localiser.LocalizeString("%DiplomaticDealCanceledDescription", out this.EventDescription.Text);
-                this.AddTermsAsNeeded(this.OpponentTermTable, strArray1[0], empire);
-                this.AddTermsAsNeeded(this.PlayerTermTable, strArray1[1], this.currentEmpire);
+                this.AddTermsAsNeeded(this.OpponentTermTable, sideBodies[0], empire);
+                this.AddTermsAsNeeded(this.PlayerTermTable, sideBodies[1], this.currentEmpire);
                 this.dismissButton.Visible = true;
                 break;
             case "Event.ContractDisabledByContactReverse":
                 AGEcontrol.Localiser.LocalizeString("%DiplomaticDealCanceledByContactDescription", out this.EventDescription.Text);
-                this.AddTermsAsNeeded(this.OpponentTermTable, strArray1[1], empire);
-                this.AddTermsAsNeeded(this.PlayerTermTable, strArray1[0], this.currentEmpire);
+                this.AddTermsAsNeeded(this.OpponentTermTable, sideBodies[1], empire);
+                this.AddTermsAsNeeded(this.PlayerTermTable, sideBodies[0], this.currentEmpire);
                 this.dismissButton.Visible = true;
                 break;
             case "Event.DeclareWar":
                 AGEcontrol.Localiser.LocalizeString("%DiplomaticDealWarDeclaredTitle", out this.EventDescription.Text);
-                this.AddTermsAsNeeded(this.OpponentTermTable, strArray1[1], empire);
-                this.AddTermsAsNeeded(this.PlayerTermTable, strArray1[0], this.currentEmpire);
+                this.AddTermsAsNeeded(this.OpponentTermTable, sideBodies[1], empire);
+                this.AddTermsAsNeeded(this.PlayerTermTable, sideBodies[0], this.currentEmpire);
                 this.dismissButton.Visible = true;
                 break;
             case "Event.LeaveAlliance":
                 AGEcontrol.Localiser.LocalizeString("%DiplomaticDealAllianceLeftTitle", out this.EventDescription.Text);
-                this.AddTermsAsNeeded(this.OpponentTermTable, strArray1[1], empire);
-                this.AddTermsAsNeeded(this.PlayerTermTable, strArray1[0], this.currentEmpire);
+                this.AddTermsAsNeeded(this.OpponentTermTable, sideBodies[1], empire);
+                this.AddTermsAsNeeded(this.PlayerTermTable, sideBodies[0], this.currentEmpire);
                 this.dismissButton.Visible = true;
                 break;
         }
@@ -361,8 +361,8 @@ public class DiplomacyEventPanel : EventPanel
     /// </summary>
     public void AddTermsAsNeeded(AGEcontrol termsTable, string termsStream, Empire empire)
     {
-        string[] strArray1 = termsStream.Split(';');
-        for (int index = termsTable.GetChildrenControls().Count; index < strArray1.Length; ++index)
+        string[] termEntries = termsStream.Split(';');
+        for (int index = termsTable.GetChildrenControls().Count; index < termEntries.Length; ++index)
         {
             Transform transform = UnityEngine.Object.Instantiate(this.TermSelectedPrefab) as Transform;
             transform.parent = termsTable.transform;
@@ -372,14 +372,14 @@ public class DiplomacyEventPanel : EventPanel
         }
         for (int index = 0; index < termsTable.GetChildrenControls().Count; ++index)
         {
-            if (index < strArray1.Length)
+            if (index < termEntries.Length)
             {
-                string[] array = strArray1[index].Split(',');
+                string[] termFields = termEntries[index].Split(',');
                 IDatatable<Term> datatable = _Datatables.GetDatatable<IDatatable<Term>>();
                 // The first field is both the datatable key and a .NET type name; Type.GetType
                 // below throws if it does not resolve.
-                Term term = datatable.GetValue(array[0]);
-                if (term != null && index < strArray1.Length && array.Length >= 1)
+                Term term = datatable.GetValue(termFields[0]);
+                if (term != null && index < termEntries.Length && termFields.Length >= 1)
                 {
                     TermSelected component = termsTable.GetChildrenControls()[index].GetComponent<TermSelected>();
                     component.Control.Visible = true;
@@ -387,25 +387,25 @@ public class DiplomacyEventPanel : EventPanel
                     component.IncrementsVisible = false;
                     // A fresh instance is decoded so the shared datatable Term is never mutated by
                     // per-event payloads.
-                    Term newInstance = Activator.CreateInstance(Type.GetType(array[0], true)) as Term;
+                    Term newInstance = Activator.CreateInstance(Type.GetType(termFields[0], true)) as Term;
                     newInstance._GuiDatatableElement = term._GuiDatatableElement;
                     // Resource and dust-per-turn payloads contain commas themselves. The fields
                     // after the type name are rejoined, so "T,a,b" decodes "a,b".
                     if (newInstance is ResourceTerm || newInstance is DustPerTurnTerm)
                     {
-                        Diagnostics.Assert(array.Length >= 2);
-                        string str = string.Empty;
-                        for (int index1 = 1; index1 < array.Length; ++index1)
+                        Diagnostics.Assert(termFields.Length >= 2);
+                        string payload = string.Empty;
+                        for (int fieldIndex = 1; fieldIndex < termFields.Length; ++fieldIndex)
                         {
-                            str += array[index1];
-                            if (index1 < array.Length - 1)
-                                str += ',';
+                            payload += termFields[fieldIndex];
+                            if (fieldIndex < termFields.Length - 1)
+                                payload += ',';
                         }
-                        newInstance.Decode(str);
+                        newInstance.Decode(payload);
                     }
                     else
-                        newInstance.Decode(array[1]);
-                    component.SetContent(newInstance, (GameObject)null, string.Empty, empire);
+                        newInstance.Decode(termFields[1]);
+                    component.SetContent(newInstance, null, string.Empty, empire);
                 }
                 else
                     termsTable.GetChildrenControls()[index].Visible = false;
@@ -428,7 +428,7 @@ public class DiplomacyEventPanel : EventPanel
         service.LocalPlayer.PlayerController.Mailbox.Send(this.CurrentEvent.Message);
         // Clicking the icon again closes this panel before the event is reported as removed.
         EventManagementPanel.Instance.OnEventIconClick(this.CurrentEvent.gameObject);
-        this.callbackClient.SendMessage("OnEventRemoved", (object)this.CurrentEvent);
+        this.callbackClient.SendMessage("OnEventRemoved", this.CurrentEvent);
     }
 
     public void OnRefuseCB(GameObject obj)
@@ -439,25 +439,25 @@ public class DiplomacyEventPanel : EventPanel
         this.CurrentEvent.Message.From = service.LocalPlayer.Empire.Index;
         service.LocalPlayer.PlayerController.Mailbox.Send(this.CurrentEvent.Message);
         EventManagementPanel.Instance.OnEventIconClick(this.CurrentEvent.gameObject);
-        this.callbackClient.SendMessage("OnEventRemoved", (object)this.CurrentEvent);
+        this.callbackClient.SendMessage("OnEventRemoved", this.CurrentEvent);
     }
 
     private Term GetInvolvedTreaty(string termsStream)
     {
         if (string.IsNullOrEmpty(termsStream))
-            return (Term)null;
-        string[] strArray1 = termsStream.Split(';');
+            return null;
+        string[] termEntries = termsStream.Split(';');
         IDatatable<Term> datatable = _Datatables.GetDatatable<IDatatable<Term>>();
         if (datatable == null)
-            return (Term)null;
-        for (int index = 0; index < strArray1.Length; ++index)
+            return null;
+        for (int index = 0; index < termEntries.Length; ++index)
         {
-            if (!string.IsNullOrEmpty(strArray1[index]))
+            if (!string.IsNullOrEmpty(termEntries[index]))
             {
-                string[] strArray2 = strArray1[index].Split(',');
-                if (strArray2.Length > 0)
+                string[] termFields = termEntries[index].Split(',');
+                if (termFields.Length > 0)
                 {
-                    Term term = datatable.GetValue(strArray2[0]);
+                    Term term = datatable.GetValue(termFields[0]);
                     // Assumes every first field is a known Term; an unknown key would make term
                     // null and throw here.
                     if (term.Category == (StaticString)"Treaty")
@@ -465,7 +465,7 @@ public class DiplomacyEventPanel : EventPanel
                 }
             }
         }
-        return (Term)null;
+        return null;
     }
 
     /// <summary>
@@ -475,29 +475,29 @@ public class DiplomacyEventPanel : EventPanel
     /// </summary>
     private string BuildContractProposalDescription(Empire currentEmpire, Empire contact, Term treaty)
     {
-        string str = "%DiplomaticAnswersAIOffering";
+        string key = "%DiplomaticAnswersAIOffering";
         if (currentEmpire == null)
             return "%DiplomaticDealOfferTitle";
         if (contact == null || contact.EmpireAI == null)
             return "%DiplomaticDealOfferTitle";
         if (treaty != null)
-            str += treaty.Name;
+            key += treaty.Name;
         else
-            str += "OtherTerm";
-        string descriptorNameFromType = (string)contact.SimulationObject.GetDescriptorNameFromType("AffinityMapping");
+            key += "OtherTerm";
+        string descriptorNameFromType = contact.SimulationObject.GetDescriptorNameFromType("AffinityMapping");
         // Only the faction-specific suffix of the affinity descriptor name is kept.
-        string str1 = descriptorNameFromType.Replace("AffinityMapping", string.Empty);
-        string str2 = str + str1;
+        string affinitySuffix = descriptorNameFromType.Replace("AffinityMapping", string.Empty);
+        string keyWithAffinity = key + affinitySuffix;
         // Without an AI attitude toward the player, the trend defaults to stable.
-        StaticString staticString1 = Attitude.AttitudeTrendStable;
+        StaticString attitudeTrend = Attitude.AttitudeTrendStable;
         AI_Empire empireAi = contact.EmpireAI as AI_Empire;
         if (empireAi != null)
         {
             Attitude empireAttitude = empireAi.AttitudeLayer.GetEmpireAttitude(currentEmpire);
             if (empireAttitude != null)
-                staticString1 = empireAttitude.GetEmpireAttitudeRealTrendState();
+                attitudeTrend = empireAttitude.GetEmpireAttitudeRealTrendState();
         }
-        return str2 + (string)staticString1;
+        return keyWithAffinity + (string)attitudeTrend;
     }
 
     private void DuplicateDiplomaticTerm(string[] sideBodies)
@@ -515,22 +515,22 @@ public class DiplomacyEventPanel : EventPanel
         IDatatable<Term> datatable = _Datatables.GetDatatable<IDatatable<Term>>();
         Diagnostics.Assert(datatable != null);
         string treatyToken = string.Empty;
-        string[] strArray = firstBody.Split(';');
-        if (strArray == null)
+        string[] termEntries = firstBody.Split(';');
+        if (termEntries == null)
             return;
-        for (int index1 = 0; index1 < strArray.Length; ++index1)
+        for (int entryIndex = 0; entryIndex < termEntries.Length; ++entryIndex)
         {
-            string[] source = strArray[index1].Split(',');
-            if (source != null)
+            string[] termFields = termEntries[entryIndex].Split(',');
+            if (termFields != null)
             {
-                for (int index2 = 0; index2 < source.Length; ++index2)
+                for (int fieldIndex = 0; fieldIndex < termFields.Length; ++fieldIndex)
                 {
                     // Any field of an entry, not just the type name, can mark it as a treaty; the
                     // whole entry is then the treaty token.
-                    Term term = datatable.GetValue(source[index2]);
+                    Term term = datatable.GetValue(termFields[fieldIndex]);
                     if (term != null && term.Category == (StaticString)"Treaty")
                     {
-                        treatyToken = strArray[index1];
+                        treatyToken = termEntries[entryIndex];
                         // The match is a substring test, so a token contained inside a longer
                         // entry counts as present and is not copied.
                         if (!secondBody.Contains(treatyToken))
@@ -538,16 +538,16 @@ public class DiplomacyEventPanel : EventPanel
                             // Only the first treaty missing from the other side is handled per
                             // call, because of the return below.
                             secondBody = secondBody.Insert(0, treatyToken + ';');
-                            string str = treatyToken + ';';
-                            for (int index3 = 0; index3 < strArray.Length; ++index3)
+                            string rebuiltBody = treatyToken + ';';
+                            for (int otherIndex = 0; otherIndex < termEntries.Length; ++otherIndex)
                             {
-                                if (treatyToken != strArray[index3])
-                                    str = str + strArray[index3] + ';';
+                                if (treatyToken != termEntries[otherIndex])
+                                    rebuiltBody = rebuiltBody + termEntries[otherIndex] + ';';
                             }
                             // Drops the trailing ';'. In the rebuilt firstBody the treaty comes
                             // first, and any duplicate of it is removed.
-                            str = str.Remove(str.Length - 1);
-                            firstBody = str;
+                            rebuiltBody = rebuiltBody.Remove(rebuiltBody.Length - 1);
+                            firstBody = rebuiltBody;
                             return;
                         }
                     }
