@@ -69,11 +69,10 @@ public class EmpireInspectionPanel : _ModalPanel
 
     public override void LoadGame()
     {
-        bool value = true;
         base.LoadGame();
         ISessionService service = _Services.GetService<ISessionService>();
         Diagnostics.Assert(null != service);
-        Diagnostics.Assert(value == service.Ready);
+        Diagnostics.Assert(service.Ready);
         this.localPlayerEmpire = service.LocalPlayer.Empire;
         if (this.localPlayerEmpire != null)
         {
