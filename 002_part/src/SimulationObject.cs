@@ -1152,16 +1152,16 @@ public class SimulationObject : IDisposable, IComparable<SimulationObject>
 
         if (simulationObjectProperty != null)
         {
-            List<SimulationObjectPropertyModifier> list = new List<SimulationObjectPropertyModifier>();
+            List<SimulationObjectPropertyModifier> modifiersToRemove = new List<SimulationObjectPropertyModifier>();
             foreach (SimulationObjectPropertyModifier simulationObjectPropertyModifier in simulationObjectProperty.PropertyModifiers)
             {
                 if ((object)simulationObjectPropertyModifier.Source == (object)source && (object)simulationObjectPropertyModifier.PropertyModifierDescriptor == (object)propertyModifierDescriptor)
                 {
-                    list.Add(simulationObjectPropertyModifier);
+                    modifiersToRemove.Add(simulationObjectPropertyModifier);
                 }
             }
 
-            foreach (SimulationObjectPropertyModifier simulationObjectPropertyModifier in list)
+            foreach (SimulationObjectPropertyModifier simulationObjectPropertyModifier in modifiersToRemove)
             {
                 RemovePropertyModifier(simulationObjectProperty, simulationObjectPropertyModifier);
             }
