@@ -223,13 +223,13 @@ public class EmpireInspectionPanel : _ModalPanel
         {
             if (this.PlayerEmpire.DepartmentOfForeignAffairs.ContractsBetweenEmpires != null && this.PlayerEmpire.DepartmentOfForeignAffairs.ContractsBetweenEmpires.ContainsKey(this.InspectedEmpire))
             {
-                List<DepartmentOfForeignAffairs.Contract> list = this.PlayerEmpire.DepartmentOfForeignAffairs.ContractsBetweenEmpires[this.InspectedEmpire];
+                List<DepartmentOfForeignAffairs.Contract> contracts = this.PlayerEmpire.DepartmentOfForeignAffairs.ContractsBetweenEmpires[this.InspectedEmpire];
                 // lineIndex counts only the contracts that get a row, so it matches each row's
                 // position in DealsList and the break button can find its row.
                 int lineIndex = 0;
-                for (int j = 0; j < list.Count; j++)
+                for (int j = 0; j < contracts.Count; j++)
                 {
-                    this.ProcessContract(list[j], ref lineIndex);
+                    this.ProcessContract(contracts[j], ref lineIndex);
                 }
             }
         }
