@@ -827,30 +827,30 @@ public class StarSystemXp1 : StarSystem
         Diagnostics.Assert(null != gameService);
         // Missing keys only trip the assert; each field then holds whatever TryGetValue wrote to
         // it.
-        bool b = true;
+        bool allFound = true;
 
 
 
-        b &= gameService.GameInfo.Registry.TryGetValue("/Game/Galaxy/StarSystemControl/MinInvasionControlLoss", out minInvasionControlLoss);
-        b &= gameService.GameInfo.Registry.TryGetValue("/Game/Galaxy/StarSystemControl/MaxInvasionControlLoss", out maxInvasionControlLoss);
-        b &= gameService.GameInfo.Registry.TryGetValue("/Game/Galaxy/StarSystemControl/OwnershipPerTroopModule", out OwnershipPerTroopModule);
+        allFound &= gameService.GameInfo.Registry.TryGetValue("/Game/Galaxy/StarSystemControl/MinInvasionControlLoss", out minInvasionControlLoss);
+        allFound &= gameService.GameInfo.Registry.TryGetValue("/Game/Galaxy/StarSystemControl/MaxInvasionControlLoss", out maxInvasionControlLoss);
+        allFound &= gameService.GameInfo.Registry.TryGetValue("/Game/Galaxy/StarSystemControl/OwnershipPerTroopModule", out OwnershipPerTroopModule);
         
-        b &= gameService.GameInfo.Registry.TryGetValue("/Game/Galaxy/StarSystemControl/LandInvasionSuccessProbability/ZeroPercent", out LandInvasionSuccessProbability0);
-        b &= gameService.GameInfo.Registry.TryGetValue("/Game/Galaxy/StarSystemControl/LandInvasionSuccessProbability/TwentyFivePercent", out LandInvasionSuccessProbability1);
-        b &= gameService.GameInfo.Registry.TryGetValue("/Game/Galaxy/StarSystemControl/LandInvasionSuccessProbability/FiftyPercent", out LandInvasionSuccessProbability2);
-        b &= gameService.GameInfo.Registry.TryGetValue("/Game/Galaxy/StarSystemControl/LandInvasionSuccessProbability/SeventyFivePercent", out LandInvasionSuccessProbability3);
-        b &= gameService.GameInfo.Registry.TryGetValue("/Game/Galaxy/StarSystemControl/LandInvasionSuccessProbability/OneHundredPercent", out LandInvasionSuccessProbability4);
+        allFound &= gameService.GameInfo.Registry.TryGetValue("/Game/Galaxy/StarSystemControl/LandInvasionSuccessProbability/ZeroPercent", out LandInvasionSuccessProbability0);
+        allFound &= gameService.GameInfo.Registry.TryGetValue("/Game/Galaxy/StarSystemControl/LandInvasionSuccessProbability/TwentyFivePercent", out LandInvasionSuccessProbability1);
+        allFound &= gameService.GameInfo.Registry.TryGetValue("/Game/Galaxy/StarSystemControl/LandInvasionSuccessProbability/FiftyPercent", out LandInvasionSuccessProbability2);
+        allFound &= gameService.GameInfo.Registry.TryGetValue("/Game/Galaxy/StarSystemControl/LandInvasionSuccessProbability/SeventyFivePercent", out LandInvasionSuccessProbability3);
+        allFound &= gameService.GameInfo.Registry.TryGetValue("/Game/Galaxy/StarSystemControl/LandInvasionSuccessProbability/OneHundredPercent", out LandInvasionSuccessProbability4);
 
-        b &= gameService.GameInfo.Registry.TryGetValue("/Game/Galaxy/StarSystemControl/DefenseSuccessCoeff/SucceededLandInvasion", out DefenseSuccessCoeffOnSucceededLandInvasion);
-        b &= gameService.GameInfo.Registry.TryGetValue("/Game/Galaxy/StarSystemControl/DefenseSuccessCoeff/FailedLandInvasion", out DefenseSuccessCoeffOnFailedLandInvasion);
-        b &= gameService.GameInfo.Registry.TryGetValue("/Game/Galaxy/StarSystemControl/InvasionSuccessCoeff/SucceededLandInvasion", out InvasionSuccessCoeffOnSucceededLandInvasion);
-        b &= gameService.GameInfo.Registry.TryGetValue("/Game/Galaxy/StarSystemControl/InvasionSuccessCoeff/FailedLandInvasion", out InvasionSuccessCoeffOnFailedLandInvasion);
+        allFound &= gameService.GameInfo.Registry.TryGetValue("/Game/Galaxy/StarSystemControl/DefenseSuccessCoeff/SucceededLandInvasion", out DefenseSuccessCoeffOnSucceededLandInvasion);
+        allFound &= gameService.GameInfo.Registry.TryGetValue("/Game/Galaxy/StarSystemControl/DefenseSuccessCoeff/FailedLandInvasion", out DefenseSuccessCoeffOnFailedLandInvasion);
+        allFound &= gameService.GameInfo.Registry.TryGetValue("/Game/Galaxy/StarSystemControl/InvasionSuccessCoeff/SucceededLandInvasion", out InvasionSuccessCoeffOnSucceededLandInvasion);
+        allFound &= gameService.GameInfo.Registry.TryGetValue("/Game/Galaxy/StarSystemControl/InvasionSuccessCoeff/FailedLandInvasion", out InvasionSuccessCoeffOnFailedLandInvasion);
 
-        b &= gameService.GameInfo.Registry.TryGetValue("/Game/Galaxy/StarSystemControl/RecycleSystem/DustPerPopulation", out RecycleDustPerPopulation);
-        b &= gameService.GameInfo.Registry.TryGetValue("/Game/Galaxy/StarSystemControl/RecycleSystem/DustPerIndustry", out RecycleDustPerIndustry);
-        b &= gameService.GameInfo.Registry.TryGetValue("/Game/Galaxy/StarSystemControl/InvasionControlLossCoef", out invasionControlLossCoef);
+        allFound &= gameService.GameInfo.Registry.TryGetValue("/Game/Galaxy/StarSystemControl/RecycleSystem/DustPerPopulation", out RecycleDustPerPopulation);
+        allFound &= gameService.GameInfo.Registry.TryGetValue("/Game/Galaxy/StarSystemControl/RecycleSystem/DustPerIndustry", out RecycleDustPerIndustry);
+        allFound &= gameService.GameInfo.Registry.TryGetValue("/Game/Galaxy/StarSystemControl/InvasionControlLossCoef", out invasionControlLossCoef);
 
-        Diagnostics.Assert(b, "[StarSystemXp1.Invasion] LoadParameterFromRegistry : Serialization error");
+        Diagnostics.Assert(allFound, "[StarSystemXp1.Invasion] LoadParameterFromRegistry : Serialization error");
 
         registryLoaded = true;
     }
