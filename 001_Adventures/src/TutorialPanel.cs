@@ -233,8 +233,6 @@ public class TutorialPanel : _ModalPanel
 
     public void DoDisableTutorial()
     {
-        bool condition = true;
-
         // Option is stored in the registry as the text of the bool, so it persists as the tutorial
         // setting.
         AchievementManager.TutorialAchievementsEnabled = false;
@@ -243,7 +241,7 @@ public class TutorialPanel : _ModalPanel
         IModificationService modificationService = _Services.GetService<IModificationService>();
         if (modificationService != null)
         {
-            Diagnostics.Assert(condition == modificationService.Ready);
+            Diagnostics.Assert(modificationService.Ready);
             modificationService.Registry.SetValue(GameOptionsManager.RE_ActivateTutorial, AchievementManager.TutorialAchievementsEnabled.ToString());
         }
 
