@@ -309,7 +309,6 @@ public class BattleScreen : _Screen
     public void OnActionChoiceCB(GameObject obj)
     {
         // send card select to server
-        bool isNetworkGame = true;
         BattlePhase.Interaction interaction
             = BattleView.BattleManager.BattleSequence.BattlePhases[ActionChoicePanel.PhaseNumber].Interactions[PlayerFleet];
         Empire empire = BattleView.BattleFleets[PlayerFleet].BattleSimulationFleet.Fleet.Empire;
@@ -350,7 +349,7 @@ public class BattleScreen : _Screen
         // Intercept orbital battle update calls with a mail for the server
         ISessionManagementService SessionManagementService = _Services.GetService<ISessionManagementService>();
         Diagnostics.Assert(null != SessionManagementService);
-        Diagnostics.Assert(isNetworkGame == SessionManagementService.Ready);
+        Diagnostics.Assert(SessionManagementService.Ready);
         string cardName = string.Empty;
         if (interaction.BattleCard != null)
         {
