@@ -129,12 +129,11 @@ public class NarrativeEventPanel : EventPanel
     /// </summary>
     private void DoDisableGameIntroduction()
     {
-        bool modReady = true;
         AchievementManager.GameIntroductionEnabled = false;
         IModificationService modService = _Services.GetService<IModificationService>() ;
         if (null != modService)
         {
-            Diagnostics.Assert( modReady == modService.Ready);
+            Diagnostics.Assert( modService.Ready);
             modService.Registry.SetValue(GameOptionsManager.RE_ActivateGameIntroduction,AchievementManager.GameIntroductionEnabled.ToString());
         }
 
