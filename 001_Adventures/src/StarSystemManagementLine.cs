@@ -571,7 +571,7 @@ public class StarSystemManagementLine : _Behaviour
       #endregion
 
       #region Approval
-      string approvalStatus = (string) this.StarSystem.SimulationObject.GetDescriptorNameFromType("ApprovalStatus");
+      string approvalStatus = this.StarSystem.SimulationObject.GetDescriptorNameFromType("ApprovalStatus");
       float approvalAmount = this.StarSystem.SimulationObject.GetPropertyValue(SimulationObjectProperties.Approval);      
       // Clamped so the gauge width and the percent shown stay within 0 to 100.
       approvalAmount      = Mathf.Clamp(approvalAmount, 0f, 100f);
