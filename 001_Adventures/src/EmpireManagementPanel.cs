@@ -100,7 +100,7 @@ public class EmpireManagementPanel : _Panel
         approval = approval > 100 ? 100 : approval;
         AGEcontrol.Localiser.LocalizeString("%EmpireApprovalFormat", out this.ApprovalLabel.Text);
         this.ApprovalGaugeValue.GetComponent<AGEformAnchor>().PercentRight = approval;
-        string approvalStatusName = (string)this.CurrentEmpire.SimulationObject.GetDescriptorNameFromType(SimulationObjectType.EmpireApprovalStatus);
+        string approvalStatusName = this.CurrentEmpire.SimulationObject.GetDescriptorNameFromType(SimulationObjectType.EmpireApprovalStatus);
         if (!string.IsNullOrEmpty(approvalStatusName))
         {
             string title;
@@ -404,7 +404,7 @@ public class EmpireManagementPanel : _Panel
         approval = approval > 100 ? 100 : approval;
         AGEcontrol.Localiser.LocalizeString("%EmpireApprovalFormat", out this.ApprovalLabel.Text);
         this.ApprovalGaugeValue.GetComponent<AGEformAnchor>().PercentRight = approval;
-        string approvalStatusName = (string)this.CurrentEmpire.SimulationObject.GetDescriptorNameFromType(SimulationObjectType.EmpireApprovalStatus);
+        string approvalStatusName = this.CurrentEmpire.SimulationObject.GetDescriptorNameFromType(SimulationObjectType.EmpireApprovalStatus);
         if (!string.IsNullOrEmpty(approvalStatusName))
         {
             string title;
