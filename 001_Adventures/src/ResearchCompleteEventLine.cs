@@ -99,7 +99,7 @@ public class ResearchCompleteEventLine : MonoBehaviour
                 {
                     // line starts as the Fake unlock's name and is passed by ref below. For other
                     // unlocks it keeps the value from the previous call.
-                    this.line = (string)unlockable.Name;
+                    this.line = unlockable.Name;
                     //Planet Anomaly special
                     if (this.line.StartsWith("PlanetAnomalyPlaceholder"))
                     {
