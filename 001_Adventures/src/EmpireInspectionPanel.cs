@@ -69,11 +69,10 @@ public class EmpireInspectionPanel : _ModalPanel
 
     public override void LoadGame()
     {
-        bool value = true;
         base.LoadGame();
         ISessionService service = _Services.GetService<ISessionService>();
         Diagnostics.Assert(null != service);
-        Diagnostics.Assert(value == service.Ready);
+        Diagnostics.Assert(service.Ready);
         this.localPlayerEmpire = service.LocalPlayer.Empire;
         if (this.localPlayerEmpire != null)
         {
@@ -177,17 +176,16 @@ public class EmpireInspectionPanel : _ModalPanel
         {
             this.EmpireAttitude.Visible = true;
             AttitudeDatatableElement attitudeDatatableElement = null;
-            AI_Empire aI_Empire = this.InspectedEmpire.EmpireAI as AI_Empire;
-            if (aI_Empire != null)
+            AI_Empire aiEmpire = this.InspectedEmpire.EmpireAI as AI_Empire;
+            if (aiEmpire != null)
             {
-                attitudeDatatableElement = aI_Empire.AttitudeLayer.GetAttitudeTowards(this.PlayerEmpire);
+                attitudeDatatableElement = aiEmpire.AttitudeLayer.GetAttitudeTowards(this.PlayerEmpire);
                 if (attitudeDatatableElement != null)
                 {
-                    Attitude empireAttitude = aI_Empire.AttitudeLayer.GetEmpireAttitude(this.PlayerEmpire);
+                    Attitude empireAttitude = aiEmpire.AttitudeLayer.GetEmpireAttitude(this.PlayerEmpire);
                     this.EmpireAttitude.Text = AGEcontrol.Localiser.LocalizeString(attitudeDatatableElement._GuiDatatableElement.Title);
-                    AGEcontrol empireAttitude2 = this.EmpireAttitude;
                     // Appends a symbol for the attitude trend to the localized attitude title.
-                    empireAttitude2.Text = empireAttitude2.Text + " " + AGEmanager.Instance.FetchSymbol(empireAttitude.GetEmpireAttitudeRealTrendState().ToString());
+                    this.EmpireAttitude.Text = this.EmpireAttitude.Text + " " + AGEmanager.Instance.FetchSymbol(empireAttitude.GetEmpireAttitudeRealTrendState().ToString());
                     this.EmpireAttitude.Tooltip = "DiplomacyAttitude:" + attitudeDatatableElement.Name;
                     this.EmpireAttitude.TooltipClientData = empireAttitude;
                 }
@@ -225,46 +223,46 @@ public class EmpireInspectionPanel : _ModalPanel
         {
             if (this.PlayerEmpire.DepartmentOfForeignAffairs.ContractsBetweenEmpires != null && this.PlayerEmpire.DepartmentOfForeignAffairs.ContractsBetweenEmpires.ContainsKey(this.InspectedEmpire))
             {
-                List<DepartmentOfForeignAffairs.Contract> list = this.PlayerEmpire.DepartmentOfForeignAffairs.ContractsBetweenEmpires[this.InspectedEmpire];
+                List<DepartmentOfForeignAffairs.Contract> contracts = this.PlayerEmpire.DepartmentOfForeignAffairs.ContractsBetweenEmpires[this.InspectedEmpire];
                 // lineIndex counts only the contracts that get a row, so it matches each row's
                 // position in DealsList and the break button can find its row.
                 int lineIndex = 0;
-                for (int j = 0; j < list.Count; j++)
+                for (int j = 0; j < contracts.Count; j++)
                 {
-                    this.ProcessContract(list[j], ref lineIndex);
+                    this.ProcessContract(contracts[j], ref lineIndex);
                 }
             }
         }
         else if (this.PlayerEmpire.DepartmentOfForeignAffairs.ContractsBetweenEmpires != null)
         {
-            int lineIndex2 = 0;
-            foreach (KeyValuePair<Empire, List<DepartmentOfForeignAffairs.Contract>> current in this.PlayerEmpire.DepartmentOfForeignAffairs.ContractsBetweenEmpires)
+            int lineIndex = 0;
+            foreach (KeyValuePair<Empire, List<DepartmentOfForeignAffairs.Contract>> empireContracts in this.PlayerEmpire.DepartmentOfForeignAffairs.ContractsBetweenEmpires)
             {
-                foreach (DepartmentOfForeignAffairs.Contract current2 in current.Value)
+                foreach (DepartmentOfForeignAffairs.Contract contract in empireContracts.Value)
                 {
-                    this.ProcessContract(current2, ref lineIndex2);
+                    this.ProcessContract(contract, ref lineIndex);
                 }
             }
         }
-        float num = 0f;
+        float dealsHeight = 0f;
         for (int k = 0; k < this.DealsList.GetChildrenControls().Count; k++)
         {
-            this.DealsList.GetChildrenControls()[k].Position.y = num;
-            num += this.DealsList.GetChildrenControls()[k].Position.height + 4f;
+            this.DealsList.GetChildrenControls()[k].Position.y = dealsHeight;
+            dealsHeight += this.DealsList.GetChildrenControls()[k].Position.height + 4f;
         }
-        this.DealsList.Position.height = num;
+        this.DealsList.Position.height = dealsHeight;
     }
 
     public void OnBreakDealCB(GameObject obj)
     {
         Diagnostics.Assert(obj != null);
-        AGEcontrolButton component = obj.GetComponent<AGEcontrolButton>();
-        Diagnostics.Assert(component != null);
+        AGEcontrolButton button = obj.GetComponent<AGEcontrolButton>();
+        Diagnostics.Assert(button != null);
         // OnActivateData holds the row index set by ProcessContract.
-        int index = int.Parse(component.OnActivateData);
+        int index = int.Parse(button.OnActivateData);
         Diagnostics.Assert(index <= this.DealsList.GetChildrenControls().Count);
-        CurrentDeal component2 = this.DealsList.GetChildrenControls()[index].GetComponent<CurrentDeal>();
-        this.contractToCancel = component2.Contract;
+        CurrentDeal currentDeal = this.DealsList.GetChildrenControls()[index].GetComponent<CurrentDeal>();
+        this.contractToCancel = currentDeal.Contract;
         Diagnostics.Assert(!(this.contractToCancel == null));
         // A negative penalty asks for confirmation first; the requester calls DoBreakDeal by name
         // when confirmed.

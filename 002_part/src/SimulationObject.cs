@@ -129,9 +129,9 @@ public class SimulationObject : IDisposable, IComparable<SimulationObject>
 
     public void AddObjects(IEnumerable<SimulationObject> objects)
     {
-        foreach (SimulationObject obj in objects)
+        foreach (SimulationObject simulationObject in objects)
         {
-            AddObject(obj);
+            AddObject(simulationObject);
         }
     }
 
@@ -150,11 +150,11 @@ public class SimulationObject : IDisposable, IComparable<SimulationObject>
         {
             SimulationObjectProperty simulationObjectProperty = null;
 
-            foreach (SimulationObjectProperty simulationObject in Properties)
+            foreach (SimulationObjectProperty property in Properties)
             {
-                if (simulationObject.Name == propertyDescriptor.Name)
+                if (property.Name == propertyDescriptor.Name)
                 {
-                    simulationObjectProperty = simulationObject;
+                    simulationObjectProperty = property;
                     break;
                 }
             }
@@ -221,9 +221,9 @@ public class SimulationObject : IDisposable, IComparable<SimulationObject>
 
     public void AddDescriptors(IEnumerable<SimulationObjectDescriptor> descriptors)
     {
-        foreach(SimulationObjectDescriptor obj in descriptors)
+        foreach(SimulationObjectDescriptor descriptor in descriptors)
         {
-            AddDescriptor(obj);
+            AddDescriptor(descriptor);
         }
 
     }
@@ -506,9 +506,9 @@ public class SimulationObject : IDisposable, IComparable<SimulationObject>
 
     public void RemoveDescriptors(IEnumerable<SimulationObjectDescriptor> descriptors)
     {
-        foreach (SimulationObjectDescriptor obj in descriptors)
+        foreach (SimulationObjectDescriptor descriptor in descriptors)
         {
-            RemoveDescriptor(obj);
+            RemoveDescriptor(descriptor);
         }
     }
 
@@ -1152,16 +1152,16 @@ public class SimulationObject : IDisposable, IComparable<SimulationObject>
 
         if (simulationObjectProperty != null)
         {
-            List<SimulationObjectPropertyModifier> list = new List<SimulationObjectPropertyModifier>();
+            List<SimulationObjectPropertyModifier> modifiersToRemove = new List<SimulationObjectPropertyModifier>();
             foreach (SimulationObjectPropertyModifier simulationObjectPropertyModifier in simulationObjectProperty.PropertyModifiers)
             {
                 if ((object)simulationObjectPropertyModifier.Source == (object)source && (object)simulationObjectPropertyModifier.PropertyModifierDescriptor == (object)propertyModifierDescriptor)
                 {
-                    list.Add(simulationObjectPropertyModifier);
+                    modifiersToRemove.Add(simulationObjectPropertyModifier);
                 }
             }
 
-            foreach (SimulationObjectPropertyModifier simulationObjectPropertyModifier in list)
+            foreach (SimulationObjectPropertyModifier simulationObjectPropertyModifier in modifiersToRemove)
             {
                 RemovePropertyModifier(simulationObjectProperty, simulationObjectPropertyModifier);
             }
