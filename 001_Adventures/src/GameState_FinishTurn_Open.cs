@@ -6,7 +6,7 @@ public partial class GameState_FinishTurn_Open : GameState
 
     static GameState_FinishTurn_Open()
     {
-        GameState_FinishTurn_Open.Serial = 6;
+        GameState_FinishTurn_Open.Serial = GameServerStates.FinishTurn_Open;
         GameState_FinishTurn_Open.Name = "GameState_FinishTurn_Open";
     }
 
