@@ -778,9 +778,9 @@ public class DepartmentOfIndustry : Agency, System.Xml.Serialization.IXmlSeriali
             }
             // Tags
             Tags constructionTags = new Tags();
-            // Tags are read from the fifth field onward. Empty fields are skipped, so an empty tag
+            // Tags are read from the fourth field onward. Empty fields are skipped, so an empty tag
             // string adds nothing.
-            for (int i = 4; i < parameter.Length; i++)
+            for (int i = 3; i < parameter.Length; i++)
             {
                 if (string.IsNullOrEmpty(parameter[i]) == false)
                 {

@@ -192,6 +192,25 @@ public class TurnTests
 	}
 
 	[Fact]
+	public void AQueuedConstructionKeepsItsTags()
+	{
+		IGameService gameService;
+		Empire empire = TurnTests.NewGame(out gameService);
+		StarSystem home = empire.HomeSystem;
+		DepartmentOfIndustry industry = empire.DepartmentOfIndustry;
+		empire.DepartmentOfScience.DirectUnlockTechnology("TechnologyColonization");
+
+		// The AI queues what it asks for with tags: the only one, and the first of two, are kept.
+		Assert.True(industry.OrderQueueConstruction(TurnTests.Constructible("StarSystemImprovementLaboratory"), home, null, new Tags("Science")));
+		Assert.True(industry.OrderQueueConstruction(TurnTests.Constructible("Colonize"), home, home.Planets[1], new Tags("Expansion,Food")));
+		PlayerLoop.Run(null, 5);
+		ConstructionQueue queue = industry.GetConstructionQueueByStarSystem(home);
+		Assert.Equal(2, queue.Length);
+		Assert.Equal("Science", queue.PeekAt(0).ConstructionTags.ToString());
+		Assert.Equal("Expansion,Food", queue.PeekAt(1).ConstructionTags.ToString());
+	}
+
+	[Fact]
 	public void TradeRoutesAndTaxesChangeTheDustIncome()
 	{
 		IGameService gameService;
