@@ -540,12 +540,12 @@ public class DepartmentOfIndustry : Agency, System.Xml.Serialization.IXmlSeriali
                         int recoveredIndex = queue.GetIndexFromUID(cuid);
                         if (recoveredIndex != -1)
                         {
-                            Diagnostics.LogWarning(string.Format("[DepartmentOfIndistry] UID Mismatch detected (R:{2}!=L:{3}), fixing index {0} -> {1}", index, recoveredIndex, cuid, queue.PeekAt(index).UID));
+                            Diagnostics.LogWarning(string.Format("[DepartmentOfIndistry] UID Mismatch detected (R:{2}!=L:{3}), fixing index {0} -> {1}", index, recoveredIndex, cuid, index < queue.Length ? queue.PeekAt(index).UID : -1));
                             index = recoveredIndex;
                         }
                         else
                         {
-                            Diagnostics.LogError(string.Format("[DepartmentOfIndistry] UID Mismatch detected (R:{0}!=L:{1}), cannot fix index. Dropping order.", cuid, queue.PeekAt(index).UID));
+                            Diagnostics.LogError(string.Format("[DepartmentOfIndistry] UID Mismatch detected (R:{0}!=L:{1}), cannot fix index. Dropping order.", cuid, index < queue.Length ? queue.PeekAt(index).UID : -1));
                             return;
                         }
                     }
@@ -624,7 +624,7 @@ public class DepartmentOfIndustry : Agency, System.Xml.Serialization.IXmlSeriali
                         }
                         else
                         {
-                            Diagnostics.LogError(string.Format("[DepartmentOfIndustry] UID Mismatch detected (R:{0}!=L:{1}), cannot fix index. Dropping order.", cuid, queue.PeekAt(index).UID));
+                            Diagnostics.LogError(string.Format("[DepartmentOfIndustry] UID Mismatch detected (R:{0}!=L:{1}), cannot fix index. Dropping order.", cuid, index < queue.Length ? queue.PeekAt(index).UID : -1));
                             return;
                         }
                     }

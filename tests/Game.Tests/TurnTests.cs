@@ -211,6 +211,35 @@ public class TurnTests
 	}
 
 	[Fact]
+	public void ABuyOrderFindsItsConstructionAfterACancelShortenedTheQueue()
+	{
+		IGameService gameService;
+		Empire empire = TurnTests.NewGame(out gameService);
+		StarSystem home = empire.HomeSystem;
+		DepartmentOfIndustry industry = empire.DepartmentOfIndustry;
+		empire.DepartmentOfScience.DirectUnlockTechnology("TechnologyColonization");
+		Assert.True(industry.OrderQueueConstruction(TurnTests.Constructible("StarSystemImprovementLaboratory"), home));
+		Assert.True(industry.OrderQueueConstruction(TurnTests.Constructible("Colonize"), home, home.Planets[1]));
+		PlayerLoop.Run(null, 5);
+		ConstructionQueue queue = industry.GetConstructionQueueByStarSystem(home);
+		Construction colonize = queue.PeekAt(1);
+		float cost = industry.GetConstructionBuyCost(colonize);
+		Assert.True(empire.DepartmentOfTheTreasury.TransferMoney(cost));
+
+		// The head is cancelled and the second one bought in the same turn: the buy order, its index
+		// now past the queue's end, buys the construction that it names.
+		Assert.True(industry.OrderCancelConstructionAt(home, 0));
+		Assert.True(industry.OrderBuyConstructionAt(home, 1));
+		PlayerLoop.Run(null, 5);
+		Assert.Equal(1, queue.Length);
+		Assert.Same(colonize, queue.Peek());
+		Assert.False(colonize.Locked);
+		Assert.Equal(colonize.ConstructibleElement.GetCost(empire, colonize.Context), colonize.Progress);
+		Assert.Equal(0f, empire.DepartmentOfTheTreasury.BankAccount);
+		Assert.Equal(0f, empire.DepartmentOfTheTreasury.PendingMoneyTransfer);
+	}
+
+	[Fact]
 	public void TradeRoutesAndTaxesChangeTheDustIncome()
 	{
 		IGameService gameService;
