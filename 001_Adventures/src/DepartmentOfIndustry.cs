@@ -684,8 +684,14 @@ public class DepartmentOfIndustry : Agency, System.Xml.Serialization.IXmlSeriali
             ConstructionQueue queue;
             if (queues.TryGetValue(starSystem, out queue) == true)
             {
-                // Every removed item raises a Cancelled event. No process-stop is sent for the
-                // head here.
+                // Every removed item raises a Cancelled event. The head sends its process-stop
+                // first, so its in-progress effects end.
+                Construction head = queue.Peek();
+                if (head != null)
+                {
+                    OnCurrentConstructionProcessStop(head.ConstructibleElement, head.ConstructionTags, starSystem, head.Context as Planet);
+                }
+
                 while (queue.Length > 0)
                 {
                     Construction construction = queue.Dequeue();

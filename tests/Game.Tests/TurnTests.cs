@@ -240,6 +240,58 @@ public class TurnTests
 	}
 
 	[Fact]
+	public void AnEndlessImprovementGivesItsBonusOnlyWhileItHeadsTheQueue()
+	{
+		IGameService gameService;
+		Empire empire = TurnTests.NewGame(out gameService);
+		StarSystem home = empire.HomeSystem;
+		DepartmentOfIndustry industry = empire.DepartmentOfIndustry;
+		ConstructionQueue queue = industry.GetConstructionQueueByStarSystem(home);
+		float science = home.GetPropertyValue("Science");
+		ConstructibleElement endless;
+		System.Action remove = TurnTests.AddEndlessImprovement(empire, out endless);
+		try
+		{
+			// Queued, it heads the queue and gives the laboratory's science; a cleared queue ends it.
+			Assert.True(industry.OrderQueueConstruction(endless, home));
+			PlayerLoop.Run(null, 5);
+			Assert.Equal(1, queue.Length);
+			Assert.Equal(science + 5f, home.GetPropertyValue("Science"));
+			Assert.True(industry.OrderClearQueue(home));
+			PlayerLoop.Run(null, 5);
+			Assert.Equal(0, queue.Length);
+			Assert.Equal(science, home.GetPropertyValue("Science"));
+		}
+		finally
+		{
+			remove();
+		}
+	}
+
+	/// <summary>
+	/// Adds to the constructibles an endless improvement (a StarSystemInfiniteImprovement, which
+	/// Public/ holds none of) that gives the laboratory's descriptor, unlocked for the empire; the
+	/// action returned takes it out again.
+	/// </summary>
+	private static System.Action AddEndlessImprovement(Empire empire, out ConstructibleElement endless)
+	{
+		const System.Reflection.BindingFlags Private = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+		var table = (ConstructibleElementDatatable)typeof(ConstructibleDatabase).GetField("constructibles", Private).GetValue(_Datatables.GetDatatable<IConstructibleElementDatatable>());
+		var categories = (System.Collections.Generic.Dictionary<StaticString, System.Collections.Generic.List<ConstructibleElement>>)typeof(ConstructibleElementDatatable).GetField("constructibleElementsByCategory", Private).GetValue(table);
+		ConstructibleElement element = new ConstructibleElement_SystemImprovement_Infinite();
+		element.Name = new StaticString("StarSystemImprovementEndlessLaboratory");
+		element.Descriptors = new[] { "StarSystemImprovementLaboratory" };
+		table.Deserialize(new[] { element });
+		empire.DepartmentOfScience.UnlockElement(element.Name);
+		endless = element;
+		return () =>
+		{
+			table.Remove(element.Name);
+			categories[element.Category].Remove(element);
+		};
+	}
+
+	[Fact]
 	public void TradeRoutesAndTaxesChangeTheDustIncome()
 	{
 		IGameService gameService;
