@@ -883,9 +883,9 @@ public class DepartmentOfIndustry : Agency, System.Xml.Serialization.IXmlSeriali
                     }
 
                     // Process
-                    if (index == 0 && queue.Length != 0)
+                    if (index == 0)
                     {
-                        Construction previousConstruction = queue.PeekAt(index);
+                        Construction previousConstruction = queue.Length != 0 ? queue.PeekAt(index) : null;
                         if (previousConstruction != null)
                         {
                             ConstructibleElement previousConstructibleElement = previousConstruction.ConstructibleElement;

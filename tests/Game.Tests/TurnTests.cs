@@ -261,6 +261,12 @@ public class TurnTests
 			PlayerLoop.Run(null, 5);
 			Assert.Equal(0, queue.Length);
 			Assert.Equal(science, home.GetPropertyValue("Science"));
+
+			// So does it when it is inserted at the head of the empty queue.
+			Assert.True(industry.OrderInsertConstruction(0, endless, home));
+			PlayerLoop.Run(null, 5);
+			Assert.Equal(1, queue.Length);
+			Assert.Equal(science + 5f, home.GetPropertyValue("Science"));
 		}
 		finally
 		{
