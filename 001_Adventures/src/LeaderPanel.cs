@@ -81,16 +81,14 @@ public class LeaderPanel : CollapsingPanel
 
     #region Binding ----------------------------------------------------------
     /// <summary>
-    /// Refresh runs before educationDepartment is set, so on a first bind it returns early and the
-    /// card is not filled. After a rebind it uses the previous department. Bind does not
-    /// unsubscribe an earlier department, so call Unbind before rebinding to avoid duplicate
-    /// handlers.
+    /// Bind does not unsubscribe an earlier department, so call Unbind before rebinding to avoid
+    /// duplicate handlers.
     /// </summary>
     public void Bind(StarSystem starSystem)
     {
         this.starSystem = starSystem;
-        this.Refresh();
         this.educationDepartment = this.starSystem.Empire.DepartmentOfEducation;
+        this.Refresh();
         this.educationDepartment.RecruitableHeroesCollectionChanged += new CollectionChangeEventHandler(DepartmentOfEducation_HeroesCollectionChanged);
         this.educationDepartment.MyHeroesCollectionChanged += new CollectionChangeEventHandler(DepartmentOfEducation_HeroesCollectionChanged);
     }

@@ -281,5 +281,40 @@ public class DiplomacyTests
 		GameHost.RunUntil(() => hero.Fleet == fleet);
 		Assert.Equal(production, home.GetPropertyValue("Production"));
 		Assert.Equal(speed + 1f, fleet.GetPropertyValue("Speed"));
+
+		// The system screen's leader panel, first bound to the home system, fills its card: no governor now.
+		LeaderPanel panel = DiplomacyTests.BlankLeaderPanel();
+		panel.Bind(home);
+		Assert.Equal("%NoHeroTitle", panel.HeroCard.Name.Text);
+		panel.Unbind();
+		Object.Destroy(panel.gameObject);
+	}
+
+	/// <summary>
+	/// The leader panel is scene content: a blank one, holding the controls its card fills.
+	/// </summary>
+	private static LeaderPanel BlankLeaderPanel()
+	{
+		GameObject root = new GameObject("LeaderPanel");
+		root.SetActive(false);
+		root.AddComponent<AGEcontrol>();
+		LeaderPanel panel = root.AddComponent<LeaderPanel>();
+		panel.SubPane = DiplomacyTests.Control(root, "SubPane");
+		panel.SubPane.gameObject.AddComponent<AGEmodifierPosition>();
+		panel.HeroCard = DiplomacyTests.Control(root, "HeroCard").gameObject.AddComponent<HeroCard>();
+		panel.HeroCard.Image = DiplomacyTests.Control(root, "Image");
+		panel.HeroCard.Name = DiplomacyTests.Control(root, "Name");
+		panel.HeroCard.Level = DiplomacyTests.Control(root, "Level");
+		panel.HeroCard.Class1 = DiplomacyTests.Control(root, "Class1");
+		panel.HeroCard.Class2 = DiplomacyTests.Control(root, "Class2");
+		root.SetActive(true);
+		return panel;
+	}
+
+	private static AGEcontrol Control(GameObject parent, string name)
+	{
+		GameObject control = new GameObject(name);
+		control.transform.parent = parent.transform;
+		return control.AddComponent<AGEcontrol>();
 	}
 }
