@@ -121,6 +121,7 @@ public class RequesterPanel : _ModalPanel
 	// =================================================
 	public override void Hide(bool instant)
 	{
+		StopCoroutine("UpdateTimeout");
 		base.Hide(instant);
 	}
 

@@ -95,6 +95,89 @@ public class ModificationTests
 		}
 	}
 
+	[Fact]
+	public void ATimedPromptAnsweredInTimeNeitherCancelsNorClosesTheNextPrompt()
+	{
+		RequesterClient client;
+		RequesterPanel panel = ModificationTests.Requester(out client);
+		try
+		{
+			// The options' apply asks for a confirmation within 2 seconds; the player confirms at once,
+			// then another prompt opens.
+			panel.RequestOKCancelTimeout("%ApplyGraphicSettingsTitle", client.gameObject, "OnConfirm", "OnCancel", 2f);
+			panel.OnButton1CB(panel.Button1.gameObject);
+			panel.RequestOK("%Other", client.gameObject, "OnConfirm");
+			UnityEngine.PlayerLoop.Run(null, 150);
+			Assert.Equal(0, client.Cancels);
+			Assert.True(panel.AGEcontrol.Visible);
+			Assert.Equal("%Other", panel.Message.Text);
+		}
+		finally
+		{
+			ModificationTests.Release(panel, client);
+		}
+	}
+
+	private class RequesterClient : UnityEngine.MonoBehaviour
+	{
+		public RequesterPanel Panel;
+		public int Cancels;
+
+		public void OnConfirm()
+		{
+		}
+
+		public void OnAskAgain()
+		{
+			this.Panel.RequestOK("%Again", null);
+		}
+
+		public void OnCancel()
+		{
+			this.Cancels++;
+		}
+	}
+
+	/// <summary>
+	/// The requester panel is scene content: a blank one, holding the controls its requests touch, and
+	/// a client for its answers.
+	/// </summary>
+	private static RequesterPanel Requester(out RequesterClient client)
+	{
+		GameHost.Start();
+		UnityEngine.GameObject root = new UnityEngine.GameObject("RequesterPanel");
+		root.SetActive(false);
+		root.AddComponent<AGEcontrol>().Visible = false;
+		RequesterPanel panel = root.AddComponent<RequesterPanel>();
+		panel.Message = ModificationTests.Control<AGEcontrol>(root, "Message");
+		panel.Button1 = ModificationTests.Control<AGEcontrolButton>(root, "Button1");
+		panel.Button2 = ModificationTests.Control<AGEcontrolButton>(root, "Button2");
+		panel.Button1Image = ModificationTests.Control<AGEcontrol>(root, "Button1Image");
+		panel.Button2Image = ModificationTests.Control<AGEcontrol>(root, "Button2Image");
+		panel.ButtonsBackdrop = ModificationTests.Control<AGEcontrol>(root, "ButtonsBackdrop");
+		root.SetActive(true);
+		RequesterPanel previous = RequesterPanel.Instance;
+		panel.Load();
+		RequesterPanel.Instance = previous;
+		client = new UnityEngine.GameObject("RequesterClient").AddComponent<RequesterClient>();
+		client.Panel = panel;
+		return panel;
+	}
+
+	private static T Control<T>(UnityEngine.GameObject parent, string name) where T : AGEcontrol
+	{
+		UnityEngine.GameObject control = new UnityEngine.GameObject(name);
+		control.transform.parent = parent.transform;
+		return control.AddComponent<T>();
+	}
+
+	private static void Release(RequesterPanel panel, RequesterClient client)
+	{
+		panel.Hide(true);
+		UnityEngine.Object.Destroy(panel.gameObject);
+		UnityEngine.Object.Destroy(client.gameObject);
+	}
+
 	private static GameOption Option(IService service, string name)
 	{
 		return GameOption.GetOptions(service, true).Single(option => option.PropertyName == name);
