@@ -236,27 +236,27 @@ public class RequesterPanel : _ModalPanel
 	// -------------------------------------------------
 	public void OnButton1CB(GameObject obj)
 	{
+		Hide(false);
+
 		if ((null != client) && !string.IsNullOrEmpty(button1Method))
 		{
-			// The client is notified before Hide, so it may open a new request in response.
+			// The client is notified after Hide, so it may open a new request in response.
 			client.SendMessage(button1Method);
 		}
 		
 		this.Answer(true);
-		
-		Hide(false);
 	}
 	 
 	 public void OnButton2CB(GameObject obj)
 	 {
+		Hide(false);
+
 		if (null != client && !string.IsNullOrEmpty(button2Method))
 		{
 			client.SendMessage(button2Method);
 		}
 
 		this.Answer(false);
-
-		Hide(false);
 	 }
 
 	void Answer(bool result)

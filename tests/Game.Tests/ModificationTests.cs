@@ -96,6 +96,29 @@ public class ModificationTests
 	}
 
 	[Fact]
+	public void TheRequesterPanelKeepsTheRequestItsClientOpensOnAnAnswer()
+	{
+		RequesterClient client;
+		RequesterPanel panel = ModificationTests.Requester(out client);
+		try
+		{
+			panel.RequestOKCancel("%First", client.gameObject, "OnAskAgain");
+			panel.OnButton1CB(panel.Button1.gameObject);
+			Assert.True(panel.AGEcontrol.Visible);
+			Assert.Equal("%Again", panel.Message.Text);
+
+			panel.RequestOKCancel("%First", client.gameObject, "OnConfirm", "OnAskAgain");
+			panel.OnButton2CB(panel.Button2.gameObject);
+			Assert.True(panel.AGEcontrol.Visible);
+			Assert.Equal("%Again", panel.Message.Text);
+		}
+		finally
+		{
+			ModificationTests.Release(panel, client);
+		}
+	}
+
+	[Fact]
 	public void ATimedPromptAnsweredInTimeNeitherCancelsNorClosesTheNextPrompt()
 	{
 		RequesterClient client;
