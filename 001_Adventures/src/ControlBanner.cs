@@ -375,7 +375,7 @@ public class ControlBanner : _Panel {
 	/// This method is called by other GUI categories, to
 	/// adapt the control banner GUI to various different contexts.
 	/// </summary>
-	/// <param name="compact">if true hides the close button and center title</param>
+	/// <param name="compact">if true shows the close button and center title</param>
 	/// <param name="visible">if true make the control bar appear, if false behind</param>
 	/// <param name="screenName">broadcasted title for the GUI panel requesting configuration</param>
 	/// <param name="closeClient">the client to call when the close button is hit</param>
