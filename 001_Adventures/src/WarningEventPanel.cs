@@ -329,9 +329,6 @@ public class WarningEventPanel : EventPanel
                 PanelTitle.Text = "%EventRallyPointNoPathTitle";
 
                 Localiser.LocalizeString("%EventRallyPointNoPathDescription", out WarningEventDescription.Text);
-                // This fixed English line overwrites the localised text just fetched, so only the
-                // placeholder wording here is shown.
-                WarningEventDescription.Text = "Fleet '$Fleet' cannot reach its rally point.";
                 WarningEventDescription.Text = WarningEventDescription.Text.Replace("$Fleet", args9[0]);
 
                 break;

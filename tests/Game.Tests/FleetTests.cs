@@ -163,4 +163,36 @@ public class FleetTests
 		Assert.Equal(5f, ship.GetPropertyValue(SimulationObjectProperties.Speed));
 		Assert.Equal(60f, design.GetCost());
 	}
+
+	/// <summary>
+	/// The warning panel, opened on the mail of a fleet that can't reach its rally point, shows the
+	/// localized description with the fleet's name.
+	/// </summary>
+	[Fact]
+	public void TheRallyPointWarningShowsTheLocalizedDescriptionWithTheFleetsName()
+	{
+		GameHost.Start();
+		GameObject panelObject = new GameObject("WarningEventPanel");
+		panelObject.AddComponent<AGEcontrol>();
+		WarningEventPanel panel = panelObject.AddComponent<WarningEventPanel>();
+		panel.AlphaModifier = panel.gameObject.AddComponent<AGEmodifierAlpha>();
+		panel.PanelTitle = new GameObject("PanelTitle").AddComponent<AGEcontrol>();
+		panel.PanelTitle.transform.parent = panel.transform;
+		panel.WarningEventDescription = new GameObject("WarningEventDescription").AddComponent<AGEcontrol>();
+		panel.WarningEventDescription.transform.parent = panel.transform;
+		EventIcon icon = new GameObject("EventIcon").AddComponent<EventIcon>();
+		icon.AGEcontrol = icon.gameObject.AddComponent<AGEcontrol>();
+		icon.Message = new Mail(0, 0, "Event.RallyPointNoPath", "Scouts");
+		try
+		{
+			panel.Load();
+			panel.Show(icon, panel.gameObject);
+			Assert.Equal(AGEcontrol.Localiser.LocalizeString("%EventRallyPointNoPathDescription").Replace("$Fleet", "Scouts"), panel.WarningEventDescription.Text);
+		}
+		finally
+		{
+			Object.Destroy(panel.gameObject);
+			Object.Destroy(icon.gameObject);
+		}
+	}
 }
