@@ -81,18 +81,18 @@ public class RejoinGameScreen : _Screen {
         }   
 
         int playerCount = this.SessionDescriptor.Players.Count;
-        // Starts at one less than the session's player count because the rejoining human's own
-        // player is never offered; each slot greyed out below lowers it further, so 4 players with
-        // 2 greyed slots leaves 1 pickable.
-        int remainingFixedSlotsCount = playerCount-1; // Always Remove 1, because one of the players is the human which is rejoining that the player can not select
+        // Starts at one less than the session's player count because the pirates' seat (slot 1,
+        // skipped below) is never offered; each slot greyed out below lowers it further, so 4
+        // players with 2 greyed slots leaves 1 pickable.
+        int remainingFixedSlotsCount = playerCount-1; // Always Remove 1, because one of the players is the pirates' seat that the player can not select
         int count = 0;
         // The `count` bound stops the loop once all MaxPlayers prefab rows are filled, since there
         // are no more rows to show further players in.
         for( int i = 0; i < playerCount && count < MaxPlayers; ++i ) {                   
             var p = this.SessionDescriptor.Players[i];
-            // Index 1 is skipped, so table row `count` and session index `i` drift apart after it;
-            // the session index travels to the slot through SetContent and comes back via
-            // OnSwitchData.
+            // Index 1, the pirates' seat, is skipped, so table row `count` and session index `i`
+            // drift apart after it; the session index travels to the slot through SetContent and
+            // comes back via OnSwitchData.
             if(i==1) continue;
             AGEcontrol slot = this.RejoinSlotsTable.GetChildrenControls()[count];
             slot.Visible = true;
