@@ -7,7 +7,7 @@ using UnityEngine;
 
 public class Research : IXmlSerializable
 {
-    const float BoostMultiplier = 0f;
+    const float BoostMultiplier = 0.333333f;
 
 
     const float BoostExponent = 1.25f;

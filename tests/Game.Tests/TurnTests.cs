@@ -223,4 +223,22 @@ public class TurnTests
 		TurnTests.EndTurn(gameService);
 		Assert.Equal(bank, empire.DepartmentOfTheTreasury.BankAccount);
 	}
+
+	[Fact]
+	public void BoostingAResearchCostsMoreTheMoreOfItsCostIsLeft()
+	{
+		IGameService gameService;
+		Empire empire = TurnTests.NewGame(out gameService);
+		DepartmentOfScience science = empire.DepartmentOfScience;
+		Assert.True(science.OrderQueueResearch(TurnTests.Technology("TechnologyColonization")));
+		PlayerLoop.Run(null, 5);
+		Research research = science.Queue.Peek();
+		float boostCost = research.BoostCost;
+		Assert.True(boostCost > 0f);
+
+		// A turn of science leaves less of its cost, and the boost costs less.
+		TurnTests.EndTurn(gameService);
+		Assert.True(research.RemainingCost < 30f);
+		Assert.True(research.BoostCost > 0f && research.BoostCost < boostCost);
+	}
 }
