@@ -193,10 +193,9 @@ public class GameInfo : IXmlSerializable
 
                 case "Time":
                     reader.ReadStartElement("Time");
-                    // Time is parsed with the current culture, matching GameTime.ToString() in
-                    // WriteXml. A save therefore only reloads under a culture with the same date
-                    // format.
-                    GameTime = DateTime.Parse(reader.ReadString());
+                    // Time is parsed with the invariant culture, matching WriteXml, so a save
+                    // reloads under any culture.
+                    GameTime = DateTime.Parse(reader.ReadString(), System.Globalization.CultureInfo.InvariantCulture);
                     reader.ReadEndElement();
                     break;
 
@@ -232,7 +231,7 @@ public class GameInfo : IXmlSerializable
 
         writer.WriteElementString("Difficulty", GameDifficulty.ToString());
         writer.WriteElementString("Speed", GameSpeed.ToString());
-        writer.WriteElementString("Time", GameTime.ToString());
+        writer.WriteElementString("Time", GameTime.ToString(System.Globalization.CultureInfo.InvariantCulture));
         writer.WriteElementString("Turn", Turn.ToString());
 
         writer.WriteStartElement("Galaxy");

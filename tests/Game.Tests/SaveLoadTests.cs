@@ -89,6 +89,39 @@ public class SaveLoadTests
 		Assert.Contains(errors, error => error.Contains("[GameManager] CreateGame: cannot read the game save."));
 	}
 
+	[Fact]
+	public void TheGameTimeOfASaveMadeUnderOneCultureReadsBackUnderAnother()
+	{
+		GameHost.NewGame(4, 5);
+		IGameManagementService games = _Services.GetService<IGameManagementService>();
+		System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
+		System.IO.StringWriter text = new System.IO.StringWriter();
+		GameInfo read = new GameInfo();
+		try
+		{
+			// Saved by a player whose dates follow the Thai calendar, loaded by one whose dates do not.
+			System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("th-TH");
+			using (XmlWriter writer = XmlWriter.Create(text))
+			{
+				games.GameInfo.WriteOuterXml(writer);
+			}
+
+			System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("en-US");
+			using (XmlReader reader = XmlReader.Create(new System.IO.StringReader(text.ToString())))
+			{
+				reader.MoveToContent();
+				read.ReadXml(reader);
+			}
+		}
+		finally
+		{
+			System.Globalization.CultureInfo.CurrentCulture = culture;
+		}
+
+		Assert.Equal(new System.DateTime(3000, 1, 1), games.GameInfo.GameTime);
+		Assert.Equal(games.GameInfo.GameTime, read.GameTime);
+	}
+
 	private static string[] Snapshot(Game game)
 	{
 		List<string> lines = new List<string> { "homes " + string.Join(",", game.Galaxy.HomeSystems) + " systems " + game.Galaxy.StarSystems.Length + " warps " + game.Galaxy.Warps.Length };
