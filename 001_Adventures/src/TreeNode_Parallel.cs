@@ -81,8 +81,8 @@ public class TreeNode_Parallel : TreeNode_Collection
                     yield break;
                 }
 
-                // With FirstSuccess, a child succeeding ends the node; in this mode failures are
-                // ignored.
+                // With FirstSuccess, a child succeeding ends the node; in this mode failures do not
+                // end it.
                 if (childResult == TreeResult.Success && InterruptMode == ParallelInteruptMode.FirstSuccess)
                 {
                     yield return TreeResult.Success;
@@ -94,7 +94,7 @@ public class TreeNode_Parallel : TreeNode_Collection
                 yield return TreeResult.Running;
         } while (hasSomeoneRunning);
 
-        // Everyone's finished.
-        yield return TreeResult.Success;
+        // Everyone's finished: with FirstSuccess no child succeeded, with FirstFail none failed.
+        yield return (InterruptMode == ParallelInteruptMode.FirstSuccess) ? TreeResult.Fail : TreeResult.Success;
     }
 }

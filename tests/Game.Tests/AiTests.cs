@@ -139,4 +139,14 @@ public class AiTests
 
 		Assert.Equal(agent.Context, fleet.Orbit);
 	}
+
+	[Fact]
+	public void AParallelNodeWaitingForASuccessFailsWhenEveryChildFails()
+	{
+		int ticks = 0;
+		TreeNode_Action.ActionDelegate failsOnSecondTick = context => (++ticks < 2) ? TreeNode.TreeResult.Running : TreeNode.TreeResult.Fail;
+		TreeNode_Parallel parallel = new TreeNode_Parallel(TreeNode_Parallel.ParallelInteruptMode.FirstSuccess, new TreeNode_Action(context => TreeNode.TreeResult.Fail), new TreeNode_Action(failsOnSecondTick));
+		Assert.Equal(TreeNode.TreeResult.Running, parallel.Tick());
+		Assert.Equal(TreeNode.TreeResult.Fail, parallel.Tick());
+	}
 }
