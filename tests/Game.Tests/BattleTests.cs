@@ -167,6 +167,18 @@ public class BattleTests
 		Assert.True(target.Health < target.MaxHealthProperty.Value);
 	}
 
+	[Fact]
+	public void AShotCurveOverKeyTimesPastItsLastKeyInterpolatesLinearly()
+	{
+		// A shot's interpolator gives its curve the times of its keys, here 2 and 4 seconds into the shot.
+		ShotInterpolatorCurve curve = new ShotInterpolatorCurve();
+		Assert.Equal(0f, curve.GetYValue(0f, 2f, 4f));
+		Assert.Equal(0.5f, curve.GetYValue(0.5f, 2f, 4f));
+		Assert.Equal(1f, curve.GetYValue(1f, 2f, 4f));
+		// Over its keys, the curve still shapes the interpolation.
+		Assert.Equal(0.5f, curve.GetYValue(0.25f, 0f, 2f));
+	}
+
 	/// <summary>
 	/// A new game of two empires, the player's declared at war with the other.
 	/// </summary>
