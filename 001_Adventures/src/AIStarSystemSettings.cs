@@ -40,6 +40,7 @@ public class AIStarSystemSettings
 		public float scienceTurnCostWeighting;
 		public StaticString balancedAssignation;
 		public float[] fimsValue;
+		public Empire owner;
 
 		public bool registreInitialized
 		{
@@ -50,7 +51,7 @@ public class AIStarSystemSettings
 
 	/// <summary>
 	/// Keyed by empire index and static, so the first settings built for an empire fix its registry
-	/// values for all later instances of that empire.
+	/// values for all later instances of that empire; an empire of a later game reads its own.
 	/// </summary>
 	private static Dictionary<int, StarSystemSettingsRegistry> registryByEmpire = new Dictionary<int, StarSystemSettingsRegistry>();
 	private StarSystemSettingsRegistry registry;
@@ -208,13 +209,14 @@ public class AIStarSystemSettings
 
 		// Only the first instance per empire reads the personality registry. Later instances reuse
 		// those values even if the registry has changed since.
-		if (registryByEmpire.ContainsKey(settingsOwnerEmpire.Index))
+		if (registryByEmpire.ContainsKey(settingsOwnerEmpire.Index) && registryByEmpire[settingsOwnerEmpire.Index].owner == settingsOwnerEmpire)
 		{
 			registry = registryByEmpire[settingsOwnerEmpire.Index];
 		}
 		else
 		{
 			registry = new StarSystemSettingsRegistry();
+			registry.owner = settingsOwnerEmpire;
 			registry.balancedAssignation = (StaticString)settingsOwnerEmpire.PersonalityController.GetRegistryValue("/Game/AI/System/SystemSettings/Default");
 			registry.turnToReachNeighbours = settingsOwnerEmpire.PersonalityController.GetRegistryValue<int>("/Game/AI/AIStarSystemSettings/TurnToReachNeighbours", 2);
 			registry.scoreLinkToEmpireFactor = settingsOwnerEmpire.PersonalityController.GetRegistryValue<float>("/Game/AI/AIStarSystemSettings/ScoreLinkToEmpireFactor", 2.0f);
@@ -237,7 +239,7 @@ public class AIStarSystemSettings
 				registry.fimsValue[indexFims] = ownerEmpire.PersonalityController.GetRegistryValue<float>("/Game/AI/AIStarSystemSettings/FIMS/" + (string)registry.fims[indexFims], 1.0f);
 			}
 			
-			registryByEmpire.Add(settingsOwnerEmpire.Index, registry);
+			registryByEmpire[settingsOwnerEmpire.Index] = registry;
 		}
 
 		// Both maps get exactly the FIMS keys, so Refresh can assign by indexer without a key

@@ -149,4 +149,23 @@ public class AiTests
 		Assert.Equal(TreeNode.TreeResult.Running, parallel.Tick());
 		Assert.Equal(TreeNode.TreeResult.Fail, parallel.Tick());
 	}
+
+	[Fact]
+	public void AStarSystemSettingsOfTheNextGameReadsThatGamesTuning()
+	{
+		GameHost.NewGame(4, 1);
+		Empire empire = _Services.GetService<ISessionService>().LocalPlayer.Empire;
+		AIStarSystemSettings settings = new AIStarSystemSettings(empire.HomeSystem, empire);
+		settings.Refresh();
+		int neighbours = settings.Neighbours.Count;
+
+		// The same galaxy again, whose registry looks for neighbours up to 100 turns away: it finds more.
+		GameHost.NewGame(4, 1);
+		IGameService gameService = _Services.GetService<IGameService>();
+		gameService.GameInfo.Registry.SetValue("/Game/AI/AIStarSystemSettings/TurnToReachNeighbours", "100");
+		empire = _Services.GetService<ISessionService>().LocalPlayer.Empire;
+		settings = new AIStarSystemSettings(empire.HomeSystem, empire);
+		settings.Refresh();
+		Assert.True(settings.Neighbours.Count > neighbours);
+	}
 }
