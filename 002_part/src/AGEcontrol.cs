@@ -819,11 +819,9 @@ public class AGEcontrol : UnityEngine.MonoBehaviour {
     }
     /// <summary>
     /// Children are kept sorted by name through a binary search. When the name is not found, the
-    /// complement of the result gives the insertion point. Duplicate names are allowed. A disabled
-    /// parent does not register the child.
+    /// complement of the result gives the insertion point. Duplicate names are allowed.
     /// </summary>
     protected void AddChild(AGEcontrol child) {
-        if (! enabled) return;
         int index = ListExtension.BinarySearchForMatch<AGEcontrol, string>(this.childrenControls, child.name, new System.Func<AGEcontrol, string, int>(this.BinarySearchByName));
         if (index < 0) {
             index = ~index;

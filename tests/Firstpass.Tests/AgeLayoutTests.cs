@@ -106,4 +106,20 @@ public class AgeLayoutTests
 		panel.PlacePanel(new Vector2(1810f, 110f), anchor, AGEtooltipAnchorMode.BL2BL);
 		Assert.Equal(new Vector2(1720f, 146f), panelControl.Position.position);
 	}
+
+	[Fact]
+	public void Control_StartedUnderADisabledParentIsItsChildOnceTheParentIsEnabled()
+	{
+		PlayerLoop.Reset();
+		AGEcontrol.InitInternal(ScriptableObject.CreateInstance<GUISkin>());
+		AGEcontrol root = CreateControl("Root", null, new Rect(0f, 0f, 800f, 600f));
+		root.enabled = false;
+		AGEcontrol child = CreateControl("Child", root.transform, new Rect(0f, 0f, 100f, 20f));
+		PlayerLoop.RunFrame();
+		root.enabled = true;
+		PlayerLoop.RunFrame();
+		Assert.Contains(child, root.GetChildrenControls());
+		root.SetRenderedControl(true);
+		Assert.True(child.GetRenderedControl());
+	}
 }
