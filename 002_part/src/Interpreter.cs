@@ -79,7 +79,7 @@ public abstract class Interpreter {
 			string token = null;
 			for(int cpt = 0; cpt < rpn.Length; ++cpt) {
 				token = rpn[cpt];
-				if(string.IsNullOrEmpty(token)) {
+				if(token == null) {
 					throw new InvalidOperationException();
 				}
 				Operator op;

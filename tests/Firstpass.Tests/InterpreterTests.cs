@@ -44,4 +44,14 @@ public class InterpreterTests
 		Assert.Equal(false, Interpreter.Execute(Interpreter.InfixTransform("'maybe' or 'true'"), context));
 		Assert.Throws<System.ArgumentNullException>(() => Interpreter.Tokenize(null));
 	}
+
+	[Fact]
+	public void Execute_ComparesWithAnEmptyQuotedString()
+	{
+		InterpreterContext context = CreateContext();
+		Assert.Equal(new[] { "a", "", "ne" }, Interpreter.InfixTransform("'a' ne ''"));
+		Assert.Equal(true, Interpreter.Execute(Interpreter.InfixTransform("'a' ne ''"), context));
+		Assert.Equal(true, Interpreter.Execute(Interpreter.InfixTransform("'' eq ''"), context));
+		Assert.Equal(false, Interpreter.Execute(Interpreter.InfixTransform("'a' eq ''"), context));
+	}
 }
