@@ -90,13 +90,13 @@ public class DiplomacyTests
 		TechnologyTerm technology = (TechnologyTerm)Assert.Single(DiplomacyTests.Terms("TechnologyTerm", ai, empire));
 		Assert.Equal("TechnologyColonization", (string)technology.TechnologyExchanged.Name);
 		Term dust = Assert.Single(DiplomacyTests.Terms("DustInstantaneousTerm", empire, ai));
-		dust.AdjustTermFor(empire, 20f);
+		dust.AdjustTermFor(empire, 40f);
 		float bank = empire.DepartmentOfTheTreasury.BankAccount;
 		float aiBank = ai.DepartmentOfTheTreasury.BankAccount;
 		Assert.Equal("Event.ContractAccepted", DiplomacyTests.Offer(empire, ai, new Term[] { dust }, new Term[] { technology }));
 		GameHost.RunUntil(() => empire.DepartmentOfScience.IsTechnologyUnlocked("TechnologyColonization"));
-		Assert.Equal(bank - 20f, empire.DepartmentOfTheTreasury.BankAccount);
-		Assert.Equal(aiBank + 20f, ai.DepartmentOfTheTreasury.BankAccount);
+		Assert.Equal(bank - 40f, empire.DepartmentOfTheTreasury.BankAccount);
+		Assert.Equal(aiBank + 40f, ai.DepartmentOfTheTreasury.BankAccount);
 
 		// The academy's hero costs 30 dust: refused while the empire can't afford it, hired once it can.
 		Hero hero = education.HeroesToRecruit.First(candidate => candidate.HeroProfile.Name == "HeroProfile3");
